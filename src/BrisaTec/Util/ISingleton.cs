@@ -1,0 +1,10 @@
+namespace BrisaTec.Util
+{
+    /// <summary>
+    /// Init returns an ISingleton, which lets callers chain.
+    /// </summary>
+    public interface ISingleton
+    {
+        ISingleton Init();
+    }
+}

@@ -1,0 +1,18 @@
+namespace BrisaTec.Util
+{
+	public static class XFunc
+	{
+		/// <summary>
+		/// Plain float comparisons; any NaN gives false.
+		/// </summary>
+		public static bool LessThan(float x, float y)
+		{
+			return (x < y);
+		}
+
+		public static bool GreaterThan(float x, float y)
+		{
+			return (x > y);
+		}
+	}
+}

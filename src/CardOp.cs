@@ -1,0 +1,13 @@
+namespace BrisaTec.Ccg
+{
+  public enum CardOp
+  {
+    /// <summary>
+    /// MakeEss is 0 and is the default value.
+    /// </summary>
+    MakeEss,
+    MakeWild,
+    Upgrade,
+    Unmake,
+  }
+}

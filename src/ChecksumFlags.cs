@@ -1,0 +1,12 @@
+namespace BrisaTec.Ccg
+{
+  [System.Flags]
+  public enum ChecksumFlags
+  {
+    /// <summary>
+    /// Bit flags. Both set gives 3.
+    /// </summary>
+    IgnoreIid = 0x00000001,
+    ForceRecalculate = 0x00000002,
+  }
+}

@@ -1,0 +1,16 @@
+using XDebug;
+
+namespace BrisaTec.Ccg
+{
+  public enum CompactGameMode
+  {
+    /// <summary>
+    /// Nil is 0 and is the default value.
+    /// </summary>
+    Nil,
+    CAi,
+    CHu,
+    RAi,
+    RHu,
+  }
+}

@@ -1,0 +1,9 @@
+using UnityEngine.EventSystems;
+
+namespace BrisaTec.Ccg
+{
+  public interface IEndPlayPhaseHandler : IEventSystemHandler
+  {
+    void OnEndPlayPhase();
+  }
+}

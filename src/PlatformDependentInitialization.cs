@@ -1,0 +1,17 @@
+using UnityEngine;
+
+namespace BrisaTec.Ccg {
+  /// <summary>
+  /// Init is empty, so calling it has no effect.
+  /// </summary>
+  public class PlatformDependentInitialization {
+    public class Test<T, U> {
+      public class Nested<V> {
+
+      }
+    }
+
+    public static void Init() {
+    }
+  }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace BrisaTec.Ccg {
+public class ProxyToggleSelectable : BrisaTec.Util.ProxySelectable<BrisaTec.Util.XToggle> {}
+
+}
