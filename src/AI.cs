@@ -3,7 +3,6 @@ using System.Collections;
 using System.Diagnostics;
 using UnityEngine;
 using System.Threading;
-using BrisaTec.Networking;
 
 namespace BrisaTec.Ccg
 {

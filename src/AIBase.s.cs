@@ -441,7 +441,7 @@ namespace BrisaTec.Ccg
               uint weight = evaluator.EvalEndTurn(gs, curp, out scoreModifier);
               // Four-player turns end soft, so the others can still finish; two-player turns end
               // hard.
-              EndTurnStage endTurnStage = gs.IsFourPlayer ? EndTurnStage.Soft : EndTurnStage.Hard;
+              EndTurnStage endTurnStage = gs.IsFourPlayer ? EndTurnStage.Ready : EndTurnStage.Hard;
               evaluator.AddAction(gs, curp, GameAction.BuildEndTurn(curp, endTurnStage), weight, scoreModifier);
             }
             break;

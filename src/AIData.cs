@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using BrisaTec.Ccg;
-using BrisaTec.Util.Json;
-using BrisaTec.XConsole;
+using static BrisaTec.Util.Json;
 using BrisaTec;
-using BrisaTec.Logging;
 
 
 namespace BrisaTec.Ccg

@@ -1,6 +1,5 @@
 using System;
 using BrisaTec;
-using BrisaTec.XConsole;
 using UnityEngine;
 
 namespace BrisaTec.Ccg

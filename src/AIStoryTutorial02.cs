@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using BrisaTec;
-using BrisaTec.XConsole;
 using UnityEngine;
 
 namespace BrisaTec.Ccg

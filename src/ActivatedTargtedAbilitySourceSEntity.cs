@@ -1,6 +1,5 @@
 namespace BrisaTec.Ccg
 {
-    using BrisaTec.Ccg.SerializedTypes;
     using BrisaTec.Util;
 
     using System;

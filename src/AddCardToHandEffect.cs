@@ -52,7 +52,7 @@ namespace BrisaTec.Ccg
             newcard.RevealAll(context.sgame);
 
             // Burn state comes from the card data, not from the source card.
-            newcard.BurnState = carddata.IsBurnable ? BurnState.Burnable : BurnState.NotBurnable;
+            newcard.BurnState = carddata.IsBurnable ? BurnState.Available : BurnState.Unburnable;
 
             target.AddCardToHand(newcard);
             string vfx = ability.Data.effects[effectIndex].secondaryEffectVfx2;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using BrisaTec.Ccg;
 using UnityEngine;
-using UnityEngine.Assertions;
 using BrisaTec;
 
 namespace BrisaTec.Ccg

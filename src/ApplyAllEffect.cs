@@ -528,7 +528,7 @@ namespace BrisaTec.Ccg
       {
         lane = context.sactor.Lane;
       }
-      else if (targetFlags.TargetsTargetLane && context.STarget.ActionTargetType != ActionTarget.Type.INVALID && context.STarget.Lane >= 0)
+      else if (targetFlags.TargetsTargetLane && context.STarget.ActionTargetType != ActionTarget.Type.None && context.STarget.Lane >= 0)
       {
         lane = context.STarget.Lane;
       }
@@ -545,7 +545,7 @@ namespace BrisaTec.Ccg
     {
       var effectData = ability.Data.effects[effectIndex];
       // The secondary effect must be present before anything is walked.
-      if (effectData.secondaryEffectType == CardEffectSubType.None || effectData.SecondaryEffect == null)
+      if (effectData.secondaryEffectType == CardEffect.Type.None || effectData.SecondaryEffect == null)
         return new ActivationResult(ActivationResultType.Error, "simulate ApplyAllEffect: missing secondary effect");
 
       TargetFlagSet targetFlags = effectData.effectTargetFlags;

@@ -6,9 +6,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using BrisaTec.Accounts;
-using BrisaTec.Ccg.Lang;
-using BrisaTec.Util.Ui;
 
 namespace BrisaTec.Ccg {
   public class ArtCollectionUi : BaseScrollView,

@@ -1,4 +1,3 @@
-using BrisaTec.Xml;
 
 namespace BrisaTec.Ccg
 {

@@ -2,8 +2,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Xml;
-using BrisaTec.Coroutine;
 
 namespace BrisaTec.Ccg {
 ////////////////////////////////////////////////////////////////////////

@@ -1,6 +1,5 @@
 using BrisaTec.Ccg;
 using BrisaTec.Util;
-using Caldavo;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,8 +1,6 @@
 using System.Linq;
 using BrisaTec;
-using BrisaTec.Network;
 using BrisaTec.Util;
-using Messages;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using BrisaTec.Util;
 
-using BrisaTec.Ccg.Json;
 
 namespace BrisaTec.Ccg
 {

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using BrisaTec;
 using BrisaTec.Util;
-using Messages;
 
 namespace BrisaTec.Ccg {
 	/// <summary>

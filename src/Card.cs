@@ -8,7 +8,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using BrisaTec.Ccg;
-using BrisaTec.Constants;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg {

@@ -1,6 +1,4 @@
-using BrisaTec.Ccg.View;
 using BrisaTec.Util;
-using BrisaTec.Util.PresentationRoutines;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -327,7 +325,7 @@ namespace BrisaTec.Ccg
 				{
 					// BurnState is set from the card data only when the lookup succeeds; otherwise
 					// it stays Available.
-					this.BurnState = this.CardData.IsBurnable ? BurnState.Available : BurnState.NotBurnable;
+					this.BurnState = this.CardData.IsBurnable ? BurnState.Available : BurnState.Unburnable;
 				}
 			}
 
@@ -600,9 +598,6 @@ namespace BrisaTec.Ccg
 				switch (CardData.type)
 				{
 					case CardType.Creature: return true;
-					case CardType.Leader: return false;
-					case CardType.LaneTerrain: return false;
-					case CardType.LeaderTerrain: return false;
 					default:
 						return true;
 				}
@@ -615,9 +610,6 @@ namespace BrisaTec.Ccg
                 switch (CardData.type)
                 {
                     case CardType.Creature: return true;
-                    case CardType.Leader: return false;
-                    case CardType.LaneTerrain: return false;
-                    case CardType.LeaderTerrain: return false;
                     default:
                         return true;
                 }
@@ -674,7 +666,7 @@ namespace BrisaTec.Ccg
                 // Indexed by the ManaType cast to int; the size 6 assumes every type from Blue up
                 // to but not including Ticket fits below index 6.
                 var manas = new int[6];
-                for (var type = ManaType.Blue; type < ManaType.Ticket; ++type)
+                for (var type = ManaType.Blue; type < ManaType.Clear; ++type)
                     manas[(int)type] = player.GetMana(type);
 
                 // A bit per mana type, set only for types that some ability's cost asks to see.
@@ -683,7 +675,7 @@ namespace BrisaTec.Ccg
                 abilities = Abilities;
                 foreach (var ability in abilities.GetAbilities(CardData))
                 {
-                    for (var type = ManaType.Blue; type < ManaType.Ticket; ++type)
+                    for (var type = ManaType.Blue; type < ManaType.Clear; ++type)
                     {
                         // Remaining gems of each type after subtracting every ability's cost of
                         // that type, for example 3 red with costs 1 and 1 leaves 1.
@@ -693,7 +685,7 @@ namespace BrisaTec.Ccg
                     }
                 }
 
-                for (var type = ManaType.Blue; type < ManaType.Ticket; ++type)
+                for (var type = ManaType.Blue; type < ManaType.Clear; ++type)
                 {
                     if ((consumedFlags & (1 << (int)type)) != 0)
                         context.GetOrCreateValueStore().Add("CostGemsRemaining" + EnumUtil.GetName(type), manas[(int)type]);

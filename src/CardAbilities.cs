@@ -7,8 +7,6 @@ using System.Xml.Serialization;
 using System.Linq;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Util.Collections;
-using BrisaTec.Xml;
 using Date = System.DateTime;
 using TMPro;
 

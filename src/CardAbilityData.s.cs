@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BrisaTec.Util;
-using UnityEngine.Profiling;
 
 namespace BrisaTec.Ccg
 {

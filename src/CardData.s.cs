@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using BrisaTec.Geom;
 using BrisaTec.Util;
 using UnityEngine;
 using Random = System.Random;

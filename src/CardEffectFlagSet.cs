@@ -8,6 +8,7 @@ namespace BrisaTec.Ccg
   public struct CardEffectFlagSet : IJsonCustomSerialize, IEquatable<CardEffectFlagSet>
   {
     public const int Bits = 64;
+    public static readonly int FlagCount = Enum.GetValues(typeof(CardEffectFlag)).Length;
 
     BitSet64 bits;
 

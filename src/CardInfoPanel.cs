@@ -1,5 +1,4 @@
 using UnityEngine;
-using BrisaTec.ResponseTable;
 using UnityEngine.UI;
 using BrisaTec;
 using System;

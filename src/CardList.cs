@@ -1,7 +1,7 @@
 namespace BrisaTec.Ccg
 {
     using BrisaTec.Util;
-    using BrisaTec.Util.Json;
+    using static BrisaTec.Util.Json;
 
     using System;
     using System.Collections;

@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using System;
 using BrisaTec;
-using BrisaTec.Util.Collections;
+using BrisaTec.Util;
 
 namespace BrisaTec.Ccg {
 ////////////////////////////////////////////////////////////////////////

@@ -182,7 +182,7 @@ namespace BrisaTec.Ccg {
       baseCard.IsFaceDisabled = true;
       baseCard.UpdateFaceActive();
       if (card != null) {
-        if (card.CardType == ECardType.Creature) {
+        if (card.CardType == CardType.Creature) {
           // Variable stats show "*" instead of a number.
           card.SetAttackText(carddata.VariableAttack ? "*" : carddata.attack.ToString());
           card.SetHealthText(carddata.VariableHealth ? "*" : carddata.health.ToString());

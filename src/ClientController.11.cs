@@ -5,9 +5,8 @@ using System;
 using System.Collections.Generic;
 
 using BrisaTec;
-using BrisaTec.Detail;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 
 
 namespace BrisaTec.Ccg

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Threading;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.XTimeUtils;
 using UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -1,5 +1,4 @@
 using BrisaTec.Util;
-using Localize;
 using System;
 
 using UnityEngine;

@@ -8,15 +8,9 @@ using System.Text;
 using System.Threading;
 using BrisaTec;
 using BrisaTec.Ccg;
-using BrisaTec.Mem;
 using BrisaTec.Util;
-using BrisaTec.Web;
-using Panels;
-using Stores;
 using UnityEngine;
 using UnityEngine.Purchasing;
-using Utils;
-using XPacket;
 using Object = UnityEngine.Object;
 using Random = System.Random;
 using Task = System.Threading.Tasks.Task;
@@ -78,11 +72,6 @@ namespace BrisaTec.Ccg
 
         private bool isHelloResponseReceived;
 
-        private enum GameState
-        {
-            Idle,
-            InGame
-        }
 
         private GameState gameState = GameState.Idle;
 

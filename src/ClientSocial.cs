@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrisaTec;
-using TelmeMex.Actions;
 using JetBrains.Annotations;
-using SocialPlatforms;
 using XDebug = BrisaTec.XDebug;
 
 namespace BrisaTec.Ccg

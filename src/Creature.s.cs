@@ -257,14 +257,14 @@ namespace BrisaTec.Ccg {
 
         public Creature.PresentationFlag GetPresentationFlags(SGame sgame)
         {
-            var presentationFlags = Creature.PresentationFlag.None;
+            var presentationFlags = (Creature.PresentationFlag)0;
             if (JustCameUnderControlThisTurn)
             {
-                presentationFlags |= Creature.PresentationFlag.NewlyPlayed;
+                presentationFlags |= Creature.PresentationFlag.JustCameUnderControlThisTurn;
             }
             if (HasAttackRestriction(sgame))
             {
-                presentationFlags |= Creature.PresentationFlag.CannotAttack;
+                presentationFlags |= Creature.PresentationFlag.AttackRestriction;
             }
             return presentationFlags;
         }
@@ -1099,7 +1099,8 @@ namespace BrisaTec.Ccg {
         /// then graveyard and library targets, then the optional target search. The activation
         /// condition runs last, and a result of zero means the ability cannot be activated.
         /// </summary>
-        public bool CanActivateAbility(SGame sgame, SPlayer activatingPlayer, SCardAbility ability, int abilityIndex, bool requireTarget)
+        public bool CanActivateAbility(SGame sgame, SPlayer activatingPlayer, SCardAbility ability, int abilityIndex, bool requireTarget = true)
+
         {
             if (!XDebug.Verify(activatingPlayer != null))
             {
@@ -1807,7 +1808,7 @@ namespace BrisaTec.Ccg {
 
                         presentation.Block(cardIid, PresentationChannel.Position | PresentationChannel.Property, 0, 0);
 
-                        presentation.Sequence(creatureIid, 0, 0, () =>
+                        presentation.Sequence(creatureIid, 0f, 0f, () =>
                         {
                             var creature = GameController.Instance.GetObject<Creature>(creatureIid);
                             if (XDebug.Verify(creature != null))
@@ -1820,7 +1821,7 @@ namespace BrisaTec.Ccg {
                     {
                         var ownerPlayerIid = ownerPlayer.Iid;
 
-                        presentation.Sequence(cardIid, 0, 0, () =>
+                        presentation.Sequence(cardIid, 0f, 0f, () =>
                         {
                             // When a second removal reaches the presentation after the first has
                             // already destroyed the view, the card is sent straight from the
@@ -2490,7 +2491,7 @@ namespace BrisaTec.Ccg {
                 
                     // Copy-block the card view reanimation for same reasons above.  Without it there can be rare cases
                     // where there are two banish calls for the same creature and where one comes back with a corresponding reanimate.
-                    presentation.Block(cardIid, PresentationChannel.Property, delay: 0, time: fadeTime);
+                    presentation.Block(cardIid, PresentationChannel.Property, 0, fadeTime);
 
                     presentation.Sequence(
                         creatureIid, PresentationChannel.Position, 0, fadeTime,

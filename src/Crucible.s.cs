@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using BrisaTec;
 using BrisaTec.Util;
 using UnityEngine;
-using OurPackets;
 
 using System;
 using System.IO;

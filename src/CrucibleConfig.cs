@@ -2,11 +2,6 @@ using System.Collections.Generic;
 
 namespace BrisaTec.Ccg
 {
-  public enum CrucibleEventHint
-  {
-    None,
-    Chest
-  }
 
   public enum CrucibleEventType
   {

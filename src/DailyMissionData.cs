@@ -2,7 +2,6 @@ using BrisaTec;
 using BrisaTec.Util;
 using System;
 using System.Collections.Generic;
-using OmitFromChecksum = global::OmitFromChecksum;
 
 
 namespace BrisaTec.Ccg

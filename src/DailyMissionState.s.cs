@@ -4,7 +4,6 @@ using UnityEngine;
 using BrisaTec;
 using BrisaTec.Util;
 using OmitIfDateTimeIsDefault = global::OmitIfDefault;
-using DoNotTransmit = global::DoNotTransmit;
 
 
 namespace BrisaTec.Ccg

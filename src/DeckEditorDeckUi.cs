@@ -9,6 +9,7 @@ using System;
 using System.Linq;
 using System.Security.AccessControl;
 using System.Timers;
+using Moona;
 
 namespace BrisaTec.Ccg
 {

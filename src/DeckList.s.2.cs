@@ -4,7 +4,7 @@ using System.Collections;
 using System;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 using System.Text;
 
 namespace BrisaTec.Ccg {

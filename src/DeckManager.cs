@@ -8,6 +8,7 @@ using System;
 using System.Collections;
 using System.Linq;
 using UnityEngine.Events;
+using Moona;
 
 namespace BrisaTec.Ccg
 {

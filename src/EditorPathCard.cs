@@ -2,12 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.UI;
-using UI;
-using DG.Tweening;
-using BrisaTec.Pool;
-using BrisaTec.Data.Audio;
-using BrisaTec.Data.Res;
 
 namespace BrisaTec.Ccg
 {

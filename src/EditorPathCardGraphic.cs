@@ -1,9 +1,7 @@
 using UnityEngine;
 using System;
 using UnityEngine.UI;
-using BrisaTec.Data.Editor;
 using BrisaTec.Util;
-using Coffee.UIExtensions;
 using UnityEngine.EventSystems;
 
 namespace BrisaTec.Ccg

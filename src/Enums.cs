@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using BrisaTec.Util;
 
-using BrisaTec.Ccg.Json;
 
 namespace BrisaTec.Ccg
 {

@@ -256,8 +256,9 @@ namespace BrisaTec.Ccg
       // Non-creatures, including null, fail the verify and read as 0, the same as a destroyed
       // creature; Destroyed is checked alongside IsAlive, so a creature flagged destroyed counts
       // as dead even if IsAlive is still true.
-      if (!XDebug.Verify(entity is SCreature creature, "Expected creature {0}", entity))
+      if (!XDebug.Verify(entity is SCreature, "Expected creature {0}", entity))
         return 0;
+      var creature = (SCreature)entity;
 
       // Result is a 0/1 flag so it can be combined with other long-valued evals.
       return creature.Destroyed || !creature.IsAlive ? 0 : 1;
@@ -279,8 +280,9 @@ namespace BrisaTec.Ccg
 
     public override long Evaluate(ref SActivationContext context) {
       var entity = Subexpression.Evaluate(ref context);
-      if (!XDebug.Verify(entity is SCreature creature, "Unable to get attack of {0}", entity))
+      if (!XDebug.Verify(entity is SCreature, "Unable to get attack of {0}", entity))
         return 0;
+      var creature = (SCreature)entity;
 
       return creature.Attack;
     }
@@ -683,11 +685,13 @@ namespace BrisaTec.Ccg
 
     public override long Evaluate(ref SActivationContext context) {
       var entity = Subexpression.Evaluate(ref context);
-      if (!XDebug.Verify(entity is SCreature creature,
+      if (!XDebug.Verify(entity is SCreature,
         "Unable to get max health of {0}", entity))
       {
         return 0;
       }
+      var creature = (SCreature)entity;
+
 
       return creature.MaxHealth;
     }

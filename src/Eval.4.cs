@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using BrisaTec;
 using BrisaTec.Util;
 using UnityEngine;
-using UnityEngine.Assertions;
 using System.Linq;
 
 namespace BrisaTec.Ccg

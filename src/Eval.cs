@@ -1,4 +1,3 @@
-using BrisaTec.Storm;
 using BrisaTec.Util;
 using System;
 using System.Collections.Generic;

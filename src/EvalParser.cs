@@ -1443,16 +1443,11 @@ namespace BrisaTec.Ccg
             token = default;
             switch (Lexer.Token.TokenType)
             {
-                case TokenType.None:
-                case TokenType.Incomplete:
-                case TokenType.Invalid:
                 case TokenType.Eval:
                 case TokenType.Exclamation:
                 case TokenType.Period:
                 case TokenType.ParenthesisOpen:
                 case TokenType.ParenthesisClose:
-                case TokenType.CamelParenOpen:
-                case TokenType.CamelParenClose:
                 case TokenType.Comma:
                 case TokenType.Pipe:
                 case TokenType.Slash:
@@ -1460,19 +1455,16 @@ namespace BrisaTec.Ccg
                 case TokenType.Plus:
                 case TokenType.Minus:
                 case TokenType.Percent:
-                case TokenType.FatArrow:
                 case TokenType.EqualsEquals:
                 case TokenType.Equals:
                 case TokenType.BoolAnd:
                 case TokenType.BoolOr:
-                case TokenType.Tilde:
                 case TokenType.LessThan:
                 case TokenType.LessThanEqual:
                 case TokenType.GreaterThan:
                 case TokenType.GreaterThanEqual:
                 case TokenType.NotEquals:
                 case TokenType.Semicolon:
-                case TokenType.Colon:
                 case TokenType.SquareBracketOpen:
                 case TokenType.SquareBracketClose:
                 case TokenType.Lane:

@@ -42,7 +42,7 @@ namespace BrisaTec.Ccg
                     // it runs, not from the context.
                     BrisaTec.IID powerIid = context.STarget.Iid;
 
-                    presentation.Sequence(powerIid, 0, 0, () =>
+                    presentation.Sequence(powerIid, 0f, 0f, () =>
                     {
                         PowerObject powerObject = GameController.Instance.GetObject<PowerObject>(powerIid);
                         if (XDebug.Verify(powerObject != null))

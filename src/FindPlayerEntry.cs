@@ -2,6 +2,7 @@ using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using Moona;
 
 namespace BrisaTec.Ccg
 {

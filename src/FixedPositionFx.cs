@@ -28,7 +28,7 @@ namespace BrisaTec.Ccg
 
 			// Descendant fx are collected only for hard-duration nodes, since only those wait for
 			// their children when stopping.
-			if (EndTimePoint.TimePointType == TimePoint.TimePointKind.HardDuration)
+			if (EndTimePoint.TimePointType == EndTimePointT.Type.IntrinsicDuration)
 			{
 				gameObject.GetComponentsInChildrenOnly(true, fxChildren);
 			}
@@ -47,7 +47,7 @@ namespace BrisaTec.Ccg
 		/// </summary>
 		protected override bool OnStopFx(bool hardStop)
 		{
-			if (EndTimePoint.TimePointType != TimePoint.TimePointKind.HardDuration)
+			if (EndTimePoint.TimePointType != EndTimePointT.Type.IntrinsicDuration)
 			{
 				return true;
 			}

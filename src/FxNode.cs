@@ -1,7 +1,5 @@
 using UnityEngine;
-using BrisaTec.Dsl.Channels;
 using BrisaTec.Util;
-using BrisaTec.Dsl;
 
 namespace BrisaTec.Ccg
 {

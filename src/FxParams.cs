@@ -2,10 +2,6 @@ namespace BrisaTec.Ccg
 {
     using UnityEngine;
     using System;
-    using BrisaTec.Dsl;
-    using BrisaTec.Dsl.AST;
-    using BrisaTec.Dsl.CodeGen;
-    using BrisaTec.Dsl.DynamicObjModel;
     using Object = UnityEngine.Object;
     using Sett = ClearUiFxUnitySettings;
     using BrisaTec.Util;

@@ -1,7 +1,4 @@
 using UnityEngine;
-using BrisaTec.Util.JsonFx;
-using BrisaTec.Dsl;
-using BrisaTec.Dsl.AST;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg

@@ -1,5 +1,4 @@
 using BrisaTec;
-using BrisaTec.Api;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using BrisaTec.Util;
+using Moona;
 
 namespace BrisaTec.Ccg
 {

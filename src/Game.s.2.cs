@@ -2,11 +2,10 @@ using System;
 using System.Text;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Profiling;
 using ThreadTask = System.Threading.Tasks.Task<bool>;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 
 namespace BrisaTec.Ccg {
   #region ObjectEditor
@@ -126,10 +125,10 @@ namespace BrisaTec.Ccg {
 
     public bool IsFourPlayer => GameSetup.IsFourPlayer;
 
-    public bool IsGameStarted => GamePhase != GamePhaseT.Invalid;
+    public bool IsGameStarted => GamePhase != GamePhaseT.None;
     public bool IsGameOver => GamePhase == GamePhaseT.GameOver;
     public bool IsGameOn =>
-      GamePhase != GamePhaseT.Invalid && !IsGameOver;
+      GamePhase != GamePhaseT.None && !IsGameOver;
     public bool IsNormalPlayGamePhase =>
       GamePhase == GamePhaseT.Play || GamePhase == GamePhaseT.GameOver;
 
@@ -261,7 +260,8 @@ namespace BrisaTec.Ccg {
       }
     }
 
-    public SGame Clone(bool simulation, bool limitedInformation = false,
+    public SGame Clone(bool simulation = false, bool limitedInformation = false,
+
         int povPlayer = -1, bool cloneLookupEntities = false) {
       // A clone stays a simulation if the source already is one, even when simulation is false is
       // passed.
@@ -474,6 +474,8 @@ namespace BrisaTec.Ccg {
     }
     public T GetEntity<T>(IID iid) where T : SEntity =>
       GetEntity(iid) as T;
+    public ISEntity GetEntity(IID iid) =>
+      entityLookup.TryGetValue(iid, out SEntity entity) ? entity as ISEntity : null;
     public bool SinglularEnemy {
       get {
         switch (GameMode) {

@@ -1,4 +1,3 @@
-using BrisaTec.Util.XVersion;
 using BrisaTec.Util.Versioner;
 
 using BrisaTec.Util;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using BrisaTec.Util.XVersion;
 using BrisaTec.Util.Versioner;
 
 namespace BrisaTec.Ccg

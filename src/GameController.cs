@@ -8,7 +8,6 @@
   using Moona;
   using TMPro;
   using UnityEngine;
-  using UnityEngine.Audio;
   using UnityEngine.EventSystems;
   using UnityEngine.UI;
 

@@ -588,7 +588,7 @@ namespace BrisaTec.Ccg
               ResetIdleEmoteTimer();
               idleEmoteIndexLast = weightedIndex;
               // Sent as a local event, so it reaches the opponent in live games.
-              Perform(new EmoteEvent(localPlayerIndex, (int)EmoteType.Idle, weightedIndex), true);
+              Perform(new EmoteEvent(localPlayerIndex, (int)EmoteClass.Thinking, weightedIndex), true);
             }
           }
         }

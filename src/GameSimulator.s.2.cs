@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using BrisaTec.Util;
 using System.Diagnostics;
 using UnityEngine;
-using UnityEngine.Assertions;
 
 using DCode = BrisaTec.Util.DeserializationException.Code;
 using Debug = BrisaTec.XDebug;

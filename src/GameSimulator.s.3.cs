@@ -958,7 +958,7 @@ namespace BrisaTec.Ccg
       if (sgame.IsPopulateOnReload && scard != null)
       {
         GameController.TrackCard(scard.owner, scard.owner, scard.iid, scard.cardguid, scard.BurnState, scard.Flags, sgame.AllPlayersRevealedFlags,
-                                 ephemeral ? CardTracker.TrackedZone.Banished : CardTracker.TrackedZone.InGraveyard);
+                                 ephemeral ? CardTracker.TrackedZone.Banished : CardTracker.TrackedZone.Graveyard);
       }
 
       return null;

@@ -8,15 +8,15 @@ using BrisaTec;
 namespace BrisaTec.Ccg
 {
     #region GameSimulator
-    public class GameSimulator {
+    public partial class GameSimulator {
 
         /// <summary>
         /// Drains the trigger queue, then settles pending ability add/remove callbacks, then
         /// advances a pending phase state, and repeats until none of the three has work left.
         /// Returns null on success or an error string that stops processing at once.
-        /// activatePendingPhaseStates is not read in this body.
+        /// A pending phase state is advanced only when activatePendingPhaseStates is set.
         /// </summary>
-        public static string ProcessTriggerQueue(SGame sgame, bool activatePendingPhaseStates) {
+        public static string ProcessTriggerQueue(SGame sgame, bool activatePendingPhaseStates = false) {
             int loopGuard = 0;
             while (true) {
                 while (sgame.TriggerQueue.Count > 0) {
@@ -449,7 +449,7 @@ namespace BrisaTec.Ccg
                 // Phase advancement waits until both the queue and the pending ability set are
                 // empty.
                 PhaseState pendingState = sgame.CurrentPhaseState;
-                if (pendingState == null || !pendingState.Pending) {
+                if (!activatePendingPhaseStates || pendingState == null || !pendingState.Pending) {
                     break;
                 }
 

@@ -3,12 +3,6 @@ using System.Collections.Generic;
 using BrisaTec.Util;
 using BrisaTec;
 using BrisaTec.Ccg;
-using BrisaTec.Ccg.Card;
-using BrisaTec.Ccg.Card.Profile;
-using BrisaTec.Ccg.Controller;
-using BrisaTec.Ccg.Player;
-using BrisaTec.Ccg.Player.Opponent;
-using BrisaTec.Ccg.Team;
 using UnityEngine;
 
 namespace BrisaTec.Ccg {

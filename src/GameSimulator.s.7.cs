@@ -17,7 +17,7 @@ namespace BrisaTec.Ccg
                 {
                     foreach (var defenderCtx in defenders)
                         ScenarioScript.FireEvent(GameScriptContext.PreCombatAttack
-                            (sgame, attacker, defenderCtx.Defender ?? defenderCtx.DefendingPlayer, presentation));
+                            (sgame, attacker, (ISEntity)defenderCtx.Defender ?? defenderCtx.DefendingPlayer, presentation));
 
                     // This is cleared as soon as the attacker is marked dead, and gates lifesteal.
                     bool attackerStartsAlive = attacker.IsAlive;

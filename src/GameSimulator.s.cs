@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Threaded;
 
 
 namespace BrisaTec.Ccg
@@ -80,7 +79,7 @@ namespace BrisaTec.Ccg
                             bool flag2 = view != (Team)null;
                             if (XDebug.Verify(flag2)) {
                                 view.Init(gameSetup, teamIndex, laneCount);
-                                bool flag3 = view.Lanes != (TeamLanes)null;
+                                bool flag3 = view.Lanes != (Lanes)null;
                                 if (XDebug.Verify(flag3)) {
                                     for (int laneIndex = 0; laneIndex < view.Lanes.Count; ++laneIndex) {
                                         // This assumes the view lane count matches the simulated
@@ -372,7 +371,7 @@ namespace BrisaTec.Ccg
         ///
         /// Null is returned if successful; other wise an error message will be returned.
         /// </summary>
-        public static string ApplyAction(SGame sgame, int player, GameAction action, bool isLocalUIAction, ISEntity actor = null) {
+        public static string ApplyAction(SGame sgame, int player, GameAction action, bool isLocalUIAction = false, ISEntity actor = null) {
             // An untyped source is allowed as actor only for ActivateTriggeredAbility; any other
             // action must name a typed actor.
             if (action.actor.type == ActionTarget.Type.None) {
@@ -731,7 +730,7 @@ namespace BrisaTec.Ccg
             }
 
             // Only a card with no burn state may be burned.
-            if (card.BurnState != SCard.BurnStateType.None)
+            if (card.BurnState != BurnState.Available)
             {
                 return "invalid Burn action: missing burn gem";
             }

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Util.FileSystem;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,4 +1,3 @@
-using BrisaTec.Communicator;
 
 namespace BrisaTec.Ccg {
 

@@ -331,11 +331,6 @@ public enum TargetZone
 	Banished = 4
 }
 
-public enum TokenType
-{
-	text,
-	card
-}
 
 /// <summary>
 /// This is not a [Flags] enum. Values are plain codes, even though Opponent = 3 equals Owner | Ally
@@ -517,16 +512,6 @@ public enum SelectionMode
 	Toggle = 2
 }
 
-/// <summary>
-/// Like BroadcastFlags, these are bit values in an enum without [Flags].
-/// </summary>
-public enum ChecksumFlags
-{
-	None = 0,
-	CheckState = 1,
-	CheckText = 2,
-	IgnoreFP = 4
-}
 
 public enum TargetingMode
 {

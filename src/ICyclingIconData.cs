@@ -1,4 +1,3 @@
-using EventBus;
 using UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using BrisaTec.Ccg.Cards;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg {

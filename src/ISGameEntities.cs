@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using BrisaTec.Util;
 
-using BrisaTec.Ccg.Json;
 
 namespace BrisaTec.Ccg
 {

@@ -413,7 +413,7 @@ namespace BrisaTec.Ccg
         /// <returns></returns>
         public bool CanPayAbilityCost(SCardAbility ability)
         {
-            CardEnergy cost = ability.Cost;
+            SCardAbilityCost cost = ability.Cost;
             return true;
         }
 

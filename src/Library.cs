@@ -1,6 +1,6 @@
 using BrisaTec;
 using BrisaTec.Util;
-using Caldavo;
+using Moona;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using BrisaTec.Util;
-using ProtoBuf;
 using UnityEngine;
 
 namespace BrisaTec.Ccg

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using BrisaTec;
 using BrisaTec.Ccg;
-using BrisaTec.Ccg.Gcg;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg {

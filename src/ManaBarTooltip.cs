@@ -1,4 +1,3 @@
-using BrisaTec.Lib;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.EventSystems;

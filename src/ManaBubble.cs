@@ -1,5 +1,4 @@
 using BrisaTec.Ccg;
-using BrisaTec.Lib;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -9,7 +9,6 @@ namespace BrisaTec.Ccg {
     using GameObject = UnityEngine.GameObject;
     using Component = UnityEngine.Component;
     using RectTransform = UnityEngine.RectTransform;
-    using MatchType = Ccg.MatchType;
     using MonoBehaviour = UnityEngine.MonoBehaviour;
     using System;
 

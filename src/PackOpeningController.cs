@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Moona;
 using BrisaTec.Util;
-using BrisaTec.Ccg.Tutorial;
 using Object = UnityEngine.Object;
 
 namespace BrisaTec.Ccg

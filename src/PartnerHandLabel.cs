@@ -1,7 +1,5 @@
 using BrisaTec;
 using BrisaTec.Ccg;
-using BrisaTec.Ccg.Common;
-using BrisaTec.UI;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.UI;

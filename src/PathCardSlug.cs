@@ -1,8 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
-using BrisaTec.Xml;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
 using TMPro;
 
 namespace BrisaTec.Ccg

@@ -1,8 +1,5 @@
 using System;
 using BrisaTec.Ccg;
-using BrisaTec.Ccg.Common;
-using BrisaTec.Ccg.CardEvents;
-using BrisaTec.UI;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.EventSystems;

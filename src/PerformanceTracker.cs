@@ -1,6 +1,5 @@
 using System;
 using BrisaTec.Ccg;
-using BrisaTec.UI;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.UI;

@@ -96,7 +96,8 @@ namespace BrisaTec.Ccg
         return crc;
       }
 
-      public uint Print(StringBuilder strb, uint cur, ChecksumFlags checksumFlags = ChecksumFlags.None)
+      public uint Print(StringBuilder strb, uint cur = 0, ChecksumFlags checksumFlags = ChecksumFlags.None)
+
       {
         // Print returns the CRC along with the text, so a dump can be compared entry by entry
         // against Checksum.

@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BrisaTec;
 using BrisaTec.Ccg;
-using BrisaTec.GamePlay;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
 using UnityEngine;
 using UnityEngine.UI;
 

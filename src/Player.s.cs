@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using BrisaTec.Util;
+using Moona;
 
 namespace BrisaTec.Ccg
 {
@@ -976,7 +977,7 @@ namespace BrisaTec.Ccg
             get
             {
                 var total = 0;
-                for (int i = 0; i < (int) ManaType.RequiredForCasting; ++i)
+                for (int i = 0; i < (int) ManaType.Clear; ++i)
                 {
                     total += manaGems[i];
                 }
@@ -1119,12 +1120,12 @@ namespace BrisaTec.Ccg
             return val;
         }
 
-        public void RefreshMana(SGame sgame, bool clamp)
+        public void RefreshMana(SGame sgame, bool clamp = false)
         {
             refreshMana(sgame, clamp, ManaType.Count);
         }
 
-        public void RefreshManaColored(SGame sgame, bool clamp)
+        public void RefreshManaColored(SGame sgame, bool clamp = false)
         {
             refreshMana(sgame, clamp, ManaType.Clear);
         }
@@ -1832,7 +1833,7 @@ namespace BrisaTec.Ccg
         /// All card state is copied before Sequence because the lambda runs later, after the
         /// simulated card may have changed or left the hand.
         /// </summary>
-        public void CreateCardPresent(SGame sgame, SCard scard, Presentation presentation, CreateCardFunc createCard, string fx, IID fxSourceIid, float time, MultiDrawContext multiDrawContext = null)
+        public void CreateCardPresent(SGame sgame, SCard scard, Presentation presentation, CreateCardFunc createCard, string fx = null, IID fxSourceIid = default, float time = 0f, MultiDrawContext multiDrawContext = null)
         {
             if (sgame.IsPresentation)
             {
@@ -1881,7 +1882,7 @@ namespace BrisaTec.Ccg
             }
         }
 
-        public void DrawCardPresent(SGame sgame, SCard scard, Presentation presentation, int cardsDrawn, float time, MultiDrawContext multiDrawContext = null)
+        public void DrawCardPresent(SGame sgame, SCard scard, Presentation presentation, int cardsDrawn, float time = 0f, MultiDrawContext multiDrawContext = null)
         {
             float animTime = GameDatabase.UiData.DrawZoomTime;
             // The focus card is hidden 0.1 seconds before the zoom ends, never at a negative time.
@@ -2323,7 +2324,7 @@ namespace BrisaTec.Ccg
                         context.GetOrCreateValueStore().Add("CostManaRemaining", manaRemaining[(int) ManaType.Clear]);
                         processV4Context = true;
                     }
-                    for (var m = ManaType.Blue; m < ManaType.RequiredForCasting; ++m)
+                    for (var m = ManaType.Blue; m < ManaType.Clear; ++m)
                     {
                         if (ability.Cost.CostGemsRemaining(m))
                         {
@@ -2437,7 +2438,7 @@ namespace BrisaTec.Ccg
                 DecrementMana(ManaType.Clear, remai);
                 context.GetOrCreateValueStore().Add("CostManaRemaining", remai);
             }
-            for (ManaType remtype = ManaType.Blue; remtype < ManaType.RequiredForCasting; ++remtype)
+            for (ManaType remtype = ManaType.Blue; remtype < ManaType.Clear; ++remtype)
             {
                 if (ability.Cost.CostGemsRemaining(remtype))
                 {
@@ -2482,7 +2483,8 @@ namespace BrisaTec.Ccg
             return internalModifyHealth(sgame, sactor, ref delta, isDamage, true, true, savedByCantTakeDamageBelowOne, defyDeath);
         }
 
-        public int ModifyHealthForResolveCombat(SGame sgame, ISEntity sactor, int delta, bool savedByCantTakeDamageBelowOne, SCard defyDeath)
+        public int ModifyHealthForResolveCombat(SGame sgame, ISEntity sactor, int delta, bool savedByCantTakeDamageBelowOne, SCard defyDeath = null)
+
         {
             return internalModifyHealth(sgame, sactor, ref delta, true, true, true, savedByCantTakeDamageBelowOne, defyDeath);
         }
@@ -3016,7 +3018,7 @@ namespace BrisaTec.Ccg
             return 0 != ((1 << playerIndex) & revealedFlags);
         }
 
-        public static uint Reveal(uint revealFlags, int playerIndex, bool reveal)
+        public static uint Reveal(uint revealFlags, int playerIndex, bool reveal = true)
         {
             if (reveal)
             {
@@ -3029,7 +3031,7 @@ namespace BrisaTec.Ccg
             return revealFlags;
         }
 
-        public static uint RevealMask(uint revealFlags, uint mask, bool reveal)
+        public static uint RevealMask(uint revealFlags, uint mask, bool reveal = true)
         {
             if (reveal)
             {

@@ -1,4 +1,3 @@
-using BuiltInScanner;
 using BrisaTec;
 using BrisaTec.Ccg;
 using BrisaTec.Util;

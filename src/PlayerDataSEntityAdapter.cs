@@ -1,10 +1,8 @@
-using BuiltInScanner;
 using BrisaTec;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
 using System;
 using System.Security.Cryptography;
-using XDebug;
 
 namespace BrisaTec.Ccg
 {

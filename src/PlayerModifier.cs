@@ -7,7 +7,6 @@ using System.Linq;
 using System;
 using BrisaTec;
 using BrisaTec.Util;
-using ProtoCommon;
 using BrisaTec.Ccg;
 
 namespace BrisaTec.Ccg

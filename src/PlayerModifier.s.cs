@@ -4,7 +4,6 @@ namespace BrisaTec.Ccg{
 	using System.Text;
 
 	using BrisaTec.Util;
-	using BrisaTec.Util.Json;
 
 	[Serializable]
 	public class SPlayerModifier : SEntity, ISubSEntity, ISEntity, IJsonSerializeReceiver{
@@ -577,7 +576,7 @@ namespace BrisaTec.Ccg{
 					var postReturnAbilities = this.Abilities.Clone();
 
 					presentation.Block( playerIid, PresentationChannel.PlayerModifiers, localSortingWait: 0.0f, duration: 0.5f );
-					presentation.Sequence(iid, 0, 0, () => {
+					presentation.Sequence(iid, 0f, 0f, () => {
 						var gobj = GameController.Instance.GetObject<PlayerModifier>( artifactIid );
 						if( XDebug.Verify( gobj != null ) )
 							gobj.ReturnFromPlay( postReturnAbilities );
@@ -646,7 +645,8 @@ namespace BrisaTec.Ccg{
 		/// example, durability 3 and delta -5 give delta -3 and destroy the modifier. With max 5,
 		/// durability 3 and delta +4, delta becomes +2.
 		/// </summary>
-		public bool DurabilityModify( SGame sgame, ref int delta, bool perform ){
+		public bool DurabilityModify( SGame sgame, ref int delta, bool perform = true ){
+
 			// Modifiers without durability never change, and the call returns false.
 			if( !this.HasDurability )
 				return false;

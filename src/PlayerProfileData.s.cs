@@ -55,9 +55,9 @@ public class PlayerProfileData {
             if (cd.IsVanity) { continue; }
             uint[] counts;
             if (!allCards.TryGetValue(cd.set, out counts)) {
-                allCards[cd.set] = counts = new uint[(int)Rarity.COUNT];
+                allCards[cd.set] = counts = new uint[(int)CardRarity.Count];
             }
-            if (XDebug.Verify(cd.rarity < Rarity.COUNT && (int)cd.rarity < counts.Length)) {
+            if (XDebug.Verify(cd.rarity < CardRarity.Count && (int)cd.rarity < counts.Length)) {
                 // Each card adds the deck limit for its rarity, so a set with 3 cards of a rarity
                 // whose limit is 2 totals 6 for that rarity.
                 counts[(int)cd.rarity] += GameDatabase.GetMaxCountInDeckByRarity(cd.rarity);
@@ -73,21 +73,21 @@ public class PlayerProfileData {
         // Only the Core set is compiled, so any other set fails the lookup below and yields all
         // zeros.
         compileAllCards(new HashSet<CardSet> { CardSet.Core });
-        var res = new float[(int)Rarity.COUNT];
+        var res = new float[(int)CardRarity.Count];
         if (cardCounts != null && XDebug.Verify(allCards != null)) {
             uint[] setCounts;
             // Returns all zeros, one per rarity, when the set or either count array is missing or
             // short.
-            if (!XDebug.Verify(allCards.TryGetValue(set, out setCounts) && setCounts.Length >= (int)Rarity.COUNT)) {
+            if (!XDebug.Verify(allCards.TryGetValue(set, out setCounts) && setCounts.Length >= (int)CardRarity.Count)) {
                 return res;
             }
 
             uint[] counts;
-            if (!(cardCounts.TryGetValue(set, out counts) && counts.Length >= (int)Rarity.COUNT)) {
+            if (!(cardCounts.TryGetValue(set, out counts) && counts.Length >= (int)CardRarity.Count)) {
                 return res;
             }
 
-            for (int i = 0; i < (int)Rarity.COUNT; ++i) {
+            for (int i = 0; i < (int)CardRarity.Count; ++i) {
                 // Owned over maximum, clamped to 0..1; owning 4 of a max of 6 gives about 0.67. A
                 // zero maximum gives infinity or NaN before the clamp.
                 res[i] = XMath.Clamp((float)counts[i] / (float)setCounts[i], 0.0f, 1.0f);

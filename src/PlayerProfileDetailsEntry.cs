@@ -1,7 +1,4 @@
 using BrisaTec.Ccg;
-using BrisaTec.Ccg.Common;
-using BrisaTec.Folio;
-using BrisaTec.UI;
 using BrisaTec.Util;
 using UnityEngine;
 using UnityEngine.UI;

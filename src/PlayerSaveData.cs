@@ -4,7 +4,6 @@ using System.IO;
 using BrisaTec.Util;
 using BrisaTec.Ccg;
 using UnityEngine;
-using UnityEngine.Assertions;
 
 namespace BrisaTec.Ccg {
 [Serializable]

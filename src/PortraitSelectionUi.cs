@@ -2,8 +2,8 @@ using System.Collections;
 using System.Collections.Generic;
 using BrisaTec;
 using BrisaTec.Util;
-using MTask;
 using UnityEngine;
+using Moona;
 
 namespace BrisaTec.Ccg {
 	/// <summary>

@@ -132,14 +132,14 @@ namespace BrisaTec.Ccg
             return null;
         }
 
-        public PresentationNode Block(IID iid, PresentationChannel channel, float begin, float length)
+        public PresentationNode Block(IID iid, PresentationChannel channel, float localSortingWait = 0, float duration = 0)
         {
-            return sequence(iid, channel, begin, length, null, true);
+            return sequence(iid, channel, localSortingWait, duration, null, true);
         }
 
-        public PresentationNode Sequence(IID iid, PresentationChannel channel, float begin, float length, Action action)
+        public PresentationNode Sequence(IID iid, PresentationChannel channel, float localSortingWait, float duration, Action action)
         {
-            return sequence(iid, channel, begin, length, action, true);
+            return sequence(iid, channel, localSortingWait, duration, action, true);
         }
 
         public PresentationNode Sequence(IID iid, PresentationChannel channel, float begin, float length, bool release, Action action)
@@ -157,10 +157,11 @@ namespace BrisaTec.Ccg
             return sequence(iid, PresentationChannel.All, begin, length, action, true);
         }
 
-        public PresentationNode Sequence(IID iid, PresentationChannel channel, float begin, Action action)
+        public PresentationNode Sequence(IID iid, PresentationChannel channel, float localSortingWait, Action action)
         {
-            return sequence(iid, channel, begin, 0, action, true);
+            return sequence(iid, channel, localSortingWait, 0, action, true);
         }
+
 
         public PresentationNode Sequence(IID iid, float begin, Action action)
         {

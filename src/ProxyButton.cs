@@ -2,7 +2,6 @@ using BrisaTec;
 using BrisaTec.Util;
 using System;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.UI;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BrisaTec;
 using BrisaTec.Util;
-using MTask;
 using UnityEngine;
 using UnityEngine.UI;
 

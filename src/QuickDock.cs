@@ -1,6 +1,5 @@
 using BrisaTec;
 using BrisaTec.Util;
-using MTask;
 using UnityEngine;
 
 namespace BrisaTec.Ccg {

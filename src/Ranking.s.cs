@@ -1,11 +1,10 @@
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
+using static BrisaTec.Util.Json;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;
-using SP = Rewards.SpecialValuePurpose;
 
 namespace BrisaTec.Ccg
 {

@@ -4,9 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using TMPro;
-using BrisaTec.ExMath;
 using UnityEngine.Purchasing;
-using BrisaTec.Systems;
 
 namespace BrisaTec.Ccg
 {

@@ -1,5 +1,3 @@
-using BrisaTec.Input;
-using BrisaTec.UI;
 using BrisaTec.Util;
 using System.Linq;
 using TMPro;

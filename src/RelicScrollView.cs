@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using BrisaTec.Util;
-using BrisaTec.Xml;
 
 namespace BrisaTec.Ccg
 {

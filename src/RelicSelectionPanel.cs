@@ -4,7 +4,7 @@ using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using BrisaTec.Util;
-using BrisaTec.Xml;
+using Moona;
 
 namespace BrisaTec.Ccg
 {

@@ -1,15 +1,11 @@
 #pragma warning disable 1591
 using System;
 using System.Collections.Generic;
-using Moonstone.Unity.Input;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 
 using BrisaTec;
-using BrisaTec.Extension;
-using BrisaTec.Json;
 using BrisaTec.Util;
 
 namespace BrisaTec.Ccg

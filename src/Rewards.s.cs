@@ -4,10 +4,7 @@ using System.Linq;
 using System.Xml.Serialization;
 using System.Collections.Generic;
 using BrisaTec;
-using BrisaTec.Ccg.Map;
-using BrisaTec.Ccg.NET.Messages;
 using BrisaTec.Util;
-using BrisaTec.Ccg.ConstDefs;
 
 namespace BrisaTec.Ccg
 {

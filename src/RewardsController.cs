@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using BrisaTec;
 using BrisaTec.Util;
-using Caldavo;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Serialization;

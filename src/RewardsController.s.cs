@@ -1,11 +1,8 @@
-#if UNITY_SERVER || UNITY_EDITOR
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BrisaTec;
 using BrisaTec.Ccg;
-using BrisaTec.Db;
-using BrisaTec.Ui;
 using BrisaTec.Util;
 using BrisaTec.Server;
 
@@ -670,4 +667,3 @@ namespace BrisaTec.Ccg
 		#endregion
 	}
 }
-#endif

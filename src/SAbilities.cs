@@ -644,8 +644,9 @@ namespace BrisaTec.Ccg {
 					if (!ability.IsAlive)
 						continue;
 					if (ability.Data.abilityTags != null) {
-						for (int jj = 0; jj < ability.Data.abilityTags.Length; ++jj)
-							abilities.TagsOverride.Add(ability.Data.abilityTags[jj]);
+						foreach (var tag in ability.Data.abilityTags)
+							abilities.TagsOverride.Add(tag);
+
 					}
 				}
 			}

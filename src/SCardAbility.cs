@@ -1776,7 +1776,8 @@ namespace BrisaTec.Ccg
         /// and always reports Success. Otherwise it returns the effect's real result and, in
         /// preview games, marks warded targets.
         /// </summary>
-        public static ActivationResult ActivateWithFx(ref SActivationContext context, SCardAbility ability, int effectIndex, bool secondaryEffect)
+        public static ActivationResult ActivateWithFx(ref SActivationContext context, SCardAbility ability, int effectIndex, bool secondaryEffect = false)
+
         {
             // The context gets a clone so that effects which modify the ability they run under do
             // not change this instance.

@@ -1,5 +1,4 @@
 using BrisaTec;
-using BrisaTec.Storm;
 
 namespace BrisaTec.Ccg {
   /// <summary>

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Text;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
 
 namespace BrisaTec.Ccg
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BrisaTec;
 using BrisaTec.Util;
-using Caldavo;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using XDebug = BrisaTec.XDebug;

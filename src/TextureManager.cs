@@ -1,8 +1,6 @@
 using System.Linq;
 using UnityEngine;
 using System.IO;
-using BrisaTec.Ccg.Json;
-using BrisaTec.Ccg.Util;
 using BrisaTec.Util;
 using XDebug = BrisaTec.XDebug;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using ClientData;
 using BrisaTec;
 using BrisaTec.Util;
 using Moona;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Util.Json;
 
 namespace BrisaTec.Ccg
 {

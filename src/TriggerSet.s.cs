@@ -13,7 +13,7 @@ namespace BrisaTec.Ccg {
   /// </summary>
   public struct TriggerSet : BrisaTec.Util.IJsonCustomSerialize, IEquatable<TriggerSet> {
     #region Constants
-    public static TriggerSet None = new TriggerSet(0);
+    public static TriggerSet None = new TriggerSet(0UL);
     public static TriggerSet Global = new TriggerSet(Trigger.OwnerGlobal, Trigger.AllyGlobal, Trigger.OpponentGlobal, Trigger.OpponentAllyGlobal);
     public static TriggerSet FriendlyGlobal = new TriggerSet(Trigger.OwnerGlobal, Trigger.AllyGlobal);
     public static TriggerSet EnemyGlobal = new TriggerSet(Trigger.OpponentGlobal, Trigger.OpponentAllyGlobal);
@@ -117,7 +117,7 @@ namespace BrisaTec.Ccg {
       }
       else {
         Boolean first = false;
-        for (Trigger i = Trigger.CastSpell; i < Trigger.Max; ++i) {
+        for (Trigger i = Trigger.CastSpell; i < Trigger.Last; ++i) {
           if ((value & (1UL << (int)i)) != 0) {
             if (first) strb.Append('|');
             strb.Append(i.ToString());
@@ -165,7 +165,7 @@ namespace BrisaTec.Ccg {
       if (db.ContainsKey(tok)) {
         Trigger t = (Trigger)Convert.ChangeType(db[tok].FI.GetRawConstantValue(), typeof(Int32));
         // Rejects enum values at or past Max, since they have no bit in the set.
-        if (t < Trigger.Max) {
+        if (t < Trigger.Last) {
           value |= (1UL << (Int32)t);
         } else {
           context.error = string.Format("Unrecognized TriggerFlag value '{0}'  {1}.", tok, JsonUtil.GetErrorLine(context));

@@ -5,7 +5,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using BrisaTec;
 using BrisaTec.Util;
-using BrisaTec.Util.Ex;
 using BrisaTec.Ccg;
 
 namespace BrisaTec.Ccg {

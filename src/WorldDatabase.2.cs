@@ -1,11 +1,9 @@
 using BrisaTec;
-using BrisaTec.Logic;
 using BrisaTec.Util;
 using System.Collections.Generic;
 using System;
 using System.IO;
 using UnityEngine;
-using BrisaTec.Currency;
 
 namespace BrisaTec.Ccg
 {

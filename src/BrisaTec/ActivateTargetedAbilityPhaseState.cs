@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using BrisaTec.Util;
-using CCG.GameEvent;
 using System.Text;
 
 namespace BrisaTec {
@@ -35,7 +34,7 @@ namespace BrisaTec {
                 actorLane = actor.Lane;
                 cardGuid = actor.CardGuid;
                 // An actor with no card gets BurnState.ConvertedByActor.
-                burnState = actor.HasCard ? actor.SCard.BurnState : BurnState.ConvertedByActor;
+                burnState = actor.HasCard ? actor.SCard.BurnState : BurnState.Unburnable;
                 // The ability is cloned so later changes to the actor's ability do not alter this
                 // phase.
                 this.ability = ability.Clone(false);

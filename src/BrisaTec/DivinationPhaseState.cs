@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using BrisaTec.Util;
 
-using CCG.GameEvent;
 
 namespace BrisaTec
 {

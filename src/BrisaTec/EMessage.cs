@@ -251,6 +251,9 @@ namespace BrisaTec
     /// These two are placed last, so adding them did not shift any earlier code.
     /// </summary>
     PersistenceSetIsEmailMarketingByEmailMessage,
-    PersistenceGetAccountsSignedUpForEmailMarketing
+    PersistenceGetAccountsSignedUpForEmailMarketing,
+    None,
+    GameStartDenied,
+    UndefinedMessageResponse
   }
 }

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 
 using BrisaTec.Util;
-using CCG.GameEvent;
 using System.Text;
 
 namespace BrisaTec {

@@ -44,7 +44,7 @@ namespace BrisaTec.Util
 		/// <summary>
 		/// A convenience method to quickly get the name of a value in an enum
 		/// </summary>
-		public static string GetName<TEnum>(TEnum value) where TEnum : struct, IConvertible
+		public static string GetName<TEnum>(this TEnum value) where TEnum : struct, IConvertible
 		{
 			return Enum.GetName(typeof(TEnum), value);
 		}

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using BrisaTec.FS;
 
 namespace BrisaTec.Util {
 	// A helper class for picking random elements from a weighted list.

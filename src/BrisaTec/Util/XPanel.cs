@@ -41,7 +41,7 @@ namespace BrisaTec.Util {
 		public virtual bool Interactable {
 			get {
 				CanvasGroup canvasGroup = GetComponent<CanvasGroup>();
-				if (!BrisaTec.Util.XDebug.Verify(canvasGroup != null))
+				if (!BrisaTec.XDebug.Verify(canvasGroup != null))
 					return false;
 				else
 					return canvasGroup.interactable && canvasGroup.blocksRaycasts;
@@ -166,13 +166,13 @@ namespace BrisaTec.Util {
 		public Vector2 AnchoredPosition {
 			get {
 				RectTransform transform = GetComponent<RectTransform>();
-				if (!BrisaTec.Util.XDebug.Verify(transform != null))
+				if (!BrisaTec.XDebug.Verify(transform != null))
 					return Vector2.zero;
 				return transform.anchoredPosition;
 			}
 			set {
 				RectTransform transform = GetComponent<RectTransform>();
-				if (BrisaTec.Util.XDebug.Verify(transform != null)) {
+				if (BrisaTec.XDebug.Verify(transform != null)) {
 					transform.anchoredPosition = value;
 				}
 			}
@@ -182,7 +182,7 @@ namespace BrisaTec.Util {
 			XPanelMove mover = GetComponent<XPanelMove>();
 			if (!mover)
 				mover = gameObject.AddComponent<XPanelMove>();
-			if (BrisaTec.Util.XDebug.Verify(mover != null)) {
+			if (BrisaTec.XDebug.Verify(mover != null)) {
 				mover.MoveTo(target, expectedOrigin, animationTime);
 			}
 		}
@@ -191,7 +191,7 @@ namespace BrisaTec.Util {
 			XPanelMove mover = GetComponent<XPanelMove>();
 			if (!mover)
 				mover = gameObject.AddComponent<XPanelMove>();
-			if (BrisaTec.Util.XDebug.Verify(mover != null)) {
+			if (BrisaTec.XDebug.Verify(mover != null)) {
 				mover.MoveTo(target, velocity);
 			}
 		}
@@ -205,13 +205,13 @@ namespace BrisaTec.Util {
 		public float Height {
 			get {
 				RectTransform transform = GetComponent<RectTransform>();
-				if (!BrisaTec.Util.XDebug.Verify(transform != null))
+				if (!BrisaTec.XDebug.Verify(transform != null))
 					return 0;
 				return transform.rect.height;
 			}
 			set {
 				RectTransform transform = GetComponent<RectTransform>();
-				if (BrisaTec.Util.XDebug.Verify(transform != null)) {
+				if (BrisaTec.XDebug.Verify(transform != null)) {
 					transform.sizeDelta = new Vector2(transform.sizeDelta.x, value);
 				}
 			}
@@ -220,13 +220,13 @@ namespace BrisaTec.Util {
 		public float Width {
 			get {
 				RectTransform transform = GetComponent<RectTransform>();
-				if (!BrisaTec.Util.XDebug.Verify(transform != null))
+				if (!BrisaTec.XDebug.Verify(transform != null))
 					return 0;
 				return transform.rect.width;
 			}
 			set {
 				RectTransform transform = GetComponent<RectTransform>();
-				if (BrisaTec.Util.XDebug.Verify(transform != null)) {
+				if (BrisaTec.XDebug.Verify(transform != null)) {
 					transform.sizeDelta = new Vector2(value, transform.sizeDelta.y);
 				}
 			}
@@ -239,13 +239,13 @@ namespace BrisaTec.Util {
 		public float Alpha {
 			get {
 				CanvasGroup canvasGroup = GetComponent<CanvasGroup>();
-				if (!BrisaTec.Util.XDebug.Verify(canvasGroup != null))
+				if (!BrisaTec.XDebug.Verify(canvasGroup != null))
 					return gameObject.activeSelf ? 1f : 0f;
 				return canvasGroup.alpha;
 			}
 			set {
 				CanvasGroup canvasGroup = GetComponent<CanvasGroup>();
-				if (!BrisaTec.Util.XDebug.Verify(canvasGroup != null))
+				if (!BrisaTec.XDebug.Verify(canvasGroup != null))
 					return;
 				// Input is switched off only when crossing below full opacity and back on only
 				// when reaching it, so a half-faded panel cannot be clicked.
@@ -287,13 +287,13 @@ namespace BrisaTec.Util {
 		}
 
 		public static Vector2 WorldToCanvasPosition(Vector3 worldPos, Canvas canvas) {
-			if (!BrisaTec.Util.XDebug.Verify(canvas != null))
+			if (!BrisaTec.XDebug.Verify(canvas != null))
 				return Vector2.zero;
 			Camera camera = canvas.worldCamera;
-			if (!BrisaTec.Util.XDebug.Verify(camera != null))
+			if (!BrisaTec.XDebug.Verify(camera != null))
 				return Vector2.zero;
 			RectTransform rt = canvas.GetComponent<RectTransform>();
-			if (!BrisaTec.Util.XDebug.Verify(rt))
+			if (!BrisaTec.XDebug.Verify(rt))
 				return Vector2.zero;
 			// Viewport space runs 0 to 1 with the centre at 0.5; for example viewport x 0.75 on an
 			// 800-wide canvas gives 100.
@@ -301,13 +301,13 @@ namespace BrisaTec.Util {
 			return new Vector2((viewPortPosition.x - 0.5f) * rt.rect.width, (viewPortPosition.y - 0.5f) * rt.rect.height);
 		}
 		public static Vector3 CanvasToWorldPoint(Vector2 canvasPos, Canvas canvas, float dist) {
-			if (!BrisaTec.Util.XDebug.Verify(canvas != null))
+			if (!BrisaTec.XDebug.Verify(canvas != null))
 				return Vector2.zero;
 			Camera camera = canvas.worldCamera;
-			if (!BrisaTec.Util.XDebug.Verify(camera != null))
+			if (!BrisaTec.XDebug.Verify(camera != null))
 				return Vector2.zero;
 			RectTransform rt = canvas.GetComponent<RectTransform>();
-			if (!BrisaTec.Util.XDebug.Verify(rt))
+			if (!BrisaTec.XDebug.Verify(rt))
 				return Vector2.zero;
 			// Inverse of WorldToCanvasPosition; dist is measured along the camera ray from its
 			// origin.
@@ -320,7 +320,7 @@ namespace BrisaTec.Util {
 		/// Replaces every existing listener so repeated calls never stack up handlers.
 		/// </summary>
 		public static bool VerifySetButtonClickHandler(UnityEngine.UI.Button button, UnityAction clickHandler) {
-			if (BrisaTec.Util.XDebug.Verify(button != null)) {
+			if (BrisaTec.XDebug.Verify(button != null)) {
 				button.onClick.RemoveAllListeners();
 				button.onClick.AddListener(clickHandler);
 				return true;

@@ -97,7 +97,7 @@ namespace BrisaTec.Util {
 
 			// don't if no panel
 			XPanel panel = GetComponent<XPanel>();
-			if (!BrisaTec.Util.XDebug.Verify(panel != null)) {
+			if (!BrisaTec.XDebug.Verify(panel != null)) {
 				doEndAction();
 				return true;
 			}
@@ -134,13 +134,13 @@ namespace BrisaTec.Util {
 			this.endAction = endAction;
 
 			// don't if no panel
-			if (!BrisaTec.Util.XDebug.Verify(GetComponent<XPanel>() != null)) {
+			if (!BrisaTec.XDebug.Verify(GetComponent<XPanel>() != null)) {
 				doEndAction();
 				return true;
 			}
 
 			// don't if we're already there
-			if (setTargetAlpha(target) || !BrisaTec.Util.XDebug.Verify(velocity > 0.01f)) {
+			if (setTargetAlpha(target) || !BrisaTec.XDebug.Verify(velocity > 0.01f)) {
 				doEndAction();
 				return true;
 			}

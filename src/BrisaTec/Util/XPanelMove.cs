@@ -12,13 +12,13 @@ namespace BrisaTec.Util {
 		public Vector2 AnchoredPosition {
 			get {
 				XPanel panel = GetComponent<XPanel>();
-				if (!BrisaTec.Util.XDebug.Verify(panel != null))
+				if (!BrisaTec.XDebug.Verify(panel != null))
 					return Vector2.zero;
 				return panel.AnchoredPosition;
 			}
 			set {
 				XPanel panel = GetComponent<XPanel>();
-				if (BrisaTec.Util.XDebug.Verify(panel != null)) {
+				if (BrisaTec.XDebug.Verify(panel != null)) {
 					panel.AnchoredPosition = value;
 				}
 			}
@@ -95,7 +95,7 @@ namespace BrisaTec.Util {
 
 		public bool MoveTo(Vector2 target, float velocity) {
 			// don't if we're already there
-			if (setTargetPosition(target) || !BrisaTec.Util.XDebug.Verify(velocity > 0.01f))
+			if (setTargetPosition(target) || !BrisaTec.XDebug.Verify(velocity > 0.01f))
 				return true;
 
 			float animationTime = (target - AnchoredPosition).magnitude / velocity;

@@ -1,0 +1,20 @@
+using UnityEngine;
+
+namespace BrisaTec.Ccg {
+	/// <summary>
+	/// Fades the material colour alpha of a mesh renderer.
+	/// </summary>
+	public class LerpToggleMesh : LerpToggleBase {
+		public MeshRenderer MeshRenderer;
+
+		protected override void UpdateAffected() {
+			if (MeshRenderer == null)
+				MeshRenderer = GetComponent<MeshRenderer>();
+			if (MeshRenderer == null || MeshRenderer.sharedMaterial == null)
+				return;
+			Color color = MeshRenderer.material.color;
+			color.a = conversionProportion;
+			MeshRenderer.material.color = color;
+		}
+	}
+}

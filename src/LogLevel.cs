@@ -1,0 +1,13 @@
+namespace BrisaTec.Ccg
+{
+    public enum LogLevel
+    {
+        Off,
+        Debug,
+        Info,
+        Warning,
+        Error,
+        INFO = Info,
+        ERROR = Error,
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace BrisaTec.Ccg {
+	/// <summary>
+	/// Space kept free on each side of an area.
+	/// </summary>
+	[Serializable]
+	public struct Margin {
+		public float Left;
+		public float Right;
+		public float Top;
+		public float Bottom;
+
+		public Margin(float left, float right, float top, float bottom) {
+			Left = left;
+			Right = right;
+			Top = top;
+			Bottom = bottom;
+		}
+	}
+}

@@ -1,0 +1,39 @@
+// Engine stand-in: a mesh; keeps its vertices, uvs, colours and triangles, and computes its bounds.
+namespace UnityEngine
+{
+    public sealed class Mesh : Object
+    {
+        Vector3[] m_Vertices = new Vector3[0];
+
+        public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
+        public Vector2[] uv { get; set; } = new Vector2[0];
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public Color[] colors { get; set; } = new Color[0];
+        public int[] triangles { get; set; } = new int[0];
+        public int vertexCount => m_Vertices.Length;
+        public Bounds bounds { get; set; }
+
+        public void Clear()
+        {
+            m_Vertices = new Vector3[0];
+            uv = new Vector2[0];
+            normals = new Vector3[0];
+            colors = new Color[0];
+            triangles = new int[0];
+        }
+
+        public void RecalculateBounds()
+        {
+            if (m_Vertices.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
+            Vector3 min = m_Vertices[0], max = m_Vertices[0];
+            foreach (Vector3 v in m_Vertices)
+            {
+                min = Vector3.Min(min, v);
+                max = Vector3.Max(max, v);
+            }
+            bounds = new Bounds((min + max) * 0.5f, max - min);
+        }
+
+        public void RecalculateNormals() { }
+    }
+}

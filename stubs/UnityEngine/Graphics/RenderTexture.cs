@@ -1,0 +1,21 @@
+// Engine stand-in: a render target; has its size, nothing is rendered into it.
+namespace UnityEngine
+{
+    public class RenderTexture : Texture
+    {
+        public RenderTexture(int width, int height, int depth)
+        {
+            m_Width = width;
+            m_Height = height;
+            this.depth = depth;
+        }
+
+        public int depth { get; set; }
+
+        public static RenderTexture active { get; set; }
+
+        public bool Create() => true;
+        public void Release() { }
+        public bool IsCreated() => true;
+    }
+}

@@ -1,0 +1,8 @@
+// Engine stand-in: (draft)
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public class ContentSizeFitter : UIBehaviour { }
+}

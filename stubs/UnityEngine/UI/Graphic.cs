@@ -1,0 +1,90 @@
+// Engine stand-in: base of the UI graphics. Keeps its colour, material and raycast setting; nothing is drawn, and a
+// cross-fade sets the renderer's colour or alpha to its end value at once.
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    [RequireComponent(typeof(RectTransform))]
+    public abstract class Graphic : UIBehaviour, ICanvasElement
+    {
+        static Material s_DefaultUI;
+        public static Material defaultGraphicMaterial => s_DefaultUI ?? (s_DefaultUI = new Material(Shader.Find("UI/Default")));
+
+        [SerializeField] protected Material m_Material;
+        [SerializeField] Color m_Color = Color.white;
+        [SerializeField] bool m_RaycastTarget = true;
+
+        protected Graphic() { }
+
+        public virtual Color color { get => m_Color; set => m_Color = value; }
+        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
+
+        public virtual Material defaultMaterial => defaultGraphicMaterial;
+        public virtual Material material
+        {
+            get => m_Material != null ? m_Material : defaultMaterial;
+            set => m_Material = value;
+        }
+        public virtual Material materialForRendering => material;
+
+        public virtual Texture mainTexture => Texture2D.whiteTexture;
+
+        public RectTransform rectTransform => transform as RectTransform;
+
+        public Canvas canvas => GetComponentInParent<Canvas>();
+
+        public CanvasRenderer canvasRenderer
+        {
+            get
+            {
+                CanvasRenderer r = GetComponent<CanvasRenderer>();
+                return r != null ? r : gameObject.AddComponent<CanvasRenderer>();
+            }
+        }
+
+        public int depth => -1;
+
+        public virtual void SetAllDirty() { }
+        public virtual void SetLayoutDirty() { }
+        public virtual void SetVerticesDirty() { }
+        public virtual void SetMaterialDirty() { }
+        public virtual void SetNativeSize() { }
+
+        public virtual void Rebuild(CanvasUpdate update) { }
+        public virtual void LayoutComplete() { }
+        public virtual void GraphicUpdateComplete() { }
+
+        // Fills the mesh with the graphic's rectangle (a quad in the rect, in the graphic's colour).
+        protected virtual void OnPopulateMesh(VertexHelper vh)
+        {
+            Rect r = GetPixelAdjustedRect();
+            Color32 c = color;
+            vh.Clear();
+            vh.AddVert(new Vector3(r.xMin, r.yMin), c, new Vector2(0f, 0f));
+            vh.AddVert(new Vector3(r.xMin, r.yMax), c, new Vector2(0f, 1f));
+            vh.AddVert(new Vector3(r.xMax, r.yMax), c, new Vector2(1f, 1f));
+            vh.AddVert(new Vector3(r.xMax, r.yMin), c, new Vector2(1f, 0f));
+            vh.AddTriangle(0, 1, 2);
+            vh.AddTriangle(2, 3, 0);
+        }
+
+        public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : Rect.zero;
+
+        public virtual bool Raycast(Vector2 sp, Camera eventCamera) => isActiveAndEnabled && raycastTarget;
+
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) =>
+            CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
+
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
+        {
+            if (!useRGB && !useAlpha) return;
+            CanvasRenderer r = canvasRenderer;
+            Color current = r.GetColor();
+            Color next = useRGB ? targetColor : new Color(current.r, current.g, current.b, targetColor.a);
+            if (!useAlpha) next.a = current.a;
+            r.SetColor(next);
+        }
+
+        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
+    }
+}

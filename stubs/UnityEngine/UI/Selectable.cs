@@ -1,0 +1,236 @@
+// Engine stand-in: base of the interactive UI controls. Keeps interactable, transition settings and navigation;
+// tracks pointer and selection state, and asks the CanvasGroups above it whether interaction is allowed.
+using System.Collections.Generic;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler,
+        ISelectHandler, IDeselectHandler
+    {
+        public enum Transition { None = 0, ColorTint = 1, SpriteSwap = 2, Animation = 3 }
+
+        protected enum SelectionState { Normal = 0, Highlighted = 1, Pressed = 2, Selected = 3, Disabled = 4 }
+
+        static readonly List<Selectable> s_Selectables = new List<Selectable>();
+        public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
+
+        [SerializeField] Navigation m_Navigation = Navigation.defaultNavigation;
+        [SerializeField] Transition m_Transition = Transition.ColorTint;
+        [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
+        [SerializeField] SpriteState m_SpriteState;
+        [SerializeField] AnimationTriggers m_AnimationTriggers = new AnimationTriggers();
+        [SerializeField] bool m_Interactable = true;
+        [SerializeField] Graphic m_TargetGraphic;
+
+        bool m_PointerInside, m_PointerDown, m_HasSelection;
+
+        protected Selectable() { }
+
+        public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
+        public Transition transition { get => m_Transition; set => m_Transition = value; }
+        public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
+        public SpriteState spriteState { get => m_SpriteState; set => m_SpriteState = value; }
+        public AnimationTriggers animationTriggers { get => m_AnimationTriggers; set => m_AnimationTriggers = value; }
+        public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
+        public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
+        public Animator animator => GetComponent<Animator>();
+
+        public bool interactable
+        {
+            get => m_Interactable;
+            set
+            {
+                if (m_Interactable == value) return;
+                m_Interactable = value;
+                if (!m_Interactable && EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject)
+                    EventSystem.current.SetSelectedGameObject(null);
+                DoStateTransition(currentSelectionState, false);
+            }
+        }
+
+        // False when this control or a CanvasGroup above it (up to one that ignores its parents) blocks interaction.
+        public virtual bool IsInteractable()
+        {
+            if (!m_Interactable) return false;
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                bool ignoreParents = false;
+                foreach (CanvasGroup g in t.GetComponents<CanvasGroup>())
+                {
+                    if (g.enabled && !g.interactable) return false;
+                    if (g.ignoreParentGroups) ignoreParents = true;
+                }
+                if (ignoreParents) break;
+            }
+            return true;
+        }
+
+        protected SelectionState currentSelectionState
+        {
+            get
+            {
+                if (!IsInteractable()) return SelectionState.Disabled;
+                if (m_PointerDown) return SelectionState.Pressed;
+                if (m_HasSelection) return SelectionState.Selected;
+                if (m_PointerInside) return SelectionState.Highlighted;
+                return SelectionState.Normal;
+            }
+        }
+
+        protected bool IsHighlighted() => IsActive() && IsInteractable() && m_PointerInside && !m_PointerDown;
+        protected bool IsPressed() => IsActive() && IsInteractable() && m_PointerDown;
+
+        // Tints the target graphic or sets the animator trigger of the state, as the transition says.
+        protected virtual void DoStateTransition(SelectionState state, bool instant)
+        {
+            if (!gameObject.activeInHierarchy) return;
+            switch (m_Transition)
+            {
+                case Transition.ColorTint:
+                    if (m_TargetGraphic == null) return;
+                    Color tint = state == SelectionState.Disabled ? m_Colors.disabledColor
+                        : state == SelectionState.Pressed ? m_Colors.pressedColor
+                        : state == SelectionState.Selected ? m_Colors.selectedColor
+                        : state == SelectionState.Highlighted ? m_Colors.highlightedColor
+                        : m_Colors.normalColor;
+                    m_TargetGraphic.CrossFadeColor(tint * m_Colors.colorMultiplier, instant ? 0f : m_Colors.fadeDuration, true, true);
+                    break;
+                case Transition.Animation:
+                    Animator a = animator;
+                    if (a == null || !a.isActiveAndEnabled) return;
+                    string trigger = state == SelectionState.Disabled ? m_AnimationTriggers.disabledTrigger
+                        : state == SelectionState.Pressed ? m_AnimationTriggers.pressedTrigger
+                        : state == SelectionState.Selected ? m_AnimationTriggers.selectedTrigger
+                        : state == SelectionState.Highlighted ? m_AnimationTriggers.highlightedTrigger
+                        : m_AnimationTriggers.normalTrigger;
+                    if (string.IsNullOrEmpty(trigger)) return;
+                    a.ResetTrigger(m_AnimationTriggers.normalTrigger);
+                    a.ResetTrigger(m_AnimationTriggers.highlightedTrigger);
+                    a.ResetTrigger(m_AnimationTriggers.pressedTrigger);
+                    a.ResetTrigger(m_AnimationTriggers.selectedTrigger);
+                    a.ResetTrigger(m_AnimationTriggers.disabledTrigger);
+                    a.SetTrigger(trigger);
+                    break;
+            }
+        }
+
+        void Evaluate() => DoStateTransition(currentSelectionState, false);
+
+        public virtual void Select()
+        {
+            if (EventSystem.current == null || EventSystem.current.alreadySelecting) return;
+            EventSystem.current.SetSelectedGameObject(gameObject);
+            m_HasSelection = true;
+            Evaluate();
+        }
+
+        public virtual void OnPointerDown(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left) return;
+            if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
+                EventSystem.current.SetSelectedGameObject(gameObject, eventData);
+            m_PointerDown = true;
+            Evaluate();
+        }
+
+        public virtual void OnPointerUp(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left) return;
+            m_PointerDown = false;
+            Evaluate();
+        }
+
+        public virtual void OnPointerEnter(PointerEventData eventData)
+        {
+            m_PointerInside = true;
+            Evaluate();
+        }
+
+        public virtual void OnPointerExit(PointerEventData eventData)
+        {
+            m_PointerInside = false;
+            Evaluate();
+        }
+
+        public virtual void OnSelect(BaseEventData eventData)
+        {
+            m_HasSelection = true;
+            Evaluate();
+        }
+
+        public virtual void OnDeselect(BaseEventData eventData)
+        {
+            m_HasSelection = false;
+            Evaluate();
+        }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            s_Selectables.Add(this);
+            DoStateTransition(currentSelectionState, true);
+        }
+
+        protected override void OnDisable()
+        {
+            s_Selectables.Remove(this);
+            m_PointerInside = m_PointerDown = m_HasSelection = false;
+            base.OnDisable();
+        }
+    }
+
+    public struct ColorBlock
+    {
+        public Color normalColor { get; set; }
+        public Color highlightedColor { get; set; }
+        public Color pressedColor { get; set; }
+        public Color selectedColor { get; set; }
+        public Color disabledColor { get; set; }
+        public float colorMultiplier { get; set; }
+        public float fadeDuration { get; set; }
+
+        public static ColorBlock defaultColorBlock => new ColorBlock
+        {
+            normalColor = new Color32(255, 255, 255, 255),
+            highlightedColor = new Color32(245, 245, 245, 255),
+            pressedColor = new Color32(200, 200, 200, 255),
+            selectedColor = new Color32(245, 245, 245, 255),
+            disabledColor = new Color32(200, 200, 200, 128),
+            colorMultiplier = 1f,
+            fadeDuration = 0.1f
+        };
+    }
+
+    public struct SpriteState
+    {
+        public Sprite highlightedSprite { get; set; }
+        public Sprite pressedSprite { get; set; }
+        public Sprite selectedSprite { get; set; }
+        public Sprite disabledSprite { get; set; }
+    }
+
+    [System.Serializable]
+    public class AnimationTriggers
+    {
+        public string normalTrigger { get; set; } = "Normal";
+        public string highlightedTrigger { get; set; } = "Highlighted";
+        public string pressedTrigger { get; set; } = "Pressed";
+        public string selectedTrigger { get; set; } = "Selected";
+        public string disabledTrigger { get; set; } = "Disabled";
+    }
+
+    public struct Navigation
+    {
+        [System.Flags]
+        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+
+        public Mode mode { get; set; }
+        public Selectable selectOnUp { get; set; }
+        public Selectable selectOnDown { get; set; }
+        public Selectable selectOnLeft { get; set; }
+        public Selectable selectOnRight { get; set; }
+
+        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
+    }
+}

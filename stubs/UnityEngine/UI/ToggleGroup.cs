@@ -1,0 +1,73 @@
+// Engine stand-in: keeps at most one of its toggles on (exactly one unless allowSwitchOff).
+using System.Collections.Generic;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public class ToggleGroup : UIBehaviour
+    {
+        [SerializeField] bool m_AllowSwitchOff;
+        readonly List<Toggle> m_Toggles = new List<Toggle>();
+
+        protected ToggleGroup() { }
+
+        public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
+
+        public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
+        {
+            if (toggle == null || !m_Toggles.Contains(toggle)) return;
+            foreach (Toggle t in m_Toggles.ToArray())
+            {
+                if (t == toggle) continue;
+                if (sendCallback) t.isOn = false;
+                else t.SetIsOnWithoutNotify(false);
+            }
+        }
+
+        public void RegisterToggle(Toggle toggle)
+        {
+            if (!m_Toggles.Contains(toggle)) m_Toggles.Add(toggle);
+            if (!allowSwitchOff && !AnyTogglesOn()) toggle.isOn = true;
+        }
+
+        public void UnregisterToggle(Toggle toggle) => m_Toggles.Remove(toggle);
+
+        public bool AnyTogglesOn() => m_Toggles.Exists(t => t.isOn);
+
+        public IEnumerable<Toggle> ActiveToggles() => m_Toggles.FindAll(t => t.isOn);
+
+        public Toggle GetFirstActiveToggle() => m_Toggles.Find(t => t.isOn);
+
+        public void SetAllTogglesOff(bool sendCallback = true)
+        {
+            bool old = m_AllowSwitchOff;
+            m_AllowSwitchOff = true;
+            foreach (Toggle t in m_Toggles.ToArray())
+            {
+                if (sendCallback) t.isOn = false;
+                else t.SetIsOnWithoutNotify(false);
+            }
+            m_AllowSwitchOff = old;
+        }
+
+        // With switching off not allowed, a group with toggles keeps the first one on.
+        public void EnsureValidState()
+        {
+            if (!allowSwitchOff && !AnyTogglesOn() && m_Toggles.Count != 0) m_Toggles[0].isOn = true;
+            List<Toggle> on = m_Toggles.FindAll(t => t.isOn);
+            for (int i = 1; i < on.Count; i++) on[i].isOn = false;
+        }
+
+        protected override void Start()
+        {
+            EnsureValidState();
+            base.Start();
+        }
+
+        protected override void OnEnable()
+        {
+            EnsureValidState();
+            base.OnEnable();
+        }
+    }
+}
