@@ -35,7 +35,7 @@ namespace BrisaTec.Ccg
             public long ThinkTime;
             public long MinCount;
 
-            public System.Threading.CancellationToken CancellationToken;
+            public CancellationToken CancellationToken;
         }
 
         ThinkParams thinkParams;

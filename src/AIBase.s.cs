@@ -530,7 +530,7 @@ namespace BrisaTec.Ccg
         {
           int discards = evaluator.Rng.GenerateInt(phasestate.minCount, phasestate.maxCount);
           discardCount.Clear();
-          cardIndices.Shuffle(evaluator.Rng);
+          Algorithm.Shuffle(cardIndices, evaluator.Rng);
           for (int j = 0; j < discards; ++j)
           {
             discardCount.Add(target.hand[cardIndices[j]]);
@@ -902,7 +902,7 @@ namespace BrisaTec.Ccg
         if (weight > 0)
         {
           STeam team = curp.Team;
-          List<int> dest = creature.GetMoveDestinations(gs);
+          var dest = creature.GetMoveDestinations(gs);
           foreach (int d in dest)
           {
             SCreature occupant = team.lanes[d].creature;

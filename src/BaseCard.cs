@@ -958,7 +958,7 @@ namespace BrisaTec.Ccg
 			}
 		}
 
-		public void SetVisualContainer(ICardContainer container, int index)
+		public void SetVisualContainer(ICardContainer container, int index = 0)
 		{
 			if(VisualContainer == container)
 			{

@@ -401,8 +401,8 @@ namespace BrisaTec.Ccg {
 		public static Rewards GetStandardRewards(BrisaTec.Util.IRng rng, GameSetup gameSetup, IServerSettings serverSettings,
 				IPlayerData playerData, GameResult gameResult,
 				string source,
-				float gameTypeScaler,
-				bool rewardTrickleGold, bool rewardExperience, bool rewardDailyWins, bool rewardEmblems, bool rewardUnownedRelic, bool rewardPortrait, bool rewardCardback) {
+				float gameTypeScaler = 1f,
+				bool rewardTrickleGold = true, bool rewardExperience = true, bool rewardDailyWins = true, bool rewardEmblems = true, bool rewardUnownedRelic = false, bool rewardPortrait = true, bool rewardCardback = true) {
 			if (!Verify(rng != null)) {
 				return null;
 			}
@@ -574,7 +574,7 @@ namespace BrisaTec.Ccg {
 		/// </summary>
 		public static int ExtractTrickleGoldFromBonusPools(GameSettings gameSettings, IPlayerData playerData,
 														   bool hadHumanOpponent, int baseGold, int bonusGold,
-														   bool updatePlayerDataBonusState) {
+														   bool updatePlayerDataBonusState = true) {
 			// Works on local copies so that preview callers can pass
 			// updatePlayerDataBonusState=false and leave the player untouched. The daily counters
 			// are written back only when that flag is true.

@@ -68,6 +68,7 @@ namespace BrisaTec.Ccg
 		}
 		public List<Card> Cards { get { return cards; } }
 		public int FrontCardIdx { get; set; }
+		public bool AutoArrangeHandOverride { get; set; }
 		public int Count { get { return Cards.Count; } }
 		public int VisualCount { get { return transform.childCount; } }
 
@@ -733,7 +734,7 @@ namespace BrisaTec.Ccg
 			return false;
 		}
 
-		public void PutCardInHand(Card card, float animLength)
+		public void PutCardInHand(Card card, float animLength = 0f)
 		{
 			TargetingController.Instance.CancelCastingArrows(card.Iid);
 			card.UpdateBurnButton();

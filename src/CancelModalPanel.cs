@@ -55,11 +55,20 @@ namespace BrisaTec.Ccg {
 			return true;
 		}
 
+		/// <summary>
+		/// A panel whose modal state is already gone was closed with Escape, which cancels like
+		/// the button.
+		/// </summary>
 		public void HideIfVisible(bool popped, bool immediate) {
+			if (popped && IsActive() && !ModalStates.Instance.IsActive(ModalState.CancelModalPanel, this))
+				canceled = true;
 			ClientController.ClearOrSuppressModalStateForPanel(ModalState.CancelModalPanel, this, popped);
 			if (!IsActive())
 				return;
 			Hide(immediate);
+			// Hidden under a pushed panel, it is not closed.
+			if (!popped)
+				return;
 			bool wasCanceled = canceled;
 			canceled = false;
 			Closed?.Invoke(this, new CancelModalPanelClosedEventArgs(wasCanceled));

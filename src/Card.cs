@@ -621,7 +621,7 @@ public class Card : BaseCard, ISettingsChangeHandler {
     /// </summary>
     public void Init(
         IID iid, CardData cardData, BurnState burnState, int playerIndex, CardFlags flags,
-        uint revealed, uint revealedStealth, bool showRevealIcon, bool addToGame = true) {
+        uint revealed, uint revealedStealth, bool showRevealIcon = false, bool addToGame = true) {
         Init(iid, cardData, playerIndex, flags, addToGame);
 
         Energy = cardData.Energy;

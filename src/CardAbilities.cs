@@ -488,7 +488,7 @@ public class CardAbilities
 		}
 	}
 
-	public static void TryPlayConditionEvalAbilitiesFx(HashSet<GUID> changedConditionEvalAbilities, Entity entity, bool added)
+	public static void TryPlayConditionEvalAbilitiesFx(HashSet<GUID> changedConditionEvalAbilities, Entity entity, bool added = true)
 	{
 		if (changedConditionEvalAbilities != null) {
 			foreach (var abilityGuid in changedConditionEvalAbilities) {

@@ -596,7 +596,7 @@ public class CardAbilityDatabase : MTSingleton<CardAbilityDatabase>, ISingleton
     {
         // The instance is registered as pending before PostProcess runs, and user settings are set
         // up only after the data is linked.
-        CardAbilityDatabase instance = Json.FromJsonResouceFile< CardAbilityDatabase >( filename, external: true, options: Json.OptionFlags.PerformVersioning );
+        CardAbilityDatabase instance = Json.FromJsonResouceFile< CardAbilityDatabase >( filename, true, Json.OptionFlags.PerformVersioning );
         setPendingInstance( instance );
         instance.PostProcess();
         UserSettings.Init( instance );

@@ -341,7 +341,7 @@ namespace BrisaTec.Ccg {
         // We use this when we need an activation context to evaluate a card statically without
         // an instance of that card in game, such as for a deck card in deckbuilder.
         public static SActivationContext CreateDummyActivationContext(CardData cardData) {
-            var game = new SGame(GameSetup.CreateDummy(), isDummy: true);
+            var game = new SGame(GameSetup.CreateDummy(), true);
             for (int i = 0; i < game.teams.Length; i++) {
                 game.teams[i] = new STeam(game, i);
             }
@@ -360,25 +360,21 @@ namespace BrisaTec.Ccg {
                     sourceEntity = new SCard(
                         game,
                         cardData.guid,
-                        ownerPlayerIndex: 0,
+                        0,
                         TargetZone.Hand,
-                        flags: 0,
-                        usingOverrideData: true,
-                        isDummy: true);
+                        0);
                     break;
                 }
                 case CardType.Creature: {
                     var card = new SCard(
                         game,
                         cardData.guid,
-                        ownerPlayerIndex: 0,
+                        0,
                         TargetZone.InPlay,
-                        flags: 0,
-                        usingOverrideData: true,
-                        isDummy: true);
+                        0);
                     var creature = new SCreature(
                         game, game.GenerateIID(), card,
-                        colIndex: 0);
+                        0);
                     team.AddCreatureToLane(creature, 3);
                     sourceEntity = creature;
                     break;
@@ -387,14 +383,12 @@ namespace BrisaTec.Ccg {
                     var card = new SCard(
                         game,
                         cardData.guid,
-                        ownerPlayerIndex: 0,
+                        0,
                         TargetZone.InPlay,
-                        flags: 0,
-                        usingOverrideData: false,
-                        isDummy: true);
+                        0);
                     var enchantment = new SLaneEnchantment(
                         game, game.GenerateIID(), card,
-                        colIndex: 0);
+                        0);
                     team.AddEnchantmentToLane(enchantment, 3);
                     sourceEntity = enchantment;
                     break;
@@ -403,13 +397,11 @@ namespace BrisaTec.Ccg {
                     var card = new SCard(
                         game,
                         cardData.guid,
-                        ownerPlayerIndex: 0,
+                        0,
                         TargetZone.InPlay,
-                        flags: 0,
-                        usingOverrideData: false,
-                        isDummy: true);
-                    var modifier = new SPlayerModifier(game, card, colIndex: 0);
-                    player.SetPlayerModifier(game, modifier, colIndex: 0);
+                        0);
+                    var modifier = new SPlayerModifier(game, card, 0);
+                    player.SetPlayerModifier(game, modifier, 0);
                     sourceEntity = modifier;
                     break;
                 }
@@ -417,13 +409,11 @@ namespace BrisaTec.Ccg {
                     var card = new SCard(
                         game,
                         cardData.guid,
-                        ownerPlayerIndex: 0,
+                        0,
                         TargetZone.InPlay,
-                        flags: 0,
-                        usingOverrideData: false,
-                        isDummy: true);
-                    var modifier = new SPlayerModifier(game, card, colIndex: 0);
-                    player.SetPlayerModifier(game, modifier, colIndex: 0);
+                        0);
+                    var modifier = new SPlayerModifier(game, card, 0);
+                    player.SetPlayerModifier(game, modifier, 0);
                     sourceEntity = modifier;
                     break;
                 }
@@ -431,16 +421,14 @@ namespace BrisaTec.Ccg {
                     var card = new SCard(
                         game,
                         cardData.guid,
-                        ownerPlayerIndex: 0,
+                        0,
                         TargetZone.InPlay,
-                        flags: 0,
-                        usingOverrideData: false,
-                        isDummy: true);
+                        0);
                     var relic = new SRelic(game, card);
                     player.path = relic;
                     game.ActingPlayer = player.Index;
                     SAbilities.TriggerAbilities(new SActivationContext(
-                            game, sourceEntity: relic, Trigger.EnterPlay, target: relic));
+                            game, relic, Trigger.EnterPlay, relic));
                     sourceEntity = relic;
                     break;
                 }
@@ -448,16 +436,14 @@ namespace BrisaTec.Ccg {
                     var card = new SCard(
                         game,
                         cardData.guid,
-                        ownerPlayerIndex: 0,
+                        0,
                         TargetZone.InPlay,
-                        flags: 0,
-                        usingOverrideData: false,
-                        isDummy: true);
+                        0);
                     var relic = new SRelic(game, card);
                     player.power = relic;
                     game.ActingPlayer = player.Index;
                     SAbilities.TriggerAbilities(new SActivationContext(
-                            game, sourceEntity: relic, Trigger.EnterPlay, target: relic));
+                            game, relic, Trigger.EnterPlay, relic));
                     sourceEntity = relic;
                     break;
                 }

@@ -173,7 +173,7 @@ namespace BrisaTec.Ccg {
         // Sets the low 16 bits so every face and stat element is revealed.
         uint bits = 0xFFFF;
         card.SetReveal(revealFaceBits: bits, revealStatBits: bits, overrideOwnerSees: false, trackTransform: null, trackTransformZone: CardTracker.TrackedZone.NoChange);
-        card.BurnState = carddata.IsBurnable ? BurnState.Burnable : BurnState.NotBurnable;
+        card.BurnState = carddata.IsBurnable ? BurnState.Available : BurnState.Unburnable;
       }
       baseCard.CardFlags = CardFlags.None;
       baseCard.Setup(null);

@@ -358,7 +358,7 @@ namespace BrisaTec.Ccg
 					} //Hide the clear mana symbol since this is a standard card
 				}
 			}
-			else if (burnState == BurnState.Unburned)
+			else if (burnState == BurnState.Available)
 			{
 				// carddata.burn indexes the blank arrays, the stripe arrays and BurnCircleBurnable
 				// alike, so every one of them needs an entry for each burn value used.

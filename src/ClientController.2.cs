@@ -106,7 +106,7 @@ namespace BrisaTec.Ccg {
                 if(hasFocus) {
                     ModalStates.Instance.Clear(ModalState.LostFocus);
                 } else {
-                    ModalStates.Instance.Set(ModalState.LostFocus, m_NoteType: null);
+                    ModalStates.Instance.Set(ModalState.LostFocus, actor: null);
                 }
             }
         }

@@ -3600,7 +3600,7 @@ namespace BrisaTec.Ccg
       combatPreviewSymbol.transform.localRotation = GetReadingOrientation();
       // Pops in instantly, unless the preview was hidden in this same frame, in which case it
       // lerps, as it does when a preview is replaced.
-      LerpToggle.TryEnable(combatPreviewSymbol.GetComponent<LerpToggleMesh>(), enable: true, instant: combatPreviewDisableFrame != Time.frameCount);
+      LerpToggle.TryEnable(combatPreviewSymbol.GetComponent<LerpToggleMesh>(), activeOnLerp: true, doLerp: combatPreviewDisableFrame != Time.frameCount);
       combatPreviewSymbol.gameObject.SetActive(true);
     }
 
@@ -3619,7 +3619,7 @@ namespace BrisaTec.Ccg
         typogenicTextPrefab.transform.position
         + combatPreviewText.transform.localRotation * new Vector3(0f, height / 2f, 0f);
       combatPreviewText.gameObject.SetActive(true);
-      LerpToggle.TryEnable(combatPreviewText.GetComponent<LerpToggleTypogenic>(), enable: true, instant: combatPreviewDisableFrame != Time.frameCount);
+      LerpToggle.TryEnable(combatPreviewText.GetComponent<LerpToggleTypogenic>(), activeOnLerp: true, doLerp: combatPreviewDisableFrame != Time.frameCount);
     }
 
     /// <summary>

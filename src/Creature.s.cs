@@ -353,7 +353,7 @@ namespace BrisaTec.Ccg {
                 // The parent link is cleared while the context is built and restored only after
                 // the stats are set.
                 scard.ParentEntityIid = IID.Invalid;
-                var activationContext = new SActivationContext(sgame, this, triggers: TriggerSet.None, sactor: NullSEntity.Instance);
+                var activationContext = new SActivationContext(sgame, NullSEntity.Instance, TriggerSet.None, this);
                 abilityContext = new AddOrRemoveAbilityContext(ref activationContext, this);
             }
 
@@ -1100,7 +1100,6 @@ namespace BrisaTec.Ccg {
         /// condition runs last, and a result of zero means the ability cannot be activated.
         /// </summary>
         public bool CanActivateAbility(SGame sgame, SPlayer activatingPlayer, SCardAbility ability, int abilityIndex, bool requireTarget = true)
-
         {
             if (!XDebug.Verify(activatingPlayer != null))
             {
@@ -1746,7 +1745,7 @@ namespace BrisaTec.Ccg {
         {
             if (XDebug.Verify(scard != null && sgame != null))
             {
-                var activationContext = new SActivationContext(sgame, this, triggers: TriggerSet.None, sactor: NullSEntity.Instance);
+                var activationContext = new SActivationContext(sgame, NullSEntity.Instance, TriggerSet.None, this);
                 var context = new AddOrRemoveAbilityContext(ref activationContext, this);
                 removeInPlayAbilities(ref context);
             }

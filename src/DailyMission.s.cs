@@ -97,7 +97,7 @@ namespace BrisaTec.Ccg
 		{
 			// Blanks are never allowed here, because breadcrumb entries are removed rather than
 			// blanked.
-			if (!XDebug.Verify(breadcrumbMission.Guid != GUID.Invalid && breadcrumbMission.Data != null && (breadcrumbMission.Data.Type == DailyMissionType.Bread || breadcrumbMission.Data.Type == DailyMissionType.Elite), new ParamGuard(), "D:\\Jenkins\\workspace\\CCGGit_branches_v16.1\\CCG\\Assets\\Scripts\\GameCore\\DailyMission.s.cs", 1036))
+			if (!XDebug.Verify(breadcrumbMission.Guid != GUID.Invalid && breadcrumbMission.Data != null && (breadcrumbMission.Data.Type == DailyMissionType.Breadcrumb || breadcrumbMission.Data.Type == DailyMissionType.Elite), new ParamGuard(), "D:\\Jenkins\\workspace\\CCGGit_branches_v16.1\\CCG\\Assets\\Scripts\\GameCore\\DailyMission.s.cs", 1036))
 			{
 				return;
 			}

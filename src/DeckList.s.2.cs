@@ -469,7 +469,7 @@ namespace BrisaTec.Ccg {
       public void Validate(ILog log, DBID accountId, IPlayerData playerData, ICardCollection collection, System.Collections.Generic.HashSet<GUID> collectionPlayerModifiers, bool allowPhantom, bool isMob, GameSettings gameSettings) {
 
          // Clear out validation flags
-         Flags &= ~(DeckFlags.StandardLegal | DeckFlags.PlayerCardbackUnlocked);
+         Flags &= ~(DeckFlags.StandardLegal);
 
          // Determine whether to mark deck Phantom because card has been modded
          // This does not cause illegality, but the client can choose to show these differently

@@ -238,7 +238,7 @@ namespace BrisaTec.Ccg
                         {
                             // Card types below Relic use the per-rarity deck limit; all others
                             // allow one copy.
-                            uint maxCount = pick.type < CardType.Relic
+                            uint maxCount = pick.type < CardType.Path
                                 ? GameDatabase.GetMaxCountInDeckByRarity(pick.rarity)
                                 : 1;
                             if (pickCount >= maxCount)
@@ -281,7 +281,7 @@ namespace BrisaTec.Ccg
             foreach (CardData card in MTSingleton<CardDatabase>.Instance.byguid.Values)
             {
                 if (CardSets.Contains(card.set) && card.DraftWeight > 0 && !card.Hide
-                    && card.type < CardType.Relic && !card.IsVanity)
+                    && card.type < CardType.Path && !card.IsVanity)
                 {
                     switch (card.rarity)
                     {

@@ -105,7 +105,7 @@ namespace BrisaTec.Ccg
               cardWheel.ControlFlags = CardWheelControlFlags.Ok;
               cardWheel.OverlayClickCancels = false;
               // A count of one uses single-select; any other count lets up to maxCount be chosen.
-              cardWheel.TargetingMode = minCount == 1 ? TargetingMode.SelectOne : TargetingMode.SelectMax;
+              cardWheel.TargetingMode = minCount == 1 ? TargetingMode.Single : TargetingMode.Toggle;
               cardWheel.TargetsMax = maxCount;
               cardWheel.ControllingPlayer = actingPlayer;
 

@@ -692,7 +692,6 @@ namespace BrisaTec.Ccg
       }
       var creature = (SCreature)entity;
 
-
       return creature.MaxHealth;
     }
   }

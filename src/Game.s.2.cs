@@ -261,7 +261,6 @@ namespace BrisaTec.Ccg {
     }
 
     public SGame Clone(bool simulation = false, bool limitedInformation = false,
-
         int povPlayer = -1, bool cloneLookupEntities = false) {
       // A clone stays a simulation if the source already is one, even when simulation is false is
       // passed.
@@ -1145,7 +1144,7 @@ namespace BrisaTec.Ccg {
       return ret;
     }
 
-    public uint Checksum(uint cur,
+    public uint Checksum(uint cur = 0,
         ChecksumFlags checksumFlags = ChecksumFlags.None) {
       uint crc32 = cur;
       // The field order must match Print, which recomputes the same CRC and checks it.

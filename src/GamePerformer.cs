@@ -100,7 +100,7 @@ namespace BrisaTec.Ccg
     /// Also broadcasts the action to the client / server.
     /// </summary>
     public string Perform(Player player, GameAction gameAction,
-                          bool isLocalAction, bool isLocalUIAction,
+                          bool isLocalAction = true, bool isLocalUIAction = true,
                           uint expectedPreChecksum = 0,
                           uint expectedPostChecksum = 0,
                           bool isReplay = false,

@@ -5,7 +5,7 @@ namespace BrisaTec.Ccg
 	/// <summary>
 	/// Short-circuits on the first false subcondition; a null or empty list counts as true.
 	/// </summary>
-	public class GameScriptConditionAnd
+	public class GameScriptConditionAnd : IGameScriptCondition
 	{
 		public List<IGameScriptCondition> Subconditions;
 

@@ -416,7 +416,7 @@ namespace BrisaTec.Ccg
 
             if (XDebug.Verify(creature != null) && XDebug.Verify(creature.CardDataOrStealthCardData != null))
             {
-              FxUtil.Play(creature.CardDataOrStealthCardData.AwakenFx, creature, null);
+              FxUtil.Play(creature.CardDataOrStealthCardData.AwakenFx, creature);
             }
             TutorialController.OnSummonEnd(player, creature);
           }
@@ -872,7 +872,7 @@ namespace BrisaTec.Ccg
               creature.Controller.RemoveCreatureFromLane(creature);
               if (creature.CardData != null)
               {
-                FxUtil.Play(creature.CardData.DeathFx, creature, null);
+                FxUtil.Play(creature.CardData.DeathFx, creature);
               }
             }
           });

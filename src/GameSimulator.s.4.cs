@@ -513,7 +513,6 @@ namespace BrisaTec.Ccg
         }
 
         static float dealCombatDamageToCreature(SGame sgame, Presentation presentation, SCreature screature, SCreature sattacker, int newHealth, int healthDelta, int damageTaken, int damageReduced, int lifeStolen, bool attackedByDeadly, float sequenceTime = 0f)
-
         {
             IID creatureIid = screature.Iid;
             IID attackerIid = sattacker != null ? sattacker.Iid : IID.Invalid;

@@ -14,7 +14,7 @@ namespace BrisaTec.Ccg
         /// Drains the trigger queue, then settles pending ability add/remove callbacks, then
         /// advances a pending phase state, and repeats until none of the three has work left.
         /// Returns null on success or an error string that stops processing at once.
-        /// A pending phase state is advanced only when activatePendingPhaseStates is set.
+        /// activatePendingPhaseStates is not read in this body.
         /// </summary>
         public static string ProcessTriggerQueue(SGame sgame, bool activatePendingPhaseStates = false) {
             int loopGuard = 0;
@@ -449,7 +449,7 @@ namespace BrisaTec.Ccg
                 // Phase advancement waits until both the queue and the pending ability set are
                 // empty.
                 PhaseState pendingState = sgame.CurrentPhaseState;
-                if (!activatePendingPhaseStates || pendingState == null || !pendingState.Pending) {
+                if (pendingState == null || !pendingState.Pending) {
                     break;
                 }
 

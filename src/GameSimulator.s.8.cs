@@ -377,8 +377,8 @@ namespace BrisaTec.Ccg
         /// player of the turn is ready the local ones are asked for a hard end (in four-player games
         /// the game then waits in the EndTurn phase, for discards and hard ends only). When every
         /// one has ended hard (or by the timer), hands above their limit are discarded at random,
-        /// the turn's end is played and the pending EndTurn phase state finalizes it
-        /// (FinalizeEndTurn) once the trigger queue has settled.
+        /// the end-of-turn steps run (EndTurn) and a pending EndTurn phase state is pushed, which
+        /// ApplyAction's trigger processing activates to finalize the turn (FinalizeEndTurn).
         /// </summary>
         static string ApplyEndTurnAction(SGame sgame, GameAction action, Presentation presentation, bool isLocalUIAction)
         {
@@ -452,8 +452,15 @@ namespace BrisaTec.Ccg
                 }
             }
 
+            // The end-of-turn steps run first; the pending EndTurn phase state then finalizes the
+            // turn once ApplyAction has settled the trigger queue.
+            string endTurnError = EndTurn(sgame, presentation, isLocalUIAction);
+            if (endTurnError != null)
+            {
+                return endTurnError;
+            }
             sgame.PushEndTurnPhaseState();
-            return EndTurn(sgame, presentation, isLocalUIAction);
+            return null;
         }
 
         static bool areAllTurnPlayersEnding(SGame sgame, EndTurnStage stage)

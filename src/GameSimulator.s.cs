@@ -166,7 +166,7 @@ namespace BrisaTec.Ccg
             }
         }
 
-        public static void SetupGame(SGame sgame, DBID localController, bool resume)
+        public static void SetupGame(SGame sgame, DBID localController, bool resume = false)
         {
             // Create Scenario and Players
             if (!resume) {

@@ -395,12 +395,12 @@ namespace BrisaTec.Ccg
 		/// Only opponents and their allies count as hostile; relations that are neither hostile nor
 		/// friendly return false from both helpers.
 		/// </summary>
-		public static bool IsRelationHostile(Relation relation)
+		public static bool IsRelationHostile(this Relation relation)
 		{
 			return relation == Relation.Opponent || relation == Relation.OpponentAlly;
 		}
 
-		public static bool IsRelationFriendly(Relation relation)
+		public static bool IsRelationFriendly(this Relation relation)
 		{
 			return relation == Relation.Owner || relation == Relation.Ally;
 		}

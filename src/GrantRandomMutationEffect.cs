@@ -143,14 +143,14 @@ namespace BrisaTec.Ccg
 				revealed = context.STarget.SCard.revealed;
 			}
 
-			SCardAbility grantedAbility = new SCardAbility(basedata: data.abilityData,
-				cardGuid: ability.CardGuid,
-				cost: data.cost,
-				abilityFlags: flags,
-				values: data.values,
-				sactorIid: context.sactor.Iid,
-				iid: context.sgame.GenerateAbilityIid(flags, ability.Iid),
-				revealed: revealed);
+			SCardAbility grantedAbility = new SCardAbility(data.abilityData,
+				ability.CardGuid,
+				data.cost,
+				flags,
+				data.values,
+				context.sactor.Iid,
+				context.sgame.GenerateAbilityIid(flags, ability.Iid),
+				revealed);
 			grantedAbility.SetExpiry(context.sgame, context.sactor.GetPlayerIdx(context.sgame), context.STarget.GetPlayerIdx(context.sgame));
 			return grantedAbility;
 		}

@@ -15,7 +15,6 @@ namespace BrisaTec.Ccg
         public RectTransform MinimizedRect;
 
         public bool IsDraggingCard { get; private set; }
-        public bool AutoArrangeHandOverride { get; set; }
 
         private bool minimized;
 

@@ -33,7 +33,7 @@ namespace BrisaTec.Ccg {
 		/// </summary>
 		public static void Normalize() {
 			foreach (ScrollRect scrollRect in Object.FindObjectsOfType<ScrollRect>())
-				Normalize(scrollRect);
+				Normalize(scrollRect, 1f);
 		}
 
 		// The button that opens a context menu
@@ -47,6 +47,18 @@ namespace BrisaTec.Ccg {
 				return false;
 			return eventData.button == PointerEventData.InputButton.Right
 				|| (includeMiddle && eventData.button == PointerEventData.InputButton.Middle);
+		}
+	}
+
+	public static class InputNormalizerExtensions {
+		public static void Normalize(this ScrollRect scrollRect, float multiplier = 1f) {
+			InputNormalizer.Normalize(scrollRect, multiplier);
+		}
+
+		// The scroll rect of the dropdown's list
+		public static void Normalize(this Dropdown dropdown) {
+			if (dropdown != null && dropdown.template != null)
+				InputNormalizer.Normalize(dropdown.template.GetComponentInChildren<ScrollRect>(true));
 		}
 	}
 }

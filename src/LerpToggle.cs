@@ -3,8 +3,9 @@ using UnityEngine.UI;
 
 namespace BrisaTec.Ccg {
 	/// <summary>
-	/// Fades the alpha of what sits on its own GameObject (a CanvasGroup, a UI graphic, a sprite, a
-	/// typogenic text or a mesh material) between AlphaOff and AlphaOn.
+	/// Fades the alpha of what sits on its own GameObject (a CanvasGroup, else a UI graphic, a
+	/// sprite, a typogenic text or a mesh material) between AlphaOff and AlphaOn. The LerpToggle*
+	/// subclasses fade one kind of thing each.
 	/// </summary>
 	public class LerpToggle : LerpToggleBase {
 		public float AlphaOn = 1f;
@@ -30,6 +31,12 @@ namespace BrisaTec.Ccg {
 			return true;
 		}
 
+		// The alpha for the current proportion
+		protected float Alpha {
+			get { return Mathf.Lerp(AlphaOff, AlphaOn, conversionProportion); }
+		}
+
+		// The first of these on the object is faded.
 		protected override void UpdateAffected() {
 			if (!cached) {
 				cached = true;
@@ -37,19 +44,18 @@ namespace BrisaTec.Ccg {
 				graphic = GetComponent<Graphic>();
 				spriteRenderer = GetComponent<SpriteRenderer>();
 				typogenicText = GetComponent<TypogenicText>();
-				if (spriteRenderer == null && typogenicText == null)
-					meshRenderer = GetComponent<Renderer>();
+				meshRenderer = GetComponent<Renderer>();
 			}
-			float alpha = Mathf.Lerp(AlphaOff, AlphaOn, conversionProportion);
+			float alpha = Alpha;
 			if (canvasGroup != null)
 				canvasGroup.alpha = alpha;
-			if (graphic != null)
+			else if (graphic != null)
 				graphic.color = withAlpha(graphic.color, alpha);
-			if (spriteRenderer != null)
+			else if (spriteRenderer != null)
 				spriteRenderer.color = withAlpha(spriteRenderer.color, alpha);
-			if (typogenicText != null)
+			else if (typogenicText != null)
 				LerpToggleTypogenic.SetAlpha(typogenicText, alpha);
-			if (meshRenderer != null && meshRenderer.sharedMaterial != null)
+			else if (meshRenderer != null && meshRenderer.sharedMaterial != null)
 				meshRenderer.material.color = withAlpha(meshRenderer.material.color, alpha);
 		}
 

@@ -82,8 +82,9 @@ namespace BrisaTec.Ccg {
 		/// <summary>
 		/// The handler stays subscribed; when no lerp is needed it is called at once.
 		/// </summary>
-		public void SetIsOnWithComplete(bool value, EventHandler<LerpCompleteArgs> onComplete) {
-			OnLerpComplete += onComplete;
+		public void SetIsOnWithComplete(bool value, EventHandler<LerpCompleteArgs> onComplete = null) {
+			if (onComplete != null)
+				OnLerpComplete += onComplete;
 			IsOn = value;
 			if (!lerping)
 				onComplete?.Invoke(this, new LerpCompleteArgs(isOn));

@@ -5,11 +5,9 @@ namespace BrisaTec.Ccg {
 	/// <summary>
 	/// Lerps an Image's alpha between AlphaOff and AlphaOn when AlphaAffected is set.
 	/// </summary>
-	public class LerpToggleImage : LerpToggleBase {
+	public class LerpToggleImage : LerpToggle {
 		public Image Image;
 		public bool AlphaAffected = true;
-		public float AlphaOn = 1f;
-		public float AlphaOff = 0f;
 
 		/// <summary>
 		/// Recomputes the proportion so the alpha shown now stays the same under the new end
@@ -26,7 +24,7 @@ namespace BrisaTec.Ccg {
 			if (Image == null || !AlphaAffected)
 				return;
 			Color color = Image.color;
-			color.a = Mathf.Lerp(AlphaOff, AlphaOn, conversionProportion);
+			color.a = Alpha;
 			Image.color = color;
 		}
 	}

@@ -4,7 +4,7 @@ namespace BrisaTec.Ccg {
 	/// <summary>
 	/// Fades the material colour alpha of a mesh renderer.
 	/// </summary>
-	public class LerpToggleMesh : LerpToggleBase {
+	public class LerpToggleMesh : LerpToggle {
 		public MeshRenderer MeshRenderer;
 
 		protected override void UpdateAffected() {
@@ -13,7 +13,7 @@ namespace BrisaTec.Ccg {
 			if (MeshRenderer == null || MeshRenderer.sharedMaterial == null)
 				return;
 			Color color = MeshRenderer.material.color;
-			color.a = conversionProportion;
+			color.a = Alpha;
 			MeshRenderer.material.color = color;
 		}
 	}

@@ -5,7 +5,7 @@ namespace BrisaTec.Ccg {
 	/// <summary>
 	/// Fades a RawImage's alpha.
 	/// </summary>
-	public class LerpToggleRawImage : LerpToggleBase {
+	public class LerpToggleRawImage : LerpToggle {
 		[SerializeField]
 		RawImage graphic;
 
@@ -21,7 +21,7 @@ namespace BrisaTec.Ccg {
 			if (Graphic == null)
 				return;
 			Color color = Graphic.color;
-			color.a = conversionProportion;
+			color.a = Alpha;
 			Graphic.color = color;
 		}
 	}

@@ -2,9 +2,9 @@ using UnityEngine;
 
 namespace BrisaTec.Ccg {
 	/// <summary>
-	/// Fades the colour of a typogenic text from their alpha at Initialize.
+	/// Fades the colour of a typogenic text, scaled by its alpha at Initialize.
 	/// </summary>
-	public class LerpToggleTypogenic : LerpToggleBase {
+	public class LerpToggleTypogenic : LerpToggle {
 		public TypogenicText TypogenicText;
 
 		float baseAlpha = 1f;
@@ -22,7 +22,7 @@ namespace BrisaTec.Ccg {
 			if (!initialized)
 				Initialize();
 			if (TypogenicText != null)
-				SetAlpha(TypogenicText, baseAlpha * conversionProportion);
+				SetAlpha(TypogenicText, baseAlpha * Alpha);
 		}
 
 		public static void SetAlpha(TypogenicText text, float alpha) {

@@ -471,7 +471,7 @@ namespace BrisaTec.Ccg {
             }
         }
 
-        public static void PresentKnownList(Presentation presentation, SPlayer splayer, float time) {
+        public static void PresentKnownList(Presentation presentation, SPlayer splayer, float time = 0f) {
             if (presentation.IsActive) {
                 int ownerIdx = splayer.Index;
                 // The known list is taken when the sequence is scheduled and seen from the front

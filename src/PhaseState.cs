@@ -97,7 +97,6 @@ namespace BrisaTec.Ccg
       }
 
       public uint Print(StringBuilder strb, uint cur = 0, ChecksumFlags checksumFlags = ChecksumFlags.None)
-
       {
         // Print returns the CRC along with the text, so a dump can be compared entry by entry
         // against Checksum.

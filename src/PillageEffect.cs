@@ -187,7 +187,7 @@ namespace BrisaTec.Ccg
         }
 
 
-        private static void onArtifactReplacementTarget(IEntity target, SGame sgame, PillagePhaseState phaseState)
+        private static void onArtifactReplacementTarget(PlayerModifierSlot target, SGame sgame, PillagePhaseState phaseState)
         {
             SCard sSource = sgame.GetEntity<SCard>(phaseState.SourceIid);
             SPlayerModifier sTargetPlayerModifier = sgame.GetEntity<SPlayerModifier>(phaseState.TargetPlayerModifierIid);

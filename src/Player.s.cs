@@ -2484,7 +2484,6 @@ namespace BrisaTec.Ccg
         }
 
         public int ModifyHealthForResolveCombat(SGame sgame, ISEntity sactor, int delta, bool savedByCantTakeDamageBelowOne, SCard defyDeath = null)
-
         {
             return internalModifyHealth(sgame, sactor, ref delta, true, true, true, savedByCantTakeDamageBelowOne, defyDeath);
         }

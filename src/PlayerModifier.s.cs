@@ -270,11 +270,11 @@ namespace BrisaTec.Ccg{
 						BaseCard card;
 						if( cardData.UsePathCard ) {
 							card = PathCard.Instantiate();
-							card.Init( scardIid, cardData, owner: owner, flags: cardFlags, isPlayAble: true);
+							card.Init( scardIid, cardData, owner, cardFlags);
 						} else {
 							var fight = Card.Instantiate( cardData );
 							card = fight;
-							fight.Init( scardIid, cardData, burnState: burnState, owner: owner, flags: cardFlags, revealed: revealed, revealedStealth: revealedStealth, showSig: false, isPlayAble: true );
+							fight.Init( scardIid, cardData, burnState, owner, cardFlags, revealed, revealedStealth, false );
 							GameController.TrackCard( owner, player.Index, fight.Iid, fight.CardGuid, fight.BurnState, fight.CardFlags, fight.RevealedAndRevealedStealthFlags, CardTracker.TrackedZone.InPlay );
 						}
 						card.OverwriteAbilities( abilities );
@@ -284,7 +284,7 @@ namespace BrisaTec.Ccg{
 
 						// checkIid makes the view verify the modifier Iid when the slot is set.
 						// Sub-entities and counters are applied only after the slot exists.
-						var artifact = player.SetPlayerModifier( modifierIid, scardIid, modifierIndex, checkIid:true );
+						var artifact = player.SetPlayerModifier( modifierIid, scardIid, modifierIndex, true );
 						if( !XDebug.Verify( artifact != null ) )
 							return;
 
@@ -301,7 +301,7 @@ namespace BrisaTec.Ccg{
 						var player = GameController.GetPlayer( playerIndex );
 						if( !XDebug.Verify( player.ExistsInScene() ) )
 							return;
-						player.SetPlayerModifier( BrisaTec.IID.Invalid, BrisaTec.IID.Invalid, modifierIndex, checkIid:true );
+						player.SetPlayerModifier( BrisaTec.IID.Invalid, BrisaTec.IID.Invalid, modifierIndex, true );
 					});
 				}
 			}
@@ -358,24 +358,24 @@ namespace BrisaTec.Ccg{
 						});
 					}
 				}
-				SAbilities.TriggerAbilities( new SActivationContext( sgame, sactor:this, selff:this, trigger:Trigger.BeginPlayPhase ) );
+				SAbilities.TriggerAbilities( new SActivationContext( sgame, this, Trigger.BeginPlayPhase, this ) );
 			} else {
-				SAbilities.TriggerAbilities( new SActivationContext( sgame, sactor:this, selff:this, trigger:Trigger.BeginOpponentPlayPhase ) );
+				SAbilities.TriggerAbilities( new SActivationContext( sgame, this, Trigger.BeginOpponentPlayPhase, this ) );
 			}
 			{
-				var activationContext = new SActivationContext(sgame, sactor: this, selff: this, trigger: Trigger.DealCombatDamageToPlayer);
+				var activationContext = new SActivationContext(sgame, this, Trigger.DealCombatDamageToPlayer, this);
 				return this.RemoveExpiredAbilities(ref activationContext, SCardAbility.Flags.ExpiresAtBeginningOfTurn);
 			}
 		}
 		public void EndPlayPhase( SGame sgame, bool wasCurrentTurn ){
 			if( wasCurrentTurn ){
-				SAbilities.TriggerAbilities( new SActivationContext( sgame, sactor:this, selff:this, trigger:Trigger.EndPlayPhase ) );
+				SAbilities.TriggerAbilities( new SActivationContext( sgame, this, Trigger.EndPlayPhase, this ) );
 			} else {
-				SAbilities.TriggerAbilities( new SActivationContext( sgame, sactor:this, selff:this, trigger:Trigger.EndOpponentPlayPhase ) );
+				SAbilities.TriggerAbilities( new SActivationContext( sgame, this, Trigger.EndOpponentPlayPhase, this ) );
 			}
 			// Both end-phase triggers are passed, so expired abilities are removed on either
 			// player's turn end.
-			var activationContext = new SActivationContext( sgame, sactor:this, selff:this, trigger:new TriggerSet( Trigger.EndPlayPhase, Trigger.EndOpponentPlayPhase) );
+			var activationContext = new SActivationContext( sgame, this, new TriggerSet( Trigger.EndPlayPhase, Trigger.EndOpponentPlayPhase), this );
 			this.RemoveExpiredAbilities( ref activationContext, SCardAbility.Flags.ExpiresAtEndOfTurn );
 		}
 
@@ -457,10 +457,10 @@ namespace BrisaTec.Ccg{
 			if( ability.OncePerTurn && ability.usedOnTurn == sgame.Turn )
 				return false;
 
-			if( ability.Data.targetFlags.HasAnyFlags( TargetFlagPreset.CardsInGraveyard ) && !ability.HasGraveyardTargets( sgame, this, triggerForeground:Trigger.Activate ) )
+			if( ability.Data.targetFlags.HasAnyFlags( TargetFlagPreset.CardsInGraveyard ) && !ability.HasGraveyardTargets( sgame, this, Trigger.Activate ) )
 				return false;
 
-			if( ability.Data.targetFlags.HasAnyFlags( TargetFlagPreset.CardsInLibrary ) && !ability.HasLibraryTargets( sgame, this, triggerForeground:Trigger.Activate ) )
+			if( ability.Data.targetFlags.HasAnyFlags( TargetFlagPreset.CardsInLibrary ) && !ability.HasLibraryTargets( sgame, this, Trigger.Activate ) )
 				return false;
 
 			if( ability.Data.activationConditionEval != null ) {
@@ -646,7 +646,6 @@ namespace BrisaTec.Ccg{
 		/// durability 3 and delta +4, delta becomes +2.
 		/// </summary>
 		public bool DurabilityModify( SGame sgame, ref int delta, bool perform = true ){
-
 			// Modifiers without durability never change, and the call returns false.
 			if( !this.HasDurability )
 				return false;
@@ -738,7 +737,7 @@ namespace BrisaTec.Ccg{
 					// The occupant is destroyed in simulation only, and its destruction is
 					// collected into modifiersToDestroy. The presentation of that destruction is
 					// sequenced later in the same ChangeController presentation.
-					GameSimulator.SimulateDestroyPlayerModifier( sgame, destinationArtifact, forceNoDeadPresent:cardNotPlayedFromHand, true, ref modifiersToDestroy );
+					GameSimulator.SimulateDestroyPlayerModifier( sgame, destinationArtifact, cardNotPlayedFromHand, true, ref modifiersToDestroy );
 
 					//now get a free slot for the new artifact
 					slotIndex = newSController.GetOpenPlayerModifierSlotIndex();
@@ -765,7 +764,7 @@ namespace BrisaTec.Ccg{
 					if( 0 != ( ability.AbilityFlags & SCardAbility.Flags.ExpiresWhenSourceRelationChanged ) ) {
 						var sactor = sgame.GetEntity( ability.Source );
 						if( sactor != null ) {
-							sgame.Schedule( TriggerQueueNode.Type.ExpiresWhenSourceRelationChangedAbilities, new SActivationContext( sgame, sactor:this, TriggerSet.None, triggeringEntity:sactor ) );
+							sgame.Schedule( TriggerQueueNode.Type.ExpiresWhenSourceRelationChangedAbilities, new SActivationContext( sgame, this, TriggerSet.None, sactor ) );
 						}
 					}
 				}
@@ -773,7 +772,7 @@ namespace BrisaTec.Ccg{
 
 			// The ChangeController trigger runs after the slot and controller are updated, so
 			// triggered abilities see the new controller.
-			SAbilities.TriggerAbilities( new SActivationContext( sgame, sactor:this, selff:this, trigger:Trigger.ChangeController ) );
+			SAbilities.TriggerAbilities( new SActivationContext( sgame, this, Trigger.ChangeController, this ) );
 
 			this.HasAction = expectedHasAction;
 			// Energy is reset to the card's base value only for cards that use energy. Any energy
@@ -814,12 +813,12 @@ namespace BrisaTec.Ccg{
 					if( stackingArtifact && destinationArtifact!=null ){
 						newSubEntityIid = destinationArtifact.Iid;
 					} else {
-						PlayerModifier.SequenceDestroyPlayerModifier( sgame, playerIndex, modifiersToDestroy, noDeadPresent: cardNotPlayedFromHand, presentation, false );
+						PlayerModifier.SequenceDestroyPlayerModifier( sgame, playerIndex, modifiersToDestroy, cardNotPlayedFromHand, presentation, false );
 					}
 
 					presentation.Block( oldlayerIid, PresentationChannel.PlayerModifiers, localSortingWait: 0.0f, duration: 0.5f );
 					presentation.Sequence( iid, PresentationChannel.All, localSortingWait: 0.0f, duration: 0.0f, () => {
-						PlayerModifier.StealArtifact( oldControllerIndex, newControllerIndex, slotIndex, artifactIid: iid, abilities: abilities, _action, energy, newSubEntityIid, subPlayerModifierIid, subPlayerModifierAbilities );
+						PlayerModifier.StealArtifact( oldControllerIndex, newControllerIndex, slotIndex, iid, abilities: abilities, _action, energy, newSubEntityIid, subPlayerModifierIid, subPlayerModifierAbilities );
 
 						// change the controller of the card object representing this artifact (each artifact is always associated with a card)
 						GameController.TrackCard( cardowner, newControllerIndex, cardiid, cardguid, burnState, cardFlags, GameController.Instance.SGame.AllPlayersRevealedFlags, CardTracker.TrackedZone.InPlay );
@@ -868,7 +867,7 @@ namespace BrisaTec.Ccg{
 				return false;
 
 			this.scard.Zone = TargetZone.InPlay;
-			if( !this.scard.OnAfterJsonDeserialize1Self( sgame, this, revealed: sgame.AllPlayersRevealedFlags, revealedStealth: sgame.AllPlayersRevealedFlags ) ) // can't be done without the context of place
+			if( !this.scard.OnAfterJsonDeserialize1Self( sgame, this, sgame.AllPlayersRevealedFlags, sgame.AllPlayersRevealedFlags ) ) // can't be done without the context of place
 			    return false;
 			this.sgame = sgame;
 			sgame.RestoreEntity( iid, this );

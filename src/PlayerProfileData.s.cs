@@ -50,7 +50,7 @@ public class PlayerProfileData {
         foreach (var cd in MTSingleton<CardDatabase>.Instance.byguid.Values) {
             // Hidden cards, vanity cards and types at or above vanity are left out of the
             // completion totals.
-            if (cd.Hide || cd.type >= CardType.vanity) { continue; }
+            if (cd.Hide || cd.type >= CardType.Player) { continue; }
             if (!sets.Contains(cd.set)) { continue; }
             if (cd.IsVanity) { continue; }
             uint[] counts;

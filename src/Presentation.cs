@@ -162,7 +162,6 @@ namespace BrisaTec.Ccg
             return sequence(iid, channel, localSortingWait, 0, action, true);
         }
 
-
         public PresentationNode Sequence(IID iid, float begin, Action action)
         {
             return sequence(iid, PresentationChannel.All, begin, 0, action, true);

@@ -2,8 +2,9 @@ using UnityEngine;
 
 namespace BrisaTec.Ccg {
 	/// <summary>
-	/// Stands in a layout for an instance of Prefab: the instance is made as a child of the proxy,
-	/// on Awake or on first use of Instance, and InitializeInstance then hands it its settings.
+	/// Stands in a layout for an instance of Prefab: the instance is made as a child of the proxy
+	/// when the proxy is enabled or Instance is first used, and InitializeInstance then hands it
+	/// its settings.
 	/// </summary>
 	public abstract class ProxyPrefabBase<T> : MonoBehaviour, IProxyPrefab where T : Component {
 		public GameObject Prefab;
@@ -26,7 +27,7 @@ namespace BrisaTec.Ccg {
 			get { return instance != null; }
 		}
 
-		protected virtual void Awake() {
+		protected virtual void OnEnable() {
 			if (!IsInstantiated)
 				CreateProxyInstance();
 		}

@@ -129,7 +129,7 @@ namespace BrisaTec.Ccg
             // Every tier from Bronze up to, but not including, End gets an entry and at least
             // league 0. The return value tells the caller whether the data changed and needs
             // saving.
-            for (RankTier tier = RankTier.Bronze; tier < RankTier.End; tier++)
+            for (RankTier tier = RankTier.Bronze; tier < RankTier.Last; tier++)
             {
                 if (!Tiers.ContainsKey(tier))
                 {

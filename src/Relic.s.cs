@@ -653,6 +653,21 @@ namespace BrisaTec.Ccg
       return result;
     }
 
+    /// <summary>
+    /// A deck equips a path and a power: the default of each type it lacks is added.
+    /// </summary>
+    public static void CheckDefaultEquippedPlayerModifiers(ref List<GUID> playerModifiers)
+    {
+      var cardDb = MTSingleton<CardDatabase>.Instance;
+      if (playerModifiers == null)
+        playerModifiers = new List<GUID>();
+      foreach (var relic in new[] { cardDb.Relics.DefaultPath, cardDb.Relics.DefaultPower })
+      {
+        if (relic != null && !playerModifiers.Exists(guid => cardDb.GetCardData(guid)?.type == relic.type))
+          playerModifiers.Add(relic.guid);
+      }
+    }
+
     public RelicData GetRelicData(GUID cardGuid)
     {
       RelicData data;

@@ -322,7 +322,7 @@ namespace BrisaTec.Ccg
 						break;
 					case Rewards.Type.DailyMissionsUnlocked:
 						{
-							if ((this.PlayerData.Flags & PlayerDataStatusFlags.DailyMissionsUnlocked) == PlayerDataStatusFlags.None)
+							if ((this.PlayerData.Flags & PlayerDataStatusFlags.DailyMissionsUnlocked) == 0)
 							{
 								this.PlayerData.Flags |= PlayerDataStatusFlags.DailyMissionsUnlocked;
 								bool refreshed;

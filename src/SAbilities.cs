@@ -646,7 +646,6 @@ namespace BrisaTec.Ccg {
 					if (ability.Data.abilityTags != null) {
 						foreach (var tag in ability.Data.abilityTags)
 							abilities.TagsOverride.Add(tag);
-
 					}
 				}
 			}

@@ -1777,7 +1777,6 @@ namespace BrisaTec.Ccg
         /// preview games, marks warded targets.
         /// </summary>
         public static ActivationResult ActivateWithFx(ref SActivationContext context, SCardAbility ability, int effectIndex, bool secondaryEffect = false)
-
         {
             // The context gets a clone so that effects which modify the ability they run under do
             // not change this instance.

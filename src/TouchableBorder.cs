@@ -23,7 +23,7 @@ namespace BrisaTec.Ccg {
 					if (value)
 						particles.Play();
 					else
-						particles.Stop();
+						particles.Stop(true, ParticleSystemStopBehavior.StopEmitting);
 				}
 			}
 		}

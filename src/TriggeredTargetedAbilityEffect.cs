@@ -661,13 +661,12 @@ namespace BrisaTec.Ccg
             source.Init(
                 phaseState.actorIID, 
                 cardData, 
-                burnState: phaseState.burnState,
-                ownerIdx: actingPlayer.Index,
-                flags: CardFlags.None, 
-                revealed: revealed,
-                revealedStealth: revealed,
-                pvpInMyHand: false, 
-                isRod: false);
+                phaseState.burnState,
+                actingPlayer.Index,
+                CardFlags.None, 
+                revealed,
+                revealed,
+                false);
             // Add to temp graveyard and apply ability.
             actingPlayer.Graveyard.AddTempCard(source);
             AddOrRemoveAbilityContext context;
@@ -705,7 +704,7 @@ namespace BrisaTec.Ccg
             }
 
             // Universal targeting style - Effigy
-            TargetingStyle triggerTargetingStyle = phaseState.ability.Data.CanDeclineActivation ? TargetingStyle.EffigyMulti : TargetingStyle.Effigy;
+            TargetingStyle triggerTargetingStyle = phaseState.ability.Data.CanDeclineActivation ? TargetingStyle.ActivateTargetedAbilityCancellable : TargetingStyle.ActivateTargetedAbility;
             bool isDeclinable = phaseState.ability.Data.CanDeclineActivation;
             Util.SceneSingleton<TargetingController>.Instance.StartTargeting(phaseState.actingPlayerIndex, actor, triggerTargetingStyle, isDeclinable, (IEntity entity) => {
                 return activeAbilityFiltering(phaseState, actor, entity);
@@ -944,7 +943,7 @@ namespace BrisaTec.Ccg
             cardWheel.OverlayClickCancels = false;
             // Single mode is used only when exactly one card must be chosen; any other range lets
             // the player pick up to maxCount.
-            cardWheel.TargetingMode = (minCount == 1 && maxCount == 1) ? TargetingMode.Single : TargetingMode.TargetsMax;
+            cardWheel.TargetingMode = (minCount == 1 && maxCount == 1) ? TargetingMode.Single : TargetingMode.Toggle;
             cardWheel.TargetsMax = maxCount;
             cardWheel.ControllingPlayer = actingPlayer;
 
@@ -1113,7 +1112,7 @@ namespace BrisaTec.Ccg
                 }
 
                 cardWheel.OverlayClickCancels = false;
-                cardWheel.TargetingMode = (minCount == 1 && maxCount == 1) ? TargetingMode.Single : TargetingMode.TargetsMax;
+                cardWheel.TargetingMode = (minCount == 1 && maxCount == 1) ? TargetingMode.Single : TargetingMode.Toggle;
                 cardWheel.TargetsMax = maxCount;
                 cardWheel.ControllingPlayer = actingPlayer;
 

@@ -4,10 +4,10 @@ using System.Diagnostics;
 namespace BrisaTec
 {
     /// <summary>
-    /// Logging and checking facade. Verify logs an error when its condition fails and returns the
-    /// condition, so callers can back out; it never throws. The arguments after the condition are
-    /// an optional format string and its arguments (anything else, such as a ParamGuard and the
-    /// caller's file and line, is only added to the message).
+    /// Logging and checking facade, writing to the engine's log. Verify logs an error when its
+    /// condition fails and returns the condition, so callers can back out; it never throws. The
+    /// arguments after a message (or a condition) are its format arguments, unless a ParamGuard
+    /// comes first: what follows a ParamGuard is the caller's file and line.
     /// </summary>
     public static class XDebug
     {
@@ -75,37 +75,36 @@ namespace BrisaTec
             UnityEngine.Debug.LogError(formatMessage(message, args));
         }
 
-        public static bool Verify(bool condition, params object[] args)
+        public static bool Verify(bool b, params object[] args)
         {
-            if (!condition)
+            if (!b)
             {
                 LogError("Verify failed: " + formatArgs(args) + "\n" + new StackTrace(1, true));
             }
-            return condition;
+            return b;
         }
 
         /// <summary>
         /// Like Verify, but logs a warning.
         /// </summary>
-        public static bool VerifyWarn(bool condition, params object[] args)
+        public static bool VerifyWarn(bool b, params object[] args)
         {
-            if (!condition)
+            if (!b)
             {
                 LogWarning("Verify failed: " + formatArgs(args) + "\n" + new StackTrace(1, true));
             }
-            return condition;
+            return b;
         }
 
-        // Typed forms: the format arguments are named by type; anything after them is added to
-        // the message like the rest of a params list.
+        // Typed forms: the format arguments are named by type; any more arguments follow them.
         public static void Log<T1>(string format, T1 a1, params object[] more) { Log((object)format, concat(more, a1)); }
         public static void Log<T1, T2, T3, T4, T5, T6, T7>(string format, T1 a1, T2 a2, T3 a3, T4 a4, T5 a5, T6 a6, T7 a7, params object[] more) { Log((object)format, concat(more, a1, a2, a3, a4, a5, a6, a7)); }
         public static void LogWarning<T1>(string format, T1 a1, params object[] more) { LogWarning((object)format, concat(more, a1)); }
         public static void LogWarning<T1, T2>(string format, T1 a1, T2 a2, params object[] more) { LogWarning((object)format, concat(more, a1, a2)); }
         public static void LogError<T1>(string format, T1 a1, params object[] more) { LogError((object)format, concat(more, a1)); }
-        public static bool Verify<T1>(bool condition, string format, T1 a1, params object[] more) { return condition || Verify(false, concat(more, format, a1)); }
-        public static bool Verify<T1, T2>(bool condition, string format, T1 a1, T2 a2, params object[] more) { return condition || Verify(false, concat(more, format, a1, a2)); }
-        public static bool Verify<T1, T2, T3>(bool condition, string format, T1 a1, T2 a2, T3 a3, params object[] more) { return condition || Verify(false, concat(more, format, a1, a2, a3)); }
+        public static bool Verify<T1>(bool b, string format, T1 a1, params object[] more) { return b || Verify(false, concat(more, format, a1)); }
+        public static bool Verify<T1, T2>(bool b, string format, T1 a1, T2 a2, params object[] more) { return b || Verify(false, concat(more, format, a1, a2)); }
+        public static bool Verify<T1, T2, T3>(bool b, string format, T1 a1, T2 a2, T3 a3, params object[] more) { return b || Verify(false, concat(more, format, a1, a2, a3)); }
 
         private static object[] concat(object[] more, params object[] first)
         {
@@ -126,6 +125,11 @@ namespace BrisaTec
             {
                 return message != null ? message.ToString() : "null";
             }
+            if (args != null && args.Length > 0 && args[0] is ParamGuard)
+            {
+                // only the caller's file and line follow: the message is already formatted
+                return format;
+            }
             return SafeFormatArgs(format, args);
         }
 
@@ -135,18 +139,16 @@ namespace BrisaTec
             {
                 return string.Empty;
             }
-            int first = 0;
             if (args[0] is ParamGuard)
             {
-                first = 1;
+                // the caller's file and line
+                object[] where = new object[args.Length - 1];
+                Array.Copy(args, 1, where, 0, where.Length);
+                return string.Join(":", where);
             }
-            if (first >= args.Length)
-            {
-                return string.Empty;
-            }
-            object[] rest = new object[args.Length - first - 1];
-            Array.Copy(args, first + 1, rest, 0, rest.Length);
-            return formatMessage(args[first], rest);
+            object[] rest = new object[args.Length - 1];
+            Array.Copy(args, 1, rest, 0, rest.Length);
+            return formatMessage(args[0], rest);
         }
     }
 }

@@ -32,19 +32,17 @@ namespace Moona
 		/// </summary>
 		public float VolumeScale { get; set; } = 1f;
 
-		internal void Begin(MObject owner, AudioClip clip, float volume, float pitch, float pan, bool spatial, bool loop, float delay, Action onComplete)
+		internal void Begin(MObject owner, AudioClip clip, float volume, float pitch, float pan, bool loop, float delay, Action onComplete)
 		{
 			this.owner = owner;
 			this.onComplete = onComplete;
 			baseVolume = volume;
 
 			source = gameObject.AddComponent<AudioSource>();
-			source.playOnAwake = false;
 			source.clip = clip;
 			source.loop = loop;
 			source.pitch = pitch;
 			source.panStereo = pan;
-			source.spatialBlend = spatial ? 1f : 0f;
 			applyVolume();
 
 			startTime = Time.time + Mathf.Max(0f, delay);

@@ -77,7 +77,7 @@ namespace Moona
 
 			MHandle handle = go.AddComponent<MHandle>();
 			handles.Add(handle);
-			handle.Begin(this, PickClip(), volume < 0f ? GetVolume() : volume, pitch, pan, target != null || position.HasValue, GetLoop(), delay, onComplete);
+			handle.Begin(this, PickClip(), volume < 0f ? GetVolume() : volume, pitch, pan, GetLoop(), delay, onComplete);
 			return handle;
 		}
 

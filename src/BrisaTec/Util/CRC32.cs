@@ -132,7 +132,22 @@ namespace BrisaTec.Util
 
 			if (obj is IDictionary dict)
 			{
+				// In key order, as the json writer writes them, so a dictionary read back from
+				// json sums the same as the one written.
+				var entries = new List<DictionaryEntry>(dict.Count);
 				foreach (DictionaryEntry entry in dict)
+				{
+					entries.Add(entry);
+				}
+				try
+				{
+					entries.Sort((a, b) => Comparer.Default.Compare(a.Key, b.Key));
+				}
+				catch (InvalidOperationException)
+				{
+					// keys that cannot be ordered are summed as enumerated
+				}
+				foreach (DictionaryEntry entry in entries)
 				{
 					crc = AddObject(entry.Key, crc, visited, log);
 					crc = AddObject(entry.Value, crc, visited, log);

@@ -39,6 +39,16 @@ namespace BrisaTec.Util
 		}
 
 		/// <summary>
+		/// XDebug.Verify that the object is not null and passes the check.
+		/// </summary>
+		public static bool Verify<T>(this T obj, Func<T, bool> predicate) where T : class
+		{
+			UnityEngine.Object unityObject = obj as UnityEngine.Object;
+			bool exists = ReferenceEquals(unityObject, null) ? obj != null : unityObject != null;
+			return XDebug.Verify(exists && predicate(obj), "{0} check failed", typeof(T).Name);
+		}
+
+		/// <summary>
 		/// The number of instance fields of the type, its bases' included.
 		/// </summary>
 		public static int GetFieldCount(this Type type)

@@ -8,6 +8,8 @@ namespace BrisaTec.Util
 	/// </summary>
 	public static class Geometry
 	{
+		private static readonly Vector3[] worldCorners = new Vector3[4];
+
 		/// <summary>
 		/// A point given in the local space of from, as a local point of to.
 		/// </summary>
@@ -41,9 +43,8 @@ namespace BrisaTec.Util
 		/// </summary>
 		public static Rect RectTransformToScreenSpace(RectTransform transform)
 		{
-			Vector3[] corners = TempObject.FourCorners;
-			transform.GetWorldCorners(corners);
-			return new Rect(corners[0].x, corners[0].y, corners[2].x - corners[0].x, corners[2].y - corners[0].y);
+			transform.GetWorldCorners(worldCorners);
+			return new Rect(worldCorners[0].x, worldCorners[0].y, worldCorners[2].x - worldCorners[0].x, worldCorners[2].y - worldCorners[0].y);
 		}
 
 		/// <summary>

@@ -21,7 +21,7 @@ namespace BrisaTec.Util
 		/// <summary>
 		/// The items' texts joined with delimiter.
 		/// </summary>
-		public static string ToDelimitedString<T>(this IEnumerable<T> items, string delimiter)
+		public static string ToDelimitedString<T>(this IEnumerable<T> items, string delimiter = ", ")
 		{
 			return string.Join(delimiter, items);
 		}

@@ -84,6 +84,8 @@ namespace BrisaTec.Util
 							fields.Add(fi.Name, ef);
 						}
 					}
+					// cached first, so a constructor run by setDefaultValues may use it
+					fieldInfoCache[type] = fields;
 					if (anyOmitIfDefault)
 					{
 						setDefaultValues(type, fields);

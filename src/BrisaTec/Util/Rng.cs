@@ -1,23 +1,25 @@
 using System;
 using System.Text;
-using BrisaTec.Ccg;
 
 namespace BrisaTec.Util
 {
 	/// <summary>
-	/// The game's deterministic random numbers (SplitMix64): the same seed gives the same sequence
-	/// on every machine, a copy goes on with the same sequence, and the state is written with the
-	/// game so a saved or replayed game continues it. Bounds: one-argument forms are [0, max),
-	/// two-argument forms [min, max] with both ends included.
+	/// The game's deterministic random numbers. The whole state is the 32-bit seed, which moves on
+	/// by a fixed step per draw and is mixed into the output, so the same seed gives the same
+	/// sequence on every machine, a copy (or a stored seed) goes on with the same sequence, and
+	/// the game's saved state carries it. Bounds: one-argument forms are [0, max), two-argument
+	/// forms [min, max] with both ends included.
 	/// </summary>
 	public class Rng : IRng
 	{
-		private const ulong Increment = 0x9E3779B97F4A7C15UL;
+		private const uint Increment = 0x9E3779B9u;
 		private const double DoubleUnit = 1.0 / (1UL << 53);
 		private const float SingleUnit = 1.0f / (1U << 24);
 
-		[SerializeToJson]
-		private ulong state;
+		/// <summary>
+		/// The current state; setting it restarts the sequence from there.
+		/// </summary>
+		public uint seed;
 
 		private Rng()
 		{
@@ -25,17 +27,12 @@ namespace BrisaTec.Util
 
 		public Rng(uint seed)
 		{
-			SetSeed(seed);
-		}
-
-		public Rng(ulong seed)
-		{
-			SetSeed(seed);
+			this.seed = seed;
 		}
 
 		public Rng(Rng other)
 		{
-			state = other.state;
+			seed = other.seed;
 		}
 
 		/// <summary>
@@ -47,35 +44,39 @@ namespace BrisaTec.Util
 			return (uint)ticks ^ (uint)(ticks >> 32) ^ (uint)Environment.TickCount;
 		}
 
+		/// <summary>
+		/// Folds the 64-bit seed into the 32-bit state.
+		/// </summary>
 		public void SetSeed(ulong seed)
 		{
-			state = seed;
-		}
-
-		public ulong GenerateUlong()
-		{
-			state += Increment;
-			ulong z = state;
-			z = (z ^ (z >> 30)) * 0xBF58476D1CE4E5B9UL;
-			z = (z ^ (z >> 27)) * 0x94D049BB133111EBUL;
-			return z ^ (z >> 31);
+			this.seed = (uint)seed ^ (uint)(seed >> 32);
 		}
 
 		public uint GenerateUint()
 		{
-			return (uint)(GenerateUlong() >> 32);
+			seed += Increment;
+			uint z = seed;
+			z = (z ^ (z >> 16)) * 0x85EBCA6Bu;
+			z = (z ^ (z >> 13)) * 0xC2B2AE35u;
+			return z ^ (z >> 16);
+		}
+
+		public ulong GenerateUlong()
+		{
+			ulong high = GenerateUint();
+			return (high << 32) | GenerateUint();
 		}
 
 		public uint GenerateUint(uint max)
 		{
-			return max == 0 ? 0 : (uint)(GenerateUlong() % max);
+			return max == 0 ? 0 : GenerateUint() % max;
 		}
 
 		public uint GenerateUint(uint min, uint max)
 		{
 			if (max <= min)
 				return min;
-			return min + (uint)(GenerateUlong() % ((ulong)max - min + 1));
+			return min + (uint)(GenerateUint() % ((ulong)max - min + 1));
 		}
 
 		/// <summary>
@@ -83,19 +84,19 @@ namespace BrisaTec.Util
 		/// </summary>
 		public int GenerateInt()
 		{
-			return (int)(GenerateUlong() >> 33);
+			return (int)(GenerateUint() >> 1);
 		}
 
 		public int GenerateInt(int max)
 		{
-			return max <= 0 ? 0 : (int)(GenerateUlong() % (ulong)max);
+			return max <= 0 ? 0 : (int)(GenerateUint() % (uint)max);
 		}
 
 		public int GenerateInt(int min, int max)
 		{
 			if (max <= min)
 				return min;
-			return (int)(min + (long)(GenerateUlong() % (ulong)((long)max - min + 1)));
+			return (int)(min + (long)(GenerateUint() % (ulong)((long)max - min + 1)));
 		}
 
 		/// <summary>
@@ -137,7 +138,7 @@ namespace BrisaTec.Util
 		/// </summary>
 		public float GenerateSingle()
 		{
-			return (GenerateUlong() >> 40) * SingleUnit;
+			return (GenerateUint() >> 8) * SingleUnit;
 		}
 
 		public float GenerateSingle(float range)

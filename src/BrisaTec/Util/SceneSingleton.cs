@@ -31,6 +31,14 @@ namespace BrisaTec.Util
 			}
 		}
 
+		/// <summary>
+		/// Makes obj the instance (for one created in code, whose Awake may not have run yet).
+		/// </summary>
+		protected static void SetInstance(T obj)
+		{
+			instance = obj;
+		}
+
 		public virtual bool Awake()
 		{
 			if (instance == null || instance == this)

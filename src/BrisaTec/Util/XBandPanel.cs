@@ -11,7 +11,21 @@ namespace BrisaTec.Util {
 	public class XBandPanel<T> : XPanel where T : XBandPanel<T> {
 		protected static T instance;
 
-		protected EPanel panel;
+		// Seconds the panel takes to slide off screen
+		public float MoveTime = 0.4f;
+		// Hiding slides the panel off to the right instead of just fading it
+		public bool EnableOffscreenMove;
+
+		bool panelShown;
+		Vector2? onscreenPosition;
+
+		public bool PanelShown {
+			get { return panelShown; }
+		}
+
+		public bool PanelHidden {
+			get { return !panelShown; }
+		}
 
 		public static T Instance {
 			get { return instance; }
@@ -29,7 +43,6 @@ namespace BrisaTec.Util {
 				if (!XDebug.Verify(instance != null))
 					return false;
 			}
-			instance.panel = panel;
 			ClientController.SetModalStateForPanel(panel, ModalState.MainMenuLoadInPanel, instance, pushed, () => { HideIfVisible(true); });
 			instance.Show(immediate, param);
 			return true;
@@ -47,8 +60,40 @@ namespace BrisaTec.Util {
 			Show(immediate, null);
 		}
 
+		/// <summary>
+		/// A panel that slid off screen slides back.
+		/// </summary>
 		public virtual void Show(bool immediate = false, object param = null) {
+			panelShown = true;
 			base.Show(immediate);
+			if (onscreenPosition.HasValue) {
+				if (immediate) {
+					StopMovement();
+					AnchoredPosition = onscreenPosition.Value;
+				} else
+					MoveTo(onscreenPosition.Value, AnchoredPosition, MoveTime);
+				onscreenPosition = null;
+			}
+		}
+
+		public override void Hide(bool immediate = false) {
+			panelShown = false;
+			if (immediate || !EnableOffscreenMove || !gameObject.activeSelf) {
+				base.Hide(immediate);
+				return;
+			}
+			if (!onscreenPosition.HasValue)
+				onscreenPosition = AnchoredPosition;
+			RectTransform parent = transform.parent as RectTransform;
+			float distance = parent != null ? parent.rect.width : Width;
+			MoveTo(onscreenPosition.Value + new Vector2(distance, 0f), AnchoredPosition, MoveTime);
+			if (GetComponent<XPanelFade>() != null)
+				base.Hide(null, MoveTime);
+			else
+				MonoBehaviourUtil.DoAfterDelay(this, MoveTime, () => {
+					if (!panelShown)
+						gameObject.SetActive(false);
+				});
 		}
 
 		protected override void Awake() {

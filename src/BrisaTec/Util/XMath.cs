@@ -10,28 +10,28 @@ namespace BrisaTec.Util
 	{
 		private const float ApproximatelyEpsilon = 1e-6f;
 
-		public static int Min(int a, int b) { return a < b ? a : b; }
-		public static uint Min(uint a, uint b) { return a < b ? a : b; }
-		public static long Min(long a, long b) { return a < b ? a : b; }
-		public static ulong Min(ulong a, ulong b) { return a < b ? a : b; }
-		public static float Min(float a, float b) { return a < b ? a : b; }
-		public static double Min(double a, double b) { return a < b ? a : b; }
+		public static int Min(this int a, int b) { return a < b ? a : b; }
+		public static uint Min(this uint a, uint b) { return a < b ? a : b; }
+		public static long Min(this long a, long b) { return a < b ? a : b; }
+		public static ulong Min(this ulong a, ulong b) { return a < b ? a : b; }
+		public static float Min(this float a, float b) { return a < b ? a : b; }
+		public static double Min(this double a, double b) { return a < b ? a : b; }
 		public static T Min<T>(T a, T b) where T : IComparable<T> { return a.CompareTo(b) < 0 ? a : b; }
 
-		public static int Max(int a, int b) { return a > b ? a : b; }
-		public static uint Max(uint a, uint b) { return a > b ? a : b; }
-		public static long Max(long a, long b) { return a > b ? a : b; }
-		public static ulong Max(ulong a, ulong b) { return a > b ? a : b; }
-		public static float Max(float a, float b) { return a > b ? a : b; }
-		public static double Max(double a, double b) { return a > b ? a : b; }
+		public static int Max(this int a, int b) { return a > b ? a : b; }
+		public static uint Max(this uint a, uint b) { return a > b ? a : b; }
+		public static long Max(this long a, long b) { return a > b ? a : b; }
+		public static ulong Max(this ulong a, ulong b) { return a > b ? a : b; }
+		public static float Max(this float a, float b) { return a > b ? a : b; }
+		public static double Max(this double a, double b) { return a > b ? a : b; }
 		public static T Max<T>(T a, T b) where T : IComparable<T> { return a.CompareTo(b) > 0 ? a : b; }
 
-		public static int Clamp(int value, int min, int max) { return value < min ? min : (value > max ? max : value); }
-		public static uint Clamp(uint value, uint min, uint max) { return value < min ? min : (value > max ? max : value); }
-		public static long Clamp(long value, long min, long max) { return value < min ? min : (value > max ? max : value); }
-		public static ulong Clamp(ulong value, ulong min, ulong max) { return value < min ? min : (value > max ? max : value); }
-		public static float Clamp(float value, float min, float max) { return value < min ? min : (value > max ? max : value); }
-		public static double Clamp(double value, double min, double max) { return value < min ? min : (value > max ? max : value); }
+		public static int Clamp(this int value, int min, int max) { return value < min ? min : (value > max ? max : value); }
+		public static uint Clamp(this uint value, uint min, uint max) { return value < min ? min : (value > max ? max : value); }
+		public static long Clamp(this long value, long min, long max) { return value < min ? min : (value > max ? max : value); }
+		public static ulong Clamp(this ulong value, ulong min, ulong max) { return value < min ? min : (value > max ? max : value); }
+		public static float Clamp(this float value, float min, float max) { return value < min ? min : (value > max ? max : value); }
+		public static double Clamp(this double value, double min, double max) { return value < min ? min : (value > max ? max : value); }
 		public static T Clamp<T>(T value, T min, T max) where T : IComparable<T>
 		{
 			if (value.CompareTo(min) < 0)
@@ -41,10 +41,10 @@ namespace BrisaTec.Util
 			return value;
 		}
 
-		public static int Abs(int a) { return a < 0 ? -a : a; }
-		public static long Abs(long a) { return a < 0 ? -a : a; }
-		public static float Abs(float a) { return a < 0 ? -a : a; }
-		public static double Abs(double a) { return a < 0 ? -a : a; }
+		public static int Abs(this int a) { return a < 0 ? -a : a; }
+		public static long Abs(this long a) { return a < 0 ? -a : a; }
+		public static float Abs(this float a) { return a < 0 ? -a : a; }
+		public static double Abs(this double a) { return a < 0 ? -a : a; }
 
 		public static float Sign(float a) { return a < 0f ? -1f : (a > 0f ? 1f : 0f); }
 

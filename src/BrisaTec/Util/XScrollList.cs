@@ -21,6 +21,7 @@ namespace BrisaTec.Util {
 		ScrollRect scrollRect;
 		float scrollTarget = -1f;
 		float scrollStep;
+		Action onScrolledIntoView;
 
 		public List<XScrollListItem> Items {
 			get { return items; }
@@ -91,11 +92,18 @@ namespace BrisaTec.Util {
 
 		/// <summary>
 		/// Scrolls until the item is centred as far as the list allows, moving the normalized
-		/// position by at most velocity each frame.
+		/// position by at most velocity each frame; onDone runs once it is there.
 		/// </summary>
-		public void ScrollIntoView(XScrollListItem item, float velocity) {
-			if (item == null || ScrollRect == null || Content == null)
+		public void ScrollIntoView(XScrollListItem item, float velocity, Action onDone = null) {
+			// A scroll cut short by a new one still ends with its action.
+			Action pending = onScrolledIntoView;
+			onScrolledIntoView = null;
+			pending?.Invoke();
+			if (item == null || ScrollRect == null || Content == null) {
+				onDone?.Invoke();
 				return;
+			}
+			onScrolledIntoView = onDone;
 			RectTransform viewport = ScrollRect.viewport != null ? ScrollRect.viewport : (RectTransform)ScrollRect.transform;
 			RectTransform itemRect = (RectTransform)item.transform;
 			Vector3 local = Content.InverseTransformPoint(itemRect.TransformPoint(itemRect.rect.center));
@@ -112,14 +120,19 @@ namespace BrisaTec.Util {
 		protected virtual void Update() {
 			if (scrollTarget < 0f || ScrollRect == null)
 				return;
+			float position;
 			if (ScrollRect.horizontal) {
-				ScrollRect.horizontalNormalizedPosition = Mathf.MoveTowards(ScrollRect.horizontalNormalizedPosition, scrollTarget, scrollStep);
-				if (ScrollRect.horizontalNormalizedPosition == scrollTarget)
-					scrollTarget = -1f;
+				position = Mathf.MoveTowards(ScrollRect.horizontalNormalizedPosition, scrollTarget, scrollStep);
+				ScrollRect.horizontalNormalizedPosition = position;
 			} else {
-				ScrollRect.verticalNormalizedPosition = Mathf.MoveTowards(ScrollRect.verticalNormalizedPosition, scrollTarget, scrollStep);
-				if (ScrollRect.verticalNormalizedPosition == scrollTarget)
-					scrollTarget = -1f;
+				position = Mathf.MoveTowards(ScrollRect.verticalNormalizedPosition, scrollTarget, scrollStep);
+				ScrollRect.verticalNormalizedPosition = position;
+			}
+			if (position == scrollTarget) {
+				scrollTarget = -1f;
+				Action done = onScrolledIntoView;
+				onScrolledIntoView = null;
+				done?.Invoke();
 			}
 		}
 	}

@@ -27,6 +27,12 @@ namespace BrisaTec.Util {
 				Highlight.Hide(true);
 		}
 
+		// A row shown again starts without the hover highlight.
+		protected virtual void OnEnable() {
+			if (Highlight != null)
+				Highlight.Hide(true);
+		}
+
 		public virtual bool Interactable {
 			get { return interactable; }
 			set {

@@ -12,6 +12,11 @@ public class TypogenicText : MonoBehaviour
 {
     public string Text = "";
     public float Size = 16f;
+
+    /// <summary>
+    /// Line width at which text wraps; 0 or less keeps each line whole.
+    /// </summary>
+    public float WordWrap;
     public TTextAlignment Alignment = TTextAlignment.Left;
     public Color ColorTopLeft = Color.white;
 

@@ -1,16 +1,13 @@
 // Engine stand-in: the legacy animation player. Keeps its clips and their states; a playing clip's time advances
-// each frame and a clip that is not looping stops at its end (a clip of length 0 at once).
+// each frame and the clip stops at its end (a clip of length 0 on the next frame).
+using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public sealed class Animation : Behaviour
+    public sealed class Animation : Behaviour, IEnumerable
     {
         readonly List<AnimationState> m_States = new List<AnimationState>();
-
-        public AnimationClip clip { get; set; }
-        public bool playAutomatically { get; set; } = true;
-        public WrapMode wrapMode { get; set; }
 
         public AnimationState this[string name] => Find(name);
 
@@ -21,30 +18,15 @@ namespace UnityEngine
             return null;
         }
 
-        public bool isPlaying
-        {
-            get
-            {
-                foreach (AnimationState s in m_States)
-                    if (s.enabled) return true;
-                return false;
-            }
-        }
-
-        public int GetClipCount() => m_States.Count;
+        public IEnumerator GetEnumerator() => m_States.ToArray().GetEnumerator();
 
         public void AddClip(AnimationClip clip, string newName)
         {
-            AnimationState existing = Find(newName);
-            if (existing != null) m_States.Remove(existing);
-            m_States.Add(new AnimationState(clip, newName) { wrapMode = clip != null ? clip.wrapMode : WrapMode.Default });
+            RemoveClip(newName);
+            m_States.Add(new AnimationState(clip, newName));
         }
 
-        public void RemoveClip(string clipName)
-        {
-            AnimationState existing = Find(clipName);
-            if (existing != null) m_States.Remove(existing);
-        }
+        public void RemoveClip(string clipName) => m_States.RemoveAll(s => s.name == clipName);
 
         public void RemoveClip(AnimationClip clip) => m_States.RemoveAll(s => s.clip == clip);
 
@@ -69,10 +51,7 @@ namespace UnityEngine
             return true;
         }
 
-        public bool Play() => clip != null && Play(clip.name);
-
         // The fade itself is not simulated: the clip plays at full weight at once.
-        public void CrossFade(string animation) => Play(animation);
         public void CrossFade(string animation, float fadeLength) => Play(animation);
 
         public void Blend(string animation, float targetWeight = 1f, float fadeLength = 0.3f)
@@ -83,18 +62,11 @@ namespace UnityEngine
             state.weight = targetWeight;
         }
 
-        public void Stop()
-        {
-            foreach (AnimationState s in m_States) { s.enabled = false; s.time = 0f; }
-        }
-
         public void Stop(string name)
         {
             AnimationState state = Find(name);
             if (state != null) { state.enabled = false; state.time = 0f; }
         }
-
-        public void Sample() { }
 
         void Update()
         {
@@ -102,8 +74,6 @@ namespace UnityEngine
             {
                 if (!s.enabled) continue;
                 s.time += Time.deltaTime * s.speed;
-                WrapMode mode = s.wrapMode != WrapMode.Default ? s.wrapMode : wrapMode;
-                if (mode == WrapMode.Loop || mode == WrapMode.PingPong || mode == WrapMode.ClampForever) continue;
                 if (s.time >= s.length) { s.enabled = false; s.time = 0f; }
             }
         }

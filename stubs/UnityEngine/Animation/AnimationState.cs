@@ -9,14 +9,13 @@ namespace UnityEngine
             this.name = name;
         }
 
-        public AnimationClip clip { get; }
-        public string name { get; set; }
+        internal AnimationClip clip { get; }
+        internal string name { get; }
         public bool enabled { get; set; }
         public float weight { get; set; }
         public float time { get; set; }
         public float speed { get; set; } = 1f;
         public int layer { get; set; }
-        public WrapMode wrapMode { get; set; }
         public float length => clip != null ? clip.length : 0f;
 
         public float normalizedTime

@@ -1,5 +1,6 @@
 // Engine stand-in: the state-machine animator. There is no controller asset, so it keeps the parameters set on it
 // (bools, triggers, ints, floats) and the state last played, whose normalized time runs at `speed` per second.
+// As in the engine, disabling it resets the parameter values and the state.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -8,13 +9,12 @@ namespace UnityEngine
     {
         readonly Dictionary<int, AnimatorControllerParameter> m_Parameters = new Dictionary<int, AnimatorControllerParameter>();
         readonly List<AnimatorControllerParameter> m_Order = new List<AnimatorControllerParameter>();
+        readonly Dictionary<int, float> m_Values = new Dictionary<int, float>();
         AnimatorStateInfo m_State;
 
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
         public RuntimeAnimatorController runtimeAnimatorController { get; set; } = new RuntimeAnimatorController();
         public bool isInitialized => isActiveAndEnabled && runtimeAnimatorController != null;
-        public int layerCount => 1;
 
         public AnimatorControllerParameter[] parameters => m_Order.ToArray();
         public int parameterCount => m_Order.Count;
@@ -41,25 +41,33 @@ namespace UnityEngine
             return p;
         }
 
-        public void SetBool(string name, bool value) => Parameter(StringToHash(name), name, AnimatorControllerParameterType.Bool).defaultBool = value;
-        public void SetBool(int id, bool value) => Parameter(id, null, AnimatorControllerParameterType.Bool).defaultBool = value;
+        void SetValue(int id, string name, AnimatorControllerParameterType type, float value)
+        {
+            Parameter(id, name, type);
+            m_Values[id] = value;
+        }
+
+        float GetValue(int id) => m_Values.TryGetValue(id, out float v) ? v : 0f;
+
+        public void SetBool(string name, bool value) => SetValue(StringToHash(name), name, AnimatorControllerParameterType.Bool, value ? 1f : 0f);
+        public void SetBool(int id, bool value) => SetValue(id, null, AnimatorControllerParameterType.Bool, value ? 1f : 0f);
         public bool GetBool(string name) => GetBool(StringToHash(name));
-        public bool GetBool(int id) => m_Parameters.TryGetValue(id, out AnimatorControllerParameter p) && p.defaultBool;
+        public bool GetBool(int id) => GetValue(id) != 0f;
 
-        public void SetTrigger(string name) => Parameter(StringToHash(name), name, AnimatorControllerParameterType.Trigger).defaultBool = true;
-        public void SetTrigger(int id) => Parameter(id, null, AnimatorControllerParameterType.Trigger).defaultBool = true;
-        public void ResetTrigger(string name) => Parameter(StringToHash(name), name, AnimatorControllerParameterType.Trigger).defaultBool = false;
-        public void ResetTrigger(int id) => Parameter(id, null, AnimatorControllerParameterType.Trigger).defaultBool = false;
+        public void SetTrigger(string name) => SetValue(StringToHash(name), name, AnimatorControllerParameterType.Trigger, 1f);
+        public void SetTrigger(int id) => SetValue(id, null, AnimatorControllerParameterType.Trigger, 1f);
+        public void ResetTrigger(string name) => SetValue(StringToHash(name), name, AnimatorControllerParameterType.Trigger, 0f);
+        public void ResetTrigger(int id) => SetValue(id, null, AnimatorControllerParameterType.Trigger, 0f);
 
-        public void SetInteger(string name, int value) => Parameter(StringToHash(name), name, AnimatorControllerParameterType.Int).defaultInt = value;
-        public void SetInteger(int id, int value) => Parameter(id, null, AnimatorControllerParameterType.Int).defaultInt = value;
+        public void SetInteger(string name, int value) => SetValue(StringToHash(name), name, AnimatorControllerParameterType.Int, value);
+        public void SetInteger(int id, int value) => SetValue(id, null, AnimatorControllerParameterType.Int, value);
         public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => m_Parameters.TryGetValue(id, out AnimatorControllerParameter p) ? p.defaultInt : 0;
+        public int GetInteger(int id) => (int)GetValue(id);
 
-        public void SetFloat(string name, float value) => Parameter(StringToHash(name), name, AnimatorControllerParameterType.Float).defaultFloat = value;
-        public void SetFloat(int id, float value) => Parameter(id, null, AnimatorControllerParameterType.Float).defaultFloat = value;
+        public void SetFloat(string name, float value) => SetValue(StringToHash(name), name, AnimatorControllerParameterType.Float, value);
+        public void SetFloat(int id, float value) => SetValue(id, null, AnimatorControllerParameterType.Float, value);
         public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public float GetFloat(int id) => m_Parameters.TryGetValue(id, out AnimatorControllerParameter p) ? p.defaultFloat : 0f;
+        public float GetFloat(int id) => GetValue(id);
 
         // A state named "Layer.State" is a full path; a plain name is taken to be on the base layer.
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
@@ -72,33 +80,23 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) =>
             PlayState(stateNameHash, stateNameHash, normalizedTime);
 
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) =>
-            Play(stateName, layer, normalizedTimeOffset);
-
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) =>
-            Play(stateHashName, layer, normalizedTimeOffset);
-
         void PlayState(int shortNameHash, int fullPathHash, float normalizedTime)
         {
-            float time = float.IsNegativeInfinity(normalizedTime) ? (m_State.shortNameHash == shortNameHash ? m_State.normalizedTime : 0f) : normalizedTime;
-            m_State = new AnimatorStateInfo(shortNameHash, fullPathHash, time, 1f);
+            float time = float.IsNegativeInfinity(normalizedTime) ? (m_State.m_ShortNameHash == shortNameHash ? m_State.normalizedTime : 0f) : normalizedTime;
+            m_State = new AnimatorStateInfo(shortNameHash, fullPathHash, time);
         }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => m_State;
 
-        public bool IsInTransition(int layerIndex) => false;
-
-        public void Rebind()
+        void OnDisable()
         {
-            m_Parameters.Clear();
-            m_Order.Clear();
+            m_Values.Clear();
             m_State = default;
         }
 
-        void Update() => Update(Time.deltaTime);
-
-        public void Update(float deltaTime) =>
-            m_State = new AnimatorStateInfo(m_State.shortNameHash, m_State.fullPathHash, m_State.normalizedTime + deltaTime * speed / m_State.length, m_State.length);
+        // A state without a clip lasts one second.
+        void Update() =>
+            m_State = new AnimatorStateInfo(m_State.m_ShortNameHash, m_State.m_FullPathHash, m_State.normalizedTime + Time.deltaTime * speed);
     }
 
     // The controller asset; none is available, so each Animator has a blank one without clips.

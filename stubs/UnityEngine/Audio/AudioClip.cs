@@ -1,4 +1,4 @@
-// Engine stand-in: a sound asset; made in code it has no samples and the length given (0 by default).
+// Engine stand-in: a sound asset; made in code it has no samples, only its length.
 namespace UnityEngine
 {
     public sealed class AudioClip : Object
@@ -6,18 +6,8 @@ namespace UnityEngine
         AudioClip() { }
 
         public float length { get; private set; }
-        public int frequency { get; private set; }
-        public int channels { get; private set; }
-        public int samples { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip
-            {
-                name = name,
-                samples = lengthSamples,
-                channels = channels,
-                frequency = frequency,
-                length = frequency > 0 ? (float)lengthSamples / frequency : 0f
-            };
+            new AudioClip { name = name, length = frequency > 0 ? (float)lengthSamples / frequency : 0f };
     }
 }

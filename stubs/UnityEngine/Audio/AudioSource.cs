@@ -11,9 +11,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public float panStereo { get; set; }
-        public float spatialBlend { get; set; }
-        public bool mute { get; set; }
-        public bool playOnAwake { get; set; } = true;
         public bool isPlaying { get; private set; }
 
         public float time
@@ -28,16 +25,11 @@ namespace UnityEngine
             isPlaying = true;
         }
 
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
-
         public void Stop()
         {
             isPlaying = false;
             m_Time = 0f;
         }
-
-        public void Pause() => isPlaying = false;
 
         void Update()
         {

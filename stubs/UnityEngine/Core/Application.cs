@@ -49,10 +49,11 @@ namespace UnityEngine
 
         internal static void Log(LogType type, object message)
         {
-            string text = message?.ToString() ?? "Null";
-            string stackTrace = message is Exception e ? e.StackTrace ?? "" : Environment.StackTrace;
+            var exception = message as Exception;
+            string text = exception != null ? exception.GetType().Name + ": " + exception.Message : message?.ToString() ?? "Null";
+            string stackTrace = exception != null ? exception.StackTrace ?? "" : Environment.StackTrace;
             if (type == LogType.Log) Console.Out.WriteLine(text);
-            else Console.Error.WriteLine(type + ": " + text);
+            else Console.Error.WriteLine(type + ": " + (exception?.ToString() ?? text));
             logMessageReceived?.Invoke(text, stackTrace, type);
         }
     }

@@ -1,4 +1,4 @@
-// Engine stand-in: colour to and from HTML strings.
+// Engine stand-in: a colour as an HTML hex string.
 namespace UnityEngine
 {
     public static class ColorUtility

@@ -75,6 +75,7 @@ namespace UnityEngine
                     continue;
                 }
                 object current = top.Current;
+                // Whatever it waits for, a coroutine resumes in a later frame.
                 m_ReadyFrame = Time.frameCount + 1;
                 switch (current)
                 {
@@ -83,18 +84,15 @@ namespace UnityEngine
                         continue;
                     case WaitForSeconds wait:
                         m_ResumeTime = Time.time + wait.m_Seconds;
-                        m_ReadyFrame = 0;
                         return;
                     case WaitForEndOfFrame _:
                         m_EndOfFrame = true;
                         return;
                     case Coroutine other:
                         m_WaitCoroutine = other;
-                        m_ReadyFrame = 0;
                         return;
                     case AsyncOperation operation:
                         m_WaitOperation = operation;
-                        m_ReadyFrame = 0;
                         return;
                     default:
                         return;

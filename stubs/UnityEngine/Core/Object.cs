@@ -44,23 +44,13 @@ namespace UnityEngine
 
         public override string ToString() => IsNull(this) ? "null" : $"{name} ({GetType().FullName})";
 
-        // Instantiate: clones a GameObject hierarchy with its components (or a ScriptableObject).
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) =>
-            Cloner.Clone(original, parent, instantiateInWorldSpace, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
-            Cloner.Clone(original, null, false, (position, rotation));
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) =>
-            Cloner.Clone(original, parent, false, (position, rotation));
+        // Instantiate: clones a GameObject hierarchy with its components (or another object).
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             (T)Cloner.Clone(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Cloner.Clone(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Cloner.Clone(original, parent, false, (position, rotation));
 
         // Destroy takes effect at the end of the frame (or after t seconds); DestroyImmediate at once.
         public static void Destroy(Object obj) => Destroy(obj, 0f);
@@ -84,12 +74,9 @@ namespace UnityEngine
             go.transform.root.gameObject.m_Scene = SceneManagement.SceneManager.DontDestroyOnLoadScene;
         }
 
-        public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
-        public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
-        public static Object FindObjectOfType(Type type, bool includeInactive)
+        public static T FindObjectOfType<T>() where T : Object
         {
-            foreach (Object o in FindAll(type, includeInactive)) return o;
+            foreach (Object o in FindAll(typeof(T), false)) return (T)o;
             return null;
         }
 
@@ -100,8 +87,6 @@ namespace UnityEngine
             foreach (Object o in FindAll(typeof(T), includeInactive)) found.Add((T)o);
             return found.ToArray();
         }
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => new List<Object>(FindAll(type, includeInactive)).ToArray();
 
         static IEnumerable<Object> FindAll(Type type, bool includeInactive)
         {

@@ -11,9 +11,6 @@ namespace UnityEngine.EventSystems
 
         public abstract Camera eventCamera { get; }
 
-        public virtual int sortOrderPriority => int.MinValue;
-        public virtual int renderOrderPriority => int.MinValue;
-
         protected override void OnEnable()
         {
             base.OnEnable();

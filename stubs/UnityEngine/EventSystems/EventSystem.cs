@@ -9,7 +9,6 @@ namespace UnityEngine.EventSystems
         static readonly List<EventSystem> s_Systems = new List<EventSystem>();
 
         GameObject m_CurrentSelected;
-        bool m_SelectionGuard;
 
         public static EventSystem current
         {
@@ -25,26 +24,13 @@ namespace UnityEngine.EventSystems
 
         public int pixelDragThreshold { get; set; } = 10;
 
-        public bool sendNavigationEvents { get; set; } = true;
-
         public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
 
         public GameObject currentSelectedGameObject => m_CurrentSelected;
 
-        public bool alreadySelecting => m_SelectionGuard;
-
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
 
-        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
-        {
-            if (m_SelectionGuard) return;
-            m_SelectionGuard = true;
-            m_CurrentSelected = selected;
-            m_SelectionGuard = false;
-        }
-
-        public bool IsPointerOverGameObject() => false;
-        public bool IsPointerOverGameObject(int pointerId) => false;
+        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer) => m_CurrentSelected = selected;
 
         // Results of every active raycaster, nearest first.
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)

@@ -6,16 +6,10 @@ namespace UnityEngine.EventSystems
     public abstract class BaseInputModule : UIBehaviour
     {
         protected EventSystem eventSystem => GetComponent<EventSystem>();
-
-        public abstract void Process();
     }
 
     public abstract class PointerInputModule : BaseInputModule
     {
-        public const int kMouseLeftId = -1;
-        public const int kMouseRightId = -2;
-        public const int kMouseMiddleId = -3;
-
         protected Dictionary<int, PointerEventData> m_PointerData = new Dictionary<int, PointerEventData>();
 
         protected PointerEventData GetLastPointerEventData(int id)
@@ -23,10 +17,5 @@ namespace UnityEngine.EventSystems
             m_PointerData.TryGetValue(id, out PointerEventData data);
             return data;
         }
-    }
-
-    public class StandaloneInputModule : PointerInputModule
-    {
-        public override void Process() { }
     }
 }

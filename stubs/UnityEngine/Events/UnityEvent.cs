@@ -1,6 +1,8 @@
 // Engine stand-in: UnityEvent and UnityAction; listeners added from code are really called, in the order added.
+// They belong to the event object itself: a copy made by Instantiate starts without them, as in the engine.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine.Events
 {
@@ -11,7 +13,9 @@ namespace UnityEngine.Events
     [Serializable]
     public abstract class UnityEventBase
     {
-        [NonSerialized] readonly List<Delegate> m_Listeners = new List<Delegate>();
+        static readonly ConditionalWeakTable<UnityEventBase, List<Delegate>> s_Listeners = new ConditionalWeakTable<UnityEventBase, List<Delegate>>();
+
+        List<Delegate> m_Listeners => s_Listeners.GetValue(this, _ => new List<Delegate>());
 
         protected void AddDelegate(Delegate call)
         {

@@ -5,8 +5,5 @@ namespace UnityEngine
     {
         public Font() { }
         public Font(string name) { this.name = name; }
-
-        public int fontSize => 0;
-        public bool dynamic => true;
     }
 }

@@ -27,25 +27,17 @@ namespace UnityEngine
         {
             shader = source.shader;
             name = source.name;
-            renderQueue = source.renderQueue;
             CopyPropertiesFromMaterial(source);
         }
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = -1;
 
         public Color color { get => GetColor(s_Color); set => SetColor(s_Color, value); }
         public Texture mainTexture { get => GetTexture(s_MainTex); set => SetTexture(s_MainTex, value); }
         public Vector2 mainTextureOffset { get => GetTextureOffset(s_MainTex); set => SetTextureOffset(s_MainTex, value); }
         public Vector2 mainTextureScale { get => GetTextureScale(s_MainTex); set => SetTextureScale(s_MainTex, value); }
 
-        public string[] shaderKeywords
-        {
-            get => new List<string>(m_Keywords).ToArray();
-            set => m_Keywords = new HashSet<string>(value ?? new string[0]);
-        }
-
-        public void CopyPropertiesFromMaterial(Material mat)
+        void CopyPropertiesFromMaterial(Material mat)
         {
             m_Colors = new Dictionary<int, Color>(mat.m_Colors);
             m_Floats = new Dictionary<int, float>(mat.m_Floats);
@@ -55,10 +47,6 @@ namespace UnityEngine
             m_Scales = new Dictionary<int, Vector2>(mat.m_Scales);
             m_Keywords = new HashSet<string>(mat.m_Keywords);
         }
-
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) =>
-            m_Colors.ContainsKey(nameID) || m_Floats.ContainsKey(nameID) || m_Vectors.ContainsKey(nameID) || m_Textures.ContainsKey(nameID);
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => m_Colors[nameID] = value;

@@ -1,4 +1,4 @@
-// Engine stand-in: a mesh; keeps its vertices, uvs, colours and triangles, and computes its bounds.
+// Engine stand-in: a mesh; keeps its vertices, uvs and triangles, and computes its bounds.
 namespace UnityEngine
 {
     public sealed class Mesh : Object
@@ -7,18 +7,13 @@ namespace UnityEngine
 
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public Vector3[] normals { get; set; } = new Vector3[0];
-        public Color[] colors { get; set; } = new Color[0];
         public int[] triangles { get; set; } = new int[0];
-        public int vertexCount => m_Vertices.Length;
         public Bounds bounds { get; set; }
 
         public void Clear()
         {
             m_Vertices = new Vector3[0];
             uv = new Vector2[0];
-            normals = new Vector3[0];
-            colors = new Color[0];
             triangles = new int[0];
         }
 
@@ -33,7 +28,5 @@ namespace UnityEngine
             }
             bounds = new Bounds((min + max) * 0.5f, max - min);
         }
-
-        public void RecalculateNormals() { }
     }
 }

@@ -14,8 +14,7 @@ namespace UnityEngine
 
         public static RenderTexture active { get; set; }
 
-        public bool Create() => true;
-        public void Release() { }
-        public bool IsCreated() => true;
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
+        public static void ReleaseTemporary(RenderTexture temp) { }
     }
 }

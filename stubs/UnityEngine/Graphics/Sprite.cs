@@ -3,36 +3,33 @@ namespace UnityEngine
 {
     public sealed class Sprite : Object
     {
+        Vector2 m_Pivot;
+        float m_PixelsPerUnit = 100f;
+
         Sprite() { }
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; } = 100f;
-        public Vector4 border { get; private set; }
 
-        // Size in world units, centred on the pivot.
+        // Size in world units, placed by the pivot.
         public Bounds bounds
         {
             get
             {
-                Vector3 size = new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f);
-                Vector3 center = new Vector3((rect.width * 0.5f - pivot.x) / pixelsPerUnit, (rect.height * 0.5f - pivot.y) / pixelsPerUnit, 0f);
+                Vector3 size = new Vector3(rect.width / m_PixelsPerUnit, rect.height / m_PixelsPerUnit, 0f);
+                Vector3 center = new Vector3((rect.width * 0.5f - m_Pivot.x) / m_PixelsPerUnit, (rect.height * 0.5f - m_Pivot.y) / m_PixelsPerUnit, 0f);
                 return new Bounds(center, size);
             }
         }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-
-        // pivot is given relative to the rect (0..1), as the engine takes it.
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
+        // pivot is given relative to the rect (0..1).
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
             new Sprite
             {
                 texture = texture,
                 rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit,
+                m_Pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
+                m_PixelsPerUnit = pixelsPerUnit,
                 name = texture != null ? texture.name : ""
             };
     }

@@ -18,16 +18,8 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
 
-        static Texture2D s_Black, s_White;
-        public static Texture2D blackTexture => s_Black ?? (s_Black = Filled(new Color(0f, 0f, 0f, 0f)));
-        public static Texture2D whiteTexture => s_White ?? (s_White = Filled(Color.white));
-
-        static Texture2D Filled(Color color)
-        {
-            var t = new Texture2D(4, 4);
-            for (int i = 0; i < t.m_Pixels.Length; i++) t.m_Pixels[i] = color;
-            return t;
-        }
+        static Texture2D s_Black;
+        public static Texture2D blackTexture => s_Black ?? (s_Black = new Texture2D(4, 4));
 
         void Resize(int width, int height)
         {
@@ -41,24 +33,15 @@ namespace UnityEngine
             if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
+        // Copies from the active render target; nothing is rendered here, so the pixels read are clear.
+        public void ReadPixels(Rect source, int destX, int destY)
         {
-            if (m_Width == 0 || m_Height == 0) return Color.clear;
-            x = Mathf.Clamp(x, 0, m_Width - 1);
-            y = Mathf.Clamp(y, 0, m_Height - 1);
-            return m_Pixels[y * m_Width + x];
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    SetPixel(destX + x, destY + y, Color.clear);
         }
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors != null && colors.Length == m_Pixels.Length) m_Pixels = (Color[])colors.Clone();
-        }
-
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
 
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         // Takes the image size from a PNG or JPEG header; false (and the texture unchanged) for anything else.
         public bool LoadImage(byte[] data) => LoadImage(data, false);

@@ -1,6 +1,7 @@
 // Engine stand-in: Instantiate. Clones a GameObject hierarchy with its components: the serialized fields of each
-// script (public or [SerializeField], of serializable types) are copied, engine components copy all their fields;
-// references to objects inside the cloned hierarchy point to the clones.
+// script (public or [SerializeField], of serializable types) are copied, engine components copy all their fields
+// but [NonSerialized] ones; delegates (listeners added from code) are not copied; references to objects inside the
+// cloned hierarchy point to the clones.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -109,7 +110,7 @@ namespace UnityEngine
                 bool engine = t.Assembly == EngineAssembly;
                 foreach (FieldInfo field in t.GetFields(Flags))
                 {
-                    if (!engine && !IsSerialized(field)) continue;
+                    if (field.IsDefined(typeof(NonSerializedAttribute), false) || (!engine && !IsSerialized(field))) continue;
                     object value = CopyValue(field.GetValue(source), engine, map);
                     if (value != Skip) field.SetValue(copy, value);
                 }
@@ -117,7 +118,7 @@ namespace UnityEngine
         }
 
         static bool IsSerialized(FieldInfo field) =>
-            !field.IsInitOnly && !field.IsDefined(typeof(NonSerializedAttribute), false) && (field.IsPublic || field.IsDefined(typeof(SerializeField), true));
+            !field.IsInitOnly && (field.IsPublic || field.IsDefined(typeof(SerializeField), true));
 
         static object CopyValue(object value, bool engine, Dictionary<object, object> map)
         {
@@ -126,19 +127,27 @@ namespace UnityEngine
             if (value is Object) return value;
             Type type = value.GetType();
             if (type.IsValueType || value is string) return value;
-            if (value is Delegate) return engine ? value : Skip;
+            if (value is Delegate) return Skip;
             if (value is Array array && array.Rank == 1)
             {
                 Array copy = Array.CreateInstance(type.GetElementType(), array.Length);
                 map[value] = copy;
-                for (int i = 0; i < array.Length; i++) copy.SetValue(Element(array.GetValue(i), engine, map), i);
+                for (int i = 0; i < array.Length; i++)
+                {
+                    object item = Element(array.GetValue(i), engine, map);
+                    if (item != Skip) copy.SetValue(item, i);
+                }
                 return copy;
             }
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
             {
                 var copy = (IList)Activator.CreateInstance(type);
                 map[value] = copy;
-                foreach (object item in (IList)value) copy.Add(Element(item, engine, map));
+                foreach (object item in (IList)value)
+                {
+                    object element = Element(item, engine, map);
+                    if (element != Skip) copy.Add(element);
+                }
                 return copy;
             }
             bool ownType = type.Assembly == EngineAssembly || (type.IsDefined(typeof(SerializableAttribute), false) && !IsSystem(type));
@@ -151,13 +160,17 @@ namespace UnityEngine
                 CopyFields(value, copy, type, map);
                 return copy;
             }
-            return engine ? value : Skip;
+            if (!engine) return Skip;
+            // Another collection of an engine component (a dictionary of parameters...): a copy of it, not the same one.
+            if (value is IEnumerable && type.GetConstructor(new[] { type }) != null) return Activator.CreateInstance(type, value);
+            return value;
         }
 
+        // An element of an array or list: what can't be copied is shared, but delegates are left out.
         static object Element(object item, bool engine, Dictionary<object, object> map)
         {
             object copy = CopyValue(item, engine, map);
-            return copy == Skip ? item : copy;
+            return copy == Skip && !(item is Delegate) ? item : copy;
         }
 
         static bool IsSystem(Type type)

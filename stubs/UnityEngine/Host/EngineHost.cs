@@ -25,7 +25,7 @@ namespace UnityEngine
 
         public static bool QuitRequested => Application.s_QuitRequested;
 
-        // Runs one frame, with the given time step (default: 1/60 s).
+        // Runs one frame, then advances the time by deltaTime (default: 1/60 s).
         public static void Step(float deltaTime = DefaultDeltaTime) => PlayerLoop.Frame(deltaTime);
 
         // Runs frames at Application.targetFrameRate (60 when unset) until Application.Quit, then shuts down.
@@ -36,11 +36,12 @@ namespace UnityEngine
             PlayerLoop.SendToAll("OnApplicationFocus", true);
             while (!Application.s_QuitRequested)
             {
-                double now = clock.Elapsed.TotalSeconds;
-                float delta = (float)Math.Min(now - last, MaximumDeltaTime);
-                last = now;
-                PlayerLoop.Frame(Time.frameCount == 0 ? 0f : delta);
                 int rate = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
+                double now = clock.Elapsed.TotalSeconds;
+                // The time the frame took is known once it has run: the last frame's length stands in for it.
+                float delta = last == 0 ? 1f / rate : (float)Math.Min(now - last, MaximumDeltaTime);
+                last = now;
+                PlayerLoop.Frame(delta);
                 double wait = last + 1.0 / rate - clock.Elapsed.TotalSeconds;
                 if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
             }

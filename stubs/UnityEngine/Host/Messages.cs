@@ -34,16 +34,6 @@ namespace UnityEngine
             if (m != null) Invoke(target, m, new object[] { argument });
         }
 
-        // SendMessage: a method of that name taking the value, or taking nothing.
-        internal static bool Send(Object target, string name, object value)
-        {
-            MethodInfo m = Find(target.GetType(), name, 1);
-            if (m != null) { Invoke(target, m, new[] { value }); return true; }
-            m = Find(target.GetType(), name, 0);
-            if (m != null) { Invoke(target, m, null); return true; }
-            return false;
-        }
-
         static object Invoke(Object target, MethodInfo m, object[] arguments)
         {
             try

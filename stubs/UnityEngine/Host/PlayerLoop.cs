@@ -1,5 +1,6 @@
 // Engine stand-in: the life cycle of behaviours, coroutines, delayed calls, pending destroys and async operations,
 // run one frame at a time by EngineHost.
+using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -191,16 +192,29 @@ namespace UnityEngine
             {
                 if (call.time > Time.time) continue;
                 s_Invokes.Remove(call);
-                if (!call.target.m_Destroyed && !Messages.Send(call.target, call.method, null))
-                    Debug.LogError($"Trying to Invoke method: {call.target.GetType().Name}.{call.method} couldn't be called.");
+                if (call.target.m_Destroyed) continue;
+                if (Messages.Find(call.target.GetType(), call.method, 0) != null) Messages.Call(call.target, call.method);
+                else Debug.LogError($"Trying to Invoke method: {call.target.GetType().Name}.{call.method} couldn't be called.");
             }
 
             foreach (AsyncOperation operation in s_Operations.ToArray())
             {
-                if (operation.m_Poll == null || operation.m_Poll(operation))
+                try
                 {
-                    s_Operations.Remove(operation);
+                    if (operation.m_Poll != null && !operation.m_Poll(operation)) continue;
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+                s_Operations.Remove(operation);
+                try
+                {
                     operation.Finish();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
                 }
             }
 

@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
 
     public sealed class ParticleSystem : Component
     {
@@ -14,8 +13,6 @@ namespace UnityEngine
         internal int m_MaxParticles = 1000;
         internal ParticleSystemSimulationSpace m_SimulationSpace;
         internal MinMaxGradient m_StartColor = new MinMaxGradient(Color.white);
-        internal float m_Duration = 5f;
-        internal bool m_Loop = true;
         internal bool m_ColorBySpeedEnabled;
         internal MinMaxGradient m_ColorBySpeed = new MinMaxGradient(Color.white);
 
@@ -26,18 +23,14 @@ namespace UnityEngine
             public float remainingLifetime { get; set; }
             public float startLifetime { get; set; }
             public Color32 startColor { get; set; }
-            public float startSize { get; set; }
-            public Vector3 rotation3D { get; set; }
             public uint randomSeed { get; set; }
         }
 
         // A gradient setting given as one colour or two (the gradients themselves are not kept).
         public struct MinMaxGradient
         {
-            public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = color; colorMin = color; colorMax = color; }
-            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; color = max; }
+            public MinMaxGradient(Color color) : this() { this.color = color; colorMin = color; colorMax = color; }
 
-            public ParticleSystemGradientMode mode { get; set; }
             public Color color { get; set; }
             public Color colorMin { get; set; }
             public Color colorMax { get; set; }
@@ -54,8 +47,6 @@ namespace UnityEngine
             public int maxParticles { get => m_System.m_MaxParticles; set => m_System.m_MaxParticles = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => m_System.m_SimulationSpace; set => m_System.m_SimulationSpace = value; }
             public MinMaxGradient startColor { get => m_System.m_StartColor; set => m_System.m_StartColor = value; }
-            public float duration { get => m_System.m_Duration; set => m_System.m_Duration = value; }
-            public bool loop { get => m_System.m_Loop; set => m_System.m_Loop = value; }
         }
 
         public struct ColorBySpeedModule
@@ -71,32 +62,19 @@ namespace UnityEngine
         public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule(this);
 
         public bool isPlaying { get; private set; }
-        public bool isStopped => !isPlaying;
-        public bool isEmitting => false;
-        public float time { get; set; }
         public int particleCount => m_Particles.Length;
 
-        public void Play() => Play(true);
-        public void Play(bool withChildren)
+        public void Play()
         {
             isPlaying = true;
-            if (withChildren) foreach (ParticleSystem child in Children()) child.Play(false);
+            foreach (ParticleSystem child in Children()) child.isPlaying = true;
         }
 
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             isPlaying = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) m_Particles = new Particle[0];
             if (withChildren) foreach (ParticleSystem child in Children()) child.Stop(false, stopBehavior);
-        }
-
-        public void Clear() => Clear(true);
-        public void Clear(bool withChildren)
-        {
-            m_Particles = new Particle[0];
-            if (withChildren) foreach (ParticleSystem child in Children()) child.Clear(false);
         }
 
         ParticleSystem[] Children() => Array.FindAll(GetComponentsInChildren<ParticleSystem>(true), p => p != this);
@@ -114,7 +92,5 @@ namespace UnityEngine
             m_Particles = new Particle[Math.Max(0, size)];
             Array.Copy(particles, m_Particles, m_Particles.Length);
         }
-
-        public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length);
     }
 }

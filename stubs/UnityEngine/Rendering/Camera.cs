@@ -12,13 +12,11 @@ namespace UnityEngine
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
         public DepthTextureMode depthTextureMode { get; set; }
         public Rendering.OpaqueSortMode opaqueSortMode { get; set; }
@@ -35,7 +33,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera[] allCameras => s_Enabled.ToArray();
         public static int allCamerasCount => s_Enabled.Count;
 
         public static int GetAllCameras(Camera[] cameras)
@@ -59,9 +56,6 @@ namespace UnityEngine
             }
         }
 
-        public int pixelWidth => (int)pixelRect.width;
-        public int pixelHeight => (int)pixelRect.height;
-
         public float aspect
         {
             get
@@ -72,8 +66,6 @@ namespace UnityEngine
             }
             set => m_Aspect = value;
         }
-
-        public void ResetAspect() => m_Aspect = -1f;
 
         // Half the height and width of the view at distance z in front of the camera.
         Vector2 HalfExtents(float z)

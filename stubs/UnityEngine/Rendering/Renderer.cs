@@ -18,7 +18,6 @@ namespace UnityEngine
             set => sortingLayerID = SortingLayer.NameToID(value);
         }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
         public Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         public Material sharedMaterial
@@ -38,6 +37,7 @@ namespace UnityEngine
             set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); m_Instanced = false; }
         }
 
+        // A material set here is the renderer's own: reading it back gives the same object.
         public Material material
         {
             get
@@ -45,7 +45,11 @@ namespace UnityEngine
                 Instance();
                 return sharedMaterial;
             }
-            set => sharedMaterial = value;
+            set
+            {
+                sharedMaterial = value;
+                m_Instanced = true;
+            }
         }
 
         public Material[] materials
@@ -55,7 +59,11 @@ namespace UnityEngine
                 Instance();
                 return sharedMaterials;
             }
-            set => sharedMaterials = value;
+            set
+            {
+                sharedMaterials = value;
+                m_Instanced = true;
+            }
         }
 
         void Instance()
@@ -69,8 +77,6 @@ namespace UnityEngine
                 }
             m_Instanced = true;
         }
-
-        public bool HasPropertyBlock() => m_Block != null;
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {

@@ -1,8 +1,6 @@
 // Engine stand-in: renders a sprite (nothing is drawn); keeps the sprite, colour and size set.
 namespace UnityEngine
 {
-    public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
-
     public sealed class SpriteRenderer : Renderer
     {
         Sprite m_Sprite;
@@ -14,14 +12,13 @@ namespace UnityEngine
             set
             {
                 m_Sprite = value;
-                if (value != null && drawMode == SpriteDrawMode.Simple) m_Size = value.bounds.size;
+                if (value != null) m_Size = value.bounds.size;
             }
         }
 
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
         public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
         public Vector2 size { get => m_Size; set => m_Size = value; }
     }
 }

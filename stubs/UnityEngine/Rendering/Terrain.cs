@@ -5,8 +5,6 @@ namespace UnityEngine
     {
         public TerrainData terrainData { get; set; } = new TerrainData();
 
-        public static Terrain activeTerrain => Object.FindObjectOfType<Terrain>();
-
         // Height of the terrain surface below a world position, relative to the terrain's own position.
         public float SampleHeight(Vector3 worldPosition) => 0f;
     }

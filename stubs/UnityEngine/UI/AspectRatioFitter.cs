@@ -1,8 +1,11 @@
-// Engine stand-in: (draft)
-using UnityEngine;
+// Engine stand-in: keeps a rect at an aspect ratio (no layout is computed here).
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class AspectRatioFitter : UIBehaviour { }
+    [RequireComponent(typeof(RectTransform))]
+    public class AspectRatioFitter : UIBehaviour
+    {
+        protected AspectRatioFitter() { }
+    }
 }

@@ -1,4 +1,5 @@
-// Engine stand-in: a UI canvas; keeps its settings. A root canvas in screen space covers the screen.
+// Engine stand-in: a UI canvas; keeps its settings. A root canvas in screen space covers the screen: it is placed,
+// scaled and sized by the engine (over the screen, or in front of its camera at planeDistance).
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
@@ -19,8 +20,6 @@ namespace UnityEngine
             get => SortingLayer.IDToName(sortingLayerID);
             set => sortingLayerID = SortingLayer.NameToID(value);
         }
-        public bool pixelPerfect { get; set; }
-        public float referencePixelsPerUnit { get; set; } = 100f;
 
         // Only a root canvas has its own scale factor; nested ones use the root's.
         public float scaleFactor
@@ -52,8 +51,27 @@ namespace UnityEngine
             }
         }
 
-        public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
+        void OnEnable() => Drive();
+        void LateUpdate() => Drive();
 
-        public static void ForceUpdateCanvases() { }
+        void Drive()
+        {
+            if (renderMode == RenderMode.WorldSpace || !isRootCanvas) return;
+            float scale = m_ScaleFactor > 0f ? m_ScaleFactor : 1f;
+            Camera cam = renderMode == RenderMode.ScreenSpaceCamera ? worldCamera : null;
+            if (cam == null)
+            {
+                transform.localPosition = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+                transform.localRotation = Quaternion.identity;
+                transform.localScale = new Vector3(scale, scale, scale);
+                return;
+            }
+            // One canvas unit covers one screen pixel at planeDistance in front of the camera.
+            float height = cam.orthographic ? cam.orthographicSize * 2f : 2f * planeDistance * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float unit = Screen.height > 0 ? height / Screen.height * scale : 1f;
+            transform.position = cam.transform.position + cam.transform.forward * planeDistance;
+            transform.rotation = cam.transform.rotation;
+            transform.localScale = new Vector3(unit, unit, unit);
+        }
     }
 }

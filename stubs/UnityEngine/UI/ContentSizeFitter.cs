@@ -1,8 +1,13 @@
-// Engine stand-in: (draft)
-using UnityEngine;
+// Engine stand-in: sizes a rect to its content (no layout is computed here).
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class ContentSizeFitter : UIBehaviour { }
+    [RequireComponent(typeof(RectTransform))]
+    public class ContentSizeFitter : UIBehaviour
+    {
+        protected ContentSizeFitter() { }
+
+        public virtual void SetLayoutHorizontal() { }
+    }
 }

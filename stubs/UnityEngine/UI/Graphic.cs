@@ -5,10 +5,9 @@ using UnityEngine.EventSystems;
 namespace UnityEngine.UI
 {
     [RequireComponent(typeof(RectTransform))]
-    public abstract class Graphic : UIBehaviour, ICanvasElement
+    public abstract class Graphic : UIBehaviour
     {
         static Material s_DefaultUI;
-        public static Material defaultGraphicMaterial => s_DefaultUI ?? (s_DefaultUI = new Material(Shader.Find("UI/Default")));
 
         [SerializeField] protected Material m_Material;
         [SerializeField] Color m_Color = Color.white;
@@ -19,15 +18,12 @@ namespace UnityEngine.UI
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
 
-        public virtual Material defaultMaterial => defaultGraphicMaterial;
+        // Without a material of its own a graphic uses the shared default UI material.
         public virtual Material material
         {
-            get => m_Material != null ? m_Material : defaultMaterial;
+            get => m_Material != null ? m_Material : s_DefaultUI ?? (s_DefaultUI = new Material(Shader.Find("UI/Default")));
             set => m_Material = value;
         }
-        public virtual Material materialForRendering => material;
-
-        public virtual Texture mainTexture => Texture2D.whiteTexture;
 
         public RectTransform rectTransform => transform as RectTransform;
 
@@ -42,17 +38,8 @@ namespace UnityEngine.UI
             }
         }
 
-        public int depth => -1;
-
-        public virtual void SetAllDirty() { }
-        public virtual void SetLayoutDirty() { }
         public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
         public virtual void SetNativeSize() { }
-
-        public virtual void Rebuild(CanvasUpdate update) { }
-        public virtual void LayoutComplete() { }
-        public virtual void GraphicUpdateComplete() { }
 
         // Fills the mesh with the graphic's rectangle (a quad in the rect, in the graphic's colour).
         protected virtual void OnPopulateMesh(VertexHelper vh)

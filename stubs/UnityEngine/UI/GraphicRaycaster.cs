@@ -9,9 +9,6 @@ namespace UnityEngine.UI
     {
         public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
 
-        public bool ignoreReversedGraphics = true;
-        public BlockingObjects blockingObjects = BlockingObjects.None;
-
         protected GraphicRaycaster() { }
 
         public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }

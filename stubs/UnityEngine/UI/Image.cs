@@ -14,26 +14,20 @@ namespace UnityEngine.UI
         protected Image() { }
 
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
-        public Sprite overrideSprite { get => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite; set => m_OverrideSprite = value; }
-        Sprite m_OverrideSprite;
 
         public Type type { get => m_Type; set => m_Type = value; }
         public FillMethod fillMethod { get => m_FillMethod; set => m_FillMethod = value; }
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
         public bool fillClockwise { get; set; } = true;
         public int fillOrigin { get; set; }
-        public bool fillCenter { get; set; } = true;
         public bool preserveAspect { get; set; }
-        public float alphaHitTestMinimumThreshold { get; set; }
-
-        public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : base.mainTexture;
 
         // Sizes the rect to the sprite's pixel size.
         public override void SetNativeSize()
         {
-            if (overrideSprite == null || rectTransform == null) return;
+            if (m_Sprite == null || rectTransform == null) return;
             rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = overrideSprite.rect.size;
+            rectTransform.sizeDelta = m_Sprite.rect.size;
         }
     }
 }

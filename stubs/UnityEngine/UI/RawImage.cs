@@ -11,8 +11,6 @@ namespace UnityEngine.UI
         public Texture texture { get => m_Texture; set => m_Texture = value; }
         public Rect uvRect { get => m_UVRect; set => m_UVRect = value; }
 
-        public override Texture mainTexture => m_Texture != null ? m_Texture : base.mainTexture;
-
         public override void SetNativeSize()
         {
             if (m_Texture == null || rectTransform == null) return;

@@ -4,7 +4,6 @@ namespace UnityEngine
 {
     public class RectTransform : Transform
     {
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
         public enum Axis { Horizontal = 0, Vertical = 1 }
 
         Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
@@ -14,18 +13,17 @@ namespace UnityEngine
 
         protected internal RectTransform() { }
 
-        // Size of the rectangle the anchors refer to: the parent's rect, or the screen for a screen-space canvas.
-        Vector2 ParentSize()
+        // A root canvas in screen space is the size of the screen (in canvas units); -1 for any other rect.
+        Vector2 RootCanvasSize()
         {
-            if (parent is RectTransform p) return p.rect.size;
             Canvas canvas = GetComponent<Canvas>();
-            if (canvas != null && canvas.renderMode != RenderMode.WorldSpace)
-            {
-                float scale = canvas.scaleFactor > 0f ? canvas.scaleFactor : 1f;
-                return new Vector2(Screen.width / scale, Screen.height / scale);
-            }
-            return Vector2.zero;
+            if (canvas == null || canvas.renderMode == RenderMode.WorldSpace || !canvas.isRootCanvas) return new Vector2(-1f, -1f);
+            float scale = canvas.scaleFactor > 0f ? canvas.scaleFactor : 1f;
+            return new Vector2(Screen.width / scale, Screen.height / scale);
         }
+
+        // Size of the rectangle the anchors refer to: the parent's rect.
+        Vector2 ParentSize() => parent is RectTransform p ? p.rect.size : Vector2.zero;
 
         Vector2 AnchorReference()
         {
@@ -39,6 +37,8 @@ namespace UnityEngine
         {
             get
             {
+                Vector2 screen = RootCanvasSize();
+                if (screen.x >= 0f) return new Rect(-m_Pivot.x * screen.x, -m_Pivot.y * screen.y, screen.x, screen.y);
                 Vector2 parentSize = ParentSize();
                 float w = parentSize.x * (m_AnchorMax.x - m_AnchorMin.x) + m_SizeDelta.x;
                 float h = parentSize.y * (m_AnchorMax.y - m_AnchorMin.y) + m_SizeDelta.y;
@@ -58,12 +58,6 @@ namespace UnityEngine
                 Vector2 p = AnchorReference() + value;
                 localPosition = new Vector3(p.x, p.y, localPosition.z);
             }
-        }
-
-        public Vector3 anchoredPosition3D
-        {
-            get { Vector2 a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); }
-            set { anchoredPosition = new Vector2(value.x, value.y); Vector3 lp = localPosition; localPosition = new Vector3(lp.x, lp.y, value.z); }
         }
 
         // Changing the anchors or the pivot keeps the anchored position, as the engine does.
@@ -102,27 +96,6 @@ namespace UnityEngine
             s[i] = size - parentSize[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
             sizeDelta = s;
         }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchor = end ? 1f : 0f;
-            Vector2 a = anchoredPosition;
-            Vector2 min = m_AnchorMin, max = m_AnchorMax, s = m_SizeDelta;
-            min[axis] = anchor;
-            max[axis] = anchor;
-            s[axis] = size;
-            m_AnchorMin = min;
-            m_AnchorMax = max;
-            anchoredPosition = a;
-            sizeDelta = s;
-            a = anchoredPosition;
-            a[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis];
-            anchoredPosition = a;
-        }
-
-        public void ForceUpdateRectTransforms() { }
 
         // Corners in order bottom-left, top-left, top-right, bottom-right.
         public void GetLocalCorners(Vector3[] fourCornersArray)

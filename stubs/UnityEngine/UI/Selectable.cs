@@ -1,6 +1,5 @@
 // Engine stand-in: base of the interactive UI controls. Keeps interactable, transition settings and navigation;
 // tracks pointer and selection state, and asks the CanvasGroups above it whether interaction is allowed.
-using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -12,13 +11,9 @@ namespace UnityEngine.UI
 
         protected enum SelectionState { Normal = 0, Highlighted = 1, Pressed = 2, Selected = 3, Disabled = 4 }
 
-        static readonly List<Selectable> s_Selectables = new List<Selectable>();
-        public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
-
         [SerializeField] Navigation m_Navigation = Navigation.defaultNavigation;
         [SerializeField] Transition m_Transition = Transition.ColorTint;
         [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
-        [SerializeField] SpriteState m_SpriteState;
         [SerializeField] AnimationTriggers m_AnimationTriggers = new AnimationTriggers();
         [SerializeField] bool m_Interactable = true;
         [SerializeField] Graphic m_TargetGraphic;
@@ -30,9 +25,7 @@ namespace UnityEngine.UI
         public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
         public Transition transition { get => m_Transition; set => m_Transition = value; }
         public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
-        public SpriteState spriteState { get => m_SpriteState; set => m_SpriteState = value; }
         public AnimationTriggers animationTriggers { get => m_AnimationTriggers; set => m_AnimationTriggers = value; }
-        public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
         public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
         public Animator animator => GetComponent<Animator>();
 
@@ -49,20 +42,13 @@ namespace UnityEngine.UI
             }
         }
 
-        // False when this control or a CanvasGroup above it (up to one that ignores its parents) blocks interaction.
+        // False when this control or an enabled CanvasGroup above it blocks interaction.
         public virtual bool IsInteractable()
         {
             if (!m_Interactable) return false;
             for (Transform t = transform; t != null; t = t.parent)
-            {
-                bool ignoreParents = false;
                 foreach (CanvasGroup g in t.GetComponents<CanvasGroup>())
-                {
                     if (g.enabled && !g.interactable) return false;
-                    if (g.ignoreParentGroups) ignoreParents = true;
-                }
-                if (ignoreParents) break;
-            }
             return true;
         }
 
@@ -78,7 +64,6 @@ namespace UnityEngine.UI
             }
         }
 
-        protected bool IsHighlighted() => IsActive() && IsInteractable() && m_PointerInside && !m_PointerDown;
         protected bool IsPressed() => IsActive() && IsInteractable() && m_PointerDown;
 
         // Tints the target graphic or sets the animator trigger of the state, as the transition says.
@@ -119,7 +104,7 @@ namespace UnityEngine.UI
 
         public virtual void Select()
         {
-            if (EventSystem.current == null || EventSystem.current.alreadySelecting) return;
+            if (EventSystem.current == null) return;
             EventSystem.current.SetSelectedGameObject(gameObject);
             m_HasSelection = true;
             Evaluate();
@@ -168,13 +153,11 @@ namespace UnityEngine.UI
         protected override void OnEnable()
         {
             base.OnEnable();
-            s_Selectables.Add(this);
             DoStateTransition(currentSelectionState, true);
         }
 
         protected override void OnDisable()
         {
-            s_Selectables.Remove(this);
             m_PointerInside = m_PointerDown = m_HasSelection = false;
             base.OnDisable();
         }
@@ -200,14 +183,6 @@ namespace UnityEngine.UI
             colorMultiplier = 1f,
             fadeDuration = 0.1f
         };
-    }
-
-    public struct SpriteState
-    {
-        public Sprite highlightedSprite { get; set; }
-        public Sprite pressedSprite { get; set; }
-        public Sprite selectedSprite { get; set; }
-        public Sprite disabledSprite { get; set; }
     }
 
     [System.Serializable]

@@ -35,10 +35,8 @@ namespace UnityEngine.UI
         public bool isOn
         {
             get => m_IsOn;
-            set => Set(value, true);
+            set => Set(value);
         }
-
-        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
 
         void SetToggleGroup(ToggleGroup newGroup, bool setMemberValue)
         {
@@ -48,7 +46,7 @@ namespace UnityEngine.UI
             if (newGroup != null && m_IsOn && IsActive()) newGroup.NotifyToggleOn(this);
         }
 
-        void Set(bool value, bool sendCallback)
+        void Set(bool value)
         {
             if (m_IsOn == value) return;
             m_IsOn = value;
@@ -57,11 +55,11 @@ namespace UnityEngine.UI
                 if (m_IsOn || (!m_Group.AnyTogglesOn() && !m_Group.allowSwitchOff))
                 {
                     m_IsOn = true;
-                    m_Group.NotifyToggleOn(this, sendCallback);
+                    m_Group.NotifyToggleOn(this);
                 }
             }
             PlayEffect(toggleTransition == ToggleTransition.None);
-            if (sendCallback) onValueChanged.Invoke(m_IsOn);
+            onValueChanged.Invoke(m_IsOn);
         }
 
         void PlayEffect(bool instant)

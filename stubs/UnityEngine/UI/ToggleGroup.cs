@@ -1,4 +1,4 @@
-// Engine stand-in: keeps at most one of its toggles on (exactly one unless allowSwitchOff).
+// Engine stand-in: keeps exactly one of its toggles on (at most one if allowSwitchOff).
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -13,15 +13,11 @@ namespace UnityEngine.UI
 
         public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
 
-        public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
+        public void NotifyToggleOn(Toggle toggle)
         {
             if (toggle == null || !m_Toggles.Contains(toggle)) return;
             foreach (Toggle t in m_Toggles.ToArray())
-            {
-                if (t == toggle) continue;
-                if (sendCallback) t.isOn = false;
-                else t.SetIsOnWithoutNotify(false);
-            }
+                if (t != toggle) t.isOn = false;
         }
 
         public void RegisterToggle(Toggle toggle)
@@ -34,24 +30,8 @@ namespace UnityEngine.UI
 
         public bool AnyTogglesOn() => m_Toggles.Exists(t => t.isOn);
 
-        public IEnumerable<Toggle> ActiveToggles() => m_Toggles.FindAll(t => t.isOn);
-
-        public Toggle GetFirstActiveToggle() => m_Toggles.Find(t => t.isOn);
-
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool old = m_AllowSwitchOff;
-            m_AllowSwitchOff = true;
-            foreach (Toggle t in m_Toggles.ToArray())
-            {
-                if (sendCallback) t.isOn = false;
-                else t.SetIsOnWithoutNotify(false);
-            }
-            m_AllowSwitchOff = old;
-        }
-
-        // With switching off not allowed, a group with toggles keeps the first one on.
-        public void EnsureValidState()
+        // With switching off not allowed, a group with toggles keeps the first one on; only one stays on.
+        void EnsureValidState()
         {
             if (!allowSwitchOff && !AnyTogglesOn() && m_Toggles.Count != 0) m_Toggles[0].isOn = true;
             List<Toggle> on = m_Toggles.FindAll(t => t.isOn);

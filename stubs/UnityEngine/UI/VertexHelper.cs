@@ -9,7 +9,6 @@ namespace UnityEngine.UI
         readonly List<int> m_Indices = new List<int>();
 
         public int currentVertCount => m_Vertices.Count;
-        public int currentIndexCount => m_Indices.Count;
 
         public void Clear()
         {
@@ -21,11 +20,7 @@ namespace UnityEngine.UI
 
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0)
         {
-            UIVertex v = UIVertex.simpleVert;
-            v.position = position;
-            v.color = color;
-            v.uv0 = uv0;
-            m_Vertices.Add(v);
+            m_Vertices.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
         }
 
         public void AddTriangle(int idx0, int idx1, int idx2)
@@ -38,12 +33,6 @@ namespace UnityEngine.UI
         public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = m_Vertices[i];
 
         public void SetUIVertex(UIVertex vertex, int i) => m_Vertices[i] = vertex;
-
-        public void GetUIVertexStream(List<UIVertex> stream)
-        {
-            stream.Clear();
-            foreach (int i in m_Indices) stream.Add(m_Vertices[i]);
-        }
 
         public void Dispose() => Clear();
     }

@@ -31,6 +31,23 @@ namespace BrisaTec.Util.Versioner
 		}
 
 		/// <summary>
+		/// Removes key and gives its value when the value is a T; false (nothing removed) when the
+		/// key is missing or holds something else.
+		/// </summary>
+		public static bool Remove<T>(this Dictionary<string, object> data, string key, out T value)
+		{
+			object obj;
+			if (data.TryGetValue(key, out obj) && obj is T)
+			{
+				value = (T)obj;
+				data.Remove(key);
+				return true;
+			}
+			value = default(T);
+			return false;
+		}
+
+		/// <summary>
 		/// Removes key if present; says whether it was.
 		/// </summary>
 		public static bool TryDeleteKey(this Dictionary<string, object> data, string key)
