@@ -158,8 +158,9 @@ namespace BrisaTec.Ccg
         if (c.playouts < candidate.playouts)
           candidate = c;
 
-      candidate.totalScore += Playout(candidate.state) + candidate.move.scoreModifier;
+      candidate.totalScore += Playout(candidate.state, out int depth) + candidate.move.scoreModifier;
       ++candidate.playouts;
+      candidate.depth = Math.Max(candidate.depth, depth);
 
       Candidate best = findBest();
       if (best != leader)
@@ -176,15 +177,15 @@ namespace BrisaTec.Ccg
       if (best == null)
         return false;
 
-      bestAction = best.move.action;
-      bestScore = best.Score;
-      bestDepth = best.depth;
-      scoreModifier = best.move.scoreModifier;
-
       StringBuilder sb = new StringBuilder();
       foreach (Candidate c in candidates)
         sb.AppendFormat(" {0} {1}: score {2} ({3} playouts)\n", c == best ? "*" : " ", c.move.action.GetDesc(root), c.Score, c.playouts);
       moveList = sb.ToString();
+
+      bestAction = best.move.action;
+      bestScore = best.Score;
+      bestDepth = best.depth;
+      scoreModifier = best.move.scoreModifier;
       return true;
     }
 
@@ -248,13 +249,14 @@ namespace BrisaTec.Ccg
     }
 
     /// <summary>
-    /// Plays on from a clone of state and scores where it stops. A finished game's score is
-    /// scaled by quickKillScoreFactor once per turn played, so a quicker win scores higher.
+    /// Plays on from a clone of state and scores where it stops; depth is the number of turn
+    /// changes played. A finished game's score is scaled by quickKillScoreFactor once per turn
+    /// played, so a quicker win scores higher.
     /// </summary>
-    protected float Playout(SGame state)
+    protected float Playout(SGame state, out int depth)
     {
       state = state.Clone(true);
-      int depth = 0;
+      depth = 0;
       int turn = state.Turn;
       for (int step = 0; step < MaxPlayoutActions && !state.IsGameOver && depth < aiData.halfDepths; ++step)
       {

@@ -41,6 +41,7 @@ namespace UnityEngine.UI
         public TouchScreenKeyboardType keyboardType { get; set; }
         public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
         public bool isFocused => m_Focused;
+        public bool wasCanceled => false;
 
         public int characterLimit
         {
