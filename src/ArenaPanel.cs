@@ -89,7 +89,7 @@ namespace BrisaTec.Ccg
             System.TimeSpan timeSpan = System.TimeSpan.FromSeconds(XMath.Clamp(energyMax - energy, 0, energyMax));
             string countdownText = Localization.GetCountdownTimer("ArenaFreeEntryCountdown", timeSpan);
 
-            int goldReward = BaseGameMode.EstimateTrickleGoldReward(ClientController.Instance.GameSettings, ClientController.Instance.PlayerData, guildActive: true, winStreakActive: true, rewardMult: 1.0f, out bool rewardCapped);
+            int goldReward = BaseGameMode.EstimateTrickleGoldReward(ClientController.Instance.GameSettings, ClientController.Instance.PlayerData, hadHumanOpponent: true, isWinner: true, gameTypeScaler: 1.0f, out bool rewardCapped);
             var uiData = GameDatabase.UiData;
             // The highlight colour is used only when the estimate reports the gold reward as
             // capped, so the cap shows up inside the instruction text.

@@ -277,7 +277,7 @@ namespace BrisaTec.Ccg
       for ( ManaType color = ManaType.Blue; (int)color < 6; ++color ) {
         AvailableDraftColors.Add( color );
       }
-      DraftState = new SDraft( rng, draftParams, Relics, Collection, AvailableDraftColors, availablePrestigeCards );
+      DraftState = new SDraft( rng, draftParams, Relics, Collection, AvailableDraftColors, availablePrestigeCards, 0 );
       MinDeckSize = draftParams.MinDeckSize;
       Stages = null;
       return true;
@@ -404,7 +404,7 @@ namespace BrisaTec.Ccg
     }
 
     public Rewards GetRewards( IRng rng, GameSetup gameSetup, IServerSettings serverSettings, IPlayerData playerData, GameResult gameResult ) {
-      var rewards = BaseGameMode.GetStandardRewards( rng, gameSetup, serverSettings, playerData, gameResult, "Arena", gameScalingFactor: 1f, awardQuestScore: true, awardMmr: true, awardBrawlRp: false, awardFullChestOrStampRewards: false, awardRoleBadges: false, awardXpMultiplier: true, awardMagicDust: true );
+      var rewards = BaseGameMode.GetStandardRewards( rng, gameSetup, serverSettings, playerData, gameResult, "Arena", gameTypeScaler: 1f, rewardTrickleGold: true, rewardExperience: true, rewardDailyWins: false, rewardEmblems: false, rewardUnownedRelic: false, rewardPortrait: true, rewardCardback: true );
 
       // transform gold reward into escrow
       foreach ( var reward in rewards ) {

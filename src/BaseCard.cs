@@ -920,7 +920,7 @@ namespace BrisaTec.Ccg
 			});
 		}
 
-		public void SetContainer(ICardContainer container, int index)
+		public void SetContainer(ICardContainer container, int index = 0)
 		{
 			SetVisualContainer(null, 0);
 			SetLogicalContainer(null);
@@ -929,7 +929,7 @@ namespace BrisaTec.Ccg
 			SetVisualContainer(container, index);
 		}
 
-		public bool SetContainerZoomAware(ICardContainer container, int index)
+		public bool SetContainerZoomAware(ICardContainer container, int index = 0)
 		{
 			if(ZoomLocked)
 			{
@@ -1387,7 +1387,7 @@ namespace BrisaTec.Ccg
 		/// Shows the card at the given alpha, either snapping to it or lerping to it.
 		/// While lerping or partially shown the face imposter is used; when the lerp completes at 0 the card is deactivated.
 		/// </summary>
-		public virtual void ShowCard(float alpha, bool lerp)
+		public virtual void ShowCard(float alpha = 1f, bool lerp = true)
 		{
 			if(!XDebug.Verify(gameObject != null)) return;
 

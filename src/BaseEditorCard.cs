@@ -106,7 +106,7 @@ namespace BrisaTec.Ccg {
 		public bool			HasTooltipCollection {
 			get {
 				SAbilities def = default(SAbilities);
-				return CardTooltipCollection.HasTooltips(gameObject, CardData, def, CardData.Energy);
+				return CardTooltipCollection.HasTooltips(gameObject, CardData, def, CardData.Energy, true);
 			}
 		}
 		public bool IsPathCard {

@@ -253,7 +253,7 @@ namespace BrisaTec.Ccg
 			
 			// Selection goes through a game action. The result reports whether the controller
 			// actually took the card, which can be false.
-			GamePerformer.Instance.Perform(new HandCardSelect(selectionController.Player, card));
+			GamePerformer.Instance.Perform(new HandCardSelect(selectionController.Player, card, true));
 
 			return selectionController.IsSelected(card);
 		}

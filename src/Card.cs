@@ -3789,7 +3789,7 @@ public class Card : BaseCard, ISettingsChangeHandler {
     /// A spectator must not see a partly faded hidden card. Fades and lerps on cards that are not
     /// visible are rounded to fully shown or fully hidden. For example, alpha 0.2 becomes 0.
     /// </summary>
-    public override void ShowCard(float alpha, bool lerp) {
+    public override void ShowCard(float alpha = 1f, bool lerp = true) {
         if (GameRecorder.IsSpectator) {
             if ((lerp || (alpha > 0 && alpha < 1)) && !IsVisible) {
                 lerp = false;

@@ -180,7 +180,7 @@ namespace BrisaTec.Ccg
 			{
 				canvasGroup.interactable	= true;
 
-				filters.InitButtons(ToggleFilter, s_collection);
+				filters.InitButtons(ToggleFilter, s_collection, null, false);
 				filters.InitButtonShowVariants((value) => { onShowVariantsToggled(value); }, GlobalSingleton<SettingsController>.GetOrCreateInstance().CollectionShowVariants);
 
 				ICardCollection	collection = s_collection;

@@ -1195,7 +1195,7 @@ namespace BrisaTec.Ccg
 				editorCard.AllowGallery = gallery;
 				editorCard.Count = count;
 				editorCard.Phantom = phantom;
-				editorCard.Setup(forceUpdate: true);
+				editorCard.Setup(force: true);
 				if (SlugMode)
 				{
 					editorCard.SetActive(active: false);
@@ -1215,7 +1215,7 @@ namespace BrisaTec.Ccg
 			}
 			editorCard2.info = editorCardInfo;
 			editorCard2.DisableInteractableHighlight();
-			editorCard2.Setup(forceUpdate: true);
+			editorCard2.Setup(force: true);
 			cards.Add(editorCard2);
 			// Sorting after adding keeps the order the filter produced. The indices are then
 			// rewritten because layout depends on them.
@@ -1515,7 +1515,7 @@ namespace BrisaTec.Ccg
 				BaseEditorCard baseEditorCard = FindCard(cardGuid);
 				if (baseEditorCard != null)
 				{
-					baseEditorCard.ShowTooltipCollection(show: false);
+					baseEditorCard.ShowTooltipCollection(value: false);
 				}
 			}
 		}

@@ -172,7 +172,7 @@ namespace BrisaTec.Ccg {
       if (card != null) {
         // Sets the low 16 bits so every face and stat element is revealed.
         uint bits = 0xFFFF;
-        card.SetReveal(revealFaceBits: bits, revealStatBits: bits, overrideOwnerSees: false, trackTransform: null, trackTransformZone: CardTracker.TrackedZone.NoChange);
+        card.SetReveal(revealed: bits, revealedStealth: bits, showIcon: false, entity: null, zone: CardTracker.TrackedZone.NoChange);
         card.BurnState = carddata.IsBurnable ? BurnState.Available : BurnState.Unburnable;
       }
       baseCard.CardFlags = CardFlags.None;
@@ -202,7 +202,7 @@ namespace BrisaTec.Ccg {
       if (image == null || card == null || card.gameObject == null) yield break;
 
       card.IsFaceDisabled = false;
-      card.EnableFaceImposter(imposter: true, imposterMode: BaseCard.ImposterRenderMode.ScreenSpace);
+      card.EnableFaceImposter(enable: true, mode: BaseCard.ImposterRenderMode.ScreenSpace);
       Texture albedoMap = null;
       if (XDebug.Verify(card.FaceImposter != null && card.FaceImposter.material != null && card.FaceImposter.material.mainTexture != null)) {
         albedoMap = card.FaceImposter.material.mainTexture;

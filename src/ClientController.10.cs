@@ -395,7 +395,7 @@ namespace BrisaTec.Ccg
             return false;
         }
 
-        public bool ApplyRewards(Rewards rewards, MatchType matchType, bool fromServer) {
+        public bool ApplyRewards(Rewards rewards, MatchType matchType = MatchType.None, bool fromServer = true) {
             if(rewards == null || rewards.Count == 0) { return false; }
             bool hadReward = false;
             if(XDebug.Verify(playerData != null)) {

@@ -1045,7 +1045,7 @@ namespace BrisaTec.Ccg
       {
         // The reveal is tracked in the graveyard zone once the creature is dying or leaving.
         var zone = Alive ? CardTracker.TrackedZone.Battlefield : CardTracker.TrackedZone.Graveyard;
-        card.SetReveal(revealed, revealedStealth, showIcon, trackedZone: zone);
+        card.SetReveal(revealed, revealedStealth, showIcon, zone: zone);
         SetupArt(CardDataOrStealthCardData);
         SetupAttackHealthText();
         addRemoveCyclingIcons();

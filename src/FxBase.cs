@@ -302,7 +302,7 @@ namespace BrisaTec.Ccg
 		/// The scheduled stop is cancelled before OnStopFx, so a manual stop cannot be followed by
 		/// a second, timed one. A false result from OnStopFx leaves the node in Stopping.
 		/// </summary>
-		public void StopFx( bool hardStop )
+		public void StopFx( bool hardStop = false )
 		{
 			if (IsRunning)
 			{

@@ -47,9 +47,10 @@ namespace BrisaTec.Ccg
 		public int ActingPlayer, TargetIndex;
 		public bool SpecificOnly, ShowPositive, StealthCreatureExists;
 
-		public GameActionPreview(SGame initialSGame, int povPlayer, int targetIndex, bool showPositive = true)
+		public GameActionPreview(SGame initialSGame, int povPlayer, int targetIndex, bool showPositive = true, bool specificOnly = false)
 		{
 			ShowPositive = showPositive;
+			SpecificOnly = specificOnly;
 			BeforeSGame = initialSGame;
 			// Make a duplicate of the before state to use as the after state.
 			AfterSGame = BeforeSGame.Clone(cloneOmni: true, cloneCreatures: true, povPlayer, forPreview: false);

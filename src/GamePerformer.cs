@@ -228,7 +228,7 @@ namespace BrisaTec.Ccg
       return null;
     }
 
-    public void Perform(IGameEvent gameEvent, bool isLocalEvent)
+    public void Perform(IGameEvent gameEvent, bool isLocalEvent = true)
     {
       if (!XDebug.Verify(GameController.IsGameValid)) return;
       if (!XDebug.Verify(gameEvent != null)) return;

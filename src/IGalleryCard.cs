@@ -22,7 +22,7 @@ namespace BrisaTec.Ccg
     /// <summary>
     /// alpha sets the visibility, and lerp animates the change.
     /// </summary>
-    void ShowCard(float alpha, bool lerp);
+    void ShowCard(float alpha, bool lerp = true);
     void OnGalleryShow(bool show);
 
     bool Owned { get; }

@@ -1010,7 +1010,7 @@ namespace BrisaTec.Ccg
         /// </summary>
         public static string CurrentLocale { get { return IsInstantiated ? Instance.language : English; } }
 
-        public static string ConvertTypogenicMarkupToTextMeshProMarkup(string value, Color[] colors, bool isVanity, bool isTooltip)
+        public static string ConvertTypogenicMarkupToTextMeshProMarkup(string value, Color[] colors, bool isVanity = false, bool isTooltip = false)
         {
             if (string.IsNullOrEmpty(value))
             {

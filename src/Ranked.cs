@@ -22,7 +22,7 @@ namespace BrisaTec.Ccg
 
 		public static Rewards GetRewards(IRng rng, GameSetup gameSetup, IServerSettings serverSettings, IPlayerData playerData, GameResult gameResult)
 		{
-			return (BaseGameMode.GetStandardRewards(rng, gameSetup, serverSettings, playerData, gameResult, eventName: "Ranked"));
+			return (BaseGameMode.GetStandardRewards(rng, gameSetup, serverSettings, playerData, gameResult, source: "Ranked"));
 		}
 
 

@@ -312,7 +312,7 @@ namespace BrisaTec
       {
 				// throwOnErrors makes a malformed data file fail at load time instead of leaving
 				// data null.
-				data = Json.FromJsonResouceFile<NameGeneratorsData>(filename, throwOnErrors: true);
+				data = Json.FromJsonResouceFile<NameGeneratorsData>(filename, required: true);
 			}
 
 			/// <summary>

@@ -37,7 +37,7 @@ namespace UnityEngine
             }
         }
 
-        public Canvas rootCanvas
+        Canvas rootCanvas
         {
             get
             {

@@ -59,17 +59,11 @@ namespace UnityEngine.UI
 
         public virtual bool Raycast(Vector2 sp, Camera eventCamera) => isActiveAndEnabled && raycastTarget;
 
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) =>
-            CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
-
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
         {
-            if (!useRGB && !useAlpha) return;
             CanvasRenderer r = canvasRenderer;
-            Color current = r.GetColor();
-            Color next = useRGB ? targetColor : new Color(current.r, current.g, current.b, targetColor.a);
-            if (!useAlpha) next.a = current.a;
-            r.SetColor(next);
+            if (!useAlpha) targetColor.a = r.GetColor().a;
+            r.SetColor(targetColor);
         }
 
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);

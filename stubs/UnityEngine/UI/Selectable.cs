@@ -1,5 +1,6 @@
-// Engine stand-in: base of the interactive UI controls. Keeps interactable, transition settings and navigation;
-// tracks pointer and selection state, and asks the CanvasGroups above it whether interaction is allowed.
+// Engine stand-in: base of the interactive UI controls. Keeps interactable, colours, trigger names and navigation;
+// tracks pointer and selection state (tinting its image by state), and asks the CanvasGroups above it whether
+// interaction is allowed.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -7,12 +8,9 @@ namespace UnityEngine.UI
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler,
         ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None = 0, ColorTint = 1, SpriteSwap = 2, Animation = 3 }
-
         protected enum SelectionState { Normal = 0, Highlighted = 1, Pressed = 2, Selected = 3, Disabled = 4 }
 
         [SerializeField] Navigation m_Navigation = Navigation.defaultNavigation;
-        [SerializeField] Transition m_Transition = Transition.ColorTint;
         [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
         [SerializeField] AnimationTriggers m_AnimationTriggers = new AnimationTriggers();
         [SerializeField] bool m_Interactable = true;
@@ -23,7 +21,6 @@ namespace UnityEngine.UI
         protected Selectable() { }
 
         public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
-        public Transition transition { get => m_Transition; set => m_Transition = value; }
         public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
         public AnimationTriggers animationTriggers { get => m_AnimationTriggers; set => m_AnimationTriggers = value; }
         public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
@@ -66,38 +63,16 @@ namespace UnityEngine.UI
 
         protected bool IsPressed() => IsActive() && IsInteractable() && m_PointerDown;
 
-        // Tints the target graphic or sets the animator trigger of the state, as the transition says.
+        // Tints the image with the colour of the state.
         protected virtual void DoStateTransition(SelectionState state, bool instant)
         {
-            if (!gameObject.activeInHierarchy) return;
-            switch (m_Transition)
-            {
-                case Transition.ColorTint:
-                    if (m_TargetGraphic == null) return;
-                    Color tint = state == SelectionState.Disabled ? m_Colors.disabledColor
-                        : state == SelectionState.Pressed ? m_Colors.pressedColor
-                        : state == SelectionState.Selected ? m_Colors.selectedColor
-                        : state == SelectionState.Highlighted ? m_Colors.highlightedColor
-                        : m_Colors.normalColor;
-                    m_TargetGraphic.CrossFadeColor(tint * m_Colors.colorMultiplier, instant ? 0f : m_Colors.fadeDuration, true, true);
-                    break;
-                case Transition.Animation:
-                    Animator a = animator;
-                    if (a == null || !a.isActiveAndEnabled) return;
-                    string trigger = state == SelectionState.Disabled ? m_AnimationTriggers.disabledTrigger
-                        : state == SelectionState.Pressed ? m_AnimationTriggers.pressedTrigger
-                        : state == SelectionState.Selected ? m_AnimationTriggers.selectedTrigger
-                        : state == SelectionState.Highlighted ? m_AnimationTriggers.highlightedTrigger
-                        : m_AnimationTriggers.normalTrigger;
-                    if (string.IsNullOrEmpty(trigger)) return;
-                    a.ResetTrigger(m_AnimationTriggers.normalTrigger);
-                    a.ResetTrigger(m_AnimationTriggers.highlightedTrigger);
-                    a.ResetTrigger(m_AnimationTriggers.pressedTrigger);
-                    a.ResetTrigger(m_AnimationTriggers.selectedTrigger);
-                    a.ResetTrigger(m_AnimationTriggers.disabledTrigger);
-                    a.SetTrigger(trigger);
-                    break;
-            }
+            if (!gameObject.activeInHierarchy || m_TargetGraphic == null) return;
+            Color tint = state == SelectionState.Disabled ? m_Colors.disabledColor
+                : state == SelectionState.Pressed ? m_Colors.pressedColor
+                : state == SelectionState.Selected ? m_Colors.selectedColor
+                : state == SelectionState.Highlighted ? m_Colors.highlightedColor
+                : m_Colors.normalColor;
+            m_TargetGraphic.CrossFadeColor(tint * m_Colors.colorMultiplier, instant ? 0f : m_Colors.fadeDuration, true, true);
         }
 
         void Evaluate() => DoStateTransition(currentSelectionState, false);

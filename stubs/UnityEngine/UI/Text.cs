@@ -1,5 +1,5 @@
 // Engine stand-in: a UI text; keeps its text and settings. No font glyphs are available, so nothing is laid out:
-// the generator has no vertices and the preferred sizes are 0.
+// the generator has no vertices.
 using System.Collections.Generic;
 
 namespace UnityEngine.UI
@@ -23,9 +23,6 @@ namespace UnityEngine.UI
         public VerticalWrapMode verticalOverflow { get; set; }
 
         public TextGenerator cachedTextGenerator => m_Generator ?? (m_Generator = new TextGenerator());
-
-        public virtual float preferredWidth => 0f;
-        public virtual float preferredHeight => 0f;
 
         public TextGenerationSettings GetGenerationSettings(Vector2 extents) =>
             new TextGenerationSettings { scaleFactor = canvas == null ? 1f : canvas.scaleFactor };
