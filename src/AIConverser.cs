@@ -103,7 +103,7 @@ namespace BrisaTec.Ccg
             if (!isValid) { return; }
 
             // Rejects indices outside the emote class range before indexing the mob's emote table.
-            if (!XDebug.Verify(emoteClass >= 0 && emoteClass < (int)EmoteClass.ENUM_LENGTH)) { return; }
+            if (!XDebug.Verify(emoteClass >= 0 && emoteClass < (int)EmoteClass.Count)) { return; }
 
             if (XDebug.VerifyWarn(mobData.Emotes != null))
             {

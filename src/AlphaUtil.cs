@@ -13,7 +13,7 @@ namespace BrisaTec.Ccg
         public static readonly int GlobalMultiplierColorId = Shader.PropertyToID("_GlobalMultiplierColor");
         public static readonly int GlobalMultiplierAlphaId = Shader.PropertyToID("_GlobalMultiplierAlpha");
         
-        public static void SetAlpha(TMPro.TextMeshPro text, float alpha)
+        public static void SetAlpha(this TMPro.TextMeshPro text, float alpha)
         {
             if (text != null)
             {

@@ -168,9 +168,11 @@ namespace BrisaTec.Ccg {
 		/// cancel, or when useEvents is set.
 		/// </summary>
 		public static void Cancel(GameObject go, bool useEvents = false) {
-			AnimPath anim = GetActive(go);
-			if (anim != null)
-				anim.end(useEvents || (anim.flags & PathFlags.CallFinishOnCancel) != 0);
+			GetActive(go)?.Cancel(useEvents);
+		}
+
+		public void Cancel(bool useEvents) {
+			end(useEvents || (flags & PathFlags.CallFinishOnCancel) != 0);
 		}
 
 		/// <summary>

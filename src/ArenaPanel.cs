@@ -307,7 +307,7 @@ namespace BrisaTec.Ccg
                 {
                     // Any state up to OnDeck shows a lock on the deck node and later states show
                     // success; this depends on the order of the EState values.
-                    node.SetIcon(arenaState.State <= ArenaState.EState.OnDeck ? GauntletNode.IconStyle.Lock : GauntletNode.IconStyle.Success);
+                    node.SetIcon(arenaState.State <= ArenaState.EState.OnDeck ? GauntletNode.IconStyle.None : GauntletNode.IconStyle.Done);
                     node.Interactable = (arenaState.State == ArenaState.EState.Drafting || arenaState.State == ArenaState.EState.BonusDraft || arenaState.State == ArenaState.EState.OnDeck);
 
                     bool draftComplete = (arenaState.State == ArenaState.EState.Drafting) && arenaState.DraftState != null && arenaState.DraftState.Done;
@@ -519,7 +519,7 @@ namespace BrisaTec.Ccg
                                 {
                                     GameDialog.Hide(tok);
                                     Interactable = true;
-                                }, widthPercent: 0.7f, anim: 0f);
+                                }, opacity: 0.7f, autoHideDelay: 0f);
                         });
                 }
             }

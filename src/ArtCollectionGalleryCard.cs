@@ -82,7 +82,7 @@ namespace BrisaTec.Ccg
 			// In gallery mode, we want to show higher resolution card art.
 
 			if (Card != null)
-				Card.SetupArt(true, show ? ArtTextureQuality.High : ArtTextureQuality.Low);
+				Card.SetupArt(true, show ? ArtTextureQuality.Default : ArtTextureQuality.Low);
 		}
 
 		public void ShowCard(float alpha, bool lerp)

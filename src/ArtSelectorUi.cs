@@ -136,7 +136,7 @@ namespace BrisaTec.Ccg
 				TopBar.Instance.BackButton.Tooltip = "Cancel";
 			}
 
-			UITooltip.Clear();
+			TooltipManager<UITooltip>.Clear();
 
 			if (XDebug.Verify(TopBarOverlay != null))
 			{
@@ -175,7 +175,7 @@ namespace BrisaTec.Ccg
 				CardbackSelection.Hide();
 			}
 
-			UITooltip.Clear();
+			TooltipManager<UITooltip>.Clear();
 
 			if (XDebug.Verify(LayoutParent != null))
 			{

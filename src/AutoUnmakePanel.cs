@@ -121,7 +121,7 @@ namespace BrisaTec.Ccg
 					switch (umsg.EMessage)
 					{
 						case EMessage.AutoUnmake:
-							if (XDebug.Verify(umsg is AutoUnmake_FeCl aucm))
+							if (XDebug.Verify(umsg is AutoUnmake_FeCl) && umsg is AutoUnmake_FeCl aucm)
 							{
 								cards = aucm.Count;
 								essence = aucm.Essence;

@@ -585,7 +585,7 @@ namespace BrisaTec.Ccg
 			Zoom(allowZoomHint, true);
 		}
 
-		public void Zoom(bool hintZoom, bool allowTooltips)
+		public void Zoom(bool hintZoom, bool allowTooltips = true)
 		{
 			if(!SceneSingleton<GameController>.IsInstantiated || SelectionController.FrontPlayer == null)
 			{

@@ -234,7 +234,7 @@ public class Card : BaseCard, ISettingsChangeHandler {
 
     public bool CanAdjust {
         get {
-            return state == CardState.Idle || IdleInHand || Drawing || Unzooming ||
+            return state == CardState.None || IdleInHand || Drawing || Unzooming ||
                    Adjusting || SnapToHand;
         }
     }
@@ -351,7 +351,7 @@ public class Card : BaseCard, ISettingsChangeHandler {
         }
 
         Player.ECanPayCastingCost canPayCastingCostResult = Owner.CanPayCastingCostSpecific(this);
-        if (canPayCastingCostResult != Player.ECanPayCastingCost.Yes) {
+        if (canPayCastingCostResult != Player.ECanPayCastingCost.CanCast) {
             // NotEnoughMana and NotEnoughGems are flags, so both together are tested as the
             // combined value. Any other non-Yes result maps to OwnerCantPlay.
             if (canPayCastingCostResult == Player.ECanPayCastingCost.NotEnoughMana) {
@@ -3384,7 +3384,7 @@ public class Card : BaseCard, ISettingsChangeHandler {
                 valid = CardAbilities.UseSingleTargetTargetingController(
                     sgame, scard, trigger);
                 targetingStyle = secondStage
-                                     ? TargetingStyle.SpellAbility2Phase
+                                     ? TargetingStyle.SpellAbilitySecondPhase
                                      : TargetingStyle.SpellAbility;
                 start = showCastingPreview;
                 end = hideCastingPreview;
@@ -3393,8 +3393,8 @@ public class Card : BaseCard, ISettingsChangeHandler {
             case CardType.Creature:
             case CardType.LaneEnchantment: {
                 targetingStyle = secondStage
-                                     ? TargetingStyle.SummonOrEnchant2Phase
-                                     : TargetingStyle.SummonOrEnchant;
+                                     ? TargetingStyle.SummonSecondPhase
+                                     : TargetingStyle.Summon;
             }
             break;
         }
@@ -3712,7 +3712,7 @@ public class Card : BaseCard, ISettingsChangeHandler {
 
     private void selectChoice(
         SCardAbility ability, ActionTarget[] targets, CastingChoice option) {
-        if (option == CastingChoice.Back) {
+        if (option == CastingChoice.None) {
             cancelCasting();
             return;
         }
@@ -3998,7 +3998,7 @@ public class Card : BaseCard, ISettingsChangeHandler {
                 cardWheel.OverlayClickCancels = true;
             }
             // Single mode only when at most one card may be chosen.
-            cardWheel.TargetingMode = (targetsMax == 1) ? TargetingMode.Single : TargetingMode.Multi;
+            cardWheel.TargetingMode = (targetsMax == 1) ? TargetingMode.Single : TargetingMode.Toggle;
             cardWheel.TargetsMax = targetsMax;
             var validator = new SelectionCountValidator(cardWheel, targetsMin, targetsMax);
             cardWheel.SetInstructions(GetWheelTitle(Trigger.CastSpell), scard.CardGuid,
@@ -4099,7 +4099,7 @@ public class Card : BaseCard, ISettingsChangeHandler {
                     CardWheelControlFlags.Cancel;
                 cardWheel.TargetingMode = (targetsMin == targetsMax) && (targetsMax == 1) ?
                                               TargetingMode.Single :
-                                              TargetingMode.Multi;
+                                              TargetingMode.Toggle;
                 cardWheel.TargetsMax = targetsMax;
                 cardWheel.SetInstructions(
                     wheelTitle, CardGuid, targetsMin, targetsMax);

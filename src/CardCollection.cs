@@ -281,7 +281,7 @@ namespace BrisaTec.Ccg
 				var data = MTSingleton<CardDatabase>.Instance.GetCardData(cardguid, "");
 				XDebug.Verify(data != null);
 
-				if (data != null && data.Hide == false && data.type < CardType.Champion)
+				if (data != null && data.Hide == false && data.type < CardType.NumCardTypes)
 				{
 					GUID gguid = cardguid, baseguid = data.baseGuid;
 					CardSet set = data.set;

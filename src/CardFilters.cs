@@ -254,7 +254,7 @@ namespace BrisaTec.Ccg
 			//Filter Set
 			if (filterSet != null && !initialized)
 			{
-				filterSet.SetClickAction(onClickSetButton);
+				filterSet.SetClickAction<PointerEventData>(onClickSetButton);
 				
 				// initialize selected sets based on current time
 				DateTime t = DateTime.UtcNow;
@@ -833,7 +833,7 @@ namespace BrisaTec.Ccg
 
 		private EditorFilterFlags getFlags()
 		{
-			EditorFilterFlags flags = EditorFilterFlags.None;
+			EditorFilterFlags flags = 0;
 
 			if (filterUnownedCards != null && filterUnownedCards.gameObject.activeSelf && filterUnownedCards.isOn)
 				flags |= EditorFilterFlags.ShowUnowned;

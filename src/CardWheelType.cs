@@ -14,5 +14,6 @@ namespace BrisaTec.Ccg
     Divination,
     DrawCardAndShuffle,
     EndOfTurnDiscard,
+    OpponentDataSelection,
   }
 }

@@ -184,7 +184,7 @@ namespace BrisaTec.Ccg
                 ClientController.Instance.RegisterMessageHandler(this, matchToken, callback);
             }
 
-            ClientController.Instance.JoinMatchmakingQueue(matchType, matchToken, callback);
+            ClientController.Instance.JoinMatchmakingQueue(matchType, matchToken, callback, DBID.Invalid);
         }
 
         protected void enterMatchQueueChallenge(MatchType matchType, DBID matchGroupId, Action<NetMessage, ResponseTable.CallbackContext> callback)

@@ -85,7 +85,7 @@ namespace BrisaTec.Ccg
                 // deck list.
                 if(SCrucible.IsExpired(crucibleState)) {
                     var requestId = RegisterMessageHandler( this, (untypedResponse, callbackContext) => {
-                        if( XDebug.Verify( untypedResponse is CrucibleGetStateResponse_FeCl response ) ) {
+                        if( XDebug.Verify( untypedResponse is CrucibleGetStateResponse_FeCl ) && untypedResponse is CrucibleGetStateResponse_FeCl response ) {
                             crucibleState = response.CrucibleState;
                             callback(response.CrucibleState, response.Decks);
                         }
@@ -115,7 +115,7 @@ namespace BrisaTec.Ccg
             }
             else if(IsLoggedIn) {
                 var requestId = RegisterMessageHandler( this, (untypedResponse, callbackContext) => {
-                    if( XDebug.Verify( untypedResponse is CrucibleStartResponse_FeCl response ) ) {
+                    if( XDebug.Verify( untypedResponse is CrucibleStartResponse_FeCl ) && untypedResponse is CrucibleStartResponse_FeCl response ) {
                         callback(response.CrucibleState, response.Error);
                     }
                 } );
@@ -140,7 +140,7 @@ namespace BrisaTec.Ccg
             }
             else if(IsLoggedIn) {
                 var requestId = RegisterMessageHandler( this, (untypedResponse, callbackContext) => {
-                    if( XDebug.Verify( untypedResponse is CrucibleStartMatchResponse_ClFe response ) ) {
+                    if( XDebug.Verify( untypedResponse is CrucibleStartMatchResponse_ClFe ) && untypedResponse is CrucibleStartMatchResponse_ClFe response ) {
                         PushScene("Crucible");
                         callback(response.GameSetup, response.Error);
                     }

@@ -193,7 +193,7 @@ namespace BrisaTec.Ccg
 
         // Local state and listeners are updated only on success. The callback still runs on
         // failure, with the failed result.
-        if (result.Resolution == PurchaseResult.eResolution.Succeeded)
+        if (result.Resolution == PurchaseResult.ResolutionT.Succeeded)
         {
           if(result.Rewards != null)
             this.ApplyRewards(result.Rewards, MatchType.None);
@@ -444,7 +444,7 @@ namespace BrisaTec.Ccg
       // protect this assignment.
       this.PlayerData.CardsInCollection = (int)col.Count;
       if (this.PlayerData != null)
-        this.PlayerData.UpdateCardCompletion();
+        ((IPlayerData)this.PlayerData).UpdateCardCompletion();
 
       return true;
     }

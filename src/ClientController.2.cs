@@ -234,7 +234,7 @@ namespace BrisaTec.Ccg {
             DBID.Init();
             GameVersioning.Init();
             CardDatabase.Instantiate();
-            var clientCrashReporter = ClientCrashReporter.Initialize();
+            ClientCrashReporter.Initialize();
             SStoreWeeklyChest = new SStoreWeeklyChest(new StoreWeeklyChestDataAccessor());
             PaymentHandler = GetComponentInChildren<PaymentHandler>();
             if (setStandAloneIfNotInitialized) {
@@ -306,7 +306,7 @@ namespace BrisaTec.Ccg {
                 // The file holds LoginInfo written with DoNotMask, so the saved token is written
                 // to the file as is.
                 string contents = BrisaTec.Util.Json.Write(LoginInfo, BrisaTec.Util.Json.OptionFlags.WriteEnumsAsStrings | BrisaTec.Util.Json.OptionFlags.DoNotMask | BrisaTec.Util.Json.OptionFlags.WriteVersion | BrisaTec.Util.Json.OptionFlags.Persistence);
-                FileSystem.WriteAllTextRobust(path, content:contents);
+                FileSystem.WriteAllTextRobust(path, text:contents);
                 XDebug.Log("LoginOnDisk written to: {0}", path);
             } else {
                 PlayerPrefs.SetString(LoginInfoKey, BrisaTec.Util.Json.Write(LoginInfo, BrisaTec.Util.Json.OptionFlags.WriteEnumsAsStrings | BrisaTec.Util.Json.OptionFlags.DoNotMask | BrisaTec.Util.Json.OptionFlags.WriteVersion | BrisaTec.Util.Json.OptionFlags.Persistence));

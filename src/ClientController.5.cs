@@ -720,14 +720,14 @@ namespace BrisaTec.Ccg
         /// </summary>
         void clearInProgressGames(MatchType matchType)
 		{
-			if (matchType == MatchType.Any || matchType == MatchType.Brawl)
+			if (matchType == MatchType.None || matchType == MatchType.Brawl)
 			{
                 PlayerData.SetFlag(PlayerDataStatusFlags.BrawlGameInProgress, false);
 				PlayerData.SavedGameState = null;
 				PlayerData.SavedGameHistory = null;
 			}
 
-			if (matchType == MatchType.Any || matchType == MatchType.Story)
+			if (matchType == MatchType.None || matchType == MatchType.Story)
 			{
 				PlayerData.SetFlag(PlayerDataStatusFlags.StoryGameInProgress, false);
 				PlayerData.SavedGameState = null;
@@ -735,7 +735,7 @@ namespace BrisaTec.Ccg
                 PlayerData.InProgressGuid = GUID.Invalid;
 			}
 
-			if (matchType == MatchType.Any || matchType == MatchType.Puzzle)
+			if (matchType == MatchType.None || matchType == MatchType.Puzzle)
 			{
 				PlayerData.SetFlag(PlayerDataStatusFlags.PuzzleGameInProgress, false);
 				PlayerData.SavedPuzzleState = null;

@@ -157,26 +157,26 @@ namespace BrisaTec.Ccg
 			switch (gameSetup.MatchType)
 			{
 				case MatchType.Story:
-					GlobalSingleton<ClientController>.Instance.SetPlayerDataFlag(global::PlayerDataStatusFlags.StoryGameInProgress, true);
+					GlobalSingleton<ClientController>.Instance.SetPlayerDataFlag(PlayerDataStatusFlags.StoryGameInProgress, true);
 					playerData.InProgressGuid = gameSetup.MissionGuid;
 					panelString = EPanel.Story.ToString();
 					break; ;
 				case MatchType.Practice:
-					GlobalSingleton<ClientController>.Instance.SetPlayerDataFlag(global::PlayerDataStatusFlags.PracticeGameInProgress, true);
+					GlobalSingleton<ClientController>.Instance.SetPlayerDataFlag(PlayerDataStatusFlags.PracticeGameInProgress, true);
 					panelString = EPanel.DeckSelect.ToString();
 					break;
 				case MatchType.Brawl:
-					GlobalSingleton<ClientController>.Instance.SetPlayerDataFlag(global::PlayerDataStatusFlags.BrawlGameInProgress, true);
+					GlobalSingleton<ClientController>.Instance.SetPlayerDataFlag(PlayerDataStatusFlags.BrawlGameInProgress, true);
 					panelString = EPanel.Brawl.ToString();
 					break;
 				case MatchType.Puzzle:
-					GlobalSingleton<ClientController>.Instance.SetPlayerDataFlag(global::PlayerDataStatusFlags.PuzzleGameInProgress, true);
+					GlobalSingleton<ClientController>.Instance.SetPlayerDataFlag(PlayerDataStatusFlags.PuzzleGameInProgress, true);
 					playerData.InProgressPuzzleGuid = gameSetup.MissionGuid;
 					panelString = EPanel.Puzzle.ToString();
 					panelParams = gameSetup.MissionGuid;
 					break;
 				case MatchType.Trials:
-					GlobalSingleton<ClientController>.Instance.SetPlayerDataFlag(global::PlayerDataStatusFlags.TrialsInProgress, true);
+					GlobalSingleton<ClientController>.Instance.SetPlayerDataFlag(PlayerDataStatusFlags.TrialsInProgress, true);
 					panelString = EPanel.PlayMenu.ToString();
 					break;
 				default:
@@ -320,7 +320,7 @@ namespace BrisaTec.Ccg
 				}
 			}
 
-			ReplayType replayType = message.Live ? ReplayType.MatchLive : ReplayType.Match;
+			ReplayType replayType = message.Live ? ReplayType.Spectate : ReplayType.Replay;
 			SetGameId(message.GameId, replayType);
 			LoadCombatSceneReplay(panelString, panelParams, gameRecord.GameState, gameRecord.History, pov, replayType, ReplaySpeed.Short);
 			return true;

@@ -771,7 +771,7 @@ namespace BrisaTec.Ccg
 				if (deck.IsFeatured)
 					continue;
 
-				deck.Validate(Log.LogInstance, this.AccountId, IPlayerData, isMobile: this.IsMob, gameSettings: this.GameSettings);
+				deck.Validate(Log.LogInstance, this.AccountId, IPlayerData, null, null, true, isMob: this.IsMob, gameSettings: this.GameSettings);
 			}
 		}
 

@@ -612,7 +612,7 @@ namespace BrisaTec.Ccg
 				gameSetup.SaveFunc = StandAloneSaveAdapter;
 			}
 
-			SetGameId(gameSetup != null ? gameSetup.id : DBID.Invalid);
+			SetGameId(gameSetup != null ? gameSetup.id : DBID.Invalid, ReplayType.Live);
 			cp.ReplayType = ReplayType.Live;
 			cp.GameSetup = gameSetup;
 			cp.PlayerIndex = playerIndex;

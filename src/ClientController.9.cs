@@ -134,7 +134,7 @@ public partial class ClientController : GlobalSingleton<ClientController>
 		// Clones keep the saved state from changing as play continues.
 		SavedGameState = sgame.Clone();
 		SavedGameHistory = history.Clone();
-		SaveLocal(force: true);
+		SaveLocal(saveMob: true);
 		return StandAloneSaveAdapter(sgame, history);
 	}
 
@@ -142,7 +142,7 @@ public partial class ClientController : GlobalSingleton<ClientController>
 	{
 		// Puzzle saves keep no history, and pass null history to the stand-alone save.
 		SavedPuzzleState = sgame.Clone();
-		SaveLocal(force: true);
+		SaveLocal(saveMob: true);
 		return StandAloneSaveAdapter(sgame, null);
 	}
 
@@ -322,7 +322,7 @@ public partial class ClientController : GlobalSingleton<ClientController>
 			Instance.SetPlayerDataFlag(PlayerDataStatusFlags.StoryGameInProgress, true);
 			playerData.InProgressGuid = mission;
 			gameSetup.SaveFunc = standAloneSaveGameStateAdapter;
-			loadCombatScene(gameSetup, "Story", sceneval);
+			loadCombatScene(gameSetup, "Story", sceneval, getPlayerIndex(gameSetup, AccountId));
 		}
 		else if (IsInGame) {
 			SendExitGame((msg, t) => beginStoryMissionConnected(mission));
@@ -613,7 +613,7 @@ public partial class ClientController : GlobalSingleton<ClientController>
 			Collection.SetIsNew(entry.Key, false);
 		}
 		if (IsStandAlone) {
-			SaveLocal(force: true);
+			SaveLocal(saveMob: true);
 		}
 		else {
 			Send(new ClearNewCardsMessage());

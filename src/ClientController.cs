@@ -35,6 +35,8 @@ namespace BrisaTec.Ccg
 
         private const string ClosedCaptionKey = "ClosedCaption";
 
+        public const ulong kInvalidToken = 0; // response tokens start at 1
+
         private ulong ReconnectToken;
         private static Thread MainThread;
 

@@ -782,7 +782,7 @@ namespace BrisaTec.Ccg
 				return false;
 			updateClientSocialFriend(csf, true);
 			ClientController.Instance.Social.AddFollowing(csf);
-			addNotification(value ? SocialNotify.AddFavorite : SocialNotify.RemoveFavorite, csf, null, null, NotificationFlag.All);
+			addNotification(value ? SocialNotify.Favorite : SocialNotify.Unfavorite, csf, null, null, NotificationFlag.All);
 			return true;
 		}
 
@@ -1104,13 +1104,13 @@ namespace BrisaTec.Ccg
 		{
 			switch (message.Type)
 			{
-				case SocialNotify.NotificationFriendOnline:
-				case SocialNotify.NotificationFriendOffline:
-				case SocialNotify.NotificationFriendInMatch:
+				case SocialNotify.Login:
+				case SocialNotify.Logout:
+				case SocialNotify.EnterGame:
 
-				case SocialNotify.NotificationFavoriteOnline:
-				case SocialNotify.NotificationFavoriteOffline:
-				case SocialNotify.NotificationFavoriteInMatch:
+				case SocialNotify.ExitGame:
+				case SocialNotify.SpectatorEnter:
+				case SocialNotify.SpectatorLeave:
 					return handleSocialNotifyFriend(message);
 
 				default:
@@ -1124,7 +1124,7 @@ namespace BrisaTec.Ccg
 		{
 			switch (message.Type)
 			{
-				case SocialNotify.NotificationText:
+				case SocialNotify.Text:
 					return handleNotifyText(message);
 
 				default:

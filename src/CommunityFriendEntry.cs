@@ -125,7 +125,7 @@ namespace BrisaTec.Ccg
 			// Disabled until the entry is rebuilt, so a request in flight cannot be sent twice.
 			Favorite.interactable = false;
 			ClientSocialManager.Instance.Lookup(AccountId, out string handle, out GUID pic, out long lv);
-			SocialAction action = (IsFavorite ? SocialAction.FavoriteRem : SocialAction.FavoriteAdd);
+			SocialAction action = (IsFavorite ? SocialAction.Unfavorite : SocialAction.Favorite);
 			ClientSocialManager.Instance.PerformSocialAction(action, handle, AccountId, pic, DateTime.UtcNow);
 		}
 	}

@@ -510,7 +510,7 @@ namespace BrisaTec.Ccg
         && CanActivateAbility(player, ability, abilityIndex, requireTarget);
     }
 
-    public bool CanActivateAbility(Player player, SCardAbility ability, int abilityIndex, bool requireTarget)
+    public bool CanActivateAbility(Player player, SCardAbility ability, int abilityIndex, bool requireTarget = true)
     {
       if (!XDebug.Verify(player != null))
         return false;
@@ -655,7 +655,7 @@ namespace BrisaTec.Ccg
       updateAgileGlow();
 
       card.transform.localScale = Vector3.one;
-      CardTooltipController.Hide(this, immediate: true);
+      CardTooltipController.Hide(this, lerp: true);
     }
 
     public Transform CardTooltipTarget => transform;
@@ -877,7 +877,7 @@ namespace BrisaTec.Ccg
       foreach (var ability in abilities)
       {
         if (Abilities.IsActiveAbility(CardData, ability) && Player.IsAbilityRevealedToLocalPlayer(ability))
-          ability.EffectsCacheAdd(ref activationContext, ref activeEffectCache);
+          ability.EffectsCacheAdd(ref activationContext, ref activeEffectCache, true);
       }
       return activeEffectCache;
     }
@@ -1044,7 +1044,7 @@ namespace BrisaTec.Ccg
       if (HasCard)
       {
         // The reveal is tracked in the graveyard zone once the creature is dying or leaving.
-        var zone = Alive ? CardTracker.TrackedZone.Battlefield : CardTracker.TrackedZone.Graveyard;
+        var zone = Alive ? CardTracker.TrackedZone.InPlay : CardTracker.TrackedZone.Graveyard;
         card.SetReveal(revealed, revealedStealth, showIcon, zone: zone);
         SetupArt(CardDataOrStealthCardData);
         SetupAttackHealthText();
@@ -1197,7 +1197,7 @@ namespace BrisaTec.Ccg
 
     public void OnDestroy()
     {
-      CardTooltipController.Hide(this, immediate: true);
+      CardTooltipController.Hide(this, lerp: true);
       // The art material is this creature's own copy (see SetupArt), so it is destroyed here to
       // avoid leaking it.
       DestroyImmediate(art.material);
@@ -1286,7 +1286,7 @@ namespace BrisaTec.Ccg
     /// </summary>
     public bool CalculateLifeSupport()
     {
-      var sgame = SceneSingleton<GameController>.Instance.SGame.Clone(synchronize: true);
+      var sgame = SceneSingleton<GameController>.Instance.SGame.Clone(simulation: true);
       sgame.IsPreview = true;
       sgame.IsNonOmniscient = true;
       var screature = sgame.GetEntity<SCreature>(Iid);
@@ -1737,7 +1737,7 @@ namespace BrisaTec.Ccg
       Zoom(hintZoom, allowTooltips: true);
     }
 
-    public void Zoom(bool hintZoom, bool allowTooltips)
+    public void Zoom(bool hintZoom, bool allowTooltips = true)
     {
       // Marks the gesture as handled, so cancelling the action menu does not play the cancel
       // sound.
@@ -1749,7 +1749,7 @@ namespace BrisaTec.Ccg
         card.SetPosition(transform.position);
         card.transform.localRotation = GetReadingOrientation();
         if (SceneSingleton<CardTooltipController>.Instance.CardShownOrPendingShow(card))
-          CardTooltipController.Hide(this, immediate: false);
+          CardTooltipController.Hide(this, lerp: false);
       }
 
       card.Zoom(hintZoom, allowTooltips);
@@ -1783,7 +1783,7 @@ namespace BrisaTec.Ccg
       // the requested value.
       if (GlobalSingleton<QualitySettingsManager>.Instance.ShadowQuality == ShadowQualityT.High)
         value = true;
-      else if (GlobalSingleton<QualitySettingsManager>.Instance.ShadowQuality == ShadowQualityT.Off)
+      else if (GlobalSingleton<QualitySettingsManager>.Instance.ShadowQuality == ShadowQualityT.Disabled)
         value = false;
 
       var mode = value ? ShadowCastingMode.On : ShadowCastingMode.Off;
@@ -2280,7 +2280,7 @@ namespace BrisaTec.Ccg
       if (show)
       {
         PositionTooltipCard(Vector3.zero);        
-        CardTooltipController.ShowDelayed(this, CardTooltipTarget, card, showDetail: false, showWhen: () => !Zoomed, pipsAllowed: true, strictHintsMode: true);
+        CardTooltipController.ShowDelayed(this, CardTooltipTarget, card, clone: false, stillShow: () => !Zoomed, checkModalStateSelectionDisabled: true, reposition: true);
       }
       else
       {

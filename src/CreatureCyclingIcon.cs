@@ -167,7 +167,7 @@ namespace BrisaTec.Ccg{
 		public int Energy{
 			get{ return energy; }
 			// Raises a change for Text, since the energy is shown through the text.
-			set{ PropertyChangedUtil.RaiseIf(this, PropertyChanged, ref energy, value, nameof(Text)); }
+			set{ PropertyChangedUtil.RaiseIf(this, PropertyChanged, ref energy, value, (a, b) => a == b, nameof(Text)); }
 		}
 
 		public string Text{

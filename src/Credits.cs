@@ -166,7 +166,7 @@ namespace BrisaTec.Ccg
             return cur;
         }
 
-        public override void Show(bool immediate)
+        public override void Show(bool immediate = false)
         {
             // A running coroutine means the credits are already showing; a second Show does
             // nothing rather than starting a second loop.

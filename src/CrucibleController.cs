@@ -157,7 +157,7 @@ namespace BrisaTec.Ccg
 
         private void HandleNetMessages()
         {
-            List<NetMessage> messages = ClientController.Instance.GetCrucibleMessages();
+            var messages = ClientController.Instance.GetCrucibleMessages();
             foreach (NetMessage message in messages)
             {
                 switch (message.EMessage)

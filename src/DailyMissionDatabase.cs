@@ -60,7 +60,7 @@ namespace BrisaTec.Ccg
                 DailyMissionData mission = pair.Value;
                 mission.PostProcess();
                 // Breadcrumbs with UnlockLevel 0 are left out of the unlock list.
-                if (mission.Type == DailyMissionType.Bread && mission.UnlockLevel > 0)
+                if (mission.Type == DailyMissionType.Breadcrumb && mission.UnlockLevel > 0)
                 {
                     this.BreadcrumbUnlock.Add(pair.Key);
                 }

@@ -566,7 +566,7 @@ namespace BrisaTec.Ccg
                                 if (dailyMissionReward != null)
                                 {
                                     FxParams fxParams = new FxParams(new FxEntity(dailyMission.GoldIcon.gameObject));
-                                    FxEntity fxEntity = null;
+                                    Transform fxEntity = null;
                                     var fxInst = FxRoot.PlayFromPrefab(dailyMissionReward, fxParams, fxEntity);
                                     contactDelay = fxInst.ContactTime;
                                 }

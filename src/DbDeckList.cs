@@ -49,7 +49,7 @@ namespace BrisaTec.Ccg
         LastUsed = BrisaTec.Util.XTime.Seconds;
         var mode = playerResult.CompactGameMode;
         // PVE games only update LastUsed; no record bucket is created for them.
-        if (mode != CompactGameMode.PVE)
+        if (mode != CompactGameMode.Nil)
         {
           // Record stays null until the first non-PVE result, so readers must expect null.
           if (Record == null)

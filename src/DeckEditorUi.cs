@@ -1345,7 +1345,7 @@ namespace BrisaTec.Ccg
             uint cardCount = ClientController.Instance.Collection.GetCardCount(cardGuid);
             Collection.SetCardCount(cardGuid, cardCount);
             updateCountInCollectionViewAfterCraft(cardGuid);
-            CollectionUi.UpdateCardCount();
+            CollectionUi.UpdateCardCount(null);
             updateCountInDeckViewAfterCraft(cardGuid);
         }
 

@@ -459,7 +459,7 @@ namespace BrisaTec.Ccg {
                 case Style.Bottom:
                     if (action.targets != null) {
                         for (int i = 0; i < action.targets.Length; ++i) {
-                            int cardIndex = divinationState.Candidates.FindIndex(x => x.iid == action.Target.iid);
+                            int cardIndex = divinationState.Candidates.FindIndex(x => x.iid == action.targets[i].iid);
                             if (cardIndex == -1) { return "invalid DivinationChoice action: failed to find target in candidates"; }
                             SCard candidateCard = divinationState.Candidates[cardIndex];
                             if (candidateCard == null || candidateCard.owner != targetSplayer.Index) { return "unexpected target player"; }
@@ -489,7 +489,7 @@ namespace BrisaTec.Ccg {
                     var cardsToReloadAtTop = new List<SCard>();
                     if (action.targets != null) {
                         for (int i = 0; i < action.targets.Length; ++i) {
-                            int cardIndex = divinationState.Candidates.FindIndex(x => x.iid == action.Target.iid);
+                            int cardIndex = divinationState.Candidates.FindIndex(x => x.iid == action.targets[i].iid);
                             if (cardIndex == -1) { return "invalid DivinationChoice action: failed to find target in candidates"; }
                             SCard candidateCard = divinationState.Candidates[cardIndex];
                             if (candidateCard == null || candidateCard.owner != targetSplayer.Index) { return "unexpected target player"; }

@@ -66,14 +66,14 @@ namespace BrisaTec.Ccg
 			if ( s_title == null )
 				s_title = "Title_Draft";
 
-			TopBar.Init( title: s_title, back: OnBackButtonPressed, escape: EscapeKeyHandler );
+			TopBar.Init( titleKey: s_title, showCurrencyPanel: false, navButtonType: NavButtonType.Back, onNavButtonClick: OnBackButtonPressed, onEscape: EscapeKeyHandler );
 
 			// No state was passed through ShowDraft, so a fresh standalone draft is created, with
 			// every mana type from Blue up to __Count unlocked.
 			if ( s_draftState == null )
 			{
 				var statUnlockList = new System.Collections.Generic.HashSet<ManaType>();
-				for(ManaType i = ManaType.Blue; i < ManaType.__Count; ++i)
+				for(ManaType i = ManaType.Blue; i < ManaType.Count; ++i)
 				{
 					statUnlockList.Add(i);
 				}
@@ -159,7 +159,7 @@ namespace BrisaTec.Ccg
 			CardHistogram.Add( card );
 			// Add and CardHistogram.Add are handed the card before it is destroyed, so neither may
 			// keep a reference that it uses later.
-			UnityEngine.Destroy( card.gameObject ); // Only created to get the bound box dimensions
+			UnityEngine.Object.Destroy( card.gameObject ); // Only created to get the bound box dimensions
 		}
 
 		public void AnimatePick( BaseEditorCard card, int index )

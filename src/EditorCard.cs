@@ -228,7 +228,7 @@ namespace BrisaTec.Ccg
 				}
 			}
 
-			if (carddata.type == CardType.Minion)
+			if (carddata.type == CardType.Creature)
 			{
 				MonoBehaviourUtil.SetGameObjectActive(lifeEmblem, true);
 				MonoBehaviourUtil.SetGameObjectActive(powerText, true);

@@ -210,7 +210,7 @@ namespace BrisaTec.Ccg
 				return false;
 			}
 
-			if (player.EndTurnStage != EndTurnStage.NotEnding)
+			if (player.EndTurnStage != EndTurnStage.None)
 			{
 				return false;
 			}

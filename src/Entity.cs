@@ -146,10 +146,10 @@ namespace BrisaTec.Ccg {
 			foreach (ISEntity target in targets) {
 				switch (target.ActionTargetType) {
 					case ActionTarget.Type.Card:
-					case ActionTarget.Type.Role:
-					case ActionTarget.Type.HQ:
-					case ActionTarget.Type.Trap:
-					case ActionTarget.Type.Puzzle:
+					case ActionTarget.Type.Creature:
+					case ActionTarget.Type.Player:
+					case ActionTarget.Type.LaneEnchantment:
+					case ActionTarget.Type.PlayerModifier:
 					case ActionTarget.Type.Brand: {
 							Entity targetEntity = SceneSingleton<GameController>.Instance.TryGetObject<Entity>(target.Iid);
 							if (targetEntity != null) {

@@ -263,7 +263,7 @@ namespace BrisaTec.Ccg
 			ActionTarget.Type[] targetEntityTypeConstraints = ActivationConstraints.TargetEntityTypeConstraints;
 			if (targetEntityTypeConstraints != null 
 				&& targetEntityTypeConstraints.Length > 0 
-				&& !targetEntityTypeConstraints.Contains(fxParams.Target?.Entity?.IEntity?.ActionTargetType ?? ActionTarget.Type.Board))
+				&& !targetEntityTypeConstraints.Contains(fxParams.Target?.Entity?.IEntity?.ActionTargetType ?? ActionTarget.Type.None))
 			{
 				return false;
 			}

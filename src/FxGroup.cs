@@ -108,7 +108,7 @@ namespace BrisaTec.Ccg
 			ActionTarget.Type[] targetEntityTypeConstraints = PersistentConstraints.TargetEntityTypeConstraints;
 			if (targetEntityTypeConstraints != null
 				&& targetEntityTypeConstraints.Length > 0
-				&& !targetEntityTypeConstraints.Contains(fxParams.Target?.Entity?.IEntity?.ActionTargetType ?? ActionTarget.Type.Board))
+				&& !targetEntityTypeConstraints.Contains(fxParams.Target?.Entity?.IEntity?.ActionTargetType ?? ActionTarget.Type.None))
 			{
 				return false;
 			}

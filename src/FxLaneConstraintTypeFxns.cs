@@ -40,11 +40,11 @@ namespace BrisaTec.Ccg
             // the same value. With one lane per side both flags are true and the outer-most check
             // wins. Every middle lane is Constraint1.
             return 
-                isOnFrontTeam && isLaneOuterMost  ? FxLaneConstraintType.Constraint0 : 
-                !isOnFrontTeam && isLaneOuterMost ? FxLaneConstraintType.Constraint2 : 
-                isOnFrontTeam && isLaneInnerMost  ? FxLaneConstraintType.Constraint2 : 
-                !isOnFrontTeam && isLaneInnerMost ? FxLaneConstraintType.Constraint0 : 
-                /*otherwise*/                       FxLaneConstraintType.Constraint1; 
+                isOnFrontTeam && isLaneOuterMost  ? FxLaneConstraintType.Left : 
+                !isOnFrontTeam && isLaneOuterMost ? FxLaneConstraintType.Right : 
+                isOnFrontTeam && isLaneInnerMost  ? FxLaneConstraintType.Right : 
+                !isOnFrontTeam && isLaneInnerMost ? FxLaneConstraintType.Left : 
+                /*otherwise*/                       FxLaneConstraintType.Middle; 
         }
     }
 }

@@ -53,7 +53,7 @@ namespace BrisaTec.Ccg
 			SpecificOnly = specificOnly;
 			BeforeSGame = initialSGame;
 			// Make a duplicate of the before state to use as the after state.
-			AfterSGame = BeforeSGame.Clone(cloneOmni: true, cloneCreatures: true, povPlayer, forPreview: false);
+			AfterSGame = BeforeSGame.Clone(simulation: true, limitedInformation: true, povPlayer, cloneLookupEntities: false);
 
 			// These flags mark the copy as a simulated, partial-knowledge state, so code that
 			// reads them can treat it differently from the live game.

@@ -1901,7 +1901,7 @@ namespace BrisaTec.Ccg {
       if ( !GameRecorder.IsLive || !IsGameValid || !SGame.IsGameOn || SGame.GamePhase != GamePhaseT.Play )
         return false;
 
-      Predicate<Player> predicate = p => p.IsCurrentTurn && p.EndTurnStage == EndTurnStage.Done && p.IsUiEnabled;
+      Predicate<Player> predicate = p => p.IsCurrentTurn && p.EndTurnStage == EndTurnStage.None && p.IsUiEnabled;
 
       return Algorithm.Count( Players, predicate ) > 0;
     }

@@ -633,7 +633,7 @@ namespace BrisaTec.Ccg
       {
         if (SceneSingleton<GameController>.Instance.PendingDestruction.Contains(pEntity.Iid)) continue;
 
-        ISEntity sEntity = sGame.GetEntity<SEntity>(pEntity.Iid);
+        ISEntity sEntity = sGame.GetEntity<SEntity>(pEntity.Iid) as ISEntity;
         if (!XDebug.Verify((sEntity != null
                               && sEntity.Iid == pEntity.Iid
                               && sEntity.ActionTargetType == pEntity.ActionTargetType),
@@ -645,10 +645,10 @@ namespace BrisaTec.Ccg
 
       foreach (var sKVP in sGame.Entities)
       {
-        ISEntity sEntity = sKVP.Value;
+        ISEntity sEntity = sKVP.Value as ISEntity;
         if (SceneSingleton<GameController>.Instance.PendingDestruction.Contains(sEntity.Iid)) continue;
 
-        IEntity pEntity = SceneSingleton<GameController>.Instance.TryGetObject<Entity>(sKVP.Key);
+        IEntity pEntity = SceneSingleton<GameController>.Instance.TryGetObject<Entity>(sKVP.Key) as IEntity;
         if (!XDebug.Verify(pEntity != null
                               && sEntity.Iid == pEntity.Iid
                               && sEntity.ActionTargetType == pEntity.ActionTargetType,

@@ -506,7 +506,7 @@ namespace BrisaTec.Ccg
 						return;
 					}
 					gameRecord.GameState = clone;
-					gameRecord.History.Add(0, accountId, action, preChecksum, postChecksum);
+					gameRecord.History.Add(0, accountId, action, preChecksum, postChecksum, null);
 				}
 			}
 		}
@@ -517,7 +517,7 @@ namespace BrisaTec.Ccg
 			{
 				// The event performs itself on the recorded state, with the recorded history
 				// passed in.
-				gameEvent.SPerform(gameRecord.GameState, null, gameRecord.History);
+				gameEvent.SPerform(gameRecord.GameState, null, gameRecord.History, false, false);
 			}
 		}
 	}

@@ -180,7 +180,7 @@ namespace BrisaTec.Ccg
 				if (XDebug.Verify(node != null))
 				{
 					// draft or deck builder
-					node.SetIcon(gs.State <= GauntletState.EState.Drafting ? GauntletNode.IconStyle.Incomplete : GauntletNode.IconStyle.Complete);
+					node.SetIcon(gs.State <= GauntletState.EState.Drafting ? GauntletNode.IconStyle.None : GauntletNode.IconStyle.Done);
 
 					// The draft/edit node only accepts clicks while drafting or between fights. In
 					// combat or once complete it only shows status.

@@ -516,7 +516,7 @@ namespace BrisaTec.Ccg
                         ThreatenResult result = sCreature.ThreatensLane( sGame, lane.TeamIndex, lane.Index );
                         // Only results from Minion up to CantBeThreatenedAtAll, excluding it,
                         // count as an attackable minion; this relies on the enum's order.
-                        if ( result >= ThreatenResult.Minion && result < ThreatenResult.CantBeThreatenedAtAll ) return true;
+                        if ( result >= ThreatenResult.CanAttackMinionViaAgile && result < ThreatenResult.CanAttackPlayer ) return true;
                     }
                 }
             }

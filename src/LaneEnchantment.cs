@@ -231,7 +231,7 @@ public class LaneEnchantment : Entity, IEntity, ICardContainer, ISelectableObjec
 		if (Owner.IsOnFrontTeam)
 		{
 			// Lane-specific framing from the card's token.
-			framing = ArtDatabase.Instance.GetSpecialLaneFraming(carddata.token, lane.Index);
+			framing = ArtDatabase.Instance.GetSpecialLaneFraming(carddata.token, lane.Index, false);
 
 			art.material = GameDatabase.Instance.uiData.LaneEnchFrontCardArtMaterial;
 		}
@@ -449,14 +449,14 @@ public class LaneEnchantment : Entity, IEntity, ICardContainer, ISelectableObjec
 			CardTooltipController.ShowDelayed(this,
 					CardTooltipTarget,
 					this.Card,
-					isVisible: false,
-					visibleFn: delegate()
+					clone: false,
+					stillShow: delegate()
 						{
 							// The tooltip stays hidden while the card is zoomed, even after the
 							// delay elapses.
 							return ! Zoomed;
 						},
-					doSkipDuplicates: true);
+					checkModalStateSelectionDisabled: true);
 		}
 		else 
 		{

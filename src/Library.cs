@@ -9,7 +9,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 
 namespace BrisaTec.Ccg {
-    public class Library : Entity, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler,
+    public class Library : Entity, IEntity, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler,
             IPointerClickHandler, ICardContainer, ISelectableObject, IZoomableObject {
         private const float zDelta = -0.66f;
 
@@ -256,7 +256,7 @@ namespace BrisaTec.Ccg {
             SetCount(cardsInLibrary);
             GameController.AddEntity(this);
             // The cardback is set up one frame later.
-            MonoBehaviourUtil.DoNextFrame(this, () => CardUtil.SetupCardback(Player.SetupData.cardback, Model.GetComponent<Renderer>(), CardUtil.CardbackShaderType.ModelRawImage));
+            MonoBehaviourUtil.DoNextFrame(this, () => CardUtil.SetupCardback(Player.SetupData.cardback, Model.GetComponent<Renderer>()));
 
             //! [Custom Targeting] - targeted highlight support
             //  The Library represents a player, but should target as a separate entity.
@@ -494,7 +494,7 @@ namespace BrisaTec.Ccg {
             // so a later return through returnKnownCardToLibrary skips tracking it again.
             if (card.Iid != IID.Invalid)
             {
-                GameController.TrackCard(card.OwnerIndex, PlayerIdx, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, card.RevealedAndRevealedStealthFlags, banish ? CardTracker.TrackedZone.Banish : CardTracker.TrackedZone.Library);
+                GameController.TrackCard(card.OwnerIndex, PlayerIdx, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, card.RevealedAndRevealedStealthFlags, banish ? CardTracker.TrackedZone.Banished : CardTracker.TrackedZone.Library);
 
                 GameController.RemoveEntity(card.Iid);
                 card.ClearIid();
@@ -526,7 +526,7 @@ namespace BrisaTec.Ccg {
 
             if (card.Iid != IID.Invalid)
             {
-                GameController.TrackCard(card.OwnerIndex, PlayerIdx, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, card.RevealedAndRevealedStealthFlags, banish ? CardTracker.TrackedZone.Banish : CardTracker.TrackedZone.Library);
+                GameController.TrackCard(card.OwnerIndex, PlayerIdx, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, card.RevealedAndRevealedStealthFlags, banish ? CardTracker.TrackedZone.Banished : CardTracker.TrackedZone.Library);
 
                 GameController.RemoveEntity(card.Iid);
                 card.ClearIid();
@@ -558,7 +558,7 @@ namespace BrisaTec.Ccg {
             
             if (card.Iid != IID.Invalid)
             {
-                GameController.TrackCard(card.OwnerIndex, PlayerIdx, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, card.RevealedAndRevealedStealthFlags, banish ? CardTracker.TrackedZone.Banish : CardTracker.TrackedZone.Library);
+                GameController.TrackCard(card.OwnerIndex, PlayerIdx, card.Iid, card.CardGuid, card.BurnState, card.CardFlags, card.RevealedAndRevealedStealthFlags, banish ? CardTracker.TrackedZone.Banished : CardTracker.TrackedZone.Library);
 
                 GameController.RemoveEntity(card.Iid);
                 card.ClearIid();

@@ -727,7 +727,7 @@ namespace BrisaTec.Ccg
             return result;
         }
 
-        public static int GetWeightedIndexExcludingIndexes(string key, IEnumerable<int> toExclude)
+        public static int GetWeightedIndexExcludingIndexes(string key, params int[] toExclude)
         {
             var result = 0;
             if (XDebug.Verify(key != null))

@@ -1581,7 +1581,7 @@ namespace BrisaTec.Ccg
 					return false;
 				return !bb.Companions.Contains(pp) && !bb.Cohabitable.Contains(pp);
 			});
-			if(hoist != EPanel.Null)
+			if(hoist != EPanel.None)
 			{
 				ClientController.Instance.PanelStack.InsertBefore(hoist, panel, param);
 			}
@@ -1604,7 +1604,7 @@ namespace BrisaTec.Ccg
 			// and then shown. Cohabitable panels that are already in the stack are re-shown with
 			// their stored parameter. Everything else is hidden. The loop relies on TopBar being
 			// the first enum value and COUNT the last.
-			for (var ii = EPanel.TopBar; ii < EPanel.COUNT; ii++)
+			for (var ii = EPanel.TopBar; ii < EPanel.Last; ii++)
 			{
 				if(ii == panel)
 					continue;
@@ -1659,7 +1659,7 @@ namespace BrisaTec.Ccg
 			while(safety-- > 0)
 			{
 				var panel = ClientController.Instance.PanelStack.GetTopmost(ii => {return BandPanels.Contains(ii);});
-				if(panel == EPanel.Null)
+				if(panel == EPanel.None)
 					break;
 				PopPanel(panel);
 			}
@@ -2221,7 +2221,7 @@ namespace BrisaTec.Ccg
 
 		private void phaseUpdate(ClientController.LoginParameters.ELoginPhase phase)
 		{
-			if (!SceneSingleton<MainMenu2>.ExistsInScene)
+			if (!SceneSingleton<MainMenu2>.Instance.ExistsInScene())
 				return;
 			switch (phase)
 			{
@@ -2253,7 +2253,7 @@ namespace BrisaTec.Ccg
 
 		private void onConnectSucces()
 		{
-			if (!SceneSingleton<MainMenu2>.ExistsInScene)
+			if (!SceneSingleton<MainMenu2>.Instance.ExistsInScene())
 			{
 				return;
 			}
@@ -2262,7 +2262,7 @@ namespace BrisaTec.Ccg
 
 		private void onConnectFail(ClientController.LoginParameters loginParams, string error)
 		{
-			if (!SceneSingleton<MainMenu2>.ExistsInScene)
+			if (!SceneSingleton<MainMenu2>.Instance.ExistsInScene())
 				return;
 
 			PopPanel(EPanel.CancelModalPanel);
@@ -2317,7 +2317,7 @@ namespace BrisaTec.Ccg
 
 		private void onTFARequest()
 		{
-			if (!SceneSingleton<MainMenu2>.ExistsInScene)
+			if (!SceneSingleton<MainMenu2>.Instance.ExistsInScene())
 			{
 				return;
 			}
@@ -2528,7 +2528,7 @@ namespace BrisaTec.Ccg
 
 		private void hideDisconnectDialog()
 		{
-			SafeStopCoroutine(ref disconnectDialogCoroutine);
+			this.SafeStopCoroutine(ref disconnectDialogCoroutine);
 
 			// Only hide our own dialog
 			if (ModalStates.Instance.IsActive(ModalState.MenuDialog))
@@ -3029,7 +3029,7 @@ namespace BrisaTec.Ccg
 				ClientController.Instance.DisplayCueValueGold = (int)ClientController.Instance.Gold;
 			}
 			return ClientController.Instance.DisplayCueValueGold < corePackPrice
-				&& ((ulong)corePackPrice <= ClientController.Instance.Gold);
+				&& (corePackPrice <= ClientController.Instance.Gold);
 		}
 		public bool QuestsHasCue(){
 			// You can always play Story mode if you haven't completed every Cobra Tear mission.

@@ -24,6 +24,7 @@ public class ManaBarBase : MonoBehaviour, IBeginPlayPhaseHandler, IEventSystemHa
         Refresh,
         PayCost,
         Destroy,
+        None,
     }
     public void Awake()
     {

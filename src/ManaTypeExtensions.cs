@@ -30,7 +30,7 @@ namespace BrisaTec.Ccg
             AddEntry(ManaType.Purple, (char)7, "%ManaP");
         }
 
-        public static string GetStringKey(ManaType manaType)
+        public static string GetStringKey(this ManaType manaType)
         {
             return manaType.ToString(); // just doing a simple mapping now.
         }

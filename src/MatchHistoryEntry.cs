@@ -343,7 +343,7 @@ namespace BrisaTec.Ccg {
                     result.text = string.Format("{0}{1}.{2}", matchEntry.Result > 0 ? "+" : "-", BrisaTec.Util.XMath.Abs(matchEntry.Result / 10), BrisaTec.Util.XMath.Abs(matchEntry.Result % 10));
                     Result.color = matchEntry.Result > 0 ? panel.WinTextColor : panel.LoseTextColor;
                 }
-                age.text = RankedPanel.getAgeString(matchEntry.Time);
+                age.text = RankedPanel.getAgeString(matchEntry.Time, null);
                 age.color = panel.GrayText;
             }
         }

@@ -37,6 +37,19 @@ namespace BrisaTec.Ccg {
 		[DllImport("UxTheme.dll")]
 		private static extern int GetThemeSysSize(IntPtr htheme, int iSizeId);
 
+		// What the window frame adds to the client size: a sizing frame on each side across, the
+		// caption and a frame at top and bottom down (zero off Windows).
+		private static void GetWindowBorders(out int borderWidth, out int borderHeight) {
+			borderWidth = 0;
+			borderHeight = 0;
+			if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+				return;
+			const int SM_CYCAPTION = 4, SM_CXSIZEFRAME = 32, SM_CYSIZEFRAME = 33, SM_CXPADDEDBORDER = 92;
+			int padding = GetThemeSysSize(IntPtr.Zero, SM_CXPADDEDBORDER);
+			borderWidth = 2 * (GetThemeSysSize(IntPtr.Zero, SM_CXSIZEFRAME) + padding);
+			borderHeight = GetThemeSysSize(IntPtr.Zero, SM_CYCAPTION) + 2 * (GetThemeSysSize(IntPtr.Zero, SM_CYSIZEFRAME) + padding);
+		}
+
 		protected override void Start() {
 			init();
 		}

@@ -460,7 +460,7 @@ namespace BrisaTec.Ccg
 			{
 				// A slot without a card counts as Legendary, so it is left out of the commons
 				// check.
-				var rarity = packOpenCard?.EditorCard?.Rarity ?? CardRarity.Legendary;
+				var rarity = packOpenCard?.EditorCard?.Rarity ?? CardRarity.Epic;
 				return rarity == CardRarity.Common || rarity == CardRarity.Uncommon;
 			};
 			return packOpenCards

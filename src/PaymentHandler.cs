@@ -186,15 +186,15 @@ namespace BrisaTec.Ccg
                 switch (purchaseResult.Resolution)
                 {
                     case PurchaseResult.ResolutionT.Canceled:
-                        currentPaymentStep = PaymentStep.Cancelled;
+                        currentPaymentStep = PaymentStep.UserCancel;
                         break;
                     case PurchaseResult.ResolutionT.Succeeded:
-                        currentPaymentStep = PaymentStep.Success;
+                        currentPaymentStep = PaymentStep.ClientSuccess;
                         break;
                     case PurchaseResult.ResolutionT.Failed:
                     // Failed and any unknown resolution both count as Failure in metrics.
                     default:
-                        currentPaymentStep = PaymentStep.Failure;
+                        currentPaymentStep = PaymentStep.ClientError;
                         break;
                 }
 

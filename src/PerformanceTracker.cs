@@ -99,7 +99,7 @@ namespace BrisaTec.Ccg {
 
             if (XDebug.Verify(Graph != null)) {
                 // The graph is drawn from 0 rather than from min, so bar heights stay comparable.
-                Graph.UpdateData(history, min: 0, max: max);
+                Graph.UpdateData(history, rangeMin: 0, rangeMax: max);
                 var mesh = Graph.GetComponent<CanvasMesh>();
                 if (mesh) {
                     mesh.Reset();

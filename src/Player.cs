@@ -1778,7 +1778,7 @@ namespace BrisaTec.Ccg
                 return;
             }
 
-            if (stage < EndTurnStage.Late
+            if (stage < EndTurnStage.Hard
                 && !(SceneSingleton<GameController>.Instance.GetTurnTimeRemaining() > GameDatabase.UiData.MinimumDiscardTime))
             {
                 stage = EndTurnStage.Hard;
@@ -1921,7 +1921,7 @@ namespace BrisaTec.Ccg
                 cardWheel.RemoveAll(CardState.IdleInHand, false);
                 // The discard is performed before the end-turn action, so it comes first in the
                 // action order.
-                GamePerformer.Instance.Perform(this, discardAction, animateSolo: true, waitForAnimations: true);
+                GamePerformer.Instance.Perform(this, discardAction, isLocalAction: true, isLocalUIAction: true);
                 performEndTurn(EndTurnStage.Hard);
             }
         }
@@ -1941,7 +1941,7 @@ namespace BrisaTec.Ccg
             }
             EndTurnStage = stage;
 
-            GamePerformer.Instance.Perform(this, GameAction.BuildEndTurn(this, stage), animateSolo: true, waitForAnimations: true);
+            GamePerformer.Instance.Perform(this, GameAction.BuildEndTurn(this, stage), isLocalAction: true, isLocalUIAction: true);
         }
 
         public void OnBeginPlayPhase(bool resume)
@@ -2031,7 +2031,7 @@ namespace BrisaTec.Ccg
             {
                 var sgame = SceneSingleton<GameController>.Instance.SGame;
                 var splayer = sgame.GetPlayer(Index);
-                GamePerformer.Instance.Perform(this, GameAction.BuildForceDecision(splayer), animateSolo: true);
+                GamePerformer.Instance.Perform(this, GameAction.BuildForceDecision(splayer), isLocalAction: true);
             }
         }
 
@@ -2271,7 +2271,7 @@ namespace BrisaTec.Ccg
 
         public Card InstantiateCardInAir(CardData carddata)
         {
-            var card = Card.Instantiate(carddata);
+            var card = BrisaTec.Ccg.Card.Instantiate(carddata);
             if (!XDebug.Verify(card != null))
             {
                 return null;

@@ -283,7 +283,7 @@ namespace BrisaTec.Ccg
                         return;
                     }
 
-                    var icon = PathIcon.LoadIcon(relicId);
+                    var icon = PathIcon.LoadIcon(relicId, PathIcon.NormalSuffix);
                     if (!XDebug.Verify(icon != null))
                     {
                         return;
@@ -367,7 +367,7 @@ namespace BrisaTec.Ccg
                         // time a cardback tooltip is built.
                         var texture = CardUtil.LoadTexture(cardbackData.File);
                         // Any CardbackType other than Cardback is shown with the trim wording.
-                        var fmtKey = (cardbackData.Type == CardbackType.Cardback) ? "reward_tooltip_material" : "reward_tooltip_trim";
+                        var fmtKey = (cardbackData.Type == CardbackType.Background) ? "reward_tooltip_material" : "reward_tooltip_trim";
                         return trTooltip.SetValues(texture, Localization.GetFormatted(fmtKey, Localization.Get(cardbackData.Name)));
                     });
                     break;

@@ -111,12 +111,12 @@ namespace BrisaTec.Ccg
             if (cardData.UsePathCard) {
                 PathCard pathCard = PathCard.Instantiate();
                 card = pathCard;
-                pathCard.Init(nestedData.cardIid, cardData, nestedData.owner, nestedData.cardFlags, isPresenting: true);
+                pathCard.Init(nestedData.cardIid, cardData, nestedData.owner, nestedData.cardFlags, addToGame: true);
             } else {
                 var normal = BrisaTec.Ccg.Card.Instantiate(cardData);
                 card = normal;
                 normal.Init(nestedData.cardIid, cardData, nestedData.burnState, nestedData.owner, nestedData.cardFlags,
-                    nestedData.revealed, nestedData.revealedStealth, isCopy: false, isPresenting: true);
+                    nestedData.revealed, nestedData.revealedStealth, showRevealIcon: false, addToGame: true);
                 GameController.TrackCard(nestedData.owner, player.Index, normal.Iid, normal.CardGuid, normal.BurnState,
                     normal.CardFlags, normal.RevealedAndRevealedStealthFlags, CardTracker.TrackedZone.InPlay);
             }
@@ -534,7 +534,7 @@ namespace BrisaTec.Ccg
 
             ModalStates.Instance.Set(ModalState.PlayerModifierActivateTargeting);
             BeginActivateAbilityTargeting(animLength: 0.1f, targets: null);
-            SceneSingleton<TargetingController>.Instance.StartTargeting(player.Index, this, TargetingStyle.SpellAbilitySecondPhase, withArrow: true, 
+            SceneSingleton<TargetingController>.Instance.StartTargeting(player.Index, this, TargetingStyle.SpellAbilitySecondPhase, cancellable: true, 
                 target => AbilityCanTargetEntity(player, abilityIndex, target),
                 x => onEndActiveAbilityTargeting(player, abilityIndex, x.target),
                 tgt => onEnterTargetFn(abilityIndex, tgt), 
@@ -978,7 +978,7 @@ namespace BrisaTec.Ccg
             FxUtil.RemoveAllFxs(ref persistentFxs);
             FxUtil.RemoveAllFxs(ref hoverFxs);
             if (Player != null) {
-                Player.DestroyPlayerModifier(this, unshift: false);
+                Player.DestroyPlayerModifier(this, destroyCard: false);
             }
             if (card != null) {
                 Card c = card as Card;
@@ -1003,7 +1003,7 @@ namespace BrisaTec.Ccg
             FxUtil.RemoveAllFxs(ref persistentFxs);
             FxUtil.RemoveAllFxs(ref hoverFxs);
             if (Player != null) {
-                Player.DestroyPlayerModifier(this, unshift: false);
+                Player.DestroyPlayerModifier(this, destroyCard: false);
             }
             if (card != null) {
                 Card c = card as Card;
@@ -1022,7 +1022,7 @@ namespace BrisaTec.Ccg
             // detached from its slot after that.
             int slotIndex = Slot.SlotIndex;
             ShowCardTooltip(false, false);
-            Player.DestroyPlayerModifier(this, unshift: false);
+            Player.DestroyPlayerModifier(this, destroyCard: false);
             Player.ShiftPlayerModifiers();
             if (!card.ZoomLocked) {
                 if (XDebug.Verify(card.gameObject != null)) {

@@ -13,7 +13,7 @@ namespace BrisaTec.Ccg {
 /// null, Invalid, false, -1 or an empty ability set, and every pointer event goes on to the
 /// modifier it holds, if any.
 /// </summary>
-public class PlayerModifierSlot : Entity, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerClickHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
+public class PlayerModifierSlot : Entity, IEntity, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerClickHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
 {
     [SerializeField] private IID iid;
     public ActionTarget.Type ActionTargetType { get { return ActionTarget.Type.PlayerModifierSlot; } }

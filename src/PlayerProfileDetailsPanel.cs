@@ -30,7 +30,7 @@ public class PlayerProfileDetailsPanel : XPanel {
   {
     DBID accountId = profile != null ? profile.Id : ClientController.Instance.AccountId;
     float scrollPos = MatchHistoryScroll != null ? MatchHistoryScroll.verticalNormalizedPosition : 1;
-    return new ShowPlayerProfileParams(accountId, pushed:false, page:curPageName, scrollpos:scrollPos, profileData:profile);
+    return new ShowPlayerProfileParams(accountId, clearHistory:false, page:curPageName, scrollPos:scrollPos, profileData:profile);
   }
 
   public float FastSwipeTimeThreshold = 0.4f; // max time in seconds between mouse-down & mouse-up that triggers a 'fast-swipe' behavior
@@ -237,7 +237,7 @@ public class PlayerProfileDetailsPanel : XPanel {
         // When an animation ends, the current page is stored on the panel stack so that reopening
         // this panel lands on the same tab. The scroll position is stored as 0.
         if (profile != null) {
-          ClientController.Instance.PanelStack.SetValue(EPanel.PlayerProfileDetails, new ShowPlayerProfileParams(profile.Id, pushed:false, page:curPageName, scrollpos:0, profileData:profile));
+          ClientController.Instance.PanelStack.SetValue(EPanel.PlayerProfileDetails, new ShowPlayerProfileParams(profile.Id, clearHistory:false, page:curPageName, scrollPos:0, profileData:profile));
         }
       }
     }
@@ -581,7 +581,7 @@ public class PlayerProfileDetailsPanel : XPanel {
     }
 
     if (XDebug.Verify(_Portrait != null)) {
-      Portrait.SetupArt(_Portrait.portraitImage, profile.Pic);
+      Portrait.SetupArt(_Portrait.portraitImage, profile.Pic, false, 1f);
     }
     XButton.VerifySetButtonInteractable(PortraitButton, IsMe && SceneSingleton<MainMenu2>.IsInstantiated);
 
@@ -1052,7 +1052,7 @@ public class PlayerProfileDetailsPanel : XPanel {
       case LoginWithGoogleResultErrorCode.Success: {
         CancellationTokenSource cancel = new CancellationTokenSource();
         if (SceneSingleton<MainMenu2>.IsInstantiated) {
-          SceneSingleton<MainMenu2>.Instance.ShowCancelModalPanel(Localization.Get("MainMenu_AccountLinking"));
+          SceneSingleton<MainMenu2>.Instance.ShowCancelModalPanel(Localization.Get("MainMenu_AccountLinking"), true);
           CancelModalPanel.Instance.Closed += onClosed;
           void onClosed(object sender, CancelModalPanelClosedEventArgs args) {
             CancelModalPanel.Instance.Closed -= onClosed;
@@ -1719,7 +1719,7 @@ public class PlayerProfileDetailsPanel : XPanel {
           prototypeSlug.gameObject.SetActive(true);
         }
         if(prototypeSlug.Index != index || forceRefresh == true) {
-          prototypeSlug.SetData(this, index, profile.Id, entries[index], isCanvasRenderModeCameraOrWorldSpace, isSearch: false);
+          prototypeSlug.SetData(this, index, profile.Id, entries[index], isCanvasRenderModeCameraOrWorldSpace, showBorder: false);
         }
         // Entries are sorted by time and laid out like the reward rows, with index 0 at the top
         // and n - index - 0.5 row steps above pad.
@@ -1741,7 +1741,7 @@ public class PlayerProfileDetailsPanel : XPanel {
           newSlug.gameObject.SetActive(true);
         }
         if(newSlug.Index != index || forceRefresh == true) {
-          newSlug.SetData(this, index, profile.Id, entries[index], isCanvasRenderModeCameraOrWorldSpace, isSearch: false);
+          newSlug.SetData(this, index, profile.Id, entries[index], isCanvasRenderModeCameraOrWorldSpace, showBorder: false);
         }
         setAnchoredPosition(newSlug.transform, pad + (((n - index) - .5f) * dy));
         matchHistorySlugs.Add(newSlug);
@@ -1795,7 +1795,7 @@ public class PlayerProfileDetailsPanel : XPanel {
       UpdateProfileData(history[index].Profile, curPage, history[index].ScrollPos);
     } else {
       if(SceneSingleton<MainMenu2>.IsInstantiated) {
-        SceneSingleton<MainMenu2>.Instance.ShowPanel(panel, pushed: false, setExtraState: new ShowPlayerProfileParams(playerEntry, page: curPage));
+        SceneSingleton<MainMenu2>.Instance.ShowPanel(panel, immediate: false, param: new ShowPlayerProfileParams(playerEntry, page: curPage, clearHistory: false));
       }
     }
   }
@@ -1815,7 +1815,7 @@ public class PlayerProfileDetailsPanel : XPanel {
       UpdateProfileData(back.Profile, back.Page, back.ScrollPos);
     } else {
       if(SceneSingleton<MainMenu2>.IsInstantiated) {
-        SceneSingleton<MainMenu2>.Instance.ShowPanel(panel, pushed: false, setExtraState: new ShowPlayerProfileParams(back.Profile.Id, pushed:false, page:back.Page, scrollpos: back.ScrollPos, profileData: back.Profile));
+        SceneSingleton<MainMenu2>.Instance.ShowPanel(panel, immediate: false, param: new ShowPlayerProfileParams(back.Profile.Id, clearHistory:false, page:back.Page, scrollPos: back.ScrollPos, profileData: back.Profile));
       }
     }
   }
@@ -1888,8 +1888,8 @@ public class PlayerProfileDetailsPanel : XPanel {
       if(XDebug.Verify(ClientController.Instance.IsLoggedIn)) {
         // Send a message to the server to look for the match, responding with either a Success or Error message
         var messageId = ClientController.Instance.RegisterMessageHandler(
-          target: this,
-          responseCallbackAction: (untypedResponse, callCtx) => {
+          behaviour: this,
+          callback: (untypedResponse, callCtx) => {
             switch (untypedResponse.EMessage) {
               case EMessage.Error: {
                 ErrorMessage untypedError = untypedResponse as ErrorMessage;

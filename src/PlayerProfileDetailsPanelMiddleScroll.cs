@@ -22,7 +22,7 @@ namespace BrisaTec.Ccg
 
 		public PlayerProfileData Profile;
 
-		public ShowPlayerProfileParams(DBID accountId, bool clearHistory, string page, float scrollPos, PlayerProfileData profileData)
+		public ShowPlayerProfileParams(DBID accountId, bool clearHistory, string page, float scrollPos = 1f, PlayerProfileData profileData = null)
 		{
 			this.AccountId = accountId;
 			this.ClearHistory = clearHistory;

@@ -64,7 +64,7 @@ namespace BrisaTec.Ccg
 			clearItems();
 			ModalStates.Instance.Set(ModalState.ContextMenu, null, delegate
 			{
-				Hide(animateDefault: false);
+				Hide(immediate: false);
 			});
 			// Nothing in the menu can be used while a tutorial is running.
 			Interactable = !TutorialController.IsTutorialActive();
@@ -259,7 +259,7 @@ namespace BrisaTec.Ccg
 					playerProfileData = PlayerProfileDetailsPanel.GenerateMobProfileData(Portrait.Player);
 					id = playerProfileData.Id;
 				}
-				GlobalSingleton<ClientController>.Instance.ShowPlayerProfile(PlayerProfileDetailsPanelPrefab, SceneSingleton<GameController>.Instance, SceneSingleton<GameController>.Instance.LoadInPanelParent, id, EPanel.PlayerProfileDetails, ModalState.CombatLoadInPanel, clearHistory: true, closesInRankedPlay: true, clearBeforeLoad: false, null, 1f, playerProfileData);
+				GlobalSingleton<ClientController>.Instance.ShowPlayerProfile(PlayerProfileDetailsPanelPrefab, SceneSingleton<GameController>.Instance, SceneSingleton<GameController>.Instance.LoadInPanelParent, id, EPanel.PlayerProfileDetails, ModalState.CombatLoadInPanel, clearHistory: true, pushed: true, immediate: false, null, 1f, playerProfileData);
 			}
 		}
 	}

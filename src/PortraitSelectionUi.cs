@@ -115,7 +115,7 @@ namespace BrisaTec.Ccg {
 				// assumes AddSlug fills that list in display order.
 				int index = portraitSlugs.FindIndex(ii => ii.Art == currentPortrait);
 				if (index >= 0) {
-					PortraitScrollView.Select(index);
+					PortraitScrollView.Select(index, false);
 				}
 			}
 		}

@@ -405,7 +405,7 @@ namespace BrisaTec.Ccg
 
 			// A target of type None maps to NullSEntity so untargeted actions can still be
 			// previewed.
-			ISEntity ientityTarget = target.ActionTargetType == ActionTargetType.None
+			ISEntity ientityTarget = target.ActionTargetType == ActionTarget.Type.None
 				? NullSEntity.Instance
 				: sgame.GetEntity( target.Iid );
 			if ( ientityTarget == null )

@@ -206,7 +206,7 @@ namespace BrisaTec.Ccg {
 
 			if (Highlighted != null) {
 				// The slug going out of highlight falls back to Selected if it is the selection.
-				Highlighted.State = (Highlighted == Selected) ? SlugState.Selected : SlugState.Default;
+				Highlighted.State = (Highlighted == Selected) ? SlugState.Selected : SlugState.Normal;
 			}
 
 			Highlighted = slug;
@@ -239,7 +239,7 @@ namespace BrisaTec.Ccg {
 			}
 
 			if (Selected != null) {
-				Selected.State = (Highlighted == Selected) ? SlugState.Highlighted : SlugState.Default;
+				Selected.State = (Highlighted == Selected) ? SlugState.Highlighted : SlugState.Normal;
 			}
 
 			Selected = slug;

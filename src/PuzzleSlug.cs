@@ -74,7 +74,7 @@ public class PuzzleSlug : XScrollListItem {
         }
 
         // Locked entries start in the Fade state and unlocked ones in Normal.
-        this.State = unlocked ? SlugState.Normal : SlugState.Fade;
+        this.State = unlocked ? SlugState.Normal : SlugState.Disabled;
     }
 
     public SlugState State {

@@ -196,11 +196,11 @@ namespace BrisaTec.Ccg
             ShadowQuality unityShadowQuality;
             switch (shadowQuality)
             {
-                case ShadowQualityT.High:     unityShadowQuality = ShadowQuality.All; break;
-                case ShadowQualityT.Disabled: unityShadowQuality = ShadowQuality.Disable; break;
+                case ShadowQualityT.High:     unityShadowQuality = UnityEngine.ShadowQuality.All; break;
+                case ShadowQualityT.Disabled: unityShadowQuality = UnityEngine.ShadowQuality.Disable; break;
                 // Low and any unexpected value fall through to hard shadows only.
                 case ShadowQualityT.Low:
-                default:                      unityShadowQuality = ShadowQuality.HardOnly; break;
+                default:                      unityShadowQuality = UnityEngine.ShadowQuality.HardOnly; break;
             }
             if (QualitySettings.shadows != unityShadowQuality)
             {

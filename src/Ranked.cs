@@ -16,7 +16,7 @@ namespace BrisaTec.Ccg
 
 		public static bool IsValidTier(RankTier tier)
 		{
-			return tier > RankTier.unranked && tier <= RankTier.champions;
+			return tier > RankTier.None && tier <= RankTier.Champion;
 		}
 
 
@@ -57,7 +57,7 @@ namespace BrisaTec.Ccg
 			if (isAI && !gs.RankedCanMatchVsAi[(int)tier1]) { return null; }
 
 			// Special handling for Champions
-			if (tier1 >= RankTier.champions) {
+			if (tier1 >= RankTier.Champion) {
 				return getRpRewardChampions(serverSettings, sgame, splayer, rp1, tier1, otherPlayer);
 			}
 
@@ -103,7 +103,7 @@ namespace BrisaTec.Ccg
 				else
 				{
 					// Champions players already returned above, so this guard never fires here.
-					if (tier1 >= RankTier.champions) { return null; }
+					if (tier1 >= RankTier.Champion) { return null; }
 
 					int mmr1 = splayer.SetupData.MMR;
 					int mmr2 = otherPlayer.SetupData.MMR;

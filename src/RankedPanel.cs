@@ -649,7 +649,7 @@ namespace BrisaTec.Ccg
 				var ranking = ClientController.Instance.Ranking;
 				bool hasRanking = Ranking.HasRanking(ranking, seasonIdx);
 				// Unranked players use Rank15 colours.
-				RankTier rankTier = hasRanking ? ranking.GetRankTier(seasonIdx) : RankTier.Rank15;
+				RankTier rankTier = hasRanking ? ranking.GetRankTier(seasonIdx) : RankTier.Start;
 
 				if (XDebug.Verify(LeagueName != null))
 				{
@@ -1831,7 +1831,7 @@ namespace BrisaTec.Ccg
 			if (XDebug.Verify(playerEntry != null))
 			{
 				ClientController.Instance.PanelStack.SetValue(EPanel.Ranked, GetPanelParams());
-				MainMenu2.Instance.ShowPanel(EPanel.PlayerProfileDetails, false, new ShowPlayerProfileParams(playerEntry, nameof(MatchHistoryPanel), true));
+				MainMenu2.Instance.ShowPanel(EPanel.PlayerProfileDetails, false, new ShowPlayerProfileParams(playerEntry, "MatchHistoryPanel", true));
 			}
 		}
 

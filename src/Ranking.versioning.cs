@@ -37,7 +37,7 @@ namespace BrisaTec.Ccg
 
                             DBID leagueDbid = league.GetDbId("League");
                             // A league is dropped if its dbid is invalid, names a different season
-                            // than the entry, has a tier outside Rookie to Mythic, or has a league
+                            // than the entry, has a tier outside Bronze to Champion, or has a league
                             // index above 2.
                             if (leagueDbid == DBID.Invalid)
                                 leagues.RemoveAt(i);
@@ -46,7 +46,7 @@ namespace BrisaTec.Ccg
                             else
                             {
                                 RankTier tier = SeasonInfo.GetTierFromLeagueDbid(leagueDbid);
-                                if (tier < RankTier.Rookie || tier > RankTier.Mythic)
+                                if (tier < RankTier.Bronze || tier > RankTier.Champion)
                                     leagues.RemoveAt(i);
                                 else if (SeasonInfo.GetIndexFromLeagueDbid(leagueDbid) > 2)
                                     leagues.RemoveAt(i);

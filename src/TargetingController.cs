@@ -546,7 +546,7 @@ namespace BrisaTec.Ccg
                         // is the only one.
                         onEndTargetingFn?.Invoke(new TargetingEndParams { isLocalUIAction = true, target = TargetEntity, targetingParam = targetingParam });
                         break;
-                    case TargetingMode.DragMulti:
+                    case TargetingMode.Serial:
                     case TargetingMode.Toggle:
                         // The DragMulti and Toggle branch; only Toggle is set by StartTargeting in
                         // this class.
@@ -818,8 +818,8 @@ namespace BrisaTec.Ccg
                             wheel.ControlFlags = CardWheelControlFlags.Ok | CardWheelControlFlags.Cancel;
                             // The wheel uses Single only when exactly one target is required and
                             // allowed, for example min 1, max 1. Any range such as min 0, max 2
-                            // uses DragMulti.
-                            wheel.TargetingMode = minTargetsRequired == maxTargetsPossible && maxTargetsPossible == 1 ? TargetingMode.Single : TargetingMode.DragMulti;
+                            // uses Toggle.
+                            wheel.TargetingMode = minTargetsRequired == maxTargetsPossible && maxTargetsPossible == 1 ? TargetingMode.Single : TargetingMode.Toggle;
                             wheel.TargetsMax = maxTargetsPossible;
                             wheel.SetInstructions(ability.Data.WheelTitle, ability.CardGuid, minTargetsRequired, maxTargetsPossible);
 
@@ -925,7 +925,7 @@ namespace BrisaTec.Ccg
                         passingTargetPlayerController.GetPlayerIdx(game), entity.PlayerIdx)),
                 x =>
                 {
-                    if (XDebug.Verify(x.target is Graveyard playerHand))
+                    if (XDebug.Verify(x.target is Graveyard) && x.target is Graveyard playerHand)
                     {
                         onTargetedGraveyard(playerHand.Owner);
                     }
@@ -990,7 +990,7 @@ namespace BrisaTec.Ccg
                             wheel.Cancel();
                             wheel.ClearValues();
                             wheel.ControlFlags = CardWheelControlFlags.Ok | CardWheelControlFlags.Cancel;
-                            wheel.TargetingMode = minTargetsRequired == maxTargetsPossible && maxTargetsPossible == 1 ? TargetingMode.Single : TargetingMode.DragMulti;
+                            wheel.TargetingMode = minTargetsRequired == maxTargetsPossible && maxTargetsPossible == 1 ? TargetingMode.Single : TargetingMode.Toggle;
                             wheel.TargetsMax = maxTargetsPossible;
                             wheel.SetInstructions(ability.Data.WheelTitle, ability.CardGuid, minTargetsRequired, maxTargetsPossible);
                             
@@ -1122,7 +1122,7 @@ namespace BrisaTec.Ccg
                         passingTargetPlayerController.GetPlayerIdx(game), entity.PlayerIdx)),
                 x =>
                 {
-                    if (XDebug.Verify(x.target is Graveyard playerHand))
+                    if (XDebug.Verify(x.target is Graveyard) && x.target is Graveyard playerHand)
                     {
                         onTargetedGraveyard(playerHand.Owner);
                     }
@@ -1194,7 +1194,7 @@ namespace BrisaTec.Ccg
                         {
                             wheel.ClearValues();
                             wheel.ControlFlags = CardWheelControlFlags.Ok | CardWheelControlFlags.Cancel;
-                            wheel.TargetingMode = minTargetsRequired == maxTargetsPossible && maxTargetsPossible == 1 ? TargetingMode.Single : TargetingMode.DragMulti;
+                            wheel.TargetingMode = minTargetsRequired == maxTargetsPossible && maxTargetsPossible == 1 ? TargetingMode.Single : TargetingMode.Toggle;
                             wheel.TargetsMax = maxTargetsPossible;
                             wheel.SetInstructions(ability.Data.WheelTitle, ability.CardGuid, minTargetsRequired, maxTargetsPossible);
 
@@ -1252,7 +1252,7 @@ namespace BrisaTec.Ccg
                         passingTargetPlayerController.GetPlayerIdx(game), entity.PlayerIdx)),
                 x =>
                 {
-                    if (XDebug.Verify(x.target is Library playerLibrary))
+                    if (XDebug.Verify(x.target is Library) && x.target is Library playerLibrary)
                     {
                         onTargetedLibrary(playerLibrary.Player);
                     }

@@ -51,7 +51,7 @@ namespace BrisaTec.Ccg {
       this.Digest = digest; this.State = state; this.Error = error;
     }
     TournamentSetup_FeCl() : base(EMessage.TourneySetup) { }
-    public TournamentDigest Digest = null;
+    public TournamentDigest? Digest = null;
     public CurTourneyState State = null;
     public String Error;
   }

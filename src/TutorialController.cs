@@ -697,7 +697,7 @@ public class TutorialController : SceneSingleton<TutorialController> {
 				CurrentDialog.ChangeText( textToShow );
 			}
 			else {
-				CurrentDialog.Show( textToShow );
+				CurrentDialog.Show( textToShow, 0f );
 			}
 
 			stopVoiceSequence();
@@ -2198,7 +2198,7 @@ public class TutorialController : SceneSingleton<TutorialController> {
 		//PREVENT creature show from being null here in the event the player KILLS the opponent creature
 		Creature targetCreature = OpponentPlayer.Creatures.FirstOrDefault();
 		if( targetCreature != null ) {
-			if( scre.ThreatensLane( sgt, targetCreature.TeamIndex, targetCreature.Lane ) >= ThreatenResult.Melee ) {
+			if( scre.ThreatensLane( sgt, targetCreature.TeamIndex, targetCreature.Lane ) >= ThreatenResult.CanAttack ) {
 				TutorialGameTwo_TurnOne_PreEnd( creature );
 			}
 			else {
@@ -2350,7 +2350,7 @@ public class TutorialController : SceneSingleton<TutorialController> {
 						}
 						arrows.Add( new TutorialHelperAttackArrows.TargetDesc( ocr.lane, Color.red ) );
 					}
-					else if( threatens >= ThreatenResult.Melee ) {
+					else if( threatens >= ThreatenResult.CanAttack ) {
 						arrows.Add( new TutorialHelperAttackArrows.TargetDesc( ocr.lane, GlobalSingleton<GameDatabase>.Instance.uiData.StandardActionTargetingArrowColor ) );
 					}
 				}
@@ -2655,7 +2655,7 @@ public class TutorialController : SceneSingleton<TutorialController> {
 		Creature abilityCreature = TutorialPlayer.Creatures.FirstOrDefault( ( c ) => { return c.CardGuid == GreaseMonkeyCardGuid; } );
 		Creature woundedCreature = TutorialPlayer.Creatures.FirstOrDefault( ( c ) => { return c.CardGuid == ValkyrieToughCardGuid; } );
 		Creature enemyCreature = ( woundedCreature != null ) ? ( OpponentPlayer.Creatures.FirstOrDefault( ( c ) => { return c.Lane == woundedCreature.Lane; } ) ) : null;
-		if( abilityCreature != null && woundedCreature != null && enemyCreature != null && abilityCreature.CanActivateAnyAbilities() ) {
+		if( abilityCreature != null && woundedCreature != null && enemyCreature != null && abilityCreature.CanActivateAnyAbilities( false, false ) ) {
 			Lockouts.LockAllGameActions();
 			string abilityCreatureName = Localization.Get( abilityCreature.Name );
 			string woundedCreatureName = Localization.Get( woundedCreature.Name );

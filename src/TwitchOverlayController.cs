@@ -146,7 +146,7 @@ namespace BrisaTec.Ccg
 							TwitchTokenGetResponse_FeCl typedResponse = untypedResponse as TwitchTokenGetResponse_FeCl;
 
 							if ( typedResponse != null )
-								this.TwitchData = new TwitchData( id: typedResponse.Id, displayName: null, email: null, profileImageUrl: null, accessToken: typedResponse.AccessToken, accessTokenExpiry: DateTime.UtcNow + typedResponse.Expiry, refreshToken: null );
+								this.TwitchData = new TwitchData( id: typedResponse.Id, login: null, preferredName: null, email: null, accessToken: typedResponse.AccessToken, accessTokenExpiry: DateTime.UtcNow + typedResponse.Expiry, refreshToken: null );
 							else
 								XDebug.LogWarning( "Unhandled response: {0}", untypedResponse );
 						});
@@ -289,7 +289,7 @@ namespace BrisaTec.Ccg
 									Quaternion rotation;
 									// The position comes from the hand layout for slot ci, not
 									// from the child transform's current placement.
-									player.Hand.GetPositionInHand( ci, out position, out rotation, out scale );
+									player.Hand.GetPositionInHand( ci, out position, out rotation, out scale, false, true );
 
 									var viewSpacePosition = camera.WorldToViewportPoint( position );
 

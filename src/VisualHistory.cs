@@ -106,7 +106,7 @@ namespace BrisaTec.Ccg
     public override void OnDestroy()
     {
       // The residual tooltip tied to this component is hidden before the singleton is torn down.
-      CardTooltipController.Hide(this, residual: true);
+      CardTooltipController.Hide(this, lerp: true);
       base.OnDestroy();
     }
 
@@ -325,7 +325,7 @@ namespace BrisaTec.Ccg
       }
 
       card.transform.SetParent(vcard.transform);
-      card.Init(IID.Invalid, cardData, scard.GetPlayerIdx(scard.SGame));
+      card.Init(IID.Invalid, cardData, scard.GetPlayerIdx(scard.SGame), scard.Flags);
       Card c = card as Card;
       if (c != null)
       {

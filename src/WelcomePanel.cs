@@ -97,7 +97,7 @@ namespace BrisaTec.Ccg
             // An existing panel is reused and shown again instead of creating a second copy.
             if (instance != null)
             {
-                ClientController.SetModalStateForPanel(EPanel.Welcome, ModalState.WelcomePanel, pushed: pushed);
+                ClientController.SetModalStateForPanel(EPanel.Welcome, ModalState.WelcomePanel, instance, pushed: pushed);
                 instance.Show(immediate);
                 return true;
             }
@@ -111,7 +111,7 @@ namespace BrisaTec.Ccg
             // object runs.
             instance.Hide(true);
             instance.gameObject.SetActive(true);
-            ClientController.SetModalStateForPanel(EPanel.Welcome, ModalState.WelcomePanel, pushed: pushed);
+            ClientController.SetModalStateForPanel(EPanel.Welcome, ModalState.WelcomePanel, instance, pushed: pushed);
             return true;
         }
 
@@ -126,7 +126,7 @@ namespace BrisaTec.Ccg
 
         public void Hide(bool popped, bool immediate)
         {
-            ClientController.ClearOrSuppressModalStateForPanel(ModalState.WelcomePanel, popped: popped);
+            ClientController.ClearOrSuppressModalStateForPanel(ModalState.WelcomePanel, instance, popped: popped);
             base.Hide(immediate);
         }
 
@@ -382,7 +382,7 @@ namespace BrisaTec.Ccg
         {
             // Either game counts as experience: yes to one of them gives Normal, no to both gives
             // Easy.
-            var difficulty = (playedHearthstone || playedMagic) ? GameDifficulty.Normal : GameDifficulty.Easy;
+            var difficulty = (playedHearthstone || playedMagic) ? GameDifficulty.Hard : GameDifficulty.Easy;
             GlobalSingleton<ClientController>.Instance.SetDifficulty(difficulty);
             GlobalSingleton<ClientController>.Instance.SetPlayerSurvey(new PlayerSurvey
             {

@@ -540,7 +540,7 @@ public class WinLoseController : MonoBehaviour {
 
 			StorySequence storySequence = null;
 			// Any result other than a win, ties included, looks up the MatchLost story sequence.
-			var storyTriggerEvent = type == Type.Win ? StoryTriggerEvent.MatchWon : StoryTriggerEvent.MatchLost;
+			var storyTriggerEvent = type == Type.Win ? StoryTriggerEvent.OutroWin : StoryTriggerEvent.OutroLose;
 
 			if (missionData != null && missionData.Guid != GUID.Invalid)
 			{

@@ -239,7 +239,7 @@ namespace BrisaTec.Ccg
                 // ClearGroup check.
                 sessionLocalTracker.Add(stages.FindIndex(ii => ii == stage));
 
-                if (stage.SetHint != Hint.Null)
+                if (stage.SetHint != Hint.None)
                 {
                     if (!SceneSingleton<GameController>.Instance.Hints.IsSet(stage.SetHint))
                     {

@@ -80,5 +80,14 @@ namespace BrisaTec.Util
 			}
 			return origin + direction * (distance / depth);
 		}
+
+		/// <summary>
+		/// The rotation has finite components and a non-zero length (a NaN angle gives neither).
+		/// </summary>
+		public static bool IsValid(this Quaternion rotation)
+		{
+			float lengthSquared = rotation.x * rotation.x + rotation.y * rotation.y + rotation.z * rotation.z + rotation.w * rotation.w;
+			return float.IsFinite(lengthSquared) && lengthSquared > 0f;
+		}
 	}
 }

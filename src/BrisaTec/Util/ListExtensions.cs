@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace BrisaTec.Util
@@ -10,6 +11,16 @@ namespace BrisaTec.Util
 		public static bool IsValidIdx<T>(this IList<T> list, int index)
 		{
 			return list != null && index >= 0 && index < list.Count;
+		}
+
+		/// <summary>
+		/// Takes the item at from out and puts it back at to (the end at most), shifting the ones between.
+		/// </summary>
+		public static void Move<T>(this List<T> list, int from, int to)
+		{
+			T item = list[from];
+			list.RemoveAt(from);
+			list.Insert(Math.Min(to, list.Count), item);
 		}
 	}
 }

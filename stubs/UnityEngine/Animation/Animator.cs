@@ -7,17 +7,15 @@ namespace UnityEngine
 {
     public class Animator : Behaviour
     {
-        readonly Dictionary<int, AnimatorControllerParameter> m_Parameters = new Dictionary<int, AnimatorControllerParameter>();
-        readonly List<AnimatorControllerParameter> m_Order = new List<AnimatorControllerParameter>();
-        readonly Dictionary<int, float> m_Values = new Dictionary<int, float>();
+        List<AnimatorControllerParameter> m_Parameters = new List<AnimatorControllerParameter>();
         AnimatorStateInfo m_State;
 
         public float speed { get; set; } = 1f;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; } = new RuntimeAnimatorController();
         public bool isInitialized => isActiveAndEnabled && runtimeAnimatorController != null;
 
-        public AnimatorControllerParameter[] parameters => m_Order.ToArray();
-        public int parameterCount => m_Order.Count;
+        public AnimatorControllerParameter[] parameters => m_Parameters.ToArray();
+        public int parameterCount => m_Parameters.Count;
 
         // A stable hash of the name (the same name always gives the same id).
         public static int StringToHash(string name)
@@ -30,24 +28,17 @@ namespace UnityEngine
             }
         }
 
-        AnimatorControllerParameter Parameter(int id, string name, AnimatorControllerParameterType type)
-        {
-            if (!m_Parameters.TryGetValue(id, out AnimatorControllerParameter p))
-            {
-                p = new AnimatorControllerParameter { name = name ?? "", nameHash = id, type = type };
-                m_Parameters[id] = p;
-                m_Order.Add(p);
-            }
-            return p;
-        }
+        AnimatorControllerParameter Find(int id) => m_Parameters.Find(p => p.nameHash == id);
 
+        // The value is kept in the parameter; a parameter is known from the first time it is set.
         void SetValue(int id, string name, AnimatorControllerParameterType type, float value)
         {
-            Parameter(id, name, type);
-            m_Values[id] = value;
+            AnimatorControllerParameter p = Find(id);
+            if (p == null) m_Parameters.Add(p = new AnimatorControllerParameter { name = name ?? "", nameHash = id, type = type });
+            p.m_Value = value;
         }
 
-        float GetValue(int id) => m_Values.TryGetValue(id, out float v) ? v : 0f;
+        float GetValue(int id) => Find(id)?.m_Value ?? 0f;
 
         public void SetBool(string name, bool value) => SetValue(StringToHash(name), name, AnimatorControllerParameterType.Bool, value ? 1f : 0f);
         public void SetBool(int id, bool value) => SetValue(id, null, AnimatorControllerParameterType.Bool, value ? 1f : 0f);
@@ -90,7 +81,7 @@ namespace UnityEngine
 
         void OnDisable()
         {
-            m_Values.Clear();
+            foreach (AnimatorControllerParameter p in m_Parameters) p.m_Value = 0f;
             m_State = default;
         }
 

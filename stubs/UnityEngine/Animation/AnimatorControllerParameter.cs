@@ -8,5 +8,6 @@ namespace UnityEngine
         public string name { get; set; } = "";
         public int nameHash { get; set; }
         public AnimatorControllerParameterType type { get; set; }
+        internal float m_Value;
     }
 }

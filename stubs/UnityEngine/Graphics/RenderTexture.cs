@@ -3,6 +3,8 @@ namespace UnityEngine
 {
     public class RenderTexture : Texture
     {
+        RenderTexture() { }
+
         public RenderTexture(int width, int height, int depth)
         {
             m_Width = width;

@@ -8,6 +8,8 @@ namespace UnityEngine
     {
         Color[] m_Pixels;
 
+        Texture2D() { }
+
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)

@@ -1,25 +1,27 @@
-// Engine stand-in: holds the mesh a MeshRenderer draws; reading `mesh` gives the filter its own copy.
+// Engine stand-in: holds the mesh a MeshRenderer draws; reading `mesh` gives the filter its own copy (or a new
+// mesh when it has none).
 namespace UnityEngine
 {
     public sealed class MeshFilter : Component
     {
-        Mesh m_Mesh;
-        bool m_Instanced;
-
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Instanced = false; } }
+        public Mesh sharedMesh { get; set; }
 
         public Mesh mesh
         {
             get
             {
-                if (!m_Instanced)
+                if (sharedMesh == null || sharedMesh.m_Owner != this)
                 {
-                    m_Mesh = m_Mesh == null ? new Mesh() : Object.Instantiate(m_Mesh);
-                    m_Instanced = true;
+                    sharedMesh = sharedMesh == null ? new Mesh() : Object.Instantiate(sharedMesh);
+                    sharedMesh.m_Owner = this;
                 }
-                return m_Mesh;
+                return sharedMesh;
             }
-            set => sharedMesh = value;
+            set
+            {
+                sharedMesh = value;
+                if (value != null) value.m_Owner = this;
+            }
         }
     }
 }

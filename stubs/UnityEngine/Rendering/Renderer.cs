@@ -1,12 +1,14 @@
 // Engine stand-in: base of the renderers; keeps its materials and property block. Reading `material` gives the
-// renderer its own copy of the shared material, as the engine does.
+// renderer its own copy of a material it does not own yet, as the engine does.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public class Renderer : Component
     {
         Material[] m_Materials = new Material[0];
-        bool m_Instanced;
         MaterialPropertyBlock m_Block;
+        List<MaterialPropertyBlock> m_Blocks = new List<MaterialPropertyBlock>();
 
         public bool enabled { get; set; } = true;
         public bool isVisible => false;
@@ -27,14 +29,13 @@ namespace UnityEngine
             {
                 if (m_Materials.Length == 0) m_Materials = new Material[1];
                 m_Materials[0] = value;
-                m_Instanced = false;
             }
         }
 
         public Material[] sharedMaterials
         {
             get => (Material[])m_Materials.Clone();
-            set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); m_Instanced = false; }
+            set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
 
         // A material set here is the renderer's own: reading it back gives the same object.
@@ -48,7 +49,7 @@ namespace UnityEngine
             set
             {
                 sharedMaterial = value;
-                m_Instanced = true;
+                Own(value);
             }
         }
 
@@ -62,33 +63,53 @@ namespace UnityEngine
             set
             {
                 sharedMaterials = value;
-                m_Instanced = true;
+                foreach (Material m in m_Materials) Own(m);
             }
+        }
+
+        void Own(Material m)
+        {
+            if (m != null) m.m_Owner = this;
         }
 
         void Instance()
         {
-            if (m_Instanced) return;
             for (int i = 0; i < m_Materials.Length; i++)
-                if (m_Materials[i] != null)
+                if (m_Materials[i] != null && m_Materials[i].m_Owner != this)
                 {
                     m_Materials[i] = new Material(m_Materials[i]);
                     m_Materials[i].name = m_Materials[i].name + " (Instance)";
+                    m_Materials[i].m_Owner = this;
                 }
-            m_Instanced = true;
         }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            if (properties == null || properties.isEmpty) { m_Block = null; return; }
-            m_Block = new MaterialPropertyBlock();
-            m_Block.CopyFrom(properties);
-        }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => m_Block = Copy(properties);
 
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
             dest.Clear();
             if (m_Block != null) dest.CopyFrom(m_Block);
+        }
+
+        // A block for one sub-material only (by its index in the materials).
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
+        {
+            while (m_Blocks.Count <= materialIndex) m_Blocks.Add(null);
+            m_Blocks[materialIndex] = Copy(properties);
+        }
+
+        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex)
+        {
+            dest.Clear();
+            if (materialIndex < m_Blocks.Count && m_Blocks[materialIndex] != null) dest.CopyFrom(m_Blocks[materialIndex]);
+        }
+
+        static MaterialPropertyBlock Copy(MaterialPropertyBlock properties)
+        {
+            if (properties == null || properties.isEmpty) return null;
+            var copy = new MaterialPropertyBlock();
+            copy.CopyFrom(properties);
+            return copy;
         }
     }
 }

@@ -79,10 +79,7 @@ namespace UnityEngine.UI
 
         public virtual void Select()
         {
-            if (EventSystem.current == null) return;
-            EventSystem.current.SetSelectedGameObject(gameObject);
-            m_HasSelection = true;
-            Evaluate();
+            if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject);
         }
 
         public virtual void OnPointerDown(PointerEventData eventData)

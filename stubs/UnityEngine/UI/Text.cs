@@ -1,5 +1,5 @@
 // Engine stand-in: a UI text; keeps its text and settings. No font glyphs are available, so nothing is laid out:
-// the generator has no vertices.
+// the generator has no vertices and measures every text as empty.
 using System.Collections.Generic;
 
 namespace UnityEngine.UI
@@ -43,5 +43,8 @@ namespace UnityEngine
         readonly List<UIVertex> m_Verts = new List<UIVertex>();
 
         public IList<UIVertex> verts => m_Verts;
+
+        public float GetPreferredWidth(string str, UI.TextGenerationSettings settings) => 0f;
+        public float GetPreferredHeight(string str, UI.TextGenerationSettings settings) => 0f;
     }
 }

@@ -1,4 +1,5 @@
-// Engine stand-in: keeps exactly one of its toggles on (at most one if allowSwitchOff).
+// Engine stand-in: keeps exactly one of its toggles on (at most one if allowSwitchOff); a group that starts or is
+// enabled with none on turns its first toggle on.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -23,7 +24,6 @@ namespace UnityEngine.UI
         public void RegisterToggle(Toggle toggle)
         {
             if (!m_Toggles.Contains(toggle)) m_Toggles.Add(toggle);
-            if (!allowSwitchOff && !AnyTogglesOn()) toggle.isOn = true;
         }
 
         public void UnregisterToggle(Toggle toggle) => m_Toggles.Remove(toggle);
