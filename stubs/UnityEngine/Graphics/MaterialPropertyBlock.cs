@@ -7,7 +7,7 @@ namespace UnityEngine
     {
         readonly Dictionary<int, object> m_Values = new Dictionary<int, object>();
 
-        public bool isEmpty => m_Values.Count == 0;
+        internal bool isEmpty => m_Values.Count == 0;
 
         public void Clear() => m_Values.Clear();
 

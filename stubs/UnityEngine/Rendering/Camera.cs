@@ -45,7 +45,7 @@ namespace UnityEngine
         void OnEnable() => s_Enabled.Add(this);
         void OnDisable() => s_Enabled.Remove(this);
 
-        public Rect pixelRect
+        Rect pixelRect
         {
             get
             {

@@ -11,7 +11,6 @@ namespace UnityEngine
         List<MaterialPropertyBlock> m_Blocks = new List<MaterialPropertyBlock>();
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => false;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName
@@ -20,7 +19,6 @@ namespace UnityEngine
             set => sortingLayerID = SortingLayer.NameToID(value);
         }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         public Material sharedMaterial
         {

@@ -29,7 +29,7 @@ namespace UnityEngine.UI
 
         public Canvas canvas => GetComponentInParent<Canvas>();
 
-        public CanvasRenderer canvasRenderer
+        CanvasRenderer canvasRenderer
         {
             get
             {

@@ -145,7 +145,7 @@ namespace UnityEngine.UI
         public float colorMultiplier { get; set; }
         public float fadeDuration { get; set; }
 
-        public static ColorBlock defaultColorBlock => new ColorBlock
+        internal static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = new Color32(255, 255, 255, 255),
             highlightedColor = new Color32(245, 245, 245, 255),
@@ -178,6 +178,6 @@ namespace UnityEngine.UI
         public Selectable selectOnLeft { get; set; }
         public Selectable selectOnRight { get; set; }
 
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
+        internal static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 }

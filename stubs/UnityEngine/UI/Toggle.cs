@@ -1,5 +1,5 @@
 // Engine stand-in: an on/off toggle. Setting isOn fires onValueChanged when the value changes; in a ToggleGroup,
-// turning one on turns the others off, and the last one on stays on unless the group allows switching off.
+// turning one on turns the others off, and the last one on stays on.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -52,7 +52,7 @@ namespace UnityEngine.UI
             m_IsOn = value;
             if (m_Group != null && m_Group.isActiveAndEnabled && IsActive())
             {
-                if (m_IsOn || (!m_Group.AnyTogglesOn() && !m_Group.allowSwitchOff))
+                if (m_IsOn || !m_Group.AnyTogglesOn())
                 {
                     m_IsOn = true;
                     m_Group.NotifyToggleOn(this);

@@ -1,5 +1,5 @@
-// Engine stand-in: keeps exactly one of its toggles on (at most one if allowSwitchOff); a group that starts or is
-// enabled with none on turns its first toggle on.
+// Engine stand-in: keeps exactly one of its toggles on; a group that starts or is enabled with none on turns its
+// first toggle on.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -7,12 +7,9 @@ namespace UnityEngine.UI
 {
     public class ToggleGroup : UIBehaviour
     {
-        [SerializeField] bool m_AllowSwitchOff;
         readonly List<Toggle> m_Toggles = new List<Toggle>();
 
         protected ToggleGroup() { }
-
-        public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
 
         public void NotifyToggleOn(Toggle toggle)
         {
@@ -30,10 +27,10 @@ namespace UnityEngine.UI
 
         public bool AnyTogglesOn() => m_Toggles.Exists(t => t.isOn);
 
-        // With switching off not allowed, a group with toggles keeps the first one on; only one stays on.
+        // A group with toggles has the first one on if none is; only one stays on.
         void EnsureValidState()
         {
-            if (!allowSwitchOff && !AnyTogglesOn() && m_Toggles.Count != 0) m_Toggles[0].isOn = true;
+            if (!AnyTogglesOn() && m_Toggles.Count != 0) m_Toggles[0].isOn = true;
             List<Toggle> on = m_Toggles.FindAll(t => t.isOn);
             for (int i = 1; i < on.Count; i++) on[i].isOn = false;
         }
