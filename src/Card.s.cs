@@ -216,6 +216,7 @@ namespace BrisaTec.Ccg
 				case ManaType.Red:
 				case ManaType.Yellow:
 				case ManaType.Green:
+				case ManaType.Orange:
 				case ManaType.Purple:
 					break;
 				default:

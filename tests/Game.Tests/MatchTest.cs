@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using BrisaTec;
 using BrisaTec.Ccg;
-using BrisaTec.Util;
 using UnityEngine;
 using Xunit;
 
@@ -23,6 +22,7 @@ namespace Game.Tests
             database.gameData = new GameData();
             Assert.NotNull(CardAbilityDatabase.Instance);
             Assert.NotNull(CardDatabase.Instance);
+            Directory.Delete(dataPath, true);
 
             var setup = new GameSetup { gameMode = GameMode.FreeForAll, rngSeed = 42 };
             setup.players.Add(Player("P0"));
