@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using BrisaTec;
 using BrisaTec.Ccg;
 using UnityEngine;
@@ -14,16 +13,7 @@ namespace Game.Tests
         [Fact]
         public void MatchIsPlayedUntilAPlayerDies()
         {
-            string dataPath = Path.Combine(Path.GetTempPath(), "GameTests-" + Path.GetRandomFileName());
-            TestCards.Write(dataPath);
-            EngineHost.SetPaths(dataPath, dataPath);
-            var database = new GameObject("GameDatabase").AddComponent<GameDatabase>();
-            database.uiData = new GameDatabase.UIData();
-            database.gameData = new GameData();
-            Assert.NotNull(CardAbilityDatabase.Instance);
-            Assert.NotNull(CardDatabase.Instance);
-            Directory.Delete(dataPath, true);
-
+            TestCards.Load();
             var setup = new GameSetup { gameMode = GameMode.FreeForAll, rngSeed = 42 };
             setup.players.Add(Player("P0"));
             setup.players.Add(Player("P1"));

@@ -1,4 +1,7 @@
 using System.IO;
+using BrisaTec.Ccg;
+using UnityEngine;
+using Xunit;
 
 namespace Game.Tests
 {
@@ -23,8 +26,29 @@ namespace Game.Tests
       ""values"": [ { ""String"": ""2"", ""EvalLong"": { ""$type"": ""BrisaTec.Ccg.EvalConstant`1[System.Int64]"", ""Value"": 2 } } ] } ] }
 } }";
 
+        static bool loaded;
+
+        // Loads the cards through the game's own loaders, from files in a temporary data folder, beside a
+        // GameDatabase (the scene object that holds the UI and rules constants). Once a test run.
+        public static void Load()
+        {
+            if (loaded)
+                return;
+            loaded = true;
+            string dataPath = Path.Combine(Path.GetTempPath(), "GameTests-" + Path.GetRandomFileName());
+            Write(dataPath);
+            EngineHost.SetPaths(dataPath, dataPath);
+            var database = new GameObject("GameDatabase").AddComponent<GameDatabase>();
+            Object.DontDestroyOnLoad(database.gameObject);
+            database.uiData = new GameDatabase.UIData();
+            database.gameData = new GameData();
+            Assert.NotNull(CardAbilityDatabase.Instance);
+            Assert.NotNull(CardDatabase.Instance);
+            Directory.Delete(dataPath, true);
+        }
+
         // Writes the four database files under dataPath/Resources/GameData/.
-        public static void Write(string dataPath)
+        static void Write(string dataPath)
         {
             string dir = Path.Combine(dataPath, "Resources", "GameData");
             Directory.CreateDirectory(dir);
