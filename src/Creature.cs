@@ -3598,8 +3598,8 @@ namespace BrisaTec.Ccg
       combatPreviewSymbol.gameObject.layer = gameObject.layer;
       combatPreviewSymbol.material = material;
       combatPreviewSymbol.transform.localRotation = GetReadingOrientation();
-      // Pops in instantly, unless the preview was hidden in this same frame, in which case it
-      // lerps, as it does when a preview is replaced.
+      // Fades in, unless the preview was hidden in this same frame (a preview replaced), in which
+      // case it pops in instantly.
       LerpToggle.TryEnable(combatPreviewSymbol.GetComponent<LerpToggleMesh>(), activeOnLerp: true, doLerp: combatPreviewDisableFrame != Time.frameCount);
       combatPreviewSymbol.gameObject.SetActive(true);
     }
