@@ -13,11 +13,10 @@ namespace BrisaTec.Ccg {
     [Serializable]
     public class CardData {
 
-        public static CardData Invalid = new CardData();
-
         static readonly string[] tagsInitializer = new string[] {};
         static readonly SCardAbility[] abilitiesInitializer = new SCardAbility[] {};
         static readonly HashSet<string> tagCacheInitializer = new HashSet<string>();
+        public static CardData Invalid = new CardData();
 
         public GUID guid;
         public CardType type;

@@ -139,12 +139,10 @@ namespace BrisaTec.Ccg
         public IEnumerable<GUID> GetAllCardVariants(GUID cardGuid)
         {
             GUID baseGUID = GetBaseCard(cardGuid);
-            // A base card with no variant records yields an empty sequence, not even its own GUID.
-            // Otherwise the base comes first, then variants in load order.
+            // The base comes first, then variants in load order.
+            yield return baseGUID;
             if(variantsByBase.TryGetValue(baseGUID, out List<CardVariantData> variantList))
             {
-                yield return baseGUID;
-
                 foreach(var v in variantList)
                     yield return v.guid;
             }

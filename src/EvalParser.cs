@@ -300,9 +300,8 @@ namespace BrisaTec.Ccg
             }
             else if (lhs is IEval<ISEntity>)
             {
-                // Entities get the equality factory for both == and !=, so "!=" on entities builds
-                // the same node as "==".
-                return ParseEquality<ISEntity>(lhs, EvalEqualsEqualsSEntity.Create, EvalEqualsEqualsSEntity.Create);
+                // Entities compare as the same entity or not, for == and != alike.
+                return ParseEquality<ISEntity>(lhs, EvalEqualsEqualsSEntity.Create, EvalNotEqualsSEntity.Create);
             }
             else
             {

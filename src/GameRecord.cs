@@ -85,7 +85,7 @@ namespace BrisaTec.Ccg
 			}
 			
 			// construct the initial game state
-			var sgame = new SGame(gameSetup);
+			var sgame = new SGame(gameSetup, true);
 			
 			if (!XDebug.Verify(sgame != null && sgame.GameSetup != null))
 			{

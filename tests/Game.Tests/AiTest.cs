@@ -21,6 +21,7 @@ namespace Game.Tests
             GameSimulator.BeginGame(game);
             var memory = new[] { new SAILongTermMemory(), new SAILongTermMemory() };
 
+            var plays = new int[2];
             int actions = 0;
             ulong seed = 1;
             while (!game.IsGameOver)
@@ -46,8 +47,11 @@ namespace Game.Tests
                 Assert.Null(GameSimulator.ApplyAction(game, me, action));
                 Assert.Equal(checksum, game.Checksum());
                 memory[me].OnPerformedAction(me, action, game);
+                if (action.type != GameAction.Type.EndTurn)
+                    ++plays[me];
             }
 
+            Assert.All(plays, count => Assert.True(count > 0));
             Assert.Equal(GamePhaseT.GameOver, game.GamePhase);
             SPlayer winner = Assert.Single(game.Winners);
             Assert.True(game.GetOppositePlayer(winner.Index).IsLoser);

@@ -282,6 +282,7 @@ namespace BrisaTec.Util
 		public static bool ParseUlong(Json.ReadContext context, out ulong value)
 		{
 			value = 0;
+			SkipWhitespace(context);
 			int start = context.pos;
 			string str = GetTokenOrInsideString(context);
 			if (str != null && tryParseUlong(str.Trim(), out value))
@@ -303,6 +304,7 @@ namespace BrisaTec.Util
 		public static bool ParseLong(Json.ReadContext context, out long value)
 		{
 			value = 0;
+			SkipWhitespace(context);
 			int start = context.pos;
 			string str = GetTokenOrInsideString(context);
 			if (str != null)

@@ -44,7 +44,7 @@ namespace BrisaTec.Util
 		/// <summary>
 		/// The fields json reads and writes, by name: for an enum its values; otherwise the public
 		/// instance fields and those marked [SerializeToJson], of the type and its bases, less the
-		/// [NonSerialized] ones.
+		/// [NonSerialized] ones not marked [SerializeToJson].
 		/// </summary>
 		public static Dictionary<string, ExFieldInfo> GetFieldInfo(Type type)
 		{
@@ -71,11 +71,12 @@ namespace BrisaTec.Util
 					{
 						foreach (FieldInfo fi in t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
 						{
-							if (fi.IsNotSerialized || fields.ContainsKey(fi.Name))
+							bool toJson = fi.IsDefined(typeof(SerializeToJsonAttribute), true);
+							if ((fi.IsNotSerialized && !toJson) || fields.ContainsKey(fi.Name))
 							{
 								continue;
 							}
-							if (!fi.IsPublic && !fi.IsDefined(typeof(SerializeToJsonAttribute), true))
+							if (!fi.IsPublic && !toJson)
 							{
 								continue;
 							}
