@@ -4,6 +4,8 @@ using BrisaTec.Ccg;
 using UnityEngine;
 using Xunit;
 
+using static Game.Tests.TestGame;
+
 namespace Game.Tests
 {
     public class MatchTest
@@ -57,25 +59,6 @@ namespace Game.Tests
             player.deck.Add(new CardCount(new GUID(TestCards.Grunt), 6));
             player.deck.Add(new CardCount(new GUID(TestCards.Bolt), 6));
             return player;
-        }
-
-        static SCard InHand(SPlayer player, ulong guid)
-        {
-            SCard card = player.hand.Find(c => c.CardGuid == new GUID(guid));
-            Assert.NotNull(card);
-            return card;
-        }
-
-        static void Act(SGame game, SPlayer player, GameAction action)
-        {
-            Assert.Null(GameSimulator.ApplyAction(game, player.Index, action));
-        }
-
-        // "Ready" marks the player ready to end the turn; "Hard" ends it.
-        static void EndTurn(SGame game, SPlayer player)
-        {
-            Act(game, player, GameAction.BuildEndTurn(player, EndTurnStage.Ready));
-            Act(game, player, GameAction.BuildEndTurn(player, EndTurnStage.Hard));
         }
     }
 }

@@ -3,6 +3,8 @@ using BrisaTec.Ccg;
 using BrisaTec.Util;
 using Xunit;
 
+using static Game.Tests.TestGame;
+
 namespace Game.Tests
 {
     public class ReplayTest
@@ -63,13 +65,6 @@ namespace Game.Tests
             player.deck.Add(new CardCount(new GUID(TestCards.Grunt), 6));
             player.deck.Add(new CardCount(new GUID(TestCards.Bolt), 6));
             return player;
-        }
-
-        static SCard InHand(SPlayer player, ulong guid)
-        {
-            SCard card = player.hand.Find(c => c.CardGuid == new GUID(guid));
-            Assert.NotNull(card);
-            return card;
         }
 
         // As GamePerformer.Perform: validate on a clone, apply, check the checksums agree, record.

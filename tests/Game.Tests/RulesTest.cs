@@ -3,6 +3,8 @@ using BrisaTec;
 using BrisaTec.Ccg;
 using Xunit;
 
+using static Game.Tests.TestGame;
+
 namespace Game.Tests
 {
     // The rules a match rests on, through GameSimulator.ApplyAction as the game applies actions.
@@ -118,18 +120,6 @@ namespace Game.Tests
             return game;
         }
 
-        static SCard InHand(SPlayer player, ulong guid)
-        {
-            SCard card = player.hand.Find(c => c.CardGuid == new GUID(guid));
-            Assert.NotNull(card);
-            return card;
-        }
-
-        static void Act(SGame game, SPlayer player, GameAction action)
-        {
-            Assert.Null(GameSimulator.ApplyAction(game, player.Index, action));
-        }
-
         // As GamePerformer.Perform refuses an action: validated on a clone of the game first.
         static void Refused(SGame game, SPlayer player, GameAction action, string why)
         {
@@ -138,12 +128,6 @@ namespace Game.Tests
             Assert.NotNull(error);
             Assert.Contains(why, error);
             Assert.Equal(before, game.Checksum());
-        }
-
-        static void EndTurn(SGame game, SPlayer player)
-        {
-            Act(game, player, GameAction.BuildEndTurn(player, EndTurnStage.Ready));
-            Act(game, player, GameAction.BuildEndTurn(player, EndTurnStage.Hard));
         }
     }
 }

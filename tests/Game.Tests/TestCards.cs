@@ -1,4 +1,5 @@
 using System.IO;
+using BrisaTec;
 using BrisaTec.Ccg;
 using UnityEngine;
 using Xunit;
@@ -56,6 +57,29 @@ namespace Game.Tests
             File.WriteAllText(Path.Combine(dir, "CardDb.json"), Cards);
             File.WriteAllText(Path.Combine(dir, "CardVariantDb.json"), @"{ ""data"": [] }");
             File.WriteAllText(Path.Combine(dir, "RelicDb.json"), @"{ ""data"": [] }");
+        }
+    }
+
+    // Playing a match through GameSimulator.ApplyAction, as the game applies actions.
+    static class TestGame
+    {
+        public static SCard InHand(SPlayer player, ulong guid)
+        {
+            SCard card = player.hand.Find(c => c.CardGuid == new GUID(guid));
+            Assert.NotNull(card);
+            return card;
+        }
+
+        public static void Act(SGame game, SPlayer player, GameAction action)
+        {
+            Assert.Null(GameSimulator.ApplyAction(game, player.Index, action));
+        }
+
+        // "Ready" marks the player ready to end the turn; "Hard" ends it.
+        public static void EndTurn(SGame game, SPlayer player)
+        {
+            Act(game, player, GameAction.BuildEndTurn(player, EndTurnStage.Ready));
+            Act(game, player, GameAction.BuildEndTurn(player, EndTurnStage.Hard));
         }
     }
 }
