@@ -1,4 +1,5 @@
 using System;
+using BrisaTec.Util;
 using System.Threading;
 
 namespace BrisaTec
@@ -96,7 +97,7 @@ namespace BrisaTec
         public static bool TryParse(string str, out DBID dbid)
         {
             ulong val;
-            bool isok = IdText.TryParse(str, out val);
+            bool isok = XString.TryParse(str, out val);
             dbid = new DBID(val);
             return isok;
         }

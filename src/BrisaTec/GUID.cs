@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using BrisaTec.Util;
 
 namespace BrisaTec
 {
@@ -32,7 +33,7 @@ namespace BrisaTec
         public static bool TryParse(string str, out GUID guid)
         {
             ulong val;
-            bool isok = IdText.TryParse(str, out val);
+            bool isok = XString.TryParse(str, out val);
             guid = new GUID(val);
             return isok;
         }
@@ -57,21 +58,6 @@ namespace BrisaTec
         public static string ToHex(ulong value)
         {
             return "0x" + value.ToString("x", CultureInfo.InvariantCulture);
-        }
-
-        public static bool TryParse(string str, out ulong value)
-        {
-            value = 0;
-            if (string.IsNullOrEmpty(str))
-            {
-                return false;
-            }
-            str = str.Trim();
-            if (str.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-            {
-                return ulong.TryParse(str.Substring(2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out value);
-            }
-            return ulong.TryParse(str, NumberStyles.None, CultureInfo.InvariantCulture, out value);
         }
     }
 }

@@ -34,7 +34,7 @@ namespace BrisaTec.Util
 				ulong number;
 				if (str != null)
 				{
-					if (!IdText.TryParse(str, out number))
+					if (!XString.TryParse(str, out number))
 					{
 						throw new FormatException(string.Format("'{0}' is not a {1}", str, type.Name));
 					}
