@@ -305,8 +305,8 @@ namespace BrisaTec.Ccg
                 node = nodes[0] as GauntletNode;
                 if (XDebug.Verify(node != null))
                 {
-                    // Any state up to OnDeck shows a lock on the deck node and later states show
-                    // success; this depends on the order of the EState values.
+                    // Any state up to OnDeck shows no icon on the deck node and later states show
+                    // Done; this depends on the order of the EState values.
                     node.SetIcon(arenaState.State <= ArenaState.EState.OnDeck ? GauntletNode.IconStyle.None : GauntletNode.IconStyle.Done);
                     node.Interactable = (arenaState.State == ArenaState.EState.Drafting || arenaState.State == ArenaState.EState.BonusDraft || arenaState.State == ArenaState.EState.OnDeck);
 

@@ -353,7 +353,7 @@ public class Card : BaseCard, ISettingsChangeHandler {
         Player.ECanPayCastingCost canPayCastingCostResult = Owner.CanPayCastingCostSpecific(this);
         if (canPayCastingCostResult != Player.ECanPayCastingCost.CanCast) {
             // NotEnoughMana and NotEnoughGems are flags, so both together are tested as the
-            // combined value. Any other non-Yes result maps to OwnerCantPlay.
+            // combined value. Any other non-CanCast result maps to OwnerCantPlay.
             if (canPayCastingCostResult == Player.ECanPayCastingCost.NotEnoughMana) {
                 return CastErrorNotEnoughMana;
             } else if (canPayCastingCostResult == Player.ECanPayCastingCost.NotEnoughGems) {

@@ -665,7 +665,7 @@ namespace BrisaTec.Ccg
             if (abilities.CostGemsRemaining(CardData))
             {
                 // Indexed by the ManaType cast to int; the size 6 assumes every type from Blue up
-                // to but not including Ticket fits below index 6.
+                // to but not including Clear fits below index 6.
                 var manas = new int[6];
                 for (var type = ManaType.Blue; type < ManaType.Clear; ++type)
                     manas[(int)type] = player.GetMana(type);

@@ -386,7 +386,7 @@ namespace BrisaTec.Ccg
 			}
 			else
 			{
-				// Any burn state other than Unburned is drawn as burned here.
+				// Any burn state other than Available is drawn as burned here.
 				blank.sharedMaterial = isFullArt
 					? GameDatabase.Instance.prefabs.BurntCardExMaterial
 					: GameDatabase.Instance.prefabs.BurntCardMaterial;

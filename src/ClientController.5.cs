@@ -714,7 +714,7 @@ namespace BrisaTec.Ccg
         }
 
         /// <summary>
-        /// Clears the saved state for the given match type, or for all types when it is Any. Brawl
+        /// Clears the saved state for the given match type, or for all types when it is None. Brawl
         /// and Story share SavedGameState and SavedGameHistory, so clearing either one also removes
         /// the other's save.
         /// </summary>

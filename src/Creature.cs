@@ -655,7 +655,7 @@ namespace BrisaTec.Ccg
       updateAgileGlow();
 
       card.transform.localScale = Vector3.one;
-      CardTooltipController.Hide(this, lerp: true);
+      CardTooltipController.Hide(this, lerp: false);
     }
 
     public Transform CardTooltipTarget => transform;
@@ -1197,7 +1197,7 @@ namespace BrisaTec.Ccg
 
     public void OnDestroy()
     {
-      CardTooltipController.Hide(this, lerp: true);
+      CardTooltipController.Hide(this, lerp: false);
       // The art material is this creature's own copy (see SetupArt), so it is destroyed here to
       // avoid leaking it.
       DestroyImmediate(art.material);
@@ -1749,7 +1749,7 @@ namespace BrisaTec.Ccg
         card.SetPosition(transform.position);
         card.transform.localRotation = GetReadingOrientation();
         if (SceneSingleton<CardTooltipController>.Instance.CardShownOrPendingShow(card))
-          CardTooltipController.Hide(this, lerp: false);
+          CardTooltipController.Hide(this, lerp: true);
       }
 
       card.Zoom(hintZoom, allowTooltips);

@@ -69,7 +69,7 @@ namespace BrisaTec.Ccg
 			TopBar.Init( titleKey: s_title, showCurrencyPanel: false, navButtonType: NavButtonType.Back, onNavButtonClick: OnBackButtonPressed, onEscape: EscapeKeyHandler );
 
 			// No state was passed through ShowDraft, so a fresh standalone draft is created, with
-			// every mana type from Blue up to __Count unlocked.
+			// every mana type from Blue up to Count unlocked.
 			if ( s_draftState == null )
 			{
 				var statUnlockList = new System.Collections.Generic.HashSet<ManaType>();

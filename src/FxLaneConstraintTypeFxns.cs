@@ -35,10 +35,10 @@ namespace BrisaTec.Ccg
             var isLaneOuterMost = lane == 0;
             var isLaneInnerMost = lane == GameController.Instance.SGame.LanesPerSide - 1;
 
-            // Outer and inner lanes swap meaning between teams: lane 0 is Constraint0 for the
-            // front team but Constraint2 for the other, so both teams map the same board edge to
+            // Outer and inner lanes swap meaning between teams: lane 0 is Left for the
+            // front team but Right for the other, so both teams map the same board edge to
             // the same value. With one lane per side both flags are true and the outer-most check
-            // wins. Every middle lane is Constraint1.
+            // wins. Every middle lane is Middle.
             return 
                 isOnFrontTeam && isLaneOuterMost  ? FxLaneConstraintType.Left : 
                 !isOnFrontTeam && isLaneOuterMost ? FxLaneConstraintType.Right : 

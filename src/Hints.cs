@@ -514,7 +514,7 @@ namespace BrisaTec.Ccg
                     foreach ( var lane in team.Lanes.LaneList )
                     {
                         ThreatenResult result = sCreature.ThreatensLane( sGame, lane.TeamIndex, lane.Index );
-                        // Only results from Minion up to CantBeThreatenedAtAll, excluding it,
+                        // Only results from CanAttackMinionViaAgile up to CanAttackPlayer, excluding it,
                         // count as an attackable minion; this relies on the enum's order.
                         if ( result >= ThreatenResult.CanAttackMinionViaAgile && result < ThreatenResult.CanAttackPlayer ) return true;
                     }

@@ -1603,7 +1603,7 @@ namespace BrisaTec.Ccg
 			// Every panel except the requested one is visited. Companions are pushed if missing
 			// and then shown. Cohabitable panels that are already in the stack are re-shown with
 			// their stored parameter. Everything else is hidden. The loop relies on TopBar being
-			// the first enum value and COUNT the last.
+			// the first enum value and Last the last.
 			for (var ii = EPanel.TopBar; ii < EPanel.Last; ii++)
 			{
 				if(ii == panel)

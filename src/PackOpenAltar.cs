@@ -458,7 +458,7 @@ namespace BrisaTec.Ccg
 		{
 			Func<PackOpenCard, bool> isCommonOrUncommon = (packOpenCard) =>
 			{
-				// A slot without a card counts as Legendary, so it is left out of the commons
+				// A slot without a card counts as Epic, so it is left out of the commons
 				// check.
 				var rarity = packOpenCard?.EditorCard?.Rarity ?? CardRarity.Epic;
 				return rarity == CardRarity.Common || rarity == CardRarity.Uncommon;

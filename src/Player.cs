@@ -1760,7 +1760,7 @@ namespace BrisaTec.Ccg
 
         /// <summary>
         /// Only works for the local player on their turn, and only if no end-turn stage is set yet.
-        /// When the turn timer has no more than MinimumDiscardTime left, any stage below Late
+        /// When the turn timer has no more than MinimumDiscardTime left, any stage below Hard
         /// becomes Hard.
         /// </summary>
         public void EndTurn(EndTurnStage stage = EndTurnStage.Ready)

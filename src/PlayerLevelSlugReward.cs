@@ -366,7 +366,7 @@ namespace BrisaTec.Ccg
                         // The cardback texture is loaded inside the callback, so it is loaded each
                         // time a cardback tooltip is built.
                         var texture = CardUtil.LoadTexture(cardbackData.File);
-                        // Any CardbackType other than Cardback is shown with the trim wording.
+                        // Any CardbackType other than Background is shown with the trim wording.
                         var fmtKey = (cardbackData.Type == CardbackType.Background) ? "reward_tooltip_material" : "reward_tooltip_trim";
                         return trTooltip.SetValues(texture, Localization.GetFormatted(fmtKey, Localization.Get(cardbackData.Name)));
                     });

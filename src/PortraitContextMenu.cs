@@ -64,7 +64,7 @@ namespace BrisaTec.Ccg
 			clearItems();
 			ModalStates.Instance.Set(ModalState.ContextMenu, null, delegate
 			{
-				Hide(immediate: false);
+				Hide(immediate: true);
 			});
 			// Nothing in the menu can be used while a tutorial is running.
 			Interactable = !TutorialController.IsTutorialActive();

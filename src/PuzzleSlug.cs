@@ -73,7 +73,7 @@ public class PuzzleSlug : XScrollListItem {
             }
         }
 
-        // Locked entries start in the Fade state and unlocked ones in Normal.
+        // Locked entries start in the Disabled state and unlocked ones in Normal.
         this.State = unlocked ? SlugState.Normal : SlugState.Disabled;
     }
 

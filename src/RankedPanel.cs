@@ -648,7 +648,7 @@ namespace BrisaTec.Ccg
 				int seasonIdx = MTSingleton<WorldDatabase>.Instance.seasondb?.GetCurrent()?.Index ?? -1;
 				var ranking = ClientController.Instance.Ranking;
 				bool hasRanking = Ranking.HasRanking(ranking, seasonIdx);
-				// Unranked players use Rank15 colours.
+				// Unranked players use Start colours.
 				RankTier rankTier = hasRanking ? ranking.GetRankTier(seasonIdx) : RankTier.Start;
 
 				if (XDebug.Verify(LeagueName != null))

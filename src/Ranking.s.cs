@@ -126,7 +126,7 @@ namespace BrisaTec.Ccg
                 dirty = true;
             }
 
-            // Every tier from Bronze up to, but not including, End gets an entry and at least
+            // Every tier from Bronze up to, but not including, Last gets an entry and at least
             // league 0. The return value tells the caller whether the data changed and needs
             // saving.
             for (RankTier tier = RankTier.Bronze; tier < RankTier.Last; tier++)

@@ -117,7 +117,7 @@ namespace BrisaTec.Ccg
 
 				if (inProgressIndex >= 0)
 				{
-					StorySlugScrollView.Select( inProgressIndex, immediate: false );
+					StorySlugScrollView.Select( inProgressIndex, immediate: true );
 				}
 			}
 

@@ -548,7 +548,7 @@ namespace BrisaTec.Ccg
                         break;
                     case TargetingMode.Serial:
                     case TargetingMode.Toggle:
-                        // The DragMulti and Toggle branch; only Toggle is set by StartTargeting in
+                        // The Serial and Toggle branch; only Toggle is set by StartTargeting in
                         // this class.
                         onEndMultiTargetFn?.Invoke(new TargetingEndMultiParams { isLocalUIAction = true, target = TargetEntities, targetingParam = targetingParam });
                         break;

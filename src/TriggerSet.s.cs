@@ -19,7 +19,7 @@ namespace BrisaTec.Ccg {
     public static TriggerSet EnemyGlobal = new TriggerSet(Trigger.OpponentGlobal, Trigger.OpponentAllyGlobal);
     /// <summary>
     /// Static fields initialize in text order, so sets built from Global must stay below it. This
-    /// complement also holds every bit at or above Trigger.Max.
+    /// complement also holds every bit at or above Trigger.Last.
     /// </summary>
     public static TriggerSet NotGlobal = ~TriggerSet.Global;
     public static TriggerSet DealCombatDamage = new TriggerSet(Trigger.DealCombatDamageToPlayer, Trigger.DealCombatDamageToCreature);
@@ -109,7 +109,7 @@ namespace BrisaTec.Ccg {
     #region Private methods
     /// <summary>
     /// Writes the set names joined by '|', or "0" when empty. Only bits from CastSpell up to below
-    /// Max are named; "first" means a name is already written.
+    /// Last are named; "first" means a name is already written.
     /// </summary>
     void toString(StringBuilder strb) {
       if (value == 0) {
@@ -164,7 +164,7 @@ namespace BrisaTec.Ccg {
     private bool parseTriggerFlag(Json.ReadContext context, Dictionary<string, Util.Reflection.ExFieldInfo> db, string tok) {
       if (db.ContainsKey(tok)) {
         Trigger t = (Trigger)Convert.ChangeType(db[tok].FI.GetRawConstantValue(), typeof(Int32));
-        // Rejects enum values at or past Max, since they have no bit in the set.
+        // Rejects enum values at or past Last, since they have no bit in the set.
         if (t < Trigger.Last) {
           value |= (1UL << (Int32)t);
         } else {

@@ -666,6 +666,7 @@ namespace BrisaTec.Ccg
                 CardFlags.None, 
                 revealed,
                 revealed,
+                false,
                 false);
             // Add to temp graveyard and apply ability.
             actingPlayer.Graveyard.AddTempCard(source);

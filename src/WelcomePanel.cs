@@ -380,7 +380,7 @@ namespace BrisaTec.Ccg
 
         private void sendResults()
         {
-            // Either game counts as experience: yes to one of them gives Normal, no to both gives
+            // Either game counts as experience: yes to one of them gives Hard, no to both gives
             // Easy.
             var difficulty = (playedHearthstone || playedMagic) ? GameDifficulty.Hard : GameDifficulty.Easy;
             GlobalSingleton<ClientController>.Instance.SetDifficulty(difficulty);

@@ -539,7 +539,7 @@ public class WinLoseController : MonoBehaviour {
 			MissionData missionData = getCurrentMissionData();
 
 			StorySequence storySequence = null;
-			// Any result other than a win, ties included, looks up the MatchLost story sequence.
+			// Any result other than a win, ties included, looks up the OutroLose story sequence.
 			var storyTriggerEvent = type == Type.Win ? StoryTriggerEvent.OutroWin : StoryTriggerEvent.OutroLose;
 
 			if (missionData != null && missionData.Guid != GUID.Invalid)

@@ -33,7 +33,7 @@ namespace BrisaTec {
                 actorController = actor.GetPlayerIdx(sgame);
                 actorLane = actor.Lane;
                 cardGuid = actor.CardGuid;
-                // An actor with no card gets BurnState.ConvertedByActor.
+                // An actor with no card gets BurnState.Unburnable.
                 burnState = actor.HasCard ? actor.SCard.BurnState : BurnState.Unburnable;
                 // The ability is cloned so later changes to the actor's ability do not alter this
                 // phase.
