@@ -211,7 +211,7 @@ namespace BrisaTec.Ccg {
 		static int triggerAbilitiesRecursionGuard = 0;
 		const int triggerAbilitiesRecursionMax = 1000;
 
-		const int EffectCacheCount = 12;
+		const int EffectCacheCount = (int)CardEffect.EffectCache.Count;
 		const int MaxAbilityValues = 4;
 		/// <summary>
 		/// The mask picks out which per-instance flags must be equal for two abilities to count as
