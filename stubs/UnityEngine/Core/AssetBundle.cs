@@ -1,7 +1,8 @@
-// Engine stand-in: asset bundles read from files on disk. A bundle file here is a zip archive whose entries are the
-// asset paths (e.g. "assets/resourcebundles/cards/foo.txt"; entries ending in ".unity" make it a scene bundle).
-// Text assets load as TextAsset; the manifest is the text entry "assetbundlemanifest" with one "bundleName hash"
-// line per bundle. Art, sounds and scenes have no content here: they load as null (scenes load empty).
+// Engine stand-in: asset bundles read from disk. A bundle here is a zip archive, or a folder, whose entries (files)
+// are the asset paths (e.g. "assets/resourcebundles/cards/foo.txt"; entries ending in ".unity" make it a scene
+// bundle). Asset names are given in lower case, scene paths as written. Text assets load as TextAsset; the manifest
+// is the text entry "assetbundlemanifest" with one "bundleName hash" line per bundle. Art, sounds and scenes have no
+// content here: they load as null (scenes load empty).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,10 +28,17 @@ namespace UnityEngine
                     using (var memory = new MemoryStream())
                     {
                         stream.CopyTo(memory);
-                        m_Entries[entry.FullName.ToLowerInvariant()] = memory.ToArray();
+                        m_Entries[entry.FullName] = memory.ToArray();
                     }
                 }
             }
+        }
+
+        AssetBundle(string folder)
+        {
+            name = Path.GetFileName(folder);
+            foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+                m_Entries[Path.GetRelativePath(folder, file).Replace('\\', '/')] = File.ReadAllBytes(file);
         }
 
         // The bundle in the bytes, or null (with an error logged) when they are not a bundle.
@@ -49,6 +57,7 @@ namespace UnityEngine
 
         public static AssetBundle LoadFromFile(string path)
         {
+            if (Directory.Exists(path)) return new AssetBundle(path);
             if (!File.Exists(path))
             {
                 Debug.LogError($"Unable to open archive file: {path}");
@@ -74,13 +83,13 @@ namespace UnityEngine
 
         static bool IsScene(string entry) => entry.EndsWith(".unity", StringComparison.OrdinalIgnoreCase);
 
-        public string[] GetAllAssetNames() => m_Entries.Keys.Where(e => !IsScene(e)).ToArray();
+        public string[] GetAllAssetNames() => m_Entries.Keys.Where(e => !IsScene(e)).Select(e => e.ToLowerInvariant()).ToArray();
         public string[] GetAllScenePaths() => m_Entries.Keys.Where(IsScene).ToArray();
 
         // By full path or by file name without extension.
         string Find(string assetName)
         {
-            if (m_Entries.ContainsKey(assetName)) return assetName.ToLowerInvariant();
+            if (m_Entries.ContainsKey(assetName)) return assetName;
             foreach (string entry in m_Entries.Keys)
                 if (string.Equals(Path.GetFileNameWithoutExtension(entry), assetName, StringComparison.OrdinalIgnoreCase)) return entry;
             return null;
@@ -90,7 +99,7 @@ namespace UnityEngine
         {
             string entry = Find(assetName);
             if (entry == null) return null;
-            if (type.IsAssignableFrom(typeof(AssetBundleManifest)) && Path.GetFileNameWithoutExtension(entry) == "assetbundlemanifest")
+            if (type.IsAssignableFrom(typeof(AssetBundleManifest)) && string.Equals(Path.GetFileNameWithoutExtension(entry), "assetbundlemanifest", StringComparison.OrdinalIgnoreCase))
                 return new AssetBundleManifest(Encoding.UTF8.GetString(m_Entries[entry])) { name = "AssetBundleManifest" };
             if (type.IsAssignableFrom(typeof(TextAsset)))
                 return new TextAsset(m_Entries[entry]) { name = Path.GetFileNameWithoutExtension(entry) };
