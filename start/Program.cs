@@ -50,14 +50,21 @@ namespace Start
 
 		static void Main(string[] args)
 		{
-			Boot(findRoot());
+			SceneManager.sceneLoaded += (scene, mode) => Debug.Log("Scene loaded: " + scene.name + " (" + (scene.path == scene.name ? "built in" : scene.path) + ")");
+			// Ctrl+C closes the player as its window would: the frame loop ends and the engine shuts down.
+			Console.CancelKeyPress += (sender, e) =>
+			{
+				e.Cancel = true;
+				Application.Quit();
+			};
+			Boot(FindRoot());
 			EngineHost.Run();
 		}
 
 		/// <summary>
-		/// The folder above the program that holds src/Game.csproj.
+		/// The repository root: the folder above the program that holds src/Game.csproj.
 		/// </summary>
-		static string findRoot()
+		public static string FindRoot()
 		{
 			for (DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
 			{
@@ -115,12 +122,16 @@ namespace Start
 
 		/// <summary>
 		/// What PostDownloadInitialLoad holds for the scripts: the GameDatabase object with its
-		/// settings at their defaults and no prefabs.
+		/// settings at their defaults. Of its prefabs only the one ApplicationInitialize
+		/// instantiates is there (ClientCrashReporter.Initialize), kept inactive like an asset.
 		/// </summary>
 		static void buildPostDownloadInitialLoad()
 		{
+			GameObject prefabs = new GameObject("Prefabs");
+			prefabs.SetActive(false);
 			GameDatabase database = new GameObject("GameDatabase").AddComponent<GameDatabase>();
 			database.prefabs = new GameDatabase.Prefabs();
+			database.prefabs.ClientCrashReporter = newChild("ClientCrashReporter", prefabs.transform, typeof(ClientCrashReporter)).GetComponent<ClientCrashReporter>();
 			database.uiData = new GameDatabase.UIData();
 			database.gameData = new GameData();
 			database.worldData = new WorldData();

@@ -57,13 +57,14 @@ namespace UnityEngine
 
         public static AssetBundle LoadFromFile(string path)
         {
-            if (Directory.Exists(path)) return new AssetBundle(path);
-            if (!File.Exists(path))
+            if (!Directory.Exists(path) && !File.Exists(path))
             {
                 Debug.LogError($"Unable to open archive file: {path}");
                 return null;
             }
-            return FromBytes(Path.GetFileName(path), File.ReadAllBytes(path));
+            AssetBundle bundle = Directory.Exists(path) ? new AssetBundle(path) : FromBytes(Path.GetFileName(path), File.ReadAllBytes(path));
+            if (bundle != null) Debug.Log($"AssetBundle '{bundle.name}' read from {path}");
+            return bundle;
         }
 
         // Completes in a later frame.

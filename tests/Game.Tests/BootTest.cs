@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BrisaTec.Ccg;
+using BrisaTec.Util;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class BootTest
+    {
+        // J1: the start boots as the engine does. InitialLoadController, run by frames, loads the
+        // asset bundles, then PostDownloadInitialLoad (the GameDatabase object), runs
+        // ApplicationInitialize and loads MainMenu2; nothing on the way logs an error.
+        [Fact]
+        public void TheStartBootsToTheMainMenuScene()
+        {
+            using (var boot = new BootScope(Start.Program.FindRoot()))
+            {
+                Assert.True(boot.StepUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName));
+                Assert.Equal(new[] { "InitialLoad", "PostDownloadInitialLoad", "MainMenu2" }, boot.Scenes);
+                Assert.True(BootScope.ApplicationInitialized);
+                Assert.True(ClientController.IsInstantiated);
+                Assert.True(GameDatabase.IsInstantiated);
+                Assert.True(CardDatabase.IsInstantiated && WorldDatabase.IsInstantiated);
+                Assert.Empty(boot.Errors);
+            }
+        }
+
+        // With no bundle manifest under streamingAssetsPath the boot stops at InitialLoad: the error
+        // dialog shows with Quit and Retry, and no further scene loads.
+        [Fact]
+        public void WithoutTheBundleManifestTheErrorDialogShowsAndNothingLoads()
+        {
+            string emptyRoot = Path.Combine(Path.GetTempPath(), "GameTests-" + Path.GetRandomFileName());
+            Directory.CreateDirectory(emptyRoot);
+            try
+            {
+                using (var boot = new BootScope(emptyRoot))
+                {
+                    GameDialog dialog = null;
+                    Assert.True(boot.StepUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<GameDialog>()) != null));
+                    boot.StepUntil(() => false, 30);
+                    Assert.Equal(new[] { "InitialLoad" }, boot.Scenes);
+                    Assert.False(BootScope.ApplicationInitialized);
+                    Assert.Equal(InitialLoadLocalization.Instance.Get("NetworkError"), dialog.Text.text);
+                    Assert.Equal(new[] { "Quit", "Retry" }, dialog.Buttons.Select(b => b.Text));
+                    Assert.True(dialog.Buttons.All(b => b.gameObject.activeSelf));
+                }
+            }
+            finally
+            {
+                Directory.Delete(emptyRoot, true);
+            }
+        }
+    }
+
+    // A boot through Start.Program.Boot as a new process makes it: the game's singletons and its
+    // ApplicationInitialize flag start unset, PlayerPrefs go to a folder of the boot's own. Records the
+    // scenes loaded and the errors logged; when disposed, destroys what the boot made and puts the
+    // singletons, the flag and the paths back as found, so tests that load their own cards find them.
+    sealed class BootScope : IDisposable
+    {
+        public readonly List<string> Scenes = new List<string>();
+        public readonly List<string> Errors = new List<string>();
+
+        static readonly FieldInfo initializedField = typeof(ClientController).GetField("applicationInitialized", BindingFlags.NonPublic | BindingFlags.Static);
+        readonly bool oldInitialized = ApplicationInitialized;
+        readonly Dictionary<FieldInfo, object> oldSingletons = new Dictionary<FieldInfo, object>();
+        readonly HashSet<GameObject> oldObjects = new HashSet<GameObject>(UnityEngine.Object.FindObjectsOfType<GameObject>(true));
+        readonly string oldDataPath = Application.dataPath, oldPersistentDataPath = Application.persistentDataPath, oldStreamingAssetsPath = Application.streamingAssetsPath;
+        readonly string persistentDataPath = Path.Combine(Path.GetTempPath(), "GameTests-" + Path.GetRandomFileName());
+
+        public static bool ApplicationInitialized => (bool)initializedField.GetValue(null);
+
+        public BootScope(string root)
+        {
+            foreach (Type type in typeof(ClientController).Assembly.GetTypes())
+            {
+                if (type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters && typeof(ISingleton).IsAssignableFrom(type))
+                {
+                    FieldInfo instance = typeof(MTSingleton<>).MakeGenericType(type).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+                    oldSingletons[instance] = instance.GetValue(null);
+                    instance.SetValue(null, null);
+                }
+            }
+            initializedField.SetValue(null, false);
+            SceneManager.sceneLoaded += onSceneLoaded;
+            Application.logMessageReceived += onLog;
+            Start.Program.Boot(root, persistentDataPath);
+        }
+
+        // Runs frames of 0.1 s until the condition holds, at most maxFrames of them.
+        public bool StepUntil(Func<bool> condition, int maxFrames = 300)
+        {
+            for (int i = 0; i < maxFrames; i++)
+            {
+                if (condition())
+                {
+                    return true;
+                }
+                EngineHost.Step(0.1f);
+            }
+            return condition();
+        }
+
+        void onSceneLoaded(Scene scene, LoadSceneMode mode) => Scenes.Add(scene.name);
+
+        void onLog(string condition, string stackTrace, LogType type)
+        {
+            if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
+            {
+                Errors.Add(condition);
+            }
+        }
+
+        public void Dispose()
+        {
+            SceneManager.sceneLoaded -= onSceneLoaded;
+            Application.logMessageReceived -= onLog;
+            foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>(true))
+            {
+                if (go != null && go.transform.parent == null && !oldObjects.Contains(go))
+                {
+                    UnityEngine.Object.DestroyImmediate(go);
+                }
+            }
+            foreach (KeyValuePair<FieldInfo, object> singleton in oldSingletons)
+            {
+                singleton.Key.SetValue(null, singleton.Value);
+            }
+            initializedField.SetValue(null, oldInitialized);
+            EngineHost.SetPaths(oldDataPath, oldPersistentDataPath, oldStreamingAssetsPath);
+            Directory.Delete(persistentDataPath, true);
+        }
+    }
+}
