@@ -47,7 +47,7 @@ namespace Game.Tests
                     boot.StepUntil(() => false, 30);
                     Assert.Equal(new[] { "InitialLoad" }, boot.Scenes);
                     Assert.False(BootScope.ApplicationInitialized);
-                    Assert.Equal(InitialLoadLocalization.Instance.Get("NetworkError"), dialog.Text.text);
+                    Assert.Equal("Network Error.", dialog.Text.text);
                     Assert.Equal(new[] { "Quit", "Retry" }, dialog.Buttons.Select(b => b.Text));
                     Assert.True(dialog.Buttons.All(b => b.gameObject.activeSelf));
                 }
