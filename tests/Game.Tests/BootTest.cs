@@ -79,11 +79,26 @@ namespace Game.Tests
 
         public BootScope(string root)
         {
+            // The databases (MTSingleton) and the persistent objects (GlobalSingleton) other tests
+            // made are set aside; those objects stay, but the boot makes its own.
             foreach (Type type in typeof(ClientController).Assembly.GetTypes())
             {
-                if (type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters && typeof(ISingleton).IsAssignableFrom(type))
+                if (type.ContainsGenericParameters)
                 {
-                    FieldInfo instance = typeof(MTSingleton<>).MakeGenericType(type).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+                    continue;
+                }
+                Type singleton = null;
+                if (type.IsClass && !type.IsAbstract && typeof(ISingleton).IsAssignableFrom(type))
+                {
+                    singleton = typeof(MTSingleton<>).MakeGenericType(type);
+                }
+                else if (type.BaseType != null && type.BaseType.IsGenericType && type.BaseType.GetGenericTypeDefinition() == typeof(GlobalSingleton<>))
+                {
+                    singleton = type.BaseType;
+                }
+                if (singleton != null)
+                {
+                    FieldInfo instance = singleton.GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
                     oldSingletons[instance] = instance.GetValue(null);
                     instance.SetValue(null, null);
                 }
