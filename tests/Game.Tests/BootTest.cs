@@ -32,7 +32,7 @@ namespace Game.Tests
         }
 
         // With no bundle manifest under streamingAssetsPath the boot stops at InitialLoad: the error
-        // dialog shows with Quit and Retry, and no further scene loads.
+        // dialog shows with Quit and Retry, and no further scene loads; Retry starts InitialLoad over.
         [Fact]
         public void WithoutTheBundleManifestTheErrorDialogShowsAndNothingLoads()
         {
@@ -50,6 +50,11 @@ namespace Game.Tests
                     Assert.Equal("Network Error.", dialog.Text.text);
                     Assert.Equal(new[] { "Quit", "Retry" }, dialog.Buttons.Select(b => b.Text));
                     Assert.True(dialog.Buttons.All(b => b.gameObject.activeSelf));
+
+                    // Retry loads InitialLoad again, which tries the bundles again.
+                    dialog.Buttons[1].Instance.Click();
+                    Assert.True(boot.StepUntil(() => dialog == null && UnityEngine.Object.FindObjectOfType<GameDialog>() != null));
+                    Assert.Equal(new[] { "InitialLoad", "InitialLoad" }, boot.Scenes);
                 }
             }
             finally
