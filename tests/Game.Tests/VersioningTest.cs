@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using UnityEngine;
 using BrisaTec;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
@@ -15,8 +12,8 @@ namespace Game.Tests
     {
         static readonly GUID Grunt = new GUID(TestCards.Grunt), Bolt = new GUID(TestCards.Bolt);
 
-        // A deck read back checks its art against the art database: the cards, the converters, and
-        // empty art tables (Resources/GameData/ArtDb, FramingDb, IntroDb) loaded by ArtDatabase.
+        // A deck read back checks its art against the art database: the shipped cards, the
+        // converters, and the shipped art tables (ArtDb, FramingDb, IntroDb) loaded by ArtDatabase.
         static bool loaded;
 
         static void Load()
@@ -26,31 +23,14 @@ namespace Game.Tests
             if (loaded)
                 return;
             loaded = true;
-            string tokens = "[" + string.Join(",", Enumerable.Range(1, 13).Select(i => "\"0x" + (0x8000 + i).ToString("x") + "\"")) + "]";
-            string dataPath = Application.dataPath, persistentPath = Application.persistentDataPath;
-            string dir = Path.Combine(Path.GetTempPath(), "VersioningTest-" + Path.GetRandomFileName());
-            string gameData = Path.Combine(dir, "Resources", "GameData");
-            Directory.CreateDirectory(gameData);
-            File.WriteAllText(Path.Combine(gameData, "ArtDb.json"), "{ \"ByGuid\": {} }");
-            File.WriteAllText(Path.Combine(gameData, "FramingDb.json"), "{ \"ByGuid\": {}, \"DesertToken\": " + tokens + ", \"DesertBackToken\": " + tokens + " }");
-            File.WriteAllText(Path.Combine(gameData, "IntroDb.json"), "{ \"Data\": [] }");
-            EngineHost.SetPaths(dir, dir);
-            try
-            {
-                ArtDatabase.Instantiate();
-            }
-            finally
-            {
-                EngineHost.SetPaths(dataPath, persistentPath);
-                Directory.Delete(dir, true);
-            }
+            ArtDatabase.Instantiate();
         }
 
         // A deck as saved before version 1: lowercase names, cards as a bare dictionary of lowercase
         // card infos, no id, the old flags and win/loss counts.
         const string DeckV0 = @"{ ""$version"": 0, ""name"": ""Old \""Deck\"" \u00e9\t"", ""flags"": 0, ""W"": 3, ""L"": 1, ""T"": 0,
   ""LastUsed"": 1234, ""playerModifiers"": [],
-  ""cards"": { ""0x2001"": { ""cardguid"": ""0x2001"", ""count"": 3 }, ""0x2002"": { ""cardguid"": ""0x2002"", ""count"": 2 } } }";
+  ""cards"": { ""0xC001"": { ""cardguid"": ""0xC001"", ""count"": 3 }, ""0xC002"": { ""cardguid"": ""0xC002"", ""count"": 2 } } }";
 
         [Fact]
         public void OldDeckIsUpgradedWithItsData()
@@ -81,7 +61,7 @@ namespace Game.Tests
         {
             Load();
             const string json = @"{ ""$version"": 18, ""Equipped"": ""0x77"", ""Decks"": [
-  { ""Dbid"": ""0x77"", ""Name"": ""A"", ""W"": 5, ""L"": 2, ""T"": 1, ""Cards"": { ""Cards"": { ""0x2001"": { ""CardGuid"": ""0x2001"", ""Count"": 4 } } } } ] }";
+  { ""Dbid"": ""0x77"", ""Name"": ""A"", ""W"": 5, ""L"": 2, ""T"": 1, ""Cards"": { ""Cards"": { ""0xC001"": { ""CardGuid"": ""0xC001"", ""Count"": 4 } } } } ] }";
             DeckList list;
             string error;
             Assert.True(Json.Parse(json, out list, out error, Json.PersistenceReadFlags), error);
@@ -98,9 +78,9 @@ namespace Game.Tests
         {
             Load();
             const string json = @"{ ""$version"": 17, ""Gold"": 100, ""Level"": 7, ""Ka"": 5, ""DeckIdCounter"": 3, ""TrickleGoldDay"": 1,
-  ""DailyWinsDay"": 2, ""collection"": { ""Cards"": { ""0x2001"": { ""CardGuid"": ""0x2001"", ""Count"": 3 } } },
+  ""DailyWinsDay"": 2, ""collection"": { ""Cards"": { ""0xC001"": { ""CardGuid"": ""0xC001"", ""Count"": 3 } } },
   ""decks"": [ { ""Dbid"": ""0x77"", ""Name"": ""A"", ""W"": 1, ""L"": 0, ""T"": 0,
-    ""Cards"": { ""Cards"": { ""0x2002"": { ""CardGuid"": ""0x2002"", ""Count"": 2 } } } } ] }";
+    ""Cards"": { ""Cards"": { ""0xC002"": { ""CardGuid"": ""0xC002"", ""Count"": 2 } } } } ] }";
             PlayerSaveData save;
             string error;
             Assert.True(Json.Parse(json, out save, out error, Json.PersistenceReadFlags), error);
@@ -129,7 +109,7 @@ namespace Game.Tests
         // old field is an error too (the field is not silently dropped).
         [Theory]
         [InlineData(@"{ ""$version"": 0, ""flags"": 0, ""cards"": {} }", "from version 0")]
-        [InlineData(@"{ ""$version"": 0, ""name"": ""x"", ""flags"": 0, ""cards"": { ""0x2001"": { ""count"": 3 } } }", "from version 0")]
+        [InlineData(@"{ ""$version"": 0, ""name"": ""x"", ""flags"": 0, ""cards"": { ""0xC001"": { ""count"": 3 } } }", "from version 0")]
         [InlineData(@"{ ""$version"": 40, ""Name"": ""x"", ""W"": 1 }", "W")]
         public void UnconvertibleDeckIsAnError(string json, string reported)
         {
