@@ -171,6 +171,21 @@ namespace BrisaTec.Ccg
             }
         }
 
+        /// <summary>
+        /// Offers the options of the current round from the round's pool (CardPools by round, the
+        /// last pool for the rounds after it) with the round's color culling, and clears the picks.
+        /// </summary>
+        public void GenerateOptions()
+        {
+            AdvanceColorCullIndex();
+            SDraftColorCullParameters cullParameters = parameters.CullParameters != null && parameters.CullParameters.IsValidIdx(ColorCullIndex)
+                ? parameters.CullParameters[ColorCullIndex] : null;
+            DraftPool pool = parameters.CardPools.Count > 0 ? parameters.CardPools[Math.Min(Round, parameters.CardPools.Count - 1)] : DraftPool.Common;
+            List<CardData> options = parameters.GenerateOptions(rng, pool, collection, cardCountByManaType, cullParameters);
+            CurrentOptions = options != null ? options.ConvertAll(card => card.guid) : new List<GUID>();
+            CurrentPicks = 0;
+        }
+
         public void HandlePickResponse(DraftResponse response)
         {
             if (!XDebug.Verify(this.Collection != null && this.Relics != null))

@@ -261,6 +261,20 @@ namespace BrisaTec.Ccg
             }
         }
 
+        /// <summary>
+        /// Options from one pool: ConcurrentRelicOptions of a path or power pool, ConcurrentOptions
+        /// of the others.
+        /// </summary>
+        public List<CardData> GenerateOptions(IRng rng, DraftPool pool, CardList collection, int[] cardCountByManaType,
+                                              SDraftColorCullParameters cullParameters)
+        {
+            CardPool cardPool;
+            if (!XDebug.Verify(cardPools.TryGetValue(pool, out cardPool)))
+                return null;
+            return cardPool.GenerateOptions(rng, cardPool.IsPathOrPower ? ConcurrentRelicOptions : ConcurrentOptions,
+                                            collection, cardCountByManaType, cullParameters);
+        }
+
         private void buildPools()
         {
             if (!XDebug.Verify(MTSingleton<CardDatabase>.Instance != null))

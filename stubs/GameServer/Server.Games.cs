@@ -1,0 +1,800 @@
+// Game server stand-in (not the real server): games against the AI. It starts story, practice, brawl, trials and
+// puzzle games and gauntlet bouts from the game's shared code (MissionController, Practice, Brawl, Trials, Puzzle,
+// GauntletState, SDraft), keeps its own copy of each game and applies every action the client sends with
+// GameSimulator, checking the client's checksums; at game over it computes the rewards with the game's reward code
+// (BaseGameMode, SRewardsController) and applies them to the account. A game left unfinished stays in PlayerData
+// (SavedGameState, SavedPuzzleState, the gauntlet stage) until it is resumed, finished or reset.
+using System;
+using System.Collections.Generic;
+using BrisaTec;
+using BrisaTec.Ccg;
+using BrisaTec.Util;
+
+namespace GameServer
+{
+    public partial class Server
+    {
+        readonly Rng gameRng = new Rng(Rng.GetClockSeed());
+
+        static IServerSettingsHandle settingsHandle
+        {
+            get { return MTSingleton<StandaloneSettingsHandle>.Instance; }
+        }
+
+        static GameSettings gameSettings
+        {
+            get { return settingsHandle.ServerSettings.GameSettings; }
+        }
+
+        partial void RegisterGames()
+        {
+            On<StartSinglePlayerGameMessage_ClFe>(startSinglePlayerGame);
+            On<EnterGameMessage>(enterGame);
+            On<GameActionMessage>(gameAction);
+            On<GameErrorMessage_ClFe>(gameError);
+            On<ExitGameMessage_ClFe>(exitGame);
+            On<ResumeGameMessage_ClFe>(resumeGame);
+            On<ResetSaveStateMessage>(resetSaveState);
+            On<GetGauntletState_ClFe>(getGauntletState);
+            On<GauntletAction_ClFe>(gauntletAction);
+            On<GauntletActionSendDeck_ClFe>(gauntletSendDeck);
+            On<DraftPick_ClFe>(draftPick);
+        }
+
+        #region Starting a game
+
+        void startSinglePlayerGame(Session s, StartSinglePlayerGameMessage_ClFe m)
+        {
+            Account account = s.Account;
+            PlayerData data = account.Data;
+            GameSetup setup = null;
+            SGame game = null;
+            string error = null;
+
+            switch (m.MatchType)
+            {
+                case MatchType.Story:
+                    setup = buildStory(account, m.MissionGuid, out error);
+                    break;
+                case MatchType.Practice:
+                    {
+                        Deck deck = data.DeckList?.Get(m.DeckId);
+                        Deck practiceDeck = data.DeckList?.Get(m.DeckId2);
+                        if (deck == null || practiceDeck == null)
+                        {
+                            error = "InvalidDeck";
+                            break;
+                        }
+                        PlayerSetup opponent = new PlayerSetup { name = practiceDeck.Name };
+                        opponent.ConfigureDeck(practiceDeck);
+                        setup = Practice.BuildGameSetup(gameRng, gameSettings, playerSetup(account, deck), opponent, Localization.English);
+                    }
+                    break;
+                case MatchType.Brawl:
+                case MatchType.Trials:
+                    {
+                        Deck deck = data.DeckList?.Get(m.DeckId);
+                        if (deck == null)
+                        {
+                            error = "InvalidDeck";
+                            break;
+                        }
+                        setup = m.MatchType == MatchType.Brawl
+                            ? Brawl.BuildGameSetup(gameRng, gameSettings, playerSetup(account, deck), data.PlayStats != null ? data.PlayStats.BrawlLevelModifier : 0, Localization.English)
+                            : Trials.BuildGameSetup(gameRng, gameSettings, playerSetup(account, deck), Localization.English);
+                    }
+                    break;
+                case MatchType.Puzzle:
+                    {
+                        PuzzleData puzzleData = WorldDatabase.GetPuzzleData(m.MissionGuid);
+                        if (puzzleData == null || !Puzzle.IsUnlocked(data.PuzzleProgress, m.MissionGuid))
+                        {
+                            error = "InvalidPuzzle";
+                            break;
+                        }
+                        game = Puzzle.BuildGame(gameRng, puzzleData, account.Id, Localization.English);
+                        setup = game?.GameSetup;
+                    }
+                    break;
+                default:
+                    error = "InvalidMatchType";
+                    break;
+            }
+            if (error == null && setup == null)
+            {
+                error = "InternalError";
+            }
+            if (error != null)
+            {
+                s.Error(m, error);
+                return;
+            }
+
+            joinScript(account, setup);
+            if (game == null)
+            {
+                // The scene seeds its generator from the setup and draws a seed of its own for 0.
+                setup.rngSeed = gameRng.GenerateUint(1u, 1000000u);
+                game = newGame(setup);
+            }
+            else
+            {
+                GameSimulator.SetupGame(game, DBID.Invalid, true);
+            }
+            storeGame(account, game, new GameHistory(), true);
+            s.Send(new StartSinglePlayerGameMessage_FeCl(account.Id, game.MatchType == MatchType.Puzzle ? null : setup, game.MatchType == MatchType.Puzzle ? game : null));
+        }
+
+        // As the stand-alone story start (ClientController.buildStandAloneStory): an invalid guid is the first combat
+        // mission in progress; only a mission in progress or complete is played.
+        static GameSetup buildStory(Account account, GUID mission, out string error)
+        {
+            PlayerData data = account.Data;
+            error = null;
+            MissionState missions = data.Missions;
+            MissionData missionData = null;
+            if (missions != null)
+            {
+                missionData = mission == GUID.Invalid
+                    ? (missions.HasCombatMission ? missions.GetFirstInProgress(true) : null)
+                    : MTSingleton<WorldDatabase>.Instance.GetMission(mission);
+            }
+            if (missionData == null || !(missions.IsInProgress(missionData.Guid) || missions.IsComplete(missionData.Guid)))
+            {
+                error = "InvalidMission";
+                return null;
+            }
+            return MissionController.BuildGameSetup(new Rng(Rng.GetClockSeed()), gameSettings, account.Id, data.Level, data.Difficulty, missionData, Localization.English);
+        }
+
+        // The account's side of a game with one of its decks, as the game modes' BuildGameSetup takes it.
+        static PlayerSetup playerSetup(Account account, Deck deck)
+        {
+            PlayerData data = account.Data;
+            PlayerSetup player = new PlayerSetup { id = account.Id, name = data.Name, portrait = data.Portrait, Level = data.Level };
+            player.ConfigureDeck(deck, data.Collection, data.PlayerModifiers);
+            return player;
+        }
+
+        // The account plays its daily missions of this match type in the game's script, and the server's copy reports
+        // their progress to the account.
+        static void joinScript(Account account, GameSetup setup)
+        {
+            PlayerSetup player = setup.GetPlayer(account.Id);
+            if (player == null)
+            {
+                return;
+            }
+            player.DailyMissionCollection = account.DailyMissions.GetActiveDailyAndBreadcrumbMissionGuids(setup.MatchType);
+            player.ServerPlayer = new GamePlayer(account);
+        }
+
+        // The server's copy of a new game, made as GameRecord.Validate makes it.
+        static SGame newGame(GameSetup setup)
+        {
+            SGame game = new SGame(setup, true);
+            GameSimulator.SetupGame(game, DBID.Invalid, false);
+            GameSimulator.BeginGame(game);
+            return game;
+        }
+
+        void enterGame(Session s, EnterGameMessage m)
+        {
+            if (findGame(s.Account, m.GameId) == null)
+            {
+                s.Error(m, "GameNotFound");
+            }
+        }
+
+        #endregion
+
+        #region Where a game is kept
+
+        // The account's unfinished game with this id: the saved game, the saved puzzle or the gauntlet bout.
+        static GameRecord findGame(Account account, DBID gameId)
+        {
+            PlayerData data = account.Data;
+            if (data.SavedGameState != null && data.SavedGameState.GameId == gameId)
+            {
+                return new GameRecord(data.SavedGameState, data.SavedGameHistory);
+            }
+            if (data.SavedPuzzleState != null && data.SavedPuzzleState.GameId == gameId)
+            {
+                return new GameRecord(data.SavedPuzzleState, account.SavedPuzzleHistory);
+            }
+            GauntletState.GauntletStage stage = gauntletBout(data);
+            if (stage != null && stage.GameState != null && stage.GameState.GameId == gameId)
+            {
+                return new GameRecord(stage.GameState, stage.GameHistory);
+            }
+            return null;
+        }
+
+        static GauntletState.GauntletStage gauntletBout(PlayerData data)
+        {
+            GauntletState gauntlet = data.GauntletState;
+            return gauntlet != null && gauntlet.InCombat ? gauntlet.Stages[gauntlet.Stage] : null;
+        }
+
+        // Keeps the game where its kind is saved; a new game also sets the in-progress flag the client sets
+        // (ClientController.handleStartSinglePlayerGameMessage).
+        static void storeGame(Account account, SGame game, GameHistory history, bool start)
+        {
+            PlayerData data = account.Data;
+            switch (game.MatchType)
+            {
+                case MatchType.Puzzle:
+                    data.SavedPuzzleState = game;
+                    account.SavedPuzzleHistory = history;
+                    break;
+                case MatchType.Gauntlet:
+                    GauntletState.GauntletStage stage = gauntletBout(data);
+                    stage.GameState = game;
+                    stage.GameHistory = history;
+                    break;
+                default:
+                    data.SavedGameState = game;
+                    data.SavedGameHistory = history;
+                    break;
+            }
+            if (!start)
+            {
+                return;
+            }
+            switch (game.MatchType)
+            {
+                case MatchType.Story:
+                    data.SetFlag(PlayerDataStatusFlags.StoryGameInProgress, true);
+                    data.InProgressGuid = game.GameSetup.MissionGuid;
+                    break;
+                case MatchType.Practice:
+                    data.SetFlag(PlayerDataStatusFlags.PracticeGameInProgress, true);
+                    break;
+                case MatchType.Brawl:
+                    data.SetFlag(PlayerDataStatusFlags.BrawlGameInProgress, true);
+                    break;
+                case MatchType.Puzzle:
+                    data.SetFlag(PlayerDataStatusFlags.PuzzleGameInProgress, true);
+                    data.InProgressPuzzleGuid = game.GameSetup.MissionGuid;
+                    break;
+                case MatchType.Trials:
+                    data.SetFlag(PlayerDataStatusFlags.TrialsInProgress, true);
+                    break;
+            }
+        }
+
+        // Drops the saved games of a match type (None: all), as the client's clearInProgressGames does.
+        static void dropGames(Account account, MatchType matchType)
+        {
+            PlayerData data = account.Data;
+            if (matchType != MatchType.Puzzle)
+            {
+                data.SetFlag(PlayerDataStatusFlags.StoryGameInProgress | PlayerDataStatusFlags.PracticeGameInProgress
+                    | PlayerDataStatusFlags.BrawlGameInProgress | PlayerDataStatusFlags.TrialsInProgress, false);
+                data.SavedGameState = null;
+                data.SavedGameHistory = null;
+                data.InProgressGuid = GUID.Invalid;
+            }
+            if (matchType == MatchType.None || matchType == MatchType.Puzzle)
+            {
+                data.SetFlag(PlayerDataStatusFlags.PuzzleGameInProgress, false);
+                data.SavedPuzzleState = null;
+                account.SavedPuzzleHistory = null;
+                data.InProgressPuzzleGuid = GUID.Invalid;
+            }
+        }
+
+        void exitGame(Session s, ExitGameMessage_ClFe m)
+        {
+            // An unfinished game stays saved for ResumeGame.
+            s.Send(new ExitGameMessage_FeCl(m.Token, s.Account.Id));
+        }
+
+        void resumeGame(Session s, ResumeGameMessage_ClFe m)
+        {
+            PlayerData data = s.Account.Data;
+            GameRecord record = m.MatchType == MatchType.Puzzle
+                ? (data.SavedPuzzleState != null ? new GameRecord(data.SavedPuzzleState, s.Account.SavedPuzzleHistory) : null)
+                : (data.SavedGameState != null && (m.MatchType == MatchType.None || m.MatchType == data.SavedGameState.MatchType)
+                    ? new GameRecord(data.SavedGameState, data.SavedGameHistory) : null);
+            if (record == null)
+            {
+                s.Error(m, "NoSavedGame");
+                return;
+            }
+            sendResume(s, m.Token, record);
+        }
+
+        static void sendResume(Session s, ulong token, GameRecord record)
+        {
+            s.Send(new ResumeGameMessage_FeCl(token, record.GameState.GameId, record, 0,
+                new GameAuxInfo(record.GameState.Turn, TimeSpan.Zero, TimeSpan.Zero), new PlayerGameAuxInfo(TimeSpan.Zero, TimeSpan.Zero)));
+        }
+
+        void resetSaveState(Session s, ResetSaveStateMessage m)
+        {
+            dropGames(s.Account, m.MatchType);
+            s.Send(new ResetSaveStateMessage(m.Token, m.MatchType));
+        }
+
+        #endregion
+
+        #region Playing
+
+        // One action of the game, checked against the server's copy as GameRecord.Validate checks a recorded one.
+        void gameAction(Session s, GameActionMessage m)
+        {
+            Account account = s.Account;
+            GameRecord record = findGame(account, m.GameId);
+            if (record == null)
+            {
+                s.Error(m, "GameNotFound");
+                return;
+            }
+            SGame game = record.GameState;
+            GameHistory history = record.History;
+
+            uint preChecksum = game.Checksum(0);
+            if (m.Index != history.GameActionCount || m.PreChecksum != preChecksum)
+            {
+                gameErrorReply(s, m, "Prechecksum mismatch", preChecksum, 0, record);
+                return;
+            }
+            if (!game.GameSetup.players.IsValidIdx(m.Player) || game.GameSetup.players[m.Player].controller != account.Id)
+            {
+                gameErrorReply(s, m, "HandleGameError: not the player's seat", preChecksum, 0, record);
+                return;
+            }
+
+            string error = GameSimulator.ValidateAction(game, m.Player, m.Action, out SGame _, out uint _);
+            SGame next = null;
+            if (error == null)
+            {
+                next = game.CloneForValidation();
+                error = GameSimulator.ApplyAction(next, m.Player, m.Action, false);
+            }
+            if (error != null)
+            {
+                gameErrorReply(s, m, "HandleGameError: " + error, preChecksum, 0, record);
+                return;
+            }
+            uint postChecksum = next.Checksum(0);
+            if (m.PostChecksum != postChecksum)
+            {
+                gameErrorReply(s, m, "Postchecksum mismatch.", preChecksum, postChecksum, record);
+                return;
+            }
+
+            // Recorded as GamePerformer.TransmitAndRecordAction records it.
+            history.Add(m.Token, game.GameSetup.players[m.Player].id, m.Action, preChecksum, postChecksum, null, m.MovesConsidered);
+            for (int turn = game.Turn; turn < next.Turn; ++turn)
+            {
+                history.AddEndTurn(turn);
+            }
+            storeGame(account, next, history, false);
+            sendProgress(s, next);
+
+            if (next.IsGameOver)
+            {
+                endGame(s, next);
+            }
+        }
+
+        // The daily mission progress the action made, as the game reports it to its server player.
+        static void sendProgress(Session s, SGame game)
+        {
+            PlayerSetup player = game.GameSetup.GetPlayer(s.Account.Id);
+            GamePlayer gamePlayer = player != null ? player.ServerPlayer as GamePlayer : null;
+            if (gamePlayer != null && gamePlayer.Updates != null)
+            {
+                foreach (NetMessage update in gamePlayer.Updates)
+                {
+                    s.Send(update);
+                }
+                gamePlayer.Updates = null;
+            }
+        }
+
+        // The client's game and the server's disagree: the client reloads the server's game.
+        static void gameErrorReply(Session s, GameActionMessage m, string error, uint preChecksum, uint postChecksum, GameRecord record)
+        {
+            s.Send(new GameErrorMessage_FeCl(m.Token, m.GameId, error, m.Index, m.Player, m.Action, preChecksum, postChecksum, m.GameSyncCounter, record));
+        }
+
+        // The client found its game out of step (GamePerformer.Perform): it gets the server's game.
+        void gameError(Session s, GameErrorMessage_ClFe m)
+        {
+            GameRecord record = findGame(s.Account, m.GameId);
+            if (record == null)
+            {
+                s.Error(m, "GameNotFound");
+                return;
+            }
+            s.Send(new GameErrorMessage_FeCl(m.Token, m.GameId, "HandleGameError", m.Index, -1, GameAction.Invalid, m.PreChecksum, m.PostChecksum, m.GameSyncCounter, record));
+        }
+
+        // Game over: the result, the rewards of the game's reward code applied to the account, and the game no longer
+        // saved (as the stand-alone ClientController.OnGameEnd does it).
+        void endGame(Session s, SGame game)
+        {
+            Account account = s.Account;
+            PlayerData data = account.Data;
+            GameSetup setup = game.GameSetup;
+            GameResult result = new GameResult(game.GameId, game.MatchType, game.turn);
+            for (int i = 0; i < game.players.Count; ++i)
+            {
+                PlayerSetup player = setup.players[i];
+                result.Add(new GameResultPlayer(player.id, player.flags, player.MatchType, player.name, player.portrait, player.mobGuid,
+                    player.deckId, player.RP, player.Level, game.players[i].IsWinner, game.players[i].IsLoser, false, null));
+            }
+            GameResultPlayer own = result.GetPlayerResult(account.Id);
+
+            IPlayerData playerData = account.PlayerData;
+            Rewards rewards = BaseGameMode.GetRewards(gameRng, setup, settingsHandle.ServerSettings, DateTime.UtcNow, result, playerData);
+            List<NetMessage> updates = null;
+            new SRewardsController(XDebug.LogInstance, playerData, settingsHandle, account.GameEvents).Apply(rewards, ref updates, own.MatchType, "Game");
+            own.Rewards = rewards;
+
+            if (data.PlayStats != null)
+            {
+                if (own.IsWinner)
+                {
+                    data.PlayStats.RecordWin(own.MatchType);
+                }
+                else if (game.MatchType == MatchType.Brawl)
+                {
+                    data.PlayStats.RecordBrawlLoss();
+                }
+            }
+
+            switch (game.MatchType)
+            {
+                case MatchType.Puzzle:
+                    dropGames(account, MatchType.Puzzle);
+                    break;
+                case MatchType.Gauntlet:
+                    // The bout's stage was settled by its reward; the game itself is not kept.
+                    foreach (GauntletState.GauntletStage stage in data.GauntletState.Stages)
+                    {
+                        if (stage != null && stage.Id == game.GameId)
+                        {
+                            stage.GameState = null;
+                            stage.GameHistory = null;
+                        }
+                    }
+                    break;
+                default:
+                    dropGames(account, game.MatchType);
+                    break;
+            }
+
+            if (updates != null)
+            {
+                foreach (NetMessage update in updates)
+                {
+                    s.Send(update);
+                }
+            }
+            s.Send(new GameResultMessage_FeCl(result));
+        }
+
+        // The account's seat in the server's copy of a game: the game's script reports daily mission progress here.
+        sealed class GamePlayer : IServerPlayer
+        {
+            readonly Account account;
+            public List<NetMessage> Updates;
+
+            public GamePlayer(Account account)
+            {
+                this.account = account;
+            }
+
+            public DBID AccountId => account.Id;
+
+            public void DailyMissionProgressIncrement(GUID dailyMissionGuid, long incrementAmount)
+            {
+                SDailyMission mission = account.DailyMissions.Get(dailyMissionGuid);
+                if (mission != null)
+                {
+                    mission.IncrementProgress(ref Updates, incrementAmount);
+                }
+            }
+
+            // No achievement is put in the games' scripts (PlayerSetup.ActiveAchievements).
+            public void AchievementProgressIncrement(GUID achievementGuid, long incrementAmount)
+            {
+            }
+        }
+
+        #endregion
+
+        #region Gauntlet and draft
+
+        void getGauntletState(Session s, GetGauntletState_ClFe m)
+        {
+            PlayerData data = s.Account.Data;
+            if (data.GauntletState == null)
+            {
+                data.GauntletState = new GauntletState();
+            }
+            s.Send(new GetGauntletState_FeCl(m.Token, data.GauntletState));
+        }
+
+        void gauntletAction(Session s, GauntletAction_ClFe m)
+        {
+            Account account = s.Account;
+            PlayerData data = account.Data;
+            if (data.GauntletState == null)
+            {
+                data.GauntletState = new GauntletState();
+            }
+            GauntletState gauntlet = data.GauntletState;
+
+            switch (m.Action)
+            {
+                case GauntletState.EAction.Start:
+                    {
+                        // Entry with gold (Value 0) is the only entry this stand-in knows.
+                        int fee = gameSettings.GauntletEntryFeeGold;
+                        if (m.Value != 0 || gauntlet.InProgress || data.Gold < fee)
+                        {
+                            s.Error(m, "GauntletStartFailed");
+                            return;
+                        }
+                        if (!gauntlet.Begin(new Rng(gameRng.GenerateUint()), null))
+                        {
+                            s.Error(m, "InternalError");
+                            return;
+                        }
+                        gauntlet.DraftState.GenerateOptions();
+                        data.Gold -= fee;
+                        data.SetFlag(PlayerDataStatusFlags.GauntletInProgress, true);
+                        s.Send(new PropertyChange_FeCl<int>(Property.Gold, data.Gold));
+                        s.Send(new GetGauntletState_FeCl(m.Token, gauntlet));
+                    }
+                    break;
+
+                case GauntletState.EAction.Next:
+                    {
+                        if (gauntlet.State != GauntletState.EState.OnDeck || !gauntlet.IsDeckValid || m.Value != gauntlet.Stage)
+                        {
+                            s.Error(m, "GauntletNextFailed");
+                            return;
+                        }
+                        GameSetup setup = GauntletBout.BuildGameSetup(gameRng, account, gauntlet, out string name, out GUID art);
+                        if (setup == null)
+                        {
+                            s.Error(m, "InternalError");
+                            return;
+                        }
+                        GauntletState.GauntletStage stage = new GauntletState.GauntletStage(gauntlet.Level, gauntlet.Stage, setup.id)
+                        {
+                            Name = name,
+                            Art = art,
+                            State = GauntletState.GauntletStage.EState.InProgress,
+                        };
+                        if (!gauntlet.HandleNextBout(stage))
+                        {
+                            s.Error(m, "InternalError");
+                            return;
+                        }
+                        joinScript(account, setup);
+                        storeGame(account, newGame(setup), new GameHistory(), true);
+                        GauntletState.GauntletStage sent = new GauntletState.GauntletStage(stage.StageLevel, stage.StageIndex, stage.Id)
+                        {
+                            Name = stage.Name,
+                            Art = stage.Art,
+                            State = stage.State,
+                        };
+                        s.Send(new GauntletActionNextBout_FeCl(m.Token, sent, setup));
+                    }
+                    break;
+
+                case GauntletState.EAction.Continue:
+                    {
+                        GauntletState.GauntletStage stage = gauntletBout(data);
+                        if (stage == null || stage.GameState == null)
+                        {
+                            s.Error(m, "NoSavedGame");
+                            return;
+                        }
+                        sendResume(s, m.Token, new GameRecord(stage.GameState, stage.GameHistory));
+                    }
+                    break;
+
+                case GauntletState.EAction.CollectReward:
+                    {
+                        if (gauntlet.State != GauntletState.EState.Complete && gauntlet.State != GauntletState.EState.OnDeck)
+                        {
+                            s.Error(m, "GauntletNotComplete");
+                            return;
+                        }
+                        IPlayerData playerData = account.PlayerData;
+                        Rewards rewards = gauntlet.GetFinalRewards(settingsHandle.ServerSettings, playerData, gameRng);
+                        List<NetMessage> updates = null;
+                        new SRewardsController(XDebug.LogInstance, playerData, settingsHandle, account.GameEvents).Apply(rewards, ref updates, MatchType.Gauntlet, "Gauntlet");
+                        // The run ends, as GauntletState.Reset ends it; the level reached stays.
+                        data.GauntletState = new GauntletState { Level = gauntlet.Level };
+                        data.SetFlag(PlayerDataStatusFlags.GauntletInProgress, false);
+                        if (updates != null)
+                        {
+                            foreach (NetMessage update in updates)
+                            {
+                                s.Send(update);
+                            }
+                        }
+                        s.Send(new GauntletActionRewards_FeCl(m.Token, rewards ?? new Rewards()));
+                    }
+                    break;
+
+                default:
+                    s.Error(m, "InvalidAction");
+                    break;
+            }
+        }
+
+        void gauntletSendDeck(Session s, GauntletActionSendDeck_ClFe m)
+        {
+            GauntletState gauntlet = s.Account.Data.GauntletState;
+            string error = null;
+            if (gauntlet == null || !(gauntlet.State == GauntletState.EState.OnDeck
+                || (gauntlet.State == GauntletState.EState.Drafting && gauntlet.DraftState != null && gauntlet.DraftState.Done)))
+            {
+                error = "NotDrafted";
+            }
+            else
+            {
+                error = gauntlet.SetDeck(m.Deck, m.PlayerModifiers, m.Name, m.Art, m.Cardback, s.Account.PlayerData);
+            }
+            s.Send(new GauntletAction_FeCl(m.Token, GauntletState.EAction.Deck, error == null ? 1 : 0));
+        }
+
+        // A pick in the gauntlet's draft, or in the arena's: the card is added, and once the round's picks are made
+        // the next round's options are drawn.
+        void draftPick(Session s, DraftPick_ClFe m)
+        {
+            PlayerData data = s.Account.Data;
+            SDraft draft = null;
+            if (data.GauntletState != null && data.GauntletState.State == GauntletState.EState.Drafting)
+            {
+                draft = data.GauntletState.DraftState;
+            }
+            else if (data.ArenaState != null && data.ArenaState.State == ArenaState.EState.Drafting)
+            {
+                draft = data.ArenaState.DraftState;
+            }
+            if (draft == null)
+            {
+                s.Error(m, "NotDrafting");
+                return;
+            }
+
+            DraftResponse response = new DraftResponse();
+            if (draft.Done || m.Round != draft.Round || draft.CurrentOptions == null || !draft.CurrentOptions.IsValidIdx(m.Index)
+                || draft.CurrentOptions[m.Index] != m.CardGuid || (draft.CurrentPicks & (1u << m.Index)) != 0)
+            {
+                response.Error = "InvalidPick";
+            }
+            else
+            {
+                response.PickedCard = m.CardGuid;
+                draft.HandlePickResponse(response);
+                draft.CurrentPicks |= 1u << m.Index;
+                if (draft.PickedCount >= draft.ConcurrentPicks || draft.PickedCount >= draft.CurrentOptions.Count)
+                {
+                    draft.Round++;
+                    response.PickRoundDone = true;
+                    if (draft.Done)
+                    {
+                        draft.CurrentOptions = new List<GUID>();
+                        draft.CurrentPicks = 0;
+                    }
+                    else
+                    {
+                        draft.GenerateOptions();
+                    }
+                }
+            }
+            response.TargetRounds = draft.TargetRounds;
+            response.Round = draft.Round;
+            response.CurrentOptions = draft.CurrentOptions ?? new List<GUID>();
+            response.CurrentPicks = draft.CurrentPicks;
+            response.ConcurrentPicks = response.CurrentOptions.Count > 0 ? draft.ConcurrentPicks : 0;
+            response.Selections = draft.Collection;
+            response.DraftDone = draft.Done;
+            s.Send(new DraftResponse_FeCl(m.Token, response));
+        }
+
+        // A gauntlet bout: the account's gauntlet deck against an AI from the gauntlet mobs, its deck drafted from the
+        // same draft parameters in the mob's colors.
+        sealed class GauntletBout : BaseGameMode
+        {
+            public static GameSetup BuildGameSetup(Rng rng, Account account, GauntletState gauntlet, out string name, out GUID art)
+            {
+                name = null;
+                art = GUID.Invalid;
+                GauntletMobDatabase mobs = MTSingleton<WorldDatabase>.Instance.GetGauntletMobs();
+                if (!XDebug.Verify(mobs != null && mobs.Data != null && mobs.Data.Count > 0))
+                {
+                    return null;
+                }
+                GauntletMobData mob = mobs.Data[rng.GenerateInt(mobs.Data.Count)];
+
+                PlayerData data = account.Data;
+                PlayerSetup player = new PlayerSetup { id = account.Id, name = data.Name, portrait = data.Portrait, Level = data.Level, MatchType = MatchType.Gauntlet };
+                player.ConfigureDeck(gauntlet.Deck);
+                if (!initializePlayer(gameSettings, player))
+                {
+                    return null;
+                }
+                player.TurnTime = 0;
+
+                Deck deck = draftDeck(rng, mob);
+                if (!XDebug.Verify(deck != null))
+                {
+                    return null;
+                }
+                deck.Cardback = mob.Cardback;
+                PlayerSetup opponent = new PlayerSetup
+                {
+                    id = DBID.Generate(DBID.Class.Player, 1),
+                    controller = account.Id,
+                    name = mob.NameStyle,
+                    portrait = mob.Portrait,
+                    isAi = true,
+                    Level = data.Level,
+                    handsize = 7,
+                    HandCountMax = 9,
+                    TurnTime = 0,
+                    health = gameSettings.DefaultPlayerHealth,
+                    MatchType = MatchType.Gauntlet,
+                };
+                opponent.ConfigureDeck(deck);
+                opponent.AIData = new AIData();
+                opponent.AIData.aiType = AIType.Default;
+                opponent.AIData.Initialize();
+
+                name = opponent.name;
+                art = mob.Portrait;
+                GameSetup setup = new GameSetup(DBID.Generate(DBID.Class.Game), 0, MatchType.Gauntlet, GameMode.FreeForAll);
+                setup.players.Add(player);
+                setup.players.Add(opponent);
+                return setup;
+            }
+
+            // The mob drafts as a player would, taking the offered cards of its colors first.
+            static Deck draftDeck(Rng rng, GauntletMobData mob)
+            {
+                HashSet<ManaType> colors = new HashSet<ManaType>();
+                for (int i = 0; i < mob.Mana.Length; ++i)
+                {
+                    if (mob.Mana[i])
+                    {
+                        colors.Add((ManaType)i);
+                    }
+                }
+                SDraft draft = new SDraft(new Rng(rng.GenerateUint()), SDraftParameters.GetOrLoadFromResource("DraftParameters"),
+                    new HashSet<GUID>(), new CardList(), colors, null, 0);
+                while (!draft.Done)
+                {
+                    draft.GenerateOptions();
+                    if (draft.CurrentOptions.Count == 0)
+                    {
+                        return null;
+                    }
+                    List<GUID> picks = draft.CurrentOptions.FindAll(guid => colors.Contains(MTSingleton<CardDatabase>.Instance.GetCardData(guid).burn));
+                    picks.AddRange(draft.CurrentOptions.FindAll(guid => !picks.Contains(guid)));
+                    int count = draft.ConcurrentPicks;
+                    for (int i = 0; i < count && i < picks.Count; ++i)
+                    {
+                        draft.HandlePickResponse(new DraftResponse { PickedCard = picks[i] });
+                    }
+                    draft.Round++;
+                }
+                return draft.ConstructDeck();
+            }
+        }
+
+        #endregion
+    }
+}
