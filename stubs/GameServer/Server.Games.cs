@@ -80,7 +80,7 @@ namespace GameServer
                             break;
                         }
                         setup = m.MatchType == MatchType.Brawl
-                            ? Brawl.BuildGameSetup(gameRng, gameSettings, playerSetup(account, deck), data.PlayStats != null ? data.PlayStats.BrawlLevelModifier : 0, Localization.English)
+                            ? Brawl.BuildGameSetup(gameRng, gameSettings, playerSetup(account, deck), data.PlayStats.BrawlLevelModifier, Localization.English)
                             : Trials.BuildGameSetup(gameRng, gameSettings, playerSetup(account, deck), Localization.English);
                     }
                     break;
@@ -435,16 +435,13 @@ namespace GameServer
             new SRewardsController(XDebug.LogInstance, playerData, settingsHandle, account.GameEvents).Apply(rewards, ref updates, own.MatchType, "Game");
             own.Rewards = rewards;
 
-            if (data.PlayStats != null)
+            if (own.IsWinner)
             {
-                if (own.IsWinner)
-                {
-                    data.PlayStats.RecordWin(own.MatchType);
-                }
-                else if (game.MatchType == MatchType.Brawl)
-                {
-                    data.PlayStats.RecordBrawlLoss();
-                }
+                data.PlayStats.RecordWin(own.MatchType);
+            }
+            else if (game.MatchType == MatchType.Brawl)
+            {
+                data.PlayStats.RecordBrawlLoss();
             }
 
             switch (game.MatchType)
