@@ -77,11 +77,11 @@ namespace GameServer
             On<CancelMatchmakingQueue_ClFe>(cancelQueue);
             On<MatchOnDeck_ClFe>(answerOnDeck);
             On<QueueChallengeGame_ClFe>(queueChallenge);
-            onShared<GameActionMessage>(gameAction);
-            onShared<GameEventMessage>(gameEvent);
+            onShared<GameActionMessage>(onlineAction);
+            onShared<GameEventMessage>(onlineEvent);
             onShared<EnterGameMessage>((session, message) => onlineMatches.ContainsKey(message.GameId));
-            onShared<ExitGameMessage_ClFe>(exitGame);
-            onShared<GameErrorMessage_ClFe>(gameError);
+            onShared<ExitGameMessage_ClFe>(onlineExit);
+            onShared<GameErrorMessage_ClFe>(onlineError);
             On<Replay_ClFe>(replay);
             On<GetMatchHistoryMessage_ClFe>(matchHistory);
             On<JoinLeague_ClFe>(joinLeague);
@@ -567,7 +567,7 @@ namespace GameServer
         /// server's game, recorded, and echoed to every seat and spectator, the sender's echo with
         /// its token. A rejected action gets the game record to resync.
         /// </summary>
-        bool gameAction(Session session, GameActionMessage message)
+        bool onlineAction(Session session, GameActionMessage message)
         {
             OnlineMatch match;
             if (!onlineMatches.TryGetValue(message.GameId, out match))
@@ -632,7 +632,7 @@ namespace GameServer
         /// <summary>
         /// Emotes and hand moves go to the other seats and the spectators.
         /// </summary>
-        bool gameEvent(Session session, GameEventMessage message)
+        bool onlineEvent(Session session, GameEventMessage message)
         {
             OnlineMatch match;
             if (!onlineMatches.TryGetValue(message.GameId, out match))
@@ -654,7 +654,7 @@ namespace GameServer
             return true;
         }
 
-        bool gameError(Session session, GameErrorMessage_ClFe message)
+        bool onlineError(Session session, GameErrorMessage_ClFe message)
         {
             OnlineMatch match;
             if (!onlineMatches.TryGetValue(message.GameId, out match))
@@ -669,7 +669,7 @@ namespace GameServer
         /// <summary>
         /// A player leaves the match: answered, and the other seats are told (for play again).
         /// </summary>
-        bool exitGame(Session session, ExitGameMessage_ClFe message)
+        bool onlineExit(Session session, ExitGameMessage_ClFe message)
         {
             OnlineMatch match;
             if (!onlineMatches.TryGetValue(message.GameId, out match))
@@ -747,14 +747,14 @@ namespace GameServer
                 PlayerData data = human.Data;
                 GameResultPlayer resultPlayer = result.GetPlayerResult(human.Id);
                 SPlayer splayer = game.GetPlayer(game.GetPlayer(human.Id));
-                Rewards rewards = BaseGameMode.GetRewards(newRng(), setup, settings, DateTime.UtcNow, result, data) ?? new Rewards();
+                Rewards rewards = BaseGameMode.GetRewards(newRng(), setup, settings, DateTime.UtcNow, result, human.PlayerData) ?? new Rewards();
                 if (resultPlayer.MatchType == MatchType.Ranked)
                 {
                     rewards.Merge(Ranked.GetRpReward(settings, game, splayer));
                 }
                 resultPlayer.Rewards = rewards;
-                var updates = new List<NetMessage>();
-                new SRewardsController(XDebug.LogInstance, data, MTSingleton<StandaloneSettingsHandle>.Instance, null).Apply(rewards, ref updates, resultPlayer.MatchType, "Online");
+                List<NetMessage> updates = null;
+                new SRewardsController(XDebug.LogInstance, human.PlayerData, MTSingleton<StandaloneSettingsHandle>.Instance, human.GameEvents).Apply(rewards, ref updates, resultPlayer.MatchType, "Online");
                 Deck deck = data.DeckList != null ? data.DeckList.Get(resultPlayer.DeckId) : null;
                 if (deck != null)
                 {
@@ -1024,9 +1024,9 @@ namespace GameServer
                         session.Error(message, "ArenaNotInProgress");
                         return;
                     }
-                    Rewards rewards = arena.GetFinalRewards(MTSingleton<StandaloneSettingsHandle>.Instance.ServerSettings, data, newRng()) ?? new Rewards();
-                    var updates = new List<NetMessage>();
-                    new SRewardsController(XDebug.LogInstance, data, MTSingleton<StandaloneSettingsHandle>.Instance, null).Apply(rewards, ref updates, MatchType.Arena, "Arena");
+                    Rewards rewards = arena.GetFinalRewards(MTSingleton<StandaloneSettingsHandle>.Instance.ServerSettings, account.PlayerData, newRng()) ?? new Rewards();
+                    List<NetMessage> updates = null;
+                    new SRewardsController(XDebug.LogInstance, account.PlayerData, MTSingleton<StandaloneSettingsHandle>.Instance, account.GameEvents).Apply(rewards, ref updates, MatchType.Arena, "Arena");
                     data.ArenaState = new ArenaState();
                     data.SetFlag(PlayerDataStatusFlags.ArenaInProgress, false);
                     session.Send(new ArenaActionRewards_FeCl(message.Token, rewards));
@@ -1086,34 +1086,9 @@ namespace GameServer
                 session.Error(message, "ArenaStartFailed");
                 return;
             }
-            arena.DraftState.CurrentOptions = draftOptions(arena);
-            arena.DraftState.CurrentPicks = 0;
+            arena.DraftState.GenerateOptions();
             data.SetFlag(PlayerDataStatusFlags.ArenaInProgress, true);
             session.Send(new GetArenaState_FeCl(message.Token, arena));
-        }
-
-        /// <summary>
-        /// The next options of an arena draft: cards of the draft's card sets, weighted by their
-        /// draft weight, none the drafted collection already holds as many of as a deck may.
-        /// </summary>
-        List<GUID> draftOptions(ArenaState arena)
-        {
-            SDraftParameters parameters = SDraftParameters.GetOrLoadFromResource("DraftParameters");
-            var picker = new Picker<CardData>(card => card.DraftWeight);
-            foreach (CardData card in MTSingleton<CardDatabase>.Instance.byguid.Values)
-            {
-                if (parameters.CardSets.Contains(card.set) && card.DraftWeight > 0 && !card.Hide && card.type < CardType.Path && !card.IsVanity
-                    && arena.Collection.GetCardCountAllVariants(card.guid) < GameDatabase.GetMaxCountInDeckByRarity(card.rarity))
-                {
-                    picker.Add(card);
-                }
-            }
-            var options = new List<GUID>();
-            while (options.Count < parameters.ConcurrentOptions && picker.Count > 0)
-            {
-                options.Add(picker.PickAndRemove(arena.DraftState.rng).guid);
-            }
-            return options;
         }
 
         /// <summary>
@@ -1143,8 +1118,15 @@ namespace GameServer
                 if (draft.PickedCount >= picks)
                 {
                     draft.Round++;
-                    draft.CurrentPicks = 0;
-                    draft.CurrentOptions = draft.Done ? new List<GUID>() : draftOptions(arena);
+                    if (draft.Done)
+                    {
+                        draft.CurrentOptions = new List<GUID>();
+                        draft.CurrentPicks = 0;
+                    }
+                    else
+                    {
+                        draft.GenerateOptions();
+                    }
                     response.PickRoundDone = true;
                 }
                 response.DraftDone = draft.Done;
