@@ -1,19 +1,22 @@
-// Stands in for the game server's HTTP side: the SiteConfig the client fetches first, and the
-// website's endpoints the client calls, all on the plain HTTP port.
+// Stands in for the game server's HTTP side, on the plain HTTP port: the SiteConfig the client
+// fetches first, the settings pushed after login (their addresses pointing back here) and the
+// website's endpoints the client calls. The secure port serves the WebSocket the client builds.
 using System;
 using System.IO;
 using System.Threading.Tasks;
 using BrisaTec;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
 
 namespace GameServer
 {
     public partial class Server
     {
         /// <summary>
-        /// The settings pushed after login, their addresses pointing back at this server.
+        /// The settings pushed after login (GameSettingsMessage).
         /// </summary>
         public GameSettings GameSettings;
 
@@ -25,32 +28,60 @@ namespace GameServer
             GameSettings = new GameSettings();
             GameSettings.CrashReportHost = HttpUrl;
             GameSettings.GameDataUrlBase = HttpUrl + "/static/gamedata";
-            GameSettings.GalleryUrlFormat = HttpUrl + "/static/gallery/{0}/{1}";
+            GameSettings.GalleryUrlFormat = HttpUrl + "/gallery/{0}/{1}";
             GameSettings.TwitchOverlayPubSubUrlBase = HttpUrl + "/twitch";
         }
 
-        internal async Task Http(HttpContext context)
+        // p19: the gallery's art (GalleryUrlFormat).
+        partial void MapGalleryArt(WebApplication app);
+
+        internal void MapHttp(WebApplication app)
         {
-            string path = context.Request.Path.Value ?? "";
-            string body;
-            using (var reader = new StreamReader(context.Request.Body))
+            app.Use(next => context =>
             {
-                body = await reader.ReadToEndAsync();
-            }
-            Console.WriteLine("http {0} {1}", context.Request.Method, context.Request.Path + context.Request.QueryString);
-            int status = 404;
-            string answer = "";
-            lock (Lock)
+                Console.WriteLine("http {0} {1}", context.Request.Method, context.Request.Path + context.Request.QueryString);
+                return next(context);
+            });
+            app.Map("/ws/", new RequestDelegate(webSocket));
+            app.MapGet("/SiteConfig", new RequestDelegate(siteConfig));
+            MapGalleryArt(app);
+        }
+
+        async Task webSocket(HttpContext context)
+        {
+            if (!context.WebSockets.IsWebSocketRequest)
             {
-                if (path == "/SiteConfig")
-                {
-                    status = 200;
-                    answer = Json.Write(new SiteConfig { FrontendServerAddress = FrontendAddress, WebsiteUrl = HttpUrl });
-                }
+                context.Response.StatusCode = 400;
+                return;
             }
+            var connection = new Connection(await context.WebSockets.AcceptWebSocketAsync());
+            await connection.Run(this);
+        }
+
+        Task siteConfig(HttpContext context)
+        {
+            return Answer(context, 200, Json.Write(new SiteConfig { FrontendServerAddress = FrontendAddress, WebsiteUrl = HttpUrl }));
+        }
+
+        /// <summary>
+        /// Writes a JSON answer.
+        /// </summary>
+        public static Task Answer(HttpContext context, int status, string json)
+        {
             context.Response.StatusCode = status;
             context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(answer);
+            return context.Response.WriteAsync(json ?? "");
+        }
+
+        /// <summary>
+        /// The request's body as text.
+        /// </summary>
+        public static async Task<string> ReadBody(HttpContext context)
+        {
+            using (var reader = new StreamReader(context.Request.Body))
+            {
+                return await reader.ReadToEndAsync();
+            }
         }
     }
 }

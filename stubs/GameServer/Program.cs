@@ -67,7 +67,7 @@ namespace GameServer
             });
             WebApplication app = builder.Build();
             app.UseWebSockets();
-            app.Run(context => serve(server, context));
+            server.MapHttp(app);
             app.Start();
 
             var addresses = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses;
@@ -87,17 +87,6 @@ namespace GameServer
             }) { IsBackground = true }.Start();
             app.WaitForShutdown();
             return 0;
-        }
-
-        static async Task serve(Server server, HttpContext context)
-        {
-            if (context.WebSockets.IsWebSocketRequest)
-            {
-                var connection = new Connection(await context.WebSockets.AcceptWebSocketAsync());
-                await connection.Run(server);
-                return;
-            }
-            await server.Http(context);
         }
 
         /// <summary>
