@@ -12,6 +12,7 @@ using System.Threading;
 using BrisaTec;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
+using UnityEngine;
 
 namespace GameServer
 {
@@ -67,11 +68,20 @@ namespace GameServer
         readonly Dictionary<DBID, PendingMatch> pendingMatches = new Dictionary<DBID, PendingMatch>();
         // Live and finished online games by game id; a finished one is kept for its replay.
         readonly Dictionary<DBID, OnlineMatch> onlineMatches = new Dictionary<DBID, OnlineMatch>();
-        readonly Random matchRandom = new Random();
+        readonly System.Random matchRandom = new System.Random();
         Timer matchTimer;
 
         partial void RegisterMatches()
         {
+            // The scene object the game's shared code reads its rules constants from, as the
+            // start's PostDownloadInitialLoad holds it (settings at their defaults), unless made.
+            if (!GameDatabase.IsInstantiated)
+            {
+                GameDatabase database = new GameObject("GameDatabase").AddComponent<GameDatabase>();
+                database.uiData = new GameDatabase.UIData();
+                database.gameData = new GameData();
+                database.worldData = new WorldData();
+            }
             On<EnterMatchmakingQueue_ClFe>(enterQueue);
             On<MatchmakingUpdatePreferences_ClFe>(updatePreferences);
             On<CancelMatchmakingQueue_ClFe>(cancelQueue);
@@ -601,6 +611,7 @@ namespace GameServer
             }
             if (error != null)
             {
+                Console.WriteLine("{0}: action {1} of seat {2} refused: {3}", message.GameId, message.Index, message.Player, error);
                 session.Send(new GameErrorMessage_FeCl(message.Token, message.GameId, error, message.Index, message.Player, message.Action,
                     pre, message.PostChecksum, message.GameSyncCounter, new GameRecord(game, match.History)));
                 return true;
