@@ -753,6 +753,8 @@ namespace GameServer
                     player.IsWinner, player.IsLoser, humanOpponent, null));
             }
             IServerSettings settings = MTSingleton<StandaloneSettingsHandle>.Instance.ServerSettings;
+            // What the rewards changed (PropertyChange_FeCl ...), told each player before the result.
+            var changes = new Dictionary<Account, List<NetMessage>>();
             foreach (Account human in match.Humans)
             {
                 PlayerData data = human.Data;
@@ -766,6 +768,7 @@ namespace GameServer
                 resultPlayer.Rewards = rewards;
                 List<NetMessage> updates = null;
                 new SRewardsController(XDebug.LogInstance, human.PlayerData, MTSingleton<StandaloneSettingsHandle>.Instance, human.GameEvents).Apply(rewards, ref updates, resultPlayer.MatchType, "Online");
+                changes[human] = updates ?? new List<NetMessage>();
                 Deck deck = data.DeckList != null ? data.DeckList.Get(resultPlayer.DeckId) : null;
                 if (deck != null)
                 {
@@ -800,6 +803,7 @@ namespace GameServer
             }
             foreach (Account human in match.Humans)
             {
+                changes[human].ForEach(update => push(human, update));
                 push(human, new GameResultMessage_FeCl(result));
                 if (setup.MatchType == MatchType.Arena)
                 {
@@ -1038,6 +1042,10 @@ namespace GameServer
                     Rewards rewards = arena.GetFinalRewards(MTSingleton<StandaloneSettingsHandle>.Instance.ServerSettings, account.PlayerData, newRng()) ?? new Rewards();
                     List<NetMessage> updates = null;
                     new SRewardsController(XDebug.LogInstance, account.PlayerData, MTSingleton<StandaloneSettingsHandle>.Instance, account.GameEvents).Apply(rewards, ref updates, MatchType.Arena, "Arena");
+                    if (updates != null)
+                    {
+                        updates.ForEach(session.Send);
+                    }
                     data.ArenaState = new ArenaState();
                     data.SetFlag(PlayerDataStatusFlags.ArenaInProgress, false);
                     session.Send(new ArenaActionRewards_FeCl(message.Token, rewards));

@@ -34,52 +34,188 @@ namespace Game.Tests
                     TestClient.Step(() => c.MatchSessionId.IsValid, "the queue entry");
                     Assert.Equal(c.PlayerData.DeckList.Equipped, c.MatchSelectedDeckId);
 
-                    peer.Send(new EnterMatchmakingQueue_ClFe(1, MatchType.Versus, peer.Data.DeckList.Equipped, MatchFlags.AllowPlayer));
-                    peer.Expect<EnterMatchmakingQueue_FeCl>(m => m.Token == 1);
-                    MatchOnDeck_FeCl onDeck = peer.Expect<MatchOnDeck_FeCl>();
+                    MatchOnDeck_FeCl onDeck = peer.Queue(MatchType.Versus);
                     TestClient.Step(() => c.IsMatchOnDeck, "the match on deck");
                     Assert.Equal(onDeck.GameId, c.MatchOnDeckGameId);
                     Assert.Equal(2, c.MatchPlayerCount);
 
                     c.MatchReady(true);
                     peer.Expect<MatchOnDeckUpdate_FeCl>(m => m.ReadyCount == 1 && m.PlayerTotal == 2);
-                    peer.Send(new MatchOnDeck_ClFe(onDeck.GameId, true));
-                    GameSetup setup = peer.Expect<StartMultiplayerGame_FeCl>().GameSetup;
+                    peer.Ready(onDeck);
                     TestClient.Step(() => c.IsInGame && c.GameId == onDeck.GameId, "the match to start");
                     Assert.True(c.GetGameSetup().UseTrueClientServer);
                     Assert.False(c.InMatchQueue);
 
                     PlayStats stats = c.PlayerData.PlayStats;
-                    var game = new OnlineGame(c, peer);
+                    OnlineGame game = OnlineGame.Enter(c, peer);
                     int first = game.Game.CurrentPlayerIdx;
                     game.EndTurn(first);
                     game.EndTurn(1 - first);
-                    game.Concede(game.PeerSeat);
+                    game.Concede(game.SeatOf(peer.Id));
 
                     Assert.Equal(Enumerable.Range(0, 5), game.Echoes.Select(e => e.Index));
-                    Assert.All(game.Echoes, e => Assert.Equal(e.Player == game.ClientSeat ? game.Tokens[e.Index] : 0UL, e.Token));
-                    GameResult result = game.Result();
-                    Assert.True(result.IsWinner(c.AccountId));
+                    int mine = game.SeatOf(c.AccountId);
+                    Assert.All(game.Echoes, e => Assert.Equal(e.Player == mine ? game.Tokens[e.Index] : 0UL, e.Token));
+                    Assert.True(game.Result().IsWinner(c.AccountId));
                     Assert.True(peer.Expect<GameResultMessage_FeCl>().GameResult.GetPlayerResult(peer.Id).IsLoser);
                     Assert.NotEqual(stats, c.PlayerData.PlayStats);
+                    c.EndCombat();
                 }
             }
+        }
+
+        // J19: both players join the season's league, queue for ranked and play; the winner's ranking
+        // counts the win with the RP the server gave, and the league the client loads afterwards
+        // (RankingCache: GetRankedInfo, GetRankedSeasonInfo) has both on its ladder and the match.
+        [Fact]
+        public void RankedResultMovesTheLeague()
+        {
+            using (var server = new TestServer())
+            using (var client = new TestClient(server))
+            {
+                client.LoginAsNewGuest();
+                ClientController c = client.Client;
+                c.SetPlayerPrefs_AllowAiMatch(MatchType.Ranked, false);
+                OnlineGame.AddScene();
+                using (var peer = new Peer(c))
+                {
+                    JoinLeague_FeCl joined = null;
+                    ulong token = c.GetResponseToken();
+                    c.RegisterMessageHandler(null, token, (message, context) => joined = message as JoinLeague_FeCl);
+                    c.Send(new JoinLeague_ClFe(token));
+                    TestClient.Step(() => joined != null, "the league");
+                    int season = WorldDatabase.Instance.GetSeasonData().Index;
+                    Assert.Equal(season, joined.Season);
+                    Assert.Equal(joined.League, c.Ranking.GetLeague(season));
+                    peer.Send(new JoinLeague_ClFe(2));
+                    Assert.Equal(joined.League, peer.Expect<JoinLeague_FeCl>().League);
+
+                    c.JoinMatchmakingQueue(MatchType.Ranked, 0, null, DBID.Invalid);
+                    TestClient.Step(() => c.MatchSessionId.IsValid, "the queue entry");
+                    MatchOnDeck_FeCl onDeck = peer.Queue(MatchType.Ranked);
+                    TestClient.Step(() => c.IsMatchOnDeck, "the match on deck");
+                    c.MatchReady(true);
+                    GameSetup setup = peer.Ready(onDeck);
+                    Assert.Equal(MatchType.Versus, setup.MatchType);
+                    Assert.All(setup.players, p => Assert.Equal(MatchType.Ranked, p.MatchType));
+                    OnlineGame game = OnlineGame.Enter(c, peer);
+                    game.Concede(game.SeatOf(peer.Id));
+                    Assert.True(game.Result().IsWinner(c.AccountId));
+                    TestClient.Step(() => c.Ranking.Data[0].RP > 0, "the RP");
+                    Assert.Equal(1, c.Ranking.Data[0].W);
+
+                    LeagueInfo league = null;
+                    c.RankingCache.GetLeague(joined.League, l => league = l);
+                    TestClient.Step(() => league != null, "the league's ladder");
+                    Assert.Equal(new[] { c.AccountId, peer.Id }, league.Ladder.Select(e => e.Id));
+                    Assert.Equal(new[] { 1, 0 }, league.Ladder.Select(e => e.W));
+                    Assert.Equal(c.Ranking.Data[0].RP, league.Ladder[0].RP);
+                    Assert.Equal(setup.id, league.Matches.Single().GameId);
+                    Assert.False(league.Matches[0].IsLive);
+                    SeasonInfo info = null;
+                    c.RankingCache.GetSeason(season, s => info = s);
+                    TestClient.Step(() => info != null, "the season");
+                    Assert.Equal(2, info.GetLeague(joined.League, out RankTier tier).Count);
+                    c.EndCombat();
+                }
+            }
+        }
+
+        // J25, J26: the client follows a player and watches that player's match live: the record so
+        // far, then each move as it is made (as the scene books them, GameRecorder.AddHistory), then the
+        // broadcast's end. Afterwards the match is in the player's history, and its replay re-simulates
+        // through GameRecorder to the match's final state.
+        [Fact]
+        public void LiveMatchIsWatchedThenReplayedFromHistory()
+        {
+            using (var server = new TestServer())
+            using (var client = new TestClient(server))
+            {
+                client.LoginAsNewGuest();
+                ClientController c = client.Client;
+                OnlineGame.AddScene();
+                using (var peer = new Peer(c))
+                using (var other = new Peer(c))
+                {
+                    bool followed = false;
+                    ClientSocialManager.Instance.SocialActionResponse += (action, gameId, relation, error) => followed |= action == SocialAction.Follow && error == null;
+                    TestClient.Step(() => c.Social != null, "the social graph");
+                    ClientSocialManager.Instance.Follow(peer.Data.Name, peer.Id, peer.Data.Portrait, DateTime.UtcNow, MatchType.None, DBID.Invalid);
+                    TestClient.Step(() => followed, "the follow");
+
+                    peer.Enqueue(MatchType.Versus);
+                    MatchOnDeck_FeCl onDeck = other.Queue(MatchType.Versus);
+                    peer.Send(new MatchOnDeck_ClFe(peer.Expect<MatchOnDeck_FeCl>().GameId, true));
+                    GameSetup setup = other.Ready(onDeck);
+                    peer.Expect<StartMultiplayerGame_FeCl>();
+                    var game = new OnlineGame(setup, c, peer, other);
+                    game.EndTurn(game.Game.CurrentPlayerIdx);
+
+                    TestClient.Step(() => ClientSocialManager.Instance.CanWatch(peer.Id), "the followed player's game");
+                    ClientSocialManager.Instance.WatchMatch(peer.Id);
+                    TestClient.Step(() => c.ReplayType == ReplayType.Spectate && GameController.IsInstantiated && !c.IsSceneChanging, "the live game");
+                    Assert.Equal(setup.id, c.GameId);
+                    GameController watching = GameController.Instance;
+                    watching.previewSgame = beginReplay();
+                    Assert.Equal(game.Game.Checksum(), watching.previewSgame.Checksum());
+
+                    bool ended = false;
+                    c.MessageHandler.Register(EMessage.EndBroadcast, message => ended = true);
+                    game.ClientSees = true;
+                    game.EndTurn(game.Game.CurrentPlayerIdx);
+                    game.Concede(game.SeatOf(other.Id));
+                    Assert.Equal(new[] { 2, 3, 4 }, game.Echoes.Select(e => e.Index));
+                    foreach (GameActionMessage_FeCl echo in game.Echoes)
+                    {
+                        GameRecorder.Instance.AddHistory(echo.Index, echo.Player, setup.players[echo.Player].id, echo.Action, echo.PreChecksum, echo.PostChecksum);
+                    }
+                    Assert.Equal(5, GameRecorder.Instance.History.GameActionCount);
+                    TestClient.Step(() => ended, "the broadcast's end");
+
+                    MatchHistory history = null;
+                    c.MessageHandler.Register(EMessage.GetMatchHistory, message => history = ((GetMatchHistoryMessage_FeCl)message).MatchHistory);
+                    c.Send(new GetMatchHistoryMessage_ClFe(peer.Id));
+                    TestClient.Step(() => history != null, "the player's match history");
+                    MatchEntry entry = history.Matches.Single(m => m.GameId == setup.id);
+                    Assert.Equal(BaseMatchEntry.WinLoseMagic, entry.Result);
+
+                    bool replaying = false;
+                    ulong token = c.RegisterMessageHandler(null, (message, context) => replaying = c.HandleReplayMessage(message as Replay_FeCl, peer.Id));
+                    c.Send(new Replay_ClFe(token, entry.GameId));
+                    TestClient.Step(() => replaying && GameController.IsInstantiated && GameController.Instance != watching && !c.IsSceneChanging, "the replay");
+                    Assert.Equal(ReplayType.Replay, c.ReplayType);
+                    SGame replayed = beginReplay(CombatSceneParameters.Instance.History.GameActionCount);
+                    Assert.True(replayed.IsGameOver);
+                    Assert.Equal(game.Game.Checksum(), replayed.Checksum());
+                    c.EndCombat();
+                }
+            }
+        }
+
+        // What the combat scene does with a replay or a live game: GameRecorder re-simulates the record
+        // it was given up to the action (or to its end, watching a live game).
+        static SGame beginReplay(int upTo = -1)
+        {
+            CombatSceneParameters scene = CombatSceneParameters.Instance;
+            return GameRecorder.Instance.BeginReplay(scene.SGame, scene.History, scene.ReplayType, scene.ReplaySpeed, upTo, scene.ReplayToTurn, DBID.Invalid, scene.IgnoreChecksums);
         }
     }
 
     // A match as the combat scene plays it online. The scene holds the game controller, not started
-    // (the board is not written); the game is made from the setup the client got, as the scene makes
-    // it, each of the client's moves checked on it and sent as GamePerformer sends it (ClientController.
-    // SendGameAction), the peer's moves sent as frames. The game moves on only when the server's echo
-    // of the move has reached the client's message handling (its MessageHandler table).
+    // (the board is not written); the game is made from the match's setup as the scene makes it; a
+    // move of the client's seats is checked on it and sent as GamePerformer sends it (ClientController.
+    // SendGameAction), a peer's move goes out as its frame. The game moves on once the server's echo
+    // of the move has reached every player and, when it plays or watches, the client's message
+    // handling (its MessageHandler table).
     sealed class OnlineGame
     {
         public readonly SGame Game;
-        public readonly int ClientSeat, PeerSeat;
         public readonly List<GameActionMessage_FeCl> Echoes = new List<GameActionMessage_FeCl>();
         public readonly Dictionary<int, ulong> Tokens = new Dictionary<int, ulong>();
+        public bool ClientSees;
+        int moves;
         readonly ClientController client;
-        readonly Peer peer;
+        readonly Peer[] peers;
         GameResult result;
 
         public static void AddScene()
@@ -92,20 +228,30 @@ namespace Game.Tests
             });
         }
 
-        public OnlineGame(ClientController client, Peer peer)
+        // Waits for the client's combat scene and enters the match there, as GameController.Start does.
+        public static OnlineGame Enter(ClientController client, params Peer[] peers)
         {
-            this.client = client;
-            this.peer = peer;
             TestClient.Step(() => GameController.IsInstantiated && !client.IsSceneChanging, "the combat scene");
             GameSetup setup = client.GetGameSetup();
+            var game = new OnlineGame(setup, client, peers) { ClientSees = true };
+            client.EnterGame(setup);
+            return game;
+        }
+
+        public OnlineGame(GameSetup setup, ClientController client, params Peer[] peers)
+        {
+            this.client = client;
+            this.peers = peers;
             Game = new SGame(setup, true);
             GameSimulator.SetupGame(Game, client.AccountId);
-            client.EnterGame(setup);
             GameSimulator.BeginGame(Game);
-            ClientSeat = setup.FindPlayerIndex(client.AccountId);
-            PeerSeat = setup.FindPlayerIndex(peer.Id);
             client.MessageHandler.Register(EMessage.GameAction, message => Echoes.Add((GameActionMessage_FeCl)message));
             client.MessageHandler.Register(EMessage.GameResult, message => result = ((GameResultMessage_FeCl)message).GameResult);
+        }
+
+        public int SeatOf(DBID player)
+        {
+            return Game.GameSetup.FindPlayerIndex(player);
         }
 
         public void EndTurn(int seat)
@@ -122,24 +268,30 @@ namespace Game.Tests
 
         public void Act(int seat, GameAction action)
         {
-            int index = Echoes.Count;
+            int index = moves;
             uint pre = Game.Checksum();
             Assert.Null(GameSimulator.ValidateAction(Game, seat, action, out SGame after, out uint post));
-            if (Game.GetPlayer(seat).SetupData.controller == client.AccountId)
+            DBID controller = Game.GetPlayer(seat).SetupData.controller;
+            if (controller == client.AccountId)
             {
                 Tokens[index] = client.SendGameAction(index, seat, action, pre, post, 0);
             }
             else
             {
-                peer.Send(new GameActionMessage(0, Game.GameId, index, seat, action, pre, post, 0, 0));
+                peers.Single(p => p.Id == controller).Send(new GameActionMessage(0, Game.GameId, index, seat, action, pre, post, 0, 0));
             }
-            TestClient.Step(() => Echoes.Count > index, "the echo of move " + index);
-            GameActionMessage_FeCl echo = Echoes[index];
-            Assert.Equal(new[] { index, seat }, new[] { echo.Index, echo.Player });
-            Assert.Equal(pre, echo.PreChecksum);
-            Assert.Equal(post, echo.PostChecksum);
-            Assert.Equal(index, peer.Expect<GameActionMessage_FeCl>().Index);
+            foreach (Peer peer in peers)
+            {
+                GameActionMessage_FeCl echo = peer.Expect<GameActionMessage_FeCl>();
+                Assert.Equal(new[] { index, seat }, new[] { echo.Index, echo.Player });
+                Assert.Equal(new[] { pre, post }, new[] { echo.PreChecksum, echo.PostChecksum });
+            }
+            if (ClientSees)
+            {
+                TestClient.Step(() => Echoes.Any(e => e.Index == index), "the client to get move " + index);
+            }
             Assert.Null(GameSimulator.ApplyAction(Game, seat, action));
+            moves++;
         }
 
         // The result, once the client has taken it in (its rewards applied, the game controller told).
@@ -171,6 +323,27 @@ namespace Game.Tests
             Id = Expect<LoginResponseMessage>().Id;
             Send(new GetPlayerDataMessage(3));
             Data = Expect<PlayerDataMessage>().Data;
+        }
+
+        // Enters the queue for the match type with the equipped deck, a player's match only.
+        public void Enqueue(MatchType type)
+        {
+            Send(new EnterMatchmakingQueue_ClFe(10, type, Data.DeckList.Equipped, MatchFlags.AllowPlayer));
+            Expect<EnterMatchmakingQueue_FeCl>(m => m.Token == 10 && m.MatchType == type);
+        }
+
+        // Enters the queue and waits for the match on deck.
+        public MatchOnDeck_FeCl Queue(MatchType type)
+        {
+            Enqueue(type);
+            return Expect<MatchOnDeck_FeCl>();
+        }
+
+        // Readies for the match on deck and waits for its start: the match's setup.
+        public GameSetup Ready(MatchOnDeck_FeCl onDeck)
+        {
+            Send(new MatchOnDeck_ClFe(onDeck.GameId, true));
+            return Expect<StartMultiplayerGame_FeCl>().GameSetup;
         }
 
         public void Send(NetMessage message)
