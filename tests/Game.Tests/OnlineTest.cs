@@ -64,6 +64,56 @@ namespace Game.Tests
             }
         }
 
+        // J18: the client challenges a friend as ally for 2v2, the friend accepts, the challenge goes to
+        // the queue; with no other team there the two are matched against AI seats (the client's own
+        // AI runs them) and the four-player match starts with the two as a team.
+        [Fact]
+        public void TwoVersusTwoWithAnAllyAgainstAi()
+        {
+            using (var server = new TestServer())
+            using (var client = new TestClient(server))
+            {
+                client.LoginAsNewGuest();
+                ClientController c = client.Client;
+                ClientSocialManager social = ClientSocialManager.Instance;
+                OnlineGame.AddScene();
+                using (var peer = new Peer(c))
+                {
+                    TestClient.Step(() => c.Social != null, "the social graph");
+                    social.Follow(peer.Data.Name, peer.Id, peer.Data.Portrait, DateTime.UtcNow, MatchType.None, DBID.Invalid);
+                    TestClient.Step(() => c.Social.IsFollowing(peer.Id), "the follow");
+                    social.Challenge(SocialAction.Challenge2v2Ally, peer.Data.Name, peer.Id, peer.Data.Portrait);
+                    TestClient.Step(() => social.IsChallenging(peer.Id), "the challenge");
+                    Challenge challenge = c.Social.CurrentChallenge;
+                    Assert.Equal(MatchType.TwoHG, challenge.MatchType);
+                    Assert.True(challenge.Slots.Single().IsAlly);
+                    SocialAction_FeCl challenged = peer.Expect<SocialAction_FeCl>(m => m.Action == SocialAction.Challenge2v2AllyBy);
+                    peer.Send(new SocialAction_ClFe(5, c.AccountId, SocialAction.AcceptChallenge, challenged.GameId));
+                    TestClient.Step(() => challenge.Slots.Single().Accepted, "the challenge accepted");
+
+                    // As Casual2v2Panel.EnterQueue queues a current challenge.
+                    c.Send(new QueueChallengeGame_ClFe(c.GetResponseToken(), challenge.MatchGroupId));
+                    peer.Expect<QueueChallengeGame_FeCl>();
+                    TestClient.Step(() => c.InMatchQueue && c.MatchSessionId.IsValid, "the queue entry");
+                    Assert.Equal(MatchType.TwoHG, c.MatchQueueMatchType);
+                    MatchOnDeck_FeCl onDeck = peer.Expect<MatchOnDeck_FeCl>();
+                    TestClient.Step(() => c.IsMatchOnDeck, "the match on deck");
+                    Assert.Equal(2, c.MatchPlayerCount);
+                    Assert.Null(c.Social.CurrentChallenge);
+                    c.MatchReady(true);
+                    GameSetup setup = peer.Ready(onDeck);
+                    TestClient.Step(() => c.IsInGame && c.GameId == onDeck.GameId, "the match to start");
+
+                    Assert.True(setup.IsFourPlayer);
+                    Assert.Equal(new[] { c.AccountId, peer.Id }, setup.players.Take(2).Select(p => p.id));
+                    Assert.All(setup.players.Skip(2), p => Assert.True(p.isAi && p.controller == c.AccountId));
+                    OnlineGame game = OnlineGame.Enter(c, peer);
+                    Assert.Equal(game.Game.GetPlayer(0).TeamIndex, game.Game.GetPlayer(1).TeamIndex);
+                    c.EndCombat();
+                }
+            }
+        }
+
         // J19: both players join the season's league, queue for ranked and play; the winner's ranking
         // counts the win with the RP the server gave, and the league the client loads afterwards
         // (RankingCache: GetRankedInfo, GetRankedSeasonInfo) has both on its ladder and the match.
