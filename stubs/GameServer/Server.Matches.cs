@@ -1165,6 +1165,10 @@ namespace GameServer
             string error = arena.CanEditDeck
                 ? arena.SetDeck(message.Deck, message.PlayerModifiers, message.Name, message.Art, message.CardBack, session.Account.Data)
                 : "ArenaCannotEditDeck";
+            if (error != null)
+            {
+                Console.WriteLine("arena deck refused: {0}", error);
+            }
             session.Send(new ArenaAction_FeCl(message.Token, ArenaState.EAction.Deck, error == null ? 1 : 0));
         }
 

@@ -171,6 +171,67 @@ namespace Game.Tests
             }
         }
 
+        // J21: an arena run is started (free entry), drafted pick by pick as the draft screen picks,
+        // its deck built and sent as the arena panel does, and its first bout queued; against the AI
+        // seat the server gives, the bout is won and the run books the win.
+        [Fact]
+        public void ArenaIsDraftedAndItsFirstBoutWon()
+        {
+            using (var server = new TestServer())
+            using (var client = new TestClient(server))
+            {
+                client.LoginAsNewGuest();
+                ClientController c = client.Client;
+                OnlineGame.AddScene();
+                bool started = false;
+                c.StartArena(0, ok => started = ok);
+                TestClient.Step(() => started, "the arena draft");
+                ArenaState arena = c.ArenaState;
+                SDraft draft = arena.DraftState;
+                while (!draft.Done)
+                {
+                    // As Draft.Pick sends a pick and Draft.handleDraftResponse takes the answer.
+                    DraftResponse response = null;
+                    ulong token = c.RegisterMessageHandler(null, (message, context) => response = ((DraftResponse_FeCl)message).Response);
+                    c.Send(new DraftPick_ClFe(token, draft.Round, draft.CurrentOptions[0], 0));
+                    TestClient.Step(() => response != null, "the draft's answer");
+                    Assert.Null(response.Error);
+                    draft.Round = response.Round;
+                    draft.CurrentOptions = new List<GUID>(response.CurrentOptions);
+                    draft.CurrentPicks = response.CurrentPicks;
+                    draft.HandlePickResponse(response);
+                }
+                Assert.Equal(draft.TargetRounds, (int)arena.Collection.Count);
+
+                // As ArenaPanel.edit builds the deck from the draft (named in the deck editor it
+                // opens), and its SendDeck sends it.
+                arena.Deck = draft.ConstructDeck();
+                arena.Deck.Cardback = c.FavoriteCardback;
+                arena.Deck.Name = "Arena";
+                bool? valid = null;
+                ArenaPanel.SendDeck(ok => valid = ok);
+                TestClient.Step(() => valid != null, "the deck's check");
+                Assert.True(valid);
+                Assert.True(arena.IsReady);
+
+                Assert.True(c.BeginArenaBout(0));
+                TestClient.Step(() => c.IsMatchOnDeck, "the bout on deck");
+                Assert.Equal(MatchType.Arena, c.MatchQueueMatchType);
+                c.MatchReady(true);
+                TestClient.Step(() => c.IsInGame, "the bout");
+                OnlineGame game = OnlineGame.Enter(c);
+                int ai = 1 - game.SeatOf(c.AccountId);
+                Assert.True(game.Game.GameSetup.players[ai].isAi);
+                Assert.Equal(c.AccountId, game.Game.GameSetup.players[ai].controller);
+                game.Concede(ai);
+                Assert.True(game.Result().IsWinner(c.AccountId));
+                TestClient.Step(() => arena.Wins == 1, "the bout's result");
+                Assert.Equal(1, arena.Stage);
+                Assert.Equal(ArenaState.ArenaStage.EState.Won, arena.Stages[0].State);
+                c.EndCombat();
+            }
+        }
+
         // J25, J26: the client follows a player and watches that player's match live: the record so
         // far, then each move as it is made (as the scene books them, GameRecorder.AddHistory), then the
         // broadcast's end. Afterwards the match is in the player's history, and its replay re-simulates
