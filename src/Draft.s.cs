@@ -172,15 +172,15 @@ namespace BrisaTec.Ccg
         }
 
         /// <summary>
-        /// Offers the options of the current round from the round's pool (CardPools by round, the
-        /// last pool for the rounds after it) with the round's color culling, and clears the picks.
+        /// Offers the options of the current round from the round's pool (CardPools in turn, one a
+        /// round) with the round's color culling, and clears the picks.
         /// </summary>
         public void GenerateOptions()
         {
             AdvanceColorCullIndex();
             SDraftColorCullParameters cullParameters = parameters.CullParameters != null && parameters.CullParameters.IsValidIdx(ColorCullIndex)
                 ? parameters.CullParameters[ColorCullIndex] : null;
-            DraftPool pool = parameters.CardPools.Count > 0 ? parameters.CardPools[Math.Min(Round, parameters.CardPools.Count - 1)] : DraftPool.Common;
+            DraftPool pool = parameters.CardPools.Count > 0 ? parameters.CardPools[Round % parameters.CardPools.Count] : DraftPool.Common;
             List<CardData> options = parameters.GenerateOptions(rng, pool, collection, cardCountByManaType, cullParameters);
             CurrentOptions = options != null ? options.ConvertAll(card => card.guid) : new List<GUID>();
             CurrentPicks = 0;

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using BrisaTec;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
+using UnityEngine;
 
 namespace GameServer
 {
@@ -28,6 +29,17 @@ namespace GameServer
 
         partial void RegisterGames()
         {
+            // The rules read their constants from the GameDatabase scene object; the server builds it as the
+            // PostDownloadInitialLoad scene holds it (settings at their defaults, no prefabs).
+            if (!GameDatabase.IsInstantiated)
+            {
+                GameDatabase database = new GameObject("GameDatabase").AddComponent<GameDatabase>();
+                database.prefabs = new GameDatabase.Prefabs();
+                database.uiData = new GameDatabase.UIData();
+                database.gameData = new GameData();
+                database.worldData = new WorldData();
+            }
+
             On<StartSinglePlayerGameMessage_ClFe>(startSinglePlayerGame);
             On<EnterGameMessage>(enterGame);
             On<GameActionMessage>(gameAction);
@@ -131,6 +143,7 @@ namespace GameServer
         {
             PlayerData data = account.Data;
             error = null;
+            loadMissions(account);
             MissionState missions = data.Missions;
             MissionData missionData = null;
             if (missions != null)
@@ -145,6 +158,44 @@ namespace GameServer
                 return null;
             }
             return MissionController.BuildGameSetup(new Rng(Rng.GetClockSeed()), gameSettings, account.Id, data.Level, data.Difficulty, missionData, Localization.English);
+        }
+
+        // The missions the account's player data enables, as MissionController.OnLoad enables them in the client's copy
+        // (which asks the client whether it is a mob client and for its account, so the server does it here).
+        static void loadMissions(Account account)
+        {
+            PlayerData data = account.Data;
+            if (data.Missions == null)
+            {
+                data.Missions = new MissionState();
+            }
+            GameSetup gameSetup = new GameSetup(account.Id, 0ul, MatchType.None, GameMode.FreeForAll);
+            PlayerSetup playerSetup = new PlayerSetup { name = data.Name, portrait = data.Portrait, Level = data.Level, handsize = 7, HandCountMax = 9, TurnTime = 0 };
+            gameSetup.players.Add(playerSetup);
+            SGame sGame = new SGame(gameSetup, false);
+            for (int iTeam = 0; iTeam < sGame.teams.Length; ++iTeam)
+            {
+                sGame.teams[iTeam] = new STeam(sGame, iTeam);
+            }
+            for (int iPlayer = 0; iPlayer < 2; ++iPlayer)
+            {
+                sGame.AddPlayer(new SPlayer(sGame, iPlayer, playerSetup));
+            }
+            SPlayer sPlayer = sGame.players[0];
+            sGame.ActingPlayer = sPlayer.Index;
+            SActivationContext context = new SActivationContext(sGame, sPlayer, null);
+            foreach (MissionData missionData in WorldDatabase.Instance.Missions)
+            {
+                if (!missionData.IsParent || missionData.OnLoadEval == null || missionData.Hide || missionData.DevOnly
+                    || data.Missions.InProgress.ContainsKey(missionData.Guid) || data.Missions.Complete.Contains(missionData.Guid))
+                {
+                    continue;
+                }
+                if (missionData.OnLoadEval.Evaluate(ref context) != 0)
+                {
+                    MissionController.EnableMission(data, missionData);
+                }
+            }
         }
 
         // The account's side of a game with one of its decks, as the game modes' BuildGameSetup takes it.
