@@ -1,7 +1,7 @@
 // Stands in for the game server: the store (gold and mythril purchases through the game's SStore
 // and SKU actions), real-money purchases (this stand-in takes no payment: every provider answers
 // unavailable and a purchase is refused), redeem codes (the table given with --code at start),
-// the inventory, card packs (LootTableDatabase) and the weekly chest (SStoreWeeklyChest).
+// card packs (LootTableDatabase) and the weekly chest (SStoreWeeklyChest).
 using System;
 using System.Collections.Generic;
 using BrisaTec;
@@ -37,7 +37,6 @@ namespace GameServer
             On<BuyStoreItemWithSteam_ClFe>((session, message) => session.Send(new BuyStoreItemWithSteamResponse_FeCl(message.Token, 0, PaymentHandler.DisabledError)));
             On<SteamFinalizePurchase_ClFe>((session, message) => session.Send(new SteamFinalizePurchaseResponse_FeCl(message.Token, PaymentHandler.DisabledError)));
             On<RedeemCodeMessage_ClFe>(onRedeemCode);
-            On<InventoryGet_ClFe>(onInventoryGet);
             On<OpenPack_ClFe>(onOpenPack);
             On<WeeklyChestOpen_ClFe>(onWeeklyChestOpen);
         }
@@ -99,15 +98,6 @@ namespace GameServer
             progress.Apply(rewards, "RedeemCode_" + code);
             progress.Send(new RedeemCodeResponseMessage_FeCl(message.Token, rewards));
             progress.Finish(session);
-        }
-
-        void onInventoryGet(Session session, InventoryGet_ClFe message)
-        {
-            if (session.Account.Data.Inventory == null)
-            {
-                session.Account.Data.Inventory = new Inventory();
-            }
-            session.Send(new InventoryGetResponse_FeCl(message.Token, session.Account.Data.Inventory));
         }
 
         /// <summary>
