@@ -210,7 +210,9 @@ namespace GameServer
                 case "favcardbacktrim":
                     handled = true;
                     CardbackType type = message.Option == "favcardbackmaterial" ? CardbackType.Background : CardbackType.Trim;
-                    if (guid != GUID.Invalid && (!WorldDatabase.Instance.TryGetCardback(guid, out cardback) || cardback.Type != type
+                    CardbackDatabase cardbacks = WorldDatabase.Instance.GetCardbacks();
+                    bool partner = data.GetFlag(PlayerDataStatusFlags.Partner) && guid == (type == CardbackType.Background ? cardbacks.PartnerCardback : cardbacks.PartnerCardtrim);
+                    if (guid != GUID.Invalid && !partner && (!WorldDatabase.Instance.TryGetCardback(guid, out cardback) || cardback.Type != type
                         || !data.UnlockedCardbacks.Contains(guid)))
                     {
                         session.Error(message, "InvalidOption");

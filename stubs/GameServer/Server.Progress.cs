@@ -75,11 +75,12 @@ namespace GameServer
         }
 
         /// <summary>
-        /// Rewards written as "Name:count,..." where Name is an item of Item.ItemLookup or an item,
-        /// card, portrait, cardback or relic GUID; null when a part does not parse.
+        /// Rewards written as "Name:count,..." where Name is an item of Item.ItemLookup, "Emblem",
+        /// or an item, card, portrait, cardback or relic GUID; null when a part does not parse.
         /// </summary>
         public static Rewards ParseRewards(string text)
         {
+            var rewards = new Rewards();
             var items = new List<Item>();
             foreach (string part in text.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -90,14 +91,20 @@ namespace GameServer
                 {
                     return null;
                 }
-                if (!Item.ItemLookup.TryGetValue(pair[0], out guid) && !GUID.TryParse(pair[0], out guid))
+                if (pair[0] == "Emblem")
+                {
+                    rewards.AddEmblems(count);
+                }
+                else if (Item.ItemLookup.TryGetValue(pair[0], out guid) || GUID.TryParse(pair[0], out guid))
+                {
+                    items.Add(new Item(DBID.Invalid, guid, count));
+                }
+                else
                 {
                     return null;
                 }
-                items.Add(new Item(DBID.Invalid, guid, count));
             }
-            var rewards = new Rewards();
-            return rewards.AddLootTableResults(items, false) ? rewards : null;
+            return items.Count == 0 || rewards.AddLootTableResults(items, false) ? rewards : null;
         }
 
         /// <summary>
