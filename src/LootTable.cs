@@ -29,7 +29,8 @@ public class StandardLootTable : LootTable
 
     public override LootTableResult GenerateItems(List<Item> generatedItems, IServerSettings serverSettings, IPlayerData playerData, IRng rng, HashSet<GUID> validateUnique = null)
     {
-        var serverTime = GlobalSingleton<ClientController>.Instance.ServerTimeUtc;
+        // The game server has no client controller: there its own clock is the server time.
+        var serverTime = GlobalSingleton<ClientController>.IsInstantiated ? GlobalSingleton<ClientController>.Instance.ServerTimeUtc : DateTime.UtcNow;
 
 		// Holds the guids of tables on the current nesting path so a table that contains itself is
 		// caught.

@@ -132,7 +132,7 @@ namespace GameServer
         {
             PlayerData data = collectionData(session);
             Deck deck = data.DeckList.Get(message.DeckId);
-            if (deck == null || !deck.IsEquippable)
+            if (deck == null)
             {
                 session.Error(message, "DeckNotFound");
                 return;
