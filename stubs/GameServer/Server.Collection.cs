@@ -188,8 +188,11 @@ namespace GameServer
 
         /// <summary>
         /// The favourite card and cardback options, called from the SetOption handler; each is kept
-        /// in PlayerData and echoed back, as the client waits for the echo.
+        /// in PlayerData and echoed back, as the client waits for the echo. handled tells the
+        /// caller the option was one of these.
         /// </summary>
+        partial void SetCollectionOption(Session session, SetOptionMessage message, ref bool handled);
+
         partial void SetCollectionOption(Session session, SetOptionMessage message, ref bool handled)
         {
             PlayerData data = collectionData(session);

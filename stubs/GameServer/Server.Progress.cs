@@ -112,6 +112,8 @@ namespace GameServer
         /// level allows) and sent in the client's form (three daily slots, blanks as placeholders),
         /// which PlayerData's own copy is not.
         /// </summary>
+        partial void PlayerDataSent(Session session);
+
         partial void PlayerDataSent(Session session)
         {
             var progress = new AccountProgress(this, session.Account);
