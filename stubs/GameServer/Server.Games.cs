@@ -17,16 +17,6 @@ namespace GameServer
     {
         readonly Rng gameRng = new Rng(Rng.GetClockSeed());
 
-        static IServerSettingsHandle settingsHandle
-        {
-            get { return MTSingleton<StandaloneSettingsHandle>.Instance; }
-        }
-
-        static GameSettings gameSettings
-        {
-            get { return settingsHandle.ServerSettings.GameSettings; }
-        }
-
         partial void RegisterGames()
         {
             // The rules read their constants from the GameDatabase scene object; the server builds it as the
@@ -79,7 +69,7 @@ namespace GameServer
                         }
                         PlayerSetup opponent = new PlayerSetup { name = practiceDeck.Name };
                         opponent.ConfigureDeck(practiceDeck);
-                        setup = Practice.BuildGameSetup(gameRng, gameSettings, playerSetup(account, deck), opponent, Localization.English);
+                        setup = Practice.BuildGameSetup(gameRng, GameSettings, playerSetup(account, deck), opponent, Localization.English);
                     }
                     break;
                 case MatchType.Brawl:
@@ -92,8 +82,8 @@ namespace GameServer
                             break;
                         }
                         setup = m.MatchType == MatchType.Brawl
-                            ? Brawl.BuildGameSetup(gameRng, gameSettings, playerSetup(account, deck), data.PlayStats.BrawlLevelModifier, Localization.English)
-                            : Trials.BuildGameSetup(gameRng, gameSettings, playerSetup(account, deck), Localization.English);
+                            ? Brawl.BuildGameSetup(gameRng, GameSettings, playerSetup(account, deck), data.PlayStats.BrawlLevelModifier, Localization.English)
+                            : Trials.BuildGameSetup(gameRng, GameSettings, playerSetup(account, deck), Localization.English);
                     }
                     break;
                 case MatchType.Puzzle:
@@ -139,7 +129,7 @@ namespace GameServer
 
         // As the stand-alone story start (ClientController.buildStandAloneStory): an invalid guid is the first combat
         // mission in progress; only a mission in progress or complete is played.
-        static GameSetup buildStory(Account account, GUID mission, out string error)
+        GameSetup buildStory(Account account, GUID mission, out string error)
         {
             PlayerData data = account.Data;
             error = null;
@@ -157,7 +147,7 @@ namespace GameServer
                 error = "InvalidMission";
                 return null;
             }
-            return MissionController.BuildGameSetup(new Rng(Rng.GetClockSeed()), gameSettings, account.Id, data.Level, data.Difficulty, missionData, Localization.English);
+            return MissionController.BuildGameSetup(gameRng, GameSettings, account.Id, data.Level, data.Difficulty, missionData, Localization.English);
         }
 
         // The missions the account's player data enables, as MissionController.OnLoad enables them in the client's copy
@@ -209,15 +199,15 @@ namespace GameServer
 
         // The account plays its daily missions of this match type in the game's script, and the server's copy reports
         // their progress to the account.
-        static void joinScript(Account account, GameSetup setup)
+        void joinScript(Account account, GameSetup setup)
         {
             PlayerSetup player = setup.GetPlayer(account.Id);
             if (player == null)
             {
                 return;
             }
-            player.DailyMissionCollection = account.DailyMissions.GetActiveDailyAndBreadcrumbMissionGuids(setup.MatchType);
-            player.ServerPlayer = new GamePlayer(account);
+            player.DailyMissionCollection = new AccountProgress(this, account).Missions.GetActiveDailyAndBreadcrumbMissionGuids(setup.MatchType);
+            player.ServerPlayer = new GamePlayer(this, account);
         }
 
         // The server's copy of a new game, made as GameRecord.Validate makes it.
@@ -423,26 +413,10 @@ namespace GameServer
                 history.AddEndTurn(turn);
             }
             storeGame(account, next, history, false);
-            sendProgress(s, next);
 
             if (next.IsGameOver)
             {
                 endGame(s, next);
-            }
-        }
-
-        // The daily mission progress the action made, as the game reports it to its server player.
-        static void sendProgress(Session s, SGame game)
-        {
-            PlayerSetup player = game.GameSetup.GetPlayer(s.Account.Id);
-            GamePlayer gamePlayer = player != null ? player.ServerPlayer as GamePlayer : null;
-            if (gamePlayer != null && gamePlayer.Updates != null)
-            {
-                foreach (NetMessage update in gamePlayer.Updates)
-                {
-                    s.Send(update);
-                }
-                gamePlayer.Updates = null;
             }
         }
 
@@ -480,10 +454,9 @@ namespace GameServer
             }
             GameResultPlayer own = result.GetPlayerResult(account.Id);
 
-            IPlayerData playerData = account.PlayerData;
-            Rewards rewards = BaseGameMode.GetRewards(gameRng, setup, settingsHandle.ServerSettings, DateTime.UtcNow, result, playerData);
-            List<NetMessage> updates = null;
-            new SRewardsController(XDebug.LogInstance, playerData, settingsHandle, account.GameEvents).Apply(rewards, ref updates, own.MatchType, "Game");
+            AccountProgress progress = new AccountProgress(this, account);
+            Rewards rewards = BaseGameMode.GetRewards(gameRng, setup, SettingsHandle.ServerSettings, DateTime.UtcNow, result, progress.Player);
+            progress.Rewards.Apply(rewards, ref progress.Updates, own.MatchType, "Game");
             own.Rewards = rewards;
 
             if (own.IsWinner)
@@ -516,24 +489,19 @@ namespace GameServer
                     break;
             }
 
-            if (updates != null)
-            {
-                foreach (NetMessage update in updates)
-                {
-                    s.Send(update);
-                }
-            }
+            progress.Finish(s);
             s.Send(new GameResultMessage_FeCl(result));
         }
 
         // The account's seat in the server's copy of a game: the game's script reports daily mission progress here.
         sealed class GamePlayer : IServerPlayer
         {
+            readonly Server server;
             readonly Account account;
-            public List<NetMessage> Updates;
 
-            public GamePlayer(Account account)
+            public GamePlayer(Server server, Account account)
             {
+                this.server = server;
                 this.account = account;
             }
 
@@ -541,10 +509,12 @@ namespace GameServer
 
             public void DailyMissionProgressIncrement(GUID dailyMissionGuid, long incrementAmount)
             {
-                SDailyMission mission = account.DailyMissions.Get(dailyMissionGuid);
+                AccountProgress progress = new AccountProgress(server, account);
+                SDailyMission mission = progress.Missions.Get(dailyMissionGuid);
                 if (mission != null)
                 {
-                    mission.IncrementProgress(ref Updates, incrementAmount);
+                    mission.IncrementProgress(ref progress.Updates, incrementAmount);
+                    progress.Finish(null);
                 }
             }
 
@@ -583,7 +553,7 @@ namespace GameServer
                 case GauntletState.EAction.Start:
                     {
                         // Entry with gold (Value 0) is the only entry this stand-in knows.
-                        int fee = gameSettings.GauntletEntryFeeGold;
+                        int fee = GameSettings.GauntletEntryFeeGold;
                         if (m.Value != 0 || gauntlet.InProgress || data.Gold < fee)
                         {
                             s.Error(m, "GauntletStartFailed");
@@ -609,7 +579,7 @@ namespace GameServer
                             s.Error(m, "GauntletNextFailed");
                             return;
                         }
-                        GameSetup setup = GauntletBout.BuildGameSetup(gameRng, account, gauntlet, out string name, out GUID art);
+                        GameSetup setup = GauntletBout.BuildGameSetup(gameRng, GameSettings, account, gauntlet, out string name, out GUID art);
                         if (setup == null)
                         {
                             s.Error(m, "InternalError");
@@ -657,20 +627,13 @@ namespace GameServer
                             s.Error(m, "GauntletNotComplete");
                             return;
                         }
-                        IPlayerData playerData = account.PlayerData;
-                        Rewards rewards = gauntlet.GetFinalRewards(settingsHandle.ServerSettings, playerData, gameRng);
-                        List<NetMessage> updates = null;
-                        new SRewardsController(XDebug.LogInstance, playerData, settingsHandle, account.GameEvents).Apply(rewards, ref updates, MatchType.Gauntlet, "Gauntlet");
+                        AccountProgress progress = new AccountProgress(this, account);
+                        Rewards rewards = gauntlet.GetFinalRewards(SettingsHandle.ServerSettings, progress.Player, gameRng);
+                        progress.Rewards.Apply(rewards, ref progress.Updates, MatchType.Gauntlet, "Gauntlet");
                         // The run ends, as GauntletState.Reset ends it; the level reached stays.
                         data.GauntletState = new GauntletState { Level = gauntlet.Level };
                         data.SetFlag(PlayerDataStatusFlags.GauntletInProgress, false);
-                        if (updates != null)
-                        {
-                            foreach (NetMessage update in updates)
-                            {
-                                s.Send(update);
-                            }
-                        }
+                        progress.Finish(s);
                         s.Send(new GauntletActionRewards_FeCl(m.Token, rewards ?? new Rewards()));
                     }
                     break;
@@ -692,7 +655,7 @@ namespace GameServer
             }
             else
             {
-                error = gauntlet.SetDeck(m.Deck, m.PlayerModifiers, m.Name, m.Art, m.Cardback, s.Account.PlayerData);
+                error = gauntlet.SetDeck(m.Deck, m.PlayerModifiers, m.Name, m.Art, m.Cardback, new AccountProgress(this, s.Account).Player);
             }
             s.Send(new GauntletAction_FeCl(m.Token, GauntletState.EAction.Deck, error == null ? 1 : 0));
         }
@@ -757,7 +720,7 @@ namespace GameServer
         // same draft parameters in the mob's colors.
         sealed class GauntletBout : BaseGameMode
         {
-            public static GameSetup BuildGameSetup(Rng rng, Account account, GauntletState gauntlet, out string name, out GUID art)
+            public static GameSetup BuildGameSetup(Rng rng, GameSettings gameSettings, Account account, GauntletState gauntlet, out string name, out GUID art)
             {
                 name = null;
                 art = GUID.Invalid;
