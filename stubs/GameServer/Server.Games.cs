@@ -113,18 +113,8 @@ namespace GameServer
             }
 
             joinScript(account, setup);
-            if (game == null)
-            {
-                // The scene seeds its generator from the setup and draws a seed of its own for 0.
-                setup.rngSeed = gameRng.GenerateUint(1u, 1000000u);
-                game = newGame(setup);
-            }
-            else
-            {
-                GameSimulator.SetupGame(game, DBID.Invalid, true);
-            }
-            storeGame(account, game, new GameHistory(), true);
-            s.Send(new StartSinglePlayerGameMessage_FeCl(account.Id, game.MatchType == MatchType.Puzzle ? null : setup, game.MatchType == MatchType.Puzzle ? game : null));
+            storeGame(account, game == null ? newGame(setup) : resumedGame(game), new GameHistory(), true);
+            s.Send(new StartSinglePlayerGameMessage_FeCl(account.Id, game == null ? setup : null, game));
         }
 
         // As the stand-alone story start (ClientController.buildStandAloneStory): an invalid guid is the first combat
@@ -210,12 +200,22 @@ namespace GameServer
             player.ServerPlayer = new GamePlayer(this, account);
         }
 
-        // The server's copy of a new game, made as GameRecord.Validate makes it.
-        static SGame newGame(GameSetup setup)
+        // The server's copy of a new game, made as GameRecord.Validate makes it. The seed is set here: the scene
+        // draws a seed of its own for a setup without one.
+        SGame newGame(GameSetup setup)
         {
+            setup.rngSeed = gameRng.GenerateUint(1u, 1000000u);
             SGame game = new SGame(setup, true);
             GameSimulator.SetupGame(game, DBID.Invalid, false);
             GameSimulator.BeginGame(game);
+            return game;
+        }
+
+        // The server's copy of a saved game the client resumes (GameController's reload), as a simulation.
+        static SGame resumedGame(SGame saved)
+        {
+            SGame game = saved.CloneForValidation();
+            GameSimulator.SetupGame(game, DBID.Invalid, true);
             return game;
         }
 
