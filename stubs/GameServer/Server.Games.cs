@@ -15,10 +15,14 @@ namespace GameServer
 {
     public partial class Server
     {
-        readonly Rng gameRng = new Rng(Rng.GetClockSeed());
+        // Deals and draws the games' random choices; "--seed N" makes them the same in every run (for tests).
+        Rng gameRng;
 
         partial void RegisterGames()
         {
+            uint seed;
+            gameRng = new Rng(uint.TryParse(Option("seed"), out seed) ? seed : Rng.GetClockSeed());
+
             // The rules read their constants from the GameDatabase scene object; the server builds it as the
             // PostDownloadInitialLoad scene holds it (settings at their defaults, no prefabs).
             if (!GameDatabase.IsInstantiated)
