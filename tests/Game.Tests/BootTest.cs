@@ -32,7 +32,7 @@ namespace Game.Tests
         }
 
         // With no bundle manifest under streamingAssetsPath the boot stops at InitialLoad: the error
-        // dialog shows with Quit and Retry, and no further scene loads.
+        // dialog shows with Quit and Retry, and no further scene loads; Retry starts InitialLoad over.
         [Fact]
         public void WithoutTheBundleManifestTheErrorDialogShowsAndNothingLoads()
         {
@@ -50,6 +50,11 @@ namespace Game.Tests
                     Assert.Equal("Network Error.", dialog.Text.text);
                     Assert.Equal(new[] { "Quit", "Retry" }, dialog.Buttons.Select(b => b.Text));
                     Assert.True(dialog.Buttons.All(b => b.gameObject.activeSelf));
+
+                    // Retry loads InitialLoad again, which tries the bundles again.
+                    dialog.Buttons[1].Instance.Click();
+                    Assert.True(boot.StepUntil(() => dialog == null && UnityEngine.Object.FindObjectOfType<GameDialog>() != null));
+                    Assert.Equal(new[] { "InitialLoad", "InitialLoad" }, boot.Scenes);
                 }
             }
             finally
@@ -79,11 +84,26 @@ namespace Game.Tests
 
         public BootScope(string root)
         {
+            // The databases (MTSingleton) and the persistent objects (GlobalSingleton) other tests
+            // made are set aside; those objects stay, but the boot makes its own.
             foreach (Type type in typeof(ClientController).Assembly.GetTypes())
             {
-                if (type.IsClass && !type.IsAbstract && !type.ContainsGenericParameters && typeof(ISingleton).IsAssignableFrom(type))
+                if (type.ContainsGenericParameters)
                 {
-                    FieldInfo instance = typeof(MTSingleton<>).MakeGenericType(type).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+                    continue;
+                }
+                Type singleton = null;
+                if (type.IsClass && !type.IsAbstract && typeof(ISingleton).IsAssignableFrom(type))
+                {
+                    singleton = typeof(MTSingleton<>).MakeGenericType(type);
+                }
+                else if (type.BaseType != null && type.BaseType.IsGenericType && type.BaseType.GetGenericTypeDefinition() == typeof(GlobalSingleton<>))
+                {
+                    singleton = type.BaseType;
+                }
+                if (singleton != null)
+                {
+                    FieldInfo instance = singleton.GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
                     oldSingletons[instance] = instance.GetValue(null);
                     instance.SetValue(null, null);
                 }
