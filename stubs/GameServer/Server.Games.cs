@@ -754,7 +754,7 @@ namespace GameServer
                 {
                     id = DBID.Generate(DBID.Class.Player, 1),
                     controller = account.Id,
-                    name = mob.NameStyle,
+                    name = NameGenerator.Generate(rng, mob.NameStyle, mob.NameTraits, gauntlet.Level),
                     portrait = mob.Portrait,
                     isAi = true,
                     Level = data.Level,
