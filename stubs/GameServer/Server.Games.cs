@@ -261,11 +261,15 @@ namespace GameServer
             return gauntlet != null && gauntlet.InCombat ? gauntlet.Stages[gauntlet.Stage] : null;
         }
 
-        // Keeps the game where its kind is saved; a new game also sets the in-progress flag the client sets
-        // (ClientController.handleStartSinglePlayerGameMessage).
+        // Keeps the game where its kind is saved; a new game takes the place of the one saved there and sets the
+        // in-progress flag the client sets (ClientController.handleStartSinglePlayerGameMessage).
         static void storeGame(Account account, SGame game, GameHistory history, bool start)
         {
             PlayerData data = account.Data;
+            if (start && game.MatchType != MatchType.Gauntlet)
+            {
+                dropGames(account, game.MatchType);
+            }
             switch (game.MatchType)
             {
                 case MatchType.Puzzle:
