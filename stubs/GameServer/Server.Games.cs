@@ -668,20 +668,12 @@ namespace GameServer
             s.Send(new GauntletAction_FeCl(m.Token, GauntletState.EAction.Deck, error == null ? 1 : 0));
         }
 
-        // A pick in the gauntlet's draft, or in the arena's: the card is added, and once the round's picks are made
-        // the next round's options are drawn.
+        // A pick in the gauntlet's draft: the card is added, and once the round's picks are made the next round's
+        // options are drawn.
         void draftPick(Session s, DraftPick_ClFe m)
         {
-            PlayerData data = s.Account.Data;
-            SDraft draft = null;
-            if (data.GauntletState != null && data.GauntletState.State == GauntletState.EState.Drafting)
-            {
-                draft = data.GauntletState.DraftState;
-            }
-            else if (data.ArenaState != null && data.ArenaState.State == ArenaState.EState.Drafting)
-            {
-                draft = data.ArenaState.DraftState;
-            }
+            GauntletState gauntlet = s.Account.Data.GauntletState;
+            SDraft draft = gauntlet != null && gauntlet.State == GauntletState.EState.Drafting ? gauntlet.DraftState : null;
             if (draft == null)
             {
                 s.Error(m, "NotDrafting");
