@@ -48,6 +48,8 @@ namespace BrisaTec.Ccg
             if (string.Compare(message.Result, "Login TFA") == 0)
             {
                 ConnectionState = ConnectionState.LoggingInTFA;
+                phaseUpdate(LoginParameters.ELoginPhase.AwaitingTFA);
+                loginParams.OnTFA?.Invoke();
             }
             else if (string.Compare(message.Result, "Login OK") == 0)
             {

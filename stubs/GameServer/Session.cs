@@ -19,6 +19,7 @@ namespace GameServer
         public readonly Server Server;
         public Account Account;                               // null until logged in
         public ulong ReconnectToken;
+        public Account PendingLogin;                          // a password login waiting for its two-factor code
 
         static int lastId;
         readonly int id = Interlocked.Increment(ref lastId);
