@@ -74,7 +74,10 @@ namespace Game.Tests
         public readonly List<string> Errors = new List<string>();
 
         static readonly FieldInfo initializedField = typeof(ClientController).GetField("applicationInitialized", BindingFlags.NonPublic | BindingFlags.Static);
+        // WorldDatabase loads once a process (a second load is refused).
+        static readonly FieldInfo worldLoadingField = typeof(WorldDatabase).GetField("isLoadingFromResource", BindingFlags.NonPublic | BindingFlags.Static);
         readonly bool oldInitialized = ApplicationInitialized;
+        readonly object oldWorldLoading = worldLoadingField.GetValue(null);
         readonly Dictionary<FieldInfo, object> oldSingletons = new Dictionary<FieldInfo, object>();
         readonly HashSet<GameObject> oldObjects = new HashSet<GameObject>(UnityEngine.Object.FindObjectsOfType<GameObject>(true));
         readonly string oldDataPath = Application.dataPath, oldPersistentDataPath = Application.persistentDataPath, oldStreamingAssetsPath = Application.streamingAssetsPath;
@@ -109,6 +112,7 @@ namespace Game.Tests
                 }
             }
             initializedField.SetValue(null, false);
+            worldLoadingField.SetValue(null, false);
             SceneManager.sceneLoaded += onSceneLoaded;
             Application.logMessageReceived += onLog;
             Start.Program.Boot(root, persistentDataPath);
@@ -154,6 +158,7 @@ namespace Game.Tests
                 singleton.Key.SetValue(null, singleton.Value);
             }
             initializedField.SetValue(null, oldInitialized);
+            worldLoadingField.SetValue(null, oldWorldLoading);
             EngineHost.SetPaths(oldDataPath, oldPersistentDataPath, oldStreamingAssetsPath);
             Directory.Delete(persistentDataPath, true);
         }

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using BrisaTec;
 using BrisaTec.Ccg;
@@ -114,33 +113,22 @@ namespace Game.Tests
         }
     }
 
-    // A client booted as the program boots (Start.Program.Boot, then frames until the main menu's
-    // scene), with the ClientSettings.txt of its data folder pointing at a TestServer and its own
-    // persistent folder (PlayerPrefs). The ClientController is the one ApplicationInitialize made; on
-    // Dispose it is logged out and left as a new process would find it.
+    // A client booted as the program boots, in a new process's state (BootScope: Start.Program.Boot,
+    // then frames until the main menu's scene), with the ClientSettings.txt of its data folder pointing
+    // at a TestServer and PlayerPrefs of its own. The ClientController is the one ApplicationInitialize
+    // made; Dispose logs it out and destroys what the boot made.
     sealed class TestClient : IDisposable
     {
         public const int TimeoutMs = 30000;
 
         public readonly TestServer Server;
         public readonly string DataPath;
-
-        static readonly FieldInfo settingsInstance = typeof(MTSingleton<ClientSettings>).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+        readonly BootScope boot;
 
         // The repository: the folder that holds src/Game.csproj.
         public static string Root
         {
-            get
-            {
-                for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-                {
-                    if (File.Exists(Path.Combine(dir.FullName, "src", "Game.csproj")))
-                    {
-                        return dir.FullName;
-                    }
-                }
-                throw new InvalidOperationException("src/Game.csproj not found above " + AppContext.BaseDirectory);
-            }
+            get { return Start.Program.FindRoot(); }
         }
 
         public ClientController Client
@@ -148,32 +136,33 @@ namespace Game.Tests
             get { return ClientController.Instance; }
         }
 
+        // Errors and exceptions logged since the boot.
+        public List<string> Errors
+        {
+            get { return boot.Errors; }
+        }
+
         public TestClient(TestServer server)
         {
             Server = server;
-            // The data folder of the player: the shipped Resources and a ClientSettings.txt.
+            // The player's data folder: the shipped Resources and a ClientSettings.txt.
             DataPath = Path.Combine(Path.GetTempPath(), "GameTests-" + Path.GetRandomFileName());
             Directory.CreateDirectory(DataPath);
             Directory.CreateSymbolicLink(Path.Combine(DataPath, "Resources"), Path.Combine(Root, "src", "Resources"));
             File.WriteAllText(Path.Combine(DataPath, "ClientSettings.txt"), "{\"SiteConfigUrl\":\"" + server.Url + "/SiteConfig\"}");
-
-            // As a new process: settings read again, no site config yet.
-            settingsInstance.SetValue(null, null);
-            SiteConfig.ServerInstance = null;
-            Start.Program.Boot(Root, Path.Combine(DataPath, "Persistent"));
+            boot = new BootScope(Root);
             EngineHost.SetPaths(DataPath, null);
-            Step(() => ClientController.IsInstantiated && SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName, "the boot to reach the main menu");
+            Assert.True(boot.StepUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName), "The boot did not reach the main menu");
         }
 
         public void Dispose()
         {
-            if (ClientController.IsInstantiated)
-            {
-                Client.CancelConnectAndLogin();
-                Client.ClearPlayerData();
-            }
+            Client.CancelConnectAndLogin();
+            boot.Dispose();
             SiteConfig.ServerInstance = null;
-            settingsInstance.SetValue(null, null);
+            // The active scene goes back to an empty one, as a new process starts.
+            SceneManager.LoadScene(string.Empty);
+            EngineHost.Step();
             Directory.Delete(DataPath, true);
         }
 
