@@ -74,7 +74,7 @@ namespace GameServer
             Deck deck = collectionData(session).DeckList.Get(message.Dbid);
             if (deck == null)
             {
-                session.Error(message, "DeckNotFound");
+                session.Error(message, Globals.NotFoundErrorKey);
                 return;
             }
             session.Send(new DeckDataMessage(deck) { Token = message.Token });
@@ -104,13 +104,13 @@ namespace GameServer
             Deck deck = message.Deck;
             if (deck == null || !Deck.ValidateDeckName(deck.Name))
             {
-                session.Error(message, "InvalidDeckName");
+                session.Error(message, Globals.ErrorInvalidDeck);
                 return;
             }
             Deck stored = deck.Dbid != DBID.Invalid ? data.DeckList.Get(deck.Dbid) : null;
             if (deck.Dbid != DBID.Invalid && (stored == null || stored.IsFeatured))
             {
-                session.Error(message, "DeckNotFound");
+                session.Error(message, Globals.NotFoundErrorKey);
                 return;
             }
             if (stored == null)
@@ -134,7 +134,7 @@ namespace GameServer
             Deck deck = data.DeckList.Get(message.DeckId);
             if (deck == null)
             {
-                session.Error(message, "DeckNotFound");
+                session.Error(message, Globals.NotFoundErrorKey);
                 return;
             }
             data.DeckList.Equipped = data.CurrentDeck = message.DeckId;
@@ -147,7 +147,7 @@ namespace GameServer
             Deck deck = data.DeckList.Get(message.DeckId);
             if (deck == null || deck.IsFeatured)
             {
-                session.Error(message, "DeckNotFound");
+                session.Error(message, Globals.NotFoundErrorKey);
                 return;
             }
             data.DeckList.Remove(message.DeckId);
@@ -159,7 +159,7 @@ namespace GameServer
             Deck deck = collectionData(session).DeckList.Get(message.DeckId);
             if (deck == null)
             {
-                session.Error(message, "DeckNotFound");
+                session.Error(message, Globals.NotFoundErrorKey);
                 return;
             }
             deck.Record = null;
@@ -204,7 +204,7 @@ namespace GameServer
                     handled = true;
                     if (CardDatabase.Instance.GetCardData(guid) == null)
                     {
-                        session.Error(message, "InvalidOption");
+                        session.Error(message, Globals.NotFoundErrorKey);
                         return;
                     }
                     data.FavoriteCard = guid;
@@ -218,7 +218,7 @@ namespace GameServer
                     if (guid != GUID.Invalid && !partner && (!WorldDatabase.Instance.TryGetCardback(guid, out cardback) || cardback.Type != type
                         || !data.UnlockedCardbacks.Contains(guid)))
                     {
-                        session.Error(message, "InvalidOption");
+                        session.Error(message, "CardbackLocked");
                         return;
                     }
                     DeckCardback old = data.FavoriteCardback;
@@ -297,7 +297,7 @@ namespace GameServer
             CardData card = CardDatabase.Instance.GetCardData(message.CardGuid);
             if (card == null || card.type == CardType.Wild || CardDatabase.Instance.Relics.ByCardGuid.ContainsKey(card.guid))
             {
-                session.Error(message, "InvalidCard");
+                session.Error(message, Globals.NotFoundErrorKey);
                 return;
             }
             if (data.Collection.GetCardCount(card.guid) >= GameDatabase.GetMaxCountInDeckByRarity(card.rarity))
@@ -322,7 +322,7 @@ namespace GameServer
                 costCard = CardDatabase.Instance.GetBaseCard(card.guid);
                 if (cost <= 0 || costCard == card.guid || data.Collection.GetCardCount(costCard) == 0)
                 {
-                    session.Error(message, "InvalidCard");
+                    session.Error(message, Globals.NotFoundErrorKey);
                     return;
                 }
                 if (data.Premium < cost)
@@ -362,7 +362,7 @@ namespace GameServer
             CardData card = CardDatabase.Instance.GetCardData(message.CardGuid);
             if (card == null || data.Collection.GetCardCount(card.guid) == 0)
             {
-                session.Error(message, "CraftingNoCard");
+                session.Error(message, Globals.NotFoundErrorKey);
                 return;
             }
             int amount = unmakeValue(card);

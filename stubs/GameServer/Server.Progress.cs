@@ -189,7 +189,7 @@ namespace GameServer
             PlayerLevelData level = WorldDatabase.Instance.GetPlayerLevelData(message.Level);
             if (level == null || message.Level > data.Level)
             {
-                session.Error(message, "InvalidLevel");
+                session.Error(message, "RewardNotReached");
                 return;
             }
             BitSet claimed = claim(data.ClaimedLevelRewards, WorldDatabase.Instance.MaxPlayerLevel + 1, message.Level);
@@ -212,7 +212,7 @@ namespace GameServer
             PlayerMaatData maat = WorldDatabase.Instance.GetPlayerMaatData(message.Index);
             if (maat == null || data.Maat < maat.Maat)
             {
-                session.Error(message, "InvalidLevel");
+                session.Error(message, "RewardNotReached");
                 return;
             }
             BitSet claimed = claim(data.ClaimedMaatRewards, WorldDatabase.Instance.MaxMaatIndex + 1, message.Index);

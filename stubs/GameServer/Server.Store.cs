@@ -111,7 +111,7 @@ namespace GameServer
             Item pack = inventory.Items.Find(i => i.ItemTypeGuid == message.PackType && i.Quantity > 0);
             if (pack == null)
             {
-                session.Send(new OpenPackResponse_FeCl(message.Token, null, "OpenPackNoPack"));
+                session.Send(new OpenPackResponse_FeCl(message.Token, null, Globals.NotFoundErrorKey));
                 return;
             }
             string lootTable;
