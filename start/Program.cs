@@ -38,6 +38,7 @@ namespace Start
 			EngineHost.SetPaths(Path.Combine(root, "src"), persistent, Path.Combine(root, "start", "StreamingAssets"));
 			EngineHost.AddScene(Globals.InitialLoadSceneName, buildInitialLoad);
 			EngineHost.AddScene("PostDownloadInitialLoad", buildPostDownloadInitialLoad);
+			EngineHost.AddPrefab("ClientController", buildClientController);
 
 			// A process boots once; a second boot in one process (tests) starts the load over as a
 			// new process would, with a loader that reads the bundles from the paths just set.
@@ -135,6 +136,20 @@ namespace Start
 			database.uiData = new GameDatabase.UIData();
 			database.gameData = new GameData();
 			database.worldData = new WorldData();
+		}
+
+		/// <summary>
+		/// The ClientController prefab ApplicationInitialize instantiates from the bundles: the
+		/// controller and its PaymentHandler child, whose Steam handler prefab sits beside it.
+		/// </summary>
+		static void buildClientController(GameObject prefab)
+		{
+			prefab.AddComponent<ClientController>();
+			GameObject steamPaymentHandler = new GameObject("SteamPaymentHandler");
+			steamPaymentHandler.transform.SetParent(prefab.transform.parent, false);
+			GameObject paymentHandler = new GameObject("PaymentHandler");
+			paymentHandler.transform.SetParent(prefab.transform, false);
+			paymentHandler.AddComponent<PaymentHandler>().SteamPaymentHandlerPrefab = steamPaymentHandler.AddComponent<SteamPaymentHandler>();
 		}
 
 		static GameObject newChild(string name, Transform parent, params Type[] components)

@@ -106,9 +106,16 @@ namespace Game.Tests
                 }
                 if (singleton != null)
                 {
-                    FieldInfo instance = singleton.GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
-                    oldSingletons[instance] = instance.GetValue(null);
-                    instance.SetValue(null, null);
+                    // A GlobalSingleton also keeps its prefab (creationParams), which is made again.
+                    foreach (string name in new[] { "instance", "creationParams" })
+                    {
+                        FieldInfo field = singleton.GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+                        if (field != null)
+                        {
+                            oldSingletons[field] = field.GetValue(null);
+                            field.SetValue(null, null);
+                        }
+                    }
                 }
             }
             initializedField.SetValue(null, false);

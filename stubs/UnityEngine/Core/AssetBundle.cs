@@ -1,8 +1,9 @@
 // Engine stand-in: asset bundles read from disk. A bundle here is a zip archive, or a folder, whose entries (files)
 // are the asset paths (e.g. "assets/resourcebundles/cards/foo.txt"; entries ending in ".unity" make it a scene
 // bundle). Asset names are given in lower case, scene paths as written. Text assets load as TextAsset; the manifest
-// is the text entry "assetbundlemanifest" with one "bundleName hash" line per bundle. Art, sounds and scenes have no
-// content here: they load as null (scenes load empty).
+// is the text entry "assetbundlemanifest" with one "bundleName hash" line per bundle. A prefab entry ("*.prefab")
+// loads as what the start program registered for its name (EngineHost.AddPrefab). Art, sounds, scenes and other
+// prefabs have no content here: they load as null (scenes load empty).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -102,9 +103,37 @@ namespace UnityEngine
             if (entry == null) return null;
             if (type.IsAssignableFrom(typeof(AssetBundleManifest)) && string.Equals(Path.GetFileNameWithoutExtension(entry), "assetbundlemanifest", StringComparison.OrdinalIgnoreCase))
                 return new AssetBundleManifest(Encoding.UTF8.GetString(m_Entries[entry])) { name = "AssetBundleManifest" };
+            if (entry.EndsWith(".prefab", StringComparison.OrdinalIgnoreCase))
+                return LoadPrefab(Path.GetFileNameWithoutExtension(entry), type);
             if (type.IsAssignableFrom(typeof(TextAsset)))
                 return new TextAsset(m_Entries[entry]) { name = Path.GetFileNameWithoutExtension(entry) };
             return null;
+        }
+
+        internal static readonly Dictionary<string, Action<GameObject>> s_PrefabBuilders = new Dictionary<string, Action<GameObject>>(StringComparer.OrdinalIgnoreCase);
+        static readonly Dictionary<string, GameObject> s_Prefabs = new Dictionary<string, GameObject>(StringComparer.OrdinalIgnoreCase);
+        static GameObject s_PrefabHolder;
+
+        // A prefab is built once, under an inactive holder that no scene load destroys (an asset, outside the scenes:
+        // its behaviours do not run, its instances do).
+        static Object LoadPrefab(string name, Type type)
+        {
+            if (!s_PrefabBuilders.TryGetValue(name, out Action<GameObject> build)) return null;
+            if (!s_Prefabs.TryGetValue(name, out GameObject prefab) || prefab == null)
+            {
+                if (s_PrefabHolder == null)
+                {
+                    s_PrefabHolder = new GameObject("Prefabs");
+                    s_PrefabHolder.SetActive(false);
+                    DontDestroyOnLoad(s_PrefabHolder);
+                }
+                prefab = new GameObject(name);
+                prefab.transform.SetParent(s_PrefabHolder.transform, false);
+                build(prefab);
+                s_Prefabs[name] = prefab;
+            }
+            if (type.IsAssignableFrom(typeof(GameObject))) return prefab;
+            return typeof(Component).IsAssignableFrom(type) ? prefab.GetComponent(type) : null;
         }
 
         public T LoadAsset<T>(string name) where T : Object => Load(name, typeof(T)) as T;

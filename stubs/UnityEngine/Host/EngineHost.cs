@@ -1,5 +1,5 @@
 // Engine stand-in: the host a start program calls. Run() runs the frame loop until Application.Quit;
-// Step() runs one frame (for tests); SetPaths and AddScene set up the folders and the scenes.
+// Step() runs one frame (for tests); SetPaths, AddScene and AddPrefab set up the folders, the scenes and the prefabs.
 using System;
 using System.Diagnostics;
 using System.Threading;
@@ -22,6 +22,10 @@ namespace UnityEngine
 
         // What SceneManager.LoadScene(name) builds (the GameObjects of the scene).
         public static void AddScene(string name, Action build) => SceneManager.s_Builders[name] = build;
+
+        // What an asset bundle's prefab entry of that name loads as: build adds the components and children to the
+        // prefab's GameObject (built once, kept inactive as an asset).
+        public static void AddPrefab(string name, Action<GameObject> build) => AssetBundle.s_PrefabBuilders[name] = build;
 
         public static bool QuitRequested => Application.s_QuitRequested;
 
