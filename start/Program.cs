@@ -124,12 +124,14 @@ namespace Start
 		/// <summary>
 		/// What PostDownloadInitialLoad holds for the scripts: the GameDatabase object with its
 		/// settings at their defaults. Of its prefabs only the one ApplicationInitialize
-		/// instantiates is there (ClientCrashReporter.Initialize), kept inactive like an asset.
+		/// instantiates is there (ClientCrashReporter.Initialize), kept inactive and past scene
+		/// loads like an asset.
 		/// </summary>
 		static void buildPostDownloadInitialLoad()
 		{
 			GameObject prefabs = new GameObject("Prefabs");
 			prefabs.SetActive(false);
+			UnityEngine.Object.DontDestroyOnLoad(prefabs);
 			GameDatabase database = new GameObject("GameDatabase").AddComponent<GameDatabase>();
 			database.prefabs = new GameDatabase.Prefabs();
 			database.prefabs.ClientCrashReporter = newChild("ClientCrashReporter", prefabs.transform, typeof(ClientCrashReporter)).GetComponent<ClientCrashReporter>();
