@@ -178,6 +178,16 @@ namespace Game.Tests
             Login(ClientController.LoginParameters.LoginWithPassword(email, System.Text.Encoding.UTF8.GetBytes(password), null, null, null, null));
         }
 
+        // Logs out (ClientController.Disconnect, as the menu's logout does) and logs in again as the guest
+        // this client made, from PlayerPrefs as MainMenu2 does: the player data is the server's.
+        public void LoginAsGuestAgain()
+        {
+            Client.Disconnect();
+            DBID guest;
+            Assert.True(DBID.TryParse(PlayerPrefs.GetString("GuestAccountId"), out guest) && guest.IsValid, "No guest made");
+            Login(ClientController.LoginParameters.LoginAsGuest(guest, PlayerPrefs.GetString("GuestAccountPassword"), null, null, null));
+        }
+
         // Logs in, then asks what the main menu asks on login (MainMenu2.onLogin) and waits for the
         // player data and the inventory.
         public void Login(ClientController.LoginParameters login)

@@ -5,7 +5,9 @@ namespace UnityEngine
 {
     public static class Debug
     {
-        public static bool isDebugBuild => true;
+        // A development build unless the host says otherwise (the crash reporter sends only from a
+        // player build).
+        public static bool isDebugBuild { get; set; } = true;
 
         public static void Log(object message) => Application.Log(LogType.Log, message);
         public static void Log(object message, Object context) => Application.Log(LogType.Log, message);
