@@ -138,7 +138,8 @@ namespace Game.Tests
                 }
 
                 EditorFilterFlags all = EditorFilterFlags.AllMana | EditorFilterFlags.AllTypes | EditorFilterFlags.AllRarities | EditorFilterFlags.AllCosts;
-                Assert.Equal(11, filtered(all, null).MatchingCards.Count);
+                var owned = controller.Collection.Select(c => c.Key).Where(g => !CardDatabase.Instance.GetCardData(g).Hide).OrderBy(g => g.value);
+                Assert.Equal(owned, filtered(all, null).MatchingCards.Select(i => i.cardguid).OrderBy(g => g.value));
                 Assert.Equal(new[] { new GUID(EmberGrunt) }, filtered(all, "grunt").MatchingCards.Select(i => i.cardguid));
                 Assert.All(filtered(all & ~EditorFilterFlags.ShowCommons, null).MatchingCards, i => Assert.NotEqual(CardRarity.Common, i.Data.rarity));
             }
@@ -223,8 +224,10 @@ namespace Game.Tests
                 GUID framing = ArtDatabase.Instance.FramingByGuid.Keys.First(f => ArtDatabase.Instance.GetArtData(ArtDatabase.Instance.FramingByGuid[f].art) != null);
                 var gallery = new GameObject("Gallery").AddComponent<GalleryController>();
                 gallery.GalleryArt = new GameObject("GalleryArt").AddComponent<MeshRenderer>();
+                gallery.GalleryArt.material = new Material((Shader)null);
                 gallery.GalleryArt.gameObject.AddComponent<LerpToggle>();
                 var art = new GameObject("Art").AddComponent<MeshRenderer>();
+                art.material = new Material((Shader)null);
                 MethodInfo fullArt = typeof(GalleryController).GetMethod("GalleryFullArt", BindingFlags.Instance | BindingFlags.NonPublic);
                 try
                 {
