@@ -185,29 +185,26 @@ namespace Game.Tests
             }
         }
 
-        // J32: a relic the server gives (a redeemed code) shows among the player's paths and powers
-        // as owned, by the ownership the panel reads.
+        // J32: a relic the server gives the player shows among its paths and powers as owned, by
+        // the ownership the panel reads from the player data.
         [Fact]
         public void GrantedRelicIsOwned()
         {
-            GUID relic = CardDatabase.Instance.Relics.Paths.Concat(CardDatabase.Instance.Relics.Powers)
-                .Select(c => c.guid).FirstOrDefault(g => !CardDatabase.Instance.Relics.IsDefaultRelic(g));
-            Assert.True(relic.IsValid, "the shipped cards have a relic besides the default path and power");
-            using (var server = new TestServer("--code", "RELIC=" + relic.value + ":1"))
+            using (var server = new TestServer())
             using (var client = new TestClient(server))
             {
                 client.LoginAsNewGuest();
                 ClientController controller = client.Client;
+                GUID relic = CardDatabase.Instance.Relics.Paths.Concat(CardDatabase.Instance.Relics.Powers)
+                    .Select(c => c.guid).FirstOrDefault(g => !CardDatabase.Instance.Relics.IsDefaultRelic(g));
+                Assert.True(relic.IsValid, "the shipped cards have a relic besides the default path and power");
                 Assert.False(controller.UnlockedRelics.Contains(relic));
-                Rewards rewards = null;
-                string error = "none";
-                controller.RedeemCode("RELIC", (e, r) => { error = e; rewards = r; });
-                TestClient.Step(() => error != "none", "the redeemed code");
-                Assert.Null(error);
-                // As the redemption tile does with what the server gave.
-                controller.ApplyRewards(rewards);
+
+                server.Command("grant " + controller.AccountId.value + " " + relic.value + ":1");
+                server.WaitForOutput("command: grant");
+                controller.RetrievePlayerData(true);
+                TestClient.Step(() => controller.UnlockedRelics.Contains(relic), "the relic in the player data");
                 Assert.True(controller.HasRelics);
-                Assert.Contains(relic, controller.UnlockedRelics);
                 Assert.True(controller.AllowGallery(relic));
             }
         }
