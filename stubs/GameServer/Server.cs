@@ -109,7 +109,16 @@ namespace GameServer
             Action<Session, NetMessage> handler;
             if (handlers.TryGetValue(message.GetType(), out handler))
             {
-                handler(session, message);
+                try
+                {
+                    handler(session, message);
+                }
+                catch (Exception e)
+                {
+                    // A fault of the stand-in: logged, and the request gets the error a server fault gives.
+                    Console.WriteLine("{0} handling {1} failed: {2}", session, message.GetType().Name, e);
+                    session.Error(message, "InternalError");
+                }
             }
             else
             {
