@@ -226,16 +226,17 @@ namespace Game.Tests
             }
         }
 
-        // J10: a guest who has won gets the register warning at login; once acknowledged it waits out
-        // its cooldown.
+        // J10: the server's login alert comes with its greeting; a guest who has won gets the register
+        // warning at login, and once acknowledged it waits out its cooldown.
         [Fact]
         public void LoginNotificationIsShownUntilAcknowledged()
         {
-            using (var server = new TestServer())
+            using (var server = new TestServer("--login-alert", "Maintenance at noon"))
             using (var client = new TestClient(server))
             {
                 client.LoginAsNewGuest();
                 ClientController controller = client.Client;
+                Assert.Equal("Maintenance at noon", controller.LoginAlert);
                 Assert.False(controller.LoginNotificationGuid.IsValid);
 
                 server.Command("wins " + controller.AccountId + " 1");
