@@ -35,7 +35,7 @@ namespace GameServer
             // (items as for --code: Gold:100,Essence:50,<guid>:1).
             OnCommand("grant", words =>
             {
-                Account account = words.Length == 2 ? FindAccountByName(words[0]) : null;
+                Account account = words.Length == 2 ? FindAccount(words[0]) : null;
                 Rewards rewards = account != null ? ParseRewards(words[1]) : null;
                 if (rewards == null)
                 {
@@ -51,7 +51,7 @@ namespace GameServer
             // reports it, so its missions and achievements make progress.
             OnCommand("event", words =>
             {
-                Account account = words.Length >= 2 ? FindAccountByName(words[0]) : null;
+                Account account = words.Length >= 2 ? FindAccount(words[0]) : null;
                 GameScriptEvent gameEvent;
                 int value = 1;
                 if (account == null || !Enum.TryParse(words[1], out gameEvent) || (words.Length > 2 && !int.TryParse(words[2], out value)))
@@ -63,15 +63,6 @@ namespace GameServer
                 progress.Dispatcher.Fire(ref progress.Updates, gameEvent, MatchType.None, null, value);
                 progress.Finish(null);
             });
-        }
-
-        /// <summary>
-        /// An account by its id (decimal or 0x hex), e-mail or player name.
-        /// </summary>
-        public Account FindAccountByName(string name)
-        {
-            return Accounts.Find(a => a.Id.value.ToString() == name || a.Id.ToString() == name
-                || (a.Data != null && (a.Data.Email == name || a.Data.Name == name)));
         }
 
         /// <summary>
