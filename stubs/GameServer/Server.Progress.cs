@@ -11,15 +11,13 @@ namespace GameServer
 {
     public partial class Server
     {
-        ServerSettingsHandle settingsHandle;
-
         /// <summary>
-        /// The server settings the game's shared store, loot and mission code reads: the
-        /// GameSettings the clients get, and the standalone values for the rest.
+        /// The server settings the game's shared store, loot and mission code reads: the game's
+        /// own (StandaloneSettingsHandle), whose GameSettings the clients get.
         /// </summary>
         public IServerSettingsHandle SettingsHandle
         {
-            get { return settingsHandle ?? (settingsHandle = new ServerSettingsHandle(this)); }
+            get { return MTSingleton<StandaloneSettingsHandle>.Instance; }
         }
 
         partial void RegisterProgress()
@@ -426,45 +424,5 @@ namespace GameServer
         DateTime IStoreWeeklyChestDataAccessor.EnergyTimestamp { get => Data.WeeklyChestEnergyTimestamp; set => Data.WeeklyChestEnergyTimestamp = value; }
         ulong IStoreWeeklyChestDataAccessor.ChestSeed { get => Data.WeeklyChestSeed; set => Data.WeeklyChestSeed = value; }
         GameSettings IStoreWeeklyChestDataAccessor.GameSettings => gameSettings;
-    }
-    /// <summary>
-    /// IServerSettings over the server's GameSettings (Server.GameSettings, sent to the clients);
-    /// the other values are the game's standalone ones.
-    /// </summary>
-    public sealed class ServerSettingsHandle : IServerSettingsHandle, IServerSettings
-    {
-        readonly Server server;
-        readonly IServerSettings values = new StandaloneServerSettings();
-
-        public ServerSettingsHandle(Server server)
-        {
-            this.server = server;
-        }
-
-        public IServerSettings ServerSettings => this;
-        public GameSettings GameSettings => server.GameSettings;
-        public int SpecialBoosterChance => values.SpecialBoosterChance;
-        public int[] VanityCardBoosterChance => values.VanityCardBoosterChance;
-        public int[] WildCardBoosterChance => values.WildCardBoosterChance;
-        public int QueueTimetoMatchDisallowPlayerSec => values.QueueTimetoMatchDisallowPlayerSec;
-        public int[] QueueTimeToMatchSec => values.QueueTimeToMatchSec;
-        public int[] QueueTimeToMatchAnyoneSec => values.QueueTimeToMatchAnyoneSec;
-        public int[] MatchMakerWindowMidRP => values.MatchMakerWindowMidRP;
-        public int[] MatchMakerWindowMidMMR => values.MatchMakerWindowMidMMR;
-        public int[] MatchMakerWindowFullRP => values.MatchMakerWindowFullRP;
-        public int[] MatchMakerWindowFullMMR => values.MatchMakerWindowFullMMR;
-        public int RankedEven => values.RankedEven;
-        public int MmrEven => values.MmrEven;
-        public int[] RankedLimitRP => values.RankedLimitRP;
-        public int[] RankedLimitMMR => values.RankedLimitMMR;
-        public int[] RankedRewardWinVsAi => values.RankedRewardWinVsAi;
-        public int[] RankedRewardLossVsAi => values.RankedRewardLossVsAi;
-        public int[] RankedRewardWinVsEven => values.RankedRewardWinVsEven;
-        public int[] RankedRewardLossVsEven => values.RankedRewardLossVsEven;
-        public int[] RankedRewardWinVsLower => values.RankedRewardWinVsLower;
-        public int[] RankedRewardLossVsLower => values.RankedRewardLossVsLower;
-        public int[] RankedRewardWinVsHigher => values.RankedRewardWinVsHigher;
-        public int[] RankedRewardLossVsHigher => values.RankedRewardLossVsHigher;
-        public int NewAccountBonusPool => values.NewAccountBonusPool;
     }
 }
