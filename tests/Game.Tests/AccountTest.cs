@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using BrisaTec;
@@ -144,10 +143,7 @@ namespace Game.Tests
 
                 // The mail's link, opened in the browser.
                 string line = server.WaitForOutput("mail to guest@example.com: verify ");
-                using (var http = new HttpClient())
-                {
-                    Assert.True(http.GetAsync(line.Substring(line.IndexOf("http", StringComparison.Ordinal))).Result.IsSuccessStatusCode);
-                }
+                Assert.Equal(200, open(line.Substring(line.IndexOf("http", StringComparison.Ordinal))));
                 TestClient.Step(() => !controller.PlayerData.IsGuestAccount, "the registration");
                 Assert.False(controller.PlayerData.IsAccountPendingVerification);
 
@@ -336,10 +332,8 @@ namespace Game.Tests
                 controller.LinkOAuthBrowser(result => code = result);
                 TestClient.Step(() => code != null, "the link code");
                 Assert.True(code.Success);
-                using (var http = new HttpClient())
-                {
-                    Assert.True(http.GetAsync(SiteConfig.Instance.GetWebsiteUrl("/Account/Twitch?LinkCode=" + code.Result)).Result.IsSuccessStatusCode);
-                }
+                // The page OptionsStreamingPanel opens in the browser.
+                Assert.Equal(200, open(SiteConfig.Instance.GetWebsiteUrl("/Account/Twitch?LinkCode=" + code.Result)));
                 TestClient.Step(() => controller.PlayerData.LinkedOAuthProviders != null && controller.PlayerData.LinkedOAuthProviders.Contains(OAuthProvider.Twitch), "the link");
 
                 GlobalSingleton<TwitchOverlayController>.GetOrCreateInstance();
@@ -432,6 +426,16 @@ namespace Game.Tests
             AsyncOperation operation = request.SendWebRequest();
             TestClient.Step(() => operation.isDone, "the answer of " + url);
             return request;
+        }
+
+        // A page opened in the browser: its status.
+        static long open(string url)
+        {
+            var request = new UnityWebRequest(url);
+            request.downloadHandler = new DownloadHandlerBuffer();
+            AsyncOperation operation = request.SendWebRequest();
+            TestClient.Step(() => operation.isDone, "the page " + url);
+            return request.responseCode;
         }
 
         // A component on an inactive object: no Awake or Start runs (a panel without its prefab).
