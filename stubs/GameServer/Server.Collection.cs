@@ -26,6 +26,7 @@ namespace GameServer
             On<ClearDeckRecordMessage>(onClearDeckRecord);
             On<ClearNewCardsMessage>(onClearNewCards);
             On<SetPlayerProfileDataMessage>(onSetPlayerProfileData);
+            On<SetHintMessage>(onSetHint);
             On<MakeCard_ClFe>(onMakeCard);
             On<UnmakeCard_ClFe>(onUnmakeCard);
             On<AutoUnmake_ClFe>(onAutoUnmake);
@@ -171,6 +172,27 @@ namespace GameServer
             PlayerData data = collectionData(session);
             data.Collection.ClearNew();
             data.SetFlag(PlayerDataStatusFlags.HasNewCards, false);
+        }
+
+        /// <summary>
+        /// The hints the player has seen (the deck editor's among them), kept as sent; no hints
+        /// clears them all.
+        /// </summary>
+        void onSetHint(Session session, SetHintMessage message)
+        {
+            PlayerData data = session.Account.Data;
+            if (data.Hints == null)
+            {
+                data.Hints = new SHints();
+            }
+            if (message.hints == null)
+            {
+                data.Hints.Clear();
+            }
+            else
+            {
+                data.Hints.Merge(message.hints);
+            }
         }
 
         void onSetPlayerProfileData(Session session, SetPlayerProfileDataMessage message)
