@@ -9,25 +9,31 @@ using System.Collections.Generic;
 using BrisaTec;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
+using UnityEngine;
 
 namespace GameServer
 {
     public partial class Server
     {
-        readonly Rng gameRng = new Rng(Rng.GetClockSeed());
-
-        static IServerSettingsHandle settingsHandle
-        {
-            get { return MTSingleton<StandaloneSettingsHandle>.Instance; }
-        }
-
-        static GameSettings gameSettings
-        {
-            get { return settingsHandle.ServerSettings.GameSettings; }
-        }
+        // Deals and draws the games' random choices; "--seed N" makes them the same in every run (for tests).
+        Rng gameRng;
 
         partial void RegisterGames()
         {
+            uint seed;
+            gameRng = new Rng(uint.TryParse(Option("seed"), out seed) ? seed : Rng.GetClockSeed());
+
+            // The rules read their constants from the GameDatabase scene object; the server builds it as the
+            // PostDownloadInitialLoad scene holds it (settings at their defaults, no prefabs).
+            if (!GameDatabase.IsInstantiated)
+            {
+                GameDatabase database = new GameObject("GameDatabase").AddComponent<GameDatabase>();
+                database.prefabs = new GameDatabase.Prefabs();
+                database.uiData = new GameDatabase.UIData();
+                database.gameData = new GameData();
+                database.worldData = new WorldData();
+            }
+
             On<StartSinglePlayerGameMessage_ClFe>(startSinglePlayerGame);
             On<EnterGameMessage>(enterGame);
             On<GameActionMessage>(gameAction);
@@ -67,7 +73,7 @@ namespace GameServer
                         }
                         PlayerSetup opponent = new PlayerSetup { name = practiceDeck.Name };
                         opponent.ConfigureDeck(practiceDeck);
-                        setup = Practice.BuildGameSetup(gameRng, gameSettings, playerSetup(account, deck), opponent, Localization.English);
+                        setup = Practice.BuildGameSetup(gameRng, GameSettings, playerSetup(account, deck), opponent, Localization.English);
                     }
                     break;
                 case MatchType.Brawl:
@@ -80,8 +86,8 @@ namespace GameServer
                             break;
                         }
                         setup = m.MatchType == MatchType.Brawl
-                            ? Brawl.BuildGameSetup(gameRng, gameSettings, playerSetup(account, deck), data.PlayStats.BrawlLevelModifier, Localization.English)
-                            : Trials.BuildGameSetup(gameRng, gameSettings, playerSetup(account, deck), Localization.English);
+                            ? Brawl.BuildGameSetup(gameRng, GameSettings, playerSetup(account, deck), data.PlayStats.BrawlLevelModifier, Localization.English)
+                            : Trials.BuildGameSetup(gameRng, GameSettings, playerSetup(account, deck), Localization.English);
                     }
                     break;
                 case MatchType.Puzzle:
@@ -111,26 +117,17 @@ namespace GameServer
             }
 
             joinScript(account, setup);
-            if (game == null)
-            {
-                // The scene seeds its generator from the setup and draws a seed of its own for 0.
-                setup.rngSeed = gameRng.GenerateUint(1u, 1000000u);
-                game = newGame(setup);
-            }
-            else
-            {
-                GameSimulator.SetupGame(game, DBID.Invalid, true);
-            }
-            storeGame(account, game, new GameHistory(), true);
-            s.Send(new StartSinglePlayerGameMessage_FeCl(account.Id, game.MatchType == MatchType.Puzzle ? null : setup, game.MatchType == MatchType.Puzzle ? game : null));
+            storeGame(account, game == null ? newGame(setup) : resumedGame(game), new GameHistory(), true);
+            s.Send(new StartSinglePlayerGameMessage_FeCl(account.Id, game == null ? setup : null, game));
         }
 
         // As the stand-alone story start (ClientController.buildStandAloneStory): an invalid guid is the first combat
         // mission in progress; only a mission in progress or complete is played.
-        static GameSetup buildStory(Account account, GUID mission, out string error)
+        GameSetup buildStory(Account account, GUID mission, out string error)
         {
             PlayerData data = account.Data;
             error = null;
+            loadMissions(account);
             MissionState missions = data.Missions;
             MissionData missionData = null;
             if (missions != null)
@@ -144,7 +141,45 @@ namespace GameServer
                 error = "InvalidMission";
                 return null;
             }
-            return MissionController.BuildGameSetup(new Rng(Rng.GetClockSeed()), gameSettings, account.Id, data.Level, data.Difficulty, missionData, Localization.English);
+            return MissionController.BuildGameSetup(gameRng, GameSettings, account.Id, data.Level, data.Difficulty, missionData, Localization.English);
+        }
+
+        // The missions the account's player data enables, as MissionController.OnLoad enables them in the client's copy
+        // (which asks the client whether it is a mob client and for its account, so the server does it here).
+        static void loadMissions(Account account)
+        {
+            PlayerData data = account.Data;
+            if (data.Missions == null)
+            {
+                data.Missions = new MissionState();
+            }
+            GameSetup gameSetup = new GameSetup(account.Id, 0ul, MatchType.None, GameMode.FreeForAll);
+            PlayerSetup playerSetup = new PlayerSetup { name = data.Name, portrait = data.Portrait, Level = data.Level, handsize = 7, HandCountMax = 9, TurnTime = 0 };
+            gameSetup.players.Add(playerSetup);
+            SGame sGame = new SGame(gameSetup, false);
+            for (int iTeam = 0; iTeam < sGame.teams.Length; ++iTeam)
+            {
+                sGame.teams[iTeam] = new STeam(sGame, iTeam);
+            }
+            for (int iPlayer = 0; iPlayer < 2; ++iPlayer)
+            {
+                sGame.AddPlayer(new SPlayer(sGame, iPlayer, playerSetup));
+            }
+            SPlayer sPlayer = sGame.players[0];
+            sGame.ActingPlayer = sPlayer.Index;
+            SActivationContext context = new SActivationContext(sGame, sPlayer, null);
+            foreach (MissionData missionData in WorldDatabase.Instance.Missions)
+            {
+                if (!missionData.IsParent || missionData.OnLoadEval == null || missionData.Hide || missionData.DevOnly
+                    || data.Missions.InProgress.ContainsKey(missionData.Guid) || data.Missions.Complete.Contains(missionData.Guid))
+                {
+                    continue;
+                }
+                if (missionData.OnLoadEval.Evaluate(ref context) != 0)
+                {
+                    MissionController.EnableMission(data, missionData);
+                }
+            }
         }
 
         // The account's side of a game with one of its decks, as the game modes' BuildGameSetup takes it.
@@ -158,23 +193,33 @@ namespace GameServer
 
         // The account plays its daily missions of this match type in the game's script, and the server's copy reports
         // their progress to the account.
-        static void joinScript(Account account, GameSetup setup)
+        void joinScript(Account account, GameSetup setup)
         {
             PlayerSetup player = setup.GetPlayer(account.Id);
             if (player == null)
             {
                 return;
             }
-            player.DailyMissionCollection = account.DailyMissions.GetActiveDailyAndBreadcrumbMissionGuids(setup.MatchType);
-            player.ServerPlayer = new GamePlayer(account);
+            player.DailyMissionCollection = new AccountProgress(this, account).Missions.GetActiveDailyAndBreadcrumbMissionGuids(setup.MatchType);
+            player.ServerPlayer = new GamePlayer(this, account);
         }
 
-        // The server's copy of a new game, made as GameRecord.Validate makes it.
-        static SGame newGame(GameSetup setup)
+        // The server's copy of a new game, made as GameRecord.Validate makes it. The seed is set here: the scene
+        // draws a seed of its own for a setup without one.
+        SGame newGame(GameSetup setup)
         {
+            setup.rngSeed = gameRng.GenerateUint(1u, 1000000u);
             SGame game = new SGame(setup, true);
             GameSimulator.SetupGame(game, DBID.Invalid, false);
             GameSimulator.BeginGame(game);
+            return game;
+        }
+
+        // The server's copy of a saved game the client resumes (GameController's reload), as a simulation.
+        static SGame resumedGame(SGame saved)
+        {
+            SGame game = saved.CloneForValidation();
+            GameSimulator.SetupGame(game, DBID.Invalid, true);
             return game;
         }
 
@@ -216,11 +261,15 @@ namespace GameServer
             return gauntlet != null && gauntlet.InCombat ? gauntlet.Stages[gauntlet.Stage] : null;
         }
 
-        // Keeps the game where its kind is saved; a new game also sets the in-progress flag the client sets
-        // (ClientController.handleStartSinglePlayerGameMessage).
+        // Keeps the game where its kind is saved; a new game takes the place of the one saved there and sets the
+        // in-progress flag the client sets (ClientController.handleStartSinglePlayerGameMessage).
         static void storeGame(Account account, SGame game, GameHistory history, bool start)
         {
             PlayerData data = account.Data;
+            if (start && game.MatchType != MatchType.Gauntlet)
+            {
+                dropGames(account, game.MatchType);
+            }
             switch (game.MatchType)
             {
                 case MatchType.Puzzle:
@@ -372,26 +421,10 @@ namespace GameServer
                 history.AddEndTurn(turn);
             }
             storeGame(account, next, history, false);
-            sendProgress(s, next);
 
             if (next.IsGameOver)
             {
                 endGame(s, next);
-            }
-        }
-
-        // The daily mission progress the action made, as the game reports it to its server player.
-        static void sendProgress(Session s, SGame game)
-        {
-            PlayerSetup player = game.GameSetup.GetPlayer(s.Account.Id);
-            GamePlayer gamePlayer = player != null ? player.ServerPlayer as GamePlayer : null;
-            if (gamePlayer != null && gamePlayer.Updates != null)
-            {
-                foreach (NetMessage update in gamePlayer.Updates)
-                {
-                    s.Send(update);
-                }
-                gamePlayer.Updates = null;
             }
         }
 
@@ -429,10 +462,9 @@ namespace GameServer
             }
             GameResultPlayer own = result.GetPlayerResult(account.Id);
 
-            IPlayerData playerData = account.PlayerData;
-            Rewards rewards = BaseGameMode.GetRewards(gameRng, setup, settingsHandle.ServerSettings, DateTime.UtcNow, result, playerData);
-            List<NetMessage> updates = null;
-            new SRewardsController(XDebug.LogInstance, playerData, settingsHandle, account.GameEvents).Apply(rewards, ref updates, own.MatchType, "Game");
+            AccountProgress progress = new AccountProgress(this, account);
+            Rewards rewards = BaseGameMode.GetRewards(gameRng, setup, SettingsHandle.ServerSettings, DateTime.UtcNow, result, progress.Player);
+            progress.Rewards.Apply(rewards, ref progress.Updates, own.MatchType, "Game");
             own.Rewards = rewards;
 
             if (own.IsWinner)
@@ -465,24 +497,19 @@ namespace GameServer
                     break;
             }
 
-            if (updates != null)
-            {
-                foreach (NetMessage update in updates)
-                {
-                    s.Send(update);
-                }
-            }
+            progress.Finish(s);
             s.Send(new GameResultMessage_FeCl(result));
         }
 
         // The account's seat in the server's copy of a game: the game's script reports daily mission progress here.
         sealed class GamePlayer : IServerPlayer
         {
+            readonly Server server;
             readonly Account account;
-            public List<NetMessage> Updates;
 
-            public GamePlayer(Account account)
+            public GamePlayer(Server server, Account account)
             {
+                this.server = server;
                 this.account = account;
             }
 
@@ -490,10 +517,12 @@ namespace GameServer
 
             public void DailyMissionProgressIncrement(GUID dailyMissionGuid, long incrementAmount)
             {
-                SDailyMission mission = account.DailyMissions.Get(dailyMissionGuid);
+                AccountProgress progress = new AccountProgress(server, account);
+                SDailyMission mission = progress.Missions.Get(dailyMissionGuid);
                 if (mission != null)
                 {
-                    mission.IncrementProgress(ref Updates, incrementAmount);
+                    mission.IncrementProgress(ref progress.Updates, incrementAmount);
+                    progress.Finish(null);
                 }
             }
 
@@ -532,7 +561,7 @@ namespace GameServer
                 case GauntletState.EAction.Start:
                     {
                         // Entry with gold (Value 0) is the only entry this stand-in knows.
-                        int fee = gameSettings.GauntletEntryFeeGold;
+                        int fee = GameSettings.GauntletEntryFeeGold;
                         if (m.Value != 0 || gauntlet.InProgress || data.Gold < fee)
                         {
                             s.Error(m, "GauntletStartFailed");
@@ -558,7 +587,7 @@ namespace GameServer
                             s.Error(m, "GauntletNextFailed");
                             return;
                         }
-                        GameSetup setup = GauntletBout.BuildGameSetup(gameRng, account, gauntlet, out string name, out GUID art);
+                        GameSetup setup = GauntletBout.BuildGameSetup(gameRng, GameSettings, account, gauntlet, out string name, out GUID art);
                         if (setup == null)
                         {
                             s.Error(m, "InternalError");
@@ -606,20 +635,13 @@ namespace GameServer
                             s.Error(m, "GauntletNotComplete");
                             return;
                         }
-                        IPlayerData playerData = account.PlayerData;
-                        Rewards rewards = gauntlet.GetFinalRewards(settingsHandle.ServerSettings, playerData, gameRng);
-                        List<NetMessage> updates = null;
-                        new SRewardsController(XDebug.LogInstance, playerData, settingsHandle, account.GameEvents).Apply(rewards, ref updates, MatchType.Gauntlet, "Gauntlet");
+                        AccountProgress progress = new AccountProgress(this, account);
+                        Rewards rewards = gauntlet.GetFinalRewards(SettingsHandle.ServerSettings, progress.Player, gameRng);
+                        progress.Rewards.Apply(rewards, ref progress.Updates, MatchType.Gauntlet, "Gauntlet");
                         // The run ends, as GauntletState.Reset ends it; the level reached stays.
                         data.GauntletState = new GauntletState { Level = gauntlet.Level };
                         data.SetFlag(PlayerDataStatusFlags.GauntletInProgress, false);
-                        if (updates != null)
-                        {
-                            foreach (NetMessage update in updates)
-                            {
-                                s.Send(update);
-                            }
-                        }
+                        progress.Finish(s);
                         s.Send(new GauntletActionRewards_FeCl(m.Token, rewards ?? new Rewards()));
                     }
                     break;
@@ -641,25 +663,17 @@ namespace GameServer
             }
             else
             {
-                error = gauntlet.SetDeck(m.Deck, m.PlayerModifiers, m.Name, m.Art, m.Cardback, s.Account.PlayerData);
+                error = gauntlet.SetDeck(m.Deck, m.PlayerModifiers, m.Name, m.Art, m.Cardback, new AccountProgress(this, s.Account).Player);
             }
             s.Send(new GauntletAction_FeCl(m.Token, GauntletState.EAction.Deck, error == null ? 1 : 0));
         }
 
-        // A pick in the gauntlet's draft, or in the arena's: the card is added, and once the round's picks are made
-        // the next round's options are drawn.
+        // A pick in the gauntlet's draft: the card is added, and once the round's picks are made the next round's
+        // options are drawn.
         void draftPick(Session s, DraftPick_ClFe m)
         {
-            PlayerData data = s.Account.Data;
-            SDraft draft = null;
-            if (data.GauntletState != null && data.GauntletState.State == GauntletState.EState.Drafting)
-            {
-                draft = data.GauntletState.DraftState;
-            }
-            else if (data.ArenaState != null && data.ArenaState.State == ArenaState.EState.Drafting)
-            {
-                draft = data.ArenaState.DraftState;
-            }
+            GauntletState gauntlet = s.Account.Data.GauntletState;
+            SDraft draft = gauntlet != null && gauntlet.State == GauntletState.EState.Drafting ? gauntlet.DraftState : null;
             if (draft == null)
             {
                 s.Error(m, "NotDrafting");
@@ -706,7 +720,7 @@ namespace GameServer
         // same draft parameters in the mob's colors.
         sealed class GauntletBout : BaseGameMode
         {
-            public static GameSetup BuildGameSetup(Rng rng, Account account, GauntletState gauntlet, out string name, out GUID art)
+            public static GameSetup BuildGameSetup(Rng rng, GameSettings gameSettings, Account account, GauntletState gauntlet, out string name, out GUID art)
             {
                 name = null;
                 art = GUID.Invalid;
@@ -736,7 +750,7 @@ namespace GameServer
                 {
                     id = DBID.Generate(DBID.Class.Player, 1),
                     controller = account.Id,
-                    name = mob.NameStyle,
+                    name = NameGenerator.Generate(rng, mob.NameStyle, mob.NameTraits, gauntlet.Level),
                     portrait = mob.Portrait,
                     isAi = true,
                     Level = data.Level,
