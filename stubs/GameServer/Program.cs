@@ -48,10 +48,9 @@ namespace GameServer
                 return 2;
             }
 
-            // The game's static databases load on first use, from the shipped data under src/.
-            string persistent = Path.Combine(Path.GetTempPath(), "GameServer-" + port);
-            Directory.CreateDirectory(persistent);
-            EngineHost.SetPaths(Path.Combine(findRoot(), "src"), persistent);
+            // The game's static databases load on first use, from the shipped data under src/. The
+            // server keeps nothing on disk but its certificate.
+            EngineHost.SetPaths(Path.Combine(findRoot(), "src"), Path.Combine(Path.GetTempPath(), "GameServer"));
             GameVersioning.Init();
             DBID.Init(1);
 
