@@ -1,4 +1,4 @@
-// Stands in for the game server: one client's session. It lives from the client's hello until
+// Stands in for the game server: one client's session. It lives from the client's connection until
 // logout; a dropped socket leaves it waiting for the client to reconnect with its reconnect token,
 // and its reliable messages (numbered after login) are resent on the new socket. Framing as the
 // client's ClientServerConnection and NetMessageReliableBuffer use it: one JSON text frame a message,
