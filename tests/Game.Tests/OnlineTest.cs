@@ -64,6 +64,87 @@ namespace Game.Tests
             }
         }
 
+        // A move the server's game does not take (another's seat, out of order, from another state) is
+        // answered with the game's record to resync from, and reaches no one; the game goes on.
+        [Fact]
+        public void RefusedMovesAreAnsweredWithTheRecordAndNotEchoed()
+        {
+            using (var server = new TestServer())
+            using (var client = new TestClient(server))
+            {
+                client.LoginAsNewGuest();
+                ClientController c = client.Client;
+                using (var peer = new Peer(c))
+                {
+                    OnlineGame game = startCasual(c, peer);
+                    int theirs = game.SeatOf(peer.Id), mine = game.SeatOf(c.AccountId);
+                    SGame g = game.Game;
+                    uint pre = g.Checksum();
+                    var refused = new[]
+                    {
+                        new GameActionMessage(1, g.GameId, 0, mine, GameAction.BuildEndTurn(g.GetPlayer(mine), EndTurnStage.Ready), pre, 0, 0, 0),
+                        new GameActionMessage(2, g.GameId, 3, theirs, GameAction.BuildEndTurn(g.GetPlayer(theirs), EndTurnStage.Ready), pre, 0, 0, 0),
+                        new GameActionMessage(3, g.GameId, 0, theirs, GameAction.BuildEndTurn(g.GetPlayer(theirs), EndTurnStage.Ready), pre ^ 1, 0, 0, 0),
+                    };
+                    var errors = new List<string>();
+                    foreach (GameActionMessage move in refused)
+                    {
+                        peer.Send(move);
+                        GameErrorMessage_FeCl error = peer.Expect<GameErrorMessage_FeCl>(m => m.Token == move.Token);
+                        errors.Add(error.Error);
+                        Assert.Equal(pre, error.GameRecord.GameState.Checksum());
+                        Assert.Equal(0, error.GameRecord.History.GameActionCount);
+                    }
+                    Assert.Equal(new[] { "NotYourSeat", "OutOfOrder", "ChecksumMismatch" }, errors);
+                    game.EndTurn(g.CurrentPlayerIdx);
+                    Assert.Equal(new[] { 0, 1 }, game.Echoes.Select(e => e.Index));
+                    game.Concede(theirs);
+                    game.Result();
+                    c.EndCombat();
+                }
+            }
+        }
+
+        // The other seat is told when a player's socket drops and when the player is back.
+        [Fact]
+        public void DropAndReturnAreToldToTheOtherSeat()
+        {
+            using (var server = new TestServer())
+            using (var client = new TestClient(server))
+            {
+                client.LoginAsNewGuest();
+                ClientController c = client.Client;
+                using (var peer = new Peer(c))
+                {
+                    OnlineGame game = startCasual(c, peer);
+                    DBID dropped = DBID.Invalid, back = DBID.Invalid;
+                    c.MessageHandler.Register(EMessage.Disconnect, message => dropped = ((DisconnectMessage_FeCl)message).Player.AccountId);
+                    c.MessageHandler.Register(EMessage.ReconnectOther, message => back = ((ReconnectOtherMessage_FeCl)message).Player.AccountId);
+                    server.Command("drop " + peer.Id);
+                    TestClient.Step(() => dropped == peer.Id, "the drop notice");
+                    peer.Reconnect();
+                    TestClient.Step(() => back == peer.Id, "the return notice");
+                    game.Concede(game.SeatOf(peer.Id));
+                    Assert.True(game.Result().IsWinner(c.AccountId));
+                    c.EndCombat();
+                }
+            }
+        }
+
+        // Both queue for a casual 1v1 (no AI), ready, and the client enters the match.
+        static OnlineGame startCasual(ClientController c, Peer peer)
+        {
+            c.SetPlayerPrefs_AllowAiMatch(MatchType.Versus, false);
+            OnlineGame.AddScene();
+            c.JoinMatchmakingQueue(MatchType.Versus, 0, null, DBID.Invalid);
+            TestClient.Step(() => c.MatchSessionId.IsValid, "the queue entry");
+            MatchOnDeck_FeCl onDeck = peer.Queue(MatchType.Versus);
+            TestClient.Step(() => c.IsMatchOnDeck, "the match on deck");
+            c.MatchReady(true);
+            peer.Ready(onDeck);
+            return OnlineGame.Enter(c, peer);
+        }
+
         // J18: the client challenges a friend as ally for 2v2, the friend accepts, the challenge goes to
         // the queue; with no other team there the two are matched against AI seats (the client's own
         // AI runs them) and the four-player match starts with the two as a team.
@@ -420,20 +501,42 @@ namespace Game.Tests
     {
         public readonly DBID Id;
         public readonly PlayerData Data;
-        readonly ClientServerConnection connection = new ClientServerConnection(Json.OptionFlags.DoNotMask | Json.OptionFlags.Transmit);
         readonly List<NetMessage> received = new List<NetMessage>();
+        readonly string address;
+        ClientServerConnection connection;
+        ulong reconnectToken;
 
         public Peer(ClientController client)
         {
-            Assert.Equal(ClientServerConnection.ConnectResult.Pending,
-                connection.Connect(Network.GetServerUrl("wss://{0}/ws/", client.ServerAddress), ClientController.ValidateServerCertificate));
-            TestClient.Step(() => connection.IsConnected, "the peer's connection");
+            address = client.ServerAddress;
+            connect();
             Send(new CreateGuestAccountMessage_ClFe(1));
             var guest = Expect<CreateGuestAccountResponseMessage_FeCl>();
             Send(new LoginAsGuestMessage_ClFe(2, guest.AccountId, guest.Password, null));
-            Id = Expect<LoginResponseMessage>().Id;
+            LoginResponseMessage login = Expect<LoginResponseMessage>();
+            Id = login.Id;
+            reconnectToken = login.ReconnectToken;
             Send(new GetPlayerDataMessage(3));
             Data = Expect<PlayerDataMessage>().Data;
+        }
+
+        void connect()
+        {
+            connection = new ClientServerConnection(Json.OptionFlags.DoNotMask | Json.OptionFlags.Transmit);
+            Assert.Equal(ClientServerConnection.ConnectResult.Pending,
+                connection.Connect(Network.GetServerUrl("wss://{0}/ws/", address), ClientController.ValidateServerCertificate));
+            TestClient.Step(() => connection.IsConnected, "the peer's connection");
+        }
+
+        // After the server dropped the socket: back on a new one with the reconnect token, as the
+        // client's reconnect does.
+        public void Reconnect()
+        {
+            TestClient.Step(() => connection.IsClosed, "the peer's socket to close");
+            connection.Dispose();
+            connect();
+            Send(new LoginWithReconnectTokenMessage(Id, reconnectToken, DBID.Invalid, 0, 0, 0));
+            reconnectToken = Expect<ReconnectResponseMessage>().ReconnectToken;
         }
 
         // Enters the queue for the match type with the equipped deck, a player's match only.
