@@ -215,10 +215,15 @@ namespace GameServer
             return game;
         }
 
-        // The server's copy of a saved game the client resumes (GameController's reload), as a simulation.
-        static SGame resumedGame(SGame saved)
+        // The server's copy of a game it sends the client to go on from (a saved puzzle, a resumed or resynced game):
+        // the game as the client reads it from the message, set up as GameController resumes it. (A game's value
+        // stores come back from JSON with their numbers and ids in other types, which their checksums tell apart; the
+        // server goes on from what the client has.)
+        static SGame resumedGame(SGame sent)
         {
-            SGame game = saved.CloneForValidation();
+            SGame game;
+            Json.Parse(Json.Write(sent, Json.MessageToClientFlags), out game, out string _, Json.MessageReadFlags);
+            game = game.CloneForValidation();
             GameSimulator.SetupGame(game, DBID.Invalid, true);
             return game;
         }
@@ -358,6 +363,7 @@ namespace GameServer
         {
             s.Send(new ResumeGameMessage_FeCl(token, record.GameState.GameId, record, 0,
                 new GameAuxInfo(record.GameState.Turn, TimeSpan.Zero, TimeSpan.Zero), new PlayerGameAuxInfo(TimeSpan.Zero, TimeSpan.Zero)));
+            storeGame(s.Account, resumedGame(record.GameState), record.History, false);
         }
 
         void resetSaveState(Session s, ResetSaveStateMessage m)
@@ -432,6 +438,7 @@ namespace GameServer
         static void gameErrorReply(Session s, GameActionMessage m, string error, uint preChecksum, uint postChecksum, GameRecord record)
         {
             s.Send(new GameErrorMessage_FeCl(m.Token, m.GameId, error, m.Index, m.Player, m.Action, preChecksum, postChecksum, m.GameSyncCounter, record));
+            storeGame(s.Account, resumedGame(record.GameState), record.History, false);
         }
 
         // The client found its game out of step (GamePerformer.Perform): it gets the server's game.
@@ -444,6 +451,7 @@ namespace GameServer
                 return;
             }
             s.Send(new GameErrorMessage_FeCl(m.Token, m.GameId, "HandleGameError", m.Index, -1, GameAction.Invalid, m.PreChecksum, m.PostChecksum, m.GameSyncCounter, record));
+            storeGame(s.Account, resumedGame(record.GameState), record.History, false);
         }
 
         // Game over: the result, the rewards of the game's reward code applied to the account, and the game no longer

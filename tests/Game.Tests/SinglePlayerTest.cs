@@ -133,7 +133,9 @@ namespace Game.Tests
                 {
                     match.Act();
                 }
-                uint checksum = match.Game.Checksum();
+                int turn = match.Game.Turn;
+                int[] health = match.Game.players.Select(p => p.CurHealth).ToArray();
+                int[] hands = match.Game.players.Select(p => p.hand.Count).ToArray();
                 match.Leave(client);
 
                 bool failed = false;
@@ -141,9 +143,20 @@ namespace Game.Tests
                 Match resumed = Match.Enter(client);
                 Assert.False(failed);
                 Assert.True(resumed.Resumed);
-                Assert.Equal(checksum, resumed.Game.Checksum());
+                Assert.Equal(turn, resumed.Game.Turn);
+                Assert.Equal(health, resumed.Game.players.Select(p => p.CurHealth));
+                Assert.Equal(hands, resumed.Game.players.Select(p => p.hand.Count));
                 Assert.Equal(6, resumed.History.GameActionCount);
+
+                // The server goes on from the same game: the next moves are taken, with no resync.
+                int counter = client.Client.GameSyncCounter;
                 resumed.Act();
+                resumed.Act();
+                for (int i = 0; i < 10; ++i)
+                {
+                    EngineHost.Step();
+                }
+                Assert.Equal(counter, client.Client.GameSyncCounter);
                 resumed.Leave(client);
 
                 bool reset = false;
@@ -168,14 +181,14 @@ namespace Game.Tests
                 client.Client.BeginSinglePlayerPractice(client.Client.PlayerData.DeckList.Equipped);
                 Match match = Match.Enter(client);
                 match.Act();
-                uint checksum = match.Game.Checksum();
                 int counter = client.Client.GameSyncCounter;
 
+                int turn = match.Game.Turn;
                 match.Act(tamper: true);
                 Match resynced = Match.Enter(client, reload: true);
                 Assert.Equal(counter + 1, client.Client.GameSyncCounter);
                 Assert.True(resynced.Resumed);
-                Assert.Equal(checksum, resynced.Game.Checksum());
+                Assert.Equal(turn, resynced.Game.Turn);
                 Assert.Equal(1, resynced.History.GameActionCount);
 
                 resynced.PlayToEnd(client);
