@@ -117,7 +117,7 @@ namespace GameServer
             }
 
             joinScript(account, setup);
-            storeGame(account, game == null ? newGame(setup) : resumedGame(game), new GameHistory(), true);
+            storeGame(account, game == null ? newGame(setup) : resumedGame(account, game), new GameHistory(), true);
             s.Send(new StartSinglePlayerGameMessage_FeCl(account.Id, game == null ? setup : null, game));
         }
 
@@ -219,11 +219,16 @@ namespace GameServer
         // the game as the client reads it from the message, set up as GameController resumes it. (A game's value
         // stores come back from JSON with their numbers and ids in other types, which their checksums tell apart; the
         // server goes on from what the client has.)
-        static SGame resumedGame(SGame sent)
+        SGame resumedGame(Account account, SGame sent)
         {
             SGame game;
             Json.Parse(Json.Write(sent, Json.MessageToClientFlags), out game, out string _, Json.MessageReadFlags);
             game = game.CloneForValidation();
+            PlayerSetup player = game.GameSetup.GetPlayer(account.Id);
+            if (player != null)
+            {
+                player.ServerPlayer = new GamePlayer(this, account);
+            }
             GameSimulator.SetupGame(game, DBID.Invalid, true);
             return game;
         }
@@ -359,11 +364,11 @@ namespace GameServer
             sendResume(s, m.Token, record);
         }
 
-        static void sendResume(Session s, ulong token, GameRecord record)
+        void sendResume(Session s, ulong token, GameRecord record)
         {
             s.Send(new ResumeGameMessage_FeCl(token, record.GameState.GameId, record, 0,
                 new GameAuxInfo(record.GameState.Turn, TimeSpan.Zero, TimeSpan.Zero), new PlayerGameAuxInfo(TimeSpan.Zero, TimeSpan.Zero)));
-            storeGame(s.Account, resumedGame(record.GameState), record.History, false);
+            storeGame(s.Account, resumedGame(s.Account, record.GameState), record.History, false);
         }
 
         void resetSaveState(Session s, ResetSaveStateMessage m)
@@ -435,10 +440,10 @@ namespace GameServer
         }
 
         // The client's game and the server's disagree: the client reloads the server's game.
-        static void gameErrorReply(Session s, GameActionMessage m, string error, uint preChecksum, uint postChecksum, GameRecord record)
+        void gameErrorReply(Session s, GameActionMessage m, string error, uint preChecksum, uint postChecksum, GameRecord record)
         {
             s.Send(new GameErrorMessage_FeCl(m.Token, m.GameId, error, m.Index, m.Player, m.Action, preChecksum, postChecksum, m.GameSyncCounter, record));
-            storeGame(s.Account, resumedGame(record.GameState), record.History, false);
+            storeGame(s.Account, resumedGame(s.Account, record.GameState), record.History, false);
         }
 
         // The client found its game out of step (GamePerformer.Perform): it gets the server's game.
@@ -451,7 +456,7 @@ namespace GameServer
                 return;
             }
             s.Send(new GameErrorMessage_FeCl(m.Token, m.GameId, "HandleGameError", m.Index, -1, GameAction.Invalid, m.PreChecksum, m.PostChecksum, m.GameSyncCounter, record));
-            storeGame(s.Account, resumedGame(record.GameState), record.History, false);
+            storeGame(s.Account, resumedGame(s.Account, record.GameState), record.History, false);
         }
 
         // Game over: the result, the rewards of the game's reward code applied to the account, and the game no longer
