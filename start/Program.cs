@@ -38,6 +38,7 @@ namespace Start
 			EngineHost.SetPaths(Path.Combine(root, "src"), persistent, Path.Combine(root, "start", "StreamingAssets"));
 			EngineHost.AddScene(Globals.InitialLoadSceneName, buildInitialLoad);
 			EngineHost.AddScene("PostDownloadInitialLoad", buildPostDownloadInitialLoad);
+			EngineHost.AddPrefab("ClientController", buildClientController);
 
 			// A process boots once; a second boot in one process (tests) starts the load over as a
 			// new process would, with a loader that reads the bundles from the paths just set.
@@ -123,18 +124,34 @@ namespace Start
 		/// <summary>
 		/// What PostDownloadInitialLoad holds for the scripts: the GameDatabase object with its
 		/// settings at their defaults. Of its prefabs only the one ApplicationInitialize
-		/// instantiates is there (ClientCrashReporter.Initialize), kept inactive like an asset.
+		/// instantiates is there (ClientCrashReporter.Initialize), kept inactive and past scene
+		/// loads like an asset.
 		/// </summary>
 		static void buildPostDownloadInitialLoad()
 		{
 			GameObject prefabs = new GameObject("Prefabs");
 			prefabs.SetActive(false);
+			UnityEngine.Object.DontDestroyOnLoad(prefabs);
 			GameDatabase database = new GameObject("GameDatabase").AddComponent<GameDatabase>();
 			database.prefabs = new GameDatabase.Prefabs();
 			database.prefabs.ClientCrashReporter = newChild("ClientCrashReporter", prefabs.transform, typeof(ClientCrashReporter)).GetComponent<ClientCrashReporter>();
 			database.uiData = new GameDatabase.UIData();
 			database.gameData = new GameData();
 			database.worldData = new WorldData();
+		}
+
+		/// <summary>
+		/// The ClientController prefab ApplicationInitialize instantiates from the bundles: the
+		/// controller and its PaymentHandler child, whose Steam handler prefab sits beside it.
+		/// </summary>
+		static void buildClientController(GameObject prefab)
+		{
+			prefab.AddComponent<ClientController>();
+			GameObject steamPaymentHandler = new GameObject("SteamPaymentHandler");
+			steamPaymentHandler.transform.SetParent(prefab.transform.parent, false);
+			GameObject paymentHandler = new GameObject("PaymentHandler");
+			paymentHandler.transform.SetParent(prefab.transform, false);
+			paymentHandler.AddComponent<PaymentHandler>().SteamPaymentHandlerPrefab = steamPaymentHandler.AddComponent<SteamPaymentHandler>();
 		}
 
 		static GameObject newChild(string name, Transform parent, params Type[] components)
