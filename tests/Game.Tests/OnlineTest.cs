@@ -254,7 +254,7 @@ namespace Game.Tests
 
         // J21: an arena run is started (free entry), drafted pick by pick as the draft screen picks,
         // its deck built and sent as the arena panel does, and its first bout queued; against the AI
-        // seat the server gives, the bout is won and the run books the win.
+        // seat the server gives, the bout is won and the run books the win; its reward ends the run.
         [Fact]
         public void ArenaIsDraftedAndItsFirstBoutWon()
         {
@@ -310,6 +310,17 @@ namespace Game.Tests
                 Assert.Equal(1, arena.Stage);
                 Assert.Equal(ArenaState.ArenaStage.EState.Won, arena.Stages[0].State);
                 c.EndCombat();
+
+                // The run's reward collected as ArenaPanel.CollectReward asks for it; the run is over.
+                ArenaActionRewards_FeCl collected = null;
+                ulong collect = c.RegisterMessageHandler(null, (message, context) => collected = message as ArenaActionRewards_FeCl);
+                c.Send(new ArenaAction_ClFe(collect, ArenaState.EAction.CollectReward, 0));
+                TestClient.Step(() => collected != null, "the arena's reward");
+                Assert.NotNull(collected.Rewards);
+                bool retrieved = false;
+                c.RetrieveArenaState(() => retrieved = true);
+                TestClient.Step(() => retrieved, "the arena state");
+                Assert.False(c.ArenaState.InProgress);
             }
         }
 
