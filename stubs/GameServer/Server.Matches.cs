@@ -12,7 +12,6 @@ using System.Threading;
 using BrisaTec;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
-using UnityEngine;
 
 namespace GameServer
 {
@@ -68,20 +67,11 @@ namespace GameServer
         readonly Dictionary<DBID, PendingMatch> pendingMatches = new Dictionary<DBID, PendingMatch>();
         // Live and finished online games by game id; a finished one is kept for its replay.
         readonly Dictionary<DBID, OnlineMatch> onlineMatches = new Dictionary<DBID, OnlineMatch>();
-        readonly System.Random matchRandom = new System.Random();
+        readonly Random matchRandom = new Random();
         Timer matchTimer;
 
         partial void RegisterMatches()
         {
-            // The scene object the game's shared code reads its rules constants from, as the
-            // start's PostDownloadInitialLoad holds it (settings at their defaults), unless made.
-            if (!GameDatabase.IsInstantiated)
-            {
-                GameDatabase database = new GameObject("GameDatabase").AddComponent<GameDatabase>();
-                database.uiData = new GameDatabase.UIData();
-                database.gameData = new GameData();
-                database.worldData = new WorldData();
-            }
             On<EnterMatchmakingQueue_ClFe>(enterQueue);
             On<MatchmakingUpdatePreferences_ClFe>(updatePreferences);
             On<CancelMatchmakingQueue_ClFe>(cancelQueue);
