@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BrisaTec;
 using BrisaTec.Ccg;
-using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
@@ -23,53 +22,39 @@ namespace Game.Tests
         }
 
         // J36: a pack bought with gold takes its price and lands in the inventory; more than the
-        // gold pays for is refused and changes nothing; real money is refused (a registered player:
-        // guests may not pay at all; the server takes no payment and Steam is not running).
+        // gold pays for is refused and changes nothing; real money goes to the payment handler,
+        // which refuses it: the server answers its payment config with the provider unavailable (a
+        // registered player, as guests may not pay at all).
         [Fact]
         public void StoreSellsForGoldOnly()
         {
             using (var server = new TestServer("--account", "buyer@example.com:secret"))
             using (var client = new TestClient(server))
             {
+                client.LoginWithPassword("buyer@example.com", "secret");
                 ClientController controller = client.Client;
-                // The payment handler the ClientController prefab holds (no prefab is written):
-                // it asks the server for its payment config once logged in.
-                var handlerObject = new GameObject("PaymentHandler");
-                handlerObject.transform.SetParent(controller.transform);
-                PaymentHandler handler = handlerObject.AddComponent<PaymentHandler>();
-                handler.SteamPaymentHandlerPrefab = new GameObject("SteamPaymentHandler").AddComponent<SteamPaymentHandler>();
-                typeof(ClientController).GetProperty("PaymentHandler").SetValue(controller, handler);
-                try
-                {
-                    client.LoginWithPassword("buyer@example.com", "secret");
-                    TestClient.Step(() => handler.PaymentConfig != null, "the payment config");
-                    Assert.False(handler.IsPaymentProviderAvailable);
-                    int gold = controller.Gold;
-                    int packs = controller.Inventory.Count;
-                    StoreSkuData pack = StoreSkuDatabase.Instance.Get(new GUID(CorePack), "test");
+                PaymentHandler handler = controller.PaymentHandler;
+                TestClient.Step(() => handler.PaymentConfig != null, "the payment config");
+                Assert.False(handler.IsPaymentProviderAvailable);
+                int gold = controller.Gold;
+                int packs = controller.Inventory.Count;
+                StoreSkuData pack = StoreSkuDatabase.Instance.Get(new GUID(CorePack), "test");
 
-                    Assert.Equal(PurchaseResult.ResolutionT.Succeeded, buy(controller, Currency.Gold, CorePack, 1).Resolution);
-                    TestClient.Step(() => controller.Gold == gold - pack.GetPrice(Currency.Gold) && controller.Inventory.Count == packs + 1, "the new balance and the pack");
-                    Assert.Equal(Item.CoreBoosterPack, controller.Inventory.Items.Last().ItemTypeGuid);
+                Assert.Equal(PurchaseResult.ResolutionT.Succeeded, buy(controller, Currency.Gold, CorePack, 1).Resolution);
+                TestClient.Step(() => controller.Gold == gold - pack.GetPrice(Currency.Gold) && controller.Inventory.Count == packs + 1, "the new balance and the pack");
+                Assert.Equal(Item.CoreBoosterPack, controller.Inventory.Items.Last().ItemTypeGuid);
 
-                    PurchaseResult refused = buy(controller, Currency.Gold, CorePack, controller.Gold / pack.GetPrice(Currency.Gold) + 1);
-                    Assert.Equal(PurchaseResult.ResolutionT.Failed, refused.Resolution);
-                    Assert.Equal("Store_NotEnoughGold", refused.Error);
+                PurchaseResult refused = buy(controller, Currency.Gold, CorePack, controller.Gold / pack.GetPrice(Currency.Gold) + 1);
+                Assert.Equal(PurchaseResult.ResolutionT.Failed, refused.Resolution);
+                Assert.Equal("Store_NotEnoughGold", refused.Error);
 
-                    int mythril = controller.Mythril;
-                    PurchaseResult usd = buy(controller, Currency.RealMoney, Mythril100, 1);
-                    Assert.Equal(PurchaseResult.ResolutionT.Failed, usd.Resolution);
-                    Assert.Equal(PaymentHandler.DisabledError, usd.Error);
-                    Assert.Equal(mythril, controller.Mythril);
-                    Assert.Equal(gold - pack.GetPrice(Currency.Gold), controller.Gold);
-                    Assert.Equal(packs + 1, controller.Inventory.Count);
-                }
-                finally
-                {
-                    typeof(ClientController).GetProperty("PaymentHandler").SetValue(controller, null);
-                    Object.DestroyImmediate(handler.SteamPaymentHandlerPrefab.gameObject);
-                    Object.DestroyImmediate(handlerObject);
-                }
+                int mythril = controller.Mythril;
+                PurchaseResult usd = buy(controller, Currency.RealMoney, Mythril100, 1);
+                Assert.Equal(PurchaseResult.ResolutionT.Failed, usd.Resolution);
+                Assert.Equal(PaymentHandler.DisabledError, usd.Error);
+                Assert.Equal(mythril, controller.Mythril);
+                Assert.Equal(gold - pack.GetPrice(Currency.Gold), controller.Gold);
+                Assert.Equal(packs + 1, controller.Inventory.Count);
             }
         }
 
