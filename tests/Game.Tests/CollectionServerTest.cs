@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -206,6 +207,12 @@ namespace Game.Tests
                 TestClient.Step(() => controller.UnlockedRelics.Contains(relic), "the relic in the player data");
                 Assert.True(controller.HasRelics);
                 Assert.True(controller.AllowGallery(relic));
+
+                // The panel lists its relics owned first, without the hidden and default ones.
+                RelicsData relics = CardDatabase.Instance.Relics;
+                var listed = new List<CardData>(relics.Paths.Any(c => c.guid == relic) ? relics.Paths : relics.Powers);
+                RelicSelectionScroll.SortOwnedRelics(listed, controller.UnlockedRelics);
+                Assert.Equal(relic, listed.First(c => !c.Hide && !relics.IsDefaultRelic(c.guid)).guid);
             }
         }
 
