@@ -37,7 +37,7 @@ namespace Game.Tests
                 Assert.Equal(MissionDatabase.Story001Guid, match.Game.GameSetup.MissionGuid);
                 Assert.True(client.Client.StoryGameInProgress);
 
-                match.PlayToEnd(client);
+                match.PlayToEnd();
                 Assert.True(match.Game.GetPlayer(0).IsWinner);
                 Assert.True(data.Missions.IsComplete(MissionDatabase.Story001Guid));
                 MissionData mission = WorldDatabase.Instance.GetMission(MissionDatabase.Story001Guid);
@@ -66,7 +66,7 @@ namespace Game.Tests
                 Assert.True(opponent.isAi);
                 Assert.Equal(chosen.Cards.Select(c => c.Key), opponent.deck.Select(c => c.cardguid));
 
-                match.PlayToEnd(client);
+                match.PlayToEnd();
                 Assert.NotNull(match.Result.GetPlayerResult(client.Client.AccountId));
             }
         }
@@ -87,7 +87,7 @@ namespace Game.Tests
                 Assert.Equal(MatchType.Brawl, match.Game.MatchType);
                 Assert.True(match.Game.GameSetup.players[1].mobGuid.IsValid);
 
-                match.PlayToEnd(client);
+                match.PlayToEnd();
                 Assert.Equal(MatchType.Brawl, match.Result.GetPlayerResult(client.Client.AccountId).MatchType);
                 Assert.NotEqual(before, client.Client.PlayerData.PlayStats);
             }
@@ -112,7 +112,7 @@ namespace Game.Tests
                 Assert.Equal(saved.Turn, match.Game.Turn);
                 Assert.Equal(saved.players.Select(p => p.CurHealth), match.Game.players.Select(p => p.CurHealth));
 
-                match.PlayToEnd(client);
+                match.PlayToEnd();
                 Assert.True(match.Game.GetPlayer(0).IsWinner);
                 Assert.True(Puzzle.IsCompleted(client.Client.PlayerData.PuzzleProgress, puzzle.guid));
             }
@@ -191,7 +191,7 @@ namespace Game.Tests
                 Assert.Equal(turn, resynced.Game.Turn);
                 Assert.Equal(1, resynced.History.GameActionCount);
 
-                resynced.PlayToEnd(client);
+                resynced.PlayToEnd();
                 Assert.NotNull(resynced.Result);
             }
         }
@@ -254,7 +254,7 @@ namespace Game.Tests
                 Match match = Match.Enter(client);
                 Assert.Equal(MatchType.Gauntlet, match.Game.MatchType);
                 Assert.Equal(gauntlet.CurrentOpponentArt, match.Game.GameSetup.players[1].portrait);
-                match.PlayToEnd(client);
+                match.PlayToEnd();
                 Assert.Equal(GauntletState.EState.OnDeck, gauntlet.State);
                 match.Leave(client);
 
@@ -422,7 +422,7 @@ namespace Game.Tests
         }
 
         // Plays until the server's result has arrived.
-        public void PlayToEnd(TestClient client)
+        public void PlayToEnd()
         {
             for (int actions = 0; !Game.IsGameOver; ++actions)
             {
