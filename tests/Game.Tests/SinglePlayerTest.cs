@@ -270,7 +270,7 @@ namespace Game.Tests
         }
 
         // J16: the older tutorial menu's play button loads the next lesson's setup (Tutorial01) for the combat
-        // scene, with no server; a game starts from it.
+        // scene; the client is not logged in (a lesson needs no server) and a game starts from the setup.
         [Fact]
         public void TutorialLessonSetupIsLoaded()
         {
