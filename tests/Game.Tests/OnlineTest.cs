@@ -284,11 +284,9 @@ namespace Game.Tests
                 }
                 Assert.Equal(draft.TargetRounds, (int)arena.Collection.Count);
 
-                // As ArenaPanel.edit builds the deck from the draft (named in the deck editor it
-                // opens), and its SendDeck sends it.
+                // As ArenaPanel.edit builds the deck from the draft, and its SendDeck sends it.
                 arena.Deck = draft.ConstructDeck();
                 arena.Deck.Cardback = c.FavoriteCardback;
-                arena.Deck.Name = "Arena";
                 bool? valid = null;
                 ArenaPanel.SendDeck(ok => valid = ok);
                 TestClient.Step(() => valid != null, "the deck's check");
