@@ -1,9 +1,10 @@
 // Stands in for the game server's HTTP side, on the plain HTTP port: the SiteConfig the client
 // fetches first, the settings pushed after login (their addresses pointing back here) and the
 // website and other hosts the client calls: registration, password reset, the pages a mail or the
-// browser opens (e-mail verification, account links), crash reports, the Twitch extension's
-// message endpoint and the remote string tables. The secure port serves the WebSocket the client
-// builds. Option: --remote-game-data true (GameSettings turn the remote string tables on).
+// browser opens (e-mail verification, a reset's new password, a guest's registration, account
+// links), crash reports, the Twitch extension's message endpoint and the remote string tables. The
+// secure port serves the WebSocket the client builds. Option: --remote-game-data true
+// (GameSettings turn the remote string tables on).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -73,6 +74,10 @@ namespace GameServer
             app.MapPost("/Account/RegisterJsonGame", new RequestDelegate(register));
             app.MapPost("/Account/PasswordResetRequestEmailGame", new RequestDelegate(passwordReset));
             app.MapGet("/Account/VerifyEmail", new RequestDelegate(verifyEmail));
+            app.MapGet("/Account/ResetPassword", context => linkForm(context, "code", a => a.PasswordResetCode, "password"));
+            app.MapPost("/Account/ResetPassword", new RequestDelegate(resetPassword));
+            app.MapGet("/Account/RegisterGuest", context => linkForm(context, "guestRegisterToken", a => a.Data.GuestRegisterToken, "email", "password"));
+            app.MapPost("/Account/RegisterGuest", new RequestDelegate(registerGuest));
             app.MapGet("/Account/ExternalAccountLink", context => linkPage(context, context.Request.Query["OAuthProvider"]));
             app.MapGet("/Account/Twitch", context => linkPage(context, OAuthProvider.Twitch.ToString()));
             app.MapPost("/ClientError/", new RequestDelegate(clientError));
@@ -173,7 +178,8 @@ namespace GameServer
 
         /// <summary>
         /// The reset request of the login screen (ResetPasswordPanel): a registered account is
-        /// "mailed" (logged) a reset code; 400 with the field's error for an address that is none.
+        /// "mailed" (logged) the link of the page that sets a new password with the reset code; 400
+        /// with the field's error for an address that is none.
         /// </summary>
         async Task passwordReset(HttpContext context)
         {
@@ -189,7 +195,7 @@ namespace GameServer
                 if (account != null && !account.IsGuest)
                 {
                     account.PasswordResetCode = NewSecret();
-                    Console.WriteLine("mail to {0}: password reset code {1}", account.Data.Email, account.PasswordResetCode);
+                    Console.WriteLine("mail to {0}: password reset {1}/Account/ResetPassword?accountId={2}&code={3}", account.Data.Email, HttpUrl, account.Id.value, account.PasswordResetCode);
                 }
             }
             // The same answer whether or not the address has an account.
@@ -204,9 +210,8 @@ namespace GameServer
             bool done = false;
             lock (Lock)
             {
-                DBID id;
-                Account account = DBID.TryParse(context.Request.Query["accountId"], out id) ? FindAccount(id) : null;
-                if (account != null && account.VerifyCode != null && account.VerifyCode == context.Request.Query["code"])
+                Account account = linkAccount(context, "code", a => a.VerifyCode);
+                if (account != null)
                 {
                     account.VerifyCode = null;
                     account.Data.SetFlag(PlayerDataStatusFlags.IsAccountPendingVerification, false);
@@ -219,6 +224,72 @@ namespace GameServer
                 }
             }
             return Page(context, done ? 200 : 404, done ? "Your e-mail address is verified." : "This link is not valid.");
+        }
+
+        /// <summary>
+        /// The account of a link a mail or the game gives (its accountId and the code under key);
+        /// null when the code is not the account's. Under Lock.
+        /// </summary>
+        Account linkAccount(HttpContext context, string key, Func<Account, string> code)
+        {
+            DBID id;
+            Account account = DBID.TryParse(context.Request.Query["accountId"], out id) ? FindAccount(id) : null;
+            return account != null && code(account) != null && code(account) == context.Request.Query[key] ? account : null;
+        }
+
+        /// <summary>
+        /// The page of such a link: a plain form of the fields (each an input of its own type)
+        /// that posts them back to the link.
+        /// </summary>
+        Task linkForm(HttpContext context, string key, Func<Account, string> code, params string[] fields)
+        {
+            bool valid;
+            lock (Lock)
+            {
+                valid = linkAccount(context, key, code) != null;
+            }
+            if (!valid)
+            {
+                return Page(context, 404, "This link is not valid.");
+            }
+            context.Response.ContentType = "text/html; charset=utf-8";
+            return context.Response.WriteAsync("<form method=\"post\">" + string.Concat(fields.Select(f => string.Format("<p>{0} <input name=\"{0}\" type=\"{0}\"></p>", f))) + "<button>OK</button></form>");
+        }
+
+        /// <summary>
+        /// The reset page's post: the password login takes the new password from then on.
+        /// </summary>
+        async Task resetPassword(HttpContext context)
+        {
+            string password = (await context.Request.ReadFormAsync())["password"];
+            string error;
+            lock (Lock)
+            {
+                Account account = linkAccount(context, "code", a => a.PasswordResetCode);
+                error = account == null ? "This link is not valid." : password == null || password.Length < 6 ? "The password must be at least 6 characters long." : null;
+                if (error == null)
+                {
+                    account.Password = password;
+                    account.PasswordResetCode = null;
+                }
+            }
+            await Page(context, error == null ? 200 : 400, error ?? "Your password is set.");
+        }
+
+        /// <summary>
+        /// The guest's registration page's post (the link of RegisterWarningPanel, with the guest's
+        /// register token): registered as the upgrade in the game does.
+        /// </summary>
+        async Task registerGuest(HttpContext context)
+        {
+            IFormCollection form = await context.Request.ReadFormAsync();
+            string error;
+            lock (Lock)
+            {
+                Account account = linkAccount(context, "guestRegisterToken", a => a.Data.GuestRegisterToken);
+                error = account == null ? "This link is not valid." : RegisterGuest(account, form["email"], form["password"]);
+            }
+            await Page(context, error == null ? 200 : 400, error ?? "Your e-mail address is pending: open the link mailed to it.");
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using BrisaTec;
@@ -106,8 +107,9 @@ namespace Game.Tests
             }
         }
 
-        // J4: a reset request (as ResetPasswordPanel posts it) mails the registered address a reset
-        // code; an address that is none is a field error.
+        // J4: a reset request (as ResetPasswordPanel posts it) mails the registered address the link
+        // of the page that sets a new password, which the password login then takes instead of the
+        // old; a wrong code is refused, and an address that is none is a field error.
         [Fact]
         public void PasswordResetIsMailedToTheRegisteredAddress()
         {
@@ -117,10 +119,19 @@ namespace Game.Tests
                 Assert.Null(getSiteConfig(client.Client));
                 string url = SiteConfig.Instance.GetWebsiteUrl("/Account/PasswordResetRequestEmailGame");
                 Assert.Equal(200, post(url, new Dictionary<string, object> { ["email"] = "ann@example.com" }).responseCode);
-                server.WaitForOutput("mail to ann@example.com: password reset");
                 UnityWebRequest bad = post(url, new Dictionary<string, object> { ["email"] = "not an address" });
                 Assert.Equal(400, bad.responseCode);
                 Assert.Contains("\"email\"", bad.downloadHandler.text);
+
+                // The mail's link, opened in the browser, and its form posted.
+                string line = server.WaitForOutput("mail to ann@example.com: password reset ");
+                string link = line.Substring(line.IndexOf("http", StringComparison.Ordinal));
+                Assert.Equal(200, open(link));
+                var form = new Dictionary<string, string> { ["password"] = "secret2" };
+                Assert.Equal(400, postForm(link + "0", form));
+                Assert.Equal(200, postForm(link, form));
+                Assert.Equal("InvalidLogin", client.TryLogin(ClientController.LoginParameters.LoginWithPassword("ann@example.com", Encoding.UTF8.GetBytes("secret1"), null, null, null, null)));
+                client.LoginWithPassword("ann@example.com", "secret2");
             }
         }
 
@@ -222,8 +233,11 @@ namespace Game.Tests
             }
         }
 
-        // J10: the server's login alert comes with its greeting; a guest who has won gets the register
-        // warning at login, and once acknowledged it waits out its cooldown.
+        // J10: the server's login alert comes with its greeting, and a broadcast notice reaches the
+        // client's notifications; a guest who has won gets the register warning at login, and once
+        // acknowledged it waits out its cooldown. J5: the warning's register button opens the
+        // website's form, whose post registers the guest as the upgrade in the game does (pending,
+        // mailed); the used link is refused.
         [Fact]
         public void LoginNotificationIsShownUntilAcknowledged()
         {
@@ -234,6 +248,8 @@ namespace Game.Tests
                 ClientController controller = client.Client;
                 Assert.Equal("Maintenance at noon", controller.LoginAlert);
                 Assert.False(controller.LoginNotificationGuid.IsValid);
+                server.Command("broadcast Servers restart at noon");
+                TestClient.Step(() => ClientSocialManager.Instance.Notifications.Any(n => n.Type == SocialNotify.NotificationBroadcast), "the broadcast");
 
                 server.Command("wins " + controller.AccountId + " 1");
                 client.LoginAsGuestAgain();
@@ -245,6 +261,19 @@ namespace Game.Tests
                 controller.LoginNotificationGuid = GUID.Invalid;
                 client.LoginAsGuestAgain();
                 Assert.False(controller.LoginNotificationGuid.IsValid);
+
+                string url = null;
+                Application.LogCallback opened = (text, stack, type) => url = text.StartsWith("OpenURL: ", StringComparison.Ordinal) ? text.Substring(9) : url;
+                Application.logMessageReceived += opened;
+                typeof(RegisterWarningPanel).GetMethod("onRegisterButtonPointerClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(inactive<RegisterWarningPanel>(), null);
+                Application.logMessageReceived -= opened;
+                Assert.Equal(200, open(url));
+                var form = new Dictionary<string, string> { ["email"] = "web@example.com", ["password"] = "secret1" };
+                Assert.Equal(200, postForm(url, form));
+                server.WaitForOutput("mail to web@example.com: verify ");
+                TestClient.Step(() => controller.PlayerData.IsAccountPendingVerification, "the registration");
+                Assert.Equal("web@example.com", controller.PlayerData.Email);
+                Assert.Equal(400, postForm(url, form));
             }
         }
 
@@ -436,6 +465,15 @@ namespace Game.Tests
             AsyncOperation operation = request.SendWebRequest();
             TestClient.Step(() => operation.isDone, "the page " + url);
             return request.responseCode;
+        }
+
+        // A form posted as the browser posts it: its status.
+        static int postForm(string url, Dictionary<string, string> fields)
+        {
+            using (var http = new HttpClient())
+            {
+                return (int)http.PostAsync(url, new FormUrlEncodedContent(fields)).Result.StatusCode;
+            }
         }
 
         // A component on an inactive object: no Awake or Start runs (a panel without its prefab).
