@@ -359,10 +359,9 @@ namespace Game.Tests
             }
         }
 
-        // J47: loading tips come from the shipped tips table, kept to those the player data the server
-        // sent passes (a new player is below level 2); the performance overlay's frame rate goes to the
-        // server's log. (The guide saves its tooltip settings as J44's user setting does; the credits
-        // read nothing.)
+        // J47: loading tips come from the shipped tips table, each of them for every player; the
+        // performance overlay's frame rate goes to the server's log. (The guide saves its tooltip
+        // settings as J44's user setting does; the credits read nothing.)
         [Fact]
         public void LoadingTipsAndPerformanceOverlayReadShippedDataAndTheServer()
         {
@@ -378,8 +377,8 @@ namespace Game.Tests
                 tips.gameObject.SetActive(true);
                 tips.ShowLoadingTips();
                 TestClient.Step(() => tips.LoadingTipText1.text != "", "a tip");
-                Assert.Equal(Localization.Get("LoadingTip_Story"), tips.LoadingTipText1.text);
-                Assert.Equal(new[] { "LoadingTip_Story" }, eligibleTips());
+                Assert.Contains(tips.LoadingTipText1.text, new[] { Localization.Get("LoadingTip_Story"), Localization.Get("LoadingTip_DailyMissions") });
+                Assert.Equal(new[] { "LoadingTip_Story", "LoadingTip_DailyMissions" }, eligibleTips());
 
                 PerformanceTracker.Instance.BeginWatch();
                 for (int i = 0; i < 10; i++)

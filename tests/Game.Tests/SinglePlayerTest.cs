@@ -71,7 +71,8 @@ namespace Game.Tests
             }
         }
 
-        // J13: a brawl against a mob at the player's level; its result is recorded in the play stats.
+        // J13: a brawl against a mob at the player's level; its rewards preview offers the first daily win's card
+        // (with no error logged); its result is recorded in the play stats.
         [Fact]
         public void BrawlIsPlayedAgainstAMob()
         {
@@ -80,6 +81,10 @@ namespace Game.Tests
             {
                 client.LoginAsNewGuest();
                 PlayStats before = client.Client.PlayerData.PlayStats;
+                // As BrawlPanel asks for the preview.
+                BaseGameMode.GetRewardsPreview(StandaloneSettingsHandle.Instance.ServerSettings, MatchType.Brawl, client.Client.PlayerData, true, out _, out _, out _, out _, out int card);
+                Assert.Equal(0, card);
+                Assert.Empty(client.Errors);
 
                 Match.AddScene();
                 client.Client.BeginSinglePlayerBrawl();
