@@ -51,6 +51,8 @@ namespace Start
 
 		static void Main(string[] args)
 		{
+			// The player build the game logs it is ("Development build is OFF."): the crash reporter sends.
+			Debug.isDebugBuild = false;
 			SceneManager.sceneLoaded += (scene, mode) => Debug.Log("Scene loaded: " + scene.name + " (" + (scene.path == scene.name ? "built in" : scene.path) + ")");
 			// Ctrl+C closes the player as its window would: the frame loop ends and the engine shuts down.
 			Console.CancelKeyPress += (sender, e) =>
