@@ -67,7 +67,6 @@ namespace GameServer
         readonly Dictionary<DBID, PendingMatch> pendingMatches = new Dictionary<DBID, PendingMatch>();
         // Live and finished online games by game id; a finished one is kept for its replay.
         readonly Dictionary<DBID, OnlineMatch> onlineMatches = new Dictionary<DBID, OnlineMatch>();
-        readonly Random matchRandom = new Random();
         Timer matchTimer;
 
         partial void RegisterMatches()
@@ -169,7 +168,7 @@ namespace GameServer
 
         IRng newRng()
         {
-            return new Rng((uint)matchRandom.Next(1, int.MaxValue));
+            return new Rng((uint)gameRng.GenerateInt(1, int.MaxValue));
         }
 
         #region Queue
@@ -477,7 +476,7 @@ namespace GameServer
             queue.RemoveAll(e => e.GameId == pending.GameId);
             IRng rng = newRng();
             MatchType setupType = pending.MatchType == MatchType.Ranked ? MatchType.Versus : pending.MatchType;
-            var setup = new GameSetup(pending.GameId, (ulong)matchRandom.Next(1, int.MaxValue), setupType, GameSetup.GetGameModeFromMatchType(setupType));
+            var setup = new GameSetup(pending.GameId, (ulong)gameRng.GenerateInt(1, int.MaxValue), setupType, GameSetup.GetGameModeFromMatchType(setupType));
             int perSide = pending.MatchType == MatchType.TwoHG ? 2 : 1;
             var humans = new List<Account>();
             PlayerSetup firstHuman = null;
@@ -1090,7 +1089,7 @@ namespace GameServer
                     session.Error(message, "InvalidArenaEntry");
                     return;
             }
-            if (!arena.Begin(new Rng((uint)matchRandom.Next(1, int.MaxValue)), settings, message.Value == 1, null))
+            if (!arena.Begin(new Rng((uint)gameRng.GenerateInt(1, int.MaxValue)), settings, message.Value == 1, null))
             {
                 session.Error(message, "ArenaStartFailed");
                 return;

@@ -15,13 +15,16 @@ namespace Game.Tests
     // match (the moves it sends, the game it keeps) is played by OnlineGame with the client's own send.
     public class OnlineTest
     {
+        // The server's deals are the same in every run with this seed.
+        const string Seed = "5";
+
         // J17, J24: both players queue for a casual 1v1, are put on deck, ready up, and the match is
         // played to its end: each move is sent as the combat scene sends it, and every move reaches
         // the client as the server's echo, in order, its own with its token; the result comes to both.
         [Fact]
         public void CasualMatchIsQueuedReadiedAndPlayedThroughEchoes()
         {
-            using (var server = new TestServer())
+            using (var server = new TestServer("--seed", Seed))
             using (var client = new TestClient(server))
             {
                 client.LoginAsNewGuest();
@@ -69,7 +72,7 @@ namespace Game.Tests
         [Fact]
         public void RefusedMovesAreAnsweredWithTheRecordAndNotEchoed()
         {
-            using (var server = new TestServer())
+            using (var server = new TestServer("--seed", Seed))
             using (var client = new TestClient(server))
             {
                 client.LoginAsNewGuest();
@@ -109,7 +112,7 @@ namespace Game.Tests
         [Fact]
         public void DropAndReturnAreToldToTheOtherSeat()
         {
-            using (var server = new TestServer())
+            using (var server = new TestServer("--seed", Seed))
             using (var client = new TestClient(server))
             {
                 client.LoginAsNewGuest();
@@ -151,7 +154,7 @@ namespace Game.Tests
         [Fact]
         public void TwoVersusTwoWithAnAllyAgainstAi()
         {
-            using (var server = new TestServer())
+            using (var server = new TestServer("--seed", Seed))
             using (var client = new TestClient(server))
             {
                 client.LoginAsNewGuest();
@@ -201,7 +204,7 @@ namespace Game.Tests
         [Fact]
         public void RankedResultMovesTheLeague()
         {
-            using (var server = new TestServer())
+            using (var server = new TestServer("--seed", Seed))
             using (var client = new TestClient(server))
             {
                 client.LoginAsNewGuest();
@@ -258,7 +261,7 @@ namespace Game.Tests
         [Fact]
         public void ArenaIsDraftedAndItsFirstBoutWon()
         {
-            using (var server = new TestServer())
+            using (var server = new TestServer("--seed", Seed))
             using (var client = new TestClient(server))
             {
                 client.LoginAsNewGuest();
@@ -329,7 +332,7 @@ namespace Game.Tests
         [Fact]
         public void LiveMatchIsWatchedThenReplayedFromHistory()
         {
-            using (var server = new TestServer())
+            using (var server = new TestServer("--seed", Seed))
             using (var client = new TestClient(server))
             {
                 client.LoginAsNewGuest();
