@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using BrisaTec;
 using BrisaTec.Ccg;
+using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
@@ -56,6 +57,16 @@ namespace Game.Tests
                     Assert.Equal(MatchType.Versus, c.MatchQueueMatchType);
                     c.CancelMatchQueue();
                     peer.Expect<MatchOnDeckUpdate_FeCl>(m => m.PlayerTotal == 0 && m.ReturnToQueue);
+
+                    // The player challenges the client, who accepts as the community panel does: the
+                    // new player's starter deck is usable.
+                    peer.Send(new SocialAction_ClFe(8, c.AccountId, SocialAction.Challenge1v1));
+                    TestClient.Step(() => social.IsBeingChallengedBy(peer.Id), "the challenge from the player");
+                    Assert.True(c.IsEquippedDeckUsable);
+                    // The menu the panel is in (awake, its Start not run): the coin warning's parent.
+                    new GameObject("MainMenu2").AddComponent<MainMenu2>().gameObject.SetActive(false);
+                    social.AcceptChallenge(peer.Id);
+                    peer.Expect<SocialAction_FeCl>(m => m.Action == SocialAction.AcceptChallengeBy);
 
                     social.Block(peer.Data.Name, peer.Id, peer.Data.Portrait, DateTime.UtcNow);
                     TestClient.Step(() => c.Social.IsBlocking(peer.Id), "the block");
