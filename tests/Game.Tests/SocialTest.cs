@@ -13,8 +13,8 @@ namespace Game.Tests
     public class SocialTest
     {
         // J27: the client finds the other player, follows, challenges; the challenge accepted goes to
-        // the queue and puts both on deck; then the client blocks the player, who can no longer find
-        // or follow the client.
+        // the queue and puts both on deck; the player's challenge back is accepted with the starter
+        // deck; then the client blocks the player, who can no longer find or follow the client.
         [Fact]
         public void PlayerIsFoundFollowedChallengedAndBlocked()
         {
