@@ -604,9 +604,8 @@ namespace BrisaTec.Ccg
           {
             playerData.WeeklyChestLastOpen = response.LastOpen;
             playerData.WeeklyChestEnergyTimestamp = response.EnergyTimestamp;
-            // Online, the emblem cost is taken off on the client after the reply, even when
-            // response.Error is set.
-            playerData.Emblems -= GameSettings.WeeklyChestEmblemCost;
+            if (response.Error == null)
+              playerData.Emblems -= GameSettings.WeeklyChestEmblemCost;
             callback?.Invoke(response.Rewards, response.Error);
             return;
           }

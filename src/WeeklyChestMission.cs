@@ -51,6 +51,11 @@ namespace BrisaTec.Ccg
 			OpenButton.interactable = false;
 			ClientController.Instance.OpenWeeklyChest((rewards, error) =>
 			{
+				if (error == null)
+				{
+					ClientController.Instance.ApplyRewards(rewards, MatchType.None, !ClientController.Instance.IsStandAlone);
+					RewardsController.InstantiateAndShow(null, rewards, () => RewardsController.Instance.Hide());
+				}
 				if (this == null)
 					return;
 				updateDisplay();

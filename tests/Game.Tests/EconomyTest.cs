@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BrisaTec;
 using BrisaTec.Ccg;
+using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
@@ -121,8 +122,10 @@ namespace Game.Tests
             }
         }
 
-        // J39: with the emblems it costs, the weekly chest opens once: rewards, the open time and
-        // the emblems taken; at once again it is on cooldown.
+        // J39: with the emblems it costs, the weekly chest opens once from its tile (the open
+        // button of WeeklyChestMission): rewards shown, its cards in the collection as the server
+        // has it, the open time and the emblems taken; at once again it is on cooldown, and the
+        // refusal leaves the emblems as the server has them.
         [Fact]
         public void WeeklyChestOpens()
         {
@@ -134,21 +137,51 @@ namespace Game.Tests
                 int cost = controller.GameSettings.WeeklyChestEmblemCost;
                 server.Command("grant " + controller.AccountId.value + " Emblem:" + cost);
                 TestClient.Step(() => controller.PlayerData.Emblems == cost, "the emblems");
+                uint cards = controller.Collection.Count;
+
+                // The overlay canvas and the rewards view's prefab with its gold effect, as the
+                // scenes and GameDatabase hold them.
+                var overlay = new GameObject("OverlayCamera", typeof(RectTransform), typeof(Canvas));
+                overlay.AddComponent<OverlayCamera>().Canvas = overlay.GetComponent<Canvas>();
+                var prefabs = new GameObject("Prefabs");
+                prefabs.SetActive(false);
+                GameObject child(string name, GameObject parent)
+                {
+                    var go = new GameObject(name, typeof(RectTransform));
+                    go.transform.SetParent(parent.transform, false);
+                    return go;
+                }
+                RewardsController view = child("RewardsController", prefabs).AddComponent<RewardsController>();
+                view.Fireworks = child("Fireworks", view.gameObject);
+                GameDatabase.Instance.prefabs.RewardsController = view;
+                RewardGold gold = child("RewardGold", prefabs).AddComponent<RewardGold>();
+                gold.Animator = gold.gameObject.AddComponent<Animator>();
+                gold.AmountText = gold.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+                gold.CoinText = child("Coin", gold.gameObject).AddComponent<TMPro.TextMeshProUGUI>();
+                GameDatabase.Instance.prefabs.RewardGoldFx = gold;
+
+                var tile = new GameObject("WeeklyChestMission", typeof(RectTransform));
+                tile.SetActive(false);
+                WeeklyChestMission mission = tile.AddComponent<WeeklyChestMission>();
+                mission.OpenButton = tile.AddComponent<UnityEngine.UI.Button>();
+                tile.SetActive(true);
+                mission.OpenButton.onClick.Invoke();
+                TestClient.Step(() => controller.PlayerData.Emblems == 0, "the chest");
+                Assert.True(RewardsController.IsInstantiated);
+                Assert.True(controller.PlayerData.WeeklyChestLastOpen > System.DateTime.UtcNow.AddMinutes(-5));
+                uint opened = controller.Collection.Count;
+                Assert.True(opened > cards);
+                Assert.IsType<CollectionDataMessage>(CollectionServerTest.Ask(controller, token => new GetCollectionMessage(token)));
+                Assert.Equal(opened, controller.Collection.Count);
 
                 Rewards rewards = null;
                 string error = "none";
                 controller.OpenWeeklyChest((r, e) => { rewards = r; error = e; });
-                TestClient.Step(() => error != "none", "the chest");
-                Assert.Null(error);
-                Assert.False(rewards.Empty);
-                Assert.Equal(0, controller.PlayerData.Emblems);
-                Assert.True(controller.PlayerData.WeeklyChestLastOpen > System.DateTime.UtcNow.AddMinutes(-5));
-
-                error = "none";
-                controller.OpenWeeklyChest((r, e) => { rewards = r; error = e; });
                 TestClient.Step(() => error != "none", "the chest again");
                 Assert.Equal("WeeklyChestOnCooldown", error);
                 Assert.Null(rewards);
+                Assert.Equal(0, controller.PlayerData.Emblems);
+                Assert.Empty(client.Errors);
             }
         }
     }
