@@ -32,8 +32,8 @@ namespace GameServer
         public Server(ILookup<string, string> options)
         {
             Options = options;
-            RegisterAccount();
             RegisterGames();
+            RegisterAccount();
             RegisterMatches();
             RegisterSocial();
             RegisterCollection();
