@@ -159,13 +159,21 @@ namespace BrisaTec.Ccg
 			if (GlobalSingleton<ClientController>.Instance.IsMob)
 				return false;
 
+			return OnLoad(playerData, GlobalSingleton<ClientController>.Instance.AccountId);
+		}
+
+		/// <summary>
+		/// The load pass for the given account's player data (the server runs it for its accounts).
+		/// </summary>
+		public static bool OnLoad(PlayerData playerData, DBID accountId)
+		{
 			if (!XDebug.Verify(playerData != null && playerData.Missions != null))
 				return false;
 
 			if (!XDebug.Verify(playerData.Missions.Complete != null && playerData.Missions.InProgress != null))
 				return false;
 
-			var gameSetup = new GameSetup(GlobalSingleton<ClientController>.Instance.AccountId, 0ul, MatchType.None, GameMode.FreeForAll);
+			var gameSetup = new GameSetup(accountId, 0ul, MatchType.None, GameMode.FreeForAll);
 			var playerSetup = new PlayerSetup();
 			playerSetup.name = playerData.Name;
 			playerSetup.portrait = playerData.Portrait;

@@ -144,42 +144,14 @@ namespace GameServer
             return MissionController.BuildGameSetup(gameRng, GameSettings, account.Id, data.Level, data.Difficulty, missionData, Localization.English);
         }
 
-        // The missions the account's player data enables, as MissionController.OnLoad enables them in the client's copy
-        // (which asks the client whether it is a mob client and for its account, so the server does it here).
+        // The missions the account's player data enables, through the client's own load pass.
         static void loadMissions(Account account)
         {
-            PlayerData data = account.Data;
-            if (data.Missions == null)
+            if (account.Data.Missions == null)
             {
-                data.Missions = new MissionState();
+                account.Data.Missions = new MissionState();
             }
-            GameSetup gameSetup = new GameSetup(account.Id, 0ul, MatchType.None, GameMode.FreeForAll);
-            PlayerSetup playerSetup = new PlayerSetup { name = data.Name, portrait = data.Portrait, Level = data.Level, handsize = 7, HandCountMax = 9, TurnTime = 0 };
-            gameSetup.players.Add(playerSetup);
-            SGame sGame = new SGame(gameSetup, false);
-            for (int iTeam = 0; iTeam < sGame.teams.Length; ++iTeam)
-            {
-                sGame.teams[iTeam] = new STeam(sGame, iTeam);
-            }
-            for (int iPlayer = 0; iPlayer < 2; ++iPlayer)
-            {
-                sGame.AddPlayer(new SPlayer(sGame, iPlayer, playerSetup));
-            }
-            SPlayer sPlayer = sGame.players[0];
-            sGame.ActingPlayer = sPlayer.Index;
-            SActivationContext context = new SActivationContext(sGame, sPlayer, null);
-            foreach (MissionData missionData in WorldDatabase.Instance.Missions)
-            {
-                if (!missionData.IsParent || missionData.OnLoadEval == null || missionData.Hide || missionData.DevOnly
-                    || data.Missions.InProgress.ContainsKey(missionData.Guid) || data.Missions.Complete.Contains(missionData.Guid))
-                {
-                    continue;
-                }
-                if (missionData.OnLoadEval.Evaluate(ref context) != 0)
-                {
-                    MissionController.EnableMission(data, missionData);
-                }
-            }
+            MissionController.OnLoad(account.Data, account.Id);
         }
 
         // The account's side of a game with one of its decks, as the game modes' BuildGameSetup takes it.
