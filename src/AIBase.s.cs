@@ -534,6 +534,8 @@ namespace BrisaTec.Ccg
           for (int j = 0; j < discards; ++j)
           {
             discardCount.Add(target.hand[cardIndices[j]]);
+            if (discardCount.Count < phasestate.minCount)
+              continue;
             GameAction discardAction = GameAction.BuildShuffleHandCardsIntoLibrary(target, discardCount);
             evaluator.AddAction(gs, target, discardAction, DefaultEvalWeight, 0f);
           }
