@@ -72,8 +72,8 @@ namespace BrisaTec.Ccg
           // CanAttack checks the acting player, which must be this AI for the check to pass during
           // Think.
           sgame.ActingPlayer = PlayerIndex; // have to manually change this value
-          // Assumes a creature stands in lane 0 from the turn-0 summon; a null here throws.
-          if ( allyCreature.CanAttack( sgame ) ) { // verify we can attack
+          // Lane 0 may be empty if the turn-0 creature was destroyed; then the turn simply ends.
+          if ( allyCreature != null && allyCreature.CanAttack( sgame ) ) { // verify we can attack
             // look for the first available target
             var targetCreature = opponentTeam.GetCreatureFromLane( 0 ); // opponent creature in lane 0
             if ( targetCreature == null ) {
