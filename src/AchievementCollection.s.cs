@@ -169,7 +169,7 @@ namespace BrisaTec.Ccg
             // ActiveAchievements while it runs is allowed.
             foreach (var state in ActiveAchievements)
             {
-                if (!state.AchievementSpec.Enabled)
+                if (state.AchievementSpec == null || !state.AchievementSpec.Enabled)
                 {
                     continue;
                 }
