@@ -174,6 +174,10 @@ namespace BrisaTec.Ccg
                     // request rewards
                     GlobalSingleton<ClientController>.Instance.ClaimAchievementReward(AchievementState.Guid, this, OnClaimed);
                 }
+                else if (ClaimButton != null)
+                {
+                    ClaimButton.Instance.interactable = true;
+                }
             });
         }
 
