@@ -27,8 +27,8 @@ namespace BrisaTec.Ccg
 
         public override bool CanTarget(SActivationContext context, SCardAbility ability, int effectIndex, bool evaluateForTriggerScheduling)
         {
-            // Always checks against effect 0, whatever effect index the caller holds.
-            return InternalActivate(ref context, ability, 0, false).Error == null;
+            // Checks against the effect index the caller holds.
+            return InternalActivate(ref context, ability, effectIndex, false).Error == null;
         }
 
         public override ActivationResult Activate(ref SActivationContext context, SCardAbility ability, int effectIndex)
@@ -87,12 +87,15 @@ namespace BrisaTec.Ccg
                 }
             }
 
+            if (!perform)
+                return new ActivationResult(ActivationResultType.Success);
+
             SCardAbility child = new SCardAbility(data.SecondaryAbility, ability.CardGuid, null, flags, values, ability.Source, IID.Invalid, context.sgame.AllPlayersRevealedFlags);
             SActivationContext subcontext = new SActivationContext(context);
             subcontext.Ability = child;
 
             bool canactivate;
-            var res = child.Activate(context, out canactivate);
+            var res = child.Activate(subcontext, out canactivate);
             // Any non-null result from the child is reported as an error.
             if (res != null)
                 return new ActivationResult(ActivationResultType.Error, "missing secondary ability");
