@@ -33,7 +33,8 @@ namespace BrisaTec.Ccg
                 {
                     // Renderer.material already gives a per-renderer instance. This copies it
                     // again so the copy can be destroyed on disable.
-                    animatingMaterial = new Material(Renderer.material);                    
+                    animatingMaterial = new Material(Renderer.material);
+                    Renderer.material = animatingMaterial;
                 }
                 else
                 {
