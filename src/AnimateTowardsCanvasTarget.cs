@@ -109,11 +109,12 @@ namespace BrisaTec.Ccg
             ToAnimateRectTransform.sizeDelta = TargetSize;
 
 
+            IsScheduledForDestroy = true;
+
             if(Callback != null)
             {
                 // The callback runs before the component is removed. If it starts a new Animate on
-                // this object, this animator is not yet flagged, so it cleans up and calls back
-                // again.
+                // this object, this animator is already flagged, so it is skipped there.
                 Callback();
             }
 
