@@ -103,6 +103,11 @@ namespace BrisaTec.Ccg
 			set
 			{
 				DisplayValueInternal = value;
+				// While animation is disabled the shared slot holds the disable timeout, so leave it alone.
+				if (!animationEnabled)
+				{
+					return;
+				}
 				// Setting the shown value directly either stops any animation that has arrived or
 				// starts one toward the target.
 				if (DisplayValue == TargetValue)
