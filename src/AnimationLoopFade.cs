@@ -212,11 +212,9 @@ namespace BrisaTec.Ccg
 
 			if (LoopFadeInSeconds > 0f)
 			{
-				// This is not a per-frame step. It is the fraction of the fade window that has
-				// passed, added to the current weights. At 2.5 s in the example above, it adds
-				// 0.5.
-				float startTimeStamp = this.beginClipState.time - this.BeginClip.length + this.LoopFadeInSeconds;
-				fadeStep = startTimeStamp / LoopFadeInSeconds;
+				// Each frame adds deltaTime divided by LoopFadeInSeconds, so at 2.5 s in the
+				// example above the loop weight is about 0.5.
+				fadeStep = Time.deltaTime / LoopFadeInSeconds;
 			}
 
 			// Fade the episode introduction
