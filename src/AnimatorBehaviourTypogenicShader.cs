@@ -36,6 +36,7 @@ namespace BrisaTec.Ccg
             if(finalMaterial != null)
             {
                 animatingMaterial = new Material(renderer.material);
+                renderer.material = animatingMaterial;
             }
             else
             {
