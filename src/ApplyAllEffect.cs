@@ -213,12 +213,12 @@ namespace BrisaTec.Ccg
           SCreature target = team.GetCreatureFromLane(l);
           // With exclusion on, a lane enchantment actor also excludes the acting player's creature
           // in its own lane, besides excluding itself.
-          if (target != null && (
+          if (target != null && !(
               (excludeSelf && (target == context.sactor || (context.sactor.ActionTargetType == ActionTarget.Type.LaneEnchantment && l == context.sactor.Lane && target.GetPlayerIdx(context.sgame) == context.sgame.ActingPlayer))) ||
               (checkRelation && !relationCheck(ref context, ability, effectIndex, targetFlags, team, l)) ||
               !target.HasTags(targetTags))
               )
-            continue;
+          {
 
           SActivationContext subcontext = new SActivationContext(
             context.sgame, context.sactor, context.triggers, target, context.originalTargets, context.relation,
@@ -228,6 +228,7 @@ namespace BrisaTec.Ccg
           string errors = TryActivateSecondaryEffect(ref subcontext, ref context, ability, effectIndex, secondaryEffect, ref activationResult);
           if (errors != null)
             return errors;
+          }
         }
 
         if (enchantment)
