@@ -813,6 +813,10 @@ namespace BrisaTec.Ccg
                         ClientController.Instance.Send(new ArenaAction_ClFe(token, ArenaState.EAction.CollectReward, 0));
                     }
                 }
+                else
+                {
+                    Interactable = true;
+                }
 
             });
         }
