@@ -146,6 +146,14 @@ namespace BrisaTec.Ccg
 			{
 				State = EState.Loading;
 				bundledResourceDictionary.Clear();
+				sceneAssetLookup.Clear();
+				foreach (LoadedAssetBundle registeredBundle in loadedAssetBundles.Values)
+				{
+					if (registeredBundle.assetBundle != null)
+					{
+						addAssetsToDictionaries(registeredBundle.assetBundle);
+					}
+				}
 				if (UseAssetBundles)
 				{
 					XResult<AssetBundle> manifestLoadResult = XResult<AssetBundle>.FromError("InternalError");
@@ -179,6 +187,11 @@ namespace BrisaTec.Ccg
 						while (enumerator.MoveNext())
 						{
 							string current = enumerator.Current;
+							if (loadedAssetBundles.ContainsKey(current))
+							{
+								numLoadedBundles++;
+								continue;
+							}
 							XResult result = XResult.FromError("InternalError");
 							yield return LoadAssetBundleAsync(current, delegate(XResult r)
 							{
@@ -279,6 +292,13 @@ namespace BrisaTec.Ccg
 					}
 				}
 				bundledResourceDictionary.RemoveAll(list);
+				if (value.assetBundle.isStreamedSceneAssetBundle)
+				{
+					foreach (string scenePath in value.assetBundle.GetAllScenePaths())
+					{
+						sceneAssetLookup.Remove(Path.GetFileNameWithoutExtension(scenePath));
+					}
+				}
 				// Unloading with true also destroys objects already loaded from this bundle, so
 				// earlier Load results stop being valid.
 				value.assetBundle.Unload(unloadAllLoadedObjects: true);
