@@ -45,8 +45,9 @@ namespace BrisaTec.Ccg
           // stay unchanged.
           if (respectWarded && creature.HasEffectFlag(CardEffectFlag.Warded))
           {
-            // Runs even during a dry run, since it is not gated on perform.
-            creature.WardEffect(context.sgame);
+            // Runs only when perform is true, never during a dry run.
+            if (perform)
+              creature.WardEffect(context.sgame);
             result.Warded = true;
           }
           else
