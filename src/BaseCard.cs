@@ -1120,22 +1120,24 @@ namespace BrisaTec.Ccg
 			if(text != null)
 			{
 				MeshRenderer meshRenderer = text.gameObject.GetComponent<MeshRenderer>();
-				if(XDebug.Verify(meshRenderer != null && meshRenderer.materials != null && meshRenderer.materials.Length > 0))
+				if(XDebug.Verify(meshRenderer != null && meshRenderer.sharedMaterials != null && meshRenderer.sharedMaterials.Length > 0))
 				{
+					Material[] sharedMaterials = meshRenderer.sharedMaterials;
 					if(cardData.type == CardType.Wild)
 					{
 						if(XDebug.Verify(GameDatabase.UiData.CardTextMaterialInverse != null))
 						{
-							meshRenderer.materials[0] = GameDatabase.UiData.CardTextMaterialInverse;
+							sharedMaterials[0] = GameDatabase.UiData.CardTextMaterialInverse;
 						}
 					}
 					else
 					{
 						if(XDebug.Verify(GameDatabase.UiData.CardTextMaterialDefault != null))
 						{
-							meshRenderer.materials[0] = GameDatabase.UiData.CardTextMaterialDefault;
+							sharedMaterials[0] = GameDatabase.UiData.CardTextMaterialDefault;
 						}
 					}
+					meshRenderer.sharedMaterials = sharedMaterials;
 				}
 
 				float areaHeight = cardTextData.CardTextAreaHeight;
