@@ -404,7 +404,7 @@ namespace BrisaTec.Ccg {
 		public void SetupNewVfx() {
 			if(IsNew) {
 				// Spawned once, and only when the container provides a prefab.
-				if(newVfx == null && container.NewCardVfx != null) {
+				if(newVfx == null && container != null && container.NewCardVfx != null) {
 					newVfx						= UnityEngine.Object.Instantiate<ParticleSystem>(container.NewCardVfx, transform);
 					newVfx.transform.localPosition= Vector3.zero;
 					newVfx.gameObject				.SetActive(true);
