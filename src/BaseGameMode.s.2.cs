@@ -38,14 +38,14 @@ namespace BrisaTec.Ccg {
 			Deck mobDeck = null;
 			int cnt = 0;
 			// Empty or null decks are skipped. The first valid deck is always taken. Each later
-			// valid deck replaces it when GenerateInt(cnt) returns 0, where cnt is the number of
+			// valid deck replaces it when GenerateInt(cnt + 1) returns 0, where cnt is the number of
 			// valid decks seen before it.
 			for (int i = 0, len = playerSaveData.decks.Count; i < len; ++i) {
 				Deck deck = playerSaveData.decks[i];
 				if (deck == null || deck.Count <= 0)
 					continue;
 
-				if (mobDeck == null || rng.GenerateInt(cnt) == 0) {
+				if (mobDeck == null || rng.GenerateInt(cnt + 1) == 0) {
 					mobDeck = deck;
 				}
 				++cnt;
