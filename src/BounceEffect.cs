@@ -346,9 +346,14 @@ namespace BrisaTec.Ccg
 
             // Failure here is seen only through Success, because CantTarget, Destroyed and errors
             // all leave Success unset.
+            bool succeededBefore = result.Success;
+            result.Success = false;
             removeCardFromSource( ref context, scard, ability, effectIndex, perform, ref result );
             if( !result.Success )
+            {
+                result.Success = succeededBefore;
                 return;
+            }
 
             sendCardToDestination( ref context, scard, destination, ability, effectIndex, perform, ref result );
         }
@@ -385,7 +390,10 @@ namespace BrisaTec.Ccg
             if ( ability != null && ability.Data != null && ability.Data.targetFlags.HasAnyFlags(TargetFlagPreset.CardsInGraveyard) )
             {
                 if( !powner.graveyard.Contains( scard ) )
+                {
                     result.SetError( "simulate BounceEffect: card not in graveyard" );
+                    return;
+                }
                 removeFromGraveyard( ref context, ref ability, scard, powner, perform, ref result );
             }
             else if ( powner.hand.Contains( scard ) )
