@@ -39,7 +39,7 @@ public class Graph : MonoBehaviour {
     var indices = new int[segmentCount * 6];
 
     float segmentWidth = 1.0f / segmentCount;
-    float range = rangeMax - rangeMin;
+    float range = rangeMax > rangeMin ? rangeMax - rangeMin : 1f;
 
     for (int sample = 0; sample < data.Length; sample++) {
       float x = segmentWidth * sample;
