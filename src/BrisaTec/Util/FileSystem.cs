@@ -127,12 +127,11 @@ namespace BrisaTec.Util
 		}
 
 		/// <summary>
-		/// The check looks at the parent of the given path, but the listing is of the path itself,
-		/// so it still throws if that folder does not exist.
+		/// Lists the files in the given folder; returns an empty array if that folder does not exist.
 		/// </summary>
 		public static string[] GetFilesInDirectory(string filepath)
 		{
-			if (DirectoryExists(GetDirectoryFromFilePath(filepath)))
+			if (DirectoryExists(filepath))
 			{
 				return Directory.GetFiles(filepath);
 			}
