@@ -214,7 +214,7 @@ namespace BrisaTec.Util {
                         if (setter != null) {
                             try {
                                 setter.Invoke(currentObj, new[] {listIndex, convertedNewValue});
-                            } catch (IndexOutOfRangeException) {
+                            } catch (TargetInvocationException e) when (e.InnerException is ArgumentOutOfRangeException || e.InnerException is IndexOutOfRangeException) {
                                 log.LogWarning("IndexOutOfRangeException in setting " + Path + ".");
                             }
                         }
@@ -252,7 +252,7 @@ namespace BrisaTec.Util {
                 if (getter != null) {
                     try {
                         subitem = getter.Invoke(currentObj, new object[] {listIndex});
-                    } catch (IndexOutOfRangeException) {
+                    } catch (TargetInvocationException e) when (e.InnerException is ArgumentOutOfRangeException || e.InnerException is IndexOutOfRangeException) {
                         return "IndexOutOfRangeException in getting " + PathTokensUpToIndex(pathTokens, pathTokenIndex) + ".";
                     }
                 }
