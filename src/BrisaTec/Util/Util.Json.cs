@@ -77,7 +77,7 @@ namespace BrisaTec.Util
             {
                 this.options = _options;
                 if (options.maxlen > 0 && options.maxlen < Int32.MaxValue)
-                    this.strb = new StringBuilder(DefaultCapacity, options.maxlen);
+                    this.strb = new StringBuilder(Math.Min(DefaultCapacity, options.maxlen), options.maxlen);
                 else
                     this.strb = new StringBuilder(DefaultCapacity);
                 if (store != null && store.Count > 0)
@@ -263,7 +263,7 @@ namespace BrisaTec.Util
             var context = new ReadContext(jsonStr, offset, new Options(flags, Int32.MaxValue));
             object objValue;
             var isok = parseObjectInitial(context, typeof(T), out objValue);
-            value = (T)objValue;
+            value = objValue is T ? (T)objValue : default(T);
             error = context.error;
             offset = context.pos;
             return isok;
@@ -1385,12 +1385,14 @@ namespace BrisaTec.Util
 
             if (String.Compare("0x", 0, str, 0, 2, true) == 0)
             {
-                if (!Double.TryParse(str.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out value))
+                ulong hexVal;
+                if (!UInt64.TryParse(str.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out hexVal))
                 {
                     context.error = string.Format("Expected hexadecimal floating-point value  {0}.", JsonUtil.GetErrorLine(context));
                     XDebug.LogWarning(context.error);
                     return false;
                 }
+                value = hexVal;
             }
             else
             {
