@@ -108,13 +108,17 @@ namespace BrisaTec.Util {
 		/// </summary>
 		public virtual void Hide(Action onEndAction, float fadeTime) {
 			XPanelFade fader = GetComponent<XPanelFade>();
+			bool hideNow = XMath.Approximately(fadeTime, 0);
 			if (fader != null)
-				fader.FadeTo(0f, 1f, fadeTime, onEndAction);
+				fader.FadeTo(0f, 1f, fadeTime, hideNow ? null : onEndAction);
 
-			if (XMath.Approximately(fadeTime, 0)) {
+			if (hideNow) {
 				MonoBehaviourUtil.SafeStopCoroutine(this, ref delayedHideCoroutine);
 				gameObject.SetActive(false);
+				onEndAction?.Invoke();
 			}
+			else if (fader == null)
+				onEndAction?.Invoke();
 		}
 		public void HideAfterDelay(float delay) {
 			MonoBehaviourUtil.SafeStartSingleCoroutine(this, ref delayedHideCoroutine, delayedHide(delay));
