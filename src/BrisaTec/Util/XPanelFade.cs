@@ -67,8 +67,9 @@ namespace BrisaTec.Util {
 
 		void doEndAction() {
 			if (endAction != null) {
-				endAction();
+				System.Action action = endAction;
 				endAction = null;
+				action();
 			}
 		}
 
