@@ -400,7 +400,7 @@ public class Card : BaseCard, ISettingsChangeHandler {
                     for (int i = 0; i < team.lanes.Count; ++i) {
                         if (!validLane) {
                             SCreature creature = team.GetCreatureFromLane(i);
-                            if (creature == null || !scard.CanClobber(creature)) {
+                            if (creature == null || scard.CanClobber(creature)) {
                                 validLane = true;
                             }
                         }
