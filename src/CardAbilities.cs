@@ -201,11 +201,11 @@ public class CardAbilities
 
 			if (cost.costDiscardCards > 0) {
 				string s = Localization.Get((cost.costDiscardCards == 1) ? "Discard1Desc" : "DiscardNDesc");
-				// The comma is only added after glyph costs; when several text costs follow a free
-				// cost they are joined with no separator.
+				// The comma is added after any glyph or text cost written before this one.
 				if (!isFree)
 					strb2.Append(", ");
 				strb2.AppendFormat(s, cost.costDiscardCards);
+				isFree = false;
 			}
 
 			if (cost.costSacrificeGem > 0) {
@@ -213,6 +213,7 @@ public class CardAbilities
 				if (!isFree)
 					strb2.Append(", ");
 				strb2.AppendFormat(s, cost.costSacrificeGem);
+				isFree = false;
 			}
 			
 			if (cost.costCreatureLife > 0) {
@@ -220,6 +221,7 @@ public class CardAbilities
 				if (!isFree)
 					strb2.Append(", ");
 				strb2.AppendFormat(s, cost.costCreatureLife);
+				isFree = false;
 			}
 
 			if (cost.costPlayerLife > 0) {
@@ -227,18 +229,21 @@ public class CardAbilities
 				if (!isFree)
 					strb2.Append(", ");
 				strb2.AppendFormat(s, cost.costPlayerLife);
+				isFree = false;
 			}
 
 			if (cost.costSacrificeSelf) {
 				if (!isFree)
 					strb2.Append(", ");
 				strb2.AppendFormat(Localization.Get("SacrificeSelf"));
+				isFree = false;
 			}
 
 			if (cost.costSacrificeCreature > 0) {
 				if (!isFree)
 					strb2.Append(", ");
 				strb2.AppendFormat(Localization.Get((cost.costSacrificeCreature == 1) ? "SacACreature" : "SacNCreatures"), cost.costSacrificeCreature);
+				isFree = false;
 			}
 
 		}
