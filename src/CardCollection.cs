@@ -255,8 +255,8 @@ namespace BrisaTec.Ccg
 
 		public void Clear()
 		{
-			// Throws if Cards was never created; IsNew and Ops are left as they are.
-			Cards.Clear();
+			// Does nothing to Cards if it was never created; IsNew and Ops are left as they are.
+			Cards?.Clear();
 			count = 0;
 		}
 		
@@ -271,7 +271,7 @@ namespace BrisaTec.Ccg
 			var lookup = MTSingleton<CardDatabase>.Instance.VariantLookup;
 
 			XDebug.Verify(lookup != null);
-			if (lookup == null) return retval;
+			if (lookup == null || Cards == null) return retval;
 
 			// Only visible cards with a type below Champion count toward set completion.
 			foreach (var ( cardguid, carddata) in Cards)
@@ -288,7 +288,7 @@ namespace BrisaTec.Ccg
 
 					// note the table does not consider goldenz for resource cards, so this ugly logic is here
 					// to properly account for these cases
-					if (cardguid != gguid)
+					if (cardguid != baseguid)
 					{
 						var reg = lookupVariant();
 						var gold = reg != GUID.Invalid ? reg : baseguid;
@@ -296,8 +296,9 @@ namespace BrisaTec.Ccg
 						gguid = gold;
 					}
 
-					// Dictionary.Add throws if two owned cards map to the same guid.
-					ubercards.Add(gguid, num); // will break if dupe key
+					// Owned cards that map to the same guid are summed together.
+					ubercards.TryGetValue(gguid, out var prevnum);
+					ubercards[gguid] = prevnum + num;
 	
 					GUID lookupVariant()
 					{
@@ -452,9 +453,8 @@ namespace BrisaTec.Ccg
 			
 			if (current < num)
 			{
-				// AddCard rejects differences above 4, so a large increase adds nothing while
-				// still returning true.
-				AddCard(cardguid, num - current);
+				// Adds the whole difference, with no per-call limit.
+				addCardInternal(cardguid, num - current);
 			}
 			else
 			{
