@@ -211,6 +211,7 @@ namespace BrisaTec.Ccg
 				base.Update();
 
 				handleKeyboardInput();
+				handleJoystickInput();
 				handleMouseInput();
 			}
 		}
