@@ -267,7 +267,7 @@ namespace BrisaTec.Ccg
             return cardGuid;
         }
         /// <summary>
-        /// Fuzzy match against English names, skipping hidden, vanity and unnamed cards. A card is
+        /// Fuzzy match against English names, skipping hidden, vanity, variant and unnamed cards. A card is
         /// returned only when its MatchI score beats 3 and no other card ties it. For example,
         /// scores 4, 7, 7 give GUID.Invalid, while 4, 7 give the second card.
         /// </summary>
@@ -281,7 +281,7 @@ namespace BrisaTec.Ccg
             foreach (var pair in byguid)
             {
                 CardData data = pair.Value;
-                if (data.Hide || data.IsVanity || string.IsNullOrEmpty(data.name))
+                if (data.Hide || data.IsVanity || data.guid != data.baseGuid || string.IsNullOrEmpty(data.name))
                     continue;
                 string nameEnglish = Localization.Get("English_US", data.name);
                 if (string.IsNullOrEmpty(nameEnglish))
