@@ -52,8 +52,8 @@ public class CardHistogram : MonoBehaviour
   }
 
   /// <summary>
-  /// ArtifactBar is not yielded here, so it gets no OnMaxValueChanged call and keeps its old
-  /// segment heights when the shared maximum grows.
+  /// Every bar, ArtifactBar included, is yielded here, so each gets OnMaxValueChanged and
+  /// re-sizes its segments when the shared maximum grows.
   /// </summary>
   private IEnumerable<CardHistogramBar> Bars {
     get {
@@ -63,6 +63,7 @@ public class CardHistogram : MonoBehaviour
       yield return CreatureBar;
       yield return SpellBar;
       yield return EnchantmentBar;
+      yield return ArtifactBar;
       yield return TotalsBar;
     }
   }
