@@ -46,9 +46,7 @@ public class CardHistogramCostCurve : MonoBehaviour {
       }
     }
 
-    if (!hasCards) {
-      BrisaTec.Util.MonoBehaviourUtil.SetGameObjectActive(gameObject, false);
-    }
+    BrisaTec.Util.MonoBehaviourUtil.SetGameObjectActive(gameObject, hasCards);
     return hasCards;
   }
 }
