@@ -69,6 +69,9 @@ public class CardHistogramCostCurveBar : MonoBehaviour
         increment((ManaType)i, (costsCount > 0 ? 1.0f / costsCount : 1.0f) * count);
       }
     }
+    if (costsCount == 0 && cardData.GetCost((int)ManaType.Clear) > 0) {
+      increment(ManaType.Clear, count);
+    }
 
     UpdatePositions();
   }
