@@ -39,13 +39,14 @@ namespace BrisaTec.Ccg
         {
             if (ColorLookup == null)
             {
-                // Only four of the five slots are filled; the fifth stays default Color,
-                // transparent black.
+                // Four slots have their own colour; the fifth uses the same white as the
+                // out-of-range fallback.
                 ColorLookup = new Color[5];
                 ColorLookup[0] = mc(0xffd8a1);
                 ColorLookup[1] = mc(0xc5acd3);
                 ColorLookup[2] = mc(0xd5e6af);
                 ColorLookup[3] = mc(0xabb7dd);
+                ColorLookup[4] = Color.white;
             }
         }
 
