@@ -1312,7 +1312,8 @@ namespace BrisaTec.Ccg
 			}
 			index -= pathCardCount;
 			float num2 = ((pathCardCount > 0 && pathslugcell.x > 0f) ? ((float)(pathslugborder.Left + pathslugborder.Right) + (float)pathCardCount * pathslugcell.x) : 0f);
-			return new Vector3(num2 + (float)slugborder.Left + slugcell.x * ((float)(index / SlugRows) + 0.5f), contentrect.height - (float)slugborder.Top - slugcell.y * ((float)(index % SlugRows) + 0.5f));
+			int slugRows = ((SlugRows > 0) ? SlugRows : int.MaxValue);
+			return new Vector3(num2 + (float)slugborder.Left + slugcell.x * ((float)(index / slugRows) + 0.5f), contentrect.height - (float)slugborder.Top - slugcell.y * ((float)(index % slugRows) + 0.5f));
 		}
 
 		private void positionSlug(BaseCardSlug slug, int index)
