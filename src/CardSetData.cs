@@ -53,7 +53,7 @@ namespace BrisaTec.Ccg
                     }
                     CultureInfo cultureInfo = CultureInfo.InvariantCulture;
                     // Times are read as UTC; "2020-01-02T03:04:05" is taken as that UTC instant.
-                    const DateTimeStyles dateTimeStyles = DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeUniversal;
+                    const DateTimeStyles dateTimeStyles = DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal;
                     const string dateFormat = "yyyy-MM-ddTHH:mm:ss";
 
                     string notBeforeToken = toks[1].Trim();
