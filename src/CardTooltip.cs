@@ -192,9 +192,9 @@ namespace BrisaTec.Ccg {
     }
 
     static public IEnumerator renderCard(UnityEngine.UI.RawImage image, BaseCard card, Action<Texture> callback = null) {
-      // FaceImposter is checked here and again after the frame wait, since it may not exist during
+      // FaceImposter is checked only after the frame wait, since it may not exist during
       // a scene's first frame.
-      if (!XDebug.Verify(card != null && card.FaceImposter != null)) yield break;
+      if (!XDebug.Verify(card != null)) yield break;
       // If we call this during the first frame of a scene, FaceImposter will have not been set up yet.
       yield return new WaitForEndOfFrame();
 
