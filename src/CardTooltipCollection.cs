@@ -1088,9 +1088,9 @@ namespace BrisaTec.Ccg
 
 				// Correct for any anchor shift after the sizing operation above.
 				rectTransform.localPosition = positionHint.tooltipPos;
-				// Stores the top edge of the hinted panel: centre plus half the scaled anchored
+				// Stores the top edge of the hinted panel: centre plus half the scaled rect
 				// height. resize() measures from this value.
-				this.anchorY = positionHint.tooltipPos.y + positionHint.anchoredHeight * positionHint.tooltipScale / 2;
+				this.anchorY = positionHint.tooltipPos.y + rectTransform.rect.height * positionHint.tooltipScale / 2;
 
 				return positionHint.tooltipPos;
 			}
