@@ -123,10 +123,9 @@ public class CardTracker : XPanel {
 
 	public void InitLibrary(int playerIndex, List<SLibCard> library, List<CardCount> deck) {
 		foreach (var card in library) {
-			// The first card that fails the filter stops the whole loop, so every later card in
-			// the list is skipped too, not just that one.
+			// A card that fails the filter is skipped; later cards in the list are still checked.
 			if (!shouldTrackCard(playerIndex, card.iid, card.Guid, 0, TrackedZone.Library))
-				return;
+				continue;
 			CardStatus foo;
 			if (!XDebug.Verify(!data.TryGetValue(card.iid, out foo)))
 				continue;
