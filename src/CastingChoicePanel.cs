@@ -41,6 +41,7 @@ namespace BrisaTec.Ccg
 			}
 
 			initLookup();
+			Title.text = title;
 			this.callback = callback;
 
 			CastingChoiceButton[] buttons = ButtonsPanel.GetComponentsInChildren<CastingChoiceButton>();
