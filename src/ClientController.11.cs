@@ -650,9 +650,9 @@ namespace BrisaTec.Ccg
           DailyMissionData data = DailyMissionDatabase.Instance.Get(dailyMissionGuid);
           dailyMission.CurrentValue += incrementAmount;
 
-          // Completion requires strictly passing the threshold, and once complete a mission stays
+          // Completion requires reaching the threshold, and once complete a mission stays
           // complete.
-          if (dailyMission.IsComplete == false && dailyMission.CurrentValue > data.Threshold)
+          if (dailyMission.IsComplete == false && dailyMission.CurrentValue >= data.Threshold)
           {
             dailyMission.IsComplete = true;
           }
