@@ -814,7 +814,7 @@ namespace BrisaTec.Ccg
 				return;
 			}
 
-            getDeckListAndDo(() => {
+            if (!getDeckListAndDo(() => {
                 if (Log.Verify(HasDecklist))
                 {
                     retrieveDeckHasDecklist( deckId, onRetrieveDeck );
@@ -823,7 +823,10 @@ namespace BrisaTec.Ccg
 				{
                     onRetrieveDeck?.Invoke(false);
 				}
-			});
+			}))
+			{
+                onRetrieveDeck?.Invoke(false);
+			}
 		}
 	}
 }
