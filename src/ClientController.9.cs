@@ -679,6 +679,7 @@ public partial class ClientController : GlobalSingleton<ClientController>
 		// elapsed, 30 is drained before this event's cost is added; the total is floored at 0.
 		var elapsed = Time.unscaledTime - lastGameEventThrottle;
 		currentGameEventThrottle = XMath.Max(0, currentGameEventThrottle - elapsed * GameSettings.ClientEventThrottle / 60f);
+		lastGameEventThrottle = Time.unscaledTime;
 		currentGameEventThrottle += gameEvent.ThrottleCost;
 
 		// Throttle event if enough messages are sent too quickly
