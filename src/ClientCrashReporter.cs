@@ -113,6 +113,9 @@ namespace BrisaTec.Ccg {
             // are skipped. Reporting them would loop back into this handler.
             if (string.IsNullOrEmpty(message) || message.StartsWith("+ClientCrashReporter")) return;
 
+            // Blacklisted messages are filtered before the limit check so they use up no slots.
+            if (MessageBlackList.Any(s => message.Contains(s))) return;
+
             // avoid int overflow
             if (type == LogType.Exception || type == LogType.Error) {
                 // The counters stop at their limit instead of growing without bound. Once 3 errors
@@ -132,8 +135,7 @@ namespace BrisaTec.Ccg {
 
             //if this message is known to be something we dont want to include, dont report it.
             foreach (var s in MessageBlackList) {
-                // The limit check runs before this filter, so a blacklisted message still uses up
-                // one of the limited slots.
+                // Blacklisted messages were already filtered before the limit check above.
                 if (message.Contains(s)) return;
             }
             
