@@ -163,7 +163,7 @@ namespace BrisaTec.Ccg
 			// A first sighting inserts the entry directly, with no comparison against older data.
 			if (!this.lookup.ContainsKey(id))
 			{
-				this.lookup.Add(id, new Node(id, name, pic, matchType, gameId, 0, dateTime));
+				this.lookup.Add(id, new Node(id, name, pic, matchType, gameId, seq != long.MaxValue ? seq : 0, dateTime));
 				return;
 			}
 
