@@ -155,6 +155,7 @@ namespace BrisaTec.Ccg
     {
       // Subtraction compares correctly only while the difference of two thresholds fits in an int.
       // Thresholds near int.MinValue or int.MaxValue would wrap and sort wrongly.
+      if (a == null || b == null) return (a == null ? 0 : 1) - (b == null ? 0 : 1);
       return a.MinDamageThreshold - b.MinDamageThreshold;
     }
 
