@@ -8,7 +8,7 @@ namespace BrisaTec.Ccg
 	{
 		/// <summary>
 		/// Returns whether the band is showing; params are applied to an existing instance before
-		/// it is shown, or to a new one once it exists.
+		/// it is shown, or held for a new one until it shows.
 		/// </summary>
 		public static bool InstantiateAndShow(CommunityBandPanel prefab, Transform parent, object panelParams, bool pushed, bool immediate = false)
 		{
@@ -20,14 +20,16 @@ namespace BrisaTec.Ccg
 			}
 
 			// if not shown, instantiate it
+			// Params are held until the new instance shows, because instance is null until then.
+			pendingParams = panelParams as CommunityPanelParams;
 			if (InstantiateAndShow(EPanel.Community, prefab, parent, pushed, immediate))
 			{
-				// Params are set only after instantiation, because instance is null until then.
-				XBandPanel<CommunityBandPanel>.instance.panelParams = panelParams as CommunityPanelParams;
+				pendingParams = null;
 				return true;
 			}
 
 			// failed
+			pendingParams = null;
 			return false;
 		}
 
@@ -38,7 +40,8 @@ namespace BrisaTec.Ccg
 			// instantiate community panel
 			if (XDebug.Verify(Container != null && CommunityPanelPrefab != null))
 			{
-				CommunityPanel.Show(CommunityPanelPrefab, Container, panelParams);
+				CommunityPanel.Show(CommunityPanelPrefab, Container, panelParams ?? pendingParams);
+				pendingParams = null;
 				// Params are used once; later Shows without new params pass null to
 				// CommunityPanel.
 				panelParams = null;
@@ -70,5 +73,6 @@ namespace BrisaTec.Ccg
 		public SocialLogPanel SocialLogPrefab;
 
 		CommunityPanelParams panelParams;
+		static CommunityPanelParams pendingParams;
 	}
 }
