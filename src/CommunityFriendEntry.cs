@@ -23,13 +23,17 @@ namespace BrisaTec.Ccg
 			}
 			if (XDebug.Verify(Portrait != null))
 			{
-				// With an invalid pic the portrait keeps whatever texture it already had.
+				// With an invalid pic the portrait is cleared rather than keeping the previous entry's texture.
 				if (csf.Pic != GUID.Invalid)
 				{
 					if (CardUtil.LoadTexture(csf.Pic) is var tex && XDebug.Verify(tex != null))
 					{
 						Portrait.texture = tex;
 					}
+				}
+				else
+				{
+					Portrait.texture = null;
 				}
 			}
 			if (XDebug.Verify(Guild != null))
