@@ -183,6 +183,7 @@ namespace BrisaTec.Ccg
                 }
 
                 Instance = UnityEngine.Object.Instantiate(prefab, parent, false);
+                Instance.panelParams = panelParams;
                 Instance.SetActive(true);
                 // initialize must run before the first setup, because setup indexes into the tabs
                 // list that initialize fills.
@@ -195,6 +196,7 @@ namespace BrisaTec.Ccg
             }
             else
             {
+                Instance.panelParams = panelParams;
                 Instance.SetActive(true);
                 Instance.setup();
                 Instance.CanvasGroupLerpToggle.IsOn = true;
