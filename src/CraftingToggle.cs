@@ -54,7 +54,7 @@ namespace BrisaTec.Ccg {
 		protected override void Start()
         {
             // Instant so the first frame shows the saved state with no fade and no lag behind it.
-            playEffect(true);
+            playEffect(true, false);
         }
 
 		protected override void OnEnable()
@@ -62,7 +62,7 @@ namespace BrisaTec.Ccg {
 			base.OnEnable();
 			// Re-applies visuals without a fade, since a disabled object may have missed state
 			// changes.
-			playEffect(true);
+			playEffect(true, false);
 		}
 
 		protected override void OnDisable()
@@ -154,9 +154,14 @@ namespace BrisaTec.Ccg {
 
         private void playEffect(bool instant)
         {
-			playEffect(BackgroundNone, ToggleNoneSound, m_state == CraftingToggleState.None, instant);
-			playEffect(BackgroundUnmake, ToggleUnmakeSound, m_state == CraftingToggleState.Unmake, instant);
-			playEffect(BackgroundMake, ToggleMakeSound, m_state == CraftingToggleState.Make, instant);
+			playEffect(instant, true);
+		}
+
+        private void playEffect(bool instant, bool playSound)
+        {
+			playEffect(BackgroundNone, playSound ? ToggleNoneSound : null, m_state == CraftingToggleState.None, instant);
+			playEffect(BackgroundUnmake, playSound ? ToggleUnmakeSound : null, m_state == CraftingToggleState.Unmake, instant);
+			playEffect(BackgroundMake, playSound ? ToggleMakeSound : null, m_state == CraftingToggleState.Make, instant);
 
 			// Symbols are only touched when both exist, because each state turns one off while
 			// using the other.
