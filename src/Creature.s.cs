@@ -799,7 +799,7 @@ namespace BrisaTec.Ccg {
                 // just silly, because that limits the results to just the activating player.
                 foreach (var player in sgame.players)
                 {
-                    if (CanBeControlledBy(sgame, player.Index) && CanActivateAbility(sgame, player, ab, abilityIndex, false))
+                    if (CanBeControlledBy(sgame, player.Index) && CanActivateAbility(sgame, player, ab, abilityIndex, requireTarget))
                     {
                         // If onlyLocallyRevealedAbilities is true, then we'll
                         // only return true if the ability is revealed to the local player.
