@@ -185,9 +185,21 @@ namespace BrisaTec.Ccg
             // Without an XPanelFade the panel is deactivated at once; otherwise only when the
             // fade-out completes.
             if (fade == null)
+            {
+                hideSubPanels();
                 MonoBehaviourUtil.SetGameObjectActive(this, false);
+            }
             else
-                fade.FadeTo(0f, 1f, DefaultFade, () => MonoBehaviourUtil.SetGameObjectActive(this, false));
+                fade.FadeTo(0f, 1f, DefaultFade, () => { hideSubPanels(); MonoBehaviourUtil.SetGameObjectActive(this, false); });
+        }
+
+        private void hideSubPanels()
+        {
+            if (Pages == null)
+                return;
+            foreach (var page in Pages)
+                if (page.SubPanel != null)
+                    page.SubPanel.SetActive(false);
         }
 
     }
