@@ -229,6 +229,11 @@ namespace BrisaTec.Ccg
                     
                     state.Nodes.Add(nodeState);
                 }
+                else
+                {
+                    // Keeps node positions aligned with the layout so connection ids still match.
+                    state.Nodes.Add(new CrucibleNodeState(tile.TileGuid, GUID.Invalid, GUID.Invalid, 0UL));
+                }
             }
             
             return state;
