@@ -35,7 +35,7 @@ namespace BrisaTec.Ccg{
 			if(trackPointerPosition){
 				var pointerIntercept = GetPointerIntercept();
 				var lastIntAngle = Mathf.Atan2(lastPointerIntercept.z, lastPointerIntercept.x);
-				var sign = Mathf.Sign(Mathf.Atan2(pointerIntercept.z, pointerIntercept.x) - lastIntAngle);
+				var sign = Mathf.Sign(Mathf.DeltaAngle(lastIntAngle * Mathf.Rad2Deg, Mathf.Atan2(pointerIntercept.z, pointerIntercept.x) * Mathf.Rad2Deg));
 				var frameDeltaAngle = Vector3.Angle(lastPointerIntercept, pointerIntercept) * sign;
 				var distance = pointerIntercept.magnitude;
 				// Zero at the min distance, one when distance exceeds it by the max. Values
