@@ -98,6 +98,14 @@ namespace BrisaTec.Ccg
                         itemInstance = Instantiate(GameDatabase.Instance.prefabs.CrucibleChestRewardCorePack, instanceTarget, false);
                     }
 
+                    if (itemInstance == null)
+                    {
+                        Destroy(rewardWrapper.gameObject);
+                        rewardWrapper = null;
+                        animatingItem = false;
+                        return;
+                    }
+
                     rewardWrapper.Initialize(
                         itemInstance.transform,
                         itemText,
