@@ -107,7 +107,7 @@ namespace BrisaTec.Ccg
                 {
                     // An empty localization result falls back to the generic unknown-location key,
                     // and the mob name below does the same with its own key.
-                    string location = Localization.Get(tileData.Name);
+                    string location = tileData != null ? Localization.Get(tileData.Name) : null;
                     if (string.IsNullOrEmpty(location))
                     {
                         location = Localization.Get("Crucible_UnknownLocation");
