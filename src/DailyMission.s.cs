@@ -189,8 +189,11 @@ namespace BrisaTec.Ccg
 				foreach (var newMission in message.Missions)
 				{
 					DailyMissionData dailyMissionData = MTSingleton<DailyMissionDatabase>.Instance.Get(newMission.Guid, "");
-					// A GUID missing from the database returns null here, which would throw on
-					// Type.
+					// A GUID missing from the database returns null here and is skipped.
+					if (dailyMissionData == null)
+					{
+						continue;
+					}
 					if (dailyMissionData.Type == DailyMissionType.Daily)
 					{
 						// A new daily mission fills the first blank slot. With no blank slot it is
