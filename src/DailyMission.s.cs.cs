@@ -521,6 +521,10 @@ namespace BrisaTec.Ccg
 			for (int ii = 0; ii < missionsToRefresh; ++ii)
 			{
 				var newMission = AddDailyMission(playerData.Level);
+				if (newMission == null)
+				{
+					break;
+				}
 				result.Add(newMission.SerializeForClient());
 				SMetrics.Instance.BeginWrite(new SMetricsDailyMissionAdd(playerData.AccountId, newMission.Guid));
 			}
@@ -774,6 +778,8 @@ namespace BrisaTec.Ccg
 			result.LastDailyMissionRefresh = State.LastDailyMissionRefresh;
 			result.LastReroll = State.LastReroll;
 			result.RollSeed = State.RollSeed;
+			result.EliteLevel = State.EliteLevel;
+			result.LastEliteMission = State.LastEliteMission;
 
 			return result;
 		}
@@ -854,10 +860,9 @@ namespace BrisaTec.Ccg
 			var oldInComplete = IsComplete;
 
 			CurrentValue = value;
-			// Progress is not capped at Threshold. The completion event fires on every update that
-			// ends at or above the threshold, including updates after the mission is already
-			// complete.
-			if (CurrentValue >= Data.Threshold)
+			// Progress is not capped at Threshold. The completion event fires only on the update
+			// that first brings the mission to or above the threshold.
+			if (CurrentValue >= Data.Threshold && !oldInComplete)
 			{
 				// Mission completes
 				IsComplete = true;
