@@ -337,6 +337,7 @@ namespace BrisaTec.Ccg
             TimeSpan refreshTimerThreshold = TimeSpan.FromSeconds(5.0);
 
             var collection = ClientController.Instance.DailyMissionCollection;
+            if (collection == null) return;
 
             // Request fresh missions only when a slot has an invalid guid and the collection
             // predates the last rewards refresh. nextDailyMissionRequestTime holds the time of the
