@@ -41,7 +41,7 @@ namespace BrisaTec.Ccg
 
                         // 'flags' was unused for a long time and was removed some time before version 1.
                         // Remove this key from any save files that include it.
-                        if (!XDebug.Verify(data.Remove("flags")))
+                        if (data.ContainsKey("flags") && !XDebug.Verify(data.Remove("flags")))
                         {
                             return false;
                         }
