@@ -34,8 +34,7 @@ namespace BrisaTec.Ccg
         }
 
         /// <summary>
-        /// cardGuid is not copied here, so a clone carries whatever clone(this) leaves in it; the
-        /// checksum does not cover it either.
+        /// cardGuid is copied here along with the other fields; the checksum does not cover it.
         /// </summary>
         public override PhaseState Clone(SGame sgame)
         {
@@ -46,6 +45,7 @@ namespace BrisaTec.Ccg
             that.targetPlayerIndex  = targetPlayerIndex;
             that.targetPlayerIID    = targetPlayerIID;
 
+            that.cardGuid           = cardGuid;
             that.abilityGuid        = abilityGuid;
             that.count              = count;
 
@@ -114,7 +114,7 @@ namespace BrisaTec.Ccg
 
             // When the whole hand must go, every card is taken in hand order and the rng is not
             // consumed.
-            if (count == targetPlayer.HandCount)
+            if (count >= targetPlayer.HandCount)
             {
                 foreach (var hand in targetPlayer.hand)
                 {
@@ -130,7 +130,7 @@ namespace BrisaTec.Ccg
 
                 picker.AddRange(targetPlayer.hand);
 
-                // Assumes count does not exceed the hand size; nothing here checks it.
+                // count is below the hand size here, so the picker never runs empty.
                 for (int ii = 0; ii < count; ++ii)
                 {
                     var card = picker.PickAndRemove(sgame.rng);
