@@ -23,8 +23,9 @@ namespace BrisaTec.Ccg
                 const int version = 15;
                 if (dataVersion < version && targetVersion >= version)
                 {
-                    // Always overwrites "Round", even when the save already has it.
-                    data["Round"] = -1;
+                    // Defaults "Round" only when the save does not already have it.
+                    if (!data.ContainsKey("Round"))
+                        data["Round"] = -1;
                     dataVersion = version;
                 }
             }
