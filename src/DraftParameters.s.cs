@@ -241,14 +241,14 @@ namespace BrisaTec.Ccg
                             uint maxCount = pick.type < CardType.Path
                                 ? GameDatabase.GetMaxCountInDeckByRarity(pick.rarity)
                                 : 1;
-                            if (pickCount >= maxCount)
+                            if (pickCount >= maxCount && numAttempts <= MaxAttempts)
                             {
                                 numAttempts++;
                                 continue;
                             }
                         }
                         // After MaxAttempts (100) tries a duplicate is accepted so the loop ends.
-                        // A card at its deck limit still retries with no cap.
+                        // A card at its deck limit is also accepted once the cap is passed.
                         if (numAttempts > MaxAttempts || options.FindIndex((item) => item == pick) < 0)
                         {
                             options.Add(pick);
