@@ -308,10 +308,20 @@ namespace BrisaTec.Ccg
         return "invalid ShuffleHandCardsIntoLibrary action: missing target";
       }
 
+      if (action.targets.Length > phaseState.maxCount)
+      {
+        return "invalid ShuffleHandCardsIntoLibrary action: too many targets";
+      }
+
       var targetPlayer = sgame.GetPlayer(action.targets[0].PlayerIdx);
       if (targetPlayer == null)
       {
         return "invalid ShuffleHandCardsIntoLibrary action: null target player";
+      }
+
+      if (targetPlayer.Index != phaseState.targetPlayerIndex || targetPlayer.Iid != phaseState.targetPlayerIID)
+      {
+        return "invalid ShuffleHandCardsIntoLibrary action: target player does not match phase state";
       }
 
       // Every target must belong to the first target's player and still be found by that player.
