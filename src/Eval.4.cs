@@ -219,9 +219,11 @@ namespace BrisaTec.Ccg
 				if(XDebug.Verify(player != null)
 					&& scard != null)
 				{
-					// IndexOf gives -1 when the card is not in the graveyard; the loop bound then
-					// lets every card through, so an absent card yields the whole graveyard.
+					// IndexOf gives -1 when the card is not in the graveyard, so an absent card
+					// yields no cards.
 					var index = player.Graveyard.IndexOf(scard);
+					if(index < 0)
+						return new ISEntity[0];
 					return InternalEvaluate(player.Graveyard, index);
 				}
 			}
