@@ -517,12 +517,12 @@ namespace BrisaTec.Ccg {
 
     protected abstract TBase Aggregate(TBase b, TParam param);
     /// <summary>
-    /// Unlike the untyped base, a null list throws here, so the parameterless EvalMin and EvalMax
-    /// constructors fail.
+    /// Like the untyped base, a null list becomes empty, so the parameterless EvalMin and EvalMax
+    /// constructors succeed.
     /// </summary>
     public EvalReduceBase(IEval<TBase> subexpression0, IEnumerable<IEval<TParam>> subexpressions) {
       Subexpression0 = subexpression0;
-      Subexpressions = subexpressions.ToArray();
+      Subexpressions = subexpressions != null ? subexpressions.ToArray() : new IEval<TParam>[0];
     }
 
     public TriggerSet TriggerFlags {
