@@ -76,6 +76,7 @@ namespace BrisaTec.Ccg
 		private FindPlayerSource currentSource;
 		private FindPlayerEntry currentSelectedPlayer;
 		private string lastFilterText;
+		private int findPlayerRequestNumber;
 		private bool initialized;
 		
 		
@@ -457,6 +458,7 @@ namespace BrisaTec.Ccg
 		private void doRefreshData(string filterText)
 		{
 			lastFilterText = filterText;
+			int requestNumber = findPlayerRequestNumber;
 			ClientSocial social = GlobalSingleton<ClientController>.Instance.Social;
 			
 			if (social != null)
@@ -475,7 +477,8 @@ namespace BrisaTec.Ccg
 						setStatusText(Localization.Get("FindPlayerStatusPending"));
 						
 						ulong responseId = GlobalSingleton<ClientController>.Instance.RegisterMessageHandler(this, (NetMessage untypedResponse, ResponseTable.CallbackContext callbackContext) => {
-							onFindPlayerResponse(untypedResponse);
+							if (requestNumber == findPlayerRequestNumber)
+								onFindPlayerResponse(untypedResponse);
 						});
 						
 						GlobalSingleton<ClientController>.Instance.Send(new SocialFindPlayer_ClFe(
@@ -496,7 +499,8 @@ namespace BrisaTec.Ccg
 						setStatusText(Localization.Get("FindPlayerStatusPending"));
 
 						ulong responseId = GlobalSingleton<ClientController>.Instance.RegisterMessageHandler(this, (NetMessage untypedResponse, ResponseTable.CallbackContext callbackContext) => {
-							onFindPlayerResponse(untypedResponse);
+							if (requestNumber == findPlayerRequestNumber)
+								onFindPlayerResponse(untypedResponse);
 						});
 						
 						GlobalSingleton<ClientController>.Instance.Send(new SocialFindPlayer_ClFe(
@@ -607,6 +611,7 @@ namespace BrisaTec.Ccg
 			// Any pending delayed request is cancelled so an older filter cannot overwrite the
 			// newer one.
 			MonoBehaviourUtil.SafeStopCoroutine(this, ref delayedRequestResults);
+			++findPlayerRequestNumber;
 			
 			if (!immediate && (currentSource == FindPlayerSource.All || currentSource == FindPlayerSource.Online))
 			{
