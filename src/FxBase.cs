@@ -117,7 +117,7 @@ namespace BrisaTec.Ccg
 			if (Status == StatusT.Initialized)
 				return true;
 			if (Status == StatusT.Excluded)
-				return true;
+				Status = StatusT.Uninitialized;
 			if (Status == StatusT.Error)
 				return false;
 
