@@ -31,6 +31,10 @@ namespace BrisaTec.Ccg
             set {
                 if (gameObject != value) {
                     gameObject = value;
+                    if (value == null) {
+                        entity = null;
+                        playerIdx = -1;
+                    }
                     // Resetting the frame count forces a fresh read and makes the new object's
                     // placement become the initial values.
                     resolveFrameCount = -1;
@@ -40,8 +44,8 @@ namespace BrisaTec.Ccg
         }
         public Entity Entity {
             get { return entity; }
-            // Setting null clears the game object; the entity field itself is only updated through
-            // resolve, which keeps it when the object is null.
+            // Setting null clears the game object and the entity; otherwise the entity field is
+            // updated through resolve.
             set { GameObject = value != null ? value.gameObject : null; }
         }
         public int PlayerIdx {
