@@ -470,7 +470,7 @@ namespace BrisaTec.Ccg {
         var manaBar = player?.ManaBar as ManaBar;
         // The intensity value chooses the mana type whose burn socket is used; undefined values
         // return null before the cast.
-        if (manaBar == null || !System.Enum.IsDefined(typeof(ManaType), fxParams.Intensity)) {
+        if (manaBar == null || !fxParams.Intensity.HasValue || !System.Enum.IsDefined(typeof(ManaType), fxParams.Intensity.Value)) {
           return null;
         }
 
@@ -494,13 +494,13 @@ namespace BrisaTec.Ccg {
     }
 
     /// <summary>
-    /// The player is dereferenced without a null check, so a negative PlayerIdx on the chosen side
-    /// throws here rather than returning null.
+    /// A negative PlayerIdx on the chosen side has no player, so null is returned.
     /// </summary>
     private static Transform getSideTransform (FxParams fxParams, bool sourceOrTarget, bool enemy, bool center) {
       if (!XDebug.VerifyWarn(SceneSingleton<GameController>.IsInstantiated)) { return null; }
 
       Player player = getRefPlayer(fxParams, sourceOrTarget);
+      if (player == null) { return null; }
       if (enemy) {
         player = SceneSingleton<GameController>.Instance.GetOppositePlayer(player.Index);
       }
