@@ -466,6 +466,7 @@ namespace BrisaTec.Ccg
 				return;
 			}
 
+			CancelGalleryFullArtCoroutine();
 			AnimPath.Cancel(GalleryFrame.gameObject);
 
 			if(Canvas != null)
