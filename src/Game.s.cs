@@ -63,7 +63,7 @@ namespace BrisaTec.Ccg
                 }
             }
 
-            if ((Data.abilityFlags & CardAbilityData.Flags.CheckAbilityPresentOnActivate) != 0)
+            if (activator != null && (Data.abilityFlags & CardAbilityData.Flags.CheckAbilityPresentOnActivate) != 0)
             {
                 if (!activator.HasCard)
                 {
