@@ -33,8 +33,16 @@ namespace BrisaTec.Ccg
                     // The starting version is captured so both sub-objects convert from the same
                     // version, even though dataVersion is only advanced afterwards.
                     int oldVersion = dataVersion;
-                    VersionerUtil.ConvertSubobject(oldVersion, vers, data, "GameState", SGameVersioner.Convert);
-                    VersionerUtil.ConvertSubobject(oldVersion, vers, data, "History", GameHistoryVersioner.Convert);
+                    bool convGstate = VersionerUtil.ConvertSubobject(oldVersion, vers, data, "GameState", SGameVersioner.Convert);
+                    if (!XDebug.Verify(convGstate))
+                    {
+                        return false;
+                    }
+                    bool convHist = VersionerUtil.ConvertSubobject(oldVersion, vers, data, "History", GameHistoryVersioner.Convert);
+                    if (!XDebug.Verify(convHist))
+                    {
+                        return false;
+                    }
                     dataVersion = vers;
                 }
 
