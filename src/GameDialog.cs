@@ -259,6 +259,13 @@ namespace BrisaTec.Ccg
 		IEnumerator hideAfterDelay(float delay, int tok)
 		{
 			yield return new WaitForSeconds(delay);
+			// Buttons are clicked only while the node for tok is the one displayed; otherwise it is
+			// just removed, which is harmless if it is already gone.
+			if (stack.Count <= 0 || stack[stack.Count - 1].Token != tok)
+			{
+				Hide(tok);
+				yield break;
+			}
 			bool hideHandled = false;
 			// Auto-hide clicks the last active button, so its action runs as if the user chose it,
 			// which usually hides the dialog.
@@ -266,8 +273,7 @@ namespace BrisaTec.Ccg
 			{
 				if (Buttons[i].gameObject.activeSelf)
 				{
-					// This acts on the dialog currently displayed, which may not be the node for
-					// tok if another dialog was stacked on top.
+					// This acts on the dialog currently displayed, which is the node for tok.
 					Buttons[i].Instance.OnPointerClick(null);
 					hideHandled = true;
 					break;
