@@ -572,6 +572,7 @@ namespace BrisaTec.Ccg
 									field.SetValue(instance, value);
 								}
 							}
+							break;
 						}
 					}
 				}
