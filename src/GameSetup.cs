@@ -297,9 +297,11 @@ namespace BrisaTec.Ccg
             // Cloning is only expected for setups at the current version, since the copy is
             // stamped with XVersion.Current by the constructor.
             XDebug.Verify(Version == XVersion.Current);
-            // CanGiveRewards and CheatSettings are not copied and keep their defaults in the
-            // clone.
+            // CanGiveRewards and CheatSettings are copied into the clone along with the other
+            // fields.
             GameSetup setup = new GameSetup(id, rngSeed, MatchType, gameMode);
+            setup.CanGiveRewards = CanGiveRewards;
+            setup.CheatSettings = CheatSettings;
             setup.players = new List<PlayerSetup>(players.Count);
             setup.MissionGuid = MissionGuid;
             foreach (PlayerSetup player in players)
