@@ -172,6 +172,9 @@ namespace BrisaTec.Ccg
             // The controller index is read before the simulation, because the modifier is removed
             // from the game afterwards and its player index may no longer resolve.
             int controllerIdx = playerModifier.GetPlayerIdx(sgame);
+            // The simulation banishes ephemeral modifiers and those not targeted as PlayerModifier,
+            // so the presentation uses the same choice.
+            bool presentBanish = banish || playerModifier.IsEphemeral || playerModifier.ActionTargetType != ActionTarget.Type.PlayerModifier;
 
             List<SPlayerModifier.PlayerModifierToDestroy> toDestroy = null;
             // destroyStack is false here, so only the top modifier is destroyed and any sub-entity
@@ -184,7 +187,7 @@ namespace BrisaTec.Ccg
             {
                 using (Presentation presentation = Presentation.Build(sgame, "destroyPlayerModifier"))
                 {
-                    PlayerModifier.SequenceDestroyPlayerModifier(sgame, controllerIdx, toDestroy, banish, presentation, false);
+                    PlayerModifier.SequenceDestroyPlayerModifier(sgame, controllerIdx, toDestroy, presentBanish, presentation, false);
                 }
             }
 
