@@ -141,21 +141,18 @@ namespace BrisaTec.Ccg
                                         }
 
                                         var immuneTags = attacker.DamageImmunityFromTags;
-                                        if (immuneTags != null)
+                                        var defenderTags = defenders[laneIdx].Defender.Tags;
+                                        if (immuneTags != null && defenderTags != null && immuneTags.Overlaps(defenderTags))
                                         {
-                                            var defenderTags = defenders[laneIdx].Defender.Tags;
-                                            if (defenderTags != null && immuneTags.Overlaps(defenderTags))
-                                            {
-                                                damageReduced += defenderAttack;
-                                                break;
-                                            }
+                                            damageReduced += defenderAttack;
+                                            break;
                                         }
                                         else
                                         {
                                             // check clamp effects
                                             int clampDamageAmount = attacker.CombatDamageClamp;
-                                            // The clamp is checked only when the attacker has no
-                                            // damage-immunity tag set. It caps a single hit.
+                                            // The clamp is checked only when tag immunity did not
+                                            // block the hit. It caps a single hit.
                                             // Example: clamp 2 and attack 5 move 3 into
                                             // damageReduced and let 2 through.
                                             if (clampDamageAmount > 0 && clampDamageAmount < defenderAttack)
