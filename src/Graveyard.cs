@@ -402,7 +402,7 @@ namespace BrisaTec.Ccg
 				// land, unless the game state still holds an entity with their IID.
 				if (card.IsEphemeral)
 				{
-					if (card.Iid != IID.Invalid && XDebug.Verify(SceneSingleton<GameController>.Instance.SGame.GetEntity<SCard>(card.Iid) == null, "Graveyard.finishAdd() - card still in game", default(ParamGuard)))
+					if (card.Iid != IID.Invalid && !XDebug.Verify(SceneSingleton<GameController>.Instance.SGame.GetEntity<SCard>(card.Iid) == null, "Graveyard.finishAdd() - card still in game", default(ParamGuard)))
 					{
 						return;
 					}
