@@ -158,7 +158,7 @@ namespace BrisaTec.Ccg {
 					// Entries are split into equal runs across the column layout groups, in sorted
 					// order. For example, 9 entries and 2 columns give (9+1)/2 = 5 per column:
 					// entries 0 to 4 go to the first column and 5 to 8 to the second.
-					var parent = transforms[i / ((dbEntries.Count + 1) / transforms.Length)];
+					var parent = transforms[i / ((dbEntries.Count + transforms.Length - 1) / transforms.Length)];
 					var name = Localization.Get(dbEntry.name);
 					// A localized "Extended" variant of the tooltip key is preferred. The plain
 					// tooltip text is the fallback.
