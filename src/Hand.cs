@@ -545,7 +545,7 @@ namespace BrisaTec.Ccg
                     card.Unzoom();
                 }
             }
-            else if (touchMode && !card.IsZoomed && Time.time - touchDownTime >= InputNormalizer.LongPressSeconds)
+            else if (touchMode && !card.IsZoomed && (touchedSelectedCard || Time.time - touchDownTime >= InputNormalizer.LongPressSeconds))
             {
                 tryUnselectFromUi();
             }
