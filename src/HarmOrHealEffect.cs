@@ -280,6 +280,7 @@ namespace BrisaTec.Ccg
 											HashSet<string> damageImmunityFromTags = creature.DamageImmunityFromTags;
 
 											if ((damageImmunityFromTags != null)
+												&& sactor != null
 												&& sactor.HasCard
 												&& sactor.SCard.Tags != null
 												&& damageImmunityFromTags.Overlaps(sactor.SCard.Tags))
