@@ -156,8 +156,7 @@ namespace BrisaTec.Ccg
                             {
                                 uint revealedFlags = GameController.Instance.SGame.AllPlayersRevealedFlags;
                                 GameController.TrackCard(owner, targetPlayerSO.Index, newCard.Iid, newCard.CardGuid, newCard.BurnState, newCard.CardFlags, revealedFlags, CardTracker.TrackedZone.Library);
-                                // ShuffledNotTop has no animation case and falls to the warning,
-                                // so the card is still tracked but not animated into the library.
+                                // ShuffledNotTop is animated the same way as Shuffled.
                                 switch (libraryTarget)
                                 {
                                     case LibraryTargetT.Top:
@@ -169,6 +168,7 @@ namespace BrisaTec.Ccg
                                         targetPlayerSO.Library.AnimateAddCardBottom(newCard, animLength, true, banish, pnode);
                                         break;
                                     case LibraryTargetT.Shuffled:
+                                    case LibraryTargetT.ShuffledNotTop:
                                         targetPlayerSO.Library.AnimateAddCardShuffled(newCard, animLength, addcount, banish, pnode);
                                         break;
                                     default:
