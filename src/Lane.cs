@@ -681,6 +681,8 @@ namespace BrisaTec.Ccg
 						actor.SetActionTarget(null);
 						if(actor.CanAttackLane(this))
 							HideAttackPreview(actor);
+						else
+							HideCombatPreview();
 						MoveThreaten = false;
 					}
 				}
