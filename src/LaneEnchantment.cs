@@ -40,7 +40,7 @@ public class LaneEnchantment : Entity, IEntity, ICardContainer, ISelectableObjec
 	private Card card;
 	public bool HasCard
 	{
-		get { return true; }
+		get { return card != null; }
 	}
 	public BaseCard Card
 	{
