@@ -129,7 +129,7 @@ namespace BrisaTec.Ccg
                     initToggle(filterRares, null, Filters.RarityButtons[2], (val) => { this.onGroupToggle(this.filterRares, refreshGallery, filterCommons, filterUncommons, filterRares, filterEpics); });
                     initToggle(filterEpics, null, Filters.RarityButtons[3], (val) => { this.onGroupToggle(this.filterEpics, refreshGallery, filterCommons, filterUncommons, filterRares, filterEpics); });
 
-                    // In draft the crafting toggle is hidden and gets no listener.
+                    // In draft the crafting toggle is hidden.
                     initCraftingToggle(draft);
 
                     if (XDebug.Verify(SearchFilter != null && Filters.SearchFilter != null))
@@ -401,13 +401,13 @@ namespace BrisaTec.Ccg
                     label.SetActive(toggle.gameObject.activeSelf);
                 }
 
+                if (!this.initialized)
+                {
+                    toggle.onValueChanged.AddListener(listener);
+                }
+
                 if (toggle.gameObject.activeSelf)
                 {
-                    if (!this.initialized)
-                    {
-                        toggle.onValueChanged.AddListener(listener);
-                    }
-
                     toggle.isOn = source.isOn;
                 }
             }
@@ -421,13 +421,13 @@ namespace BrisaTec.Ccg
                 this.filterCraftingLabel.SetActive(!draft);
                 this.filterCrafting.gameObject.SetActive(!draft);
 
+                if (!this.initialized)
+                {
+                    this.filterCrafting.onValueChanged.AddListener((val) => { this.onSingleToggle(this.filterCrafting, this.previewFilters); });
+                }
+
                 if (!draft)
                 {
-                    if (!this.initialized)
-                    {
-                        this.filterCrafting.onValueChanged.AddListener((val) => { this.onSingleToggle(this.filterCrafting, this.previewFilters); });
-                    }
-
                     if (this.Filters.filterCrafting != null)
                     {
                         this.filterCrafting.isOn = this.Filters.filterCrafting.isOn;
@@ -609,7 +609,7 @@ namespace BrisaTec.Ccg
 
             // Crafting view also turns on unowned cards, since cards that can be made are usually
             // ones not owned.
-            if (this.filterCrafting != null && this.filterCrafting.isOn)
+            if (this.filterCrafting != null && this.filterCrafting.gameObject.activeSelf && this.filterCrafting.isOn)
             {
                 flags |= EditorFilterFlags.ShowCraftingMake;
                 flags |= EditorFilterFlags.ShowUnowned;
