@@ -371,7 +371,7 @@ namespace BrisaTec.Ccg {
         void clearKnownList() {
             //If CardWheel is still active, as it would be during Discard Draw Pile from Library's InCardWheel background image,
             //then allow the cards to remain visible until the CW closes.
-            if (CardWheel != null && !CardWheel.IsActive) {
+            if (!IsCardWheelActive) {
                 //Destroy any cards in list that are no longer going to be presented
                 foreach (var card in knownCards) {
                     if (!card.ZoomLocked) {
