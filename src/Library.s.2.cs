@@ -174,8 +174,8 @@ namespace BrisaTec.Ccg
         }
 
         /// <summary>
-        /// Marks up to count top cards as revealed to playerIndex. The returned list is allocated
-        /// with that capacity but never filled, so the result is empty.
+        /// Marks up to count top cards as revealed to playerIndex. The returned list holds those
+        /// cards in top-first order.
         /// </summary>
         public List<SLibCard> Peek(int count, int playerIndex)
         {
@@ -189,6 +189,7 @@ namespace BrisaTec.Ccg
                 // updated and written back.
                 libcard.revealed= SPlayer.Reveal(libcard.revealed, playerIndex);
                 library.cards[ii]= libcard;
+                result.Add(libcard);
             }
 
             return result;
@@ -383,7 +384,7 @@ namespace BrisaTec.Ccg
                 // example, from 0 to 3 in [A,B,C,D,E] gives [B,C,D,A,E].
                 if (toIndex > fromIndex)
                     toIndex--;
-                library.cards.Insert(toIndex+1, libcard);
+                library.cards.Insert(Math.Min(toIndex+1, library.cards.Count), libcard);
             }
         }
 
