@@ -253,6 +253,10 @@ namespace BrisaTec.Ccg
                     PlayerProfileDetailsPanel.Instance.UpdateLinkedOAuthProviders();
                 }
             }
+            else
+            {
+                GameDialog.ShowOk(Localization.TryLocalize(error), null);
+            }
         }
 
         public void SetActive(bool active)
