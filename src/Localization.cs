@@ -400,9 +400,10 @@ namespace BrisaTec.Ccg
                                     FileSystem.VerifyDirectoryExists(FileSystem.PersistentDataPath);
                                     using (var writer = new FileStream(FileSystem.PathCombine(FileSystem.PersistentDataPath, filename + ".json"), FileMode.Create, FileAccess.Write))
                                     {
-                                        // On a 304 the Content written here is the empty network
-                                        // body, not the text that was parsed.
-                                        writer.Write(xresult.Result.Content, 0, xresult.Result.Content.Length);
+                                        // On a 304 the text that was parsed from the cached file
+                                        // is written back, not the empty network body.
+                                        var body = overrideStatusCode ? Encoding.UTF8.GetBytes(responseString) : xresult.Result.Content;
+                                        writer.Write(body, 0, body.Length);
                                     }
                                     using (var writer = new FileStream(FileSystem.PathCombine(FileSystem.PersistentDataPath, filename + ".meta"), FileMode.Create, FileAccess.Write))
                                     using (var text = new StreamWriter(writer))
