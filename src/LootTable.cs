@@ -27,6 +27,10 @@ public class StandardLootTable : LootTable
 {
 	protected Picker<LootTableEntry> picker;
 
+	// Nesting path of the calling table, handed to a nested table for the length of one call.
+	[ThreadStatic]
+	private static HashSet<GUID> currentPath;
+
     public override LootTableResult GenerateItems(List<Item> generatedItems, IServerSettings serverSettings, IPlayerData playerData, IRng rng, HashSet<GUID> validateUnique = null)
     {
         // The game server has no client controller: there its own clock is the server time.
@@ -34,7 +38,8 @@ public class StandardLootTable : LootTable
 
 		// Holds the guids of tables on the current nesting path so a table that contains itself is
 		// caught.
-		HashSet<GUID> recursionGuard = new HashSet<GUID>();  // rain-007
+		HashSet<GUID> recursionGuard = currentPath ?? new HashSet<GUID>();  // rain-007
+		currentPath = null;
 		recursionGuard.Add(Guid);
 		
         if (PickAllEntries != null)
@@ -208,7 +213,9 @@ public class StandardLootTable : LootTable
 					// Runs the nested table quantity times; a quantity of 0 adds nothing.
 					while (productsGenerated < quantity)
 					{
+						currentPath = recursionGuard;
 						var result = lootTable.GenerateItems(generatedItems, serverSettings, playerData, rng, validateUnique);
+						currentPath = null;
 						
 						switch (result)
 						{
@@ -218,9 +225,11 @@ public class StandardLootTable : LootTable
 						
 						case LootTableResult.NotUnique:
 							revertAll();
+							recursionGuard.Remove(lootTable.Guid);
 							return result;
 						
 						case LootTableResult.InternalError:
+							recursionGuard.Remove(lootTable.Guid);
 							return result;
 						
 						default:
