@@ -620,6 +620,7 @@ namespace BrisaTec.Ccg
 				{
 					if (ClientController.IsInstantiated)
 					{
+						ClientController.Instance.LoginAlertChanged -= OnLoginAlertChanged;
 						ClientController.Instance.LoginAlertChanged += OnLoginAlertChanged;
 					}
 					UpdateFromText();
@@ -793,9 +794,9 @@ namespace BrisaTec.Ccg
 			{
 				Hide();
 				SceneSingleton<MainMenu2>.Instance.PopPanel(EPanel.CancelModalPanel, false);
-				if (SceneSingleton<MainMenu2>.Instance.LoginPanel.IsActive)
+				if (!SceneSingleton<MainMenu2>.Instance.LoginPanel.IsActive)
 				{
-					SceneSingleton<MainMenu2>.Instance.LoginPanel.Show();
+					SceneSingleton<MainMenu2>.Instance.showLoginPanel();
 				}
 			}
 
