@@ -57,16 +57,16 @@ namespace BrisaTec.Ccg
 
         void Update()
         {
-            // Time.time is the frame's start time and stays fixed within the frame, so this check
-            // fires only when that value moves.
-            float StartTime = Time.time;
+            // Time.realtimeSinceStartup advances within the frame, so this check measures the time
+            // actually spent draining.
+            float StartTime = Time.realtimeSinceStartup;
             Action action;
             while (PendingTasks.TryDequeue(out action))
             {
                 // At least one action always runs per frame while the queue is non-empty; an
                 // action that throws stops this frame's draining.
                 action();
-                if (Time.time > StartTime + DispatchPerFrameSec)
+                if (Time.realtimeSinceStartup > StartTime + DispatchPerFrameSec)
                 {
                     break;
                 }

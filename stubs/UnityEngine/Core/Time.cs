@@ -7,7 +7,7 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledTime { get; internal set; }
         internal static float unscaledDeltaTime { get; set; } = 1f / 60f;
-        internal static float realtimeSinceStartup { get; set; }
+        public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
 
