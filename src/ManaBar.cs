@@ -56,9 +56,9 @@ public class ManaBar : ManaBarBase
 
    public override void UpdateMana(RefreshCause refreshCause, int[] gems, int[] mana, int[] temp)
    {
-      base.UpdateMana(refreshCause, gems, mana, temp);
       if (manaGems == null)
       {
+         base.UpdateMana(refreshCause, gems, mana, temp);
          return;
       }
 
@@ -116,6 +116,8 @@ public class ManaBar : ManaBarBase
       {
          manaGems[gemSocket].Set(refreshCause, ManaType.Clear, ManaBarGem.GemState.Empty);
       }
+
+      base.UpdateMana(refreshCause, gems, mana, temp);
 
       // Glows are reapplied because the gem layout may have shifted.
       updateGlows();
