@@ -30,6 +30,10 @@ public class ManaBarDropZone : MonoBehaviour
         // Cards from other teams are ignored and keep any drop action they already had.
         if(draggingCard == null || draggingCard.Owner.TeamIndex != team)
         {
+            if(!enable && mask != null)
+            {
+                mask.raycastTarget = false;
+            }
             return;
         }
         
