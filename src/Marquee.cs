@@ -113,6 +113,7 @@ namespace BrisaTec.Ccg
 
         int curId = 0;
         private bool started = false;
+        private int defaultSortingLayerID;
 
         /// <summary>
         /// Display calls this before Unity might have, so the started flag makes it run once
@@ -123,6 +124,7 @@ namespace BrisaTec.Ccg
             if(!started)
             {
                 started = true;
+                if (Canvas != null) { defaultSortingLayerID = Canvas.sortingLayerID; }
                 XDebug.Verify(Panel != null);
                 // The panel's colour is captured before it is hidden, because later fades only
                 // change alpha and scale it from this colour.
@@ -208,8 +210,12 @@ namespace BrisaTec.Ccg
                 {
                     Panel.gameObject.SetActive(true);
                     Panel.color = new Color(panelColor.r, panelColor.g, panelColor.b, 0);
+                    panelTime = Time.time;
                 }
-                panelTime = Time.time;
+                else
+                {
+                    panelTime = Time.time - (panelColor.a > 0.0f ? Panel.color.a / panelColor.a : 1.0f) * FadeInAnimationTime;
+                }
                 panelUpdatefn = panelFadeInUpdate;
             }
             else if (!value && Panel.gameObject.activeSelf)
@@ -258,6 +264,7 @@ namespace BrisaTec.Ccg
             textComponent.text = topIt.Text;
             textComponent.alignment = topIt.Alignment;
             dPos = getPosX(topIt.Alignment, topIt.Position);
+            sPos = dPos;
             switch (topIt.EntryBehavior)
             {
                 case EntryBehavior.PopIn:
@@ -296,6 +303,7 @@ namespace BrisaTec.Ccg
             {
                 Camera cam = MainCamera;
                 int layer = Layers.Default;
+                Canvas.sortingLayerID = defaultSortingLayerID;
                 if (topIt.AboveOverlay)
                 {
                     // Sorting layer, object layer and camera are switched together so the banner
