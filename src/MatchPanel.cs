@@ -506,7 +506,7 @@ namespace BrisaTec.Ccg
                 // cannot be pressed again.
                 if (!ClientController.Instance.MatchLocalPlayerReady)
                 {
-                    action1 = () => startMatch(Button0);
+                    action1 = () => startMatch(Button1);
                 }
 
                 var statusText = Localization.GetFormatted(ClientController.Instance.MatchLocalPlayerReady ? MatchOnDeckReady : MatchOnDeckUpdate, ClientController.Instance.MatchReadyCount, ClientController.Instance.MatchPlayerCount);
