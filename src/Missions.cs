@@ -444,9 +444,10 @@ namespace BrisaTec.Ccg
 			while (currentMissionData != null && currentMissionData.FollowedBy != GUID.Invalid)
 			{
 				currentMissionData = WorldDatabase.Instance.GetMission(currentMissionData.FollowedBy);
-				// Both operands break: a null mission because the chain cannot continue, and a
-				// successful add because only the first eligible successor is started.
-				if (!XDebug.Verify(currentMissionData != null) || (!currentMissionData.Hide && TryAddMission(missionState, currentMissionData.Guid)))
+				// Every operand breaks: a null mission because the chain cannot continue, a successor
+				// already in progress or complete because it needs no start, and a successful add
+				// because only the first eligible successor is started.
+				if (!XDebug.Verify(currentMissionData != null) || missionState.InProgress.ContainsKey(currentMissionData.Guid) || missionState.Complete.Contains(currentMissionData.Guid) || (!currentMissionData.Hide && TryAddMission(missionState, currentMissionData.Guid)))
 					break;
 			}
 		}
