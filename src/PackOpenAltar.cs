@@ -259,6 +259,11 @@ namespace BrisaTec.Ccg
 
 		void OnPackDataReceived(CardPack pack, List<GUID> cardGuids, string error)
 		{
+			if (!XDebug.Verify(string.IsNullOrEmpty(error) && cardGuids != null))
+			{
+				return;
+			}
+
 			this.cardGuids = cardGuids;
 
 			// randomize the order
