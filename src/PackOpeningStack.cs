@@ -166,6 +166,12 @@ namespace BrisaTec.Ccg
       // Marks the press as a drag so the click that follows release does not also auto-open a
       // pack.
       this.pointerDraggedInClickAction = true;
+      // Nothing to pick up when the stack is empty.
+      if (this.Quantity == 0)
+      {
+        args.Data.pointerDrag = (GameObject) null;
+        return;
+      }
       this.pickUpDraggingPack();
       this.draggingPack.transform.position = this.getStartDragPosition();
       BrisaTec.Util.GlobalSingleton<BrisaTec.Ccg.AudioData>.Instance.PackOpeningDragHoverStart?.Play2D();
