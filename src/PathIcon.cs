@@ -49,9 +49,9 @@ namespace BrisaTec.Ccg {
                 return;
             }
 
-            // Only the first card given is adopted and reparented; later calls keep that tooltip
-            // card and only refresh the icon.
-            if (tooltipPathCard == null) {
+            // Only the first non-null card given is adopted and reparented; later calls keep that
+            // tooltip card and only refresh the icon.
+            if (tooltipPathCard == null && card != null) {
                 tooltipPathCard = card;
                 tooltipPathCard.transform.SetParent(CardTooltipTarget);
                 tooltipPathCard.transform.localPosition = Vector3.zero;
@@ -62,7 +62,7 @@ namespace BrisaTec.Ccg {
                 tooltipPathCard.gameObject.SetActive(false);
             }
 
-            // A null card is still adopted above on the first call, but leaves the icon untouched.
+            // A null card is never adopted above and leaves the icon untouched.
             if (card != null) {
                 SetIcon(card.CardGuid);
             }
