@@ -140,12 +140,14 @@ namespace BrisaTec.Ccg {
             long timeNow = XTime.Milliseconds;
             lastReceived = timeNow;
 
-            // Responses are only matched against the oldest pending ping. An out-of-order or late
-            // reply counts as received but adds no latency sample.
-            if (sent.Count <= 0 || message.Time != sent[0]) {
+            // Responses are matched against any pending ping; older pending pings are treated as
+            // lost and discarded. An unknown or late reply counts as received but adds no latency sample.
+            int index = sent.IndexOf(message.Time);
+            if (index < 0) {
                 XDebug.LogWarning("Received unmatched ping message with time delta:{0}ms", timeNow - message.Time);
                 return false;
             }
+            sent.RemoveRange(0, index);
 
             // Keep a circular buffer of our latest ping responses, used for
             // computing ping latency average since we use those ourself and we
