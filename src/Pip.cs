@@ -102,7 +102,7 @@ namespace BrisaTec.Ccg
 
 			// Ignores time scale so the fade still runs while the game is paused; alpha is left
 			// unchanged.
-			Graphic.CrossFadeColor( color, CrossFadeTime, false, true );
+			Graphic.CrossFadeColor( color, CrossFadeTime, true, false );
 		}
 
 		private bool started;
