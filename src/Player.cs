@@ -2162,9 +2162,9 @@ namespace BrisaTec.Ccg
 
 	    public static float CalculateEmoteDisplaySec(string emote)
 	    {
-		    // Mathf.Min caps the display time at EmoteDisplaySecMinimum, so long emotes never show
-		    // longer than that value and short ones show for length times the per-character rate.
-		    return Mathf.Min(GameDatabase.UiData.EmoteDisplaySecMinimum, emote.Length * GameDatabase.UiData.EmoteDisplaySecPerCharacter);
+		    // Mathf.Max keeps the display time at least EmoteDisplaySecMinimum, so short emotes show
+		    // for that value and long ones show for length times the per-character rate.
+		    return Mathf.Max(GameDatabase.UiData.EmoteDisplaySecMinimum, emote.Length * GameDatabase.UiData.EmoteDisplaySecPerCharacter);
 	    }
 
 	    /// <summary>
