@@ -2333,7 +2333,7 @@ namespace BrisaTec.Ccg
                                 manaRemaining = new int[(int)ManaType.Count];
                             }
                             manaRemaining[(int) m] = GetMana(m);
-                            context.GetOrCreateValueStore().Add("CostGemsRemaining" + EnumUtil.GetName(m), manaRemaining);
+                            context.GetOrCreateValueStore().Add("CostGemsRemaining" + EnumUtil.GetName(m), manaRemaining[(int) m]);
                             processV4Context = true;
                         }
                     }
@@ -2886,7 +2886,7 @@ namespace BrisaTec.Ccg
             {
                 if (ability.Cost.costPlayerLife >= CurHealth)
                     return false;
-                int cost = ability.Cost.costPlayerLife;
+                int cost = -ability.Cost.costPlayerLife;
                 ModifyHealth(sgame, this, ref cost, false);
             }
 
