@@ -88,7 +88,7 @@ namespace BrisaTec.Ccg
             for(int entriesIndex=0; entriesIndex < History.Length * chunkCount; )
             {
                 int entryIndex = entriesIndex / chunkCount;
-                int chunkIndex = entriesIndex % chunkCount;
+                int chunkIndex = chunkCount - 1 - entriesIndex % chunkCount;
 
                 if(awakeHistory[entryIndex].IsValid)
                 {
@@ -96,7 +96,7 @@ namespace BrisaTec.Ccg
                     // not treated as fully observed.
                     if(currentTime > awakeHistory[entryIndex].Date + XTime.Multiply( ChunkDuration, chunkIndex ) && awakeHistory[entryIndex].ActivityBits[chunkIndex])
                     {
-                        FillAwakeGap( lastActivityIndex, entriesIndex, (jj) => { awakeHistory[jj / chunkCount].ActivityBits.Set( jj % chunkCount ); } );
+                        FillAwakeGap( lastActivityIndex, entriesIndex, (jj) => { awakeHistory[jj / chunkCount].ActivityBits.Set( chunkCount - 1 - jj % chunkCount ); } );
                         lastActivityIndex = entriesIndex;
                     }
                     entriesIndex++;
