@@ -544,6 +544,8 @@ namespace BrisaTec.Ccg
             // decks it stores 0.
             playerSave.CurrentDeck = (playerSave.decks.Count > 0) ? playerSave.decks.FindIndex(ii => ii.Dbid == DeckList.Equipped) : 0;
             playerSave.playerModifiersUnlocked = PlayerModifiers;
+            playerSave.DailyMissionCollection = DailyMissionStateCollection;
+            playerSave.AchievementStateCollection = AchievementStateCollection;
             playerSave.Missions = Missions;
             playerSave.Hints = Hints;
             playerSave.PlayerSurvey = PlayerSurvey;
