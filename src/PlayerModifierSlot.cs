@@ -169,6 +169,7 @@ public class PlayerModifierSlot : Entity, IEntity, IPointerEnterHandler, IPointe
             }
             else
             {
+                Art.SetActive(true);
                 doShow();
             }
         }
