@@ -89,7 +89,8 @@ public class PlayerProfileData {
 
             for (int i = 0; i < (int)CardRarity.Count; ++i) {
                 // Owned over maximum, clamped to 0..1; owning 4 of a max of 6 gives about 0.67. A
-                // zero maximum gives infinity or NaN before the clamp.
+                // zero maximum leaves that rarity at 0.
+                if (setCounts[i] == 0) { continue; }
                 res[i] = XMath.Clamp((float)counts[i] / (float)setCounts[i], 0.0f, 1.0f);
             }
         }
