@@ -158,13 +158,14 @@ namespace BrisaTec.Ccg
 		}
 
 		/// <summary>
-		/// Only clears the pending flag after a fixed update, letting a later Rebuild try again.
+		/// Clears the pending flag after a fixed update and runs Rebuild again.
 		/// </summary>
 		IEnumerator rebuildDelayed()
 		{
 			yield return BrisaTec.Util.TempObject.WaitForFixedUpdate;
 			
 			pendingRebuild = false;
+			Rebuild();
 		}
 	}
 }
