@@ -125,7 +125,7 @@ namespace BrisaTec.Ccg
 				}
 				if (FillRightAnchor != null)
 				{
-					FillRightAnchor.anchoredPosition = new Vector2(num3, FillRightAnchor.localPosition.y);
+					FillRightAnchor.anchoredPosition = new Vector2(num3, FillRightAnchor.anchoredPosition.y);
 				}
 			}
 		}
