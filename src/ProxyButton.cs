@@ -340,6 +340,7 @@ namespace BrisaTec.Ccg {
                 UpdateNavigation();
                 Instance.Tooltip = _Tooltip;
                 Instance.TooltipBias = _TooltipBias;
+                Instance.IsTooltipShownWhenNotInteractable = _IsTooltipShownWhenNotInteractable;
             }
         }
 
