@@ -89,7 +89,10 @@ public class ProxyInputField : ProxyPrefabBase<XInputField>, IRefreshText {
         }
         // Writing localizes through the current LocalizeText setting but never capitalizes.
         // Capitalization only applies to the placeholder.
-        set => UpdateText(value, LocalizeText);
+        set {
+            if (!IsInstantiated) _InitialText = value;
+            UpdateText(value, LocalizeText);
+        }
     }
     public string PlaceholderText {
         get => _PlaceholderText;
