@@ -117,6 +117,10 @@ namespace BrisaTec.Ccg
             if (System.Enum.IsDefined(typeof(ShadowQualityT), shadowQualityInt))
                 shadowQuality = (ShadowQualityT)shadowQualityInt;
 
+            var dpiLevelInt = PlayerPrefs.GetInt("DpiLevel", (int)GetDefaultDpiLevel());
+            if (System.Enum.IsDefined(typeof(DpiLevelT), dpiLevelInt))
+                dpiLevel = (DpiLevelT)dpiLevelInt;
+
             // Any non-zero stored value counts as enabled.
             softParticles = 0 != PlayerPrefs.GetInt("SoftParticles", 0);
             
