@@ -54,8 +54,9 @@ namespace BrisaTec.Ccg
                 // Show the self indicator if the local player is one of data.Players.
                 bool found = false;
 
-                // This loop assumes Players is not null, since it runs before the length check
+                // This loop skips a null Players list, since it runs before the length check
                 // below.
+                if (data.Players != null)
                 foreach (BaseMatchEntry.Player p in data.Players)
                 {
                     if (p.Id == ClientController.Instance.AccountId)
