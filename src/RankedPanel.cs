@@ -360,7 +360,10 @@ namespace BrisaTec.Ccg
 			{
 				// The toggle is switched on as well, so the tab group's highlight matches the
 				// panel that setTab shows.
-				tabs[requestedTabIndex].Toggle.isOn = true;
+				if (tabs[requestedTabIndex].Toggle != null)
+				{
+					tabs[requestedTabIndex].Toggle.isOn = true;
+				}
 				setTab(tabs[requestedTabIndex], true);
 			}
 
@@ -1012,9 +1015,9 @@ namespace BrisaTec.Ccg
 
 			if (XDebug.Verify(LaddersScroll != null))
 			{
-				// Normalized position from the row index. Example: row 30 of 120 gives 0.25,
-				// measured from the bottom as ScrollRect defines it.
-				LaddersScroll.verticalNormalizedPosition = (float)myIdx / (float)league.Ladder.Count;
+				// Inverted because a normalized position of 1 is the top. Example: row 30 of 120
+				// gives 0.75.
+				LaddersScroll.verticalNormalizedPosition = 1 - ((float)myIdx / (float)league.Ladder.Count);
 			}
 		}
 
