@@ -126,6 +126,8 @@ namespace BrisaTec.Ccg
 			// Cleared before invoking, which marks the entry loaded. A callback that calls Get for
 			// the same key then sees a loaded entry instead of adding itself to this list.
 			entry.LoadCallbacks = null;
+			if (callbacks == null)
+				return;
 
 			// Trigger callbacks but no need to keep them around
 			foreach (var callback in callbacks)
