@@ -162,6 +162,12 @@ namespace BrisaTec.Ccg {
             if (error != null) {
                 return new ActivationResult(ActivationResultType.Error, error);
             }
+            if (team.GetCreatureFromLane(lane) != null) {
+                if (context.sgame.IsPresentation) {
+                    XDebug.Log("ReanimateEffect failed to activate on {0} because lane is occupied by {1}.", creature, team.GetCreatureFromLane(lane));
+                }
+                return new ActivationResult(ActivationResultType.Blocked);
+            }
 
             // generate a new iid for the creature
 
@@ -173,8 +179,7 @@ namespace BrisaTec.Ccg {
                 IsEnteringPlay = true
             };
             player.CreaturesCreatedThisTurnCount += 1;
-            // The lane is not checked again after the trigger queue runs. The lane validated
-            // before PreEnterPlay is used as it is.
+            // The lane is checked again after the trigger queue runs, before it is used.
             team.AddCreatureToLane(sciprogCreature, lane);
 
             // present before, during, and after to allow for animation and/or instantiating objects that EnterPlay secondary abilities would expect
