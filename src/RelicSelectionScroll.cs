@@ -65,7 +65,7 @@ namespace BrisaTec.Ccg
 
 			// Init may already have run init if it was called before Start and the scroll rect was
 			// ready; this guard keeps the onValueChanged listener from being added twice.
-			if(!initialized)
+			if(!initialized && relicSelectionPanel != null)
 			{
 				init();
 			}
@@ -327,7 +327,7 @@ namespace BrisaTec.Ccg
 
 			// The result is clamped to the 0..1 range that ScrollRect's normalized position
 			// accepts.
-			return Mathf.Clamp(((pos + viewportwidth / 2) / (contentwidth - viewportwidth)), 0, 1);
+			return Mathf.Clamp(((pos + (contentwidth - viewportwidth) / 2) / (contentwidth - viewportwidth)), 0, 1);
 		}
 
 		protected void resizeContent()
