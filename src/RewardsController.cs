@@ -108,7 +108,7 @@ namespace BrisaTec.Ccg {
             Instantiate(noRewardsText, rewards, onRewardsComplete);
             if (Instance != null) {
                 Instance.Show();
-            } else {
+            } else if (Instance != null) {
                 UnityEngine.Object.Destroy(Instance.gameObject);
             }
         }
@@ -591,11 +591,11 @@ namespace BrisaTec.Ccg {
                             DailyMissionData data = MTSingleton<DailyMissionDatabase>.Instance.Get(dailyMissionGuid);
                             if (data == null) {
                                 XDebug.LogWarning("Failed to find daily mission: {0}", dailyMissionGuid);
-                                return;
+                                break;
                             }
 
                             if (!XDebug.Verify(DailyProgressController != null)) {
-                                return;
+                                break;
                             }
 
                             DailyMission missionInstance = instanceDailyMission(dailyMissionGuid);
