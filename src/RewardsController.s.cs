@@ -145,12 +145,14 @@ namespace BrisaTec.Ccg
 								levelupEntry.value.ulValue = (ulong)entry.value.kValue;
 								levelupEntry.value.iValue = playerlevel;
 								rewards.Insert(i + 1, levelupEntry);
+								changedTables = changedTables | PersistenceTableAsFlags.Player;
 							}
 						
 
 							if (PlayerData.Experience != entry.value.jValue)
 							{
 								addPropertyChanged(ref updateMessages, Property.Experience, PlayerData.Experience);
+								changedTables = changedTables | PersistenceTableAsFlags.Player;
 
 								Server.SMetrics.Instance.BeginWrite(new SMetricsEconEarn(PlayerData.AccountId, NonCurrencyAsset.Experience, entry.value.iValue, metricsSource));
 							}
@@ -175,6 +177,7 @@ namespace BrisaTec.Ccg
 							if (PlayerData.Maat != entry.value.jValue)
 							{
 								addPropertyChanged(ref updateMessages, Property.Maat, PlayerData.Maat);
+								changedTables = changedTables | PersistenceTableAsFlags.Player;
 
 								Server.SMetrics.Instance.BeginWrite(new SMetricsEconEarn(PlayerData.AccountId, NonCurrencyAsset.Maat, entry.value.iValue, metricsSource));
 							}
