@@ -276,7 +276,7 @@ namespace BrisaTec.Ccg {
 		}
 
 		public void Overwrite(SAbilities source) {
-			abilities = source.abilities;
+			abilities = SAbilitiesInternal.CoW(source.abilities);
 		}
 
 		public bool OnAfterJsonDeserialize1Self(SGame sgame, ISEntity containingEntity) {
@@ -951,9 +951,8 @@ namespace BrisaTec.Ccg {
 		void addAbility(CardData carddata, SCardAbility[] src, SCardAbility ability, bool alreadySilenced, bool isUnsilenceable, ref AddOrRemoveAbilityContext context) {
 			var abilitiesSilenced = ability.Data.effectFlags.HasFlags(CardEffectFlag.Silenced);
 			var isFailedConditionEval = ability.IsFailedConditionEval;
-			// The array size must equal the number of writes below. getAddedAbilityCount counts
-			// only effects with a valid secondary ability, while the loop writes one for every
-			// TriggeredTargetedAbility effect.
+			// The array size must equal the number of writes below. getAddedAbilityCount and the
+			// loop both count only effects with a valid secondary ability.
 			var dst = abilities.abilitiesOverride = new SCardAbility[src.Length + getAddedAbilityCount(ref ability)];
 			int dstIndex = 0;
 			for (; dstIndex < src.Length; ++dstIndex) {
@@ -973,6 +972,8 @@ namespace BrisaTec.Ccg {
 			if (ability.Data.HasTriggeredActivation) {
 				for (int ii = 0; ii < ability.Data.effects.Length; ++ii) {
 					if (ability.Data.effects[ii].effectType != CardEffect.Type.TriggeredTargetedAbility)
+						continue;
+					if (ability.Data.effects[ii].secondaryAbility == GUID.Invalid)
 						continue;
 
 					var innerAbility = GrantAbilityEffect.SetupTriggeredAbility(context.ActivationContext.sgame, carddata, ability, ii);
@@ -1184,16 +1185,19 @@ namespace BrisaTec.Ccg {
 
 		/// <summary>
 		/// Leaving play drops everything except base abilities and the entries marked to persist.
-		/// The new array's size assumes that every base ability from CardData is still in the
-		/// override list.
+		/// The new array is sized to the number of entries that are kept.
 		/// </summary>
 		public void RemoveInPlayAbilities(CardData carddata, ref AddOrRemoveAbilityContext context) {
 			if (HasOverride) {
 				var remainPersistOutOfPlay = 0;
+				var remainCount = 0;
 				if (XDebug.Verify(abilities.abilitiesOverride != null)) {
 					for (int ii = 0; ii < abilities.abilitiesOverride.Length; ++ii) {
-						if (abilities.abilitiesOverride[ii].PersistOutOfPlay || abilities.abilitiesOverride[ii].PersistWhenRemovingInPlayAbilities)
+						var persists = abilities.abilitiesOverride[ii].PersistOutOfPlay || abilities.abilitiesOverride[ii].PersistWhenRemovingInPlayAbilities;
+						if (persists)
 							++remainPersistOutOfPlay;
+						if (persists || abilities.abilitiesOverride[ii].IsBaseAbility)
+							++remainCount;
 					}
 				}
 				if (remainPersistOutOfPlay > 0) {
@@ -1201,7 +1205,7 @@ namespace BrisaTec.Ccg {
 
 					modify(carddata);
 
-					abilities.abilitiesOverride = new SCardAbility[carddata.Abilities.Length + remainPersistOutOfPlay];
+					abilities.abilitiesOverride = new SCardAbility[remainCount];
 
 					int dst = 0;
 					for (int src = 0; src < oldAbilities.Length; ++src) {
