@@ -16,7 +16,7 @@ namespace BrisaTec.Ccg
                 {
                     // cards is already removed when a later failure returns false, so the caller's
                     // dictionary has been changed by then.
-                    if (!XDebug.Verify(data.Remove("cards", out List<object> cards)))
+                    if (!XDebug.Verify(data.Remove("cards", out object cards)))
                         return false;
 
                     Dictionary<string, object> newSubdata = new Dictionary<string, object>();
