@@ -92,6 +92,10 @@ namespace BrisaTec.Ccg
 
             while (tempCurrent < data.Count)
             {
+                // Seasons are sorted, so a season that has not started yet ends the scan.
+                if (now < data[tempCurrent].Start)
+                    return null;
+
                 if (now >= data[tempCurrent].Start && now < data[tempCurrent].End)
                 {
                     if (current != tempCurrent)
