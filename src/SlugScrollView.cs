@@ -386,7 +386,7 @@ namespace BrisaTec.Ccg
                             // keeps running next frame.
                             float delta = Mathf.Abs(dist * dist * CenteringVelocity);
                             Velocity = new Vector2(
-                                Mathf.Min(dist < 0 ? -delta : delta, CenteringThreshold * 0.99f),
+                                Mathf.Clamp(dist < 0 ? -delta : delta, -CenteringThreshold * 0.99f, CenteringThreshold * 0.99f),
                                 Velocity.y);
                         }
                     }
