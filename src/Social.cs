@@ -189,11 +189,10 @@ namespace BrisaTec.Ccg
         }
 
         /// <summary>
-        /// This constructor passes EMessage.SocialAction, while the private one uses
-        /// EMessage.SocialFindPlayer.
+        /// This constructor passes EMessage.SocialFindPlayer, as the private one does.
         /// </summary>
         public SocialFindPlayer_ClFe(ulong token, string searchText, uint maxResults, bool onlineOnly)
-            : base(EMessage.SocialAction, token)
+            : base(EMessage.SocialFindPlayer, token)
         {
             SearchText = searchText;
             MaxResults = maxResults;
@@ -215,7 +214,7 @@ namespace BrisaTec.Ccg
         /// message.
         /// </summary>
         public SocialFindPlayerResults_FeCl(ulong token, IEnumerable<NameIdPair> results)
-            : base(EMessage.SocialAction, token)
+            : base(EMessage.SocialFindPlayer, token)
         {
             Results = new List<NameIdPair>(results);
         }

@@ -424,11 +424,7 @@ namespace GameServer
                 .Where(a => session.Account == null || !a.Blocking.Contains(session.Account.Id))
                 .Take((int)Math.Min(message.MaxResults, 1000u))
                 .Select(a => new NameIdPair(a.Id, a.Data.Name));
-            var reply = new SocialFindPlayerResults_FeCl(message.Token, results);
-            // The reply's constructor files it under SocialAction; the client expects the find
-            // player results under their own id (ClientController.4.cs lists SocialFindPlayer).
-            reply.EMessage = EMessage.SocialFindPlayer;
-            session.Send(reply);
+            session.Send(new SocialFindPlayerResults_FeCl(message.Token, results));
         }
     }
 }
