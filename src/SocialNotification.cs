@@ -178,7 +178,7 @@ namespace BrisaTec.Ccg
                     Interactable = true;
                     // The lambda captures this node, so a later click runs whatever OnClick holds
                     // when it is clicked, including changes from SetNotificationClickAction.
-                    Button.SetClickAction( () => { node.OnClick(); } );
+                    Button.SetClickAction( () => { if(node.OnClick != null) { node.OnClick(); } } );
                 }
                 else
                 {
@@ -579,6 +579,7 @@ namespace BrisaTec.Ccg
 
             var node = new Node();
             node.Ticket = ticket;
+            node.Icon = icon;
             node.MinTime = minTime;
             node.MaxTime = maxTime;
             // The key's format string takes the other player's name as its argument.
