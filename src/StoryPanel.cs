@@ -65,9 +65,10 @@ namespace BrisaTec.Ccg
 				return null;
 			}
 
-			// current is used as a direct index into Episodes, while slugs leave out hidden and
-			// dev-only episodes, so the two line up only when none are skipped.
-			return data.Episodes[current];
+			// Slugs leave out hidden and dev-only episodes, so the mission comes from the current
+			// slug rather than from indexing Episodes with current.
+			StorySlug slug = currentSlug;
+			return slug != null ? slug.MissionData : null;
 		}
 
 		void setup()
@@ -90,6 +91,7 @@ namespace BrisaTec.Ccg
 			// never mix.
 			StorySlugScrollView.Clear();
 			int inProgressIndex = -1;
+			int slugCount = 0;
 
 			// create the story slugs, each with the index into the mission list and the mission data itself
 			if (XDebug.Verify(data.Episodes != null && data.Episodes.Count > 0))
@@ -105,10 +107,11 @@ namespace BrisaTec.Ccg
 						if (inProgress)
 						{
 							// If several are in progress, the last one in list order is selected.
-							inProgressIndex = i;
+							inProgressIndex = slugCount;
 						}
 
 						addSlug(i, missionData, complete, inProgress);
+						++slugCount;
 					}
 				}
 
