@@ -67,14 +67,14 @@ namespace BrisaTec.Ccg
             switch (summonedCardData.type)
             {
                 case CardType.Creature:
-                    // Occupancy is checked on context.dstLane rather than the resolved laneIdx.
+                    // Occupancy is checked on the resolved laneIdx.
                     // Unlike reanimation, any creature, even a dead one, blocks.
-                    if (steam.GetCreatureFromLane(context.dstLane) != null)
+                    if (steam.GetCreatureFromLane(laneIdx) != null)
                         return new ActivationResult(ActivationResultType.Blocked,
                             "simulate SummonEffect: lane occupied with creature");
                     break;
                 case CardType.LaneEnchantment:
-                    if (steam.GetEnchantmentFromLane(context.dstLane) != null)
+                    if (steam.GetEnchantmentFromLane(laneIdx) != null)
                         return new ActivationResult(ActivationResultType.Blocked,
                             "simulate SummonEffect: lane occupied with enchantment");
                     break;
