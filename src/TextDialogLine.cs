@@ -177,6 +177,7 @@ namespace BrisaTec.Ccg
               colors.color = new Color(Color.r, Color.g, Color.b, colors.color.a);
               colors.colorMin = new Color(Color.r, Color.g, Color.b, colors.colorMin.a);
               colors.colorMax = new Color(ColorGlow.r, ColorGlow.g, ColorGlow.b, colors.colorMax.a);
+              colorBySpeed.color = colors;
             }
 
           }
