@@ -335,13 +335,13 @@ namespace BrisaTec.Ccg
 
 		private static bool setTooltipValues(Node node)
 		{
-			bool destroy = false;
+			bool keep = true;
 			if (node.SetValues != null)
 			{
-				destroy = node.SetValues(node.Tooltip);
+				keep = node.SetValues(node.Tooltip);
 			}
 			node.Tooltip.SetBias(node.Bias);
-			return destroy;
+			return keep;
 		}
 
 		private IEnumerator tooltipCreateDelayed(GameObject rootObject, Transform parent, T prefab, float delay, string style = null)
