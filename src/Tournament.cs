@@ -56,7 +56,7 @@ namespace BrisaTec.Ccg
 
 		// Returns the last open one too.
 		public static bool IsCurrent(int index) { return index >= Current - 1; }
-		public static bool IsCurrent(DateTime start) { return start.AddDays(1) < DateTime.UtcNow; }
+		public static bool IsCurrent(DateTime start) { return start.AddDays(1) > DateTime.UtcNow; }
 
 		public static string PersistenceTable { get { return "TournamentSchedule"; } }
 		public static DBID GetTourneyScheduleDbid(int index) { return DBID.Generate(DBID.Class.Event, index); }
