@@ -2097,6 +2097,7 @@ public class TutorialController : SceneSingleton<TutorialController> {
 	private void TutorialGameTwo_TurnOne_Burn_Ab() {
 		Lockouts.UnlockAllGameActions();
 		if( TutorialPlayer.CanBurn ) {
+			Lockouts.LockAllGameActions();
 			ShowCharacterDialog( "Game2_BurnA", null, true, false, TutorialGameTwo_TurnOne_Burn_Ac );
 		}
 		else {
