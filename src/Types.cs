@@ -95,8 +95,8 @@ namespace BrisaTec.Ccg
 		/// Clone is shallow for the deck, phantom, deckOrdered, playerModifiers,
 		/// StartingInPlayCards, AIData and DailyMissionCollection fields, which are shared with the
 		/// original; only MissionState is deep-copied. ActiveAchievements, DailyMissionCollection
-		/// and portrait are set on lines not listed in order; note that ActiveAchievements and
-		/// DailyMissionCollection are not copied at all.
+		/// and portrait are set on lines not listed in order; ActiveAchievements is likewise
+		/// shared with the original.
 		/// </summary>
 		public PlayerSetup Clone()
 		{
@@ -135,6 +135,8 @@ namespace BrisaTec.Ccg
 				CardBurnStyle = CardBurnStyle,
 				AIData = AIData,
 				MissionState = MissionState != null ? MissionState.Clone() : null,
+				DailyMissionCollection = DailyMissionCollection,
+				ActiveAchievements = ActiveAchievements,
 				ServerPlayer = ServerPlayer
 			};
 		}
