@@ -93,7 +93,18 @@ namespace BrisaTec.Ccg
 
     void Clear()
     {
+      foreach (VisualHistoryTile tile in tiles)
+      {
+        if (tile != null)
+        {
+          Destroy(tile.gameObject);
+        }
+      }
       tiles.Clear();
+      if (ScrollRect != null && ScrollRect.content != null)
+      {
+        ScrollRect.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, TileMargin * 2.0f);
+      }
 
       oldScreen = Vector2.zero;
 
