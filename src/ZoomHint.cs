@@ -714,7 +714,7 @@ namespace BrisaTec.Ccg
 
             // prev of -1 is below every lane, so the first hop has no lane to clear. It holds for
             // 1 second before the card starts moving.
-            addSummonAnimationNode(nodes, player, -1, 0, ref t, castHoldPeriod, setThreaten, 
+            addSummonAnimationNode(nodes, player, -1, leftLaneIndex, ref t, castHoldPeriod, setThreaten, 
                 () => { card.ThreatenCast(true); });
 
             // The card sweeps left to right, then back to the left. For lanes 0 to 2: 1.0, 1.1666,
