@@ -62,6 +62,38 @@ namespace Game.Tests
                 Directory.Delete(emptyRoot, true);
             }
         }
+
+        // A bundle that cannot be read stops the boot at the error dialog; once it can, Retry loads
+        // it beside the bundles already loaded and the boot goes on to MainMenu2.
+        [Fact]
+        public void RetryAfterAMissingBundleBootsToTheMainMenuScene()
+        {
+            string shipped = Path.Combine(Start.Program.FindRoot(), "start", "StreamingAssets");
+            string root = Path.Combine(Path.GetTempPath(), "GameTests-" + Path.GetRandomFileName());
+            string assets = Path.Combine(root, "start", "StreamingAssets");
+            Directory.CreateDirectory(assets);
+            Directory.CreateSymbolicLink(Path.Combine(root, "src"), Path.Combine(Start.Program.FindRoot(), "src"));
+            Directory.CreateSymbolicLink(Path.Combine(assets, "AssetBundles"), Path.Combine(shipped, "AssetBundles"));
+            Directory.CreateSymbolicLink(Path.Combine(assets, "prefabs"), Path.Combine(shipped, "prefabs"));
+            try
+            {
+                using (var boot = new BootScope(root))
+                {
+                    GameDialog dialog = null;
+                    Assert.True(boot.StepUntil(() => (dialog = UnityEngine.Object.FindObjectOfType<GameDialog>()) != null));
+                    Directory.CreateSymbolicLink(Path.Combine(assets, "scenes"), Path.Combine(shipped, "scenes"));
+                    dialog.Buttons[1].Instance.Click();
+                    Assert.True(boot.StepUntil(() => SceneManager.GetActiveScene().name == Globals.MainMenu2SceneName));
+                }
+            }
+            finally
+            {
+                // Back to an empty scene, as TestClient leaves it.
+                SceneManager.LoadScene(string.Empty);
+                EngineHost.Step();
+                Directory.Delete(root, true);
+            }
+        }
     }
 
     // A boot through Start.Program.Boot as a new process makes it: the game's singletons and its
