@@ -76,6 +76,9 @@ public class CardHistogramBar : MonoBehaviour, IPointerEnterHandler, IPointerExi
         increment((ManaType)i, (costsCount > 0 ? 1.0f / costsCount : 1.0f) * count);
       }
     }
+    if (costsCount == 0 && cardData.GetCost((int)ManaType.Clear) > 0) {
+      increment(ManaType.Clear, count);
+    }
 
     UpdatePositions();
 
