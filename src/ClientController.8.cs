@@ -57,14 +57,16 @@ namespace BrisaTec.Ccg
 				onRetrieveDecks?.Invoke(HasAllDecks);
 				return;
 			}
-			getDeckListAndDo(() => {
+			if (!getDeckListAndDo(() => {
 				if (!BrisaTec.XDebug.Verify(HasDecklist)) {
 					onRetrieveDecks?.Invoke(false);
 				}
 				else {
 					getAllDecksHasDecklist(onRetrieveDecks);
 				}
-			});
+			})) {
+				onRetrieveDecks?.Invoke(false);
+			}
 		}
 
 		public bool IsDeckUsable(DBID deckId) {
