@@ -152,6 +152,28 @@ namespace Game.Tests
             });
         }
 
+        // A card line of an imported deck names the base card even when an alt-art variant of it (same
+        // name, another set) is in the card database.
+        [Fact]
+        public void ImportedCardWithAVariantIsKept()
+        {
+            WithCommonMax(() =>
+            {
+                CardDatabase db = CardDatabase.Instance;
+                var alt = new GUID(0xC0C001);
+                db.byguid.Add(alt, db.GetCardData(Grunt).CreateVariant(new CardVariantData { guid = alt, baseCard = Grunt, set = CardSet.Test }));
+                try
+                {
+                    Deck deck = Deck.Import("name: Test\r\n4 " + db.GetEnglishCardNameFromGuid(Grunt) + "\r\n", null);
+                    Assert.Equal(4u, deck.GetCardCount(Grunt));
+                }
+                finally
+                {
+                    db.byguid.Remove(alt);
+                }
+            });
+        }
+
         // Deck names: 1 to 40 characters of the allowed set; the editor's sanitizing gives a valid name.
         [Theory]
         [InlineData("My Deck 2!", true, "My Deck 2!")]
