@@ -55,8 +55,8 @@ namespace BrisaTec
             }
             
             /// <summary>
-            /// cardGuid is not copied. The clone keeps its default value, which Checksum and
-            /// PrintInternal do not include either.
+            /// cardGuid is copied along with the other fields; Checksum and PrintInternal do not
+            /// include it.
             /// </summary>
             public override PhaseState Clone(SGame sgame)
             {
@@ -71,6 +71,7 @@ namespace BrisaTec
                 clone.minCount = minCount;
                 clone.maxCount = maxCount;
 
+                clone.cardGuid = cardGuid;
                 clone.abilityGuid = abilityGuid;
                 clone.effectIndex = effectIndex;
 
