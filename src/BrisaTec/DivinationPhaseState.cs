@@ -53,6 +53,7 @@ namespace BrisaTec
                 clone.targetPlayerIndex = targetPlayerIndex;
                 clone.targetPlayerIID = targetPlayerIID;
 
+                clone.cardGuid = cardGuid;
                 clone.abilityGuid = abilityGuid;
 
                 clone.count = count;
