@@ -97,5 +97,30 @@ namespace Game.Tests
                     Object.DestroyImmediate(client.gameObject);
             }
         }
+
+        // Added missions the client's table does not know are passed over; the ones after them
+        // still fill the blank slot.
+        [Fact]
+        public void AddedMissionsAfterAnUnknownOneAreTaken()
+        {
+            LoadMissions();
+            bool created = !ClientController.IsInstantiated;
+            ClientController client = created ? new GameObject("ClientController").AddComponent<ClientController>() : ClientController.Instance;
+            CDailyMissionCollection oldCollection = client.DailyMissionCollection;
+            try
+            {
+                var state = new SDailyMissionStateCollection { DailyMissions = new List<SDailyMissionState> { new SDailyMissionState(GUID.Invalid) } };
+                Receive(client, new DailyMissionsReset_FeCl(0, state));
+                var added = new List<SDailyMissionState> { new SDailyMissionState(new GUID(0x6999)), new SDailyMissionState(new GUID(WinThree)) };
+                Receive(client, new DailyMissionsAdded_FeCl(added, System.DateTime.UtcNow));
+                Assert.NotNull(client.DailyMissionCollection.Get(new GUID(WinThree)));
+            }
+            finally
+            {
+                client.DailyMissionCollection = oldCollection;
+                if (created)
+                    Object.DestroyImmediate(client.gameObject);
+            }
+        }
     }
 }
