@@ -11,6 +11,7 @@ namespace Game.Tests
     public class ProgressTest
     {
         const ulong Victor = 0x0e10000000000001;
+        const ulong Dedicated = 0x0e10000000000002;
 
         // Claims a level reward as the level slug does: the rewards are applied as the reply is
         // handled, before the server's pushes that follow it.
@@ -28,6 +29,20 @@ namespace Game.Tests
             return Assert.IsType<LevelUpRewardClaim_FeCl>(reply);
         }
 
+        // Logs a new guest in and unlocks its daily missions with the level 2 reward.
+        static ClientController unlockDailyMissions(TestServer server, TestClient client, out string account)
+        {
+            client.LoginAsNewGuest();
+            ClientController controller = client.Client;
+            account = controller.AccountId.value.ToString();
+            server.Command("grant " + account + " Experience:" + WorldDatabase.Instance.GetPlayerLevelData(2).Experience);
+            TestClient.Step(() => controller.PlayerLevel == 2, "level 2");
+            claimLevel(controller, 2);
+            Assert.True(controller.PlayerData.IsDailyMissionsUnlocked);
+            TestClient.Step(() => controller.DailyMissionCollection.DailyMissions.All(m => m.Guid.IsValid), "the daily missions");
+            return controller;
+        }
+
         // J40: once the missions are unlocked (the level 2 reward) the player has its three daily
         // missions; one is rerolled, and a mission its games complete is claimed for its gold.
         [Fact]
@@ -36,14 +51,7 @@ namespace Game.Tests
             using (var server = new TestServer())
             using (var client = new TestClient(server))
             {
-                client.LoginAsNewGuest();
-                ClientController controller = client.Client;
-                string account = controller.AccountId.value.ToString();
-                server.Command("grant " + account + " Experience:" + WorldDatabase.Instance.GetPlayerLevelData(2).Experience);
-                TestClient.Step(() => controller.PlayerLevel == 2, "level 2");
-                claimLevel(controller, 2);
-                Assert.True(controller.PlayerData.IsDailyMissionsUnlocked);
-                TestClient.Step(() => controller.DailyMissionCollection.DailyMissions.All(m => m.Guid.IsValid), "the daily missions");
+                ClientController controller = unlockDailyMissions(server, client, out string account);
 
                 CDailyMission first = controller.DailyMissionCollection.DailyMissions[0];
                 GUID rerolled = first.Guid;
@@ -74,6 +82,26 @@ namespace Game.Tests
                 controller.ClaimDailyMissionReward(claim.Guid, controller, (m, c) => reply = m);
                 TestClient.Step(() => reply != null, "the second claim");
                 Assert.Equal("DailyMissionNotFound", Assert.IsType<ErrorMessage>(reply).Error);
+            }
+        }
+
+        // A daily mission completes once: progress past its threshold does not complete it again,
+        // so the achievement counting completed daily missions counts it once.
+        [Fact]
+        public void DailyMissionCompletesOnce()
+        {
+            using (var server = new TestServer())
+            using (var client = new TestClient(server))
+            {
+                ClientController controller = unlockDailyMissions(server, client, out string account);
+
+                CDailyMission mission = controller.DailyMissionCollection.DailyMissions.First(m => m.Data.GameScriptEvent.ToString() != "WinMatch");
+                string gameEvent = mission.Data.GameScriptEvent.ToString();
+                server.Command("event " + account + " " + gameEvent + " " + mission.Data.Threshold);
+                TestClient.Step(() => mission.IsComplete, "the mission to be complete");
+                server.Command("event " + account + " " + gameEvent + " 1");
+                TestClient.Step(() => mission.CurrentValue == mission.Data.Threshold + 1, "the progress past it");
+                Assert.Equal(1, controller.AchievementCollection.Get(new GUID(Dedicated)).Progress);
             }
         }
 
