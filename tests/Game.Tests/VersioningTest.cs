@@ -55,6 +55,17 @@ namespace Game.Tests
             Assert.Equal(5u, again.Count);
         }
 
+        // The old flags are optional: a deck of version 0 saved without them is upgraded too.
+        [Fact]
+        public void OldDeckWithoutFlagsIsUpgraded()
+        {
+            Load();
+            Deck deck;
+            string error;
+            Assert.True(Json.Parse(DeckV0.Replace(@"""flags"": 0, ", ""), out deck, out error, Json.PersistenceReadFlags), error);
+            Assert.Equal(5u, deck.Count);
+        }
+
         // A deck list of version 18 holds decks with win/loss counts, dropped at 19.
         [Fact]
         public void OldDeckListIsUpgradedWithItsDecks()
