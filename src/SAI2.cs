@@ -152,6 +152,9 @@ namespace BrisaTec.Ccg
       // A single move needs no playout.
       if (candidates.Count <= 1)
         return false;
+      // A finished game plays no moves, so when every move ends the game playouts add nothing.
+      if (candidates.TrueForAll(c => c.state.IsGameOver))
+        return false;
 
       Candidate candidate = candidates[0];
       foreach (Candidate c in candidates)
