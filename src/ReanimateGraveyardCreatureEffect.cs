@@ -110,6 +110,10 @@ namespace BrisaTec.Ccg
             }
 
             var steam = splayer.Team;
+            // The lane is checked again, as the PreEnterPlay triggers may have filled it.
+            if (steam.GetCreatureFromLane(laneIdx) != null)
+                return new ActivationResult(ActivationResultType.Blocked,
+                    "ReanimateGraveyardCreatureEffect: lane occupied");
 
             var screature = new SCreature(sgame, newIid, reanimateTarget, steam.TeamIndex);
             screature.IsEnteringPlay = true;
