@@ -227,7 +227,7 @@ namespace BrisaTec.Ccg
 								}
 								else if (IsHealOrHealAll(harmOrHeal) && !creature.CanBeHealed)
 								{
-									if (healthDelta > 0)
+									if (healthDelta > 0 && perform)
 									{
 										creature.CantHealEffect(sgame);
 									}
@@ -258,7 +258,8 @@ namespace BrisaTec.Ccg
 
 										if (isDamage && creature.HasEffectFlag(CardEffectFlag.Warded))
 										{
-											creature.WardEffect(sgame);
+											if (perform)
+												creature.WardEffect(sgame);
 											ret.Warded = true;
 											continue;
 										}
