@@ -59,7 +59,7 @@ namespace GameServer
             }
         }
 
-        // p19: the gallery's art (GalleryUrlFormat).
+        // The gallery's art (GalleryUrlFormat).
         partial void MapGalleryArt(WebApplication app);
 
         internal void MapHttp(WebApplication app)

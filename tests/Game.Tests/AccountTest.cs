@@ -18,7 +18,7 @@ namespace Game.Tests
     // ApplicationInitialize creates it (TestClient boots the start).
     public class AccountTest
     {
-        // J2: a new guest account is made by the server; the login gets the player data built from it.
+        // A new guest account is made by the server; the login gets the player data built from it.
         [Fact]
         public void NewGuestLogsInAndGetsPlayerData()
         {
@@ -38,7 +38,7 @@ namespace Game.Tests
             }
         }
 
-        // J2: a wrong password is refused with the error the login screen handles; an account with
+        // A wrong password is refused with the error the login screen handles; an account with
         // two-factor asks for the code before it logs in.
         [Fact]
         public void PasswordLoginRefusesAWrongPasswordAndAsksForTheCode()
@@ -66,7 +66,7 @@ namespace Game.Tests
             }
         }
 
-        // J3: the in-game registration form (as RegisterInGamePanel posts it) makes an account and
+        // The in-game registration form (as RegisterInGamePanel posts it) makes an account and
         // answers a token the client logs in with; a taken e-mail comes back as the field's error.
         [Fact]
         public void RegisteredAccountLogsInWithItsToken()
@@ -107,7 +107,7 @@ namespace Game.Tests
             }
         }
 
-        // J4: a reset request (as ResetPasswordPanel posts it) mails the registered address the link
+        // A reset request (as ResetPasswordPanel posts it) mails the registered address the link
         // of the page that sets a new password, which the password login then takes instead of the
         // old; a wrong code is refused, and an address that is none is a field error.
         [Fact]
@@ -135,7 +135,7 @@ namespace Game.Tests
             }
         }
 
-        // J5: a guest gets an e-mail and password in the game; it is pending until the mailed link is
+        // A guest gets an e-mail and password in the game; it is pending until the mailed link is
         // opened, then registered, and logs in with the password.
         [Fact]
         public void GuestUpgradeIsPendingUntilTheMailIsVerified()
@@ -164,7 +164,7 @@ namespace Game.Tests
             }
         }
 
-        // J6: the server drops the socket; the client reconnects with its reconnect token, and what it
+        // The server drops the socket; the client reconnects with its reconnect token, and what it
         // sent meanwhile reaches the server.
         [Fact]
         public void DroppedSocketReconnectsAndResends()
@@ -188,7 +188,7 @@ namespace Game.Tests
             }
         }
 
-        // J7: logging out ends the session on the server; a forced logout disconnects the client for
+        // Logging out ends the session on the server; a forced logout disconnects the client for
         // good.
         [Fact]
         public void LogoutEndsTheSessionAndForcedLogoutDisconnects()
@@ -210,7 +210,7 @@ namespace Game.Tests
             }
         }
 
-        // J9: the welcome questionnaire's answers (as WelcomePanel sends them) and the difficulty they
+        // The welcome questionnaire's answers (as WelcomePanel sends them) and the difficulty they
         // give are stored with the account.
         [Fact]
         public void OnboardingAnswersAreStored()
@@ -233,9 +233,9 @@ namespace Game.Tests
             }
         }
 
-        // J10: the server's login alert comes with its greeting, and a broadcast notice reaches the
+        // The server's login alert comes with its greeting, and a broadcast notice reaches the
         // client's notifications; a guest who has won gets the register warning at login, and once
-        // acknowledged it waits out its cooldown. J5: the warning's register button opens the
+        // acknowledged it waits out its cooldown. The warning's register button opens the
         // website's form, whose post registers the guest as the upgrade in the game does (pending,
         // mailed); the used link is refused.
         [Fact]
@@ -277,7 +277,7 @@ namespace Game.Tests
             }
         }
 
-        // J44: a favourite card (CardInfoPanel's option) and a user setting come back in the next
+        // A favourite card (CardInfoPanel's option) and a user setting come back in the next
         // player data.
         [Fact]
         public void OptionAndUserSettingComeBackInThePlayerData()
@@ -302,7 +302,7 @@ namespace Game.Tests
             }
         }
 
-        // J43: another player's profile comes from the server, as ShowPlayerProfile asks for it.
+        // Another player's profile comes from the server, as ShowPlayerProfile asks for it.
         [Fact]
         public void AnotherPlayersProfile()
         {
@@ -326,7 +326,7 @@ namespace Game.Tests
             }
         }
 
-        // J46: an error logged after login goes to the crash report endpoint GameSettings names.
+        // An error logged after login goes to the crash report endpoint GameSettings names.
         [Fact]
         public void LoggedErrorReachesTheCrashReports()
         {
@@ -347,7 +347,7 @@ namespace Game.Tests
             }
         }
 
-        // J45: with Twitch linked through the website's page, the overlay gets its token from the server
+        // With Twitch linked through the website's page, the overlay gets its token from the server
         // and posts the scene's state to the extension's endpoint.
         [Fact]
         public void TwitchOverlayPostsItsState()
@@ -372,7 +372,7 @@ namespace Game.Tests
             }
         }
 
-        // J8: the main menu's quick launch is computed from the player data the server sent: a new
+        // The main menu's quick launch is computed from the player data the server sent: a new
         // player is offered the first story mission.
         [Fact]
         public void QuickLaunchFromThePlayerData()
@@ -388,9 +388,9 @@ namespace Game.Tests
             }
         }
 
-        // J47: loading tips come from the shipped tips table, each of them for every player; the
+        // Loading tips come from the shipped tips table, each of them for every player; the
         // performance overlay's frame rate goes to the server's log. (The guide saves its tooltip
-        // settings as J44's user setting does; the credits read nothing.)
+        // settings as the user setting above does; the credits read nothing.)
         [Fact]
         public void LoadingTipsAndPerformanceOverlayReadShippedDataAndTheServer()
         {

@@ -13,7 +13,7 @@ namespace Game.Tests
 {
     public class BootTest
     {
-        // J1: the start boots as the engine does. InitialLoadController, run by frames, loads the
+        // The start boots as the engine does. InitialLoadController, run by frames, loads the
         // asset bundles, then PostDownloadInitialLoad (the GameDatabase object), runs
         // ApplicationInitialize and loads MainMenu2; nothing on the way logs an error.
         [Fact]

@@ -57,7 +57,7 @@ namespace Game.Tests
             return client.LastEditedDeck;
         }
 
-        // J28: a deck made in the client is saved (the server gives it its id), equipped and deleted;
+        // A deck made in the client is saved (the server gives it its id), equipped and deleted;
         // the server's deck list follows each step.
         [Fact]
         public void DeckIsMadeSavedEquippedAndDeleted()
@@ -89,7 +89,7 @@ namespace Game.Tests
             }
         }
 
-        // J29: the starter deck exported as text and imported back into a new deck (as the editor's
+        // The starter deck exported as text and imported back into a new deck (as the editor's
         // import does) saves as the same cards and relics.
         [Fact]
         public void ExportedDeckImportsBack()
@@ -116,7 +116,7 @@ namespace Game.Tests
             }
         }
 
-        // J30: the collection from the server, filtered as the collection screen filters it: a
+        // The collection from the server, filtered as the collection screen filters it: a
         // search word and the rarity toggles.
         [Fact]
         public void CollectionIsFiltered()
@@ -146,7 +146,7 @@ namespace Game.Tests
             }
         }
 
-        // J31: unmaking a card gives its essence; making it back with too little essence is refused
+        // Unmaking a card gives its essence; making it back with too little essence is refused
         // and changes nothing; with enough, the card comes back and the price is taken.
         [Fact]
         public void CardIsUnmadeAndMadeWithEssence()
@@ -186,7 +186,7 @@ namespace Game.Tests
             }
         }
 
-        // J32: a relic the server gives the player shows among its paths and powers as owned, by
+        // A relic the server gives the player shows among its paths and powers as owned, by
         // the ownership the panel reads from the player data.
         [Fact]
         public void GrantedRelicIsOwned()
@@ -216,7 +216,7 @@ namespace Game.Tests
             }
         }
 
-        // J33: the gallery's full-size art comes from the server (a blank placeholder) and is kept
+        // The gallery's full-size art comes from the server (a blank placeholder) and is kept
         // on disk; the second time it is read from there.
         [Fact]
         public void GalleryArtIsFetchedAndCached()
@@ -263,7 +263,7 @@ namespace Game.Tests
             }
         }
 
-        // J34: a portrait the player has not unlocked is refused; one it has is set.
+        // A portrait the player has not unlocked is refused; one it has is set.
         [Fact]
         public void PortraitIsChosen()
         {
@@ -291,7 +291,7 @@ namespace Game.Tests
             }
         }
 
-        // J35: a cardback and the favourite card chosen as the selection screens send them; the
+        // A cardback and the favourite card chosen as the selection screens send them; the
         // server keeps them and echoes them, and decks that showed the old cardback follow.
         [Fact]
         public void CardbackAndFavouriteCardAreChosen()

@@ -53,7 +53,7 @@ namespace Game.Tests
                 .Invoke(client, new object[] { message });
         }
 
-        // J40: the missions the server resets to, then progress pushed after game events; the
+        // The missions the server resets to, then progress pushed after game events; the
         // mission is ready to collect only once the server marks it complete.
         [Fact]
         public void ProgressUpdatesCompleteTheMission()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // J29: the deck editor's rules, through Deck.Validate and Deck.AddCardFromCollection, on the two
+    // The deck editor's rules, through Deck.Validate and Deck.AddCardFromCollection, on the two
     // test cards (both common) with the copies per common card raised so that 40 cards fit.
     public class DeckTest
     {

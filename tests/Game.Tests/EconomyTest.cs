@@ -22,7 +22,7 @@ namespace Game.Tests
             return result;
         }
 
-        // J36: a pack bought with gold takes its price and lands in the inventory; more than the
+        // A pack bought with gold takes its price and lands in the inventory; more than the
         // gold pays for is refused and changes nothing; real money goes to the payment handler,
         // which refuses it: the server answers its payment config with the provider unavailable (a
         // registered player, as guests may not pay at all).
@@ -59,7 +59,7 @@ namespace Game.Tests
             }
         }
 
-        // J37: a code the server was given redeems once for its rewards; the second time it is
+        // A code the server was given redeems once for its rewards; the second time it is
         // refused, as is a code it does not know.
         [Fact]
         public void CodeRedeemsOnce()
@@ -91,7 +91,7 @@ namespace Game.Tests
             }
         }
 
-        // J38: a pack from the inventory opens through the loot table into the collection, and the
+        // A pack from the inventory opens through the loot table into the collection, and the
         // inventory no longer holds it.
         [Fact]
         public void PackOpensIntoTheCollection()
@@ -122,7 +122,7 @@ namespace Game.Tests
             }
         }
 
-        // J39: with the emblems it costs, the weekly chest opens once from its tile (the open
+        // With the emblems it costs, the weekly chest opens once from its tile (the open
         // button of WeeklyChestMission): rewards shown, its cards in the collection as the server
         // has it, the open time and the emblems taken; at once again it is on cooldown, and the
         // refusal leaves the emblems as the server has them.

@@ -20,7 +20,7 @@ namespace Game.Tests
   ""0x5003"": { ""Guid"": ""0x5003"", ""Name"": ""Elite"", ""Type"": ""Elite"", ""MaxEliteLevel"": 7 }
 } }";
 
-        // J1: a game data table is read from Resources/GameData by its own loader with its fields, its
+        // A game data table is read from Resources/GameData by its own loader with its fields, its
         // post-processing and a checksum that leaves out the [OmitFromChecksum] fields.
         [Fact]
         public void GameDataTableLoadsWithItsFields()
@@ -57,7 +57,7 @@ namespace Game.Tests
             Assert.NotEqual(checksum, CRC32.AddObject(db));
         }
 
-        // J1: a malformed table is reported with its line and column, to the log; the caller goes on.
+        // A malformed table is reported with its line and column, to the log; the caller goes on.
         [Theory]
         [InlineData("{ \"ByGuid\": {\n  \"0x5001\": { \"Guid\": \"0x5001\"\n    \"Name\": \"x\" } } }", "line 3 column 5")]
         [InlineData("{ \"ByGuid\": {\n  \"0x5001\": { \"Guid\": \"0x5001\",\n \"MinLevel\": \"many\" } } }", "line 3 column 14")]

@@ -18,7 +18,7 @@ namespace Game.Tests
         // The server's deals are the same in every run with this seed.
         const string Seed = "5";
 
-        // J17, J24: both players queue for a casual 1v1, are put on deck, ready up, and the match is
+        // Both players queue for a casual 1v1, are put on deck, ready up, and the match is
         // played to its end: each move is sent as the combat scene sends it, and every move reaches
         // the client as the server's echo, in order, its own with its token; the result comes to both.
         [Fact]
@@ -148,7 +148,7 @@ namespace Game.Tests
             return OnlineGame.Enter(c, peer);
         }
 
-        // J18: the client challenges a friend as ally for 2v2, the friend accepts, the challenge goes to
+        // The client challenges a friend as ally for 2v2, the friend accepts, the challenge goes to
         // the queue; with no other team there the two are matched against AI seats (the client's own
         // AI runs them) and the four-player match starts with the two as a team.
         [Fact]
@@ -198,7 +198,7 @@ namespace Game.Tests
             }
         }
 
-        // J19: both players join the season's league, queue for ranked and play; the winner's ranking
+        // Both players join the season's league, queue for ranked and play; the winner's ranking
         // counts the win with the RP the server gave, and the league the client loads afterwards
         // (RankingCache: GetRankedInfo, GetRankedSeasonInfo) has both on its ladder and the match.
         [Fact]
@@ -255,7 +255,7 @@ namespace Game.Tests
             }
         }
 
-        // J21: an arena run is started (free entry), drafted pick by pick as the draft screen picks,
+        // An arena run is started (free entry), drafted pick by pick as the draft screen picks,
         // its deck built and sent as the arena panel does, and its first bout queued; against the AI
         // seat the server gives, the bout is won and the run books the win; its reward ends the run.
         [Fact]
@@ -325,7 +325,7 @@ namespace Game.Tests
             }
         }
 
-        // J25, J26: the client follows a player and watches that player's match live: the record so
+        // The client follows a player and watches that player's match live: the record so
         // far, then each move as it is made (as the scene books them, GameRecorder.AddHistory), then the
         // broadcast's end. Afterwards the match is in the player's history, and its replay re-simulates
         // through GameRecorder to the match's final state.

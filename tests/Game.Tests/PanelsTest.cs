@@ -60,7 +60,7 @@ namespace Game.Tests
             }
         }
 
-        // J8/J36: a band panel shown from its prefab holds the load-in state with itself as actor;
+        // A band panel shown from its prefab holds the load-in state with itself as actor;
         // a panel pushed over it suppresses that entry, popping the top one clears its entry, and
         // showing the lower one again brings its entry back. Clearing the state hides the panel.
         [Fact]

@@ -43,7 +43,7 @@ namespace Game.Tests
             return controller;
         }
 
-        // J40: once the missions are unlocked (the level 2 reward) the player has its three daily
+        // Once the missions are unlocked (the level 2 reward) the player has its three daily
         // missions; one is rerolled, and a mission its games complete is claimed for its gold.
         [Fact]
         public void DailyMissionIsRerolledAndClaimed()
@@ -105,7 +105,7 @@ namespace Game.Tests
             }
         }
 
-        // J41: a won match completes the first level of the achievement; its reward is claimed
+        // A won match completes the first level of the achievement; its reward is claimed
         // once.
         [Fact]
         public void AchievementRewardIsClaimedOnce()
@@ -134,7 +134,7 @@ namespace Game.Tests
             }
         }
 
-        // J42: a level reward is claimed once the level is reached and only once; a Maat reward
+        // A level reward is claimed once the level is reached and only once; a Maat reward
         // once the Maat is earned.
         [Fact]
         public void LevelAndMaatRewardsAreClaimed()

@@ -17,7 +17,7 @@ namespace Game.Tests
                 .Invoke(client, new object[] { message });
         }
 
-        // J38/J42: the rewards the server sends after a pack, a level or a claim. The server has
+        // The rewards the server sends after a pack, a level or a claim. The server has
         // already applied currencies (they come as property changes); new cards are added to the
         // collection once, only while the collection still holds the count the server saw, and a
         // cardback already held is marked as granting nothing.

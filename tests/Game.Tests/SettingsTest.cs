@@ -8,7 +8,7 @@ using EAudio = BrisaTec.Ccg.SettingsController.EAudio;
 
 namespace Game.Tests
 {
-    // J44: the player's local settings, kept through SettingsController in PlayerPrefs on disk.
+    // The player's local settings, kept through SettingsController in PlayerPrefs on disk.
     public class SettingsTest
     {
         [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // Games against the AI (J11-J16, J20, J22, J24) through ClientController as ApplicationInitialize creates
+    // Games against the AI through ClientController as ApplicationInitialize creates
     // it, on the shipped data, against the game server stand-in. The client simulates each match (Match below)
     // and the server checks every action and answers the result.
     public class SinglePlayerTest
@@ -17,7 +17,7 @@ namespace Game.Tests
         // The server's deals are the same in every run with this seed (the matches' outcomes too).
         const string Seed = "5";
 
-        // J11, J24: the story's first mission is started from the story, played to its end, and the client's
+        // The story's first mission is started from the story, played to its end, and the client's
         // player data shows the mission complete, its follow-up in progress and the mission's gold.
         [Fact]
         public void StoryMissionIsPlayedToItsEndAndAdvancesTheStory()
@@ -48,7 +48,7 @@ namespace Game.Tests
             }
         }
 
-        // J12: practice against the deck the player chose, the equipped deck on the player's side.
+        // Practice against the deck the player chose, the equipped deck on the player's side.
         [Fact]
         public void PracticeIsPlayedAgainstTheChosenDeck()
         {
@@ -71,7 +71,7 @@ namespace Game.Tests
             }
         }
 
-        // J13: a brawl against a mob at the player's level; its rewards preview offers the first daily win's card
+        // A brawl against a mob at the player's level; its rewards preview offers the first daily win's card
         // (with no error logged); its result is recorded in the play stats.
         [Fact]
         public void BrawlIsPlayedAgainstAMob()
@@ -98,7 +98,7 @@ namespace Game.Tests
             }
         }
 
-        // J14: a puzzle starts from its saved state (the game the server sends), and solving it completes it.
+        // A puzzle starts from its saved state (the game the server sends), and solving it completes it.
         [Fact]
         public void PuzzleStartsFromItsSavedStateAndIsCompleted()
         {
@@ -123,7 +123,7 @@ namespace Game.Tests
             }
         }
 
-        // J15: a brawl left in the middle is kept by the server and resumed where it was; reset drops it.
+        // A brawl left in the middle is kept by the server and resumed where it was; reset drops it.
         [Fact]
         public void SuspendedGameIsResumedAndReset()
         {
@@ -173,7 +173,7 @@ namespace Game.Tests
             }
         }
 
-        // J24's error path: an action whose checksum the server's copy does not give is refused, and the client
+        // An action whose checksum the server's copy does not give is refused, and the client
         // reloads the server's game (one reload for the sync counter), then plays on to the result.
         [Fact]
         public void TamperedActionIsAnsweredWithAResync()
@@ -201,7 +201,7 @@ namespace Game.Tests
             }
         }
 
-        // J20, J22: a gauntlet entered with gold is drafted pick by pick, the drafted deck sent, a bout played
+        // A gauntlet entered with gold is drafted pick by pick, the drafted deck sent, a bout played
         // against the server's opponent, and the reward collected ends the run.
         [Fact]
         public void GauntletIsDraftedPlayedAndItsRewardCollected()
@@ -274,7 +274,7 @@ namespace Game.Tests
             }
         }
 
-        // J16: the older tutorial menu's play button loads the next lesson's setup (Tutorial01) for the combat
+        // The older tutorial menu's play button loads the next lesson's setup (Tutorial01) for the combat
         // scene; the client is not logged in (a lesson needs no server) and a game starts from the setup.
         [Fact]
         public void TutorialLessonSetupIsLoaded()

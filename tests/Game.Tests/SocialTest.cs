@@ -12,7 +12,7 @@ namespace Game.Tests
     // connection of the test (Peer, OnlineTest.cs).
     public class SocialTest
     {
-        // J27: the client finds the other player, follows, challenges; the challenge accepted goes to
+        // The client finds the other player, follows, challenges; the challenge accepted goes to
         // the queue and puts both on deck; the player's challenge back is accepted with the starter
         // deck; then the client blocks the player, who can no longer find or follow the client.
         [Fact]

@@ -63,7 +63,7 @@ namespace Game.Tests
                 : SStore.ProcessPurchaseWithMythril(null, player, new GUID(sku), count, false, null, ref messages);
         }
 
-        // J36: buying packs takes the price once per unit from the paying currency and puts one
+        // Buying packs takes the price once per unit from the paying currency and puts one
         // inventory entry a pack.
         [Fact]
         public void PurchaseChargesThePriceAndGrantsTheItems()
