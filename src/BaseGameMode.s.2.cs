@@ -590,23 +590,23 @@ namespace BrisaTec.Ccg {
 			// start with the PVP bonus pool
 			if (hadHumanOpponent) {
 				int remainingPvpBonus = Math.Max(gameSettings.PvpBonusPerDay - pvpBonusEarnedToday, 0);
-				int gainant = Math.Min(totalGoldEarnable - goldToReturn, remainingPvpBonus);
-				pvpBonusEarnedToday += gainant;
-				goldToReturn += gainant;
+				int pvpGain = Math.Min(totalGoldEarnable - goldToReturn, remainingPvpBonus);
+				pvpBonusEarnedToday += pvpGain;
+				goldToReturn += pvpGain;
 			}
 
 			// then the PVE bonus pool
 			int remainingPveBonus = Math.Max(gameSettings.PveBonusPerDay - pveBonusEarnedToday, 0);
-			int gainant2 = Math.Min(totalGoldEarnable - goldToReturn, remainingPveBonus);
-			pveBonusEarnedToday += gainant2;
-			goldToReturn += gainant2;
+			int pveGain = Math.Min(totalGoldEarnable - goldToReturn, remainingPveBonus);
+			pveBonusEarnedToday += pveGain;
+			goldToReturn += pveGain;
 
 			// then the persistent bonus pool
 			int remainingPersistentBonus = Math.Max(persistentBonus, 0);
-			int gainant3 = Math.Min(totalGoldEarnable - goldToReturn, remainingPersistentBonus);
-			persistentBonusEarnedToday += gainant3;
-			persistentBonus = XMath.Max(persistentBonus - gainant3, 0);
-			goldToReturn += gainant3;
+			int persistentGain = Math.Min(totalGoldEarnable - goldToReturn, remainingPersistentBonus);
+			persistentBonusEarnedToday += persistentGain;
+			persistentBonus = XMath.Max(persistentBonus - persistentGain, 0);
+			goldToReturn += persistentGain;
 
 			// Base gold is always paid in full. Whatever the pools could not cover is added anyway
 			// and charged to the PVP or PVE earned-today counter. Example: base 10, bonus 20, 5

@@ -126,11 +126,11 @@ public class CardTracker : XPanel {
 			// A card that fails the filter is skipped; later cards in the list are still checked.
 			if (!shouldTrackCard(playerIndex, card.iid, card.Guid, 0, TrackedZone.Library))
 				continue;
-			CardStatus foo;
-			if (!XDebug.Verify(!data.TryGetValue(card.iid, out foo)))
+			CardStatus status;
+			if (!XDebug.Verify(!data.TryGetValue(card.iid, out status)))
 				continue;
-			foo = new CardStatus(card.iid, card.Guid, playerIndex, playerIndex, card.BurnState, card.Flags, TrackedZone.Library);
-			data.Add(card.iid, foo);
+			status = new CardStatus(card.iid, card.Guid, playerIndex, playerIndex, card.BurnState, card.Flags, TrackedZone.Library);
+			data.Add(card.iid, status);
 		}
 		// Only a rebuild for the player currently shown is needed; other players' lists rebuild
 		// when selected.

@@ -2599,7 +2599,7 @@ namespace BrisaTec.Ccg {
                 return false;
             }
 
-            if (!XDebug.Verify(splayer.badbad.GetCreature(lane) == this, "Creature deserialization lane mismatch"))
+            if (!XDebug.Verify(splayer.OwnLanes.GetCreature(lane) == this, "Creature deserialization lane mismatch"))
             {
                 return false;
             }

@@ -523,7 +523,7 @@ namespace BrisaTec.Ccg
             if (!XDebug.Verify(controller == sgame.GetTeamIndex(splayer.Index), "Lane enchantment deserialization controller mismatch"))
                 return false;
 
-            if (!XDebug.Verify((object)splayer.badbad.GetEnchantment(lane) == this, "Lane enchantment deserialization lane mismatch"))
+            if (!XDebug.Verify((object)splayer.OwnLanes.GetEnchantment(lane) == this, "Lane enchantment deserialization lane mismatch"))
                 return false;
 
             this.sgame = sgame;

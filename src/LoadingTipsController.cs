@@ -19,9 +19,9 @@ public class LoadingTipsController : MonoBehaviour {
 		if (!isShowing) {
 			// The activation context wraps the local player data so the picker can filter tips
 			// against it.
-			var injector = new SGame(GameSetup.CreateDummy());
+			var dummyGame = new SGame(GameSetup.CreateDummy());
 			SActivationContext activationContext = new SActivationContext(
-				injector,
+				dummyGame,
 				new PlayerDataSEntityAdapter(ClientController.Instance.PlayerData)
 			);
 

@@ -134,11 +134,11 @@ namespace BrisaTec.Ccg
                 // Update RP
                 if (player.Rewards != null && player.Rewards.rewards != null)
                 {
-                    var foo = player.Rewards.rewards.Find(ii => ii.type == Rewards.Type.RP);
-                    if (foo != null)
+                    var rpReward = player.Rewards.rewards.Find(ii => ii.type == Rewards.Type.RP);
+                    if (rpReward != null)
                     {
                         // An RP reward value wins over the win/lose marker.
-                        current.Result = foo.value.iValue;
+                        current.Result = rpReward.value.iValue;
                     }
                 }
                 if (current.Result == int.MinValue)

@@ -299,7 +299,7 @@ namespace BrisaTec.Ccg
             }
         }
 
-        internal SLanes badbad
+        internal SLanes OwnLanes
         {
             get { return lanes; }
         }

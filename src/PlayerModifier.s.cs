@@ -896,38 +896,38 @@ namespace BrisaTec.Ccg{
 		/// checksum. hasAction is hashed as 1.0f or 0.0f.
 		/// </summary>
 		public uint Checksum( uint cur, ChecksumFlags checksumFlags ){
-			uint tmpa = cur;
+			uint ret = cur;
 			if( ( checksumFlags & ChecksumFlags.IgnoreIid ) == 0 )
-				tmpa = CRC32.Add( (uint) this.Iid, tmpa );
-			tmpa = this.scard.Checksum( tmpa, checksumFlags );
-			tmpa = CRC32.Add( (uint) this.playerIndex, tmpa );
-			tmpa = CRC32.Add( (uint) this.energy, tmpa );
-			tmpa = CRC32.Add( (uint) this.durability, tmpa );
+				ret = CRC32.Add( (uint) this.Iid, ret );
+			ret = this.scard.Checksum( ret, checksumFlags );
+			ret = CRC32.Add( (uint) this.playerIndex, ret );
+			ret = CRC32.Add( (uint) this.energy, ret );
+			ret = CRC32.Add( (uint) this.durability, ret );
 			// A sub-modifier extends the same running checksum, so stack order affects the result.
-			tmpa = CRC32.Add( this.hasAction ? 1.0f : 0.0f, tmpa );
+			ret = CRC32.Add( this.hasAction ? 1.0f : 0.0f, ret );
 
 			if( this.subEntity != null )
-				tmpa = this.subEntity.Checksum( tmpa, checksumFlags );
-			return tmpa;
+				ret = this.subEntity.Checksum( ret, checksumFlags );
+			return ret;
 		}
 
 		public uint Print( StringBuilder strb, uint cur, ChecksumFlags checksumFlags ){
-			uint tmpa = cur;
+			uint ret = cur;
 			if( ( checksumFlags & ChecksumFlags.IgnoreIid ) == 0 )
-				tmpa = CRC32.Add( (uint) this.Iid, tmpa );
-			tmpa = this.scard.Print( strb, tmpa, checksumFlags );
-			strb.AppendFormat( "playerIndex: {0} [{1:x}]\n", this.playerIndex, tmpa = CRC32.Add( (uint) this.playerIndex, tmpa ) );
-			strb.AppendFormat( "energy: {0} [{1:x}]\n", this.energy, tmpa = CRC32.Add( (uint) this.energy, tmpa ) );
-			strb.AppendFormat( "durability: {0} [{1:x}]\n", this.durability, tmpa = CRC32.Add( (uint) this.durability, tmpa ) );
-			strb.AppendFormat( "hasAction: {0} [{1:x}]\n", this.hasAction, tmpa = CRC32.Add( this.hasAction ? 1.0f : 0.0f, tmpa ) );
+				ret = CRC32.Add( (uint) this.Iid, ret );
+			ret = this.scard.Print( strb, ret, checksumFlags );
+			strb.AppendFormat( "playerIndex: {0} [{1:x}]\n", this.playerIndex, ret = CRC32.Add( (uint) this.playerIndex, ret ) );
+			strb.AppendFormat( "energy: {0} [{1:x}]\n", this.energy, ret = CRC32.Add( (uint) this.energy, ret ) );
+			strb.AppendFormat( "durability: {0} [{1:x}]\n", this.durability, ret = CRC32.Add( (uint) this.durability, ret ) );
+			strb.AppendFormat( "hasAction: {0} [{1:x}]\n", this.hasAction, ret = CRC32.Add( this.hasAction ? 1.0f : 0.0f, ret ) );
 			if( this.subEntity != null ){
 				var ssubEntity = this.subEntity as SPlayerModifier;
 				if( XDebug.Verify( ssubEntity != null ) ){
-					tmpa = ssubEntity.Print( strb, tmpa, checksumFlags );
+					ret = ssubEntity.Print( strb, ret, checksumFlags );
 				}
 			}
 
-			return tmpa;
+			return ret;
 		}
 
 		#endregion

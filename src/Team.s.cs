@@ -109,7 +109,7 @@ namespace BrisaTec.Ccg
 		internal SLanes lanes
 		{
 			get {
-				return sgame.players[PrimaryPlayerIndex].badbad;
+				return sgame.players[PrimaryPlayerIndex].OwnLanes;
 			}
 		}
 

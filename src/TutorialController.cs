@@ -716,10 +716,10 @@ public class TutorialController : SceneSingleton<TutorialController> {
 			string nextText;
 			// Whether a click is accepted depends on what comes next. If another line exists,
 			// clickToAdvance applies. On the last line, clickToComplete applies.
-			bool yes2 = getAutoAdvanceText( textKey, textCounter + 1, out nextText );
-			bool choice_MFB = yes2 ? clickToAdvance : clickToComplete;
+			bool hasNextText = getAutoAdvanceText( textKey, textCounter + 1, out nextText );
+			bool acceptsClick = hasNextText ? clickToAdvance : clickToComplete;
 
-			if( choice_MFB == true ) {
+			if( acceptsClick == true ) {
 				SetDialogClickAction( () => {
 					onAutoAdvanceText( textKey, args, clickToAdvance, clickToComplete, onComplete, ( textCounter + 1 ) );
 				}, DefaultClickActionDelay );
@@ -1880,8 +1880,8 @@ public class TutorialController : SceneSingleton<TutorialController> {
 			ShowTutorialHintInfo_TargetLane( GetTutorialLoc( "Hint_CreatureAttackPlayer" ), creature.lane, new Vector2( -40f, 40f ), TutorialHintInfoArrow.Right );
 			string creatureName = Localization.Get( creature.Name );
 			ShowCharacterDialog( "Attack_Attack", new string[] { creatureName }, true, false, null );
-			string creatureName_leaf = Localization.Get( creature.Name );
-			SetAttemptFailTextKey( "Attack_AttemptFail", new string[] { creatureName_leaf } );
+			string failTextCreatureName = Localization.Get( creature.Name );
+			SetAttemptFailTextKey( "Attack_AttemptFail", new string[] { failTextCreatureName } );
 			setTutorialEventAction( TutorialEvent.Attack, ( TutorialEventParams args ) =>
 			{
 				TutorialStep_TurnTwo_Attack_OnAttack();
