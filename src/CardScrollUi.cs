@@ -660,50 +660,50 @@ namespace BrisaTec.Ccg
 		/// </summary>
 		private Vector3 calcGridPosition(int index)
 		{
-			int num = getCardColumn(index);
-			int num2 = getCardRow(index);
+			int column = getCardColumn(index);
+			int row = getCardRow(index);
 			if (scrollrect.horizontal)
 			{
-				float num3;
-				float num4;
+				float posX;
+				float posY;
 				// An index past the end (an insertion slot) is placed in row 0, one column past
 				// the last one.
 				if (index >= cards.Count)
 				{
-					num2 = 0;
-					num = gridwidth;
+					row = 0;
+					column = gridwidth;
 				}
 				// Path cards are stacked vertically in a leading column. Their column number
 				// becomes the row, and column becomes 0.
 				if (index < pathCardCount)
 				{
-					float num5 = pathcardscale.x * PathBorders.Left;
-					float num6 = pathcardscale.y * PathBorders.Top;
-					num2 = num;
-					num = 0;
-					num3 = pathcardcell.x * ((float)num + 0.5f) + num5;
-					num4 = pathcardcell.y * ((float)num2 + 0.5f) + num6;
+					float pathOffsetX = pathcardscale.x * PathBorders.Left;
+					float pathOffsetY = pathcardscale.y * PathBorders.Top;
+					row = column;
+					column = 0;
+					posX = pathcardcell.x * ((float)column + 0.5f) + pathOffsetX;
+					posY = pathcardcell.y * ((float)row + 0.5f) + pathOffsetY;
 				}
 				else
 				{
-					float num7 = cardscale.x * Borders.Left;
-					float num8 = cardscale.y * Borders.Top;
+					float offsetX = cardscale.x * Borders.Left;
+					float offsetY = cardscale.y * Borders.Top;
 					// Regular cards are shifted right by the width of the path column plus its
 					// borders, but only when there are path cards.
-					float num9 = ((pathCardCount > 0 && pathcardcell.x > 0f) ? (pathcardcell.x + pathcardscale.x * (PathBorders.Left + PathBorders.Right)) : 0f);
-					num7 += num9;
+					float pathColumnWidth = ((pathCardCount > 0 && pathcardcell.x > 0f) ? (pathcardcell.x + pathcardscale.x * (PathBorders.Left + PathBorders.Right)) : 0f);
+					offsetX += pathColumnWidth;
 					// Column counting for regular cards restarts after the path cards. For
 					// example, with 2 path cards, index 5 becomes column 3.
-					num -= pathCardCount;
-					num3 = cardcell.x * ((float)num + 0.5f) + num7;
-					num4 = cardcell.y * ((float)num2 + 0.5f) + num8;
+					column -= pathCardCount;
+					posX = cardcell.x * ((float)column + 0.5f) + offsetX;
+					posY = cardcell.y * ((float)row + 0.5f) + offsetY;
 				}
-				return new Vector3(num3, contentrect.height - num4, CardOffsetZ);
+				return new Vector3(posX, contentrect.height - posY, CardOffsetZ);
 			}
 			// In vertical mode, for example, gridwidth 4 puts index 6 at column 2, row 1. Its x is
 			// cardcell.x * 2.5 plus the left border.
-			float x = cardcell.x * ((float)num + 0.5f) + cardscale.x * Borders.Left;
-			float y = cardcell.y * ((float)num2 + 0.5f) + cardscale.y * Borders.Top;
+			float x = cardcell.x * ((float)column + 0.5f) + cardscale.x * Borders.Left;
+			float y = cardcell.y * ((float)row + 0.5f) + cardscale.y * Borders.Top;
 			return new Vector3(x, contentrect.height - y, CardOffsetZ);
 		}
 
@@ -741,36 +741,36 @@ namespace BrisaTec.Ccg
 				float horizontalNormalizedPosition = scrollrect.horizontalNormalizedPosition;
 				gridheight = 1;
 				float width;
-				float value = 0f;
-				int num;
+				float extraWidth = 0f;
+				int columns;
 				if (SlugMode)
 				{
-					int value2 = ((pathCardCount > 0) ? Mathf.Max(0, slugs.Count - pathCardCount) : slugs.Count);
+					int regularSlugCount = ((pathCardCount > 0) ? Mathf.Max(0, slugs.Count - pathCardCount) : slugs.Count);
 					// In horizontal slug mode, regular slugs fill SlugRows rows, so the column
 					// count is a ceiling division. For example, 10 slugs in 3 rows gives 4
 					// columns.
-					num = (gridwidth = ((SlugRows == 0 || value2 <= 0) ? 1 : BrisaTec.Util.XMath.Max(1, (value2 + SlugRows - 1) / SlugRows)));
+					columns = (gridwidth = ((SlugRows == 0 || regularSlugCount <= 0) ? 1 : BrisaTec.Util.XMath.Max(1, (regularSlugCount + SlugRows - 1) / SlugRows)));
 					width = slugcell.x;
-					value = slugscale.x * (SlugBorders.Left + SlugBorders.Right);
+					extraWidth = slugscale.x * (SlugBorders.Left + SlugBorders.Right);
 					if (pathCardCount > 0 && pathslugcell.x > 0f)
 					{
-						value += (float)pathCardCount * pathslugcell.x + pathslugborder.Left + pathslugborder.Right;
+						extraWidth += (float)pathCardCount * pathslugcell.x + pathslugborder.Left + pathslugborder.Right;
 					}
 				}
 				else
 				{
 					gridwidth = BrisaTec.Util.XMath.Max(1, cards.Count);
 					// The horizontal strip holds one card per column. The path cards are excluded
-					// here because their column width is added separately to value.
-					num = gridwidth - pathCardCount;
+					// here because their column width is added separately to extraWidth.
+					columns = gridwidth - pathCardCount;
 					width = cardcell.x;
-					value = cardscale.x * (Borders.Left + Borders.Right);
+					extraWidth = cardscale.x * (Borders.Left + Borders.Right);
 					if (pathCardCount > 0 && pathcardcell.x > 0f)
 					{
-						value += pathcardcell.x + pathcardscale.x * (PathBorders.Left + PathBorders.Right);
+						extraWidth += pathcardcell.x + pathcardscale.x * (PathBorders.Left + PathBorders.Right);
 					}
 				}
-				contentrect.width = BrisaTec.Util.XMath.Max(value + (float)num * width, viewportrect.width);
+				contentrect.width = BrisaTec.Util.XMath.Max(extraWidth + (float)columns * width, viewportrect.width);
 				contentrect.height = viewportrect.height;
 				content.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, contentrect.width);
 				scrollrect.horizontalNormalizedPosition = horizontalNormalizedPosition;
@@ -779,34 +779,34 @@ namespace BrisaTec.Ccg
 			{
 				float verticalNormalizedPosition = scrollrect.verticalNormalizedPosition;
 				float height;
-				float value4;
+				float extraHeight;
 				if (SlugMode)
 				{
-					int num2 = ((pathCardCount > 0) ? Mathf.Max(0, slugs.Count - pathCardCount) : slugs.Count);
+					int regularSlugCount = ((pathCardCount > 0) ? Mathf.Max(0, slugs.Count - pathCardCount) : slugs.Count);
 					gridwidth = BrisaTec.Util.XMath.Max(1, Mathf.FloorToInt(viewportrect.width / slugcell.x));
 					// This is a ceiling division. For example, 10 cards at 4 per row gives 3 rows.
-					gridheight = (num2 + gridwidth - 1) / gridwidth;
+					gridheight = (regularSlugCount + gridwidth - 1) / gridwidth;
 					height = slugcell.y;
-					value4 = slugscale.y * (SlugBorders.Top + SlugBorders.Bottom);
+					extraHeight = slugscale.y * (SlugBorders.Top + SlugBorders.Bottom);
 					if (pathCardCount > 0 && pathslugcell.y > 0f)
 					{
-						value4 += (float)pathCardCount * pathslugcell.y + pathslugborder.Top + pathslugborder.Bottom;
+						extraHeight += (float)pathCardCount * pathslugcell.y + pathslugborder.Top + pathslugborder.Bottom;
 					}
 				}
 				else
 				{
-					int num3 = ((pathCardCount > 0) ? Mathf.Max(0, cards.Count - pathCardCount) : cards.Count);
+					int regularCardCount = ((pathCardCount > 0) ? Mathf.Max(0, cards.Count - pathCardCount) : cards.Count);
 					gridwidth = BrisaTec.Util.XMath.Max(1, Mathf.FloorToInt(viewportrect.width / cardcell.x));
-					gridheight = (num3 + gridwidth - 1) / gridwidth;
+					gridheight = (regularCardCount + gridwidth - 1) / gridwidth;
 					height = cardcell.y;
-					value4 = cardscale.y * (Borders.Top + Borders.Bottom);
+					extraHeight = cardscale.y * (Borders.Top + Borders.Bottom);
 					if (pathCardCount > 0 && pathcardcell.y > 0f)
 					{
-						value4 += pathcardcell.y + pathcardscale.y * (PathBorders.Top + PathBorders.Bottom);
+						extraHeight += pathcardcell.y + pathcardscale.y * (PathBorders.Top + PathBorders.Bottom);
 					}
 				}
 				contentrect.width = viewportrect.width;
-				contentrect.height = BrisaTec.Util.XMath.Max((float)gridheight * height + value4, viewportrect.height);
+				contentrect.height = BrisaTec.Util.XMath.Max((float)gridheight * height + extraHeight, viewportrect.height);
 				content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, contentrect.height);
 				scrollrect.verticalNormalizedPosition = verticalNormalizedPosition;
 			}
@@ -854,27 +854,27 @@ namespace BrisaTec.Ccg
 			}
 			// All sizes scale with one viewport dimension, chosen by ScaleAxis. For example, a
 			// 1000-unit axis with DefaultCardScaler 0.26 gives a card scale of 260.
-			float num = ((ScaleAxis == RectTransform.Axis.Horizontal) ? viewportrect.width : viewportrect.height);
-			float d = DefaultCardScaler * num;
+			float axisSize = ((ScaleAxis == RectTransform.Axis.Horizontal) ? viewportrect.width : viewportrect.height);
+			float d = DefaultCardScaler * axisSize;
 			cardscale = new Vector3(d, d, d);
 			cardcell = defaultCellScaler * d;
 			// A scaler of zero leaves the path-card sizes as they were.
 			if (DefaultPathCardScaler != 0f)
 			{
-				d = DefaultPathCardScaler * num;
+				d = DefaultPathCardScaler * axisSize;
 				pathcardscale = new Vector3(d, d, d);
 				pathcardcell = DefaultPathCellScaler * d;
 			}
-			d = DefaultSlugScale * num;
+			d = DefaultSlugScale * axisSize;
 			slugscale = new Vector3(d, d, d);
 			slugcell = DefaultSlugSpacing * d;
-			slugborder = BrisaTec.Util.Geometry.Scale(SlugBorders, num);
+			slugborder = BrisaTec.Util.Geometry.Scale(SlugBorders, axisSize);
 			if (DefaultPathSlugScale != 0f)
 			{
-				d = DefaultPathSlugScale * num;
+				d = DefaultPathSlugScale * axisSize;
 				pathslugscale = new Vector3(d, d, d);
 				pathslugcell = DefaultPathSlugSpacing * d;
-				pathslugborder = BrisaTec.Util.Geometry.Scale(PathSlugBorders, num);
+				pathslugborder = BrisaTec.Util.Geometry.Scale(PathSlugBorders, axisSize);
 			}
 			if (scrollrect.horizontal)
 			{
@@ -883,18 +883,18 @@ namespace BrisaTec.Ccg
 			}
 			else if (SlugMode)
 			{
-				float num2 = (SlugBorders.Left + SlugBorders.Right) * num;
+				float borderWidth = (SlugBorders.Left + SlugBorders.Right) * axisSize;
 				// The cell width is stretched so that whole columns exactly fill the width left
 				// after the borders. For example, 900 units at a 200-unit cell gives 4 columns of
 				// 225.
-				float f = viewportrect.width - num2;
+				float f = viewportrect.width - borderWidth;
 				gridwidth = BrisaTec.Util.XMath.Max(1, Mathf.FloorToInt(f / slugcell.x));
 				slugcell.x = f / (float)gridwidth;
 			}
 			else
 			{
-				float num3 = (Borders.Left + Borders.Right) * num;
-				float f2 = viewportrect.width - num3;
+				float borderWidth = (Borders.Left + Borders.Right) * axisSize;
+				float f2 = viewportrect.width - borderWidth;
 				gridwidth = BrisaTec.Util.XMath.Max(1, Mathf.FloorToInt(f2 / cardcell.x));
 				cardcell.x = f2 / (float)gridwidth;
 			}
@@ -918,10 +918,10 @@ namespace BrisaTec.Ccg
 		public BaseEditorCard GetPrevCard(BaseEditorCard card, bool row, bool wrap)
 		{
 			int cardIndex = GetCardIndex(card);
-			int num = (row ? gridwidth : 1);
-			if (cardIndex - num >= 0)
+			int step = (row ? gridwidth : 1);
+			if (cardIndex - step >= 0)
 			{
-				BaseEditorCard baseEditorCard = cards[cardIndex - num];
+				BaseEditorCard baseEditorCard = cards[cardIndex - step];
 				if (!wrap)
 				{
 					if (row)
@@ -944,10 +944,10 @@ namespace BrisaTec.Ccg
 		public BaseEditorCard GetNextCard(BaseEditorCard card, bool row, bool wrap)
 		{
 			int cardIndex = GetCardIndex(card);
-			int num = (row ? gridwidth : 1);
-			if (cardIndex + num < cards.Count)
+			int step = (row ? gridwidth : 1);
+			if (cardIndex + step < cards.Count)
 			{
-				BaseEditorCard baseEditorCard = cards[cardIndex + num];
+				BaseEditorCard baseEditorCard = cards[cardIndex + step];
 				if (!wrap)
 				{
 					if (row)
@@ -994,29 +994,29 @@ namespace BrisaTec.Ccg
 		public void RemoveCard(EditorCard card)
 		{
 			GUID guid = card.Guid;
-			int num = cards.FindIndex((BaseEditorCard x) => x.Guid == guid);
-			if (!XDebug.Verify(num >= 0 && num < cards.Count))
+			int cardIndex = cards.FindIndex((BaseEditorCard x) => x.Guid == guid);
+			if (!XDebug.Verify(cardIndex >= 0 && cardIndex < cards.Count))
 			{
 				return;
 			}
-			BaseEditorCard baseEditorCard = cards[num];
+			BaseEditorCard baseEditorCard = cards[cardIndex];
 			if (lastSelectedCard == card)
 			{
 				lastSelectedCard = GetNextOrPrevCard(lastSelectedCard);
 			}
-			cards.RemoveAt(num);
+			cards.RemoveAt(cardIndex);
 			UnityEngine.Object.Destroy(baseEditorCard.gameObject);
-			for (int i = num; i < cards.Count; i++)
+			for (int i = cardIndex; i < cards.Count; i++)
 			{
 				cards[i].info.index = i;
 			}
 			if (SlugMode)
 			{
-				int num2 = findSlugIndex(guid);
-				if (num2 >= 0)
+				int slugIndex = findSlugIndex(guid);
+				if (slugIndex >= 0)
 				{
-					BaseCardSlug baseCardSlug = slugs[num2];
-					slugs.RemoveAt(num2);
+					BaseCardSlug baseCardSlug = slugs[slugIndex];
+					slugs.RemoveAt(slugIndex);
 					UnityEngine.Object.Destroy(baseCardSlug.gameObject);
 				}
 			}
@@ -1154,22 +1154,22 @@ namespace BrisaTec.Ccg
 				if (cardRectForIndex.xMin < currentView.xMin)
 				{
 					float pos = cardRectForIndex.xMin + viewportrect.width / 2f;
-					float value = calcScrollTarget(pos, contentrect.width, viewportrect.width);
-					ScrollToTarget(value, instant);
+					float normalizedTarget = calcScrollTarget(pos, contentrect.width, viewportrect.width);
+					ScrollToTarget(normalizedTarget, instant);
 				}
 				else if (cardRectForIndex.xMax > currentView.xMax)
 				{
 					float pos2 = cardRectForIndex.xMax - viewportrect.width / 2f;
-					float value2 = calcScrollTarget(pos2, contentrect.width, viewportrect.width);
-					ScrollToTarget(value2, instant);
+					float normalizedTarget = calcScrollTarget(pos2, contentrect.width, viewportrect.width);
+					ScrollToTarget(normalizedTarget, instant);
 				}
 			}
 			else
 			{
 				// Vertical mode always centres on the card's current y, even if the card is
 				// already visible.
-				float value3 = calcScrollTarget(card.transform.localPosition.y, contentrect.height, viewportrect.height);
-				ScrollToTarget(value3, instant);
+				float normalizedTarget = calcScrollTarget(card.transform.localPosition.y, contentrect.height, viewportrect.height);
+				ScrollToTarget(normalizedTarget, instant);
 			}
 		}
 
@@ -1183,10 +1183,10 @@ namespace BrisaTec.Ccg
 			{
 				count = 0u;
 			}
-			int num = cards.FindIndex((BaseEditorCard x) => x.Guid == cardguid);
-			if (num >= 0)
+			int cardIndex = cards.FindIndex((BaseEditorCard x) => x.Guid == cardguid);
+			if (cardIndex >= 0)
 			{
-				EditorCard editorCard = cards[num] as EditorCard;
+				EditorCard editorCard = cards[cardIndex] as EditorCard;
 				if (!XDebug.Verify(editorCard != null))
 				{
 					return;
@@ -1303,17 +1303,17 @@ namespace BrisaTec.Ccg
 					return new Vector3((float)pathslugborder.Left + pathslugcell.x * 0.5f, contentrect.height - (float)pathslugborder.Top - pathslugcell.y * ((float)index + 0.5f));
 				}
 				index -= pathCardCount;
-				float num = ((pathCardCount > 0 && pathslugcell.y > 0f) ? ((float)(pathslugborder.Top + pathslugborder.Bottom) + (float)pathCardCount * pathslugcell.y) : 0f);
-				return new Vector3((float)slugborder.Left + slugcell.x * ((float)(index % gridwidth) + 0.5f), contentrect.height - num - (float)slugborder.Top - slugcell.y * ((float)(index / gridwidth) + 0.5f));
+				float pathSlugsHeight = ((pathCardCount > 0 && pathslugcell.y > 0f) ? ((float)(pathslugborder.Top + pathslugborder.Bottom) + (float)pathCardCount * pathslugcell.y) : 0f);
+				return new Vector3((float)slugborder.Left + slugcell.x * ((float)(index % gridwidth) + 0.5f), contentrect.height - pathSlugsHeight - (float)slugborder.Top - slugcell.y * ((float)(index / gridwidth) + 0.5f));
 			}
 			if (index < pathCardCount)
 			{
 				return new Vector3((float)pathslugborder.Left + pathslugcell.x * ((float)index + 0.5f), contentrect.height - (float)pathslugborder.Top - pathslugcell.y * 0.5f);
 			}
 			index -= pathCardCount;
-			float num2 = ((pathCardCount > 0 && pathslugcell.x > 0f) ? ((float)(pathslugborder.Left + pathslugborder.Right) + (float)pathCardCount * pathslugcell.x) : 0f);
+			float pathSlugsWidth = ((pathCardCount > 0 && pathslugcell.x > 0f) ? ((float)(pathslugborder.Left + pathslugborder.Right) + (float)pathCardCount * pathslugcell.x) : 0f);
 			int slugRows = ((SlugRows > 0) ? SlugRows : int.MaxValue);
-			return new Vector3(num2 + (float)slugborder.Left + slugcell.x * ((float)(index / slugRows) + 0.5f), contentrect.height - (float)slugborder.Top - slugcell.y * ((float)(index % slugRows) + 0.5f));
+			return new Vector3(pathSlugsWidth + (float)slugborder.Left + slugcell.x * ((float)(index / slugRows) + 0.5f), contentrect.height - (float)slugborder.Top - slugcell.y * ((float)(index % slugRows) + 0.5f));
 		}
 
 		private void positionSlug(BaseCardSlug slug, int index)
@@ -1546,10 +1546,10 @@ namespace BrisaTec.Ccg
 		{
 			get
 			{
-				float num = (IsVertical ? ScrollRect.viewport.rect.height : ScrollRect.viewport.rect.width);
+				float viewportSize = (IsVertical ? ScrollRect.viewport.rect.height : ScrollRect.viewport.rect.width);
 				// Page velocity scales with viewport size, so a page covers the same fraction of
 				// the view on any screen. For example, 2000 with an 800-unit viewport gives 1600.
-				return PageScrollVelocity * num / 1000f;
+				return PageScrollVelocity * viewportSize / 1000f;
 			}
 		}
 
@@ -1630,21 +1630,21 @@ namespace BrisaTec.Ccg
 			{
 				float width = contentrect.width;
 				float width2 = currentView.width;
-				float num = width - width2;
-				float num2 = scrollrect.horizontalNormalizedPosition * num;
+				float scrollRange = width - width2;
+				float scrollOffset = scrollrect.horizontalNormalizedPosition * scrollRange;
 				// A step moves 80% of the view so that some content stays visible across pages.
 				// Content that is less than 1 unit larger than the view centres at 0.5.
-				float f = ((num < 1f) ? 0.5f : ((num2 + width2 * dir * 0.8f) / num));
+				float f = ((scrollRange < 1f) ? 0.5f : ((scrollOffset + width2 * dir * 0.8f) / scrollRange));
 				scrollrect.horizontalNormalizedPosition = Mathf.Clamp(f, 0f, 1f);
 				return;
 			}
 			float height = contentrect.height;
 			float height2 = currentView.height;
-			float num3 = height - height2;
-			float num4 = scrollrect.verticalNormalizedPosition * num3;
+			float verticalRange = height - height2;
+			float verticalOffset = scrollrect.verticalNormalizedPosition * verticalRange;
 			// Vertical normalized position runs from bottom (0) to top (1), so paging forward
 			// subtracts.
-			float f2 = ((num3 < 1f) ? 0.5f : ((num4 + height2 * (0f - dir) * 0.8f) / num3));
+			float f2 = ((verticalRange < 1f) ? 0.5f : ((verticalOffset + height2 * (0f - dir) * 0.8f) / verticalRange));
 			scrollrect.verticalNormalizedPosition = Mathf.Clamp(f2, 0f, 1f);
 		}
 	}

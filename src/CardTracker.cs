@@ -497,7 +497,7 @@ public class CardTracker : XPanel {
 		}
 		// Slugs not reused by any zone in this pass belong to cards no longer shown.
 		destroyStore(oldslugs);
-		int num = 0;
+		int siblingIndex = 0;
 		for (TrackedZone zone = TrackedZone.Library; zone < TrackedZone.NoChange; ++zone) {
 			// Headers are indexed by zone, which relies on initHeaders creating them in enum
 			// order.
@@ -510,8 +510,8 @@ public class CardTracker : XPanel {
 			header.SetGameObjectActive(true);
 			// Each visible header is placed directly before its own slugs, giving Header, cards,
 			// Header, cards in zone order.
-			header.transform.SetSiblingIndex(num++);
-			num = setSiblingIndeces(zonedSlug, num);
+			header.transform.SetSiblingIndex(siblingIndex++);
+			siblingIndex = setSiblingIndeces(zonedSlug, siblingIndex);
 		}
 	}
 
@@ -525,17 +525,17 @@ public class CardTracker : XPanel {
 		foreach (CardStatus card in data.Values) {
 			if (card.Owner != currentPlayerIndex || (card.Flags & CardFlags.Generated) != 0)
 				continue;
-			uint num = card.Controller == currentPlayerIndex && card.Zone == TrackedZone.Library ? 1u : 0;
-			uint num2 = (num != 0 && card.BurnState == BurnState.Burned) ? 1u : 0;
+			uint inDeck = card.Controller == currentPlayerIndex && card.Zone == TrackedZone.Library ? 1u : 0;
+			uint burnedInDeck = (inDeck != 0 && card.BurnState == BurnState.Burned) ? 1u : 0;
 			CardUnzoned value;
 			if (dictionary.TryGetValue(card.BaseCardGuid, out value)) {
 				GUID displayCardGuid = value.displayCardGuid;
 				if (MTSingleton<CardDatabase>.Instance.GetCardData(card.CardGuid).IsVanity) {
 					displayCardGuid = card.CardGuid;
 				}
-				dictionary[card.BaseCardGuid] = new CardUnzoned(displayCardGuid, value.deckCount + num, value.burnedCount + num2, value.totalCount + 1);
+				dictionary[card.BaseCardGuid] = new CardUnzoned(displayCardGuid, value.deckCount + inDeck, value.burnedCount + burnedInDeck, value.totalCount + 1);
 			} else {
-				dictionary.Add(card.BaseCardGuid, new CardUnzoned(card.CardGuid, num, num2, 1u));
+				dictionary.Add(card.BaseCardGuid, new CardUnzoned(card.CardGuid, inDeck, burnedInDeck, 1u));
 			}
 		}
 		return dictionary;
@@ -593,10 +593,10 @@ public class CardTracker : XPanel {
 		// index returned unchanged.
 		if (!XDebug.Verify(index + sluglist.Count <= Content.childCount))
 			return index;
-		int num = 0;
-		while (num < sluglist.Count) {
-			sluglist[num].transform.SetSiblingIndex(index);
-			num++;
+		int i = 0;
+		while (i < sluglist.Count) {
+			sluglist[i].transform.SetSiblingIndex(index);
+			i++;
 			index++;
 		}
 		return index;
@@ -610,16 +610,16 @@ public class CardTracker : XPanel {
 	private CardTrackerCardSlug getOrCreateSlug(List<CardTrackerCardSlug> store, List<CardTrackerCardSlug> slugs, GUID cardguid) {
 		// Matching is by display card, so a change of vanity variant creates a new slug instead of
 		// reusing the old one.
-		int num = store.FindIndex((CardTrackerCardSlug ii) => ii.CardData.guid == cardguid);
-		if (num == -1) {
+		int storeIndex = store.FindIndex((CardTrackerCardSlug ii) => ii.CardData.guid == cardguid);
+		if (storeIndex == -1) {
 			CardTrackerCardSlug trTarget = Instantiate(CardTrackerCardSlugPrefab, Content);
 			trTarget.Init(this);
 			trTarget.transform.localScale *= SlugScale;
 			slugs.Add(trTarget);
 			return trTarget;
 		}
-		CardTrackerCardSlug cardTrackerCardSlug = store[num];
-		store.RemoveAt(num);
+		CardTrackerCardSlug cardTrackerCardSlug = store[storeIndex];
+		store.RemoveAt(storeIndex);
 		slugs.Add(cardTrackerCardSlug);
 		return cardTrackerCardSlug;
 	}

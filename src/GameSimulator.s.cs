@@ -73,22 +73,22 @@ namespace BrisaTec.Ccg
                     IID laneIidStart = sgame.teams[ti].lanes.GetLaneEntity(0).Iid;
                     int laneCount = sgame.teams[ti].lanes.Count;
                     presentation.Sequence(IID.Invalid, 0f, ()=> {
-                        bool flag1 = GameController.IsInstantiated && GameController.Instance.Teams != null && teamIndex < GameController.Instance.Teams.Count;
-                        if (XDebug.Verify(flag1)) {
+                        bool hasTeamView = GameController.IsInstantiated && GameController.Instance.Teams != null && teamIndex < GameController.Instance.Teams.Count;
+                        if (XDebug.Verify(hasTeamView)) {
                             Team view = GameController.Instance.Teams[teamIndex];
-                            bool flag2 = view != (Team)null;
-                            if (XDebug.Verify(flag2)) {
+                            bool hasView = view != (Team)null;
+                            if (XDebug.Verify(hasView)) {
                                 view.Init(gameSetup, teamIndex, laneCount);
-                                bool flag3 = view.Lanes != (Lanes)null;
-                                if (XDebug.Verify(flag3)) {
+                                bool hasLanes = view.Lanes != (Lanes)null;
+                                if (XDebug.Verify(hasLanes)) {
                                     for (int laneIndex = 0; laneIndex < view.Lanes.Count; ++laneIndex) {
                                         // This assumes the view lane count matches the simulated
                                         // lane count captured above; the IIDs are derived from the
                                         // first lane's IID.
                                         IID laneIid = new IID(laneIidStart.value + (uint)laneIndex);
                                         Lane laneView = view.Lanes.Get(laneIndex);
-                                        bool flag4 = laneView != (Lane)null;
-                                        if (XDebug.Verify(flag4)) {
+                                        bool hasLaneView = laneView != (Lane)null;
+                                        if (XDebug.Verify(hasLaneView)) {
                                             int defaultOwner = GameController.Instance.SGame.GetDefaultPlayerIndexFromTeamAndLaneIndex(view.TeamIndex, laneIndex);
                                             bool isShared = view.IsSharedLane(laneIndex);
                                             laneView.Init(view.TeamIndex, defaultOwner, laneIndex, laneIid, isShared);

@@ -286,15 +286,15 @@ namespace BrisaTec.Ccg
 			// The stack's starting height is captured once and becomes the base for every later
 			// height update.
 			this.stackBaseOffset = this.Stack.transform.localPosition.y;
-			float num = 0.25f;
+			float colliderDepth = 0.25f;
 			BoxCollider componentInChildren = base.GetComponentInChildren<BoxCollider>(true);
 			if (XDebug.Verify(componentInChildren != null, default(ParamGuard)))
 			{
-				num = componentInChildren.size.z;
+				colliderDepth = componentInChildren.size.z;
 			}
 			// The collider depth is spread over expectedMaxGraveyardCount cards, so a fuller pile
 			// grows beyond the collider. If the collider is missing, 0.25 is used.
-			this.perCardOff = num / (float)this.expectedMaxGraveyardCount;
+			this.perCardOff = colliderDepth / (float)this.expectedMaxGraveyardCount;
 			if (this.CountLerp != null)
 			{
 				// The count label is deactivated only after its fade-out finishes, so hiding it
@@ -348,27 +348,27 @@ namespace BrisaTec.Ccg
 			if (time > 0f)
 			{
 				card.BeginAnimating();
-				int num = 2;
-				// The distance to the top card is clamped to at least 0.01 so num2 is never zero
+				int legCount = 2;
+				// The distance to the top card is clamped to at least 0.01 so distance is never zero
 				// in the divisions below. Each of the two path legs gets (time - time/distance)/2
 				// seconds, floored at 0.05; e.g. time 0.6 and distance 3 give (0.6 - 0.2)/2 = 0.2
 				// s per leg. Very short moves therefore get shorter legs.
-				float num2 = XMath.Max<float>(0.01f, Vector3.Magnitude(card.transform.position - this.topCardTarget.position));
-				float num3 = time;
-				float num4 = XMath.Max<float>(0.05f, (num3 - num3 / num2) / (float)num);
+				float distance = XMath.Max<float>(0.01f, Vector3.Magnitude(card.transform.position - this.topCardTarget.position));
+				float addTime = time;
+				float legTime = XMath.Max<float>(0.05f, (addTime - addTime / distance) / (float)legCount);
 				float t = 0.5f;
 				Vector3 position = Vector3.Lerp(card.transform.position, this.topCardTarget.position, t);
 				Quaternion rotation = Quaternion.Slerp(card.transform.rotation, this.topCardTarget.transform.rotation, t);
 				// The arc lift grows with distance: moveHeight 1 and distance 3 raise the midpoint
 				// by 1 - 1/3 ≈ 0.67, while a card already at the target barely lifts.
-				position.y += this.moveHeight - this.moveHeight / num2;
+				position.y += this.moveHeight - this.moveHeight / distance;
 				// The second leg takes twice the first leg's time, and only this leg's duration is
 				// returned to the caller, not the whole path length.
-				float num5 = num4 * 2f;
+				float lastLegTime = legTime * 2f;
 				AnimPath.Node[] path = new AnimPath.Node[]
 				{
-					new AnimPath.Node(position, rotation, num4 * 1f, AnimPath.FieldFlags.None),
-					new AnimPath.Node(this.topCardTarget.position, this.topCardTarget.rotation, num5, AnimPath.FieldFlags.None)
+					new AnimPath.Node(position, rotation, legTime * 1f, AnimPath.FieldFlags.None),
+					new AnimPath.Node(this.topCardTarget.position, this.topCardTarget.rotation, lastLegTime, AnimPath.FieldFlags.None)
 				};
 				AnimPath.Animate(card.gameObject, path, delegate
 				{
@@ -378,7 +378,7 @@ namespace BrisaTec.Ccg
 				gameplayCardToGraveyard?.Play(base.transform, null);
 				// The returned value is the last leg's duration. Zero means the card was placed at
 				// once, either because it is zoom-locked or because the add time is not positive.
-				return num5;
+				return lastLegTime;
 			}
 			card.SetPosition(this.topCardTarget.position);
 			card.transform.rotation = this.topCardTarget.transform.rotation;
@@ -453,7 +453,7 @@ namespace BrisaTec.Ccg
 
 		private void UpdateStack()
 		{
-			int num = 0;
+			int idleCount = 0;
 			Card card = null;
 			// The walk runs from the end of the list, so the last idle card is the visible top
 			// card. Every other idle card is deactivated and only the Model mesh stands in for the
@@ -463,7 +463,7 @@ namespace BrisaTec.Ccg
 				Card card2 = this.cards[i];
 				if (XDebug.Verify(card2 != null, default(ParamGuard)) && card2.IdleInGraveyard)
 				{
-					num++;
+					idleCount++;
 					if (card == null)
 					{
 						card = card2;
@@ -478,12 +478,12 @@ namespace BrisaTec.Ccg
 			{
 				// The pile mesh is shown only when there are at least two idle cards, because a
 				// single card is drawn by itself.
-				this.Model.SetActive(num > 1);
+				this.Model.SetActive(idleCount > 1);
 			}
 			// The stack height rises by perCardOff for each idle card, capped at Count-1. With a
 			// collider depth of 0.25 and the default limit of 100, each card adds 0.0025. One idle
 			// card among one card gives 0, so the lone card sits at the base.
-			float y = this.stackBaseOffset + (float)Mathf.Min(this.cards.Count - 1, num) * this.perCardOff;
+			float y = this.stackBaseOffset + (float)Mathf.Min(this.cards.Count - 1, idleCount) * this.perCardOff;
 			this.Stack.localPosition = new Vector3(this.Stack.localPosition.x, y, this.Stack.localPosition.z);
 			if (card != null)
 			{
@@ -495,7 +495,7 @@ namespace BrisaTec.Ccg
 			this.setTooltipCard(card);
 			// The state returns to Idle only when every card has settled. Cards still animating or
 			// zoomed keep the current zoom state.
-			if (num == this.CardCount)
+			if (idleCount == this.CardCount)
 			{
 				this.state = Graveyard.State.Idle;
 			}

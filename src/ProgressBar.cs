@@ -102,30 +102,30 @@ namespace BrisaTec.Ccg
 				{
 					Filled.sizeDelta = new Vector2(width, Filled.sizeDelta.y);
 				}
-				float num = InitialMaskSize;
-				float num2 = width - InitialMaskSize;
-				float num3 = 0f;
+				float minFillWidth = InitialMaskSize;
+				float maxFillWidth = width - InitialMaskSize;
+				float fillWidth = 0f;
 				// When the bar is narrower than both margins together the fill stays at zero
 				// unless complete.
-				if (num <= num2)
+				if (minFillWidth <= maxFillWidth)
 				{
 					// Fill spans the inner width plus the left margin. Example: width 200, margin
 					// 10 and proportion 0.5 give 180 × 0.5 + 10 = 100.
-					num3 = XMath.Clamp((width - (InitialMaskSize * 2f)) * CompletedProportion + InitialMaskSize, num, num2);
+					fillWidth = XMath.Clamp((width - (InitialMaskSize * 2f)) * CompletedProportion + InitialMaskSize, minFillWidth, maxFillWidth);
 				}
 				// A complete bar fills the full width, covering the right margin.
 				if (CompletedProportion >= 1f)
 				{
-					num3 = width;
+					fillWidth = width;
 				}
-				Fill.sizeDelta = new Vector2(num3, Fill.sizeDelta.y);
+				Fill.sizeDelta = new Vector2(fillWidth, Fill.sizeDelta.y);
 				if (Text != null)
 				{
 					Text.text = string.Format(TextFormatter, currentValue, maximumValue);
 				}
 				if (FillRightAnchor != null)
 				{
-					FillRightAnchor.anchoredPosition = new Vector2(num3, FillRightAnchor.anchoredPosition.y);
+					FillRightAnchor.anchoredPosition = new Vector2(fillWidth, FillRightAnchor.anchoredPosition.y);
 				}
 			}
 		}
