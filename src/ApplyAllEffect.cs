@@ -448,7 +448,7 @@ namespace BrisaTec.Ccg
         if (effectData.SecondaryTargetMaxRange == -1)
           lowerBound = 0;
 
-        for (int i = (int)player.library.Count - 1; i >= lowerBound; --i)
+        for (int i = player.library.Count - 1; i >= lowerBound; --i)
         {
           SLibCardEntity candidate = player.library.GetLibCardEntity(i);
           TryAddLibCard(cards, candidate, exclude, targetTags, targetFlags);

@@ -783,7 +783,7 @@ namespace BrisaTec.Ccg {
 
 			xp = (int)Math.Round(xp * rewardScaler);
 			if (xp > 0) {
-				rewards.AddExperience((int)xp);
+				rewards.AddExperience(xp);
 				int newLevel = playerData.Level;
 				int newXP = playerData.Experience;
 				int xpToGain = xp;

@@ -1769,7 +1769,7 @@ public class Card : BaseCard, ISettingsChangeHandler {
                              ? (int)CardData.DisplayOnlyAttackOverrideEval.Evaluate(ref context)
                              : CardData.attack + this.Abilities.GetCachedValue(
                                  this.CardData, CardEffect.EffectCache.ModifyAttack);
-            Attack = (int)attack;
+            Attack = attack;
 
             // Health is clamped at 0, and max is set equal to current, so this always shows a
             // plain number.

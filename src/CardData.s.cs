@@ -303,7 +303,7 @@ namespace BrisaTec.Ccg {
             if (cost == null || manaType < 0 || manaType >= cost.Length) {
                 return 0;
             }
-            return cost[(int)manaType];
+            return cost[manaType];
         }
 
         public bool TryGetCastSpellOrItemTrigger(out Trigger trigger) {

@@ -171,7 +171,7 @@ namespace BrisaTec.Ccg
                             // inside the six color bits.
                             if ((int)(cardData.burn) < ColorCount)
                             {
-                                colorFlags |= (uint)(1u << (int)(cardData.burn));
+                                colorFlags |= 1u << (int)(cardData.burn);
                             }
 
                             // Any cost type with a positive amount sets its bit; e.g. burn 2 and a
@@ -180,7 +180,7 @@ namespace BrisaTec.Ccg
                             {
                                 if (cardData.GetCost(cost) > 0)
                                 {
-                                    colorFlags |= (uint)(1u << cost);
+                                    colorFlags |= 1u << cost;
                                 }
                             }
                         }

@@ -238,7 +238,7 @@ namespace BrisaTec.Ccg
         if (HasEffectFlag(CardEffectFlag.ZeroPower))
           return 0;
 
-        return CardData.attack + (int) Abilities.GetCachedValue(CardData, CardEffect.EffectCache.ModifyAttack);
+        return CardData.attack + Abilities.GetCachedValue(CardData, CardEffect.EffectCache.ModifyAttack);
       }
     }
     public int DefaultAttack

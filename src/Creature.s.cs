@@ -2157,8 +2157,8 @@ namespace BrisaTec.Ccg {
             // raised maximum.
             if (IsAlive)
             {
-                temporaryHealthMaxDelta = (int)temporaryHealthMax - (int)oldTemporaryHealthMax;
-                baseHealthMaxDelta = (int)baseHealthMax - (int)oldBaseHealthMax;
+                temporaryHealthMaxDelta = temporaryHealthMax - oldTemporaryHealthMax;
+                baseHealthMaxDelta = baseHealthMax - oldBaseHealthMax;
                 baseHealth += baseHealthMaxDelta;
                 if (temporaryHealthMaxDelta > 0)
                 {

@@ -274,7 +274,7 @@ namespace BrisaTec.Ccg
             // Array.Sort is unstable.
             Array.Sort(sortByCount, (a, b) => (int)(countByManaColor[(int)b] - countByManaColor[(int)a]));
 
-            int numCardsDesired = (int)parameters.MinDeckSize;
+            int numCardsDesired = parameters.MinDeckSize;
 
             int numColorsUsed = 0;
             // Tries 1 to 5 colors. If even five fall short, numColorsUsed ends at 6 and the sixth

@@ -286,11 +286,11 @@ namespace BrisaTec.Ccg {
                             // is clear. For example actions 1 gives StandardActions 1, while 4097
                             // gives none.
                             if ((actionsFlags & (1 << 0)) != 0 && (actionsFlags & MCAMove) == 0) {
-                                data["StandardActions"] = (int)1;
+                                data["StandardActions"] = 1;
                             }
 
                             if ((actionsFlags & AFMove) != 0) {
-                                data["MoveActions"] = (int)1;
+                                data["MoveActions"] = 1;
                             }
 
                             // Old attack, lane-change and newly-damaged bits become flag values
@@ -306,7 +306,7 @@ namespace BrisaTec.Ccg {
                                 actionExtraFlags |= SPPNewlyDamaged;
                             }
 
-                            data["flags"] = (int)actionExtraFlags;
+                            data["flags"] = actionExtraFlags;
                             // "actions" is removed only after its bits are copied, so a failure
                             // earlier leaves the creature unchanged.
                             data.Remove("actions");

@@ -308,7 +308,7 @@ namespace BrisaTec.Ccg
 			if ( action.TryGetValue( "CastingChoice", out modalChoice ) )
 				actCont.GetOrCreateValueStore()[ "CastingChoice" ] = modalChoice;
 			else if ( action.value0 != 0 )
-				actCont.GetOrCreateValueStore()[ "CastingChoice" ] = (int)action.value0;
+				actCont.GetOrCreateValueStore()[ "CastingChoice" ] = action.value0;
 
 			// pay the cost, carrying over variable costs to this activation context as necessary
 			splayer.PayCastingCost( sgame, scardToCast, ref actCont );
@@ -536,7 +536,7 @@ namespace BrisaTec.Ccg
 				return "invalid ActivateTriggeredAbilityAction action: unable to resolve targets";
 
 			// Apply the actual targeted effect
-			return TriggeredTargetedAbilityEffect.ApplyAction( sgame, splayer, sactor, targets, (int)action.value0, isLocalUIAction );
+			return TriggeredTargetedAbilityEffect.ApplyAction( sgame, splayer, sactor, targets, action.value0, isLocalUIAction );
 		}
 
 		/// <summary>

@@ -3027,7 +3027,7 @@ namespace BrisaTec.Ccg
 			// Cannot decrement the value from the client.
 			if (ClientController.Instance.DisplayCueValueGold > ClientController.Instance.Gold)
 			{
-				ClientController.Instance.DisplayCueValueGold = (int)ClientController.Instance.Gold;
+				ClientController.Instance.DisplayCueValueGold = ClientController.Instance.Gold;
 			}
 			return ClientController.Instance.DisplayCueValueGold < corePackPrice
 				&& (corePackPrice <= ClientController.Instance.Gold);
@@ -4208,7 +4208,7 @@ namespace BrisaTec.Ccg
 
 		public void StoreMenuClick()
 		{
-			ClientController.Instance.DisplayCueValueGold = (int)ClientController.Instance.Gold;
+			ClientController.Instance.DisplayCueValueGold = ClientController.Instance.Gold;
 			if (ClientController.Instance.CurrentPanel != EPanel.Store)
 			{
 				popAllBandPanels();

@@ -47,7 +47,7 @@ namespace BrisaTec.Ccg {
             MemoryChecker.OnNewUsedMemoryHighwaterMark += Instance.onNewUsedMemoryHighwaterMark;
 
             // Yields 60 slots, about a minute of history.
-            int samples = (int)Math.Max(60, 1);
+            int samples = Math.Max(60, 1);
 
             history = new float[samples];
             for (int i = 0; i < history.Length; ++i)
@@ -108,7 +108,7 @@ namespace BrisaTec.Ccg {
 
             if (XDebug.Verify(CurFps != null)) {
                 // Newest sample; it reads 0 until the first period completes.
-                float current = history[(int)(history.Length - 1)];
+                float current = history[history.Length - 1];
                 // Frame time is clamped to avoid dividing by zero, e.g. 60 fps gives 16.7ms and 0
                 // fps gives 1000000.0ms.
                 CurFps.text = string.Format("{0}<size=12> ({1}ms)</size>", current.ToString("0"), (1000.0f / Mathf.Max(current, 0.001f)).ToString("F1"));

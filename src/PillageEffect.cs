@@ -264,7 +264,7 @@ namespace BrisaTec.Ccg
             
             // A bad slot index from value0 gets an error string here that is not passed on, and
             // the phase state is still popped.
-            ApplyPillageAction(actingPlayer, targetPlayerModifier, (int)action.value0, presentation);
+            ApplyPillageAction(actingPlayer, targetPlayerModifier, action.value0, presentation);
 
             if(presentation.IsActive)
             {

@@ -106,11 +106,11 @@ namespace BrisaTec.Ccg
             // field keeps its current value, so a stale or hand-edited pref can't produce an
             // out-of-range enum.
             var antiAliasLevelInt = PlayerPrefs.GetInt("AntiAliasLevel", 0);
-            if (System.Enum.IsDefined(typeof(AntiAliasLevelT), (int)antiAliasLevelInt))
+            if (System.Enum.IsDefined(typeof(AntiAliasLevelT), antiAliasLevelInt))
                 antiAliasLevel = (AntiAliasLevelT)antiAliasLevelInt;
 
             var anisoLevelInt = PlayerPrefs.GetInt("AnisoLevel", 2);
-            if (System.Enum.IsDefined(typeof(AnisoLevelT), (int)anisoLevelInt))
+            if (System.Enum.IsDefined(typeof(AnisoLevelT), anisoLevelInt))
                 anisoLevel = (AnisoLevelT)anisoLevelInt;
 
             var shadowQualityInt = PlayerPrefs.GetInt("ShadowQuality", 2);

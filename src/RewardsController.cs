@@ -305,7 +305,7 @@ namespace BrisaTec.Ccg {
                             // The value is a zero-based level index, and the name key is
                             // one-based. A value of 0 looks up "GauntletLevel_Name1".
                             if(XDebug.Verify(r.value.iValue < MTSingleton<WorldDatabase>.Instance.gauntletdb.GetNumLevels())) {
-                                int level = (int)r.value.iValue + 1;
+                                int level = r.value.iValue + 1;
                                 string name = Localization.Get(string.Format("GauntletLevel_Name{0}", level));
 
                                 showRewardText(r, Localization.GetFormatted("GainedGauntletLevel", name));
@@ -325,7 +325,7 @@ namespace BrisaTec.Ccg {
 
                         case Rewards.Type.LevelUp: {
                             int oldLevel = (int)r.value.ulValue;
-                            int newLevel = (int)r.value.iValue;
+                            int newLevel = r.value.iValue;
                             if(XDebug.Verify(oldLevel >= 1 && oldLevel < WorldDatabase.Instance.MaxPlayerLevel && newLevel > oldLevel && !(newLevel > WorldDatabase.Instance.MaxPlayerLevel))) {
                                 PlayerLevelData oldLevelData = MTSingleton<WorldDatabase>.Instance.GetPlayerLevelData(oldLevel);
                                 PlayerLevelData newLevelData = MTSingleton<WorldDatabase>.Instance.GetPlayerLevelData(newLevel);
@@ -406,7 +406,7 @@ namespace BrisaTec.Ccg {
                             if(r.value.iValue > 0) {
                                 // The emblem count drives the animator. HideEffects later turns
                                 // Enabled off and waits EmblemHideAnimationLength.
-                                EmblemAnimator.SetInteger(AnimatorParamEmblemCount, (int)r.value.iValue);
+                                EmblemAnimator.SetInteger(AnimatorParamEmblemCount, r.value.iValue);
                                 EmblemAnimator.SetBool(AnimatorParamEnabled, true);
 
                                 // An extra second is added on top of the usual auto-advance wait.
@@ -477,7 +477,7 @@ namespace BrisaTec.Ccg {
                         case Rewards.Type.RankUp: {
                             if(r.value.iValue > 0) {
                                 int newRank = (int)r.value.ulValue;
-                                int newLevel = (int)r.value.iValue;
+                                int newLevel = r.value.iValue;
 
                                 if (XDebug.Verify(RankLevelControllerPrefab != null)) {
                                     if (XDebug.Verify(RewardTarget != null)) {
@@ -502,8 +502,8 @@ namespace BrisaTec.Ccg {
                         case Rewards.Type.Cards: {
                             GUID cardGuid = new GUID(r.value.ulValue);
                             // Only the low seven bits of the count and of the new flag are used.
-                            uint count = (uint)((int)r.value.iValue & 0x7f);
-                            bool newCard = (((int)r.value.jValue & 0x7f) > 0);
+                            uint count = (uint)(r.value.iValue & 0x7f);
+                            bool newCard = ((r.value.jValue & 0x7f) > 0);
                             CardData data = CardDatabase.Instance.GetCardData(cardGuid);
                             
                             if (XDebug.Verify(cardGuid != GUID.Invalid && data != null)) {
@@ -583,8 +583,8 @@ namespace BrisaTec.Ccg {
                         }
 
                         case Rewards.Type.DailyMissionProgress: {
-                            int progress = (int) r.value.iValue;
-                            int delta = (int) r.value.jValue;
+                            int progress = r.value.iValue;
+                            int delta = r.value.jValue;
                             bool completed = (r.value.kValue != 0);
                             GUID dailyMissionGuid = new GUID(r.value.ulValue);
 
@@ -697,7 +697,7 @@ namespace BrisaTec.Ccg {
 
                         case Rewards.Type.Item: {
                             GUID itemGuid = new GUID(r.value.ulValue);
-                            int count = (int)r.value.iValue;
+                            int count = r.value.iValue;
 
                             if(Item.IsBooster(itemGuid) && count > 0) {
                                 // A new pack is instantiated for each booster reward. HideEffects

@@ -483,7 +483,7 @@ namespace BrisaTec.Ccg {
 		/// </summary>
 		public bool UpdateCachedEvalValues(CardData data, ref AddOrRemoveAbilityContext context) {
 			var hadOverride = HasOverride;
-			var oldchecksum = hadOverride ? ((uint)abilities.Checksum) : 0;
+			var oldchecksum = hadOverride ? abilities.Checksum : 0;
 			var oldList = GetAbilities(data);
 
 			modify(data);
@@ -716,7 +716,7 @@ namespace BrisaTec.Ccg {
 						// The incoming value is clamped to plus or minus the effect's
 						// CacheAbsMaxValue before it is merged. For example, with a maximum of 10,
 						// a value of 15 adds 10 under Sum.
-						var val = XMath.Clamp((int)ability.Values[ii].EvaluateInteger(ref context), -effectMax, effectMax);
+						var val = XMath.Clamp(ability.Values[ii].EvaluateInteger(ref context), -effectMax, effectMax);
 						switch (ability.Data.effects[ii].Effect.CacheOperation) {
 							case CardEffect.EffectCacheOperation.Sum:
 								effectCache[cacheIndex] += val;
