@@ -18,7 +18,7 @@ namespace Game.Tests
     // deck, no essence.
     public class CollectionServerTest
     {
-        const ulong EmberGrunt = 0xC001, FlameBolt = 0xC002;
+        const ulong EmberGrunt = TestCards.Grunt, FlameBolt = TestCards.Bolt;
 
         // Sends a request with a fresh token through the client and runs frames until the reply.
         internal static NetMessage Ask(ClientController client, Func<ulong, NetMessage> request)
