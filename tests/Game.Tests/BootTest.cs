@@ -88,9 +88,6 @@ namespace Game.Tests
             }
             finally
             {
-                // Back to an empty scene, as TestClient leaves it.
-                SceneManager.LoadScene(string.Empty);
-                EngineHost.Step();
                 Directory.Delete(root, true);
             }
         }
@@ -99,7 +96,8 @@ namespace Game.Tests
     // A boot through Start.Program.Boot as a new process makes it: the game's singletons and its
     // ApplicationInitialize flag start unset, PlayerPrefs go to a folder of the boot's own. Records the
     // scenes loaded and the errors logged; when disposed, destroys what the boot made and puts the
-    // singletons, the flag and the paths back as found, so tests that load their own cards find them.
+    // singletons, the flag and the paths back as found, so tests that load their own cards find them,
+    // and leaves an empty scene active.
     sealed class BootScope : IDisposable
     {
         public readonly List<string> Scenes = new List<string>();
@@ -200,6 +198,9 @@ namespace Game.Tests
             worldLoadingField.SetValue(null, oldWorldLoading);
             EngineHost.SetPaths(oldDataPath, oldPersistentDataPath, oldStreamingAssetsPath);
             Directory.Delete(persistentDataPath, true);
+            // The active scene goes back to an empty one, as a new process starts.
+            SceneManager.LoadScene(string.Empty);
+            EngineHost.Step();
         }
     }
 }

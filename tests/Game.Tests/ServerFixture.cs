@@ -160,9 +160,6 @@ namespace Game.Tests
             Client.CancelConnectAndLogin();
             boot.Dispose();
             SiteConfig.ServerInstance = null;
-            // The active scene goes back to an empty one, as a new process starts.
-            SceneManager.LoadScene(string.Empty);
-            EngineHost.Step();
             Directory.Delete(DataPath, true);
         }
 
