@@ -139,7 +139,7 @@ namespace GameServer
                 {
                     error("userName", "This player name is taken.");
                 }
-                if (password == null || password.Length < 6)
+                if (!IsValidPassword(password))
                 {
                     error("password", "The password must be at least 6 characters long.");
                 }
@@ -266,7 +266,7 @@ namespace GameServer
             lock (Lock)
             {
                 Account account = linkAccount(context, "code", a => a.PasswordResetCode);
-                error = account == null ? "This link is not valid." : password == null || password.Length < 6 ? "The password must be at least 6 characters long." : null;
+                error = account == null ? "This link is not valid." : !IsValidPassword(password) ? "The password must be at least 6 characters long." : null;
                 if (error == null)
                 {
                     account.Password = password;
