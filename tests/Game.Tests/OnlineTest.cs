@@ -544,7 +544,12 @@ namespace Game.Tests
         // client's reconnect does.
         public void Reconnect()
         {
-            TestClient.Step(() => connection.IsClosed, "the peer's socket to close");
+            // A closed connection counts as closed once what it received before is read.
+            TestClient.Step(() =>
+            {
+                receive();
+                return connection.IsClosed;
+            }, "the peer's socket to close");
             connection.Dispose();
             connect();
             Send(new LoginWithReconnectTokenMessage(Id, reconnectToken, DBID.Invalid, 0, 0, 0));
@@ -584,20 +589,26 @@ namespace Game.Tests
             T found = null;
             TestClient.Step(() =>
             {
-                ClientServerConnection.ReceivedMessage next;
-                while ((next = connection.ReceiveMessage()).Message != null)
-                {
-                    if (next.Seq != 0)
-                    {
-                        connection.SendUnreliable(new SeqAckMessage(next.Seq));
-                    }
-                    received.Add(next.Message);
-                }
+                receive();
                 found = received.OfType<T>().FirstOrDefault(m => match == null || match(m));
                 return found != null;
             }, "the peer to get " + typeof(T).Name);
             received.Remove(found);
             return found;
+        }
+
+        // Takes what has come off the connection (acknowledging the reliable ones) into received.
+        void receive()
+        {
+            ClientServerConnection.ReceivedMessage next;
+            while ((next = connection.ReceiveMessage()).Message != null)
+            {
+                if (next.Seq != 0)
+                {
+                    connection.SendUnreliable(new SeqAckMessage(next.Seq));
+                }
+                received.Add(next.Message);
+            }
         }
 
         public void Dispose()
