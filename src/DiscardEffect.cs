@@ -196,10 +196,9 @@ public class DiscardEffect : CardEffect
       CardEffect.TryRevealStealthAndPresent(ref result, context.sgame, context.sactor, context.STarget, null, perform);
       if(perform)
       {
-        // The discardee is passed as both acting and target player, so the actingPlayer argument
-        // is only checked for null and never reaches the phase state.
+        // The acting player picks the cards from the discardee's hand.
         DiscardEffectPhaseState phaseState = new DiscardEffectPhaseState(
-          context.sgame.GenerateIID(), discardeeSplayer, discardeeSplayer, ability.CardGuid, ability.Data.guid, count
+          context.sgame.GenerateIID(), actingPlayer, discardeeSplayer, ability.CardGuid, ability.Data.guid, count
         );
         // Pushing the phase state only schedules the choice. The cards are removed later by
         // ApplyDiscardEffectAction, which pops this state.
