@@ -38,11 +38,11 @@ namespace BrisaTec.Ccg{
 			scard.RevealAll( sgame );
 
 			this.sgame   = sgame;
+			this.Iid          = sgame.GenerateIID();
 			this.setSCard( scard );
 			this.slotIndex = index;
 			this.energy       = scard.CardData.Energy;
 			this.durability   = scard.CardData.health;
-			this.Iid          = sgame.GenerateIID();
 			this.playerIndex  = scard.owner;  // controller may differ from owner
 
 			sgame.AddEntity( this.Iid, this );

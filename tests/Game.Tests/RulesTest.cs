@@ -102,8 +102,20 @@ namespace Game.Tests
             Assert.False(game.IsGameOver);
         }
 
-        // A started 1v1 game, each deck holding `copies` of each test card.
-        static SGame NewGame(int handsize, int handCountMax, uint copies, int health)
+        // A modifier put into play holds its card as a sub-card: the card's parent is the modifier.
+        [Fact]
+        public void AStartingArtifactsCardHasItsModifierAsParent()
+        {
+            const ulong IronIdol = 0xC00B; // an artifact, put into play as a player modifier
+            SGame game = NewGame(5, 10, 6, 10, IronIdol);
+            SPlayerModifier modifier = game.GetPlayer(0).PlayerModifiers[0];
+            Assert.True(modifier.Iid.IsValid);
+            Assert.Equal(modifier.Iid, modifier.SCard.ParentEntityIid);
+        }
+
+        // A started 1v1 game, each deck holding `copies` of each test card, each player starting
+        // with `modifier` in play when given.
+        static SGame NewGame(int handsize, int handCountMax, uint copies, int health, ulong modifier = 0)
         {
             TestCards.Load();
             var setup = new GameSetup { gameMode = GameMode.FreeForAll, rngSeed = 42 };
@@ -112,6 +124,8 @@ namespace Game.Tests
                 var player = new PlayerSetup { name = "P" + i, isAi = true, handsize = handsize, HandCountMax = handCountMax, health = health };
                 player.deck.Add(new CardCount(new GUID(TestCards.Grunt), copies));
                 player.deck.Add(new CardCount(new GUID(TestCards.Bolt), copies));
+                if (modifier != 0)
+                    player.playerModifiers.Add(new GUID(modifier));
                 setup.players.Add(player);
             }
             var game = new SGame(setup, simulation: true);
