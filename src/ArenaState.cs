@@ -368,7 +368,8 @@ namespace BrisaTec.Ccg
       Stages[i] = message.Stage;
       Wins = message.Wins;
       Losses = message.Losses;
-      // Overwritten just below; the stage index decides between Complete and OnDeck.
+      // A bonus draft the server grants is kept; otherwise the stage index decides between
+      // Complete and OnDeck below.
       State = message.State;
 
       // Index 8 is the last of 9 stages, so that result completes the run.
@@ -377,7 +378,9 @@ namespace BrisaTec.Ccg
       }
       else {
         Stage = i + 1;
-        State = EState.OnDeck;
+        if ( State != EState.BonusDraft ) {
+          State = EState.OnDeck;
+        }
       }
 
       if ( message.EnergyDelta != 0 ) {

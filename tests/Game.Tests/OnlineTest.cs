@@ -325,6 +325,27 @@ namespace Game.Tests
             }
         }
 
+        // A bout result that grants a bonus draft (the stand-in grants none, so it is handed to the
+        // client as its message loop hands on a push): the run keeps the bonus draft and moves on a stage.
+        [Fact]
+        public void ArenaBoutResultThatGrantsABonusDraftIsKept()
+        {
+            using (var server = new TestServer("--seed", Seed))
+            using (var client = new TestClient(server))
+            {
+                client.LoginAsNewGuest();
+                ClientController c = client.Client;
+                bool started = false;
+                c.StartArena(0, ok => started = ok);
+                TestClient.Step(() => started, "the arena draft");
+                var lost = new ArenaState.ArenaStage(0, DBID.Invalid) { State = ArenaState.ArenaStage.EState.Lost };
+                typeof(ClientController).GetMethod("handleMessageLoggedIn", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(c, new object[] { new ArenaActionBoutResult_FeCl(0, lost, ArenaState.EState.BonusDraft, 0, 2, 0) });
+                Assert.Equal(ArenaState.EState.BonusDraft, c.ArenaState.State);
+                Assert.Equal(1, c.ArenaState.Stage);
+            }
+        }
+
         // The client follows a player and watches that player's match live: the record so
         // far, then each move as it is made (as the scene books them, GameRecorder.AddHistory), then the
         // broadcast's end. Afterwards the match is in the player's history, and its replay re-simulates
