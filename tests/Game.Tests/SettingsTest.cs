@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using BrisaTec;
 using BrisaTec.Ccg;
@@ -8,7 +9,8 @@ using EAudio = BrisaTec.Ccg.SettingsController.EAudio;
 
 namespace Game.Tests
 {
-    // The player's local settings, kept through SettingsController in PlayerPrefs on disk.
+    // The player's local settings, kept through SettingsController in PlayerPrefs on disk, and the game
+    // settings changes the server sends, applied by the client's settings handle.
     public class SettingsTest
     {
         [Fact]
@@ -58,6 +60,19 @@ namespace Game.Tests
                 if (Directory.Exists(other))
                     Directory.Delete(other, true);
             }
+        }
+
+        // A server change (GameSettingsChangedMessage, as the client reads it) to a field inside a struct
+        // setting, here the ticks of a TimeSpan, is kept on the client's GameSettings.
+        [Fact]
+        public void ServerChangeInsideAStructSettingIsKept()
+        {
+            var handle = new GameSettingsHandleSimple(XDebug.LogInstance) { GameSettings = new GameSettings() };
+            var change = SettingChanged.Set("DisconnectedGracePeriod._ticks", handle.GameSettings.DisconnectedGracePeriod.Ticks, System.TimeSpan.FromSeconds(45).Ticks);
+            NetMessage read;
+            Assert.True(Json.Parse(Json.Write<NetMessage>(new GameSettingsChangedMessage(1, new List<SettingChanged> { change }), Json.MessageFlags), out read, Json.MessageReadFlags));
+            handle.ApplyChanges(Assert.IsType<GameSettingsChangedMessage>(read).SettingChanged);
+            Assert.Equal(System.TimeSpan.FromSeconds(45), handle.GameSettings.DisconnectedGracePeriod);
         }
     }
 }

@@ -91,6 +91,8 @@ namespace BrisaTec.Util {
                 return;
             }
             object currentObj = obj;
+            // Value-type fields walked on the way, with their owners and boxed copies, for Set to write back.
+            var valueFields = new List<(object owner, FieldInfo field, object value)>();
             // We want to retrieve the object that will be patched
             // For add, we'll actually be retrieving all the way up an extra level when it's a list, because we need the list so we can add elements
             string[] tokens = Path.Split('.');
@@ -112,9 +114,13 @@ namespace BrisaTec.Util {
                     return;
                 }
 
-                // Value-type fields come back boxed, so later writes go to that boxed copy rather
-                // than the owning object.
+                // Value-type fields come back boxed, so later writes go to that boxed copy: it is
+                // noted with its owner so a Set can write it back.
+                object owner = currentObj;
                 currentObj = fieldInfo.GetValue(currentObj);
+                if (fieldInfo.FieldType.IsValueType) {
+                    valueFields.Add((owner, fieldInfo, currentObj));
+                }
                 if (currentObj == null) {
                     // Names the path before the failing token plus the field that held null.
                     log.LogWarning($"Failed to apply {Path} to {obj}. {PathTokensUpToIndex(tokens, pathTokenIndex - 1)}.{fieldInfo.Name} is null.");
@@ -232,6 +238,10 @@ namespace BrisaTec.Util {
                     // Without an index, the field itself is overwritten on its owner.
                     var convertedNewValue = Lexical.Cast(fieldInfo.FieldType, NewItems[0]);
                     fieldInfo.SetValue(currentObj, convertedNewValue);
+                }
+                // Writes the boxed structs walked through back into their owners, innermost first.
+                for (int i = valueFields.Count - 1; i >= 0; --i) {
+                    valueFields[i].field.SetValue(valueFields[i].owner, valueFields[i].value);
                 }
                 break;
             }
