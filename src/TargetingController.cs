@@ -1215,6 +1215,12 @@ namespace BrisaTec.Ccg
                             wheel.Show(CardWheelType.LibraryTargeting, targetPlayer.Library, eligibleCards, cc => false, false);
                             return true;
                         }
+                        // Too few qualify: the temporary display cards go back to the library, as
+                        // on a cancel.
+                        foreach (var card in eligibleCards)
+                        {
+                            targetPlayer.Library.AnimateAddCardTop(card, GlobalSingleton<GameDatabase>.Instance.uiData.UnzoomTime);
+                        }
                     }
                 }
                 return false;
