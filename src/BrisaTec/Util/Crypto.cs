@@ -175,9 +175,11 @@ namespace BrisaTec.Util
 
 				using (var outputStream = new MemoryStream())
 				{
-					using (CryptoStream cryptoStream = new CryptoStream(outputStream, aes.CreateDecryptor(), CryptoStreamMode.Write))
+					// The try holds the using too: after a failed final block, Mono's and .NET
+					// Framework's CryptoStream try that block again when disposed, and throw again.
+					try
 					{
-						try
+						using (CryptoStream cryptoStream = new CryptoStream(outputStream, aes.CreateDecryptor(), CryptoStreamMode.Write))
 						{
 							// A wrong key usually fails here with a padding error and is turned
 							// into an error result.
@@ -185,10 +187,10 @@ namespace BrisaTec.Util
 							cryptoStream.FlushFinalBlock();
 							cryptoStream.Close();
 						}
-						catch (CryptographicException ex)
-						{
-							return XResult<byte[]>.FromError(string.Format("Failed to decrypt: {0}", ex));
-						}
+					}
+					catch (CryptographicException ex)
+					{
+						return XResult<byte[]>.FromError(string.Format("Failed to decrypt: {0}", ex));
 					}
 					decryptedData = outputStream.ToArray();
 				}
