@@ -112,7 +112,8 @@ namespace BrisaTec.Ccg
         }
 
         /// <summary>
-        /// Resolves each target to its entity (None to NullSEntity, a lane to its lane entity).
+        /// Resolves each target to its entity (None to NullSEntity, a lane to its lane entity, a
+        /// modifier slot to its player's slot).
         /// Targets that resolve to nothing are left out, so callers compare the lengths.
         /// </summary>
         static ISEntity[] GetEntitiesFromActionTargets(SGame sgame, ActionTarget[] targets)
@@ -136,6 +137,9 @@ namespace BrisaTec.Ccg
                         break;
                     case ActionTarget.Type.Player:
                         entity = sgame.IsValidPlayerIndex(target.PlayerIdx) ? sgame.GetPlayer(target.PlayerIdx) : null;
+                        break;
+                    case ActionTarget.Type.PlayerModifierSlot:
+                        entity = sgame.IsValidPlayerIndex(target.PlayerIdx) ? sgame.GetPlayer(target.PlayerIdx).GetPlayerModifierSlot(target.index) : null;
                         break;
                     default:
                         entity = sgame.GetEntity(target.iid);

@@ -102,20 +102,34 @@ namespace Game.Tests
             Assert.False(game.IsGameOver);
         }
 
-        // A modifier put into play holds its card as a sub-card: the card's parent is the modifier.
+        // An artifact cast from hand into a modifier slot stays there as a modifier holding its
+        // card, and is not sent to the graveyard.
         [Fact]
-        public void AStartingArtifactsCardHasItsModifierAsParent()
+        public void AnArtifactIsCastIntoItsModifierSlot()
         {
-            const ulong IronIdol = 0xC00B; // an artifact, put into play as a player modifier
-            SGame game = NewGame(5, 10, 6, 10, IronIdol);
-            SPlayerModifier modifier = game.GetPlayer(0).PlayerModifiers[0];
-            Assert.True(modifier.Iid.IsValid);
+            const ulong IronIdol = 0xC00B; // an artifact for one orange gem and three gems in all
+            SGame game = NewGame(8, 10, 6, 10, IronIdol);
+            SPlayer first = game.GetPlayer(game.CurrentPlayerIdx);
+            SPlayer second = game.GetOppositePlayer(first.Index);
+
+            Act(game, first, GameAction.BuildBurn(InHand(first, IronIdol)));
+            EndTurn(game, first);
+            EndTurn(game, second);
+            Act(game, first, GameAction.BuildBurn(InHand(first, TestCards.Grunt)));
+            EndTurn(game, first);
+            EndTurn(game, second);
+            Act(game, first, GameAction.BuildBurn(InHand(first, TestCards.Grunt)));
+
+            SCard idol = InHand(first, IronIdol);
+            Act(game, first, GameAction.BuildCastArtifact(idol, first.PlayerModifierSlots[0]));
+            SPlayerModifier modifier = first.PlayerModifiers[0];
+            Assert.Equal(new GUID(IronIdol), modifier.CardGuid);
             Assert.Equal(modifier.Iid, modifier.SCard.ParentEntityIid);
+            Assert.DoesNotContain(first.Graveyard.Cards, c => c.CardGuid == new GUID(IronIdol));
         }
 
-        // A started 1v1 game, each deck holding `copies` of each test card, each player starting
-        // with `modifier` in play when given.
-        static SGame NewGame(int handsize, int handCountMax, uint copies, int health, ulong modifier = 0)
+        // A started 1v1 game, each deck holding `copies` of each test card and of `extra` when given.
+        static SGame NewGame(int handsize, int handCountMax, uint copies, int health, ulong extra = 0)
         {
             TestCards.Load();
             var setup = new GameSetup { gameMode = GameMode.FreeForAll, rngSeed = 42 };
@@ -124,8 +138,8 @@ namespace Game.Tests
                 var player = new PlayerSetup { name = "P" + i, isAi = true, handsize = handsize, HandCountMax = handCountMax, health = health };
                 player.deck.Add(new CardCount(new GUID(TestCards.Grunt), copies));
                 player.deck.Add(new CardCount(new GUID(TestCards.Bolt), copies));
-                if (modifier != 0)
-                    player.playerModifiers.Add(new GUID(modifier));
+                if (extra != 0)
+                    player.deck.Add(new CardCount(new GUID(extra), copies));
                 setup.players.Add(player);
             }
             var game = new SGame(setup, simulation: true);
