@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using BrisaTec;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
@@ -45,14 +44,6 @@ namespace Game.Tests
             }
         }
 
-        // A push from the server, handed to ClientController as its message loop hands it on while
-        // logged in.
-        static void Receive(ClientController client, NetMessage message)
-        {
-            typeof(ClientController).GetMethod("handleMessageLoggedIn", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(client, new object[] { message });
-        }
-
         // The missions the server resets to, then progress pushed after game events; the
         // mission is ready to collect only once the server marks it complete.
         [Fact]
@@ -67,18 +58,18 @@ namespace Game.Tests
             {
                 var guid = new GUID(WinThree);
                 var state = new SDailyMissionStateCollection { DailyMissions = new List<SDailyMissionState> { new SDailyMissionState(guid) } };
-                Receive(client, new DailyMissionsReset_FeCl(0, state));
+                TestClient.Receive(client, new DailyMissionsReset_FeCl(0, state));
                 Assert.True(client.HasDailyMissionCollection);
                 Assert.True(client.HasDailyMissionsInProgress());
                 Assert.False(client.HasDailyMissionsToCollect());
 
-                Receive(client, new DailyMissionProgressUpdate_FeCl(guid, 2, false));
+                TestClient.Receive(client, new DailyMissionProgressUpdate_FeCl(guid, 2, false));
                 CDailyMission mission = client.DailyMissionCollection.Get(guid);
                 Assert.Equal(2, mission.CurrentValue);
                 Assert.False(mission.IsComplete);
                 Assert.False(client.HasDailyMissionsToCollect());
 
-                Receive(client, new DailyMissionProgressUpdate_FeCl(guid, 3, true));
+                TestClient.Receive(client, new DailyMissionProgressUpdate_FeCl(guid, 3, true));
                 Assert.Equal(3, mission.CurrentValue);
                 Assert.True(mission.IsComplete);
                 Assert.True(client.HasDailyMissionsToCollect());
@@ -86,7 +77,7 @@ namespace Game.Tests
                 Assert.Equal(client.CurrentDailyMissionsChecksum, client.LastViewedDailyMissions);
 
                 // Progress for a mission the client does not hold changes nothing.
-                Receive(client, new DailyMissionProgressUpdate_FeCl(new GUID(0x6999), 1, true));
+                TestClient.Receive(client, new DailyMissionProgressUpdate_FeCl(new GUID(0x6999), 1, true));
                 Assert.Single(client.DailyMissionCollection.DailyAndBreadcrumbMissions);
             }
             finally
@@ -110,9 +101,9 @@ namespace Game.Tests
             try
             {
                 var state = new SDailyMissionStateCollection { DailyMissions = new List<SDailyMissionState> { new SDailyMissionState(GUID.Invalid) } };
-                Receive(client, new DailyMissionsReset_FeCl(0, state));
+                TestClient.Receive(client, new DailyMissionsReset_FeCl(0, state));
                 var added = new List<SDailyMissionState> { new SDailyMissionState(new GUID(0x6999)), new SDailyMissionState(new GUID(WinThree)) };
-                Receive(client, new DailyMissionsAdded_FeCl(added, System.DateTime.UtcNow));
+                TestClient.Receive(client, new DailyMissionsAdded_FeCl(added, System.DateTime.UtcNow));
                 Assert.NotNull(client.DailyMissionCollection.Get(new GUID(WinThree)));
             }
             finally

@@ -339,8 +339,7 @@ namespace Game.Tests
                 c.StartArena(0, ok => started = ok);
                 TestClient.Step(() => started, "the arena draft");
                 var lost = new ArenaState.ArenaStage(0, DBID.Invalid) { State = ArenaState.ArenaStage.EState.Lost };
-                typeof(ClientController).GetMethod("handleMessageLoggedIn", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                    .Invoke(c, new object[] { new ArenaActionBoutResult_FeCl(0, lost, ArenaState.EState.BonusDraft, 0, 2, 0) });
+                TestClient.Receive(c, new ArenaActionBoutResult_FeCl(0, lost, ArenaState.EState.BonusDraft, 0, 2, 0));
                 Assert.Equal(ArenaState.EState.BonusDraft, c.ArenaState.State);
                 Assert.Equal(1, c.ArenaState.Stage);
             }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using BrisaTec;
 using BrisaTec.Ccg;
 using UnityEngine;
@@ -9,14 +8,6 @@ namespace Game.Tests
 {
     public class RewardsTest
     {
-        // A reply from the server, handed to ClientController as its message loop hands it on while
-        // logged in.
-        static void Receive(ClientController client, NetMessage message)
-        {
-            typeof(ClientController).GetMethod("handleMessageLoggedIn", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(client, new object[] { message });
-        }
-
         // The rewards the server sends after a pack, a level or a claim. The server has
         // already applied currencies (they come as property changes); new cards are added to the
         // collection once, only while the collection still holds the count the server saw, and a
@@ -55,7 +46,7 @@ namespace Game.Tests
                 Assert.Equal(0, rewards[2].value.iValue);
 
                 client.RegisterPropertyChangeHandler(Property.Gold, onGold);
-                Receive(client, new PropertyChange_FeCl<int>(Property.Gold, 400));
+                TestClient.Receive(client, new PropertyChange_FeCl<int>(Property.Gold, 400));
                 Assert.Equal(400, player.Gold);
                 Assert.Equal(400, golds[golds.Count - 1]);
             }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using BrisaTec;
 using BrisaTec.Ccg;
@@ -210,6 +211,14 @@ namespace Game.Tests
             Client.ConnectAndLogin(login);
             Step(() => done, "the login");
             return error;
+        }
+
+        // A push or reply from the server, handed to ClientController as its message loop hands it
+        // on while logged in.
+        public static void Receive(ClientController client, NetMessage message)
+        {
+            typeof(ClientController).GetMethod("handleMessageLoggedIn", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(client, new object[] { message });
         }
 
         // Runs engine frames until the condition holds.

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using BrisaTec;
 using BrisaTec.Ccg;
 using BrisaTec.Util;
@@ -118,8 +117,7 @@ namespace Game.Tests
             bool created = !ClientController.IsInstantiated;
             ClientController client = created ? new GameObject("ClientController").AddComponent<ClientController>() : ClientController.Instance;
             int oldGold = client.PlayerData.Gold;
-            // Replies go in as the client's message loop hands them on while logged in.
-            MethodInfo receive = typeof(ClientController).GetMethod("handleMessageLoggedIn", BindingFlags.Instance | BindingFlags.NonPublic);
+            // Replies go in as the client's message loop hands them on while logged in (TestClient.Receive).
             try
             {
                 var results = new List<PurchaseResult>();
@@ -128,13 +126,13 @@ namespace Game.Tests
                 client.UnregisterMessageHandler(token);
 
                 client.BuyStoreItem(Currency.Gold, new GUID(Pack), 1, results.Add);
-                receive.Invoke(client, new object[] { new BuyStoreItemPurchaseResponse_FeCl(token + 1, PurchaseResult.Succeeded) });
-                receive.Invoke(client, new object[] { new PropertyChange_FeCl<int>(Property.Gold, 150) });
+                TestClient.Receive(client, new BuyStoreItemPurchaseResponse_FeCl(token + 1, PurchaseResult.Succeeded));
+                TestClient.Receive(client, new PropertyChange_FeCl<int>(Property.Gold, 150));
                 Assert.Equal(PurchaseResult.ResolutionT.Succeeded, Assert.Single(results).Resolution);
                 Assert.Equal(150, client.PlayerData.Gold);
 
                 client.BuyStoreItem(Currency.Gold, new GUID(Pack), 1, results.Add);
-                receive.Invoke(client, new object[] { new ErrorMessage(token + 2, "Store_NotEnoughGold") });
+                TestClient.Receive(client, new ErrorMessage(token + 2, "Store_NotEnoughGold"));
                 Assert.Equal(2, results.Count);
                 Assert.Equal(PurchaseResult.ResolutionT.Failed, results[1].Resolution);
                 Assert.Equal("Store_NotEnoughGold", results[1].Error);
